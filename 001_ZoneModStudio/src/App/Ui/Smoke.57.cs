@@ -1,0 +1,11 @@
+using System.Windows;
+using System.Windows.Controls;
+using ZoneModStudio.App.Vm;
+using ZoneModStudio.Core.Bundles;
+
+namespace ZoneModStudio.App.Ui
+{
+    public sealed partial class Smoke
+    {
+    }
+}
