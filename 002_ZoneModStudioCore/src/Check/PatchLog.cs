@@ -10,11 +10,13 @@ namespace ZoneModStudio.Core.Check
     /// Event kinds recognised in the patcher's log lines; Unknown covers lines that cannot be
     /// classified.
     /// </summary>
+#if ZMS_023 // 0.2.3 copy of PatchEventKind: the build uses PatchEventKind.cs
     public enum PatchEventKind
     {
         Enabled, AlreadyApplied, OutsidePak, FileApplied, Replace, ReplaceStruct, Add, AddStruct,
         Remove, Conflict, ConflictSummary, TablesSkipped, Skipped, Failed, Summary, StatusLine, Unknown,
     }
+#endif
 
     public sealed class PatchEvent
     {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZoneModStudio.Core.Atomic;
 using ZoneModStudio.Core.Diag;
 using ZoneModStudio.Core.Text;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ZoneModStudio.Core.Cfg;
 using ZoneModStudio.Core.Index;
-using ZoneModStudio.Core.Mods;
 
 namespace ZoneModStudio.Core.Patch
 {

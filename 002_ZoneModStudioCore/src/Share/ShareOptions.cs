@@ -4,7 +4,6 @@ using ZoneModStudio.Core.Diag;
 using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Index;
 using ZoneModStudio.Core.Model;
-using ZoneModStudio.Core.Store;
 using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.Core.Share

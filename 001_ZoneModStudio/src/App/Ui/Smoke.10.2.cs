@@ -9,16 +9,10 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using ZoneModStudio.App;
 using ZoneModStudio.App.Vm;
-using ZoneModStudio.App.Wml;
-using ZoneModStudio.Core.DasBlob;
 using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Game;
 using ZoneModStudio.Core.Model;
-using ZoneModStudio.Core.Project;
-using ZoneModStudio.Core.Relations;
 using ZoneModStudio.Core.Share;
-using ZoneModStudio.Core.Wai;
-using ZoneModStudio.Core.Woi;
 
 namespace ZoneModStudio.App.Ui
 {

@@ -9,12 +9,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ZoneModStudio.App.Nav;
 using ZoneModStudio.App.Vm;
-using ZoneModStudio.Core.Catalog;
-using ZoneModStudio.Core.Db;
 using ZoneModStudio.Core.Model;
-using ZoneModStudio.Core.Project;
 
 namespace ZoneModStudio.App.Ui;
 

@@ -8,9 +8,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core.Edit;
-using ZoneModStudio.Core.Native;
-using ZoneModStudio.Core.Prefs;
-using ZoneModStudio.Core.Proj;
 
 namespace ZoneModStudio.App.Ui
 {

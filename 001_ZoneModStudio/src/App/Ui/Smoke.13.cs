@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ZoneModStudio.App.Mut;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core.Records;
 using ZoneModStudio.Core.Share;

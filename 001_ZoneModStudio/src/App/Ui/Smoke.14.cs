@@ -7,11 +7,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using ZoneModStudio.App.Vm;
-using ZoneModStudio.App.Ui.Shell;
 using ZoneModStudio.Core.Edit;
-using ZoneModStudio.Core.Project;
 using ZoneModStudio.Core.Rights;
-using ZoneModStudio.Core.Settings;
 using ZoneModStudio.Core.Share;
 using ZoneModStudio.Core.Text;
 

@@ -6,10 +6,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using ZoneModStudio.App.Ui.Editor;
 using ZoneModStudio.App.Vm;
-using ZoneModStudio.Core.Project;
-using ZoneModStudio.Core.Schema;
 using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.App.Ui {

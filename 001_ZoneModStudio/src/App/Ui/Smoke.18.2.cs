@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using ZoneModStudio.App.Core;
 using ZoneModStudio.App.Vm;
 
 namespace ZoneModStudio.App.Ui;

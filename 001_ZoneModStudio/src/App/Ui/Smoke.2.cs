@@ -13,14 +13,10 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ZoneModStudio.App.Services;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core.Archive;
 using ZoneModStudio.Core.Edit;
-using ZoneModStudio.Core.Find;
-using ZoneModStudio.Core.Fs;
 using ZoneModStudio.Core.Index;
-using ZoneModStudio.Core.Package;
 using ZoneModStudio.Core.Safety;
 using ZoneModStudio.Core.Text;
 

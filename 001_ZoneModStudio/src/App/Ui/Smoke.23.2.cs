@@ -2,7 +2,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using ZoneModStudio.App.Services;
 using ZoneModStudio.App.Vm;
 
 namespace ZoneModStudio.App.Ui

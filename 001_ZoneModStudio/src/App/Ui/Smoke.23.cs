@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core;
-using ZoneModStudio.Core.Journal;
-using ZoneModStudio.Core.Pak;
 using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.App.Ui

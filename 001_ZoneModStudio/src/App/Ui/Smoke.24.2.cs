@@ -5,10 +5,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using ZoneModStudio.App.Ops;
-using ZoneModStudio.App.Paths;
 using ZoneModStudio.App.Vm;
-using ZoneModStudio.Core.Schema;
 
 namespace ZoneModStudio.App.Ui;
 

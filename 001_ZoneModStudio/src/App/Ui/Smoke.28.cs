@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using ZoneModStudio.App.Vm;
-using ZoneModStudio.Core.Models;
-using ZoneModStudio.Core.Project;
 using ZoneModStudio.Core.Records;
 
 namespace ZoneModStudio.App.Ui;

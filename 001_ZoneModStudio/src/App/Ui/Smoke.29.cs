@@ -1,11 +1,8 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using ZoneModStudio.Core.Deltas;
-using ZoneModStudio.Core.Mods;
 using ZoneModStudio.Core.Text;
 using ZoneModStudio.Core.World;
-using ZoneModStudio.Data;
 
 namespace ZoneModStudio.App.Ui
 {

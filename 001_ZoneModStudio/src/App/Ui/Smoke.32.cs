@@ -5,11 +5,8 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
-using ZoneModStudio.App.Core;
 using ZoneModStudio.App.Vm;
 using System.Windows.Controls;
-using ZoneModStudio.Core.Dat;
-using ZoneModStudio.Core.Pak;
 using ZoneModStudio.Core.Records;
 
 namespace ZoneModStudio.App.Ui

@@ -4,12 +4,9 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using ZoneModStudio.App.Local;
-using ZoneModStudio.App.Shell;
 using ZoneModStudio.App.Views;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core;
-using ZoneModStudio.Core.Format;
 using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.App.Ui

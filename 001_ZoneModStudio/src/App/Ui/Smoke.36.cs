@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using ZoneModStudio.App.Core;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core;
 using ZoneModStudio.Core.Edit;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using ZoneModStudio.App.Ui.Public;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core.Index;
 using ZoneModStudio.Core.Model;

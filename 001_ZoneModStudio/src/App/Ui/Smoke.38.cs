@@ -13,8 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Xml.Serialization;
-using ZoneModStudio.App.Theme;
-using ZoneModStudio.App.Ui.Windows;
 using ZoneModStudio.App.Vm;
 
 namespace ZoneModStudio.App.Ui;

@@ -8,15 +8,9 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using ZoneModStudio.App.Clipboard;
-using ZoneModStudio.App.Preview;
-using ZoneModStudio.App.Theme;
 using ZoneModStudio.App.Vm;
-using ZoneModStudio.Core.Deck;
 using ZoneModStudio.Core.Edit;
-using ZoneModStudio.Core.Export;
 using ZoneModStudio.Core.Present;
-using ZoneModStudio.Core.Project;
 using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.App.Ui

@@ -7,20 +7,10 @@ using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using ZoneModStudio.App.Vm;
-using ZoneModStudio.Core.Backup;
-using ZoneModStudio.Core.Cat;
 using ZoneModStudio.Core.Check;
-using ZoneModStudio.Core.CodexList;
-using ZoneModStudio.Core.Dat;
 using ZoneModStudio.Core.Edit;
-using ZoneModStudio.Core.Goals;
-using ZoneModStudio.Core.Inbox;
 using ZoneModStudio.Core.Model;
-using ZoneModStudio.Core.Mods;
 using DatMounter = ZoneModStudio.Core.Mods.DatMounter;
-using ZoneModStudio.Core.I18n;
-using ZoneModStudio.Core.Rel;
-using ZoneModStudio.Core.Svc;
 using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.App.Ui {

@@ -7,11 +7,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using ZoneModStudio.App.Vm;
-using ZoneModStudio.Core.Gameplay;
 using ZoneModStudio.Core.Index;
-using ZoneModStudio.Core.Justify;
-using ZoneModStudio.Core.Designer;
-using ZoneModStudio.Core.Xdb;
 
 namespace ZoneModStudio.App.Ui
 {

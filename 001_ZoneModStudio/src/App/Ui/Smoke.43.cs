@@ -9,11 +9,9 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Shapes;
-using ZoneModStudio.App.Model;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core.Assets;
 using ZoneModStudio.Core.Model;
-using ZoneModStudio.Core.R3;
 using ZoneModStudio.Core.Shell;
 using ZoneModStudio.Core.Text;
 

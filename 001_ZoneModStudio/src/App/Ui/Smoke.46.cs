@@ -7,9 +7,7 @@ using System.Windows.Automation.Peers;
 using System.Windows.Controls.Primitives;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core;
-using ZoneModStudio.Core.FModel;
 using ZoneModStudio.Core.Model;
-using ZoneModStudio.Core.Persist;
 
 namespace ZoneModStudio.App.Ui
 {

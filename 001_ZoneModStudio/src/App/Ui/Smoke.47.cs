@@ -10,19 +10,9 @@ using System.Windows.Threading;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core;
 using ZoneModStudio.Core.Check;
-using ZoneModStudio.Core.Data;
-using ZoneModStudio.Core.Detect;
-using ZoneModStudio.Core.Fsio;
 using ZoneModStudio.Core.Game;
 using ZoneModStudio.Core.Model;
-using ZoneModStudio.Core.Mods;
-using ZoneModStudio.Core.Pipeline;
-using ZoneModStudio.Core.Report;
 using ZoneModStudio.Core.Safety;
-using ZoneModStudio.Core.Settings;
-using ZoneModStudio.Core.Sidecar;
-using ZoneModStudio.Core.Toolchain;
-using ZoneModStudio.Core.Win;
 
 namespace ZoneModStudio.App.Ui
 {

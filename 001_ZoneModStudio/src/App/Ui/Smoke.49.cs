@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using ZoneModStudio.App.Env;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core.Archive;
 using System.Windows;
@@ -13,10 +12,8 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using ZoneModStudio.App.Env;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core.Game;
-using ZoneModStudio.Core.Project;
 
 namespace ZoneModStudio.App.Ui
 {

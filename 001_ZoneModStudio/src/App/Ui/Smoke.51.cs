@@ -7,9 +7,6 @@ using System.Windows.Automation;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core;
 using ZoneModStudio.Core.Index;
-using ZoneModStudio.Core.MacroFormat;
-using ZoneModStudio.Core.ModFormat;
-using ZoneModStudio.Core.Wpf;
 
 namespace ZoneModStudio.App.Ui
 {

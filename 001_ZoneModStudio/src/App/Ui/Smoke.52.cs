@@ -7,7 +7,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using ZoneModStudio.App.Vm;
-using ZoneModStudio.Engine.Schema;
 
 #pragma warning disable CS4014
 // A stepped visual run through the program. It drives the page the way a person does, through the

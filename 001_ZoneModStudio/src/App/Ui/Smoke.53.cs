@@ -2,10 +2,8 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using ZoneModStudio.App.M;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core;
-using ZoneModStudio.Core.Item;
 
 namespace ZoneModStudio.App.Ui;
 

@@ -3,7 +3,6 @@ using System.Linq; using System.Reflection; using System.Threading.Tasks; using 
 using System.Windows.Controls; using System.Windows.Controls.Primitives;
 using System.Windows.Media; using System.Windows.Media.Effects; using System.Windows.Media.Imaging;
 using System.Windows.Threading; using ZoneModStudio.App.Vm; using ZoneModStudio.Tool.Localize;
-using ZoneModStudio.Tool.ModDev;
 
 namespace ZoneModStudio.App.Ui
 {

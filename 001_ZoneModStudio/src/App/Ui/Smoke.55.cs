@@ -9,12 +9,8 @@ using System.Windows.Interop;
 using System.Windows.Media.Animation;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core;
-using ZoneModStudio.Core.Dz;
-using ZoneModStudio.Core.Catalog;
 using ZoneModStudio.Core.Edit;
-using ZoneModStudio.Core.Mod;
 using ZoneModStudio.Core.Text;
-using ZoneModStudio.Core.Values;
 
 namespace ZoneModStudio.App.Ui {
     public sealed partial class Smoke {

@@ -8,11 +8,8 @@ using System.Windows.Controls;
 using System.Windows.Interop; 
 using System.Windows.Threading; 
 using ZoneModStudio.App.Vm; 
-using ZoneModStudio.Core.Files; 
-using ZoneModStudio.Core.Project; 
 using ZoneModStudio.Core.Table; 
 using ZoneModStudio.Core.Text; 
-using ZoneModStudio.Tests; 
  
 namespace ZoneModStudio.App.Ui; 
  

@@ -7,10 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using ZoneModStudio.Core;
-using ZoneModStudio.Core.Data;
 using ZoneModStudio.Core.Edit;
-using ZoneModStudio.Core.Session;
-using ZoneModStudio.Core.Tools;
 
 namespace ZoneModStudio.App.Ui {
 	/// <summary>

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ZoneModStudio.App.I18n;
 using ZoneModStudio.App.Vm;
 
 namespace ZoneModStudio.App.Ui

@@ -1,15 +1,10 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using ZoneModStudio.App.Win;
 using ZoneModStudio.Core;
 using ZoneModStudio.Core.Table;
 using ZoneModStudio.App.Vm;
 using System.Windows.Input;
-using ZoneModStudio.App.Theme;
-using ZoneModStudio.App.Sec;
-using ZoneModStudio.Core.Box;
-using ZoneModStudio.App.Pk;
 
 namespace ZoneModStudio.App.Ui
 {

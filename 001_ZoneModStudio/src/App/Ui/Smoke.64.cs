@@ -7,11 +7,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using IOPath = System.IO.Path;
 using IOFile = System.IO.File;
-using ZoneModStudio.App.Model;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core.Edit;
-using ZoneModStudio.Core.Fs;
-using ZoneModStudio.Core.Meta;
 using ZoneModStudio.Core.Table;
 using ZoneModStudio.Core.Text;
 

@@ -11,25 +11,11 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using ZoneModStudio.App;
-using ZoneModStudio.App.Components;
-using ZoneModStudio.App.Dialogs;
-using ZoneModStudio.App.Panels;
-using ZoneModStudio.App.Pickers;
 using ZoneModStudio.App.Ui;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core;
 using ZoneModStudio.Core.Game;
-using ZoneModStudio.Core.IO;
-using ZoneModStudio.Core.ZoneXml;
-using ZoneModStudio.Data.Packs;
-using ZoneModStudio.Data.Reference;
-using ZoneModStudio.Ops;
-using ZoneModStudio.Radiance;
-using ZoneModStudio.Radiance.Model;
-using ZoneModStudio.Rhi;
-using ZoneModStudio.Rhi.Raw;
 using ZoneModStudio.Stats;
-using ZoneModStudio.Viewport;
 
 namespace ZoneModStudio.App.Ui
 {

@@ -2,10 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using ZoneModStudio.App.Actions;
-using ZoneModStudio.App.Engine;
-using ZoneModStudio.App.Project;
-using ZoneModStudio.Editors;
 using ZoneModStudio.App.Vm;
 
 namespace ZoneModStudio.App.Ui

@@ -10,11 +10,8 @@ namespace ZoneModStudio.App.Ui
     using System.Windows.Controls;
     using System.Windows.Threading;
     using ZoneModStudio.App.Vm;
-    using ZoneModStudio.Core.Docs;
     using ZoneModStudio.Core.Edit;
     using ZoneModStudio.Core.Text;
-    using ZoneModStudio.Domain.Config;
-    using ZoneModStudio.Domain.Project;
     using Imaging = System.Windows.Media.Imaging;
 
     public sealed partial class Smoke

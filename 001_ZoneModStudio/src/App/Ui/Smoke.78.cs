@@ -4,10 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ZoneModStudio.App.Drawers;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core.Edit;
-using ZoneModStudio.Core.Lang;
 using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.App.Ui {

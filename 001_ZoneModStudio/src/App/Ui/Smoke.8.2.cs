@@ -5,9 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using ZoneModStudio.App.Command;
 using ZoneModStudio.App.Vm;
-using ZoneModStudio.Core.AtomicStrike;
 
 namespace ZoneModStudio.App.Ui
 {

@@ -14,7 +14,6 @@ using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Game;
 using ZoneModStudio.Core.Share;
 using ZoneModStudio.Core.Text;
-using ZoneModStudio.Core.Verify;
 
 namespace ZoneModStudio.App.Ui
 {

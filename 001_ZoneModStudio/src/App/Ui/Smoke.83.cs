@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using ZoneModStudio.App.Vm;
-using ZoneModStudio.Core.Data;
 using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.App.Ui {

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using ZoneModStudio.App.Services;
-using ZoneModStudio.App.Strings;
 using ZoneModStudio.App.Vm;
 
 namespace ZoneModStudio.App.Ui;

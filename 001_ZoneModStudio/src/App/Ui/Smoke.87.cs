@@ -6,10 +6,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using ZoneModStudio.App.Paths;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core.Text;
-using ZoneModStudio.Nexus;
 
 namespace ZoneModStudio.App.Ui
 {

@@ -11,10 +11,6 @@ using System.Windows.Automation.Provider;
 using System.Windows.Threading;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core.Check;
-using ZoneModStudio.Core.Formats;
-using ZoneModStudio.Core.Mods;
-using ZoneModStudio.Core.Paths;
-using ZoneModStudio.Core.Pipeline;
 
 namespace ZoneModStudio.App.Ui
 {

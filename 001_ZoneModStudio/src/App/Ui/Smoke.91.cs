@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core.Game;
-using ZoneModStudio.Core.Mods;
-using ZoneModStudio.Core.Mods.Ops;
 
 namespace ZoneModStudio.App.Ui
 {

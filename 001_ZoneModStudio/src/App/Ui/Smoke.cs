@@ -16,11 +16,8 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using ZoneModStudio.App.Views;
 using ZoneModStudio.App.Vm;
-using ZoneModStudio.Core.Analysis;
 using ZoneModStudio.Core.Diag;
-using ZoneModStudio.Core.Mutators;
 using ZoneModStudio.Core.Text;
-using ZoneModStudio.Core.Uasset;
 using ZoneModStudio.Stats;
 
 namespace ZoneModStudio.App.Ui

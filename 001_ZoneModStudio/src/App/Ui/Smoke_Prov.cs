@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ZoneModStudio.App.Vm;
-using ZoneModStudio.Core.Projects;
 
 namespace ZoneModStudio.App.Ui
 {

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core.Diag;
-using ZoneModStudio.Core.Platform;
 using ZoneModStudio.Core.Text;
 using Win = System.Windows;
 using WThread = System.Windows.Threading;

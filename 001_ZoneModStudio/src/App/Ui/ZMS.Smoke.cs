@@ -7,11 +7,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Threading;
 using ZoneModStudio.Core.Build;
-using ZoneModStudio.Core.Inspect;
-using ZoneModStudio.Core.Jobs;
-using ZoneModStudio.Core.Mods;
-using ZoneModStudio.Core.Pak;
-using ZoneModStudio.Core.Util;
 using ZoneModStudio.App.Vm;
 
 namespace ZoneModStudio.App.Ui;

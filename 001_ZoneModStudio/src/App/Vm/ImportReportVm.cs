@@ -9,7 +9,6 @@ using ZoneModStudio.Core.Diag;
 using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Import;
 using ZoneModStudio.Core.Index;
-using ZoneModStudio.Core.Interop;
 using ZoneModStudio.Core.Present;
 using ZoneModStudio.Core.Safety;
 

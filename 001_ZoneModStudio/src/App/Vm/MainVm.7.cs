@@ -15,7 +15,6 @@ using ZoneModStudio.Core.Index;
 using ZoneModStudio.Core.Install;
 using ZoneModStudio.Core.Model;
 using ZoneModStudio.Core.Present;
-using ZoneModStudio.Core.Profile;
 using ZoneModStudio.Core.Safety;
 using ZoneModStudio.Core.Text;
 using ZoneModStudio.Stats;

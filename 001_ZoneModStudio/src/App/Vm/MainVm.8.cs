@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Win32;
-using ZoneModStudio.App.Services;
 using ZoneModStudio.App.Ui;
 using ZoneModStudio.Core.Check;
 using ZoneModStudio.Core.Diag;

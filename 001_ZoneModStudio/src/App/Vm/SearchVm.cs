@@ -1,6 +1,5 @@
 using System.Windows;
 using Microsoft.Win32;
-using ZoneModStudio.App.Services;
 using ZoneModStudio.App.Ui;
 using ZoneModStudio.Core.Diag;
 using ZoneModStudio.Core.Index;

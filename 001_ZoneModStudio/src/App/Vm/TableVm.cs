@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using ZoneModStudio.App.Ui;
-using ZoneModStudio.Core.Csv;
 using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Table;
 using PO = ZoneModStudio.Core.Table.TablePreview.Outcome;

@@ -9,10 +9,8 @@ using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Index;
 using ZoneModStudio.Core.Install;
 using ZoneModStudio.Core.Model;
-using ZoneModStudio.Core.Proto;
 using ZoneModStudio.Core.Text;
 using ZoneModStudio.Core.World;
-using ZoneModStudio.Core.World.Read;
 
 namespace ZoneModStudio.Core.Records
 {

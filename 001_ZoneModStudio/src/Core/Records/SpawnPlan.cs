@@ -1,12 +1,9 @@
 using System;
 using System.Globalization;
-using ZoneModStudio.Core.Binary;
 using ZoneModStudio.Core.Diag;
 using ZoneModStudio.Core.Index;
 using ZoneModStudio.Core.Model;
-using ZoneModStudio.Core.Proto;
 using ZoneModStudio.Core.Text;
-using ZoneModStudio.Core.Validate;
 
 namespace ZoneModStudio.Core.Records
 {

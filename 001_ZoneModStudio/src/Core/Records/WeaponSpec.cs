@@ -6,8 +6,6 @@ using ZoneModStudio.Core.Cfg;
 using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Index;
 using ZoneModStudio.Core.Model;
-using ZoneModStudio.Core.Resources;
-using ZoneModStudio.Core.Sid;
 using ZoneModStudio.Core.Text;
 using ZoneModStudio.Core.World;
 

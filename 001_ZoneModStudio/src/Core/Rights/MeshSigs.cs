@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Text;
 using ZoneModStudio.Core.Assets;
 using ZoneModStudio.Core.Diag;
-using ZoneModStudio.Core.Extract;
 using ZoneModStudio.Core.Import3d;
 
 namespace ZoneModStudio.Core.Rights
