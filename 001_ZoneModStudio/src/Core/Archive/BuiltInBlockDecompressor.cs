@@ -41,7 +41,7 @@ namespace ZoneModStudio.Core.Archive
             BlockDecoding.BlockDecoder decoder = BlockDecoding.BlockDecoder.Shared;
             BlockDecoding.BlockDecodeStatus status = decoder.Decode(
                 packed, packedOffset, packedLength, target, targetOffset, plainLength);
-            if (status == BlockDecoding.BlockDecodeStatus.Success) return;
+            if (status == BlockDecoding.BlockDecodeStatus.Ok) return;
             string message = BlockDecoding.BlockDecoder.Describe(status)
                 + (string.IsNullOrEmpty(decoder.LastError) ? "" : ": " + decoder.LastError)
                 + Entry(entryName);
