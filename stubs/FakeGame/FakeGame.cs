@@ -71,13 +71,13 @@ namespace ZoneModStudio.Stubs
             var en = new Dictionary<string, string>();
             foreach (string[] r in ItemRecords)
             {
-                items.Add(Root(r[0], r[1], "SID=" + r[0] + "|" + r[2]));
+                items.Add(Root(Items, r[0], r[1], "SID=" + r[0] + "|" + r[2]));
                 if (r[3] == null) continue;
                 en["sid_items_" + r[0] + "_name"] = r[3];
                 uk["sid_items_" + r[0] + "_name"] = r[4];
             }
             var files = new Dictionary<string, byte[]>();
-            files[Packs.BinPath("BaseGame", Attributes)] = CfgBinBytes(new List<CfgNode> { Root("FakeRifle_Player", null, "SID=FakeRifle_Player|BaseDamage=25.0") });
+            files[Packs.BinPath("BaseGame", Attributes)] = CfgBinBytes(new List<CfgNode> { Root(Attributes, "FakeRifle_Player", null, "SID=FakeRifle_Player|BaseDamage=25.0") });
             files[GamePath("Content/Localization/Game/uk/Game.locres")] = LegacyLocresWriter.Write(LocresReader.GameNamespace, uk);
             files[GamePath("Content/Localization/Game/en/Game.locres")] = LegacyLocresWriter.Write(LocresReader.GameNamespace, en);
             files[GamePath("Config/DefaultGame.ini")] = Encoding.UTF8.GetBytes("[/Script/EngineSettings.GeneralProjectSettings]\nProjectVersion=" + projectVersion + "\n");
@@ -85,10 +85,10 @@ namespace ZoneModStudio.Stubs
             File.WriteAllBytes(Path.Combine(paks, "pakchunk1-Windows.pak"), CompressedPak(Packs.BinPath("BaseGame", Items), CfgBinBytes(items)));
         }
 
-        /// <summary>A record root: key, optional parent (refkey) and leaves; a '/' in a path nests.</summary>
-        public static CfgNode Root(string key, string parent, string fields)
+        /// <summary>A record root of a group: key, optional parent (refkey) and leaves; a '/' in a path nests.</summary>
+        public static CfgNode Root(string group, string key, string parent, string fields)
         {
-            var root = new CfgNode { Name = key, Kids = new List<CfgNode>(), Src = "GameLite/GameData/" + key + ".cfg" };
+            var root = new CfgNode { Name = key, Kids = new List<CfgNode>(), Src = "GameLite/GameData/" + group + ".cfg" };
             if (parent != null) { root.Flags = 1; root.RefKey = parent; root.RefUrl = ""; }
             foreach (string f in fields.Split('|'))
             {
