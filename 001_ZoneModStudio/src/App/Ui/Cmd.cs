@@ -25,10 +25,7 @@ namespace ZoneModStudio.App.Ui
 
         public bool CanExecute(object parameter) => can == null || can();
 
-        public void Execute(object parameter)
-        {
-            if (CanExecute(parameter)) run?.Invoke();
-        }
+        public void Execute(object parameter) => run?.Invoke();
 
         public static void Requery() => CommandManager.InvalidateRequerySuggested();
     }
