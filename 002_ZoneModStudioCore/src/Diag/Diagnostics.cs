@@ -13,6 +13,9 @@ namespace ZoneModStudio.Core.Diag
         // Detail carries the name of a file, never a value.
         public readonly string Code;
         public readonly string Detail;
+        // Values for the code's message text, set by the thrower.
+        public string[] Args;
+        public ZmsException(string code) : this(code, null) { }
         public ZmsException(string code, string detail, Exception inner = null)
             : base(code + " " + Strings.Get("en", "err." + code + ".title") + (string.IsNullOrEmpty(detail) ? "" : ": " + detail), inner)
         {
