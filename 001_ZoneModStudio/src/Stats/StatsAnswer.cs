@@ -8,9 +8,9 @@ namespace ZoneModStudio.Stats
     /// The server's answer to one /v1/day.
     /// </summary>
     /// <remarks>
-    /// Read the <see cref="Kind"/>, not <see cref="Status"/> -- 200 covers both new data
-    /// and an already-current day, and two different "ok": false answers (a bad field, a
-    /// bad body) only mean anything because of their 400.
+    /// Read the <see cref="Kind"/>, not <see cref="Status"/> -- every 200 is Ok, and two
+    /// different "ok": false answers (a bad field, a bad body) only mean anything because of
+    /// their 400.
     /// </remarks>
     public sealed class StatsAnswer
     {
@@ -43,7 +43,7 @@ namespace ZoneModStudio.Stats
         /// <summary>What failed, for Offline and Stop.</summary>
         public string Why;
 
-        /// <summary>"repaired" | "current" | "paused" | ..., for the debug line.</summary>
+        /// <summary>"ok" | "rate" | "paused" | ..., for the debug line.</summary>
         public string KindName { get { return Kind.ToString().ToLowerInvariant(); } }
 
         /// <summary>Deleted installs and deleted days added together.</summary>
@@ -73,9 +73,9 @@ namespace ZoneModStudio.Stats
         /// </summary>
         /// <remarks>
         /// Lenient throughout -- a body that is not JSON, or not an object, degrades
-        /// exactly as a missing body does, and never throws. Order: 200 (ok decides
-        /// current from repaired), then 429, then 503 by error, then the terminal 4xx;
-        /// everything left is Offline. A 200 that parsed nothing still says current.
+        /// exactly as a missing body does, and never throws. Order: 200 (Ok), then
+        /// 429, then 503 by error, then the terminal 4xx; everything left is Offline. A 200
+        /// that parsed nothing is still Ok.
         /// </remarks>
         public static StatsAnswer From(int status, string body, string retryAfter)
         {
@@ -127,8 +127,8 @@ namespace ZoneModStudio.Stats
 
             if (status == 200)
             {
-                // A 200 without "ok": true, or with no readable body, is Current.
-                a.Kind = (o != null && o.Bool("ok", false)) ? StatsKind.Repaired : StatsKind.Current;
+                // A 200 is Ok with or without "ok": true or a readable body.
+                a.Kind = StatsKind.Ok;
             }
             else if (status == 429)
             {

@@ -297,7 +297,7 @@ namespace ZoneModStudio.App.Vm
                 // The checks run in this order: Ok first, then refusal, and anything else is a
                 // failure. A null answer also counts as a failure, and FailText receives that
                 // null.
-                if (ans != null && ans.Kind == Stats.AnswerKind.Ok)
+                if (ans != null && ans.Kind == Stats.StatsKind.Ok)
                 {
                     // Stored before the phase changes, because the Phase setter raises every
                     // property and DoneText reads this count during that raise.
