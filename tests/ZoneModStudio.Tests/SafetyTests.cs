@@ -48,7 +48,7 @@ namespace ZoneModStudio.Tests {
         [Fact]
         public void Game_writes_go_only_to_mod_files_in_mods() {
             string mods = GameWriteGate.ModsDir(Tmp);
-            Assert.Equal(Path.Combine(Tmp, "Stalker2", "Content", "Paks", "~mods", "Ammo_P.pak"), GameWriteGate.Authorize(Tmp, "Ammo_P.pak"));
+            Assert.Equal(Path.Combine(GameWriteGate.ModsDir(Tmp), "Ammo_P.pak"), GameWriteGate.Authorize(Tmp, "Ammo_P.pak"));
             Assert.Equal(Path.Combine(mods, "Ammo_P.ucas.zms-tmp"), GameWriteGate.AuthorizeContainer(Tmp, "Ammo_P.ucas.zms-tmp"));
             Assert.Equal(Path.Combine(mods, "ZmsTexts_P.pak"), GameWriteGate.AuthorizeTexts(Tmp, false));
             foreach (string bad in new[] { "../Ammo_P.pak", "..\\Ammo_P.pak", "Ammo_P.utoc", "pakchunk0-Windows.pak", "ZmsTexts_P.pak", "Ammo_P.pak.bak" })

@@ -15,6 +15,9 @@ namespace ZoneModStudio.Core.Safety
         /// <summary>A jail set by the running code; it comes before the dev file's "jail".</summary>
         public static string JailOverride;
 
+        // The game's folder under its install root: the first segment of the game-data path.
+        private static readonly string GameDir = Core.Model.Packs.GameDataRoot.Split('/')[0];
+
         // A mod key is the name, "_" and six hex digits, and keys stop at 40 characters.
         private static readonly Regex NameRx = new Regex("^[A-Za-z0-9_]{1,33}$", RegexOptions.CultureInvariant);
         private static readonly Regex DigitsRx = new Regex("_[0-9]+$", RegexOptions.CultureInvariant);
@@ -24,7 +27,7 @@ namespace ZoneModStudio.Core.Safety
         /// <summary>The game's ~mods folder under its install root.</summary>
         public static string ModsDir(string gameRoot)
         {
-            return Path.Combine(PathRules.Full(gameRoot), "Stalker2", "Content", "Paks", "~mods");
+            return Path.Combine(PathRules.Full(gameRoot), GameDir, "Content", "Paks", "~mods");
         }
 
         /// <summary>Letters, digits and underscores, at most 33; no "_P" ending and no
