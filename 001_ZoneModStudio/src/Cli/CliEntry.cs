@@ -872,8 +872,8 @@ namespace ZoneModStudio.Cli
                 // written.
                 RefuseInsideGame(file, "text export");
                 var txt = System.IO.File.Exists(file)
-                    ? ModText.Merge(System.IO.File.ReadAllText(file, System.Text.Encoding.UTF8), p, gi, lang)
-                    : ModText.Write(p, gi, lang);
+                    ? ModText.Merge(System.IO.File.ReadAllText(file, System.Text.Encoding.UTF8), p, gi, lang, gi.LabelOf)
+                    : ModText.Write(p, gi, lang, gi.LabelOf);
                 System.IO.File.WriteAllText(file, txt, new UTF8Encoding(false));
                 Console.WriteLine("written: " + file + " (" + (p.EditCount + p.DisabledCount) + " change(s))");
                 return 0;
@@ -881,7 +881,7 @@ namespace ZoneModStudio.Cli
             if (sub != "apply") throw new UsageException("text: export or apply");
             // Files over 4 MiB (4,194,304 bytes) are refused with E35 before they are read.
             if (new System.IO.FileInfo(file).Length > 4 * 1024 * 1024) throw new ZmsException("E35", file);
-            var doc = ModText.Parse(System.IO.File.ReadAllText(file, System.Text.Encoding.UTF8), gi, lang);
+            var doc = ModText.Parse(System.IO.File.ReadAllText(file, System.Text.Encoding.UTF8), gi, lang, gi.LabelOf);
             var plan = ModText.Plan(doc, p, gi);
             // On any planning error nothing is applied or saved. Each error prints as "file:line:
             // message" and the exit code is 2.

@@ -16,6 +16,11 @@ public sealed class BuildResult {
     public string PakSha256;
     public long PakBytes;
     public readonly List<string> Warnings = new List<string>();
+    /// <summary>The model container beside the pak, when the build has models.</summary>
+    public Import3d.ModelBuildSet Models;
+    public string UtocPath, UcasPath;
+    /// <summary>How many planned records the build moved out of 'planned'.</summary>
+    public int Froze;
 }
 
 }

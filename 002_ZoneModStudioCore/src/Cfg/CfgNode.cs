@@ -46,6 +46,8 @@ namespace ZoneModStudio.Core.Cfg {
             return n;
         }
 
+        public CfgNode Find(params string[] path) { return Find((IList<string>)path); }
+
         /// <summary>
         /// A deep copy: each child is cloned, so changing the copy's tree never touches the
         /// original.

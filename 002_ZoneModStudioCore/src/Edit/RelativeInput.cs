@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
+using ZoneModStudio.Core.Cfg;
 using ZoneModStudio.Core.Present;
 using ZoneModStudio.Core.Text;
 

@@ -115,13 +115,9 @@ namespace ZoneModStudio.Core.Index {
         /// <summary>
         /// Read one bin out of the game's own archives.
         /// </summary>
-        public static byte[] FromGame(Game.GameInstall g, string oodleDll, string pack, string group) {
+        public static byte[] FromGame(Game.GameInstall g, string pack, string group) {
             if (g == null) throw new ZmsException("E01");
             using (var src = GameSource.Open(g)) {
-                // Any decoders the source opened with are released and replaced by ones using the
-                // given oodle library.
-                src.Decoders?.Dispose();
-                src.Decoders = Archive.LazyOodle.With(oodleDll);
                 string path = Packs.BinPath(pack, group);
                 if (!src.Has(path)) throw new ZmsException("E02", path + " is not in the game archives");
                 return src.Read(path);
@@ -133,10 +129,10 @@ namespace ZoneModStudio.Core.Index {
         /// game when there is not. Reading from the game writes a side copy, so
         /// each bin is decoded at most once per index.
         /// </summary>
-        public static byte[] Read(Game.GameInstall g, GameIndex gi, string oodleDll, string pack, string group) {
+        public static byte[] Read(Game.GameInstall g, GameIndex gi, string pack, string group) {
             byte[] data = Load(gi, pack, group);
             if (data != null) return data;
-            data = FromGame(g, oodleDll, pack, group);
+            data = FromGame(g, pack, group);
             // A read from the game is always stored, so later reads of the same pack and group
             // come from the side copy.
             Store(gi, pack, group, data);

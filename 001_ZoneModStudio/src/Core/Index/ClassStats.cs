@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using ZoneModStudio.Core.Cfg;
 using ZoneModStudio.Core.Edit;
+using ZoneModStudio.Core.Model;
 using ZoneModStudio.Core.Present;
 
 namespace ZoneModStudio.Core.Index {

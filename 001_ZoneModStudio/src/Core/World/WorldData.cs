@@ -66,7 +66,7 @@ namespace ZoneModStudio.Core.World
     {
         public const string Level = "WorldMap_WP";
         public const string MapPath = "/Game/_Stalker_2/maps/_Stalker2_WorldMap/WorldMap_WP";
-        public static PatchNode Head(string sid, string guid, bool spawnOnStart, double x, double y, double z, double yaw, double sx, double sy, double sz, bool version, string yawText)
+        public static PatchNode Head(string sid, string guid, bool spawnOnStart, double x, double y, double z, double yaw, double sx, double sy, double sz, bool version, string yawText = null)
         {
             var n = new PatchNode { Name = sid, Kids = new List<PatchNode>() };
             n.Kids.Add(N.L("SID", sid));
