@@ -89,6 +89,12 @@ namespace ZoneModStudio.Core.Edit
             catch (FormatException) { return "kind"; }
         }
 
+        /// <summary>A dry run of one item: the outcome it would have, nothing stored.</summary>
+        public static BatchOutcome Check(GameIndex gi, BatchItem item, Dictionary<int, CfgNode> trees)
+        {
+            return One(null, gi, item, trees);
+        }
+
         private static BatchOutcome Refuse(BatchItem it, string why, string vanilla = null)
         {
             return new BatchOutcome { Item = it, Status = Refused, Reason = why, Vanilla = vanilla };

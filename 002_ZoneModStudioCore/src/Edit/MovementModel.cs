@@ -59,6 +59,12 @@ namespace ZoneModStudio.Core.Edit
         /// </summary>
         public FieldDef Primary; // itself for a primary, the primary for a variant
 
+        /// <summary>What removing an edit of the field does in the game, per language, and what
+        /// the catalog bases that on.</summary>
+        public string OnRemoveUk, OnRemoveEn, OnRemoveBasis;
+        public string OnRemove(string lang) { return lang == "uk" ? OnRemoveUk : OnRemoveEn; }
+        public bool OnRemoveKnown { get { return OnRemoveUk != null || OnRemoveEn != null; } }
+
         public string Label(string lang) { return lang == "uk" ? LabelUk : LabelEn; }
         public string CheckHow(string lang) { return lang == "uk" ? CheckHowUk : CheckHowEn; }
         /// <summary>
@@ -191,6 +197,7 @@ namespace ZoneModStudio.Core.Edit
                 f.Fan = o.Str("fan");
                 if (o.Obj("gate") != null) f.Semantic = o.Obj("gate").Str("semantic");
                 if (o.Obj("checkHow") != null) { f.CheckHowUk = o.Obj("checkHow").Str("uk"); f.CheckHowEn = o.Obj("checkHow").Str("en"); }
+                if (o.Obj("onRemove") != null) { f.OnRemoveUk = o.Obj("onRemove").Str("uk"); f.OnRemoveEn = o.Obj("onRemove").Str("en"); f.OnRemoveBasis = o.Obj("onRemove").Str("basis"); }
                 // A literal false for "zero" marks the zero text not applicable; an object gives
                 // per-language text instead.
                 if (o["zero"] is bool zn && !zn) f.ZeroNone = true;

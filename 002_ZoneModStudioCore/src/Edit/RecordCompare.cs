@@ -329,4 +329,37 @@ namespace ZoneModStudio.Core.Edit
             }
         }
     }
+
+    /// <summary>One catalogued field of A against the same field of B.</summary>
+    public sealed class CompareRow
+    {
+        public string FieldId;
+        public FieldDef Def;
+        public CardField A, B;
+        /// <summary>The element both sides were paired by, when the field is an element field.</summary>
+        public string ElementKey;
+        public string Pairing;   // same | anchor | position | onlyA | onlyB
+        public string Role;
+        public bool AEdited, BEdited;
+        public string ACurrent, BCurrent;
+        public bool Equal, Shared;
+        public string Problem;   // onlyA | onlyB | shared | blocked | readonly | kind
+    }
+
+    /// <summary>The raw differences between A's and B's record of one role.</summary>
+    public sealed class DiffGroup
+    {
+        public string Role;
+        public Record A, B;
+        public readonly List<DiffLine> Lines = new List<DiffLine>();
+    }
+
+    public sealed class DiffLine
+    {
+        public string Path;
+        public string A, B;
+        public bool AEdited, BEdited;
+        /// <summary>The catalogue field that names this path, if any.</summary>
+        public string Label;
+    }
 }

@@ -151,6 +151,7 @@ namespace ZoneModStudio.Core.Edit
         public bool Rounded;
         public string Error;         // min | max
         public double Limit;         // the displayed limit
+        public bool Clamped;         // a value past a limit was set to the limit
     }
 
     public static class Relative
@@ -229,6 +230,34 @@ namespace ZoneModStudio.Core.Edit
             if (minStored.HasValue && res.Stored < minStored.Value) { res.Error = "min"; res.Limit = minStored.Value; }
             else if (maxStored.HasValue && res.Stored > maxStored.Value) { res.Error = "max"; res.Limit = maxStored.Value; }
             return res;
+        }
+
+        /// <summary>
+        /// One bulk operation on a value in the unit the box works in: mul, add, pct (per cent
+        /// up or down), set, or round (to the nearest step). With clamp a value past a limit
+        /// becomes the limit instead of an error.
+        /// </summary>
+        public static RelativeResult ApplyOp(string op, decimal operand, decimal step, decimal baseDisplay, string kind,
+            string converter, double? minStored, double? maxStored, bool clamp)
+        {
+            decimal exact;
+            switch (op)
+            {
+                case "mul": exact = baseDisplay * operand; break;
+                case "add": exact = baseDisplay + operand; break;
+                case "pct": exact = baseDisplay * (1m + operand / 100m); break;
+                case "set": exact = operand; break;
+                case "round": exact = Math.Round(baseDisplay / step, 0, MidpointRounding.AwayFromZero) * step; break;
+                default: throw new ArgumentException("unknown operation " + op);
+            }
+            // A factor of one leaves the value as worked out, with the usual rounding and limits.
+            RelativeInput same = new RelativeInput { Relative = true, Op = "mul", Factor = 1m };
+            RelativeResult res = Apply(same, exact, kind, converter, minStored, maxStored);
+            if (res.Error == null || !clamp) return res;
+            RelativeResult at = Apply(same, (decimal)res.Limit, kind, converter, minStored, maxStored);
+            at.Base = baseDisplay;
+            at.Clamped = true;
+            return at;
         }
 
         // The limit shown for an RPM field that cannot be reached.
