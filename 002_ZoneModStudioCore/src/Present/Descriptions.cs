@@ -11,6 +11,14 @@ using ZoneModStudio.Core.Model;
 
 namespace ZoneModStudio.Core.Present
 {
+    /// <summary>A record's description: its text, the language it is in, whether that is the other
+    /// language standing in, and the text's key in the table.</summary>
+    public sealed class DescText
+    {
+        public string Text, Lang, Key;
+        public bool IsFallback;
+    }
+
     /// <summary>
     /// Per-game description lookup with lazy, once-only loading of the Ukrainian and English
     /// tables, plus word search and one-line snippets around a match.

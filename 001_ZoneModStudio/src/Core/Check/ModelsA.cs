@@ -88,8 +88,25 @@ namespace ZoneModStudio.Core.Check
         }
     }
 
+    /// <summary>One installed mod as the session's log saw it. Status is mounted, notinlog,
+    /// elsewhere, unknown or another status of the log's own.</summary>
+    public sealed class SessionMod
+    {
+        public string ModName, ProjectId, PakFile, Status, InstalledUtc;
+        public bool Trial, Fresh;
+        public long TrialAsked;
+    }
+
     public static class AfterSession
     {
+        /// <summary>The game's log against the mods the installer marks installed. Whether the
+        /// session was already seen is the caller's to judge.</summary>
+        public static SessionReport Analyze(string logFile, Install.Installer ins)
+        {
+            JObject game = ins.GameRegistry();
+            return Build(LogCheck.ReadFile(logFile, Watches(game)), game, null);
+        }
+
         // one log watch for each installed mod
         public static List<LogWatch> Watches(JObject game)
         {

@@ -12,6 +12,40 @@ namespace ZoneModStudio.Core.Index
 			return Compute(older, newer);
 		}
 
+		/// <summary>The differences between two indexes held in memory, one line each: kind, ref,
+		/// path, old and new value, tab-separated.</summary>
+		public IEnumerable<string> Diff(GameIndex older, GameIndex newer)
+		{
+			var lines = new List<string>();
+			foreach (DiffRow r in Compute(SetOf(older), SetOf(newer)).Rows)
+				lines.Add(r.Kind + "\t" + r.ShownRef + "\t" + r.Path + "\t" + (r.Old ?? "") + "\t" + (r.New ?? ""));
+			return lines;
+		}
+
+		/// <summary>The rows and anchors a snapshot of the index would hold, without a file.</summary>
+		private static NumberSet SetOf(GameIndex gi)
+		{
+			var set = new NumberSet { Info = new SnapshotInfo { BuildKey = gi.BuildKey, ProjectVersion = gi.ProjectVersion,
+				Format = NumberSnapshots.FormatVersion, AllRecords = true } };
+			foreach (Model.Record r in gi.Records)
+			{
+				Cfg.CfgNode tree = gi.Tree(r);
+				if (tree == null) continue;
+				var flat = new Dictionary<string, string>(StringComparer.Ordinal);
+				Cfg.PatchSimulator.Flat(tree, "", flat);
+				var rows = new Dictionary<string, string>(StringComparer.Ordinal);
+				foreach (KeyValuePair<string, string> kv in flat) if (NumberSnapshots.IsNumberOrF(kv.Value)) rows[kv.Key] = kv.Value.Trim();
+				set.Records[r.Ref] = rows;
+				var anchors = new List<KeyValuePair<string, string>>();
+				if (rows.Count > 0) NumberSnapshots.CollectAnchors(tree, "", anchors);
+				if (anchors.Count == 0) continue;
+				var a = new Dictionary<string, string>(StringComparer.Ordinal);
+				foreach (KeyValuePair<string, string> kv in anchors) a[kv.Key] = kv.Value;
+				set.Anchors[r.Ref] = a;
+			}
+			return set;
+		}
+
 		/// <summary>
 		/// Gives each indexed element an identity from its anchor value instead of its position.
 		/// Elements under one parent are taken in index order and numbered per anchor value:

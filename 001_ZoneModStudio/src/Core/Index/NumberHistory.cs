@@ -291,6 +291,52 @@ namespace ZoneModStudio.Core.Index
         }
     }
 
+    /// <summary>One game version in a history, and with a literal one value of a field on it.</summary>
+    public sealed class NumberPoint
+    {
+        public string Key16;
+        public string Version;
+        public string SteamBuildId;
+        public DateTime ReadUtc;
+        public string Literal;
+    }
+
+    /// <summary>The literal history of every field that changed between game versions: the
+    /// builds oldest first, then record ref -> path -> points.</summary>
+    public sealed class HistoryIndex
+    {
+        public string Stamp;
+        public readonly List<NumberPoint> Builds = new List<NumberPoint>();
+        public readonly Dictionary<string, Dictionary<string, List<NumberPoint>>> Points =
+            new Dictionary<string, Dictionary<string, List<NumberPoint>>>(StringComparer.Ordinal);
+
+        /// <summary>The build keys in order, comma-separated.</summary>
+        public string KeyList
+        {
+            get
+            {
+                var keys = new List<string>();
+                foreach (var b in Builds) keys.Add(b.Key16);
+                return string.Join(",", keys.ToArray());
+            }
+        }
+
+        /// <summary>How many fields have a history.</summary>
+        public int Fields
+        {
+            get { int n = 0; foreach (var r in Points.Values) n += r.Count; return n; }
+        }
+
+        public NumberPoint Build(string key16) { return Builds.Find(b => b.Key16 == key16); }
+
+        public List<NumberPoint> For(string recordRef, string path)
+        {
+            Dictionary<string, List<NumberPoint>> paths;
+            List<NumberPoint> trace;
+            return Points.TryGetValue(recordRef, out paths) && paths.TryGetValue(path, out trace) ? trace : new List<NumberPoint>();
+        }
+    }
+
     /// <summary>One snapshot: its key, size, record count and recorded game version.</summary>
     public sealed class SnapshotInfo
     {

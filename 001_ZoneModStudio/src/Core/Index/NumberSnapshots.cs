@@ -560,6 +560,31 @@ namespace ZoneModStudio.Core.Index
             return created;
         }
 
+        /// <summary>The snapshot of the game now open, when it has none yet or an outdated one.</summary>
+        public static List<SnapshotInfo> Ensure(GameIndex current, DataRoots roots)
+        {
+            List<SnapshotInfo> made = new List<SnapshotInfo>();
+            if (current == null || !IsKey(current.BuildKey)) return made;
+            SnapshotInfo have = ReadInfo(FileFor(roots, current.BuildKey));
+            if (have == null) made.Add(Write(current, roots));
+            else UpgradeCurrent(current, roots);
+            Prune(roots, Cap(roots), current.BuildKey);
+            return made;
+        }
+
+        /// <summary>Snapshots of every other indexed build kept in the cache, which needs no open
+        /// game; returns the ones made.</summary>
+        public static List<SnapshotInfo> Seed(DataRoots roots)
+        {
+            return Ensure(roots, null, Cap(roots));
+        }
+
+        private static long Cap(DataRoots roots)
+        {
+            try { return CapBytes(File.Exists(roots.SettingsFile) ? Json.ReadFile(roots.SettingsFile) : null); }
+            catch (Exception) { return CapBytes(null); }
+        }
+
         public static string KeyOf(string cacheDir)
         {
             // A missing or unreadable meta.json gives null, and the dir is skipped.
