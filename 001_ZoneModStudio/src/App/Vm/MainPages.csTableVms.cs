@@ -11,7 +11,6 @@ using ZoneModStudio.Core.Index;
 using ZoneModStudio.Core.Model;
 using ZoneModStudio.Core.Safety;
 using ZoneModStudio.Core.Table;
-using Labels = ZoneModStudio.Core.Table.TableLabels;
 
 namespace ZoneModStudio.App.Vm
 {

@@ -19,6 +19,7 @@ using ZoneModStudio.Core.Present;
 using ZoneModStudio.Core.Share;
 using ZoneModStudio.Core.Table;
 using ZoneModStudio.Core.Text;
+using Condition = ZoneModStudio.Core.Table.Condition;
 
 namespace ZoneModStudio.App.Vm
 {

@@ -3,7 +3,6 @@ using System.Linq;
 using ZoneModStudio.App.Ui;
 using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Table;
-using PO = ZoneModStudio.Core.Table.TablePreview.Outcome;
 
 namespace ZoneModStudio.App.Vm
 {
