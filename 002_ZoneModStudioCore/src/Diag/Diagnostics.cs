@@ -13,6 +13,8 @@ namespace ZoneModStudio.Core.Diag
         // Detail carries the name of a file, never a value.
         public readonly string Code;
         public readonly string Detail;
+        /// <summary>The parts of the reason apart (a text key and its values, or names), for the text shown.</summary>
+        public string[] Args;
         public ZmsException(string code, string detail, Exception inner = null)
             : base(code + " " + Strings.Get("en", "err." + code + ".title") + (string.IsNullOrEmpty(detail) ? "" : ": " + detail), inner)
         {

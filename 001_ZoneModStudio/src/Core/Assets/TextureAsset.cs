@@ -1,4 +1,5 @@
 using System;
+using VtTile = ZoneModStudio.Core.Assets.TextureNative.VtTile;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using ZoneModStudio.Core.Import3d;
 using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.Core.Rights
