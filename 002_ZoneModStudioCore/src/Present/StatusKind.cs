@@ -14,6 +14,8 @@ namespace ZoneModStudio.Core.Present {
         No,
         Caution,
         Mine,
-        NoData
+        NoData,
+        // Read by the interface only: nothing to show, far from the line, your value, the game's.
+        Idle, Attention, Yours, StockOf
     }
 }
