@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ZoneModStudio")]
+
 namespace ZoneModStudio.Cli
 {
     internal sealed class Args
@@ -10,7 +12,7 @@ namespace ZoneModStudio.Cli
         {
             "--force", "--all", "--text", "--inheritors", "--adopt", "--yes", "--all-fields",
             "--json", "--technical", "--discard", "--dry-run", "--no-game-columns",
-            "--changed-only", "--all-records", "--allow-errors", "--nexus",
+            "--changed-only", "--all-records", "--allow-errors", "--nexus", "--high-contrast",
         };
 
         /// <summary>Switches that take a value under `table`.</summary>
