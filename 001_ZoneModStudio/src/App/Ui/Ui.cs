@@ -252,7 +252,7 @@ namespace ZoneModStudio.App.Ui
         }
 
         public static Geometry GetGlyph(DependencyObject d) { return (Geometry)d.GetValue(GlyphProperty); }
-        public static void SetGlyph(DependencyObject d, Geometry v) { d.SetValue(GlyphProperty, v); }
+        public static void SetGlyph(this DependencyObject d, Geometry v) { d.SetValue(GlyphProperty, v); }
 
         public static Geometry GetTrail(DependencyObject d) { return (Geometry)d.GetValue(TrailProperty); }
         public static void SetTrail(DependencyObject d, Geometry v) { d.SetValue(TrailProperty, v); }
