@@ -7,6 +7,7 @@ using Core.Diag;
 using Core.Game;
 using Core.Text;
 using Ui;
+using Ui = ZoneModStudio.App.Ui;   // Ui.Loc and Ui.Native name the namespace, not the class Ui.Ui
 
 /// <summary>One candidate install shown on the find step.</summary>
 public sealed class CandidateVm : Bindable

@@ -1,6 +1,7 @@
 namespace ZoneModStudio.App.Vm;
 
 using Ui;
+using Ui = ZoneModStudio.App.Ui;   // Ui.Loc and Ui.Native name the namespace, not the class Ui.Ui
 
 /// <summary>One option in a tiny segmented button: its identifier and how to read its label now.</summary>
 public sealed class TableOptionVm : Bindable

@@ -1,6 +1,7 @@
 namespace ZoneModStudio.App.Vm;
 
 using Ui;
+using Ui = ZoneModStudio.App.Ui;   // Ui.Loc and Ui.Native name the namespace, not the class Ui.Ui
 
 /// <summary>One line of the legend.</summary>
 public sealed class LegendLineVm
