@@ -12,6 +12,8 @@ namespace ZoneModStudio.App
         public string Smoke, DataRoot, Workspace, InstallRoot, GameRoot, GameLogDir;
         public string Lang, Theme, TextScale, StatsEndpoint, Shots, Result;
         public bool ForceHighContrast;
+        /// <summary>Self-check pictures meant for the public: no personal paths on them.</summary>
+        public bool PublicShots;
         public string Open;
         public bool OpenRefused;
 
@@ -38,6 +40,7 @@ namespace ZoneModStudio.App
             r.Shots = a.Get("--shots");
             r.Result = a.Get("--result");
             r.ForceHighContrast = a.Has("--high-contrast");
+            r.PublicShots = a.Has("--public-shots");
             return r;
         }
     }

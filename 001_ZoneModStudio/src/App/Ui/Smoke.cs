@@ -601,5 +601,55 @@ namespace ZoneModStudio.App.Ui
             // Returns null when there is no shadow row, unlike Row, which fails the step.
             return null;
         }
+
+        [StructLayout(LayoutKind.Sequential)] struct POINT { public int X, Y; }
+        [StructLayout(LayoutKind.Sequential)] struct RECT { public int Left, Top, Right, Bottom; }
+        [StructLayout(LayoutKind.Sequential)] struct LASTINPUTINFO { public uint Size, Time; }
+
+        // The mode switch. The real shell goes into a host window at the shot size in the top
+        // left corner of the screen (screen copies and the cursor need it on screen), the app
+        // starts as it would for a user, and the mode's flow runs. Binding path errors and
+        // swallowed exceptions are steps of their own. Exit code 0 when every step passed.
+        async Task<int> Main()
+        {
+            Shown.Public = a.PublicShots;
+            PresentationTraceSources.Refresh();
+            PresentationTraceSources.DataBindingSource.Listeners.Add(bindingErrors);
+            PresentationTraceSources.DataBindingSource.Switch.Level = SourceLevels.Error;
+            shell = new ShellView { DataContext = vm };
+            host = new Window
+            {
+                Content = shell, Width = width, Height = height,
+                WindowStartupLocation = WindowStartupLocation.Manual, Left = 0, Top = 0,
+                Title = "Zone Mod Studio smoke"
+            };
+            host.SetResourceReference(Control.BackgroundProperty, "Bg");
+            Program.MainWindow = host;
+            vm.Owner = host;
+            host.Show();
+            host.Activate();
+            vm.Start();
+            await Idle();
+            try
+            {
+                switch (a.Smoke)
+                {
+                    // r2text is the fake game's run with the mod-as-text watcher left on.
+                    case "fake": case "r2text": await FakeFlow(); break;
+                    case "real": await RealFlow(); break;
+                    default: Record("mode", false, "unknown smoke mode: " + a.Smoke); break;
+                }
+            }
+            catch (Exception e)
+            {
+                Record(currentStep ?? "smoke", false, e.GetType().Name + ": " + e.Message + "\n" + e.StackTrace);
+            }
+            lock (bindingErrors.Found)
+                Record("binding paths", bindingErrors.Found.Count == 0, string.Join("\n", bindingErrors.Found.ToArray()));
+            Record("no swallowed exceptions", Program.Unhandled == 0, Program.Unhandled + " swallowed");
+            WriteResult();
+            host.Close();
+            return fails == 0 ? 0 : 1;
+        }
     }
 }
