@@ -70,7 +70,7 @@ namespace ZoneModStudio.Core.Edit
 
         public static RecordCard Build(GameIndex gi, Record r)
         {
-            var card = new RecordCard { Kind = Table.RowSets.CardKind(r) };
+            var card = new RecordCard { Kind = Present.Rewards.IsRewardRecord(r) ? "reward" : r.Kind };
             foreach (var kv in CardLinks.All(gi, r))
             {
                 // The setup card listed again under its no-magazine route is one record.
@@ -132,7 +132,7 @@ namespace ZoneModStudio.Core.Edit
         }
 
         /// <summary>The card's fields of one catalogue id, of one element when one is named.</summary>
-        public List<CardField> FindFields(string id, string element)
+        public List<CardField> FindFields(string id, string element = null)
         {
             return Fields.FindAll(f => f.Def != null && f.Def.Id == id && (element == null || f.Element == element));
         }
@@ -200,7 +200,7 @@ namespace ZoneModStudio.Core.Edit
             for (int i = 0; i < path.Count && n != null; i++)
             {
                 n = n.Child(path[i]);
-                string v;
+                string v = null;
                 string k = GameIndex.IsIndexKey(path[i]) ? AnchorKeyOf(n, out v) : null;
                 if (k != null) a[string.Join("/", new List<string>(path).GetRange(0, i + 1).ToArray()) + "/" + k] = v;
             }

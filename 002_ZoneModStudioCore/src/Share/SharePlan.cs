@@ -14,8 +14,18 @@ namespace ZoneModStudio.Core.Share
         public string Id, Title, Why;
     }
 
+    /// <summary>A model that came with a share: its entry, whether it can be taken ("ready"),
+    /// whether the comparison with the game confirmed it and which check judged it.</summary>
+    public sealed class ReceivedAsset
+    {
+        public JObject Raw;
+        public string State, Check;
+        public bool Confirmed;
+    }
+
     public sealed class SharePlan
     {
+        public readonly List<ReceivedAsset> Assets = new List<ReceivedAsset>();
         public readonly List<ReceivedChange> Changes = new List<ReceivedChange>();
         public readonly List<ShareRule> Rules = new List<ShareRule>();
         public readonly List<string> Notes = new List<string>();

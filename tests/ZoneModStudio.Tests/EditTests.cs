@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using Xunit;
+using ZoneModStudio.Core.Cfg;
+using ZoneModStudio.Core.Diag;
+using ZoneModStudio.Core.Edit;
+using ZoneModStudio.Core.Index;
+using ZoneModStudio.Core.Loc;
+using ZoneModStudio.Core.Model;
+using ZoneModStudio.Core.Patch;
+using ZoneModStudio.Core.Share;
+using ZoneModStudio.Core.Text;
+using Record = ZoneModStudio.Core.Model.Record;
+
+namespace ZoneModStudio.Tests {
+    public class EditTests {
+        const string Items = "ItemPrototypes";
+
+        // An index held in memory: a medkit, a copy that inherits it, and a suit with an element list.
+        static GameIndex Index() {
+            var gi = new GameIndex { Meta = new JObject { ["buildKey"] = "0123456789abcdef0123", ["game"] = new JObject { ["projectVersion"] = "1.0.0" } } };
+            var roots = new List<CfgNode> {
+                Root("Medkit", null, "SID=Medkit", "Weight=0.5", "Cost=400.0"),
+                Root("MedkitCopy", "Medkit", "SID=MedkitCopy", "Cost=400.0"),
+                Root("Suit", null, "SID=Suit", "Weight=8.0", "Protection/[0]/SID=Burn", "Protection/[0]/Value=20.0"),
+            };
+            for (int i = 0; i < roots.Count; i++)
+                gi.AddRecord(new Record { Layer = "base", Group = Items, Key = roots[i].Name, Sid = roots[i].Name, RootIndex = i, Kind = "item",
+                    Src = roots[i].Src, RefKey = roots[i].RefKey, Flags = roots[i].Flags });
+            Resolver.Resolve(gi.Records);
+            byte[] bin = Bin(roots);
+            gi.PutBin("base", Items, bin, CfgBin.Parse(bin));
+            return gi;
+        }
+
+        static CfgNode Root(string key, string parent, params string[] leaves) {
+            var root = new CfgNode { Name = key, Kids = new List<CfgNode>(), Src = "GameLite/GameData/" + Items + ".cfg" };
+            if (parent != null) { root.Flags = 1; root.RefKey = parent; root.RefUrl = ""; }
+            foreach (string l in leaves) {
+                string[] path = l.Substring(0, l.IndexOf('=')).Split('/');
+                CfgNode at = root;
+                for (int i = 0; i < path.Length - 1; i++)
+                    at = at.Child(path[i]) ?? Add(at, new CfgNode { Name = path[i], Kids = new List<CfgNode>() });
+                Add(at, new CfgNode { Name = path[path.Length - 1], Value = l.Substring(l.IndexOf('=') + 1) });
+            }
+            return root;
+        }
+
+        static CfgNode Add(CfgNode at, CfgNode n) { at.Kids.Add(n); return n; }
+
+        // cfg.bin v2 as CfgBin reads it: header, string pool, root count, nodes in pre-order.
+        static byte[] Bin(List<CfgNode> roots) {
+            var pool = new List<string>();
+            var nodes = new BinaryWriter(new MemoryStream());
+            Func<string, int> slot = s => { if (s == null) return 0; int i = pool.IndexOf(s); if (i < 0) { pool.Add(s); i = pool.Count - 1; } return i + 1; };
+            Action<CfgNode> node = null;
+            node = n => {
+                nodes.Write(slot(n.Name)); nodes.Write(0); nodes.Write(slot(n.Value)); nodes.Write(slot(n.Src)); nodes.Write(n.Flags);
+                if ((n.Flags & 1) != 0) { LegacyLocresWriter.FString(nodes, n.RefKey); LegacyLocresWriter.FString(nodes, n.RefUrl); }
+                nodes.Write(n.Kids == null ? 0 : n.Kids.Count);
+                if (n.Kids != null) foreach (CfgNode k in n.Kids) node(k);
+            };
+            nodes.Write(0); nodes.Write(0); nodes.Write((byte)0); nodes.Write(roots.Count);
+            foreach (CfgNode r in roots) node(r);
+            var f = new BinaryWriter(new MemoryStream());
+            f.Write(2); f.Write(pool.Count); f.Write(0);
+            foreach (string s in pool) LegacyLocresWriter.FString(f, s);
+            f.Write(((MemoryStream)nodes.BaseStream).ToArray());
+            return ((MemoryStream)f.BaseStream).ToArray();
+        }
+
+        [Fact]
+        public void Card_lists_the_record_and_those_that_inherit_it() {
+            GameIndex gi = Index();
+            Record medkit = gi.Get("base", Items, "Medkit"), copy = gi.Get("base", Items, "MedkitCopy");
+            RecordCard card = RecordCard.Build(gi, medkit);
+            Assert.Equal("item", card.Kind);
+            Assert.Same(medkit, Assert.Single(card.Records).Record);
+            Assert.Equal("item", card.Records[0].Role);
+            Assert.Same(copy, Assert.Single(card.Inheritors));
+            Assert.Empty(RecordCard.Build(gi, copy).Inheritors);
+        }
+
+        [Fact]
+        public void Elements_are_expanded_and_anchored_by_their_own_leaf() {
+            GameIndex gi = Index();
+            CfgNode suit = gi.Tree(gi.Get("base", Items, "Suit"));
+            var hits = RecordCard.Expand(suit, new[] { "Protection", "{SID}", "Value" });
+            Assert.Equal("Protection/[0]/Value", string.Join("/", Assert.Single(hits).Key.ToArray()));
+            Assert.Equal("Burn", hits[0].Value);
+            JObject a = RecordCard.AnchorFor(suit, hits[0].Key);
+            Assert.Equal("Burn", a.Str("Protection/[0]/SID"));
+            Assert.True(Rebase.AnchorMatches(suit, a));
+        }
+
+        [Fact]
+        public void An_edit_is_set_listed_and_unset_in_a_project() {
+            GameIndex gi = Index();
+            Record medkit = gi.Get("base", Items, "Medkit");
+            Project p = Project.Create("EditTest", "", "", "");
+            SetResult set = EditService.Set(p, gi, medkit, new List<string> { "Weight" }, null, "0.75", false);
+            Assert.Equal("0.5", set.Vanilla);
+            EditEntry e = Assert.Single(p.Edits);
+            Assert.Same(e.Raw, Assert.Single(set.Added).Raw);
+            Assert.Equal("0.75", e.Value);
+            Assert.Equal("ok", Rebase.Check(e, new GameIndexVanilla(gi)).State);
+            // A relative value works from the game value; the game value itself takes the edit away.
+            EditService.Set(p, gi, medkit, new List<string> { "Weight" }, null, "×3", false);
+            Assert.Equal("1.5", Assert.Single(p.Edits).Value);
+            SetResult back = EditService.Set(p, gi, medkit, new List<string> { "Weight" }, null, "0.5", false);
+            Assert.Empty(back.Added);
+            Assert.Single(back.Removed);
+            Assert.Empty(p.Edits);
+            EditService.Set(p, gi, medkit, new List<string> { "Cost" }, null, "500", true);
+            Assert.Equal(2, p.Edits.Count);   // the copy that inherits the game value follows
+            Assert.True(p.Remove(p.Edits[0].Id));
+            Assert.Single(p.Edits);
+            Assert.Equal("E24", Assert.Throws<ZmsException>(() => EditService.Set(p, gi, medkit, new List<string> { "Nope" }, null, "1", false)).Code);
+            Assert.StartsWith("rel:div0", Assert.Throws<ZmsException>(() => EditService.Set(p, gi, medkit, new List<string> { "Weight" }, null, "÷0", false)).Message);
+        }
+
+        [Fact]
+        public void A_share_code_is_made_and_read_back() {
+            GameIndex gi = Index();
+            Project p = Project.Create("ShareTest", "Тест", "Test", "me");
+            EditService.Set(p, gi, gi.Get("base", Items, "Medkit"), new List<string> { "Weight" }, null, "0.75", false);
+            string code = ModShare.Code(ModShare.Export(p, gi, new ShareOptions()));
+            Assert.True(ModShare.LooksLikeCode("see " + Uri.EscapeDataString(code)));
+            SharePlan plan = ModShare.Plan(ModShare.ParseCode("code:\n" + code.Insert(20, " \n") + " end"), gi);
+            Assert.Equal("same", plan.Banner);
+            Assert.Equal("Test", plan.Title("en"));
+            ReceivedChange c = Assert.Single(plan.Changes);
+            Assert.Equal("ok", c.State);
+            Assert.Equal("0.75", c.Literal);
+            // One changed character of the payload breaks the checksum.
+            char x = code[12] == 'A' ? 'B' : 'A';
+            Assert.Equal("E32", Assert.Throws<ZmsException>(() => ModShare.ParseCode(code.Substring(0, 12) + x + code.Substring(13))).Code);
+            Assert.Equal("E30", Assert.Throws<ZmsException>(() => ModShare.ParseCode("no code here")).Code);
+        }
+
+        [Fact]
+        public void The_proof_c_pak_holds_one_file_per_check_and_verifies() {
+            byte[] pak = Cli.ProofC.Pak();
+            var files = Cli.ProofC.Files();
+            Assert.Equal(Cli.ProofC.Checks.Length, files.Count);
+            Assert.Empty(Core.Archive.PakWriterV8.Verify(pak, files, "../../../"));
+            pak[pak.Length / 3] ^= 1;
+            Assert.NotEmpty(Core.Archive.PakWriterV8.Verify(pak, files, "../../../"));
+        }
+    }
+}
