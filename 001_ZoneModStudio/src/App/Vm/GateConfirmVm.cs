@@ -93,7 +93,7 @@ namespace ZoneModStudio.App.Vm
                 // One line per family. It is shown as locked when the state becomes Unknown
                 // without being partial, as newly partial when only the after look is partial, and
                 // otherwise as a before → after pair.
-                if (fc.AfterLook.State == LookState.Unknown && !fc.AfterLook.Partial) Effects.Add(Loc.F("gate.confirm.fx.locked", name));
+                if ((LookState)fc.AfterLook.State == LookState.Unknown && !fc.AfterLook.Partial) Effects.Add(Loc.F("gate.confirm.fx.locked", name));
                 else if (fc.AfterLook.Partial && !fc.BeforeLook.Partial) Effects.Add(Loc.F("gate.confirm.fx.partial", name, Loc.Get("gate.src." + fc.AfterLook.FailedSrc)));
                 else
                 {
@@ -123,7 +123,7 @@ namespace ZoneModStudio.App.Vm
                 var after = Gates.For(owner.Version, "top", Evidence.With(main.S.Settings.Data, picked.Test.Id, Result, owner.Version));
                 var rest = new List<string>();
                 foreach (var t in GateCardVm.AvailableTests(Family))
-                    if (t.Id != picked.Test.Id && after.ResultOf(t.Id) == "unknown" && after.Look(Family.Id).State < LookState.Consistent)
+                    if (t.Id != picked.Test.Id && after.ResultOf(t.Id) == "unknown" && (LookState)after.Look(Family.Id).State < LookState.Consistent)
                         rest.Add(t.Id + " (" + t.Label(Loc.I.Lang) + ")");
                 if (rest.Count > 0) Effects.Add(Loc.F("gate.confirm.fx.needs", Family.Label(Loc.I.Lang), string.Join(", ", rest.ToArray())));
             }

@@ -118,7 +118,7 @@ namespace ZoneModStudio.Core.Records
 			return n != null && n.Kids == null ? n.Value : null;
 		}
 		/// <summary>The clone's overlay value if there is one, else the donor's.</summary>
-		public static string Current(GameIndex gi, OwnRecord r, string rec, IList<string> path)
+		public static string Current(GameIndex gi, OwnRecord r, string rec, params string[] path)
 		{
 			OwnFieldValue f = r.Field(rec, path);
 			return f != null ? f.Value : Vanilla(gi, r, rec, path);

@@ -27,8 +27,8 @@ namespace ZoneModStudio.Core.Records
             return new ZmsException("E21", "self-check weapon: " + what);
         }
 
-        /// <summary>Every gate mechanism of the record, removals aside, must not be
-        /// open — an open one refuses the record.</summary>
+        /// <summary>Every gate mechanism of the record, removals aside, must not have
+        /// failed — a failed one refuses the record.</summary>
         static void Gates(GameIndex gi, OwnRecord rec, string label)
         {
             // With no index the view is null, and State is still asked.
@@ -38,7 +38,7 @@ namespace ZoneModStudio.Core.Records
                 // Removal mechanisms are skipped. The prefix check is ordinal, so the case must
                 // match exactly.
                 if (!mech.StartsWith("removal:", StringComparison.Ordinal)
-                    && Proof.WeaponGates.State(gv, mech) == Proof.GateState.Open)
+                    && Proof.WeaponGates.State(gv, mech) == Proof.GateState.Failed)
                     throw new ZmsException("E36", mech + ": " + label);
             }
         }
