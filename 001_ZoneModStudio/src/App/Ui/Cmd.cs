@@ -29,4 +29,30 @@ namespace ZoneModStudio.App.Ui
 
         public static void Requery() => CommandManager.InvalidateRequerySuggested();
     }
+
+    /// <summary>
+    /// A command that hands the control's CommandParameter to its action and guard. Kept apart
+    /// from Cmd: a parameterless delegate { } would fit both forms of one class.
+    /// </summary>
+    public sealed class Cmd<T> : ICommand
+    {
+        readonly Action<T> run;
+        readonly Func<T, bool> can;
+
+        public Cmd(Action<T> run, Func<T, bool> can = null)
+        {
+            this.run = run;
+            this.can = can;
+        }
+
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
+        }
+
+        public bool CanExecute(object parameter) => can == null || can(parameter is T t ? t : default(T));
+
+        public void Execute(object parameter) => run?.Invoke(parameter is T t ? t : default(T));
+    }
 }

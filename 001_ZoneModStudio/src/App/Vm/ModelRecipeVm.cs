@@ -85,7 +85,7 @@ namespace ZoneModStudio.App.Vm
         /// A true parameter highlights this part; anything else passes null, which clears the
         /// highlight.
         /// </summary>
-        public ICommand HoverCmd { get { return new Cmd(o => Owner.Highlight(o is bool && (bool)o ? P.Node : null, P.Node)); } }
+        public ICommand HoverCmd { get { return new Cmd<object>(o => Owner.Highlight(o is bool && (bool)o ? P.Node : null, P.Node)); } }
         public string AutoId { get { return "ModelPart:" + P.Node; } }
     }
 

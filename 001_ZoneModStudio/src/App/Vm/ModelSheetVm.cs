@@ -188,7 +188,7 @@ public sealed class ModelSheetVm : Bindable, IRelocalize, IFocusFirst, IEscape
 	public bool CanGoTo(int n) => Ready && n >= 1 && n <= Steps && n != step && n <= maxStep
 		&& (n < 3 || Draft.HasFile) && (n <= 3 || Draft.Fitted);
 
-	public ICommand StepCmd => new Cmd(o =>
+	public ICommand StepCmd => new Cmd<object>(o =>
 	{
 		// The step number comes as a string command parameter and is parsed with the invariant
 		// culture.
@@ -374,7 +374,7 @@ public sealed class ModelSheetVm : Bindable, IRelocalize, IFocusFirst, IEscape
 		if (path != null) LoadFile(path);
 	}, () => Ready && !Draft.Received);
 
-	public ICommand DropFileCmd => new Cmd(o =>
+	public ICommand DropFileCmd => new Cmd<object>(o =>
 	{
 		if (o is string path && step == 2) LoadFile(path);
 	}, o =>

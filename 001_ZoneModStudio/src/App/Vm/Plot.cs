@@ -35,7 +35,7 @@ namespace ZoneModStudio.App.Vm
 		public PickerVm XPicker     { get; private set; }
 		public PickerVm YPicker     { get; private set; }
 
-		public PlotVm(MainVm m, Record r, string fieldY)
+		public PlotVm(MainVm m, Record r, string fieldY = null)
 		{
 			main = m;
 			// Without a record the plot opens on weapons.
@@ -148,7 +148,7 @@ namespace ZoneModStudio.App.Vm
 		public Func<PlotPoint, string> Tip => TipFor;
 
 		/// <summary>Opens the editor on that record.</summary>
-		public ICommand OpenCmd => new Cmd(a => {
+		public ICommand OpenCmd => new Cmd<object>(a => {
 			PlotPoint p = a as PlotPoint; if (p == null) return;
 			// The dialog is closed before the editor is opened.
 			main.Dialog = null; main.GoEditor(); main.Editor.Open(p.Record, false); });

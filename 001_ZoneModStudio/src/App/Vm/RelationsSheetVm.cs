@@ -256,7 +256,7 @@ public sealed class RelationsSheetVm : WorldSheetVm
     /// <summary>
     /// A parameter that is not a string becomes null and so clears the pair.
     /// </summary>
-    public System.Windows.Input.ICommand LevelCmd => new Cmd(o => SetLevel(o as string),
+    public System.Windows.Input.ICommand LevelCmd => new Cmd<object>(o => SetLevel(o as string),
         o => HasSelection);
 
     public System.Windows.Input.ICommand ClearCmd => new Cmd(() => SetLevel(null),
