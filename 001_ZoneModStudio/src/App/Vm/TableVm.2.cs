@@ -1799,7 +1799,7 @@ namespace ZoneModStudio.App.Vm
 
         // ----- Keyboard navigation
 
-        public void MoveTo(int row, int col, bool extend, bool add = false)
+        public void MoveTo(int row, int col, bool extend = false, bool add = false)
         {
             if (model == null || RowOrder.Count == 0 || ColOrder.Count == 0)
             {
@@ -1891,7 +1891,7 @@ namespace ZoneModStudio.App.Vm
             }
         }
 
-        public void BeginEdit(string initial)
+        public void BeginEdit(string initial = null)
         {
             if (!CanEditFocused)
             {
