@@ -14,7 +14,6 @@ using ZoneModStudio.Core.Cfg;
 using ZoneModStudio.Core.Game;
 using ZoneModStudio.Core.Loc;
 using ZoneModStudio.Core.Model;
-using ZoneModStudio.Core.Safety;
 
 namespace ZoneModStudio.Stubs
 {
@@ -60,7 +59,7 @@ namespace ZoneModStudio.Stubs
         {
             string paks = Path.Combine(root, GameDir, "Content", "Paks");
             Directory.CreateDirectory(paks);
-            Directory.CreateDirectory(GameWriteGate.ModsDir(root));
+            Directory.CreateDirectory(Path.Combine(paks, "~mods"));
             File.WriteAllText(Path.Combine(root, GameLog.FakeGameMarker), "fake game written by stubs/FakeGame\n");
             string exe = Path.Combine(root, GameDir, "Binaries", "Win64", GameDir + "-Win64-Shipping.exe");
             Directory.CreateDirectory(Path.GetDirectoryName(exe));

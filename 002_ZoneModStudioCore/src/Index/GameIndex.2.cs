@@ -276,6 +276,154 @@ namespace ZoneModStudio.Core.Index
             return null;
         }
 
+#if ZMS_023 // 0.2.3's Acquire: it ran the game's own decompressor DLL in a child process
+        /// <summary>The chosen or saved DLL first, then a scan for Epic's; each is validated against the game data.</summary>
+        public static OodleHostClient Acquire(GameSource src, Settings settings, IndexOptions opt)
+        {
+            List<string> notes = new List<string>();
+            List<OodleCandidate> candidates = new List<OodleCandidate>();
+            List<OodleCandidate> held = new List<OodleCandidate>();
+
+            if (!string.IsNullOrEmpty(opt.OodleDll))
+            {
+                candidates.Add(new OodleCandidate
+                {
+                    Path = Path.GetFullPath(opt.OodleDll),
+                    Source = "chosen by user",
+                    Consent = "user"
+                });
+            }
+            else
+            {
+                string saved = settings.Oodle.Str("path");
+                string savedConsent = settings.Oodle.Str("consent");
+                if (!string.IsNullOrEmpty(saved) && File.Exists(saved)
+                    && (savedConsent == "user"
+                        || OodleScanner.IsEpicDistributed(saved, settings.Oodle.Str("source"))))
+                {
+                    candidates.Add(new OodleCandidate
+                    {
+                        Path = saved,
+                        Source = settings.Oodle.Str("source") ?? "settings",
+                        Consent = savedConsent ?? "epic"
+                    });
+                }
+            }
+
+            HashSet<string> tested = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            // An explicit DLL skips the scan; only that one file is tried.
+            bool scanDone = !string.IsNullOrEmpty(opt.OodleDll);
+            string build = src.BuildKey ?? "";
+
+            // Runs one step past the list: at that step the scan runs once and adds trusted files,
+            // then the loop goes on over them.
+            for (int i = 0; i <= candidates.Count; i++)
+            {
+                if (i == candidates.Count)
+                {
+                    if (scanDone)
+                    {
+                        break;
+                    }
+                    scanDone = true;
+                    Report(opt, "searching for an Oodle decompressor on this PC");
+                    foreach (OodleCandidate c in OodleScanner.Scan(
+                        OodleScanner.DefaultRoots(opt.Env), opt.ScanBudget))
+                    {
+                        if (c.Trusted)
+                        {
+                            c.Consent = "epic";
+                            candidates.Add(c);
+                        }
+                        else
+                        {
+                            // Files not from Epic wait for the user's OK.
+                            held.Add(c);
+                        }
+                    }
+                    if (i == candidates.Count)
+                    {
+                        break;
+                    }
+                }
+                OodleCandidate cand = candidates[i];
+                // A path already tried, such as a saved DLL found again by the scan, is skipped.
+                if (!tested.Add(cand.Path))
+                {
+                    continue;
+                }
+                string why;
+                OodleHostClient c2 = null;
+                try
+                {
+                    c2 = OodleHostClient.Start(cand.Path, opt.HostExe, false);
+                    // The bad-DLL list is skipped when the user named the DLL, so their choice is
+                    // always tested.
+                    if (string.IsNullOrEmpty(opt.OodleDll) && settings.IsBadDll(c2.DllSha256, build))
+                    {
+                        c2.Dispose();
+                        notes.Add(cand.Path + ": marked bad earlier for this game version");
+                        continue;
+                    }
+                    string vfail = Validate(c2, src);
+                    if (vfail == null)
+                    {
+                        // Settings are written only for a DLL that passed validation.
+                        settings.Oodle["path"] = c2.DllPath;
+                        settings.Oodle["sha256"] = c2.DllSha256;
+                        settings.Oodle["source"] = cand.Source;
+                        settings.Oodle["consent"] = cand.Consent ?? "epic";
+                        src.OodleInfo = new JObject();
+                        src.OodleInfo["path"] = c2.DllPath;
+                        src.OodleInfo["sha256"] = c2.DllSha256;
+                        src.OodleInfo["source"] = cand.Source;
+                        Report(opt, "decompressor: " + cand.Source + " " + c2.DllPath);
+                        return c2;
+                    }
+                    why = vfail;
+                    notes.Add(cand.Path + ": " + why);
+                    // Only a wrong-decode verdict is remembered, for this DLL and game build.
+                    if (IsBadVerdict(why))
+                    {
+                        settings.MarkBadDll(c2.DllSha256, build);
+                    }
+                    c2.Dispose();
+                }
+                catch (ZmsException ex)
+                {
+                    notes.Add(cand.Path + ": " + ex.Detail);
+                    if (c2 != null)
+                    {
+                        c2.Dispose();
+                    }
+                }
+            }
+
+            foreach (string n in notes)
+            {
+                Log.Warn("oodle candidate rejected: " + n);
+            }
+            foreach (OodleCandidate h in held)
+            {
+                Log.Info("oodle candidate needs the user's OK (not from Epic): " + h.Path);
+            }
+            if (!string.IsNullOrEmpty(opt.OodleDll))
+            {
+                // When the user named a DLL, its failure is E19 with its first reason; otherwise
+                // E03 with a summary.
+                throw new ZmsException("E19", notes.Count > 0 ? notes[0] : opt.OodleDll, null);
+            }
+            string summary = notes.Count == 0
+                ? "no Epic oo2core*.dll found"
+                : notes.Count + " candidate(s) rejected";
+            if (held.Count > 0)
+            {
+                summary += "; " + held.Count + " file(s) from other programs"
+                    + " need your OK (zms index --oodle PATH): " + held[0].Path;
+            }
+            throw new ZmsException("E03", summary, null);
+        }
+#else
         /// <summary>The built-in decoder of the source's DecoderSet, once it has decoded the game's probe file
         /// (0.3.1: it replaces the game's own DLL that 0.2.3 ran in a child process).</summary>
         public static IDecompressor Acquire(GameSource src, Settings settings, IndexOptions opt)
@@ -284,6 +432,7 @@ namespace ZoneModStudio.Core.Index
             Report(opt, "decompressor: " + BuiltInBlockDecompressor.DecoderId + " (built in)");
             return src.Decoders.For(BuiltInBlockDecompressor.ContainerMethod);
         }
+#endif
 
         sealed class Borrowed : IDecompressor
         {
