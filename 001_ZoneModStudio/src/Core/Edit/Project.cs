@@ -808,7 +808,7 @@ namespace ZoneModStudio.Core.Edit
         }
 
         /// <summary>A deep copy of a value without the object keys listed in <paramref name="skip"/>.</summary>
-        public static object Strip(object v, string[] skip)
+        public static object Strip(object v, params string[] skip)
         {
             JObject o = v as JObject;
             // The skip list applies to nested objects too, not only to the top level.
