@@ -270,7 +270,7 @@ namespace ZoneModStudio.App.Ui
         public string ProjectPathFor(string modName) { return Path.Combine(ProjectsDir, modName, modName + ".zmsproj"); }
 
         /// <summary>Whether another project already uses this mod name, or its folder already exists.</summary>
-        public bool NameTaken(string modName, string exceptPath)
+        public bool NameTaken(string modName, string exceptPath = null)
         {
             foreach (string p in RecentProjects())
             {
