@@ -16,7 +16,8 @@ namespace ZoneModStudio.App.Ui
 
         public StatusKind Kind { get { return (StatusKind)GetValue(KindProperty); } set { SetValue(KindProperty, value); } }
 
-        public StatusMark() { Width = 10; Height = 10; }
+        /// <summary>Ten units square unless a style or the layout sizes it.</summary>
+        protected override Size MeasureOverride(Size available) { return new Size(10, 10); }
 
         protected override void OnRender(DrawingContext dc)
         {
