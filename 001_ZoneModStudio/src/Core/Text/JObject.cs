@@ -26,8 +26,13 @@ namespace ZoneModStudio.Core.Text {
             return true;
         }
 
-        /// <summary>The string under the key; null when missing or not a string.</summary>
-        public string Str(string key) { return this[key] as string; }
+        /// <summary>The string under the key, or a number's or true/false's JSON text; null when
+        /// missing, null, an object or an array.</summary>
+        public string Str(string key) {
+            object v = this[key];
+            if (v is string || v == null || v is JObject || v is List<object>) return v as string;
+            return Json.Compact(v);
+        }
         public JObject Obj(string key) { return this[key] as JObject; }
         public List<object> Arr(string key) { return this[key] as List<object>; }
 
