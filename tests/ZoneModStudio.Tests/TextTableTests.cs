@@ -1,0 +1,88 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+using ZoneModStudio.Core.Diag;
+using ZoneModStudio.Core.Present;
+using ZoneModStudio.Core.Text;
+
+namespace ZoneModStudio.Tests {
+    public class TextTableTests {
+        static readonly string[] Langs = { "uk", "en" };
+        // A literal key as the first text argument of a lookup, calls over several lines included.
+        static readonly Regex KeyCall = new Regex(@"\b(?:Strings\.Get\((?:[^,()""]*,\s*)?|Strings\.Format\(\s*|Loc\.(?:Get|F)\(\s*|CountOf\([^,()""]*,\s*|TableReport\.F\(\s*lang\s*,\s*)""([A-Za-z][\w\-]*(?:\.[\w\-]+)+)""");
+        static readonly Regex Thrown = new Regex(@"new\s+(?:[\w.]*\.)?ZmsException\(\s*""(E\d\d)""");
+        static readonly Regex Placeholder = new Regex(@"\{\d+\}");
+
+        static string Root() {
+            var d = new DirectoryInfo(System.AppDomain.CurrentDomain.BaseDirectory);
+            while (d != null && !File.Exists(Path.Combine(d.FullName, "ZoneModStudio.slnx"))) d = d.Parent;
+            Assert.NotNull(d);
+            return d.FullName;
+        }
+
+        // The build's sources: the two trees without the 0.2.3 copies the project files leave out, and without smoke runs.
+        static IEnumerable<string> Sources(string root) {
+            var left = new HashSet<string>();
+            foreach (var proj in new[] { "002_ZoneModStudioCore/ZoneModStudioCore.csproj", "001_ZoneModStudio/src/App/ZoneModStudio.csproj" }) {
+                string text = File.ReadAllText(Path.Combine(root, proj));
+                var m = Regex.Match(text, @"0\.2\.3 copies[^\n]*\n\s*<Compile Remove=""([^""]+)""");
+                foreach (var f in m.Groups[1].Value.Split(';'))
+                    left.Add(Path.GetFullPath(Path.Combine(root, Path.GetDirectoryName(proj), f)));
+            }
+            return new[] { "001_ZoneModStudio/src", "002_ZoneModStudioCore/src" }
+                .SelectMany(d => Directory.GetFiles(Path.Combine(root, d), "*.cs", SearchOption.AllDirectories))
+                .Where(f => !Path.GetFileName(f).Contains("Smoke") && !left.Contains(Path.GetFullPath(f)));
+        }
+
+        [Fact]
+        public void Every_key_the_code_names_has_text_in_both_tables_with_the_same_placeholders() {
+            var keys = new SortedSet<string>();
+            foreach (var file in Sources(Root())) {
+                string code = string.Join("\n", File.ReadAllLines(file).Where(l => !l.TrimStart().StartsWith("//")));
+                foreach (Match m in KeyCall.Matches(code)) keys.Add(m.Groups[1].Value);
+                foreach (Match m in Thrown.Matches(code)) { keys.Add("err." + m.Groups[1].Value + ".title"); keys.Add("err." + m.Groups[1].Value + ".why"); }
+            }
+            Assert.True(keys.Count > 1000, "the source scan found only " + keys.Count + " keys");
+            var missing = keys.SelectMany(k => Langs.Where(l => Strings.Get(l, k) == k).Select(l => l + ":" + k)).ToList();
+            Assert.True(missing.Count == 0, "missing texts: " + string.Join(", ", missing));
+            var unlike = keys.Where(k => !Placeholder.Matches(Strings.Get("uk", k)).Cast<Match>().Select(x => x.Value).OrderBy(x => x)
+                .SequenceEqual(Placeholder.Matches(Strings.Get("en", k)).Cast<Match>().Select(x => x.Value).OrderBy(x => x))).ToList();
+            Assert.True(unlike.Count == 0, "placeholders differ between uk and en: " + string.Join(", ", unlike));
+        }
+
+        [Theory]
+        [InlineData("uk", "ZMS-E22 Не вдається прочитати файл")]
+        [InlineData("en", "ZMS-E22 The file cannot be read")]
+        public void A_missing_project_is_described_in_the_chosen_language(string lang, string start) {
+            // What the command line prints for "edits missing.zmsproj".
+            var x = new ZmsException("E22", "missing.zmsproj: Could not find file", null);
+            Assert.StartsWith(start + ". ", x.Describe(lang));
+            Assert.EndsWith("[missing.zmsproj: Could not find file]", x.Describe(lang));
+        }
+
+        [Fact]
+        public void Plural_forms_have_the_shape_Plural_Pick_reads() {
+            Assert.Equal("змін", Plural.Pick("uk", 5, Strings.Get("uk", "ui.forms.change")));
+            Assert.Equal("зміни", Plural.Pick("uk", 22, Strings.Get("uk", "ui.forms.change")));
+            Assert.Equal("change", Plural.Pick("en", 1, Strings.Get("en", "ui.forms.change")));
+            foreach (var key in Json.ParseObject(Strings.ResourceText("strings.en.json")).Keys.Where(k => k.Contains(".forms.")))
+                foreach (var lang in Langs)
+                    Assert.True(Strings.Get(lang, key).Split('|').Length == (lang == "uk" ? 3 : 2), lang + ":" + key);
+        }
+
+        [Fact]
+        public void Goals_name_catalogued_fields_and_fields_name_gate_families() {
+            var fields = Json.ParseObject(Strings.ResourceText("fields.json")).Arr("fields").Cast<JObject>().ToList();
+            var ids = new HashSet<string>(fields.Select(f => f.Str("id")));
+            var families = new HashSet<string>(Json.ParseObject(Strings.ResourceText("gates.json")).Arr("families").Cast<JObject>().Select(f => f.Str("id")));
+            foreach (JObject g in Json.ParseObject(Strings.ResourceText("aliases.json")).Arr("goals")) {
+                foreach (string f in g.Arr("fields")) Assert.Contains(f, ids);
+                if (g.Str("instead") != null) Assert.Contains(g.Str("instead"), ids);
+                foreach (var lang in Langs) Assert.NotEqual("goal." + g.Str("id") + ".title", Strings.Get(lang, "goal." + g.Str("id") + ".title"));
+            }
+            foreach (var f in fields) Assert.Contains(f.Str("family"), families);
+        }
+    }
+}
