@@ -108,6 +108,26 @@ public sealed class FieldRowVm : Bindable, IFieldSink, IStepper, IPendingText
     public string Hint => F.Shadowed ? Loc.Get("mag.shadow.hint")
         : F.Def is { } d ? Loc.I.Lang == "uk" ? d.HintUk : d.HintEn : null;
     public SectionVm Section => section;
+    /// <summary>The card the row is on.</summary>
+    public CardVm Card => card;
+
+    // The field's value under each game build read so far, oldest first; read once, forgotten when
+    // a new build's numbers come in.
+    private List<NumberPoint> history;
+    private List<NumberPoint> History
+    {
+        get
+        {
+            if (history is not null) return history;
+            try { history = NumberHistory.For(card.Ed.Main.S.Roots, F.Record.Ref, F.Path); }
+            catch (Exception ex) { Log.Warn($"number history not read: {ex.Message}"); history = []; }
+            return history;
+        }
+    }
+    public bool HasHistory => History.Count >= 2;
+    /// <summary>The value through the game's builds, "189 → 210".</summary>
+    public string HistoryTip => HasHistory ? string.Join(" → ", History.Select(p => Show(p.Literal)).ToArray()) : null;
+    public void ForgetHistory() { history = null; RaiseMany(nameof(HasHistory), nameof(HistoryTip)); }
     public bool HasDiff => DiffText is not null;
     public bool HasHint => !string.IsNullOrEmpty(Hint);
     public bool HasInfoLine => InfoLine is not null;

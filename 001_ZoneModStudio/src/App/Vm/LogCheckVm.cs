@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using ZoneModStudio.Core.Check;
@@ -40,6 +41,11 @@ public sealed class LogCheckVm : Bindable, IRelocalize, IFocusFirst {
   public string FocusId { get { return "LogClose"; } }
 
   public LogCheckResult Result { get { return result; } }
+
+  /// <summary>Reads the game's log off the window's thread, for a check opened on what was read.</summary>
+  public static Task<LogCheckResult> ReadAsync(MainVm m) {
+    return Task.Run(() => InstalledMods.ReadLog(m));
+  }
 
   public void Read() {
     result = InstalledMods.ReadLog(main);
