@@ -321,7 +321,7 @@ namespace ZoneModStudio.App.Vm
             if (InsideGame(path))
             {
                 t.Ed.Main.Toast("caution", "exp.ingame",
-                    toastChannel: "tableexport");
+                    id: "tableexport");
                 return false;
             }
             try
@@ -356,10 +356,10 @@ namespace ZoneModStudio.App.Vm
                 if (ex.Code == "locked")
                 {
                     t.Ed.Main.Toast("caution", "exp.locked",
-                        toastChannel: "tableexport");
+                        id: "tableexport");
                     return false;
                 }
-                t.Ed.Main.Toast("caution", "tbl.edit.error", new object[] { TableSheets.FileError(ex) }, toastChannel: "tableexport");
+                t.Ed.Main.Toast("caution", "tbl.edit.error", new object[] { TableSheets.FileError(ex) }, id: "tableexport");
             }
             catch (Exception ex)
             {

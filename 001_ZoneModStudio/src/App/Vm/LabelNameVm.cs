@@ -82,7 +82,7 @@ namespace ZoneModStudio.App.Vm
                         main.Dialog = null;
                         if (main.Editor != null) main.Editor.RaiseLabels();
                         if (main.Prefs != null) main.Prefs.RaiseLabels();
-                        main.Toast("done", "labels.saved", Labels.Display(Rec), null, null, "labels");
+                        main.Toast("done", "labels.saved", new object[] { Labels.Display(Rec) }, null, null, "labels");
                     }
                     catch (System.Exception ex) { main.ShowError(ex); }
                 }, delegate { return !HasProblem && ((uk ?? "").Trim().Length > 0 || (en ?? "").Trim().Length > 0); });
@@ -243,7 +243,7 @@ namespace ZoneModStudio.App.Vm
         {
             System.IO.File.WriteAllBytes(path, Core.Share.RecordLabels.FileBytes(pack));
             Core.Diag.Log.Info("labels file saved: " + System.IO.Path.GetFileName(path) + ", " + pack.Labels.Count + " label(s)");
-            main.Toast("done", "share.saved", System.IO.Path.GetFileName(path), null, null, "labels");
+            main.Toast("done", "share.saved", new object[] { System.IO.Path.GetFileName(path) }, null, null, "labels");
         }
 
         public System.Windows.Input.ICommand CloseCmd

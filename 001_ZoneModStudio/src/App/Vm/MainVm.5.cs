@@ -102,7 +102,7 @@ namespace ZoneModStudio.App.Vm {
                 Busy = null;
                 if (!rep.Ok) {
                     Log.Info("build for Nexus refused: " + rep.Blocks.Count + " model file(s) without permission to share");
-                    Dialog = new ShareBlockVm(this, rep, () => RightsCheck(p));
+                    Dialog = new ShareBlockVm(this, rep, () => RightsCheck(p), null, null, true);
                     return null;
                 }
             }

@@ -2785,7 +2785,7 @@ namespace ZoneModStudio.App.Vm
         /// Takes a saved set's columns as this table's own, with their widths, for which rows
         /// the tab is showing (so the same set reads right for weapons, attachments or perks).
         /// </summary>
-        public void UseColumns(List<ColumnKey> keys, Dictionary<string, int> w, string name)
+        public void UseColumns(List<ColumnKey> keys, Dictionary<string, int> w = null, string name = null)
         {
             // A null or empty list changes nothing, not even the current set.
             if (keys == null || keys.Count == 0)
