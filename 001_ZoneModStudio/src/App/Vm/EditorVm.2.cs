@@ -53,6 +53,7 @@ namespace ZoneModStudio.App.Vm
             compare?.Rebuild();
             table?.ProjectChanged();
             MarkResults();
+            RefreshOwnHits();
             foreach (GoalTileVm t in Tiles) t.RaiseAll();
             foreach (RecentVm r in Recent) r.Current = P != null && string.Equals(r.Path, P.FilePath, StringComparison.OrdinalIgnoreCase);
             RaiseInstallState();

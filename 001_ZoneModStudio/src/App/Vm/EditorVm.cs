@@ -11,6 +11,7 @@ using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Index;
 using ZoneModStudio.Core.Model;
 using ZoneModStudio.Core.Present;
+using ZoneModStudio.Core.Records;
 using ZoneModStudio.Core.Table;
 
 namespace ZoneModStudio.App.Vm
@@ -172,9 +173,34 @@ namespace ZoneModStudio.App.Vm
                 if (q.Length > 0) foreach (GoalHit g in Core.Index.Goals.Match(q, 3)) Goals.Add(new GoalVm(this, g));
                 MarkResults();
             }
+            RefreshOwnHits();
             RaiseMany("HasResults", "HasGoals", "NoResults", "ShowResultsKicker", "ResultsKicker", "ShowSort", "SortByValue",
                 "SortByName", "QueryMode", "HasChips", "HasSuggestions", "KindAll", "KindWeapon", "KindArmor", "KindItem",
                 "KindNpc", "KindTrader");
+        }
+
+        public readonly ObservableCollection<OwnHitVm> OwnHits = new ObservableCollection<OwnHitVm>();
+        public ObservableCollection<OwnHitVm> OwnHitList { get { return OwnHits; } }
+        public bool HasOwnHits { get { return OwnHits.Count > 0; } }
+
+        /// <summary>The mod's own records the search names, as their own group above the game's.</summary>
+        public void RefreshOwnHits()
+        {
+            OwnHits.Clear();
+            string q = query.Trim(), lang = Loc.I.Lang;
+            if (P != null && Gi != null && q.Length > 0)
+                foreach (OwnRecord w in RecordLayer.Search(P, q, Main.Technical))
+                {
+                    string id = w.Id, refusal = Main.ModelRefusal(w);
+                    bool model = w.ModelAssetId != null;
+                    OwnHits.Add(new OwnHitVm { Name = w.Display(lang), Line = RecordLayer.Line(Gi, P, w, lang), Tip = Main.Technical ? w.Sid : null,
+                        OpenCmd = new Cmd(() => Main.OpenOwnRecord(id, 2), () => Main.Dialog == null && !P.ReadOnly),
+                        IsWeapon = WeaponSpec.IsWeapon(w), HasModel = model, ModelLabel = Loc.Get(model ? "wmodel.change" : "wmodel.open"),
+                        ModelTip = refusal == null ? null : Loc.Get(refusal),
+                        ModelCmd = new Cmd(() => Main.OpenModelFor(id), () => refusal == null && Main.Dialog == null),
+                        DropCmd = new Cmd(() => Main.DropModel(id), () => model && refusal == null && Main.Dialog == null) });
+                }
+            Raise("HasOwnHits");
         }
 
         private List<Record> CopiesOf(Record root)
