@@ -87,7 +87,7 @@ public sealed class ColumnsSheetVm : Bindable, IRelocalize, IFocusFirst
         var src = await t.SourcesAsync();
         List<LeafInfo> leaves;
         try
-        { leaves = await Task.Run(() => LeafPaths.Collect(gi, rows, kind, null, new TreeCache(gi))); }
+        { leaves = await Task.Run(() => LeafPaths.Collect(gi, rows, kind, null, new TreeCache(gi), false)); }
         catch (Exception e) { Log.Warn("column chooser: leaves not collected: " + e.Message); leaves = new(); }
         leavesFound = leaves;
         sourcesFound = src == null ? new() : src.Options();

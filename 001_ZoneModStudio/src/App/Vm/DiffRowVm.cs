@@ -124,12 +124,12 @@ namespace ZoneModStudio.App.Vm
             get
             {
                 if (IsHeader) return Name;
-                var field = Field == null ? "" : " · " + Field;
+                var @field = Field == null ? "" : " · " + Field;
                 var sent = OldNew == null ? "" : ": " + OldNew;
                 var mark = HasMark ? ". " + Mark : "";
                 var mine = HasMine ? ". " + Mine : "";
                 var r = restored ? ". " + RestoredText : "";
-                return Name + field + sent + mark + mine + r;
+                return Name + @field + sent + mark + mine + r;
             }
         }
 

@@ -123,7 +123,7 @@ namespace ZoneModStudio.App.Vm {
                         if (models) {
                             if (game == null) throw new ZmsException("E21", "wmodel.needgame") { Args = new[] { "wmodel.needgame" } };
                             using (var env = ModelEnv.Open(game, gi)) {
-                                var r = ModBuilder.Build(p, gi, outDir, universe, env, modelProgress);
+                                var r = ModBuilder.Build(p, gi, outDir, universe, env, modelProgress, System.Threading.CancellationToken.None);
                                 RightsChecks.WriteCredits(p, Path.GetDirectoryName(r.PakPath));
                                 return r;
                             }

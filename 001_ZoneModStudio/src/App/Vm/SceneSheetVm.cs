@@ -25,7 +25,7 @@ public sealed class SceneSheetVm : WorldSheetVm
 
     public SceneSheetVm(MainVm m, JObject? existing) : base(m, existing, SceneOps.New)
     {
-        Place = new WorldPlaceVm(this, "ca", required: true);
+        Place = new WorldPlaceVm(this, "ca", yaw: true);
         foreach (string p in SceneOps.Presets) Presets.Add(new ScenePresetVm { Id = p, Owner = this });
         Start();
     }
