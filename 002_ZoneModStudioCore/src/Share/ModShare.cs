@@ -8,8 +8,12 @@ using ZoneModStudio.Core.Archive;
 using ZoneModStudio.Core.Cfg;
 using ZoneModStudio.Core.Diag;
 using ZoneModStudio.Core.Edit;
+using ZoneModStudio.Core.Import3d;
 using ZoneModStudio.Core.Index;
+using ZoneModStudio.Core.Model;
+using ZoneModStudio.Core.Records;
 using ZoneModStudio.Core.Text;
+using ZoneModStudio.Core.World;
 
 namespace ZoneModStudio.Core.Share
 {
@@ -30,7 +34,11 @@ namespace ZoneModStudio.Core.Share
 
         /// <summary>The share of a project: its title, author, game version and edits (and with
         /// IncludeDisabled its switched-off edits).</summary>
-        public static JObject Export(Project p, GameIndex gi, ShareOptions o)
+        public static JObject Export(Project p, GameIndex gi, ShareOptions o = null) { return Export(p, gi, o, new string[0]); }
+
+        /// <summary>The share with its own records (switched-off ones stay home); a record keeps its
+        /// model only when that model travels with it (<paramref name="models"/>).</summary>
+        internal static JObject Export(Project p, GameIndex gi, ShareOptions o, ICollection<string> models)
         {
             var share = new JObject { ["format"] = Format, ["formatVersion"] = 1, ["studioVersion"] = "0.3.1-beta" };
             JObject title = p.Data.Obj("title");
@@ -44,6 +52,16 @@ namespace ZoneModStudio.Core.Share
                 : new JObject { ["projectVersion"] = gi.ProjectVersion, ["exe16"] = Exe16(gi), ["buildKey"] = gi.BuildKey };
             share["edits"] = Entries(p.Edits);
             share["disabled"] = o != null && o.IncludeDisabled ? Entries(p.Disabled) : new List<object>();
+            var records = new List<object>();
+            foreach (JObject r in p.Records)
+            {
+                if (SafeRemoval.IsOff(r)) continue;
+                var c = (JObject)Json.Parse(Json.Compact(r));
+                WorldShare.Strip(c);
+                if (c.Str("modelAsset") != null && !models.Contains(c.Str("modelAsset"))) c.Remove("modelAsset");
+                records.Add(c);
+            }
+            if (records.Count > 0) share["records"] = records;
             return share;
         }
 
@@ -78,12 +96,21 @@ namespace ZoneModStudio.Core.Share
             return bytes;
         }
 
-        /// <summary>A share file, which may itself hold a pasted code.</summary>
+        /// <summary>A share file: a zip with its models, or text, which may itself hold a pasted code.</summary>
         public static JObject ReadFile(string path)
         {
             long len = new FileInfo(path).Length;
-            if (len > MaxFile) throw new ZmsException("E35", "file " + len + " bytes");
-            string text = new UTF8Encoding(false).GetString(File.ReadAllBytes(path)).TrimStart('\uFEFF');
+            var head = new byte[4];
+            using (FileStream f = File.OpenRead(path)) f.Read(head, 0, head.Length);
+            if (len > MaxFile && !ShareAssets.IsZip(head)) throw new ZmsException("E35", "file " + len + " bytes");
+            return ParseFile(File.ReadAllBytes(path));
+        }
+
+        public static JObject ParseFile(byte[] bytes)
+        {
+            if (ShareAssets.IsZip(bytes)) return ShareAssets.Unzip(bytes);
+            if (bytes.Length > MaxFile) throw new ZmsException("E35", "file " + bytes.Length + " bytes");
+            string text = new UTF8Encoding(false).GetString(bytes).TrimStart('\uFEFF');
             if (text.TrimStart().StartsWith(Prefix, StringComparison.Ordinal)) return ParseCode(text);
             JObject o;
             try { o = Json.ParseObject(text); }
@@ -206,7 +233,78 @@ namespace ZoneModStudio.Core.Share
                     if (c.State == "pack-absent" && c.Pack == "DLC1") plan.DlcMissing++;
                     plan.Changes.Add(c);
                 }
+            foreach (object x in share.Arr("records") ?? new List<object>())
+                if (x is JObject r) plan.Records.Add(new ReceivedRecord { Raw = r });
+            Dictionary<string, byte[]> files = ShareAssets.FilesOf(share);
+            foreach (object x in share.Arr("assets") ?? new List<object>())
+            {
+                var a = x as JObject;
+                if (a == null) continue;
+                bool whole = AssetFiles.IsAssetId(a.Str("id")) && AssetFiles.FilesOf(a).TrueForAll(files.ContainsKey);
+                JObject src = a.Obj("source");
+                byte[] main;
+                if (whole && src != null && src.Str("sha256") != null && files.TryGetValue(src.Str("file") ?? "", out main))
+                    whole = string.Equals(Hex.Sha256(main), src.Str("sha256"), StringComparison.OrdinalIgnoreCase);
+                plan.Assets.Add(new ReceivedAsset { Raw = a, Id = a.Str("id"), State = whole ? "ready" : "refused", Why = whole ? null : "broken" });
+            }
             return plan;
+        }
+
+        /// <summary>Each own record of a share judged against this PC: what the game lacks
+        /// (RecordRefusal, the world checks), then a code something here already holds; a stash
+        /// whose own items were not all taken is not taken either.</summary>
+        public static void PlanRecords(SharePlan plan, JObject share, GameIndex gi, SidUniverse u)
+        {
+            bool dlc1 = gi.Layers().Contains("dlc1");
+            var sent = new List<JObject>();
+            foreach (ReceivedRecord r in plan.Records) sent.Add(r.Raw);
+            Project scratch = WorldShare.Scratch(sent);
+            foreach (ReceivedRecord r in plan.Records)
+            {
+                SidHolder who = null;
+                string sid = new OwnRecord(r.Raw).Sid;
+                r.Why = RecordRefusal(r.Raw, gi, dlc1);
+                if (r.Why == null && WorldKinds.Is(r.Raw.Str("kind")))
+                    r.Why = WorldShare.Refusal(r.Raw, gi, scratch) ?? WorldShare.Clash(r.Raw, u, out who);
+                else if (r.Why == null && r.Raw.Str("kind") == "clone" && u != null && (who = u.Find("ItemPrototypes", sid)) != null)
+                    r.Why = "own.sid.taken";
+                r.ClashWith = who;
+                r.State = r.Why == null ? "ready" : "refused";
+            }
+            foreach (ReceivedRecord r in plan.Records)
+                if (r.State == "ready" && r.Raw.Str("kind") == "stash"
+                    && new StashRecord(r.Raw).Items.Exists(it => it.RecordId != null
+                        && !plan.Records.Exists(x => x.State == "ready" && x.Raw.Str("id") == it.RecordId)))
+                { r.State = "refused"; r.Why = "stash.item.notaken"; }
+        }
+
+        /// <summary>Why this game cannot take a received own record (its donor, item or stash
+        /// contents missing or not to be used, or only in DLC1 where <paramref name="dlc1"/> is
+        /// false); null when it can. World records are judged by WorldShare.</summary>
+        public static string RecordRefusal(JObject raw, GameIndex gi, bool dlc1)
+        {
+            if (Project.IsNewerRecord(raw)) return "own.newer";
+            Func<Record, bool> dlcOnly = r => r != null && r.Layer == "dlc1" && gi.Get("base", r.Group, r.Key) == null;
+            switch (raw.Str("kind"))
+            {
+                case "clone":
+                    var own = new OwnRecord(raw);
+                    if (!dlc1 && own.DonorLayer == "dlc1" && gi.Get("base", own.DonorGroup, own.DonorRoot) == null) return "own.refuse.dlc1";
+                    return OwnDonors.Refusal(gi, OwnEdit.DonorRecord(gi, own));
+                case "addition":
+                    Record item = WhereOps.AdditionItem(gi, raw);
+                    return !dlc1 && dlcOnly(item) ? "own.refuse.dlc1" : WhereOps.AdditionRefusal(gi, item);
+                case "stash":
+                    foreach (StashItem it in new StashRecord(raw).Items)
+                    {
+                        if (it.RecordId != null) continue;
+                        Record v = StashOps.VanillaItem(gi, it.Sid);
+                        string why = !dlc1 && dlcOnly(v) ? "own.refuse.dlc1" : StashOps.VanillaRefusal(gi, v);
+                        if (why != null) return why;
+                    }
+                    return null;
+            }
+            return null;
         }
 
         /// <summary>A name the game's folder accepts for a mod, made from the share's name.</summary>
@@ -233,6 +331,24 @@ namespace ZoneModStudio.Core.Share
                     new JObject { ["type"] = "share" });
                 p.UpsertIn(c.FromDisabled ? Project.DisabledList : Project.EditsList, e);
             }
+            p.Data["imported"] = new JObject { ["source"] = new JObject { ["type"] = "share", ["name"] = plan.Title("en") } };
+            // The project's folder is where the received model files land.
+            p.FilePath = path;
+            var models = new List<string>();
+            foreach (ReceivedAsset a in plan.Assets)
+            {
+                if (a.State != "ready") continue;
+                ShareAssets.Take(p, plan, a);
+                models.Add(a.Id);
+            }
+            foreach (ReceivedRecord r in plan.Records)
+            {
+                if (r.State != "ready") continue;
+                var c = (JObject)Json.Parse(Json.Compact(r.Raw));
+                if (c.Str("modelAsset") != null && !models.Contains(c.Str("modelAsset"))) c.Remove("modelAsset");
+                if (WorldKinds.Is(c.Str("kind"))) WorldShare.Receive(p, gi, c); else p.UpsertRecord(c);
+            }
+            OwnEdit.Prepare(p, gi);
             p.StampGame(gi);
             p.Save(path);
             return p;

@@ -5,6 +5,7 @@ using ZoneModStudio.Core.Diag;
 using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Index;
 using ZoneModStudio.Core.Model;
+using ZoneModStudio.Core.Records;
 using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.Core.Share
@@ -19,14 +20,32 @@ namespace ZoneModStudio.Core.Share
     public sealed class ReceivedAsset
     {
         public JObject Raw;
-        public string State, Check;
+        public string Id, State, Check;
+        /// <summary>Why it was not taken: "broken" (its files are not whole), "nocheck" (nothing
+        /// to compare it with) or "game" (it is, or looks like, the game's own).</summary>
+        public string Why;
         public bool Confirmed;
+    }
+
+    /// <summary>An own record that came with a share: "ready" to be taken, or "refused" with the
+    /// reason and, for a code this PC already has, who holds it.</summary>
+    public sealed class ReceivedRecord
+    {
+        public JObject Raw;
+        public string State, Why;
+        public SidHolder ClashWith;
+
+        public string Name(string lang)
+        {
+            return Raw.Str("kind") == "stash" ? new StashRecord(Raw).Title(lang) : new OwnRecord(Raw).Display(lang);
+        }
     }
 
     public sealed class SharePlan
     {
         public readonly List<ReceivedAsset> Assets = new List<ReceivedAsset>();
         public readonly List<ReceivedChange> Changes = new List<ReceivedChange>();
+        public readonly List<ReceivedRecord> Records = new List<ReceivedRecord>();
         public readonly List<ShareRule> Rules = new List<ShareRule>();
         public readonly List<string> Notes = new List<string>();
 
