@@ -26,8 +26,11 @@ namespace ZoneModStudio.Core.Text {
             return true;
         }
 
-        /// <summary>The string under the key; null when missing or not a string.</summary>
-        public string Str(string key) { return this[key] as string; }
+        /// <summary>The string under the key, a number as its invariant text; null when missing or neither.</summary>
+        public string Str(string key) {
+            object v = this[key];
+            return v is JNumber || v is long || v is int || v is double ? System.Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) : v as string;
+        }
         public JObject Obj(string key) { return this[key] as JObject; }
         public List<object> Arr(string key) { return this[key] as List<object>; }
 
