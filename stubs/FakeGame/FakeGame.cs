@@ -88,7 +88,7 @@ namespace ZoneModStudio.Stubs
         /// <summary>A record root of a group: key, optional parent (refkey) and leaves; a '/' in a path nests.</summary>
         public static CfgNode Root(string group, string key, string parent, string fields)
         {
-            var root = new CfgNode { Name = key, Kids = new List<CfgNode>(), Src = "GameLite/GameData/" + group + ".cfg" };
+            var root = new CfgNode { Name = key, Kids = new List<CfgNode>(), Src = "GameData/" + group + ".cfg" };
             if (parent != null) { root.Flags = 1; root.RefKey = parent; root.RefUrl = ""; }
             foreach (string f in fields.Split('|'))
             {
