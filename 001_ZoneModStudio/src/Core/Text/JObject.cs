@@ -26,10 +26,12 @@ namespace ZoneModStudio.Core.Text {
             return true;
         }
 
-        /// <summary>The string under the key, a number as its invariant text; null when missing or neither.</summary>
+        /// <summary>The string under the key, or a number's or true/false's JSON text; null when
+        /// missing, null, an object or an array.</summary>
         public string Str(string key) {
             object v = this[key];
-            return v is JNumber || v is long || v is int || v is double ? System.Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) : v as string;
+            if (v is string || v == null || v is JObject || v is List<object>) return v as string;
+            return Json.Compact(v);
         }
         public JObject Obj(string key) { return this[key] as JObject; }
         public List<object> Arr(string key) { return this[key] as List<object>; }
