@@ -22,6 +22,23 @@ namespace ZoneModStudio.Tests {
             Assert.StartsWith("{\"z\":2,", Json.Compact(back));
         }
 
+        [Fact]
+        public void Settings_are_saved_and_read_back_and_a_damaged_file_is_kept_aside() {
+            var roots = ZoneModStudio.Core.Safety.DataRoots.Resolve(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zms-settings-" + Guid.NewGuid().ToString("N")));
+            var s = ZoneModStudio.Core.Index.Settings.Load(roots);
+            s.GameRoot = "D:\\Гра";
+            s.Data.Ensure("ui")["textScale"] = 1.25;
+            s.Save();
+            var back = ZoneModStudio.Core.Index.Settings.Load(roots);
+            Assert.Equal("D:\\Гра", back.GameRoot);
+            Assert.Equal("1.25", back.Data.Obj("ui").Str("textScale"));
+            Assert.Null(back.BrokenCopy);
+            System.IO.File.WriteAllText(roots.SettingsFile, "{\"statsOff\": tru");
+            var broken = ZoneModStudio.Core.Index.Settings.Load(roots);
+            Assert.True(System.IO.File.Exists(broken.BrokenCopy));
+            Assert.True(ZoneModStudio.Core.Index.Settings.KillIn(broken.Data));   // a damaged file errs towards off
+        }
+
         [Theory]
         [InlineData("{\"a\":01}")]
         [InlineData("{\"a\":1} x")]
