@@ -83,6 +83,7 @@ namespace ZoneModStudio.Stubs
             files[GamePath("Config/DefaultGame.ini")] = Encoding.UTF8.GetBytes("[/Script/EngineSettings.GeneralProjectSettings]\nProjectVersion=" + projectVersion + "\n");
             File.WriteAllBytes(Path.Combine(paks, "pakchunk0-Windows.pak"), PakWriterV8.Build(files));
             File.WriteAllBytes(Path.Combine(paks, "pakchunk1-Windows.pak"), CompressedPak(Packs.BinPath("BaseGame", Items), CfgBinBytes(items)));
+            FakeModels.Write(root, exe, paks);
         }
 
         /// <summary>A record root of a group: key, optional parent (refkey) and leaves; a '/' in a path nests.</summary>
