@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using Xunit;
+using ZoneModStudio.Cli;
+using ZoneModStudio.Core.Import3d;
+using ZoneModStudio.Core.Zen;
+using ZoneModStudio.Stubs;
+
+namespace ZoneModStudio.Tests
+{
+    // The model and asset verbs of the command line, run as the command line runs them, on model
+    // files made here and on the fake game (stubs/FakeGame, whose exe schema is registered through
+    // the test hook the code has).
+    public sealed class FakeModelGame : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "zms-models-" + Guid.NewGuid().ToString("N"));
+        public string Game { get { return Path.Combine(Dir, "game"); } }
+        public string Data { get { return Path.Combine(Dir, "data"); } }
+        readonly SchemaSet schema;
+
+        public FakeModelGame()
+        {
+            FakeGame.Write(Game);
+            schema = SchemaSet.FromJson(System.IO.File.ReadAllText(Path.Combine(Game, FakeModels.SchemaFile)));
+            Hook("RegisterForTests", schema);
+        }
+
+        static void Hook(string name, object arg)
+        {
+            typeof(SchemaSet).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { arg });
+        }
+
+        public string File(string name, string text) { return File(name, Encoding.UTF8.GetBytes(text)); }
+
+        public string File(string name, byte[] data)
+        {
+            string p = Path.Combine(Dir, "files", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(p));
+            System.IO.File.WriteAllBytes(p, data);
+            return p;
+        }
+
+        public void Dispose()
+        {
+            Hook("UnregisterForTests", schema.ExeSha256);
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
+        }
+    }
+
+    [CollectionDefinition("cli", DisableParallelization = true)]
+    public sealed class CliCollection { }
+
+    [Collection("cli")]
+    public class ModelTests : IClassFixture<FakeModelGame>
+    {
+        readonly FakeModelGame fx;
+        public ModelTests(FakeModelGame f) { fx = f; }
+
+        /// <summary>CliEntry.Run with the console caught: exit code, standard output, error output.</summary>
+        Tuple<int, string, string> Cli(params string[] args)
+        {
+            var all = new List<string>(args) { "--data-root", fx.Data, "--lang", "en" };
+            TextWriter o = Console.Out, e = Console.Error;
+            var so = new StringWriter(); var se = new StringWriter();
+            Console.SetOut(so); Console.SetError(se);
+            try { return Tuple.Create(CliEntry.Run(all.ToArray()), so.ToString(), se.ToString()); }
+            finally { Console.SetOut(o); Console.SetError(e); }
+        }
+
+        /// <summary>A .glb with one triangle in a node named Stock, and the given asset block.</summary>
+        static byte[] Glb(string asset)
+        {
+            var bin = new MemoryStream();
+            var bw = new BinaryWriter(bin);
+            foreach (float f in new float[] { 0, 0, 0, 0.5f, 0, 0, 0, 0.1f, 0 }) bw.Write(f);
+            string json = "{\"asset\":" + asset + ",\"buffers\":[{\"byteLength\":36}],\"bufferViews\":[{\"buffer\":0,\"byteLength\":36}],"
+                + "\"accessors\":[{\"bufferView\":0,\"componentType\":5126,\"count\":3,\"type\":\"VEC3\"}],"
+                + "\"meshes\":[{\"primitives\":[{\"attributes\":{\"POSITION\":0}}]}],\"nodes\":[{\"name\":\"Stock\",\"mesh\":0}],\"scenes\":[{\"nodes\":[0]}]}";
+            while (json.Length % 4 != 0) json += " ";
+            var o = new MemoryStream();
+            var w = new BinaryWriter(o);
+            w.Write(GlbReader.Magic); w.Write(2u); w.Write((uint)(12 + 8 + json.Length + 8 + 36));
+            w.Write((uint)json.Length); w.Write(0x4E4F534Au); w.Write(Encoding.ASCII.GetBytes(json));
+            w.Write(36u); w.Write(0x004E4942u); w.Write(bin.ToArray());
+            return o.ToArray();
+        }
+
+        static string Obj(IEnumerable<SrcVert[]> tris, string node)
+        {
+            var sb = new StringBuilder("o " + node + "\n");
+            int n = 0;
+            foreach (var t in tris)
+            {
+                foreach (var v in t) sb.Append(string.Format(CultureInfo.InvariantCulture, "v {0} {1} {2}\n", v.P[0], v.P[1], v.P[2]));
+                sb.Append("f ").Append(n + 1).Append(' ').Append(n + 2).Append(' ').Append(n + 3).Append('\n');
+                n += 3;
+            }
+            return sb.ToString();
+        }
+
+        [Fact]
+        public void Inspect_obj_lists_its_parts_with_their_targets_and_the_unit()
+        {
+            string obj = fx.File("gun.obj", "o Receiver\nv 0 0 0\nv 30 0 0\nv 30 8 0\nv 0 8 0\nf 1 2 3 4\n"
+                + "o Barrel\nv 30 3 0\nv 80 3 0\nv 80 4 1\nf 5 6 7\n");
+            var r = Cli("model", "inspect", obj);
+            Assert.Equal(0, r.Item1);
+            Assert.Contains("format: obj", r.Item2);
+            Assert.Contains("triangles: 3", r.Item2);
+            Assert.Contains("parts: 2", r.Item2);
+            Assert.Contains("Receiver -> jnt_offset (receiver)", r.Item2);
+            Assert.Contains("Barrel -> jnt_barrel (barrel)", r.Item2);
+            // 80 units read as cm are 0.904 of the 88.5 cm rifle, the nearest to 1.
+            Assert.Contains("units: cm", r.Item2);
+        }
+
+        [Fact]
+        public void Inspect_glb_reports_what_the_file_says_about_itself()
+        {
+            string glb = fx.File("stock.glb", Glb("{\"version\":\"2.0\",\"generator\":\"Test exporter\",\"copyright\":\"CC-BY Someone\"}"));
+            var r = Cli("model", "inspect", glb);
+            Assert.Equal(0, r.Item1);
+            Assert.Contains("format: glb", r.Item2);
+            Assert.Contains("generator: Test exporter", r.Item2);
+            Assert.Contains("copyright: CC-BY Someone", r.Item2);
+            Assert.Contains("Stock -> jnt_offset (stock)", r.Item2);
+            // Half a metre read as m is far too big, read as cm far too small: the guess is m.
+            Assert.Contains("units: m", r.Item2);
+        }
+
+        [Fact]
+        public void A_malformed_model_file_is_refused_with_its_reason()
+        {
+            // A face naming a vertex the file does not have.
+            var obj = Cli("model", "inspect", fx.File("cut.obj", "v 0 0 0\nv 1 0 0\nf 1 2 3\n"));
+            Assert.Equal(2, obj.Item1);
+            Assert.Contains("ZMS-E55", obj.Item3);
+            Assert.Contains("line 3", obj.Item3);
+            // A glTF whose asset version is not 2.
+            var glb = Cli("model", "inspect", fx.File("old.glb", Glb("{\"version\":\"1.0\"}")));
+            Assert.Equal(2, glb.Item1);
+            Assert.Contains("ZMS-E55", glb.Item3);
+            Assert.Contains("asset.version", glb.Item3);
+            // An .fbx is named as a format the reader does not take.
+            var fbx = Cli("model", "inspect", fx.File("gun.fbx", "Kaydara FBX Binary"));
+            Assert.Equal(2, fbx.Item1);
+            Assert.Contains("ZMS-E56", fbx.Item3);
+        }
+
+        [Fact]
+        public void Likeness_blocks_a_copy_of_a_game_mesh()
+        {
+            string obj = fx.File("copy.obj", Obj(FakeModels.RifleTris(), "Rifle"));
+            var r = Cli("model", "likeness", obj, "--game-root", fx.Game);
+            Assert.Equal(3, r.Item1);
+            Assert.Contains("check v3", r.Item2);
+            Assert.Contains("block: ", r.Item2);
+            Assert.Contains("result: blocked", r.Item2);
+        }
+
+        [Fact]
+        public void Asset_check_passes_a_container_written_by_the_project_writer()
+        {
+            string utoc = Path.Combine(fx.Game, FakeGame.GameDir, "Content", "Paks", FakeModels.Container + ".utoc");
+            var r = Cli("asset", "check", utoc);
+            Assert.Equal(0, r.Item1);
+            foreach (string id in new[] { "AC01", "AC02", "AC03", "AC04", "AC06", "AC11" })
+                Assert.Contains("PASS " + id, r.Item2);
+            Assert.Contains("ALL PASS", r.Item2);
+        }
+    }
+}
