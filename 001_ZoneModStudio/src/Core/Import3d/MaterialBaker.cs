@@ -51,9 +51,9 @@ namespace ZoneModStudio.Core.Import3d
                 }, null, false);
             else
             {
-                var rough = Slot(s, m == null ? null : m.Rough, w, h, b);
-                var metal = Slot(s, m == null ? null : m.Metal, w, h, b);
-                var ao = Slot(s, m == null ? null : m.Ao, w, h, b);
+                var rough = Slot(s, m == null ? null : m.Rough, w, h, b, 1);
+                var metal = Slot(s, m == null ? null : m.Metal, w, h, b, 0);
+                var ao = Slot(s, m == null ? null : m.Ao, w, h, b, 1);
                 var px = new byte[w * h * 3];
                 for (int i = 0; i < w * h; i++) { px[3 * i] = rough[i]; px[3 * i + 1] = metal[i]; px[3 * i + 2] = ao[i]; }
                 b.Rma = new Rgb8(w, h, px);
@@ -87,11 +87,12 @@ namespace ZoneModStudio.Core.Import3d
             return o;
         }
 
-        /// <summary>One channel: the slot's image channel times its factor, or the factor alone.</summary>
-        static byte[] Slot(Scene s, TexSlot t, int w, int h, BakedSet b)
+        /// <summary>One channel: the slot's image channel times its factor, or the factor alone;
+        /// a slot the file says nothing about (no image, no factor) takes unstated.</summary>
+        static byte[] Slot(Scene s, TexSlot t, int w, int h, BakedSet b, double unstated)
         {
             var o = new byte[w * h];
-            double factor = t == null ? 1 : t.Factor;
+            double factor = t == null || (t.Image < 0 && !t.FactorGiven) ? unstated : t.Factor;
             Rgba8 img = t == null ? null : Image(s, t.Image, b);
             if (img == null) { for (int i = 0; i < o.Length; i++) o[i] = Byte(255 * factor); return o; }
             Rgb8 r = new Rgb8(img.W, img.H, img.Rgb());
