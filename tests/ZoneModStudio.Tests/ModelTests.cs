@@ -6,7 +6,10 @@ using System.Reflection;
 using System.Text;
 using Xunit;
 using ZoneModStudio.Cli;
+using ZoneModStudio.Core.Edit;
+using ZoneModStudio.Core.Game;
 using ZoneModStudio.Core.Import3d;
+using ZoneModStudio.Core.Records;
 using ZoneModStudio.Core.Zen;
 using ZoneModStudio.Stubs;
 
@@ -14,19 +17,71 @@ namespace ZoneModStudio.Tests
 {
     // The model and asset verbs of the command line, run as the command line runs them, on model
     // files made here and on the fake game (stubs/FakeGame, whose exe schema is registered through
-    // the test hook the code has).
+    // the test hook the code has, with the donor records of FakeModels.Donor).
     public sealed class FakeModelGame : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "zms-models-" + Guid.NewGuid().ToString("N"));
         public string Game { get { return Path.Combine(Dir, "game"); } }
         public string Data { get { return Path.Combine(Dir, "data"); } }
+        public string Project { get { return Path.Combine(Dir, "proj", "ModelRifle.zmsproj"); } }
         readonly SchemaSet schema;
+        Tuple<int, string, string> built;
 
         public FakeModelGame()
         {
             FakeGame.Write(Game);
+            FakeModels.Donor(Game);
             schema = SchemaSet.FromJson(System.IO.File.ReadAllText(Path.Combine(Game, FakeModels.SchemaFile)));
             Hook("RegisterForTests", schema);
+        }
+
+        /// <summary>The project of the model jobs, made once through the sheets' calls: an own weapon
+        /// cloned from the fake rifle and a model of two boxes on it, its four points picked.</summary>
+        public void MakeProject()
+        {
+            if (System.IO.File.Exists(Project)) return;
+            bool fresh;
+            var gi = ArchiveTests.Index(Game, Data, out fresh);
+            var donor = gi.Get("base", FakeGame.Items, "FakeRifle");
+            var p = ZoneModStudio.Core.Edit.Project.Create("ModelRifle", "", "", "");
+            p.Save(Project);
+            var own = new OwnDraft(gi, p, donor);
+            own.SetText("uk", true, "Гвинтівка");
+            own.SetText("en", true, "Rifle");
+            OwnRecord weapon = own.Commit(null);
+            string obj = File("gun.obj", "o Receiver\n" + Box(0, -3, -2, 30, 5, 2, 0) + "o Barrel\n" + Box(30, 0, -1, 80, 2, 1, 8));
+            using (var env = ModelEnv.Open(GameInstall.Inspect(Game, "manual", null, null), gi))
+            {
+                var md = new ModelDraft(p, weapon, donor, env.TemplatesFor(gi, donor), env.Schema);
+                md.LoadFile(obj);
+                md.SetPick("muzzle", new double[] { 80, 1, 0 });
+                md.SetPick("front", new double[] { 76, 2, 0 });
+                md.SetPick("rear", new double[] { 25, 5, 0 });
+                md.SetPick("trigger", new double[] { 12, -3, 0 });
+                md.Commit(gi);
+            }
+            p.Save();
+        }
+
+        static string Box(double x0, double y0, double z0, double x1, double y1, double z1, int first)
+        {
+            var sb = new StringBuilder();
+            for (int k = 0; k < 8; k++)
+                sb.Append(string.Format(CultureInfo.InvariantCulture, "v {0} {1} {2}\n", (k & 4) != 0 ? x1 : x0, (k & 2) != 0 ? y1 : y0, (k & 1) != 0 ? z1 : z0));
+            foreach (string f in new[] { "1 3 4 2", "5 6 8 7", "1 2 6 5", "3 7 8 4", "1 5 7 3", "2 4 8 6" })
+            {
+                sb.Append('f');
+                foreach (string i in f.Split(' ')) sb.Append(' ').Append(int.Parse(i) + first);
+                sb.Append('\n');
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>model build of the project, run once: exit code, output, error output.</summary>
+        public Tuple<int, string, string> Built(Func<string[], Tuple<int, string, string>> cli)
+        {
+            MakeProject();
+            return built ?? (built = cli(new[] { "model", "build", "--project", Project, "--game-root", Game }));
         }
 
         static void Hook(string name, object arg)
@@ -163,10 +218,37 @@ namespace ZoneModStudio.Tests
         }
 
         [Fact]
-        public void Asset_check_passes_a_container_written_by_the_project_writer()
+        public void Build_writes_the_container_and_the_credits()
         {
-            string utoc = Path.Combine(fx.Game, FakeGame.GameDir, "Content", "Paks", FakeModels.Container + ".utoc");
-            var r = Cli("asset", "check", utoc);
+            var r = fx.Built(Cli);
+            Assert.Equal(0, r.Item1);
+            Assert.DoesNotContain("FAIL ", r.Item2);
+            string dir = Path.GetDirectoryName(Utoc(r.Item2));
+            foreach (string f in new[] { Path.GetFileName(Utoc(r.Item2)), Path.ChangeExtension(Path.GetFileName(Utoc(r.Item2)), ".ucas"), "CREDITS.txt", "LICENSES.txt" })
+                Assert.True(System.IO.File.Exists(Path.Combine(dir, f)), f);
+            // One part on the body joint, the world mesh, three textures and the material.
+            Assert.Contains("(6 packages, id ", r.Item2);
+        }
+
+        static string Utoc(string buildOutput)
+        {
+            string line = Array.Find(buildOutput.Split('\n'), l => l.StartsWith("container: ", StringComparison.Ordinal));
+            return line.Substring("container: ".Length, line.IndexOf(" (", StringComparison.Ordinal) - "container: ".Length);
+        }
+
+        [Fact]
+        public void Check_rebuilds_the_model_and_finds_no_problem()
+        {
+            fx.MakeProject();
+            var r = Cli("model", "check", "--project", fx.Project, "--game-root", fx.Game);
+            Assert.Equal(0, r.Item1);
+            Assert.Contains("assets: all pass; cfg: 0 problem(s)", r.Item2);
+        }
+
+        [Fact]
+        public void Asset_check_passes_the_written_container()
+        {
+            var r = Cli("asset", "check", Utoc(fx.Built(Cli).Item2));
             Assert.Equal(0, r.Item1);
             foreach (string id in new[] { "AC01", "AC02", "AC03", "AC04", "AC06", "AC11" })
                 Assert.Contains("PASS " + id, r.Item2);
