@@ -106,9 +106,6 @@ namespace ZoneModStudio.Tests
         }
     }
 
-    [CollectionDefinition("cli", DisableParallelization = true)]
-    public sealed class CliCollection { }
-
     [Collection("cli")]
     public class ModelTests : IClassFixture<FakeModelGame>
     {
