@@ -185,7 +185,7 @@ namespace ZoneModStudio.Core.Import3d
                 // leaves the hash unchanged. The sid is part of the line, so renaming the clone
                 // changes it.
                 set.HashParts.Add("asset:" + assetId + "\t" + r.Sid + "\t" +
-                    Json.Compact(Project.Strip(asset, new[] { "rights" })));
+                    Json.Compact(Project.Strip(asset, "rights")));
                 set.HashParts.Add("file:" + rec.SourceFile + "\t" + Hex.Sha256File(obj));
                 foreach (string[] e in rec.Extra)
                     set.HashParts.Add("file:" + e[0] + "\t" + Hex.Sha256File(ExtraPath(p, e)));
