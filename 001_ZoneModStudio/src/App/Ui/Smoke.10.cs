@@ -26,7 +26,7 @@ public sealed partial class Smoke
     /// Runs three weapons in turn, each on the card left by the previous SelectResult, so the order
     /// of Search, SelectResult and Row lookups matters.
     /// </summary>
-    private async Task KoraMagazine()
+    private async Task MagazineRows()
     {
         await GoEditor();
 

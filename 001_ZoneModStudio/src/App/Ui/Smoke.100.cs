@@ -12,6 +12,9 @@ namespace ZoneModStudio.App.Ui
     {
         private sealed partial class RunScope
         {
+            // The runner and the values of the flow that this step class reads.
+            internal Smoke owner;
+
             /// <summary>Comma decimals in numeric field inputs.</summary>
             internal async Task CommaDecimals()
             {

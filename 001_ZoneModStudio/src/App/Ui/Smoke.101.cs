@@ -18,13 +18,13 @@ namespace ZoneModStudio.App.Ui
   /// </summary>
   public sealed partial class Smoke
   {
-    private byte[]? sampleA;
+    private string sampleA;
 
     private bool InEditor() => vm.InApp && vm.Page is EditorVm;
 
     private bool InSettings() => vm.Page is SettingsVm;
 
-    private async Task SearchAndEdit()
+    private async Task RealMedkitWeight()
     {
       await Search("Medkit", "KindAll");
       await SelectResult(r => r.R.Ref == "base:ItemPrototypes:Medkit", "Medkit");
@@ -41,7 +41,7 @@ namespace ZoneModStudio.App.Ui
       Check(Row("item.weight").Edit != null && Row("item.weight").Edit!.Value == "0.75", "Medkit 0.75");
     }
 
-    private async Task ChangesAndBuild()
+    private async Task RealTextEqualsTests()
     {
       // the changes panel shows the trader group by its owner's name and place, without jargon
       await Click("WhatButton");

@@ -12,7 +12,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        private async Task InstallSampleAsync()
+        private async Task RealInstall()
         {
             // The install dialog gets up to 10 s to appear before the step fails.
             await Click("InstallButton", null);
@@ -42,7 +42,7 @@ namespace ZoneModStudio.App.Ui
             await Idle();
         }
 
-        private async Task RealCheckAsync()
+        private async Task RealGameLog()
         {
             string gameLogDir = vm.S.GameLogDir;
             // The synthetic log is written and deleted here, so its folder must lie under the fake

@@ -10,7 +10,7 @@ namespace ZoneModStudio.App.Ui;
 
 public sealed partial class Smoke
 {
-    private async Task GoalSearchSteps()
+    private async Task RealGoalSearch()
     {
         // ----- Search by meaning: the example card -----
         await GoEditor();
@@ -82,7 +82,7 @@ public sealed partial class Smoke
         await Idle();
     }
 
-    private async Task SettingsSteps()
+    private async Task RealSettings()
     {
         await Choose("NavSettings");
         await Wait(() => vm.Page is SettingsVm, 3000, "settings");

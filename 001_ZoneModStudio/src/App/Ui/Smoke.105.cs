@@ -1,5 +1,6 @@
 using System;
 using System.IO.Compression;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -11,7 +12,7 @@ using ZoneModStudio.App.Vm;
 namespace ZoneModStudio.App.Ui {
   public sealed partial class Smoke {
     // ---- find-game page and settings ------------------------------------------------
-    private async Task FindGameFlow() {
+    private async Task RealOneExe() {
       // Outside public shots, the find-game page is also opened the way settings opens it.
       if (!options.PublicShots) {
         vm.GoFindGame(true);
@@ -66,7 +67,7 @@ namespace ZoneModStudio.App.Ui {
 
     // Bread's weight typed into its own row and applied raises the inheritors dialog;
     // "Inherit only" stores the value.
-    private async Task InheritOnlyBread() {
+    private async Task RealBreadWeight() {
       await Search("Bread", "KindAll");
       await SelectResult(r => r.R.Ref == "base:ItemPrototypes:Bread", "Bread");
       var w = Row("item.weight");
@@ -85,7 +86,7 @@ namespace ZoneModStudio.App.Ui {
     }
 
     // the real ~mods folder must read exactly as it did before the run
-    private async Task RealModsUntouched() {
+    private async Task RealFolderUntouched(string realMods, List<string> realBefore) {
       // Lets pending dispatcher work finish before the folder is read.
       await Idle();
       var listing = ListingOf(realMods);

@@ -14,7 +14,7 @@ namespace ZoneModStudio.App.Ui
         /// Checks that copies group under one result with role texts in both languages, then leaves
         /// the weapon selected.
         /// </summary>
-        async Task searchGroups()
+        async Task RealRoleLabels()
         {
             await Search("АКМ-74С", "KindWeapon");
             var hit = Enumerable.FirstOrDefault(vm.Editor.Results, r => r.R.Key == "GunAK74_ST");
@@ -41,7 +41,7 @@ namespace ZoneModStudio.App.Ui
             await SelectResult(r => r.R.Ref == "base:ItemPrototypes:GunAK74_ST", "GunAK74_ST again");
         }
 
-        async Task technicalNames()
+        async Task RealTechnicalNames()
         {
             vm.Technical = true;
             await Idle();
@@ -52,7 +52,7 @@ namespace ZoneModStudio.App.Ui
             await Idle();
         }
 
-        async Task singleSelection()
+        async Task RealSevaRadiation()
         {
             await Search("SEVA_Neutral_Armor", "KindArmor");
             await SelectResult(r => r.R.Ref == "base:ItemPrototypes:SEVA_Neutral_Armor", "SEVA");
@@ -61,7 +61,7 @@ namespace ZoneModStudio.App.Ui
             Check(Row("armor.protection.Radiation").Edit.Value == "75.0", "radiation 75.0");
         }
 
-        async Task allFields()
+        async Task RealAllFields()
         {
             await Choose("TabAll");
             await Wait(() => vm.Editor.Card.RawAll != null && vm.Editor.Card.Raw.Count > 0, 5000, "raw tree");
@@ -72,7 +72,7 @@ namespace ZoneModStudio.App.Ui
             await Choose("TabMain");
         }
 
-        async Task cardHeader()
+        async Task RealHeaderFolds()
         {
             var card = vm.Editor.Card;
             Check(card != null && !card.HeaderCollapsed, "the header starts open at 1280x800");
@@ -96,7 +96,7 @@ namespace ZoneModStudio.App.Ui
             await Wait(() => card.HeaderCollapsed == false, 3000, "the header opens again in a tall window");
         }
 
-        async Task magazineMove()
+        async Task RealAkmPriceMagazine()
         {
             await Search("GunAK74_ST", "KindWeapon");
             await SelectResult(r => r.R.Ref == "base:ItemPrototypes:GunAK74_ST", "GunAK74_ST");

@@ -17,6 +17,10 @@ public sealed partial class Smoke {
     /// the answer, Move writes the value to the magazine record instead of the weapon record.
     /// </summary>
     private sealed partial class MagazineScenario {
+        // The runner and the values of the flow that this step class reads.
+        internal Smoke smoke;
+        internal string replica;
+
         internal async Task KeepThenMoveOnWeapon() {
             var rows = new MagazineRows();
             replica = smoke.KoraReplica("KoraMagTest", "Тест магазина Кори");

@@ -35,6 +35,10 @@ namespace ZoneModStudio.App.Ui
     {
         private sealed partial class ly
         {
+            // The runner and the values of the flow that this step class reads.
+            internal Smoke cvb;
+            internal string w2Path;
+
             /// <summary>
             /// Switched-off changes: switching off, reset confirmation, parked values, swap, build and undo/redo.
             /// </summary>

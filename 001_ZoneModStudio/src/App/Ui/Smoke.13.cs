@@ -17,7 +17,7 @@ namespace ZoneModStudio.App.Ui
         /// <summary>Діалог «Обмін» для мода з власною моделлю: код не підходить, лише файл;
         /// модель невідомого походження блокує обмін, а «Поділитися без цих файлів»
         /// зберігає мод без моделі.</summary>
-        private async Task DoShareModel(string exeSha, string exePath, byte[] exeBytes)
+        private async Task ModelShare(string exeSha, string exePath, byte[] exeBytes)
         {
             vm.S.Game.ExeSha256 = exeSha;
             // The bytes are written back only when the file on disk differs, so an unchanged

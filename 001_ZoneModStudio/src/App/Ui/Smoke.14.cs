@@ -16,7 +16,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        private async Task LookAlike()
+        private async Task ModelLookAlike()
         {
             var p = vm.S.Project;
             var model = p.Assets[0];

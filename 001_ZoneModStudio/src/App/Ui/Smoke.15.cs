@@ -15,7 +15,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        async Task StepModel()
+        async Task ModelFit()
         {
             Check(ModelSheet != null, "the model sheet");
             await ModelNext();

@@ -11,6 +11,10 @@ namespace ZoneModStudio.App.Ui
     {
         private sealed partial class Flow
         {
+            // The runner and the values of the flow that this step class reads.
+            internal Smoke Host;
+            internal string sha1;
+
             /// <summary>Types a durability value, builds with Ctrl+B, then checks that Esc
             /// reverts a second typed value, closes the card and clears the search.</summary>
             public async Task EditBuildAndRevert()

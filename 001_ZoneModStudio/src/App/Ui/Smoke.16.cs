@@ -14,6 +14,10 @@ namespace ZoneModStudio.App.Ui
     {
         private sealed partial class Scenario
         {
+            // The runner and the values of the flow that this step class reads.
+            internal Smoke smoke;
+            internal string modKey, projectPath, sha1, spawnBefore;
+
             internal async Task Stash()
             {
                 await smoke.GoEditor();

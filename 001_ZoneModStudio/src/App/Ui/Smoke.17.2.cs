@@ -13,7 +13,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        private async Task InstallWhileGameRuns(string target, string zoneCheats)
+        private async Task FakeGameRunning(string target, string zoneCheats)
         {
             // The test process counts as the game, so the guard sees the game running without a
             // real game being started.

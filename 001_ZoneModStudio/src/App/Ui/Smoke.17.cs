@@ -18,7 +18,7 @@ namespace ZoneModStudio.App.Ui
     {
         /// <summary>M5 (BRIEF_0_3 §5 Ш5): saving a stash through the app CHANGES its Spawn SID, and the
         /// toast says so. The sheet is driven on the view-model, the way the other smokes drive editors.</summary>
-        private async Task RunStashSaveFlow()
+        private async Task StashChange()
         {
             vm.OpenStash(vm.S.Project.RecordsOf("stash")[0].Str("id"));
             await Wait(() => StashSheet.DataContext == vm.CurrentStash &&
@@ -69,7 +69,7 @@ namespace ZoneModStudio.App.Ui
         /// <summary>M2 (BRIEF_0_3 §5 Ш2): a mod name that breaks the digit rule is refused in the new mod
         /// dialog with a suggestion; an older mod that already has such a name is refused by Build, which
         /// offers the rename, and the renamed mod builds.</summary>
-        private async Task RunNameDigitRule()
+        private async Task NameDigits()
         {
             await GoEditor();
             await Click("NewMod2");

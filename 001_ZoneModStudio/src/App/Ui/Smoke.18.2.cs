@@ -14,7 +14,7 @@ public sealed partial class Smoke
     /// Drives the search panel through real queries and checks what the view model shows; each step
     /// reads state left by the one before.
     /// </summary>
-    private async Task CheckSearch()
+    private async Task FakeSearchRanks()
     {
         await Search("пістолет", "KindAll");
         Check(vm.Editor.Results.Any(r => r.R.Key == "GunPM_HG"), "«пістолет» finds the _HG pistol by class");

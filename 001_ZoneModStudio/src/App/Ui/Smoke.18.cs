@@ -21,7 +21,7 @@ namespace ZoneModStudio.App.Ui
     /// </summary>
     public sealed partial class Smoke
     {
-        private async Task StageReceive(string fooPath)
+        private async Task ReceiveRefusals(string fooPath)
         {
             // The export has to come from the project open now: once another project is opened,
             // vm.S.Project is that one.
@@ -69,7 +69,7 @@ namespace ZoneModStudio.App.Ui
             vm.Dialog = null;
         }
 
-        private async Task DoctorAsync()
+        private async Task DoctorPreviousVersion()
         {
             vm.OpenProject(vm.S.ProjectPathFor("OwnSmokeB"), true);
             await Wait(() => vm.S.Project?.ModName == "OwnSmokeB", 5000, "the trader mod again");

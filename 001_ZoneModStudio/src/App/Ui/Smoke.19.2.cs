@@ -24,7 +24,7 @@ namespace ZoneModStudio.App.Ui
         /// file, a mounted session with the mod's lines, the IoStore pair as its own info note, other mods by name,
         /// the copied result with no paths, the line in Studio's log, then the sheet in English.
         /// </summary>
-        public async Task LogCheck()
+        public async Task FakeGameLog()
         {
             await GoMods();
             string dir = vm.S.GameLogDir;

@@ -16,7 +16,7 @@ namespace ZoneModStudio.App.Ui
         // price, the technicians (one of them in DLC1), and the built
         // pak's base, DLC1 and effect files.
         // ============================================================
-        public async Task WorldUpgrades()
+        public async Task WorldUpgradeAk()
         {
             await GoEditor();
 
@@ -101,7 +101,7 @@ namespace ZoneModStudio.App.Ui
 
         /// <summary>An upgrade on a taken cell is refused by the rules
         /// themselves with E48.</summary>
-        public async Task WorldUpgradeInvariants()
+        public async Task WorldUpgradeTakenCell()
         {
             var proj = vm.S.Project;
             var rec = UpgradeOps.New(proj, "weapon", "GunAK74_ST");
@@ -119,7 +119,7 @@ namespace ZoneModStudio.App.Ui
 
         /// <summary>After installing the world mod, My mods lists its world
         /// lines and the guide line.</summary>
-        public async Task BackupCannotCollide()
+        public async Task WorldMyMods()
         {
             await WorldInstall();
             await GoMods();

@@ -58,7 +58,7 @@ public sealed partial class Smoke
     }
 
     /// <summary>The disabled psy area zone type and its guidance.</summary>
-    private async Task DisabledZoneType()
+    private async Task WorldPsyAreaDisabled()
     {
         await WorldOpen("HomeZone", static s => s is ZoneSheetVm);
         await WorldPoint(GuidePoint);

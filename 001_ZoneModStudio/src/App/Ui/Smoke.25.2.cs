@@ -11,6 +11,10 @@ namespace ZoneModStudio.App.Ui
     {
         private sealed partial class ml
         {
+            // The runner and the values of the flow that this step class reads.
+            internal Smoke cyy;
+            internal string target, sha1;
+
             /// <summary>
             /// Hint checks drive the real editor window; each edit is reverted before the next
             /// record so later checks start from unedited rows.

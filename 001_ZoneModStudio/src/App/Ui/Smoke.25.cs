@@ -11,7 +11,7 @@ namespace ZoneModStudio.App.Ui
     public sealed partial class Smoke
     {
         // one scene: its two names, the place, the steps and a build
-        async Task WorldScene()
+        async Task WorldCampfire()
         {
             await WorldOpen("HomeScene", s => s is SceneSheetVm);
             var sc = (SceneSheetVm)vm.World;
@@ -68,7 +68,7 @@ namespace ZoneModStudio.App.Ui
         }
 
         // editing, including the move that mints new codes and retires the old lair
-        async Task EditScene()
+        async Task WorldSceneMove()
         {
             // WorldScene left exactly one scene, so index 0 is that scene.
             var scene = vm.S.Project.RecordsOf("scene")[0];

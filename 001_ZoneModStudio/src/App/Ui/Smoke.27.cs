@@ -13,7 +13,7 @@ namespace ZoneModStudio.App.Ui
     public sealed partial class Smoke
     {
         /// <summary>The weapon you make for yourself.</summary>
-        public async Task OwnWeapon()
+        public async Task WeaponAkClone()
         {
             await GoEditor();
             await Click("NewMod2");

@@ -9,7 +9,7 @@ using ZoneModStudio.Core.Text;
 namespace ZoneModStudio.App.Ui {
 	/// <summary>Self-test: performs the full user flow against the real window and log.</summary>
 	public sealed partial class Smoke {
-		public async Task RunFlow() {
+		public async Task FakeFirstEdit() {
 			var mag = Row("weapon.magazine");
 			await Type("FieldInput", "45", b => b.Text.Length > 0);
 			// Applying the first edit without a project opens the new-project dialog, so the wait
@@ -48,7 +48,7 @@ namespace ZoneModStudio.App.Ui {
 		}
 
 		/// <summary>The `+` and `−` buttons add or take one round, and the quick steps make one undo step.</summary>
-		public async Task RunStepFlow() {
+		public async Task FakeStepper() {
 			var mag = Row("weapon.magazine");
 			var undoBefore = vm.Editor.UndoDepth;
 			var clock = Stopwatch.StartNew();
@@ -70,7 +70,7 @@ namespace ZoneModStudio.App.Ui {
 		}
 
 		/// <summary>A plain wheel over a focused number field scrolls the card and never changes its value; Ctrl+wheel steps it.</summary>
-		public async Task RunWheelFlow() {
+		public async Task FakeWheel() {
 			var mag = Row("weapon.magazine");
 			var textBefore = mag.Edit==null ? null : mag.Edit.Value;
 			var box = Need<System.Windows.Controls.TextBox>("FieldInput", b => b.Text.Length>0);
@@ -117,7 +117,7 @@ namespace ZoneModStudio.App.Ui {
 		}
 
 		/// <summary>Reset to original, then undo the reset from the toast.</summary>
-		public async Task RunResetFlow() {
+		public async Task FakeFieldReset() {
 			var mag = Row("weapon.magazine");
 			// After a reset the field is no longer dirty, and its value returns to the original,
 			// so it is no longer changed.

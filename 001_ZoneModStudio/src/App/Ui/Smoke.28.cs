@@ -13,7 +13,7 @@ public sealed partial class Smoke
 {
     // The stash sheet, end to end: two own items go in, too many weapons are refused under the
     // weapon's own row, and the built mod carries both items in the stash generator.
-    private async Task StashSeedsScene()
+    private async Task WeaponStash()
     {
         await GoEditor();
         // Closing any open card means the wait below passes only once a stash sheet is actually

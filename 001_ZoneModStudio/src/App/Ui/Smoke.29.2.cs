@@ -13,7 +13,7 @@ public sealed partial class Smoke
 {
   // A comma typed as the decimal mark is read as a point, the inheritors dialog is
   // offered, and keeping the edit to the opened record changes nothing else.
-  async Task CommaWeightEdit()
+  async Task FakeInheritors()
   {
     var w = Row("item.weight", null, null);
     await Type("FieldInput", "3,0", t => t.DataContext == (object)w);

@@ -11,7 +11,7 @@ namespace ZoneModStudio.App.Ui
         /// <summary>The upgrade on screen: the own weapon as the target through its search,
         /// an effect, the names and the price, then the build: the fork's tree has it,
         /// the game AK's tree is not patched, the technicians learn it.</summary>
-        private async Task Upgrade()
+        private async Task WeaponUpgrade()
         {
             await WorldOpen("HomeUpg", s => s is Vm.UpgradeSheetVm);
             var own = (Vm.UpgradeSheetVm)World;

@@ -49,6 +49,10 @@ namespace ZoneModStudio.App.Ui
                 await ModelFlow();
                 return;
             }
+            // The step classes read the runner and the flow's shared values through their fields.
+            var flows = new Flows { smoke = this };
+            var scenario = new Scenario { smoke = this };
+            var steps = new Steps { smoke = this };
             // Each step runs in its own Soft segment, so a failing step does not stop the steps
             // after it.
             await Soft("search and open a weapon card", FakeSearchAndOpen);
@@ -62,20 +66,20 @@ namespace ZoneModStudio.App.Ui
             await Soft("a plain mouse wheel scrolls the card and never edits", FakeWheel);
             await Soft("field reset gives an undo toast", FakeFieldReset);
             await Soft("inheritors dialog", FakeInheritors);
-            await Soft("bad input stays inline", FakeBadInput);
-            await Soft("rate of fire converter", FakeRateOfFire);
-            await Soft("leaving the window applies a typed value as Enter does", FakeLeaveApplies);
-            await Soft("a typed value survives the language switch and the technical names toggle", FakeTypedSurvives);
-            await Soft("undo and redo", FakeUndoRedo);
+            await Soft("bad input stays inline", flows.FieldInput);
+            await Soft("rate of fire converter", flows.RpmFormula);
+            await Soft("leaving the window applies a typed value as Enter does", flows.MagazineAndNoNesting);
+            await Soft("a typed value survives the language switch and the technical names toggle", flows.KeepValuesWhileThinking);
+            await Soft("undo and redo", flows.UndoSkipsTextFields);
             await Soft("all fields tab", FakeAllFields);
             await Soft("what will be written", FakeWhatWritten);
-            await Soft("a typed value is applied by Ctrl+B", FakeCtrlB);
+            await Soft("a typed value is applied by Ctrl+B", scenario.TypeApplyBuildRevert);
             string target = Path.Combine(ModsDir, "SmokeMod_P.pak");
             // Stays null if the build step fails, and the update cycle then gets null.
             string sha1 = null;
-            await Soft("build", async () => sha1 = await FakeBuild(target));
+            await Soft("build", async () => { await scenario.BuildAndVerify(); sha1 = scenario.sha1; });
             string zoneCheats = Path.Combine(ModsDir, "ZoneCheatsSmoke_P.pak");
-            await Soft("while the game runs Studio waits without blocking the editor", () => FakeGameRunning(zoneCheats));
+            await Soft("while the game runs Studio waits without blocking the editor", () => FakeGameRunning(target, zoneCheats));
             // Deleted outside the Soft step so it is gone even when that step fails. Otherwise the
             // ~mods check at the end would find it.
             if (File.Exists(zoneCheats))
@@ -85,9 +89,9 @@ namespace ZoneModStudio.App.Ui
             await Soft("in-game check wizard", FakeCheckWizard);
             await Soft("update, rollback, remove, restore, delete", () => FakeUpdateCycle(target, sha1));
             await Soft("same-name file from someone else is refused (E12)", FakeSameNameRefused);
-            await Soft("closing warns about a typed value and changes not in the game", FakeClosingWarns);
-            await Soft("language and theme", FakeLanguageTheme);
-            await Soft("settings page", FakeSettings);
+            await Soft("closing warns about a typed value and changes not in the game", steps.CheckClosing);
+            await Soft("language and theme", steps.CheckLanguageAndTheme);
+            await Soft("settings page", steps.CheckSettings);
             await Soft("editor home tiles and chips", FakeHomeTiles);
             await Soft("goal tiles on the editor home", FakeGoalTiles);
             await Soft("trader stock is a table", FakeTraderTable);
@@ -268,9 +272,10 @@ namespace ZoneModStudio.App.Ui
             List<string> realBefore = ListingOf(realMods);
             // A missing Steam build id shows as "-".
             extra["game"] = vm.S.Game.Store + " " + vm.S.Game.Platform + " build " + (vm.S.Game.SteamBuildId ?? "-");
-            string sampleA = null;
+            // sampleA is the field RealTextEqualsTests sets; sampleB comes from the step class.
             string sampleB = null;
-            await Soft("sample Run 1: Medkit weight (new mod)", async () => sampleA = await RealMedkitWeight());
+            var steps = new Steps { smoke = this };
+            await Soft("sample Run 1: Medkit weight (new mod)", RealMedkitWeight);
             await Soft("sample Run 1: Bread weight, parent only", RealBreadWeight);
             await Soft("sample Run 1: AKM-74S price and magazine", RealAkmPriceMagazine);
             await Matrix("21-card-weapon");
@@ -298,14 +303,14 @@ namespace ZoneModStudio.App.Ui
             await Soft("sample Run 1: install into the fake game", RealInstall);
             await Matrix("27-my-mods");
             await Soft("the game log and the in-game check on the real game data", RealGameLog);
-            await Soft("compare and search by value on the real game", RealCompareSearch);
+            await Soft("compare and search by value on the real game", steps.MoreCompare);
             await MagazineFlow();
             await R2RealFlow();
             await R3RealFlow();
             await R4RealFlow();
             await R5RealFlow();
-            await Soft("sample Run 1B: mirror-src placement", async () => sampleB = await RealMirrorPlacement());
-            await Soft("NPC card", RealNpcCard);
+            await Soft("sample Run 1B: mirror-src placement", async () => { await steps.BuildProof(); sampleB = steps.sampleB; });
+            await Soft("NPC card", steps.NpcContent);
             await Soft("goal search on the real game", RealGoalSearch);
             await Soft("settings page (real game)", RealSettings);
             await Soft("one exe: no decompressor step, no DLL buttons", RealOneExe);
@@ -446,7 +451,7 @@ namespace ZoneModStudio.App.Ui
         private async Task ModelFlow()
         {
             string rifle = Path.Combine(ModelsDir(), "zms_test_rifle.glb");
-            await Soft("model: open", ModelOpen);
+            await Soft("model: open", () => ModelOpen(rifle));
             await Soft("model: file", () => ModelFile(rifle));
             await Soft("model: refusals", ModelRefusals);
             await Soft("model: fit", ModelFit);
@@ -462,7 +467,7 @@ namespace ZoneModStudio.App.Ui
             string exeSha = vm.S.Game?.ExeSha256;
             await Soft("model: rebuild prompt", () => ModelRebuildPrompt(exePath, exeBytes, exeSha));
             await Soft("model: unknown exe", () => ModelUnknownExe(exePath, exeBytes, exeSha));
-            await Soft("model: share", ModelShare);
+            await Soft("model: share", () => ModelShare(exeSha, exePath, exeBytes));
             await Soft("model: look-alike and receive", ModelLookAlike);
         }
 

@@ -13,7 +13,7 @@ using ZoneModStudio.Core.Archive;
 using ZoneModStudio.Core.Records;
 namespace ZoneModStudio.App.Ui{
  public sealed partial class Smoke{
-  private async Task WeaponModLinesAndDoctor(){
+  private async Task WeaponMyModsDoctor(){
    await GoEditor();
    await Click("InstallButton");
    // The install can finish with its result dialog open or with none, so both count as done; the
@@ -104,7 +104,7 @@ namespace ZoneModStudio.App.Ui{
    }
   }
 
-  private async Task OwnWeaponFromHome(){
+  private async Task WeaponHomeButton(){
    await GoEditor();
    // With no card open and an empty query, the home screen shows its tiles.
    vm.Editor.CloseCard();

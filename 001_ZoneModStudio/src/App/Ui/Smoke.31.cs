@@ -14,6 +14,10 @@ namespace ZoneModStudio.App.Ui
     {
         private sealed partial class WeaponRun
         {
+            // The runner and the values of the flow that this step class reads.
+            internal Smoke smoke;
+            internal string modKey;
+
             public async Task ViperScopeRail()
             {
                 await smoke.WpnOpen("Viper", "GunViper_PP", "base"); await smoke.OwnNext();

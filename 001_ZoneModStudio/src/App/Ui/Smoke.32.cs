@@ -14,8 +14,12 @@ namespace ZoneModStudio.App.Ui
     /// <summary>In-app checks of the game DLCs and the free ammo kinds.</summary>
     public sealed partial class Smoke
     {
-        async Task dlc()
+        // The own ammo and weapon made here; the stash, upgrade and model steps read them.
+        OwnRecord ammo, ak;
+
+        async Task WeaponDlc1()
         {
+            var jkm = this;
             await jkm.WpnOpen("АКМ-9Б", "GunAK9_ST", "dlc1");
             jkm.Check(jkm.Find<FrameworkElement>("OwnDonorDlc") != null
                 && jkm.OwnSheet.NoteList.Any(n => n.TextKey == "own.needs.dlc1"),
@@ -44,8 +48,9 @@ namespace ZoneModStudio.App.Ui
             jkm.Check(jkm.vm.S.Project.NeedsPacks.Contains("DLC1"), "the mod needs DLC1");
         }
 
-        async Task ammoKinds()
+        async Task AmmoOwnKind()
         {
+            var jkm = this;
             await jkm.WpnOpen("5,45×39 мм ПС", "A545D", "base");
             jkm.Check(jkm.OwnSheet.IsAmmo && jkm.OwnSheet.Title == Loc.Get("ammo.title")
                 && jkm.OwnSheet.Step3Label == Loc.Get("ammo.step.kind"), "the ammo sheet with four steps");

@@ -63,7 +63,7 @@ namespace ZoneModStudio.App.Ui
             await SelectResult(r => r.R.Ref == "base:ItemPrototypes:GunAK74_ST", "GunAK74_ST again");
         }
 
-        private async Task Part54()
+        private async Task RealAkm9Magazine()
         {
             // A weapon record that lives only in the DLC1 item prototypes.
             await Search("GunAK9_ST", "KindWeapon");

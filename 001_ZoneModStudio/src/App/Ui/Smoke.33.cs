@@ -16,7 +16,7 @@ namespace ZoneModStudio.App.Ui;
 public sealed partial class Smoke
 {
     // §112b — the kind list of 5.56 holds only incendiary, and it is marked as untested.
-    internal async Task WpnAmmoNameAndKindAsync()
+    internal async Task AmmoKindTaken()
     {
         await WpnOpen("5,56", "A556D", "base");
         await OwnNext();                                // Lineage
@@ -74,7 +74,7 @@ public sealed partial class Smoke
     // takes it, a free kind, the ammo in the mod, back on the weapon at step 04, the new
     // «… (ваші)» row listed and ticked, a toast says the ammo stays, and the weapon is
     // not saved.
-    internal async Task WeaponOwnAmmoAsync()
+    internal async Task WeaponOwnAmmoFromGear()
     {
         OwnCheckVm? row = null;
         // Counted before the weapon sheet opens, so the +1 check below proves only the ammo was

@@ -12,7 +12,7 @@ namespace ZoneModStudio.App.Ui
         /// Runs after earlier steps in the same session: the edit count checked below is
         /// cumulative, so it depends on what was edited before.
         /// </summary>
-        private async Task TraderCard()
+        private async Task RealTraderStock()
         {
             // A full search returns the trader, and its card opens.
             await Search("Сидорович", "KindTrader");

@@ -14,7 +14,7 @@ public sealed partial class Smoke
 {
     /// picking an upgrade that needs a neighbour brings the neighbour along, and a
     /// pair that blocks each other is refused under the list without a red footer
-    async Task PreUpgradePairs()
+    async Task WeaponPreUpgraded()
     {
         await WpnOpen("ПТМ", "GunPTM_HG", "base");
         await OwnNext();

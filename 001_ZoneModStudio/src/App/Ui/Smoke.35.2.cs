@@ -8,6 +8,9 @@ public sealed partial class Smoke
 {
     private sealed partial class ny
     {
+        // The runner and the values of the flow that this step class reads.
+        internal Smoke dik;
+
         /// <summary>
         /// Walks three weapon cards in a fixed order; each Search and SelectResult replaces the
         /// open card, so every Row lookup below reads the card selected just before it.

@@ -18,7 +18,7 @@ namespace ZoneModStudio.App.Ui
         /// card then offers Move on the weapon-record row, and undo and redo follow it. The
         /// built pak patches the magazine with a nested bpatch.
         /// </summary>
-        private async Task OneKora()
+        private async Task MagazineNoticeKeep()
         {
             var dik = this;
             var replica = dik.KoraReplica("KoraMagTest", "Тест магазина Кори");
@@ -112,7 +112,7 @@ namespace ZoneModStudio.App.Ui
         /// The second mod: Move straight from the notice moves the value, and the moved change
         /// remembers the weapon record it came from.
         /// </summary>
-        private async Task OneKoraSeeded()
+        private async Task MagazineNoticeMove()
         {
             var dik = this;
             var replica = dik.KoraReplica("KoraMagTest2", "Тест магазина Кори 2");

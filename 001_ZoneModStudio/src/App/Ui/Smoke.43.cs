@@ -19,7 +19,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        private async Task FileLinksAsync(string r3Path)
+        private async Task R3OpenInStudio(string r3Path)
         {
             Check(!LinksReg.UsesReal(vm.S), "a smoke run never gets the Windows registry");
             // These arguments mimic a zms link broken apart by a quote. Every switch must be

@@ -11,7 +11,7 @@ namespace ZoneModStudio.App.Ui;
 
 public sealed partial class Smoke
 {
-    async Task Quest()
+    async Task R3QuestBadge()
     {
         await OpenRecord("base:ItemPrototypes:FakeNote");
         Check(vm.Editor.Card.IsQuest && Find<FrameworkElement>("CardQuestTag") != null, "the quest tag on the card");
@@ -33,7 +33,7 @@ public sealed partial class Smoke
     }
 
     // The room kept for numbers snapshots: shown in settings, configurable, and a value outside the range is refused.
-    async Task NumbersRoom()
+    async Task R3OldNumbers()
     {
         // The snapshot may not exist yet when this runs, so poll for up to 20 seconds.
         await Wait(() => NumberSnapshots.List(vm.S.Roots).Count >= 1, 20000, "the numbers snapshot of this game version");
@@ -74,7 +74,7 @@ public sealed partial class Smoke
     }
 
     // Leaves nothing behind: the test mod goes to the bin, the written logs and the remembered game start are removed.
-    async Task CleanUp(string csv, string overview)
+    async Task R3CleanUp(string csv, string overview)
     {
         vm.Dialog = null;
         await GoMods();

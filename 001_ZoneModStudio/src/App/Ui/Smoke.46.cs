@@ -13,7 +13,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        private async Task CrashVerdicts()
+        private async Task R3CrashNotLoaded()
         {
             // Earlier toasts are cleared first, so that FirstOrDefault on "session" can only find
             // the toast from this session.

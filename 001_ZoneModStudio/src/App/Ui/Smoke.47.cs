@@ -21,7 +21,7 @@ namespace ZoneModStudio.App.Ui
         // The trial question comes after each session in which the mod was used. After three questions
         // without an answer the modal stops coming back and only the mod's row asks. Nothing is removed
         // or switched off by itself.
-        async Task Q7TrialAsk()
+        async Task R3Undecided()
         {
             await GoMods();
             // The trial is switched on again, so the count of questions starts at zero.
@@ -83,7 +83,7 @@ namespace ZoneModStudio.App.Ui
 
         // A session seen for the first time at start gets its toast and is logged as a start check. The same
         // session at the next start is not reported again, and a session older than a day only updates the rows.
-        async Task Q7SessionAtStart()
+        async Task R3ClosedSession()
         {
             vm.ClearToasts();
             WriteSession(DateTime.UtcNow.AddSeconds(122), true, new[] { "R3Mod_P.pak" });

@@ -11,6 +11,9 @@ namespace ZoneModStudio.App.Ui
     {
         private sealed partial class alh
         {
+            // The runner and the values of the flow that this step class reads.
+            internal Smoke jqf;
+
             internal async Task TrialRemoveAndUndo()
             {
                 await jqf.GoMods();

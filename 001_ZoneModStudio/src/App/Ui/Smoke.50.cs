@@ -11,7 +11,7 @@ namespace ZoneModStudio.App.Ui {
     public sealed partial class Smoke {
         // The summary a mod gets before it is opened: what it changes, which methods it
         // uses and which installed mods it overlaps. Closing it leaves the file untouched.
-        public async Task ModSummary() {
+        public async Task R3WhatModDoes() {
             await vm.GoEditor();
             // The ordinal comparer keeps the entry order independent of the current culture.
             var files = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);

@@ -15,6 +15,9 @@ namespace ZoneModStudio.App.Ui {
 	/// </summary>
 	public sealed partial class Smoke {
 		private sealed partial class ame {
+			// The runner and the values of the flow that this step class reads.
+			internal Smoke jyi;
+
 			internal async Task ayy() {
 				var project = await jyi.OpenTableHome("weapon");
 				await jyi.FocusCell(project, "base:ItemPrototypes:FakeRifle", "f:item.weight");

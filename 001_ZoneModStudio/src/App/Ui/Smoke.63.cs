@@ -12,6 +12,9 @@ namespace ZoneModStudio.App.Ui
     {
         private sealed partial class ami
         {
+            // The runner and the values of the flow that this step class reads.
+            internal Smoke kah;
+
             async Task OldAll()
             {
                 var tbl = await kah.OpenTableHome("weapon");

@@ -13,6 +13,9 @@ namespace ZoneModStudio.App.Ui
     {
         private sealed partial class KeysTableStep
         {
+            // The runner and the values of the flow that this step class reads.
+            internal Smoke kah;
+
             internal async Task ShotKeysTable()
             {
                 await kah.GoEditor();

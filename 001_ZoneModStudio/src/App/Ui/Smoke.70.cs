@@ -26,6 +26,9 @@ namespace ZoneModStudio.App.Ui
 
         private sealed partial class StatsSuite
         {
+            // The runner and the values of the flow that this step class reads.
+            internal Smoke smoke;
+
             // The card on the live line: a 429 says the server asked to wait, and when the server cannot be reached the card says so and when it tries again, with no dialog or warning outside the card.
             public async Task StatsWaitLine()
             {

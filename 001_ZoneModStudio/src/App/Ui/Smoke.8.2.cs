@@ -13,6 +13,10 @@ namespace ZoneModStudio.App.Ui
     {
         private sealed partial class lu
         {
+            // The runner and the values of the flow that this step class reads.
+            internal Smoke csk;
+            internal string r2Path;
+
             /// <summary>A second project, a damage edit, and the bar offer applied.</summary>
             public async Task Run()
             {

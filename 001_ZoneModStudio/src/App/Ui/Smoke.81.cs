@@ -8,7 +8,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        private async Task WeaponCard()
+        private async Task FakeSearchAndOpen()
         {
             await Search("фейкова гвинт", "KindAll");
             Check(vm.Editor.Results.Count > 0, "results for 'фейкова гвинт'");

@@ -15,7 +15,10 @@ public sealed partial class Smoke
 {
     sealed partial class Flows
     {
-        async Task FieldInput()
+        // The runner and the values of the flow that this step class reads.
+        internal Smoke smoke;
+
+        internal async Task FieldInput()
         {
             var d = smoke.Row("weapon.damage");
             // "1,2.5" mixes a comma and a point, so it does not parse as a number. The row must
@@ -36,7 +39,7 @@ public sealed partial class Smoke
             smoke.Check(d.IsChanged && d.Edit!.Value == "30.0", "damage stored as 30.0");
         }
 
-        async Task RpmFormula()
+        internal async Task RpmFormula()
         {
             var r = smoke.Row("weapon.rpm");
             await smoke.Type("FieldInput", "650", t =>
@@ -47,7 +50,7 @@ public sealed partial class Smoke
             smoke.Check(r.Edit != null && r.Edit.Value == "0.092308", "stored FireInterval");
         }
 
-        async Task MagazineAndNoNesting()
+        internal async Task MagazineAndNoNesting()
         {
             var mag = smoke.Row("weapon.magazine");
             // Read before typing, so the check below proves that applying on focus loss adds
@@ -87,7 +90,7 @@ public sealed partial class Smoke
             smoke.Check(smoke.vm.Dialog == null, "coming back again asks nothing when nothing waits");
         }
 
-        async Task KeepValuesWhileThinking()
+        internal async Task KeepValuesWhileThinking()
         {
             var w = smoke.Row("item.weight");
             await smoke.Type("FieldInput", "3,5", t => t.DataContext is FieldRowVm f && f.Dirty);
@@ -116,7 +119,7 @@ public sealed partial class Smoke
             smoke.Check(smoke.vm.PendingCount == 0, "Esc drops it");
         }
 
-        async Task UndoSkipsTextFields()
+        internal async Task UndoSkipsTextFields()
         {
             int before = smoke.vm.S.Project.Edits.Count;
             smoke.vm.UndoCmd.Execute(null);

@@ -15,7 +15,7 @@ namespace ZoneModStudio.App.Ui {
     /// </summary>
     public sealed partial class Smoke {
         // the raw tree edits a value, and its record headers name the part, not the file
-        async Task RawTree() {
+        async Task FakeAllFields() {
             await Choose("TabAll");
             var card=vm.Editor.Card; await Wait(()=>card.RawAll.Count>0,3000,"raw tree");
             // Searching only ItemPrototypes records keeps a same-named field in another group from
@@ -43,7 +43,7 @@ namespace ZoneModStudio.App.Ui {
         }
 
         // "What will be written": patch text in a proper file, then the save
-        async Task ProjPanel() {
+        async Task FakeWhatWritten() {
             await Click("WhatButton"); await Wait(()=>vm.Dialog is ProjectPanelVm,3000,"project panel");
             var dlg=(ProjectPanelVm)vm.Dialog!;
             Check(dlg.FilesText.Contains("{bpatch}")&&dlg.FilesText.Contains("MaxAmmo = 45")&&dlg.FilesText.Contains("Weight = 3.0"),"exact patch text shown");

@@ -8,7 +8,7 @@ public sealed partial class Smoke
 {
     private sealed partial class Scenario
     {
-        async Task TypeApplyBuildRevert()
+        internal async Task TypeApplyBuildRevert()
         {
             await smoke.Choose("TabMain");
             var dur = smoke.Row("item.durability");
@@ -59,7 +59,7 @@ public sealed partial class Smoke
             await smoke.SelectResult(r => r.R.Ref == "base:ItemPrototypes:FakeRifle", "FakeRifle again");
         }
 
-        async Task BuildAndVerify()
+        internal async Task BuildAndVerify()
         {
             var mark = smoke.MarkBuild();
             await smoke.Build();

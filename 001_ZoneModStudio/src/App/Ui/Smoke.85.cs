@@ -16,6 +16,10 @@ namespace ZoneModStudio.App.Ui
     {
         private sealed partial class ant
         {
+            // The runner and the values of the flow that this step class reads.
+            internal Smoke kix;
+            internal string target, zoneCheats, sha1;
+
             internal async Task CheckQueuedInstall()
             {
                 // Setting the guard's names to this process's own name makes the next poll see a

@@ -21,7 +21,7 @@ namespace ZoneModStudio.App.Ui
         /// from the mod's card, the game log is read, answers are given and
         /// the result shows on the card.
         /// </summary>
-        private async Task CheckWizardFlow()
+        private async Task FakeCheckWizard()
         {
             const string mod = "SmokeMod";
             await GoMods();

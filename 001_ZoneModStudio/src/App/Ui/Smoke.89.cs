@@ -16,7 +16,7 @@ namespace ZoneModStudio.App.Ui
         /// The steps depend on each other: rollback needs the backup the update made, and restore
         /// needs the mod in the bin.
         /// </summary>
-        private async Task ModsFlow(string target, string sha1)
+        private async Task FakeUpdateCycle(string target, string sha1)
         {
             await GoEditor();
             Check(vm.ProjectInstalled && !vm.ProjectOutdatedInGame, "installed mod matches the project");

@@ -14,7 +14,7 @@ namespace ZoneModStudio.App.Ui
     /// </summary>
     public sealed partial class Smoke
     {
-        public async Task Run()
+        public async Task FakeSameNameRefused()
         {
 
             await GoEditor();

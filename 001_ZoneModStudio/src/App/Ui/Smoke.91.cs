@@ -15,6 +15,10 @@ namespace ZoneModStudio.App.Ui
     {
         private sealed partial class Steps
         {
+            // The runner and the values of the flow that this step class reads.
+            internal Smoke smoke;
+            internal string sampleB;
+
             public async Task CheckClosing()
             {
                 // N2/E2/N10: closing while a value is typed but not applied no longer drops

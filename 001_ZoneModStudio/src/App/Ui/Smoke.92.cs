@@ -15,7 +15,7 @@ namespace ZoneModStudio.App.Ui;
 
 public sealed partial class Smoke
 {
-    async Task Page10Async()
+    async Task FakeHomeTiles()
     {
         // Start from the unfiltered home page so the tiles and counts are not narrowed by an
         // earlier step.
@@ -39,7 +39,7 @@ public sealed partial class Smoke
         await Idle();
     }
 
-    async Task HomeGoalTilesAsync()
+    async Task FakeGoalTiles()
     {
         await GoEditor();
         vm.Editor.CloseCard();

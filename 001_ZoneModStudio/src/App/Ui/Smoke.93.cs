@@ -7,7 +7,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        private async Task TraderStock()
+        private async Task FakeTraderTable()
         {
             await Search("FakeVillage", "KindTrader");
             await SelectResult((ResultVm r) => r.R.Kind == "trader", "fake trader");

@@ -9,7 +9,7 @@ namespace ZoneModStudio.App.Ui
     public sealed partial class Smoke
     {
         /// <summary>Plain words in the search box lead to goals: the field that answers them, an honest not-yet answer, or nothing at all.</summary>
-        private async Task GoalWords()
+        private async Task FakeGoalWords()
         {
             await Search("вага", "KindAll");
             Check(vm.Editor.HasGoals && vm.Editor.Goals[0].Hit.Id == "weight",

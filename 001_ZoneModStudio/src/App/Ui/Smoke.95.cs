@@ -15,7 +15,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        private async Task FieldHints()
+        private async Task FakeNumberHints()
         {
             await GoEditor();
             await Search("фейкова гвинт", "KindAll");
@@ -63,7 +63,7 @@ namespace ZoneModStudio.App.Ui
             Check(clipped.Count == 0, "hints fit 960x560: " + string.Join(" | ", clipped.ToArray()));
         }
 
-        private async Task RelativeInput()
+        private async Task FakeRelativeInput()
         {
             await Search("фейкова гвинт", "KindAll");
             await SelectResult((ResultVm r) => r.R.Ref == "base:ItemPrototypes:FakeRifle", "FakeRifle for relative input");

@@ -25,8 +25,9 @@ using TextBox = System.Windows.Controls.TextBox;
 namespace ZoneModStudio.App.Ui {
     public sealed partial class Smoke
     {
-        private async Task TestProbSearch()
+        private async Task FakeSearchByValue()
         {
+            var smoke = this;
             smoke.vm.Editor.CloseCard();
             await smoke.Search("вага>3");
             smoke.Check(smoke.vm.Editor.QueryMode && smoke.vm.Editor.HasChips
@@ -112,8 +113,9 @@ namespace ZoneModStudio.App.Ui {
             await smoke.Idle();
         }
 
-        private async Task TestFindSame()
+        private async Task FakeFindWithValue()
         {
+            var smoke = this;
             Func<TreeNodeVm, IEnumerable<TreeNodeVm>> flat = null;
             await smoke.Search("фейкова гвинт");
             await smoke.SelectResult(r => r.R.Ref == "base:ItemPrototypes:FakeRifle", "FakeRifle for find-same");

@@ -14,7 +14,7 @@ namespace ZoneModStudio.App.Ui
     public sealed partial class Smoke
     {
         // --- the comparison and its make-like pass ---
-        async Task Compare()
+        async Task FakeCompare()
         {
             await Search("фейкова гвинт");
             await SelectResult(r => r.R.Ref == "base:ItemPrototypes:FakeRifle", "FakeRifle for compare");

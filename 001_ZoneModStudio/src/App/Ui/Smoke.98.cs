@@ -13,7 +13,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        async Task GameUpdateFlow()
+        async Task FakeStaleIndex()
         {
             string exe = Path.Combine(game, "Stalker2", "Binaries", "Win64",
                 "Stalker2-Win64-Shipping.exe");
@@ -42,7 +42,7 @@ namespace ZoneModStudio.App.Ui
                 "banner gone after re-index");
         }
 
-        async Task ResponsiveFloorFlow()
+        async Task FakeSmallWindows()
         {
             await GoEditor();
             int[][] sizes = new[] { new[] { 1280, 650 }, new[] { 960, 560 } };
@@ -85,7 +85,7 @@ namespace ZoneModStudio.App.Ui
             await Idle();
         }
 
-        async Task FieldResetCleanupFlow()
+        async Task FakeGameValue()
         {
             Check(vm.S.Project == null && vm.BottomNote == Loc.Get("ui.bottom.empty.nomod"),
                 "without a mod the bottom bar says how to start: " + vm.BottomNote);
@@ -118,7 +118,7 @@ namespace ZoneModStudio.App.Ui
             await Shot("05a-same-as-game-uk-dark", true);
         }
 
-        async Task PendingValueFlow()
+        async Task FakeTypedWaits()
         {
             var mag = Row("weapon.magazine");
             await Type("FieldInput", "45", _ => mag.Dirty);

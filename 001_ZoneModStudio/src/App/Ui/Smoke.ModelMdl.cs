@@ -10,7 +10,7 @@ namespace ZoneModStudio.App.Ui
 {
 	public sealed partial class Smoke
 	{
-		async Task SmModelMdl()
+		async Task ModelParts()
 		{
 			var jax = this;
 			// These steps run in order and need the model already fitted by the earlier steps.
@@ -98,7 +98,7 @@ namespace ZoneModStudio.App.Ui
 		}
 
 		// Крок 5 — Матеріали.
-		async Task SmModelMat()
+		async Task ModelMaterials()
 		{
 			var jax = this;
 			Check(jax.ModelSheet != null, "the model sheet");
@@ -135,7 +135,7 @@ namespace ZoneModStudio.App.Ui
 		}
 
 		// Крок 6 — Іконка в чотири шари.
-		async Task SmModelIcon()
+		async Task ModelIcon()
 		{
 			var jax = this;
 			Check(jax.ModelSheet != null, "the model sheet");

@@ -13,7 +13,7 @@ namespace ZoneModStudio.App.Ui
     /// resume from the banner, the culprit found and everything restored.</summary>
     public sealed partial class Smoke
     {
-        async Task BisectSmoke()
+        async Task R2FaultyChange()
         {
             Check(r2Path != null, "the R2 mod exists");
             // Reopen only when another project is loaded; the disabled edits and the bisect file
@@ -79,7 +79,7 @@ namespace ZoneModStudio.App.Ui
             Check(!File.Exists(Core.Edit.Bisect.FileFor(r2Path!)), "bisect.json is gone");
         }
 
-        async Task R2ModRemove()
+        async Task R2CleanUp()
         {
             // This also runs after a BisectSmoke that stopped midway, so a bisect left open there
             // is ended before the mod list is touched.

@@ -13,7 +13,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        async Task RunModelCheck()
+        async Task ModelCheckAndAdd()
         {
             Check(ModelSheet != null, "the model sheet");
             await ModelNext();
@@ -67,7 +67,7 @@ namespace ZoneModStudio.App.Ui
             Check(vm.Editor.History != null && vm.Editor.History.Acts.Any(x => x.Type == "addrecord"), "history has the act");
         }
 
-        async Task RunModelBuild()
+        async Task ModelBuildInstall()
         {
             Check(ak != null, "the weapon with the model");
             await Click("InstallButton");

@@ -16,9 +16,9 @@ public sealed partial class Smoke
     // ══════════════════════════════════════════ своя модель оружия
 
     /// <summary>Шаг 1 листа своей модели: основа — АК из игры, два способа и семь шагов.</summary>
-        private async Task ModelChat()
+        private async Task ModelOpen(string rifle)
     {
-        string schema = Path.Combine(options.GameRoot, "zms-forge-schema.json");
+        string schema = Path.Combine(a.GameRoot, "zms-forge-schema.json");
         Check(File.Exists(schema), "the synthetic game carries its test schema");
         SchemaSet.RegisterForTests(SchemaSet.FromJson(File.ReadAllText(schema)));
         Check(SchemaSet.ForExe(vm.S.Game.ExeSha256) != null, "the synthetic game's exe is known for the smoke run");
@@ -54,7 +54,7 @@ public sealed partial class Smoke
     }
 
     /// <summary>С неизвестным exe вход в свою модель закрыт и называет причину.</summary>
-    private async Task ModelExeUnknown()
+    private async Task ModelUnknownExe(string exePath, byte[] exeBytes, string exeSha)
     {
         // 64 hex characters have the shape of a SHA-256 digest, but this value matches no
         // registered schema.
