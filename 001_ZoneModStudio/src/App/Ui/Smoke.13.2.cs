@@ -21,7 +21,7 @@ namespace ZoneModStudio.App.Ui;
 /// </summary>
 public sealed partial class Smoke
 {
-    private async System.Threading.Tasks.Task ImportGates()
+    private async System.Threading.Tasks.Task ImportGates(string mixPak)
     {
         // Ordinal sorting fixes the order of entries in the built pak, so every run writes the
         // same file and the same hash.

@@ -18,7 +18,7 @@ namespace ZoneModStudio.App.Ui
     {
         /// <summary>M5 (BRIEF_0_3 §5 Ш5): saving a stash through the app CHANGES its Spawn SID, and the
         /// toast says so. The sheet is driven on the view-model, the way the other smokes drive editors.</summary>
-        private async Task StashChange()
+        private async Task StashChange(string spawnBefore)
         {
             vm.OpenStash(vm.S.Project.RecordsOf("stash")[0].Str("id"));
             await Wait(() => StashSheet.DataContext == vm.CurrentStash &&

@@ -17,7 +17,7 @@ public sealed partial class Smoke
         await Click("NewMod2");
         await CreateProject(WorldMod, "Світ");
         // The key is read now because the packaged file names are built from it.
-        var modKey = vm.S.Project.ModKey;
+        modKey = vm.S.Project.ModKey;
         await WorldOpen("HomeGuide", (WorldSheetVm s) => s is GuideSheetVm);
         var g = (GuideSheetVm)World!;
         await WorldPoint(GuidePoint);

@@ -19,7 +19,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        async Task MyModsDeferred(Action<Controls.Control, string, string> hover)
+        async Task WorldDoctor(Action<Controls.Control, string, string> hover)
         {
             // ----- the doctor and its published mods
             var pakApath = Path.Combine(ModsDir, "AForeignGuide_P.pak");
@@ -68,7 +68,10 @@ namespace ZoneModStudio.App.Ui
             // The guide index is rebuilt once the planted paks are gone, so the remove steps below
             // start from an index without them.
             vm.S.MakeInstaller().ReindexGuides();
+        }
 
+        async Task WorldRemoveSafely()
+        {
             // ----- the remove sheet and the stub
             await GoMods();
             await Click("ModRemove:WorldSmoke");

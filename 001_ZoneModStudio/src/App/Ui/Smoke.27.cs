@@ -19,7 +19,7 @@ namespace ZoneModStudio.App.Ui
             await Click("NewMod2");
             await CreateProject(WeaponMod, "Моя зброя");
             // The key is kept here because the built file paths are named after it.
-            string modKey = vm.S.Project.ModKey;
+            modKey = vm.S.Project.ModKey;
 
             // The card opens the sheet for any weapon.
             await Search("АКМ-74С", "KindAll");

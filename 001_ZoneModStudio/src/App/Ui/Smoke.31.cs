@@ -18,7 +18,7 @@ namespace ZoneModStudio.App.Ui
             internal Smoke smoke;
             internal string modKey;
 
-            public async Task ViperScopeRail()
+            internal async Task ViperScopeRail()
             {
                 await smoke.WpnOpen("Viper", "GunViper_PP", "base"); await smoke.OwnNext();
                 await smoke.OwnNames("Viper «Голо»", "Viper Holo");
@@ -42,7 +42,7 @@ namespace ZoneModStudio.App.Ui
                 smoke.Check(viper.Contains("AttachSID = EN_GoloScope_1") && viper.Contains("AttachSID = TopRailViper"), "the rail is built in with the scope");
             }
 
-            public async Task OtherCaliber()
+            internal async Task OtherCaliber()
             {
                 await smoke.WpnOpen("ПТМ", "GunPTM_HG", "base"); await smoke.OwnNext(); await smoke.OwnNames("ПТМ «Дев'ятка»", "PTM Nine"); await smoke.WpnToGear();
                 await smoke.Click("WpnCaliberOther");
@@ -69,7 +69,7 @@ namespace ZoneModStudio.App.Ui
                 await smoke.OwnNext(); await smoke.OwnFinish(4);
             }
 
-            public async Task ShotgunNoMag()
+            internal async Task ShotgunNoMag()
             {
                 await smoke.WpnOpen("M860", "GunM860_SG", "base");
                 await smoke.OwnNext(); await smoke.OwnNames("M860 «Вісімка»", "M860 Eight"); await smoke.WpnToGear();

@@ -19,7 +19,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        private async Task R3ModsDoctor()
+        private async Task R3ModsDoctor(List<string> made)
         {
             Func<string, string> M = rel => Path.Combine(ModsDir, rel);
             // Every file below is written into the mods folder, so this guard must pass first; the

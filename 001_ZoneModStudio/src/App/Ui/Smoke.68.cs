@@ -71,9 +71,10 @@ namespace ZoneModStudio.App.Ui
         {
             await Choose("NavSettings");
             await Wait(() => vm.Page is SettingsVm, 3000, "settings");
-            await AtSize(960, 560, 1.0, SettingsAtNormalScale);
-            await AtSize(960, 560, 2.0, SettingsAtDoubleScale);
-            await InHighContrast(SettingsInHighContrast);
+            var suite = new StatsSuite { smoke = this };
+            await AtSize(960, 560, 1.0, suite.StatsFits);
+            await AtSize(960, 560, 2.0, suite.StatsSmall);
+            await InHighContrast(suite.StatsHighContrast);
         }
 
         private async Task StatsStayedLocal()

@@ -25,7 +25,7 @@ namespace ZoneModStudio.App.Ui
             await this.CreateProject("W2Mod", "Другий тест");
             // Captured once so that the sidecar check and the saved-file check both use the path
             // this project was created with.
-            var w2Path = this.vm.S.Project.FilePath;
+            w2Path = this.vm.S.Project.FilePath;
 
             // Дія раз: одне поле
             await this.Search("фейкова гвинт", "KindAll");

@@ -215,48 +215,23 @@ namespace ZoneModStudio.App.Ui
         async Task StatsFlow()
         {
             vm.StatsTimerOn = true;
-            await Soft("statistics: Settings card while off, what is sent, privacy link", async () =>
-            {
-            });
+            var suite = new StatsSuite { smoke = this };
+            await Soft("statistics: Settings card while off, what is sent, privacy link", StatsOffCard);
             ZoneModStudio.Stats.FakeWorker before = null;
-            await Soft("statistics: turned on, the first message goes to the local stand-in by itself", async () =>
-            {
-            });
-            await Soft("statistics: a built and installed mod go with the next message", async () =>
-            {
-            });
-            await Soft("statistics: the server asks to wait, then there is no connection", async () =>
-            {
-            });
-            await Soft("statistics: switching off keeps what was sent and says so", async () =>
-            {
-            });
-            await Soft("statistics: Delete my data", async () =>
-            {
-            });
-            await Soft("statistics: a delete that cannot reach the server waits for the next start", async () =>
-            {
-            });
-            await Soft("statistics: a refused delete deletes nothing and says so", async () =>
-            {
-            });
-            await Soft("statistics: the question again with Yes, switching off, the kill switch", async () =>
-            {
-            });
-            await Soft("statistics: older terms ask again from the switch, newer terms need a newer Studio", async () =>
-            {
-            });
-            await Soft("statistics: the toast leads to the card", async () =>
-            {
-            });
-            await Soft("statistics: small window, large text, high contrast", async () =>
-            {
-            });
+            await Soft("statistics: turned on, the first message goes to the local stand-in by itself", StatsTurnedOn);
+            await Soft("statistics: a built and installed mod go with the next message", StatsCountsBuildAndInstall);
+            await Soft("statistics: the server asks to wait, then there is no connection", suite.StatsWaitLine);
+            await Soft("statistics: switching off keeps what was sent and says so", suite.StatsAllOff);
+            await Soft("statistics: Delete my data", StatsForgetStep);
+            await Soft("statistics: a delete that cannot reach the server waits for the next start", StatsForgetRetryStep);
+            await Soft("statistics: a refused delete deletes nothing and says so", StatsTwo);
+            await Soft("statistics: the question again with Yes, switching off, the kill switch", StatsOpening);
+            await Soft("statistics: older terms ask again from the switch, newer terms need a newer Studio", StatsUpdate);
+            await Soft("statistics: the toast leads to the card", StatsToastOpensSettings);
+            await Soft("statistics: small window, large text, high contrast", StatsSettingsLayouts);
             // the sending goes to the one server the test started and to the
             // privacy page and to no other address
-            await Soft("statistics: only the local stand-in and the privacy page were contacted", async () =>
-            {
-            });
+            await Soft("statistics: only the local stand-in and the privacy page were contacted", StatsStayedLocal);
         }
 
         static string StudioInfoVersion => "0.3.1-beta";
@@ -360,50 +335,29 @@ namespace ZoneModStudio.App.Ui
         // ---- wave 2 -----------------------------------------------------------
         string W2Tmp { get { var d = Path.Combine(vm.S.Roots.DataRoot, "tmp", "smoke-w2"); Directory.CreateDirectory(d); return d; } }
 
+        // The W2 mod's project and the one open before the W2 steps; the history, share and
+        // gate steps open them again.
+        string w2Path, otherPath;
+
         async Task W2Flow()
         {
             Clip.UseFake = true;
-            string w2Path = null, otherPath = null;
-            // Remembers the project that was open before these steps.
+            // Remembers the project that was open before these steps; History sets w2Path.
             otherPath = vm.S.Project?.FilePath;
-            await Soft("history: drawer, undo and redo, jump", async () =>
-            {
-            });
-            await Soft("history: checkpoints, compare and restore", async () =>
-            {
-            });
-            await Soft("history: undo after a restart", async () =>
-            {
-            });
-            await Soft("history: undo toasts follow the newest step", async () =>
-            {
-            });
-            await Soft("history: steps and points from yesterday", async () =>
-            {
-            });
-            await Soft("switch a change off, on and swap", async () =>
-            {
-            });
+            await Soft("history: drawer, undo and redo, jump", History);
+            await Soft("history: checkpoints, compare and restore", Checkpoints);
+            await Soft("history: undo after a restart", HistoryAfterRestart);
+            await Soft("history: undo toasts follow the newest step", UndoToast);
+            await Soft("history: steps and points from yesterday", HistoryYesterday);
+            await Soft("switch a change off, on and swap", () => R69_KeepVariant(this, w2Path));
             string shareFile = Path.Combine(W2Tmp, "W2Mod.zmsmod");
-            await Soft("share: file and text code without game numbers", async () =>
-            {
-            });
-            await Soft("share: paste a code and create a mod", async () =>
-            {
-            });
+            await Soft("share: file and text code without game numbers", () => ShareExportStep(shareFile));
+            await Soft("share: paste a code and create a mod", () => ShareImportStep(shareFile, w2Path));
             string mixPak = Path.Combine(W2Tmp, "MixMod_P.pak");
-            await Soft("open a foreign mod: mapped and foreign lines", async () =>
-            {
-            });
-            await Soft("open a mod from the mods folder as a new mod", async () =>
-            {
-            });
-            await Soft("open a mod that has nothing to take over", async () =>
-            {
-            });
-            await Soft("in-game checks in Settings", async () =>
-            {
-            });
+            await Soft("open a foreign mod: mapped and foreign lines", () => ImportGates(mixPak));
+            await Soft("open a mod from the mods folder as a new mod", ImportFromModsFolder);
+            await Soft("open a mod that has nothing to take over", Scenario_ImportReport);
+            await Soft("in-game checks in Settings", () => Gate(w2Path));
         }
 
         // a name that is not on any process, so that the check finds nothing

@@ -10,7 +10,7 @@ namespace ZoneModStudio.App.Ui;
 
 partial class Smoke
 {
-    private async Task GameReport()
+    private async Task GameReport(string csv, string overview)
     {
         Directory.CreateDirectory(vm.S.GameLogDir);
         var path = Path.Combine(vm.S.GameLogDir, "Stalker2.log");

@@ -24,7 +24,7 @@ namespace ZoneModStudio.App.Ui
             await Click("NewMod2");
             await CreateProject("OwnSmokeB", "\u0422\u043e\u0440\u0433\u043e\u0432\u0435\u0446\u044c \u0456 \u0441\u0445\u043e\u0432\u043e\u043a");
             // The key is read now because it names the cfg file checked inside the pak.
-            var modKey = vm.S.Project.ModKey;
+            modKey = vm.S.Project.ModKey;
 
             await OwnClone("\u0410\u043f\u0442\u0435\u0447\u043a\u0430", "Medkit",
                 "\u0410\u043f\u0442\u0435\u0447\u043a\u0430 \u00ab\u0421\u0438\u0434\u043e\u0440\u043e\u0432\u0438\u0447\u0430\u00bb",
