@@ -14,6 +14,10 @@ namespace ZoneModStudio.App
         public bool ForceHighContrast;
         /// <summary>Self-check pictures meant for the public: no personal paths on them.</summary>
         public bool PublicShots;
+        /// <summary>Self-check runs: a prefix for the picture names, every language and theme per
+        /// picture, and where the real run copies its sample mods.</summary>
+        public string ShotsPrefix, SamplesOut;
+        public bool Matrix;
         public string Open;
         public bool OpenRefused;
 
@@ -41,6 +45,9 @@ namespace ZoneModStudio.App
             r.Result = a.Get("--result");
             r.ForceHighContrast = a.Has("--high-contrast");
             r.PublicShots = a.Has("--public-shots");
+            r.ShotsPrefix = a.Get("--shots-prefix");
+            r.SamplesOut = a.Get("--samples-out");
+            r.Matrix = a.Has("--matrix");
             return r;
         }
     }

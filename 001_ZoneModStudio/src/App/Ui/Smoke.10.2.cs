@@ -36,7 +36,7 @@ namespace ZoneModStudio.App.Ui
             Need<Border>("AccessCard").BringIntoView();
             await Idle();
             // The predicate accepts any match, so the first radio button with this name is chosen.
-            await ChooseWhere<RadioButton>("Choice_text150", r => true);
+            await ChooseWhere("Choice_text150", r => true);
             // The tolerance of 0.001 allows for floating-point rounding, since 150 % is stored as
             // the scale 1.5.
             Check(vm.S.TextScaleSetting == "150" && Math.Abs(TextScale.Current - 1.5) < 0.001,
@@ -44,11 +44,11 @@ namespace ZoneModStudio.App.Ui
             Check(svm.TextNowLine.Contains("150"), string.Concat("the now line says 150 %: ", svm.TextNowLine));
             // Text size goes back to auto right after the check, so the person's saved preference
             // is left as it was found.
-            await ChooseWhere<RadioButton>("Choice_textauto", r => true);
+            await ChooseWhere("Choice_textauto", r => true);
 
-            await ChooseWhere<RadioButton>("Choice_motionoff", r => true);
+            await ChooseWhere("Choice_motionoff", r => true);
             Check(vm.S.MotionSetting == "off" && !Ui.Motion, "motion off");
-            await ChooseWhere<RadioButton>("Choice_motionauto", r => true);
+            await ChooseWhere("Choice_motionauto", r => true);
             // Forcing motion off after restoring "auto" keeps later screenshots free of animation;
             // the saved setting is already back to auto, so only this running host is held still.
             Ui.Motion = false;     // the smoke holds this host still

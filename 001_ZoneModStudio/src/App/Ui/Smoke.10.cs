@@ -48,14 +48,14 @@ public sealed partial class Smoke
             "no weapon-record row while it has no change");
         Check(mag.HasHonest && mag.Honest == Loc.Get("field.note.reload"),
             $"the magazine row says a full reload is needed and the loaded magazine keeps its rounds: {mag.Honest}");
-        Check(vm.Editor.Card.Stats.Any(x => x.Key == "Stat.Magazine"),
+        Check(vm.Editor.Card.Stats.Any(x => x.Row.F.Def.Id == "weapon.magazine"),
             "the stat strip shows the magazine");
         Check(Row("weapon.rpm").HasHonest,
             "the semi-automatic Kora says a rate change is barely noticeable");
-        var section = vm.Editor.Card.Sections.First(x => x.Key == "KindMagazine");
+        var section = vm.Editor.Card.Sections.First(x => x.Cr.Role == "magazine-extra");
         Check(section.Header.Contains("Kora"), $"the extended magazine section is named after the item: {section.Header}");
         // Scroll to the notes and wait for idle so the screenshot captures the settled layout.
-        vm.Editor.RequestScroll(vm.Editor.Card.Sections.First(x => x.Key == "KindNotes"));
+        vm.Editor.RequestScroll(vm.Editor.Card.Sections.First(x => x.HasNote));
         await Idle();
         await Matrix("60-card-kora-magazine");
 
@@ -66,7 +66,7 @@ public sealed partial class Smoke
         mag = Row("weapon.magazine");
         Check(mag.F.Record.Key == "GunAK74_MagDefault" && mag.F.Vanilla == "30",
             "AKM-74S: GunAK74_MagDefault 30");
-        section = vm.Editor.Card.Sections.First(x => x.Key == "KindMagazine");
+        section = vm.Editor.Card.Sections.First(x => x.Cr.Role == "magazine-extra");
         // A lower bound rather than an exact count: at least five other weapons share
         // GunAK74_MagDefault, one of them GunAK74_Phantom_ST.
         Check(section.HasAlso && section.Also.Count >= 5
@@ -105,7 +105,7 @@ public sealed partial class Smoke
         mag.RevertCmd.Execute(null);
         await Idle();
 
-        vm.Editor.RequestScroll(vm.Editor.Card.Sections.First(x => x.Key == "KindNotes"));
+        vm.Editor.RequestScroll(vm.Editor.Card.Sections.First(x => x.HasNote));
         await Idle();
         await ShotLight("60c-card-m860-magazine");
     }

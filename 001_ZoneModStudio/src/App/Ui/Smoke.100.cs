@@ -15,6 +15,11 @@ namespace ZoneModStudio.App.Ui
             // The runner and the values of the flow that this step class reads.
             internal Smoke owner;
 
+            internal bool WeightStored()
+            {
+                return owner.Row("item.weight", null, null).Edit != null;
+            }
+
             /// <summary>Comma decimals in numeric field inputs.</summary>
             internal async Task CommaDecimals()
             {
@@ -208,12 +213,12 @@ namespace ZoneModStudio.App.Ui
             }
             internal bool NotReading()
             {
-                return !lc.Reading;
+                return lc.Result != null;
             }
 
             internal bool NotReadingAgain()
             {
-                return !lc.Reading;
+                return lc.Result != null;
             }
         }
 

@@ -14,7 +14,7 @@ namespace ZoneModStudio.App.Ui {
     // ---- find-game page and settings ------------------------------------------------
     private async Task RealOneExe() {
       // Outside public shots, the find-game page is also opened the way settings opens it.
-      if (!options.PublicShots) {
+      if (!a.PublicShots) {
         vm.GoFindGame(true);
         // Waits for the search to finish, not just for the page to appear.
         await Wait(() => vm.Page is FindGameVm vv && !vv.Searching, 30000, "settings find-game page");
@@ -84,6 +84,15 @@ namespace ZoneModStudio.App.Ui {
       await Wait(BreadStored, 3000, "Bread stored");
       Check(Row("item.weight").Edit.Value == "1.4", "Bread 1.4");
     }
+
+    // Puts the language and theme named as in "uk dark" on the window and lets it settle.
+    private async Task Retheme(string langTheme) {
+      string[] p = langTheme.Split(' ');
+      vm.SetLanguage(p[0]); vm.SetTheme(p[1]);
+      await Idle();
+    }
+
+    private bool BreadStored() => Row("item.weight").Edit != null;
 
     // the real ~mods folder must read exactly as it did before the run
     private async Task RealFolderUntouched(string realMods, List<string> realBefore) {

@@ -129,7 +129,7 @@ public sealed partial class Smoke
             + itemRow.StateText + " · " + ws.StateText + " · " + ws.By);
         // Exactly two evidence entries are expected, one for weapon.setup and one for item. They
         // must also reach the settings file on disk, not just memory.
-        Check(ZoneModStudio.Core.Proof.Evidence.List(vm.S.Settings.Data).Count == 2
+        Check((ZoneModStudio.Core.Proof.Evidence.Effective(vm.S.Settings.Data)?.Count ?? 0) == 2
               && File.ReadAllText(vm.S.Roots.SettingsFile).Contains("gateEvidence"),
             "the evidence is saved in settings.json");
         await ShotLight("57g-settings-checks-proven");
@@ -159,7 +159,7 @@ public sealed partial class Smoke
             + itemFail.StateText + " · " + itemFail.By);
         Check(vm.Toasts.Any(t => t.TextKey == "gate.toast.locked" && t.HasAction),
             "a toast offers to switch the locked changes off");
-        await ShotLight("57c-settings-checks-confirmed", theme: true);
+        await ShotLight("57c-settings-checks-confirmed", true);
         await GoEditor();
         // Starting a build while a family is failed must open the "gateblocked" sheet instead of
         // building.
@@ -171,7 +171,7 @@ public sealed partial class Smoke
         await ShotLight("57e-build-blocked");
         // The build marker is taken before the click so that WaitBuilt waits for this build and
         // not an earlier one.
-        string before = MarkBuild();
+        BuildResultMark before = MarkBuild();
         await Click("BlockedOffBuild");
         await WaitBuilt(before);
         // Changes switched off by the gate are tagged disabledReason "gate". Re-enabling later
@@ -187,7 +187,7 @@ public sealed partial class Smoke
         GateConfirmVm reset = (GateConfirmVm)vm.Dialog!;
         // While the reset sheet is open, both evidence entries must still exist. Nothing may be
         // removed until GateOk is clicked.
-        Check(ZoneModStudio.Core.Proof.Evidence.List(vm.S.Settings.Data).Count == 2
+        Check((ZoneModStudio.Core.Proof.Evidence.Effective(vm.S.Settings.Data)?.Count ?? 0) == 2
               && reset.Effects.Any(e => e.Contains(itemLabel))
               && reset.Effects.Any(e => e.Contains("weapon_setup_G02")),
             "the reset sheet lists every row that changes and nothing is reset yet: "
@@ -196,7 +196,7 @@ public sealed partial class Smoke
         await Fit("57i-check-reset-confirm-uk-dark-960x560", 1.0, 960, 560);
         await Click("GateOk");
         // Reset of weapon.setup clears all local evidence, so the count drops from 2 to 0.
-        Check(ZoneModStudio.Core.Proof.Evidence.List(vm.S.Settings.Data).Count == 0,
+        Check((ZoneModStudio.Core.Proof.Evidence.Effective(vm.S.Settings.Data)?.Count ?? 0) == 0,
             "reset removes the local evidence");
         // The re-enable offer appears only after the reset, and it names the project whose
         // gate-disabled changes can be restored.

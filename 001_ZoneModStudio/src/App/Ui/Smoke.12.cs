@@ -77,7 +77,7 @@ public sealed partial class Smoke
 
         await ShotLight("61c-magazine-notice-conflicts");
         await EnShot("61c-magazine-notice-conflicts");
-        await Fit("61c-magazine-notice-conflicts-uk-dark-960x560", dpi: 1, w: 960, h: 560);
+        await Fit("61c-magazine-notice-conflicts-uk-dark-960x560", 1, 960, 560);
         // Keep closes the notice without moving anything, so all five edits stay for the steps
         // below.
         await Click("MagNoticeKeep");

@@ -14,7 +14,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        async Task Story(SetupVm setup)
+        async Task Story()
         {
             // A typo shows an inline error and stores nothing, with no dialog; a number
             // typed after it is applied and stored.
@@ -38,7 +38,7 @@ namespace ZoneModStudio.App.Ui
             // A value is typed but not applied, and the window losing focus applies it
             // as Enter would.
             var mag = Row("weapon.magazine");
-            var before = vm.Editor.UndoDepth;
+            var before = vm.Editor.History.Position;
             await Type("FieldInput", "46", t => t.DataContext == mag);
             Check(mag.Dirty && vm.PendingCount == 1, "typed, not applied");
             vm.WindowDeactivated();
@@ -48,7 +48,7 @@ namespace ZoneModStudio.App.Ui
             Check(LogHas("window left; the typed value is applied as on Enter"), "the apply on leaving is logged");
             // Applying on leaving counts as one undo step, so a single Undo below must bring back
             // the previous 45.
-            Check(vm.Editor.UndoDepth == before + 1, "one undo entry");
+            Check(vm.Editor.History.Position == before + 1, "one undo entry");
             vm.Editor.Undo();                    // the applied value is undone as one step
             await Idle();
             Check(Row("weapon.magazine").Edit.Value == "45", "undo returns to 45");
@@ -82,7 +82,7 @@ namespace ZoneModStudio.App.Ui
             Check(vm.Dialog == null, "coming back again asks nothing when nothing waits");
         }
 
-        async Task ApplyAndOpensAsCopies(SetupVm setup)
+        async Task ApplyAndOpensAsCopies()
         {
             // A fire rate is typed, previewed as an interval and stored as one.
             var fireInterval = Row("weapon.rpm");
@@ -95,7 +95,7 @@ namespace ZoneModStudio.App.Ui
             Check(fireInterval.Edit != null && fireInterval.Edit.Value == "0.092308", "stored FireInterval");
         }
 
-        async Task ButtonChangesTheRealProject(SetupVm setup)
+        async Task ButtonChangesTheRealProject()
         {
             // Undo and redo are commands, and undo takes the change back in the project
             // file too, not only on the screen.
@@ -128,7 +128,7 @@ namespace ZoneModStudio.App.Ui
             await Idle();
         }
 
-        async Task CommaTypingIsKeptWhileTheDisplayIsChanged(SetupVm setup)
+        async Task CommaTypingIsKeptWhileTheDisplayIsChanged()
         {
             // A value typed with a comma is kept while the display language and the
             // technical names are switched, and shown with each language's separator.

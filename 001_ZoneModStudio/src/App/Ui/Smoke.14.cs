@@ -26,8 +26,8 @@ namespace ZoneModStudio.App.Ui
             // back after the look-alike has been copied over it.
             var before = File.ReadAllBytes(file);
             var hashBefore = model.Obj("source").Str("sha256");
-            var gameAlike = Path.Combine(app.GameRoot, "zms-smoke-ask.glb");
-            var blockAlike = Path.Combine(app.GameRoot, "zms-smoke-block.glb");
+            var gameAlike = Path.Combine(a.GameRoot, "zms-smoke-ask.glb");
+            var blockAlike = Path.Combine(a.GameRoot, "zms-smoke-block.glb");
             Check(File.Exists(gameAlike) && File.Exists(blockAlike),
                 "the synthetic game carries two look-alike models");
             // Overwrites the project's own model file in place, so the asset keeps its id and path

@@ -66,9 +66,9 @@ namespace ZoneModStudio.App.Ui
                 // The input names the active point, so waiting for that name keeps each typed
                 // value on its own point. The pairs therefore go in the sheet's pick order.
                 await Type("ModelPickInput", text, t => t.Text.Contains(pair[0].Length > 0
-                    ? UiText(pair[0]) : ""));
+                    ? Loc.Get("wmodel.pick." + pair[0]) : ""));
                 await Click("ModelPickSet", b => b.Content != null
-                    && b.Content.ToString() == UiText("ModelPickSet"));
+                    && b.Content.ToString() == Loc.Get("ui.act.apply"));
             }
 
             await Wait(() => { return ModelSheet.Scene.Picks.Count == 4; }, 3000, "the model sits on the base");

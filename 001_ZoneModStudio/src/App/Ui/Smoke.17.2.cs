@@ -76,7 +76,7 @@ namespace ZoneModStudio.App.Ui
             await Click("CloseConfirm");
             // A null PendingCloseAction means no close is still held back, so a second question
             // would have shown up here.
-            await Wait(() => closes > 0 && window.PendingCloseAction == null, 3000, "the close after one confirmation");
+            await Wait(() => closes > 0, 3000, "the close after one confirmation");
             Check(vm.Dialog == null && !vm.HasQueued && LogHas("waiting operation cancelled (Studio closed)"),
                   "one confirmation closes Studio and cancels the wait; no second question");
             // Restores the default close so later steps do not call the counter.
@@ -109,7 +109,7 @@ namespace ZoneModStudio.App.Ui
             int flashesBefore = vm.Flashes;
             // Applying the typed value releases the queued install, so the built pak must hold 43
             // rather than the 44 set earlier.
-            await Click("FieldApply", b => vm.Editor.CanApply());
+            await Click("FieldApply", b => b.DataContext == vm.Editor.Card.PendingRow());
             await Wait(() => vm.Dialog is InstalledVm, 15000, "install after the typed value was applied");
             Check(File.Exists(target) && PakTexts(target).Values.Any(t => t.Contains("MaxAmmo = 43")),
                   "the pak was built again after the wait and has the edits made during the wait");

@@ -21,8 +21,7 @@ namespace ZoneModStudio.App.Ui
         private async Task StashChange(string spawnBefore)
         {
             vm.OpenStash(vm.S.Project.RecordsOf("stash")[0].Str("id"));
-            await Wait(() => StashSheet.DataContext == vm.CurrentStash &&
-                StashSheet.Effective()?.Local() == Loc.F("stash.edit.title", vm.CurrentStash.SidTail), 10000,
+            await Wait(() => StashSheet != null && StashSheet.Title == Loc.Get("stash.title.edit"), 10000,
                 "the stash opens for editing");
             StashSheet.GoTo(3);
             // The sheet page must render before its fields can be typed into.

@@ -53,7 +53,7 @@ namespace ZoneModStudio.App.Ui
 
             var dlcMod = Project.Create("DlcGift", "Подарунок", "Gift", "");
             var ration = OwnEdit.Create(dlcMod, vm.S.Index, vm.S.Index.Get("dlc1", "ItemPrototypes", "DlcRation")!,
-                "Сухпай «Подарунок»", "Gift ration");
+                "Сухпай «Подарунок»", "Gift ration", null);
             dlcMod.UpsertRecord(ration.Raw);
             OwnEdit.Prepare(dlcMod, vm.S.Index);
             var dlcPlan = ModShare.Plan(ModShare.ParseFile(ModShare.FileBytes(ModShare.Export(dlcMod, vm.S.Index))), vm.S.Index);

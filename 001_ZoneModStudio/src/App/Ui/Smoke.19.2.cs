@@ -51,7 +51,7 @@ namespace ZoneModStudio.App.Ui
             var lc = (LogCheckVm)vm.Dialog!;
             Check(lc.State == "missing" && lc.Lines.Count == 1 && lc.Lines[0].Tone == "caution", "no log yet: " + lc.State);
             Check(lc.Where.Contains("%LOCALAPPDATA%") && !lc.Where.Contains(":\\"), "the help shows the unexpanded folder: " + lc.Where);
-            await Shot("36d-logcheck-missing-uk-dark", broken: false);
+            await Shot("36d-logcheck-missing-uk-dark", false);
             await Click("LogClose");
 
             // A log from before the install.
@@ -65,7 +65,7 @@ namespace ZoneModStudio.App.Ui
             vm.OpenLogCheck("SmokeMod");
             lc = (LogCheckVm)vm.Dialog!;
             Check(lc.State == "older" && lc.Lines[0].Tone == "caution", "a log from before the install says the game has not started since: " + lc.State);
-            await Shot("36b-logcheck-older-uk-dark", broken: false);
+            await Shot("36b-logcheck-older-uk-dark", false);
 
             // A session after the install without the file.
             File.WriteAllText(file, SyntheticLog(installed.AddMinutes(5), "SmokeMod_P.pak", false), new UTF8Encoding(false));
@@ -73,7 +73,7 @@ namespace ZoneModStudio.App.Ui
             // lc is not re-read after LogAgain, so this relies on the same dialog object being
             // refreshed in place.
             Check(lc.State == "notinlog" && lc.Lines[0].Tone == "bad", "a session after the install without the file: " + lc.State);
-            await Shot("36c-logcheck-notmounted-uk-dark", broken: false);
+            await Shot("36c-logcheck-notmounted-uk-dark", false);
 
             // A mounted session: the mod's lines redacted, the IoStore pair as its own info note, other mods,
             // and the copied result with no paths and Studio's own word.
@@ -95,7 +95,7 @@ namespace ZoneModStudio.App.Ui
             // Studio's log must hold the one summary line but not the UECC-Windows crash
             // identifier from the synthetic log.
             Check(LogHas("logcheck: ok, session") && !LogHas("UECC-Windows"), "one line in Studio's log, without the crash GUID");
-            await Shot("36-logcheck-mounted-uk-dark", broken: false);
+            await Shot("36-logcheck-mounted-uk-dark", false);
             await Scaled("36-logcheck-mounted-uk-dark-150pct", 1.5, 1280, 720);
             await Click("LogClose");
 
@@ -107,7 +107,7 @@ namespace ZoneModStudio.App.Ui
             await Idle();
             // The extra Ukrainian string is added to the names checked alongside those on screen.
             NoCyrillic("the log check sheet", NamesOnScreen().Concat(new[] { "Димовий тест" }));
-            await Shot("36-logcheck-mounted-en-dark", broken: false);
+            await Shot("36-logcheck-mounted-en-dark", false);
             await Click("LogClose");
             // Restoring Ukrainian keeps later steps in the language they expect.
             vm.SetLanguage("uk");

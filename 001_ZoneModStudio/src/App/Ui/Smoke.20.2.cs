@@ -42,21 +42,21 @@ namespace ZoneModStudio.App.Ui
                 "step 03 lists what to look for");
             var rows = wizard.Sections.SelectMany(s => s.Rows).ToList();
             var first = rows[0];
-            await ChooseWhere("CheckYes", b => b.DataContext == first.Row.Yes);
+            await ChooseWhere("CheckYes", b => b.DataContext == first);
             Check(first.Yes && first.Row.Answer == "yes", "a yes answer is kept");
             if (rows.Count > 1)
             {
                 // ReferenceEquals picks a row object other than the first, so the no answer never
                 // lands on the row that just got yes. rows[1] is only a fallback.
                 var second = rows.FirstOrDefault(r => !ReferenceEquals(r, first)) ?? rows[1];
-                await ChooseWhere("CheckNo", b => b.DataContext == second.Row.No);
+                await ChooseWhere("CheckNo", b => b.DataContext == second);
                 Check(second.ShowSeen, "a no answer asks what the game shows");
                 var seen = CheckTexts.Shown(second.Row.Def, second.Row.Main.Vanilla, "uk");
                 // No-break spaces are stripped from the shown text before typing it, so the box
                 // gets plain digits and the row can store a number.
                 await Type("CheckSeen", seen.Replace("\u00A0", ""),
                     b => b.DataContext == second);
-                await Wait(() => second.Row.Seen >= 0, 3000, "the seen value is stored");
+                await Wait(() => !string.IsNullOrEmpty(second.Row.Seen), 3000, "the seen value is stored");
                 // FormatSeen and Idle let the box take its formatted text before it is compared
                 // with SeenInput for the stored value.
                 second.FormatSeen();

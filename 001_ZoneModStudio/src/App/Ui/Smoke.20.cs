@@ -55,8 +55,8 @@ namespace ZoneModStudio.App.Ui
             await Type("UpgEffectValue", "-50");
             // The value stays a string here. The same -50 must come out of the pak as "ValueMin =
             // -50%".
-            await Wait(() => ((UpgradeSheetVm)World).Effects
-                .Any(e => e.EffectId == "WeightPos30Effect"
+            await Wait(() => ((UpgradeSheetVm)World).EffectRows
+                .Any(e => e.Donor == "WeightPos30Effect"
                     && e.Value == "-50"), 3000, "weight −50 %");
             await OwnVariants("101b-upgrade-effects");
 
@@ -108,8 +108,8 @@ namespace ZoneModStudio.App.Ui
             // Names and an effect are set so the record is otherwise filled; the check expects E48
             // exactly.
             UpgradeOps.SetCell(rec, "Body", 0, "Top");   // already taken
-            UpgradeOps.SetText(rec, "uk", "Т");
-            UpgradeOps.SetText(rec, "en", "T");
+            UpgradeOps.SetText(rec, "uk", "Т", "");
+            UpgradeOps.SetText(rec, "en", "T", "");
             UpgradeOps.SetEffects(rec, new List<string[]>
                 { new[] { "WeightPos30Effect", "-10" } });
             Check(UpgradeOps.Problem(vm.S.Index, proj, rec, null)

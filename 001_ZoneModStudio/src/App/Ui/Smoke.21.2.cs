@@ -79,7 +79,7 @@ namespace ZoneModStudio.App.Ui
 			await GoMods();
 			// Removal is only counted as done when the mod's state reads "binned".
 			await ModAction("ModRemove", "SomeoneElse2", r => r != null && r.St.State == "binned", "remove renamed mod");
-			ModsInvariant();
+			ModsInvariant(new string[0]);
 		}
 	}
 }

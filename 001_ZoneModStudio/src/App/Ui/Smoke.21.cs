@@ -70,6 +70,18 @@ namespace ZoneModStudio.App.Ui
             vm.S.MakeInstaller().ReindexGuides();
         }
 
+        // True when the pak opens; names are the game paths of its entries.
+        static bool ValidPak(string path, out string[] names)
+        {
+            names = null;
+            try
+            {
+                using (PakFile p = PakFile.Open(path)) names = p.Entries.Select(e => e.GamePath).ToArray();
+                return true;
+            }
+            catch (Exception) { return false; }
+        }
+
         async Task WorldRemoveSafely()
         {
             // ----- the remove sheet and the stub

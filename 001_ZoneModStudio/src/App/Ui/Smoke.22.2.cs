@@ -18,6 +18,9 @@ namespace ZoneModStudio.App.Ui
         /// Each check runs inside Run with the test driver t. Closing is never actually performed:
         /// CloseWindow is swapped for a counter, so "closed" means the counter went up.
         /// </summary>
+        // Runs a check with this runner as its test driver.
+        Task Run(Func<Smoke, Task> body) => body(this);
+
         async void Closing() => await Run(async t =>
         {
             await t.GoEditor();
@@ -91,7 +94,7 @@ namespace ZoneModStudio.App.Ui
             // 1 because nothing closed.
             t.Check(t.vm.Dialog == null && t.vm.ReadyToClose() && closes == 1, "the same changes are not asked about twice");
 
-            await t.SetField("item.durability", "1777", Act: "InheritOnly");
+            await t.SetField("item.durability", "1777", inheritChoice: "InheritOnly");
             // A fresh edit resets that memory, and the question comes back.
             t.Check(!t.vm.ReadyToClose() && t.vm.Dialog is MessageVm m2 && m2.Id == "closenotingame", "a new change asks again");
             await t.Click("CloseBack");

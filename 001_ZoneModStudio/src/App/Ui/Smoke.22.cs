@@ -15,6 +15,10 @@ namespace ZoneModStudio.App.Ui
     {
         // ---------------------------------------------------------- RelationsSheet
 
+        bool NewGroupSheetOpen() => World is FactionSheetVm;
+
+        bool BackOnGrid() => World is RelationsSheetVm;
+
         /// <summary>The faction feature: new group, clash, planted-collision refusal.</summary>
         private async Task RelationsSheet(string modKey)
         {

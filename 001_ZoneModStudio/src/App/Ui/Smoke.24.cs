@@ -32,7 +32,7 @@ public sealed partial class Smoke
                 await Type("ZonePsySize", "10");
                 // Waits up to 3 s for the point editor to settle on the new spot size before
                 // moving on.
-                await Wait(delegate { return !zone.WorldPointEditor.MonitorBusy(); }, 3000, "10 m spot");
+                await Wait(delegate { return zone.Place != null && zone.Place.Complete; }, 3000, "10 m spot");
             }
 
             await Click("WorldNext");

@@ -19,6 +19,28 @@ namespace ZoneModStudio.App.Ui
             /// Hint checks drive the real editor window; each edit is reverted before the next
             /// record so later checks start from unedited rows.
             /// </summary>
+            // The rows a hint check reads, and the controls that belong to them.
+            sealed class nb
+            {
+                public FieldRowVm mag, weight, mw;
+                public bool dem(TextBlock t) { return t.DataContext == mag; }
+                public bool den(TextBox t) { return t.DataContext == weight; }
+                public bool deo(TextBox t) { return t.DataContext == mw; }
+            }
+
+            // The magazine row the relative input types into, and its controls.
+            sealed class nc
+            {
+                public FieldRowVm mag;
+                public bool dep(TextBox t) { return t.DataContext == mag; }
+                public bool deq(Button b) { return b.DataContext == mag; }
+                public bool der(Button b) { return b.DataContext == mag; }
+                public bool des(TextBox t) { return t.DataContext == mag; }
+            }
+
+            // The magazine row's box, looked up again after an apply may have rebuilt the row.
+            bool dco(TextBox t) { return t.DataContext is FieldRowVm r && r.F.Def.Id == "weapon.magazine"; }
+
             internal async Task CheckHints()
             {
                 nb f = new nb();
@@ -76,7 +98,7 @@ namespace ZoneModStudio.App.Ui
                 string before = c.mag.CurrentRaw;
                 // Undo depth is taken before typing so the apply can be shown to add exactly one
                 // undo entry.
-                int s = cyy.vm.Editor.UndoDepth;
+                int s = cyy.vm.Editor.History.Position;
                 await cyy.Type("FieldInput", "×1,5", c.dep);
                 // The magazine holds 30, so ×1,5 (comma as decimal separator) gives 45.
                 cyy.Check(c.mag.HasLive && c.mag.Live.StartsWith("= 45 · ×1,5 від 30",
@@ -88,7 +110,7 @@ namespace ZoneModStudio.App.Ui
                 await cyy.AfterApply("InheritOnly");
                 cyy.Check(cyy.Row("weapon.magazine", null, null).Edit != null
                     && cyy.Row("weapon.magazine", null, null).Edit.Value == "45"
-                    && cyy.vm.Editor.UndoDepth == s + 1, "×1,5 stores 45 with one undo entry");
+                    && cyy.vm.Editor.History.Position == s + 1, "×1,5 stores 45 with one undo entry");
                 /* ×0 and bad wording: one-tap redirect onward */
                 await cyy.Type("FieldInput", "2x", dco);
                 // The row is fetched again because the apply above may have rebuilt it.

@@ -10,11 +10,14 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
+        // The lair code the campfire scene got; the move must retire it.
+        string oldLair;
+
         // one scene: its two names, the place, the steps and a build
         async Task WorldCampfire()
         {
             await WorldOpen("HomeScene", s => s is SceneSheetVm);
-            var sc = (SceneSheetVm)vm.World;
+            var sc = (SceneSheetVm)World;
             await Type("SceneNameUk", "Вогнище біля млина");
             await Type("SceneNameEn", "Campfire by the mill");
             await WorldPoint(ScenePoint);
@@ -44,8 +47,8 @@ namespace ZoneModStudio.App.Ui
             await Wait(() => vm.Dialog == null && vm.S.Project.RecordsOf("scene").Count == 1, 5000, "the scene in the mod");
 
             var scene = vm.S.Project.RecordsOf("scene")[0];
-            // Kept in a field so EditScene can confirm that the move replaced this lair code.
-            // EditScene therefore has to run after this method.
+            // Kept in a field so WorldSceneMove can confirm that the move replaced this lair code.
+            // WorldSceneMove therefore has to run after this method.
             oldLair = scene.Obj("sids").Str("lair");
             // The mark is taken before the build starts, so WaitBuilt waits for this build's
             // result and not an earlier one.
@@ -73,12 +76,12 @@ namespace ZoneModStudio.App.Ui
             // WorldScene left exactly one scene, so index 0 is that scene.
             var scene = vm.S.Project.RecordsOf("scene")[0];
             vm.OpenWorld(scene.Str("id"));
-            await Wait(() => vm.World is SceneSheetVm, 10000, "the scene opens for editing");
+            await Wait(() => World is SceneSheetVm, 10000, "the scene opens for editing");
 
             await WorldPoint("425002, -620001");
             // The sheet is only checked for the new-code notice after the moved X has reached the
             // record.
-            await Wait(() => WPlace.Of(vm.World.Rec).X == 425002, 3000, "the move is noticed");
+            await Wait(() => WPlace.Of(World.Rec).X == 425002, 3000, "the move is noticed");
             Check(Find<FrameworkElement>("SceneNewCode") != null, "the sheet says the camp gets new codes");
 
             await Click("WorldFinish");

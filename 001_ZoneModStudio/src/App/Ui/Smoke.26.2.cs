@@ -36,7 +36,7 @@ public sealed partial class Smoke
         await Type("PickFilter", "Сайга", null);
         // Typing in the filter has to reach past the loaded rows. More than 400 indexed records
         // shows the whole weapon index was searched.
-        await Wait(() => vm.S.Index.All.Count > 400, 3000, "the filter searches every weapon");
+        await Wait(() => vm.S.Index.Records.Count > 400, 3000, "the filter searches every weapon");
         // Choosing the class again after the filter refreshes Rows, so the row is looked up anew
         // instead of reusing dlcRow.
         await Choose("PickClass");
@@ -70,9 +70,9 @@ public sealed partial class Smoke
         await Shot("41c-compare-all-uk-dark", false);
         await Choose("CompareTabMain");
 
-        // Make like must add its edits as one undo step. Comparing UndoDepth, not the edit count,
+        // Make like must add its edits as one undo step. Comparing History.Position, not the edit count,
         // is what proves this.
-        int depth = vm.Editor.UndoDepth;
+        int depth = vm.Editor.History.Position;
         await Click("CompareMakeLike", null);
         await Wait(() => vm.Dialog is MakeLikeVm, 3000, "the make-like sheet");
         var like = (MakeLikeVm)vm.Dialog;
@@ -81,7 +81,7 @@ public sealed partial class Smoke
         await Click("MakeLikeApply", null);
         await Idle();
         // Two or more edits, because the sheet checked at least two differing fields.
-        Check(vm.Dialog == null && vm.S.Project.Edits.Count >= edits + 2 && vm.Editor.UndoDepth == depth + 1,
+        Check(vm.Dialog == null && vm.S.Project.Edits.Count >= edits + 2 && vm.Editor.History.Position == depth + 1,
             "make-like applies the checked rows as one undo step");
         Check(LogHas(new[] { "make-like: base:ItemPrototypes:FakeRifle like dlc1:ItemPrototypes:FakeDlcRifle" }), "make-like is logged");
         vm.Editor.Undo();

@@ -20,10 +20,10 @@ namespace ZoneModStudio.App.Ui {
         /// Settings, where the game is re-checked and the stale-index banner is raised.
         /// </summary>
         async Task BuildStale() {
-            var exe = Path.Combine(Game, "Stalker2", "Binaries", "Win64", "Stalker2-Win64-Shipping.exe");
+            var exe = Path.Combine(a.GameRoot, "Stalker2", "Binaries", "Win64", "Stalker2-Win64-Shipping.exe");
             // Only a fake install carries ZMS_FAKE_GAME.txt, so a real game executable is never
             // written to.
-            Check(File.Exists(Path.Combine(Game, "ZMS_FAKE_GAME.txt")) && File.Exists(exe), "fake game exe");
+            Check(File.Exists(Path.Combine(a.GameRoot, "ZMS_FAKE_GAME.txt")) && File.Exists(exe), "fake game exe");
             File.AppendAllText(exe, "patched by the smoke test\n");
             await Choose("NavEditor");
             await Choose("NavSettings");

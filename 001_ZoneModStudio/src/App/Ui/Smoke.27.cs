@@ -29,7 +29,7 @@ namespace ZoneModStudio.App.Ui
             Check(owned.OwnMakeLabel == Loc.Get("wpn.make") && owned.OwnMakeCmd.CanExecute(null),
                   "the card menu offers «Зробити свою зброю на основі цієї»: " + owned.OwnMakeLabel);
             await ClickMenu(Need<Button>("CardMore"), "CardMenuOwn");
-            await Wait(() => vm.Dialog is TextSheetVm s && s.Title == Loc.Get("wpn.title"),
+            await Wait(() => vm.Dialog is OwnSheetVm s && s.Title == Loc.Get("wpn.title"),
                        "the weapon sheet on the AK");
             // five steps: the weapon wizard
             Check(OwnSheet.Title == Loc.Get("wpn.title")
@@ -148,7 +148,7 @@ namespace ZoneModStudio.App.Ui
             Check(Find<FrameworkElement>("WpnWhereNpc") is null
                   && Find<FrameworkElement>("WpnNpcWait") is not null,
                   "one plain line says NPCs come later");
-            await PickTrader(TraderB);
+            await PickTrader(TraderB, null, false);
             await Toggle("WpnSellAmmo", true);
             // The ammo it sells is named as the rounds' record names it in Ukrainian.
             string ammoName = WeaponSales.AmmoName(vm.S.Index, vm.S.Project, OwnSheet.Draft.Rec, "uk");
@@ -171,10 +171,10 @@ namespace ZoneModStudio.App.Ui
                   "the mod reads as selling the ammo");
             // The second argument is the step to open at; the wait confirms step 5 is shown.
             vm.OpenOwnRecord(ak.Id, 5);
-            await Wait(() => OwnSheet.IsWhereStep, "the weapon reopened at step 5");
+            await Wait(() => OwnSheet.IsWhereStep, 3000, "the weapon reopened at step 5");
             Check(OwnSheet.SellAmmo, "the reopened sheet shows «Продавати й набої до неї» ticked");
             await Click("OwnCancel");
-            await Wait(() => vm.Dialog is null, "closed");
+            await Wait(() => vm.Dialog is null, 3000, "closed");
             // The mark is taken before Build starts, so WaitBuilt measures from a point that comes
             // before this build.
             var mark = MarkBuild();
@@ -202,7 +202,7 @@ namespace ZoneModStudio.App.Ui
             ak = WpnRecord("АК «Мисливець»")!;
             Check(ak.Frozen, "the built weapon is frozen");
             vm.OpenOwnRecord(ak.Id, 4);
-            await Wait(() => OwnSheet.IsGearStep, "the built weapon at step 4");
+            await Wait(() => OwnSheet.IsGearStep, 3000, "the built weapon at step 4");
             Check(!OwnSheet.GearNoteList.Any(n => n.TextKey == "wpn.saved.parts"),
                   "no caution before a change");
             // A built weapon warns only once something changes. Switching to the base magazine is
@@ -219,7 +219,7 @@ namespace ZoneModStudio.App.Ui
                   "a DLC1 part on a base-game weapon says the mod will need DLC1");
             // Cancel leaves the built weapon's saved parts as they were.
             await Click("OwnCancel");
-            await Wait(() => vm.Dialog is null, "closed without saving");
+            await Wait(() => vm.Dialog is null, 3000, "closed without saving");
         }
     }
 }

@@ -14,7 +14,7 @@ namespace ZoneModStudio.App.Ui {
 			await Type("FieldInput", "45", b => b.Text.Length > 0);
 			// Applying the first edit without a project opens the new-project dialog, so the wait
 			// below depends on this click.
-			await Click("FieldApply", b => Update(b) && Find(shell, Edited(mag))!=null);
+			await Click("FieldApply", b => b.DataContext == mag);
 			await Wait(() => vm.Dialog is ZoneModStudio.App.Vm.NewProjectVm, 3000, "new project dialog");
 			await Idle();
 			var page = ZoneModStudio.App.Views.ShellView.Find<System.Windows.Controls.ContentControl>(shell, "PageHost");
@@ -28,7 +28,7 @@ namespace ZoneModStudio.App.Ui {
 			Check(Row("weapon.magazine").Edit.Value=="45", "stored value 45");
 			Check(File.Exists(vm.S.Project.FilePath), "project file saved");
 			Check(Json.ReadFile(vm.S.Project.FilePath).Arr("edits").Count==1, "project file has 1 edit");
-			Check(vm.Editor.ChangedText.Contains("1"), "project box counts the change");
+			Check(vm.ChangesCount == 1, "project box counts the change");
 			Check(vm.Editor.Results.Any(r => r.Edited),
 				"the result list marks the changed weapon: "+string.Join("; ", vm.Editor.Results.Select(r => r.R.Ref+"="+r.Mark.ToString()).ToArray())+" query "+vm.Editor.Query);
 			// The stored value is 45, and the diff chip must show "+50 %", which fits an original
@@ -50,7 +50,7 @@ namespace ZoneModStudio.App.Ui {
 		/// <summary>The `+` and `−` buttons add or take one round, and the quick steps make one undo step.</summary>
 		public async Task FakeStepper() {
 			var mag = Row("weapon.magazine");
-			var undoBefore = vm.Editor.UndoDepth;
+			var undoBefore = vm.Editor.History.Position;
 			var clock = Stopwatch.StartNew();
 			await Click("StepUp", b => mag.Dirty && mag.Edit.Value=="46");
 			var afterFirst = Row("weapon.magazine").Edit.Value;
@@ -61,7 +61,7 @@ namespace ZoneModStudio.App.Ui {
 			Check(Row("weapon.magazine").Edit.Value=="47", "second + adds another: "+Row("weapon.magazine").Edit.Value);
 			// Several quick step clicks must fold into a single undo entry, so the depth rises by
 			// exactly one, not by the number of clicks.
-			Check(vm.Editor.UndoDepth==undoBefore+1, "quick steps make one undo entry: "+(vm.Editor.UndoDepth-undoBefore));
+			Check(vm.Editor.History.Position==undoBefore+1, "quick steps make one undo entry: "+(vm.Editor.History.Position-undoBefore));
 			// Undo goes back past both steps to 45, the value stored by the run flow, so this flow
 			// must follow it.
 			vm.Editor.Undo();                            // back to 45
@@ -104,7 +104,7 @@ namespace ZoneModStudio.App.Ui {
 			// Ctrl+wheel applies only to a field that holds keyboard focus, so this part is
 			// skipped when focus could not be placed.
 			if(box.IsKeyboardFocusWithin) {
-				var undo = vm.Editor.UndoDepth;
+				var undo = vm.Editor.History.Position;
 				Check(Ui.Wheel(box, +120, System.Windows.Input.ModifierKeys.Control), "Ctrl+wheel steps a focused field");
 				await AfterApply("InheritOnly");
 				Check(Row("weapon.magazine").Edit.Value=="46", "Ctrl+wheel up adds one: "+Row("weapon.magazine").Edit.Value);
@@ -112,7 +112,7 @@ namespace ZoneModStudio.App.Ui {
 				await Idle();
 				// The undo depth must return to its value from before the Ctrl+wheel, which shows
 				// the wheel step made exactly one entry.
-				Check(Row("weapon.magazine").Edit.Value=="45" && vm.Editor.UndoDepth==undo, "undo after Ctrl+wheel");
+				Check(Row("weapon.magazine").Edit.Value=="45" && vm.Editor.History.Position==undo, "undo after Ctrl+wheel");
 			}
 		}
 

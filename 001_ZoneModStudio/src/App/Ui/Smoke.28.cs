@@ -23,11 +23,11 @@ public sealed partial class Smoke
         await Idle();
         await Click("HomeStash");
 
-        await Wait(() => vm.Editor.Card is StashSheetVm, 30000, "the stash sheet");
+        await Wait(() => vm.Dialog is StashSheetVm, 30000, "the stash sheet");
         await Type("StashNameUk", "Схрон зброяра");
         await Type("StashNameEn", "Gunsmith stash");
         await Type("StashPoint", "195297.6, -558723.9");
-        await Wait(() => vm.Editor.Card is StashSheetVm { CanAdd: true }, 3000, "the point");
+        await Wait(() => vm.Dialog is StashSheetVm { HasPoint: true }, 3000, "the point");
         await Click("StashNext");
         await Click("StashNext");
 
@@ -42,20 +42,20 @@ public sealed partial class Smoke
             await Type("StashAddSearch", row[0]);
             // The search uses a short prefix, but the hit must be an own offer whose label starts
             // with the full name.
-            await Wait(() => AfterIdle(() => AddOffers().Any(o => o.Own && o.Label.StartsWith(row[1]))),
+            await Wait(() => StashSheet.Hits.Any(o => o.Mine && o.Name.StartsWith(row[1])),
                 3_000, $"own hit for {row[1]}");
             // Choose the own hit by name, so an offer that is not the mod's own cannot be clicked.
-            await Click("StashHit", b => b?.DataContext is StashOwnHitVm && ((StashOwnHitVm)b.DataContext).Own.Name.StartsWith(row[1]));
+            await Click("StashHit", b => b?.DataContext is StashHitVm && ((StashHitVm)b.DataContext).Mine && ((StashHitVm)b.DataContext).Name.StartsWith(row[1]));
         }
         // Counts are typed into the row found by item name, whatever order the rows appear in.
         await Type("StashItemCount", "2", t => t.DataContext is StashItemRowVm && ((StashItemRowVm)t.DataContext).Name.Contains("Дев'ятка"));
         await Type("StashItemCount", "60", t => t.DataContext is StashItemRowVm && ((StashItemRowVm)t.DataContext).Name.Contains("Мисливські"));
-        await Wait(() => vm.Editor.Card is StashSheetVm { ContentProblem: null, ItemList.Count: 2 },
+        await Wait(() => vm.Dialog is StashSheetVm { ContentProblem: null, ItemList.Count: 2 },
             3000, "the content to apply");
 
         // Too many weapons: the sheet keeps every row, and the problem lands under the row that earns it.
         await Type("StashItemCount", "6", t => t.DataContext is StashItemRowVm && ((StashItemRowVm)t.DataContext).Name.Contains("Дев'ятка"));
-        await Wait(() => vm.Editor.Card is StashSheetVm { ContentProblem.Length: > 0 },
+        await Wait(() => vm.Dialog is StashSheetVm { ContentProblem.Length: > 0 },
             3000, "six weapons are refused");
         var nine = StashSheet.ItemList.First(r => r.Name.Contains("Дев'ятка"));
         Check(nine.HasProblem && nine.Problem == Loc.Get("stash.count.weapon")
@@ -66,7 +66,7 @@ public sealed partial class Smoke
 
         // Set back to two before finishing; with six the sheet still holds a content problem.
         await Type("StashItemCount", "2", t => t.DataContext is StashItemRowVm && ((StashItemRowVm)t.DataContext).Name.Contains("Дев'ятка"));
-        await Wait(() => vm.Editor.Card is StashSheetVm { ContentProblem: null, ItemList.Count: 2 },
+        await Wait(() => vm.Dialog is StashSheetVm { ContentProblem: null, ItemList.Count: 2 },
             3000, "back to two");
         await Click("StashFinish");
         await Wait(() => vm.Dialog == null && vm.S.Project.RecordsOf("stash").Count == 1,

@@ -16,7 +16,7 @@ namespace ZoneModStudio.App.Ui
             await WorldOpen("HomeUpg", s => s is Vm.UpgradeSheetVm);
             var own = (Vm.UpgradeSheetVm)World;
             await Type("UpgTargetSearch", "Мисливець");
-            await Wait(() => Doc.Find<System.Windows.Controls.ListBoxItem>(Fake.This, "UpgTargetHit")?.Visibility
+            await Wait(() => Find<System.Windows.Controls.ListBoxItem>("UpgTargetHit")?.Visibility
                 == System.Windows.Visibility.Visible, 3000, what: "the own weapon in the target search");
             // The hit is chosen by OwnId, not by its text, so another weapon with the same name
             // cannot become the target.

@@ -105,7 +105,7 @@ namespace ZoneModStudio.App.Ui
             await CreditsFlow();
             await StatsFlow();
             await R3Flow();
-            await Soft("stale index after a game update", FakeStaleIndex);
+            await Soft("stale index after a game update", () => FakeStaleIndex(game));
             await R3AfterUpdate();
             await R4Flow();
             await R5Flow();

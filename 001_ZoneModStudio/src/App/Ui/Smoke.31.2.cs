@@ -51,11 +51,11 @@ public sealed partial class Smoke
         await Idle();
         // The same three queries run at two window sizes, and only some runs take a screenshot.
         await GoalFits("вага", 960, 560, "32d-goal-search-960x560-uk-dark");
-        await GoalFits("переносна вага", 960, 560);
-        await GoalFits("мутант", 960, 560);
-        await GoalFits("вага", 1280, 720);
+        await GoalFits("переносна вага", 960, 560, null);
+        await GoalFits("мутант", 960, 560, null);
+        await GoalFits("вага", 1280, 720, null);
         await GoalFits("переносна вага", 1280, 720, "32e-goal-notyet-1280x720-uk-dark");
-        await GoalFits("мутант", 1280, 720);
+        await GoalFits("мутант", 1280, 720, null);
 
         // Plain English words must not get a not-yet answer, and «armor» must not
         // lead to armour piercing.

@@ -46,7 +46,7 @@ namespace ZoneModStudio.App.Ui
             {
                 await smoke.WpnOpen("ПТМ", "GunPTM_HG", "base"); await smoke.OwnNext(); await smoke.OwnNames("ПТМ «Дев'ятка»", "PTM Nine"); await smoke.WpnToGear();
                 await smoke.Click("WpnCaliberOther");
-                await smoke.Wait(() => smoke.vm.Dialog != null && smoke.Present("WpnCal:A919"), 3000, "the caliber list opens");
+                await smoke.Wait(() => smoke.vm.Dialog != null && smoke.Find<FrameworkElement>("WpnCal:A919") != null, 3000, "the caliber list opens");
                 await smoke.Choose("WpnCal:A919");
                 smoke.Check(WeaponSpec.Caliber(smoke.OwnSheet.Draft.Rec) == "A919" && smoke.OwnSheet.CaliberOther, "9×19 picked");
                 smoke.Check(smoke.OwnSheet.CaliberNoteList.Any(n => n.TextKey == "wpn.cal.look") && smoke.OwnSheet.CaliberNoteList.Any(n => n.TextKey == "wpn.upg.caliber"),

@@ -23,7 +23,7 @@ public sealed partial class Smoke
         await OwnNames("5,56 «Вогонь»", "5.56 Fire");
         await OwnNext();                                // Ammo kind
         Check(OwnSheet.KindList.Select(k => k.Key).SequenceEqual(new[] { "Incendiary" })
-            && OwnSheet.KindUntested && Find("AmmoUntested") != null,
+            && OwnSheet.KindUntested && Find<FrameworkElement>("AmmoUntested") != null,
             "5.56 offers only incendiary, not checked in game yet");
         await OwnVariants("112b-ammo-kind-taken");
         await Click("OwnCancel");
@@ -57,7 +57,7 @@ public sealed partial class Smoke
             await OwnVariants("112c-ammo-e52");
 
             await Click("ErrOpenAmmo");
-            await Wait(() => vm.Dialog is OwnCheckVm v && v.ShowsKinds, 3000, "the ammo opens at its kind step");
+            await Wait(() => vm.Dialog is OwnSheetVm v && v.IsKindStep, 3000, "the ammo opens at its kind step");
             await Click("OwnCancel");
             // Clears any dialog left after cancelling, so later steps start with none open.
             vm.Dialog = null;
@@ -85,7 +85,7 @@ public sealed partial class Smoke
         await OwnNames("ПТМ «Свої»", "PTM Own");
         await WpnToGear();                              // Ammunition
         await Click("WpnMakeAmmo");
-        await Wait(() => OwnSheet.IsNames, 3000, "the nested ammo sheet");
+        await Wait(() => OwnSheet.IsAmmo && OwnSheet.IsStep1, 3000, "the nested ammo sheet");
         Check(OwnSheet.HasOwnWeapons && OwnSheet.FitsOwn
             && OwnSheet.FitsOwnLine == Loc.F("ammo.fits.draft", "ПТМ „Свої“"),
             "the draft weapon will take the ammo: " + OwnSheet.FitsOwnLine);
@@ -95,14 +95,14 @@ public sealed partial class Smoke
         Check(OwnSheet.IsKindStep && OwnSheet.KindList.Count > 0, "a free 9×18 kind");
         await OwnNext();                                // Summary
         await Click("OwnFinish");
-        await Wait(() => OwnSheet.IsDraft && OwnSheet.ParentSheet == null, 5000, "back on the weapon at step 04");
+        await Wait(() => OwnSheet.IsWeapon && OwnSheet.IsGearStep, 5000, "back on the weapon at step 04");
         var made = WpnRecord("9×18 «Свої»");
         Check(made != null && vm.S.Project.RecordCount == recBefore + 1, "the ammo is in the mod");
         // Matched by the own scope and the new record's string key, not by display text.
-        row = OwnSheet.AmmoList.FirstOrDefault(a => a.RowScope == "own" && a.Key == made.ToString());
+        row = OwnSheet.AmmoList.FirstOrDefault(a => a.AutoId == "WpnAmmo:own:" + made.Id);
         Check(row != null && row.Checked, "the new «… (ваші)» row is listed and ticked");
         // The ammo list is scrolled into view and the UI left to go idle before OwnVariants runs.
-        Find("WpnAmmo")!.BringIntoView();
+        Find<FrameworkElement>("WpnAmmo")!.BringIntoView();
         await Idle();
         await OwnVariants("111g-wpn-own-ammo-return");
         // Emptied just before cancelling, so the toast check below only sees toasts raised by

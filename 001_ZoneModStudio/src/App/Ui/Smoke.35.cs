@@ -22,11 +22,11 @@ namespace ZoneModStudio.App.Ui
         {
             // Open it from the settings page.
             await Choose("NavSettings");
-            await Wait(() => vm.Page is SettingsVm, label: "settings");
+            await Wait(() => vm.Page is SettingsVm, 3000, "settings");
             await Click("PrefPatchLog");
             // The sheet is read in the background, and copying before Busy clears would check
             // unfinished text, hence the longer 10 s wait.
-            await Wait(() => vm.Dialog is PatchLogVm v && !v.Busy, timeoutMs: 10000, label: "patch log sheet read in the background");
+            await Wait(() => vm.Dialog is PatchLogVm v && !v.Busy, 10000, "patch log sheet read in the background");
             await Click("PatchLogCopy");
             // The comparison is exact, so the CRLF endings and the trailing line break both count.
             Check(Clip.Fake == "[GSC.Log.Shipping]\r\nLogParserNodePatching=Verbose\r\n",
@@ -88,7 +88,7 @@ namespace ZoneModStudio.App.Ui
             }
             ragout["edits"] = edits;
             var manifest = BuildManifest.From(ragout, "Третій раунд",
-                apply: System.DateTime.UtcNow.AddMinutes(-30));
+                System.DateTime.UtcNow.AddMinutes(-30));
             var log = PatchLog.Parse(new List<string>
             {
                 "[2026.10.04-14.26.31:000][  0]LogParserNodePatching: Verbose: Applying cfg file '../../../" + cfgA + "' as patch to 'ItemPrototypes'",
@@ -105,12 +105,12 @@ namespace ZoneModStudio.App.Ui
             // apply time falls 25 minutes before the session start passed to Match.
             var view = new PatchLogView { Log = log, SessionUtc = DateTime.UtcNow.AddMinutes(-5) };
             view.Proofs = PatchLog.Match(log, new List<BuildManifest> { manifest }, view.SessionUtc);
-            vm.Dialog = new PatchLogVm(vm, page: null, view: view);
+            vm.Dialog = new PatchLogVm(vm, null, view);
             await Idle();
             var pl = (PatchLogVm)vm.Dialog!;
             // Titles should be game names, not raw root keys like FakeMedkit.
-            Check(pl.Rows.Any(r => r.Title.StartsWith("Фейкова аптечка")),
-                "rows use the game names: " + string.Join(", ", pl.Rows.Select(r => r.Title).ToArray()));
+            Check(pl.Rows.Any(r => r.Name.StartsWith("Фейкова аптечка")),
+                "rows use the game names: " + string.Join(", ", pl.Rows.Select(r => r.Name).ToArray()));
             // FakeMedkit gives the replaced row and FakeNote the added one. FakeRifle is
             // overridden because Other.cfg replaces its 12000.0 afterwards. FakeSuit and
             // FakeAmmo545 never appear in the log, so they give the read-not-replaced rows.
@@ -128,7 +128,7 @@ namespace ZoneModStudio.App.Ui
             // 0.75 is expected with a decimal comma.
             Check(!copied.Contains("0,1") && !copied.Contains("10000") && copied.Contains("0,75"), "the copied report has no old values: " + copied);
             // No log: the sheet says so.
-            vm.Dialog = new PatchLogVm(vm, page: null, view: new PatchLogView { Log = new PatchLogResult { LogFound = false, State = "missing" } });
+            vm.Dialog = new PatchLogVm(vm, null, new PatchLogView { Log = new PatchLogResult { LogFound = false, State = "missing" } });
             await Idle();
             Check(((PatchLogVm)vm.Dialog).StateKind == ZoneModStudio.Core.Present.StatusKind.NoData, "no log is no data");
             await ShotLight("74c-patchlog-nodata", false);

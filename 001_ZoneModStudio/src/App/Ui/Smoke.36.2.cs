@@ -75,7 +75,7 @@ namespace ZoneModStudio.App.Ui
             // A move must not raise the saved project format above 1.
             dik.Check(saved.Long("formatVersion", 0L) == 1L, "the move keeps the project format");
             dik.Check(dik.vm.Toasts.Any(t => t.TextKey == "mag.toast.moved.one" && t.HasAction), "a toast with Undo");
-            dik.vm.Editor.RequestScroll(dik.vm.Editor.Card.Sections.First(s => s.Rows.Contains(mag)));
+            dik.vm.Editor.RequestScroll(dik.vm.Editor.Card.Sections.First(s => s.Fields.Contains(mag)));
             await dik.Idle();
             await dik.Shot("62b-card-kora-moved-uk-dark", true);
 

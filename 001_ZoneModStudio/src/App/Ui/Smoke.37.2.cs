@@ -31,19 +31,19 @@ public sealed partial class Smoke
         var projectPath = vm.S.ProjectPathFor("MagReviewTest");
         // Five edits in total; the Move check further down relies on the count staying at exactly
         // five.
-        EditService.SetLiteral(project, index, nsMag, [.. Magazines.CapacityPath], "weapon.magazine", "14");
-        EditService.SetLiteral(project, index, phantomDir, ["MaxAmmo"], "weapon.magazine", "40");
+        EditService.SetLiteral(project, index, nsMag, [.. Magazines.CapacityPath], "weapon.magazine", "14", false, null);
+        EditService.SetLiteral(project, index, phantomDir, ["MaxAmmo"], "weapon.magazine", "40", false, null);
         // Different values on the two MaxAmmo records give the shared conflict that both Phantom
         // rows must report.
-        EditService.SetLiteral(project, index, phantomSetup, ["MaxAmmo"], "weapon.magazine", "45");
-        EditService.SetLiteral(project, index, korMag, [.. Magazines.CapacityPath], "weapon.magazine", "12");
-        EditService.SetLiteral(project, index, korDir, ["MaxAmmo"], "weapon.magazine", "18");
+        EditService.SetLiteral(project, index, phantomSetup, ["MaxAmmo"], "weapon.magazine", "45", false, null);
+        EditService.SetLiteral(project, index, korMag, [.. Magazines.CapacityPath], "weapon.magazine", "12", false, null);
+        EditService.SetLiteral(project, index, korDir, ["MaxAmmo"], "weapon.magazine", "18", false, null);
         project.Save(projectPath);
 
         vm.Editor.OpenProjectFile(projectPath);
         // The project is saved first and then reopened, so the notice comes from loading the file,
         // not from the edits made in memory.
-        await Wait(() => vm.Dialog is MessageVm m && m.Id == "magnotice", timeout: 5000, what: "the notice with two kinds of conflict");
+        await Wait(() => vm.Dialog is MessageVm m && m.Id == "magnotice", 5000, "the notice with two kinds of conflict");
         var msg = (MessageVm)vm.Dialog!;
         var korLine = msg.Items.FirstOrDefault(x => x.Contains("Kora"));
         // The " 7" check makes sure the line carries the mod's own 12 and not the vanilla
@@ -73,7 +73,7 @@ public sealed partial class Smoke
         Check(vm.Toasts.Any(t => t.TextKey == "mag.toast.conflict.edited")
             && ShadowRow("weapon.magazine") != null && vm.S.Project.Edits.Count == 5,
             "Move on the row says the mod already changes the magazine to 12 and changes nothing");
-        await Shot("61d-magazine-conflict-toast-uk-dark", clean: true);
+        await Shot("61d-magazine-conflict-toast-uk-dark", true);
 
         await Search("GunNightStalker_HG", "KindWeapon");
         await SelectResult(r => r.R.Ref == "base:ItemPrototypes:GunNightStalker_HG", "Night Stalker");
@@ -83,7 +83,7 @@ public sealed partial class Smoke
         Check(mag.F.Record.Key == "GunNightStalker_MagIncreased" && mag.Edit?.Value == "14",
             "Night Stalker's «Магазин» row is its named standard magazine with the change");
         await Click("WhatButton");
-        await Wait(() => vm.Dialog is ProjectPanelVm, timeout: 3000, what: "project panel");
+        await Wait(() => vm.Dialog is ProjectPanelVm, 3000, "project panel");
         var nsLine = ((ProjectPanelVm)vm.Dialog!).Lines.FirstOrDefault(l => l.E.Root == "GunNightStalker_MagIncreased");
         // The line is matched by the magazine's root key, but its owner and name prefix must come
         // from the weapon.

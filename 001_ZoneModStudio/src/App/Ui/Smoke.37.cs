@@ -51,7 +51,7 @@ public sealed partial class Smoke
 		// Search by your word.
 		await Search("тестовий підпис", "KindAll");
 		// The query is lower-case but the result keeps its capitals, so the search ignores case.
-		Check(vm.Editor.Results.Any(r => r.Primary == "Тестовий підпис"), "search finds the label");
+		Check(vm.Editor.Results.Any(r => r.Name == "Тестовий підпис"), "search finds the label");
 		vm.Editor.Query = "";
 
 		await Choose("NavSettings");

@@ -33,7 +33,7 @@ public sealed partial class Smoke
         await FullSet("70b-desc-search", false);
 
         await Search("ґрунтовий", "KindAll");
-        Check(vm.Editor.NoResults && vm.Editor.NoResultsText.Contains("описах"), "nothing found in descriptions: " + vm.Editor.NoResultsText);
+        Check(vm.Editor.NoResults && VisibleTexts().Any(t => t.Contains("описах")), "nothing found in descriptions: " + string.Join(" | ", VisibleTexts().ToArray()));
         await Shot("70b2-desc-nothing-uk-dark", false);
 
         await Search("опис: radiation", "KindAll");
@@ -91,9 +91,9 @@ public sealed partial class Smoke
         // At 30 % condition the trader must refuse the weapon; restoring 100 % must bring the
         // offer back.
         await Type("InGameDurability", "30", null);
-        await Wait(() => IsNotBought(ig), 3000, "a weapon at 30 % is not bought");
+        await Wait(() => ig.WontBuy, 3000, "a weapon at 30 % is not bought");
         await Type("InGameDurability", "100", null);
-        await Wait(() => IsBoughtAgain(ig), 3000, "bought again at 100 %");
+        await Wait(() => !ig.WontBuy, 3000, "bought again at 100 %");
         // Returns to the newbie rank so the screenshots are taken at that rank.
         ig.RankPicker.Select("newbie");
         await Idle();

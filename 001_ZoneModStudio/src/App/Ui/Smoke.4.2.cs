@@ -70,7 +70,7 @@ namespace ZoneModStudio.App.Ui {
             vm.Dialog = new PatchLogVm(vm, null, dlg);
             await Idle();
             var m = (PatchLogVm)vm.Dialog;
-            Check(m.Rows.Any(r => r.Title.StartsWith("Фейкова аптечка")), "rows use the game names: " + string.Join(", ", m.Rows.Select(r => r.Title).ToArray()));
+            Check(m.Rows.Any(r => r.Name.StartsWith("Фейкова аптечка")), "rows use the game names: " + string.Join(", ", m.Rows.Select(r => r.Name).ToArray()));
             // The log yields four statuses: Medkit replaced by the mod, Note added, Rifle
             // overridden by the later Other.cfg patch, and Suit or Ammo545, which the manifest
             // lists but the log never replaces.

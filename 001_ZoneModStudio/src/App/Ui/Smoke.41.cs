@@ -10,7 +10,6 @@ using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core.Check;
 using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Model;
-using DatMounter = ZoneModStudio.Core.Mods.DatMounter;
 using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.App.Ui {

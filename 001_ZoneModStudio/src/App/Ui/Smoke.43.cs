@@ -107,7 +107,7 @@ namespace ZoneModStudio.App.Ui
                     // Competes blocks, so it runs off the UI thread to keep the dispatcher free
                     // for the handed-over open.
                     again = await Task.Run(() =>
-                        new OpenPipe(pipe).Competes(file, 1200));
+                        OpenPipe.Send(pipe, file, 1200));
                 }
                 Check(again, "a second Studio hands the file over");
                 await Wait(() => vm.Dialog is ShareImportVm, 5000, "the receive sheet from the pipe");

@@ -22,10 +22,10 @@ public sealed partial class Smoke
         await EnShot("99-quest-tag"); await HcShot("99-quest-tag");
 
         await Search(Labels.Display(vm.Editor.Card.Rec), "KindAll");
-        Check(vm.Editor.Results.Any(x => x.R.Key == "FakeNote" && x.IsQuest) && Find<FrameworkElement>("ResultQuestTag") != null, "the quest tag in the results");
+        Check(vm.Editor.Results.Any(x => x.R.Key == "FakeNote" && ZoneModStudio.Core.Present.QuestItem.Is(vm.S.Index, x.R)) && Find<FrameworkElement>("ResultQuestTag") != null, "the quest tag in the results");
         Check(!vm.Editor.Results.First(x => x.R.Key == "FakeNote").Line2.Contains(Loc.Get("ui.class.info")), "next to the tag the result drops the class line");
         // FakeRifle is the control row that must stay untagged.
-        Check(!vm.Editor.Results.Any(x => x.R.Key == "FakeRifle" && x.IsQuest), "not on other rows");
+        Check(!vm.Editor.Results.Any(x => x.R.Key == "FakeRifle" && ZoneModStudio.Core.Present.QuestItem.Is(vm.S.Index, x.R)), "not on other rows");
         await ShotLight("99b-quest-results");
 
         await OpenRecord("base:ItemPrototypes:FakeRifle");

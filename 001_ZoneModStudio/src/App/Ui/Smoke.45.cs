@@ -56,7 +56,7 @@ namespace ZoneModStudio.App.Ui {
             vm.Dialog = null;
             // Closing without an answer must add exactly one entry to the asked list; a second
             // entry would also fail this wait.
-            await Wait(() => vm.S.MakeInstaller().RegistryEntry("trial").GetStringList("asked").Count == 1,
+            await Wait(() => vm.S.MakeInstaller().RegistryEntry("trial").Arr("asked").Count == 1,
                         5000, "the unanswered question is counted");
             await Idle();
             await Shot("93-after-session-toast-uk-dark");

@@ -35,7 +35,7 @@ namespace ZoneModStudio.App.Ui
             vm.SetLanguage("en"); await Idle(); await Shot("93b-after-session-crash-en-dark", true);
             vm.SetLanguage("uk"); await Idle();
             await Click("ToastAction", x => x.Name == "ToastAction");
-            await Wait(() => vm.Dialog is MessageVm dm && dm.Id == "crashhelp", timeout: 3000,
+            await Wait(() => vm.Dialog is MessageVm dm && dm.Id == "crashhelp", 3000,
                        what: "what a crash means, from the toast");
             // The cast cannot fail here, because the wait above has already confirmed a crashhelp
             // MessageVm.
@@ -49,13 +49,13 @@ namespace ZoneModStudio.App.Ui
             Check(ch.Text.Contains("⋯") && !ch.Text.Contains("Дампи"),
                   "the help points to the row menu: " + ch.Text);
             await FullSet("93e-crash-help");
-            await Fit("93e-crash-help-uk-dark-960x560");
+            await Fit("93e-crash-help-uk-dark-960x560", 1, 960, 560);
             await Click("CrashHelpOk");
             // after the question the row of the mod keeps the bad news
             await GoMods();
             // The wait also ends as soon as a dialog opens. Without that, an open dialog would let
             // it run until the timeout.
-            await Wait(() => vm.Dialog != null || !vm.Mods.Update.IsRunning, timeout: 5000, what: "the row keeps the likely crash after the toast");
+            await Wait(() => vm.Dialog != null || !vm.Mods.Loading, 5000, "the row keeps the likely crash after the toast");
             var crashRow = ModRow("R3Mod");
             Check(crashRow.StateNote == Loc.F("ui.state.last.crash", MainVm.Span(crash.StartUtc, crash.EndUtc))
                   && crashRow.StateNoteTone == "caution" && crashRow.HasCrashHelp,
@@ -63,7 +63,7 @@ namespace ZoneModStudio.App.Ui
             await ModsInView("ModStateNote");
             await ShotLight("93i-row-crash");
             await Click("ModCrashWhat", x => x.Name == "ModCrashWhat");
-            await Wait(() => vm.Dialog is MessageVm crm && crm.Id == "crashhelp", timeout: 3000,
+            await Wait(() => vm.Dialog is MessageVm crm && crm.Id == "crashhelp", 3000,
                        what: "what a crash means, from the row");
             await Click("CrashHelpOk");
             // The toasts are cleared again, so t2 can only be the verdict for the repeated
@@ -96,13 +96,13 @@ namespace ZoneModStudio.App.Ui
             vm.SetLanguage("en"); await Idle(); await Shot("93c-after-session-notloaded-en-dark", true);
             vm.SetLanguage("uk"); await Idle();
             await Click("ToastAction", x => x.Name == "ToastAction");
-            await Wait(() => vm.Dialog is LogCheckVm, timeout: 3000, what: "the log check from the toast");
+            await Wait(() => vm.Dialog is LogCheckVm, 3000, "the log check from the toast");
             // The check window is dismissed by clearing the dialog directly, without clicking any
             // button in it.
             vm.Dialog = null;
             // the check window is not the place the next visit asks about — the rows are
             await GoMods();
-            await Wait(() => vm.Dialog != null || !vm.Mods.Update.IsRunning, timeout: 5000, what: "the row keeps the bad news after the toast is gone");
+            await Wait(() => vm.Dialog != null || !vm.Mods.Loading, 5000, "the row keeps the bad news after the toast is gone");
             var nlRow = ModRow("R3Mod");
             // not "in the game" — the game refused it, the red mark says that — and the marker with the
             // session and the Why? button, for the very next visit
@@ -114,7 +114,7 @@ namespace ZoneModStudio.App.Ui
             await ModsInView("ModStateNote");
             await ShotLight("93f-row-notloaded");
             await Click("ModWhy", x => x.Name == "ModWhy");
-            await Wait(() => vm.Dialog is LogCheckVm, timeout: 3000, what: "the log check from the row");
+            await Wait(() => vm.Dialog is LogCheckVm, 3000, "the log check from the row");
             vm.Dialog = null;
 
             // ===================== after the same session, reported again =====================
@@ -124,7 +124,7 @@ namespace ZoneModStudio.App.Ui
             // before the call so that the wait below only passes once a new check has finished.
             vm.GameClosed();
             // The state must be "seen" and not a second verdict.
-            await Wait(() => vm.SessionChecks > checksBefore, timeout: 10000, what: "the same session again");
+            await Wait(() => vm.SessionChecks > checksBefore, 10000, "the same session again");
             Check(vm.LastSession.State == "seen", "a session is reported once: " + vm.LastSession.State);
             vm.ClearToasts();
 
@@ -142,7 +142,7 @@ namespace ZoneModStudio.App.Ui
                                         new System.Text.UTF8Encoding(false));
             checksBefore = vm.SessionChecks;
             vm.GameClosed();
-            await Wait(() => vm.SessionChecks > checksBefore, timeout: 10000, what: "the after-session check of an unfinished log");
+            await Wait(() => vm.SessionChecks > checksBefore, 10000, "the after-session check of an unfinished log");
             await Idle();
             // The log was cut short, yet this still counts as a normal exit: there is no crash
             // flag and no toast.
@@ -153,7 +153,7 @@ namespace ZoneModStudio.App.Ui
                   "no technical toast for it, and no daily «was in the game» toast for a mod the player already knows");
             Check(LogHas("after session: no toast (nothing new; the rows show the session)"), "logged");
             // the row shows what the game did this time
-            await Wait(() => { vm.Mods.RefreshRows(); return ModRow("R3Mod").StateNote != null; }, timeout: 5000, what: "the row shows the last session");
+            await Wait(() => { vm.Mods.Refresh(); return ModRow("R3Mod").StateNote != null; }, 5000, "the row shows the last session");
             Check(ModRow("R3Mod").StateNote == Loc.F("ui.state.last.mounted", MainVm.Span(vm.LastSession.StartUtc, vm.LastSession.EndUtc))
                   && !ModRow("R3Mod").NotLoaded,
                   "the row says the mod was in the last session: " + ModRow("R3Mod").StateNote);

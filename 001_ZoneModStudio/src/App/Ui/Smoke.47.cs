@@ -46,10 +46,10 @@ namespace ZoneModStudio.App.Ui
                 // Closing the dialog without pressing a button leaves the question unanswered, and
                 // that is what the count below records.
                 vm.Dialog = null;
-                await Wait(() => MS("trialAskedCount") == i + 1, 5000, "counted " + (i + 1));
+                await Wait(() => ModRow("R3Mod").St.TrialAsked == i + 1, 5000, "counted " + (i + 1));
             }
             // After three unanswered questions the row says the trial is undecided, and the mod stays installed.
-            await Wait(() => Travels.Trials.IsUndecided(ModRow("R3Mod").St), 5000, "the row says the trial is undecided");
+            await Wait(() => ModRow("R3Mod").TrialUndecided, 5000, "the row says the trial is undecided");
             Check(ModRow("R3Mod").St.State == "installed"
                 && File.Exists(Path.Combine(ModsDir, "R3Mod_P.pak")), "nothing is removed by itself");
             // Three is the number of questions asked above.
@@ -78,7 +78,7 @@ namespace ZoneModStudio.App.Ui
             Check(((MessageVm)vm.Dialog).Text == Loc.F("trial.ask.now", "R3 test", ""),
                 "the question without a session: " + ((MessageVm)vm.Dialog).Text);
             await Click("TrialKeep");
-            await Wait(() => !Travels.Trials.IsUndecided(ModRow("R3Mod").St), 5000, "kept");
+            await Wait(() => !ModRow("R3Mod").TrialUndecided, 5000, "kept");
         }
 
         // A session seen for the first time at start gets its toast and is logged as a start check. The same

@@ -24,7 +24,7 @@ namespace ZoneModStudio.App.Ui
                 await jqf.Session(DateTime.UtcNow.AddSeconds(130.0), true, "R3Mod_P.pak");
                 await jqf.Wait(() => jqf.vm.Dialog is MessageVm messageVm && messageVm.Id == "trialask", 3000, "the trial question");
                 await jqf.Click("TrialRemove");
-                await jqf.Wait(jst, 15000, "removed to the bin");
+                await jqf.Wait(() => !File.Exists(Path.Combine(jqf.ModsDir, "R3Mod_P.pak")), 15000, "removed to the bin");
                 jqf.Check(!File.Exists(Path.Combine(jqf.ModsDir, "R3Mod_P.pak")), "the pak left the mods folder");
                 // Reads a freshly made installer's registry entry; a missing "trial" value
                 // defaults to false, so it also passes.

@@ -19,6 +19,9 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
+        // A doctor card about a file in the mods folder, which the sheet names once above the cards.
+        static bool NeedsTheFolder(DoctorRowVm r) => r.F.Folder != null;
+
         private async Task R3ModsDoctor(List<string> made)
         {
             Func<string, string> M = rel => Path.Combine(ModsDir, rel);

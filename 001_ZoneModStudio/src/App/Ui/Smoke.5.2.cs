@@ -10,6 +10,14 @@ using ZoneModStudio.Core.Share;
 
 namespace ZoneModStudio.App.Ui {
     public sealed partial class Smoke {
+        // The record the label check names, the pack dialog, and what the checks wait for.
+        sealed class lx {
+            public ZoneModStudio.Core.Model.Record target;
+            public LabelsOpenVm lo;
+            public bool cuz(ResultVm r) { return r.Name == "Тестовий підпис"; }
+            public bool cva() { return lo.HasPack; }
+        }
+
         async Task PlotScenario() {
             await OpenRecord("base:ItemPrototypes:FakeRifle");
             await SetField("item.cost", "15000", null, "InheritOnly", null);
@@ -23,7 +31,7 @@ namespace ZoneModStudio.App.Ui {
             // changed.
             Check(plot.HasPoints && plot.Model.Points.Any(p => p.Changed), "a mod point on the plot");
             Check(!plot.AlignCmd.CanExecute(null), "align is disabled");
-            Check(Find<PlotCanvas>("PlotCanvas", null) != null, "the plot is drawn");
+            Check(Find<FrameworkElement>("PlotCanvas", null) != null, "the plot is drawn");
             await FullSet("77-plot", true);
             plot.TableOpen = true;
             await Idle();

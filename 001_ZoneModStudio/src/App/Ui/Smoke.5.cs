@@ -322,7 +322,7 @@ namespace ZoneModStudio.App.Ui
         /// This returns the ids of visible elements whose bounds go past the shell, each with its
         /// measured extent for the report.
         /// </summary>
-        private List<string> OutsideWindow(IEnumerable<string> ids)
+        private List<string> OutsideWindow(params string[] ids)
         {
             List<string> outside = new List<string>();
             foreach (string id in ids)

@@ -12,7 +12,7 @@ namespace ZoneModStudio.App.Ui {
         // The summary a mod gets before it is opened: what it changes, which methods it
         // uses and which installed mods it overlaps. Closing it leaves the file untouched.
         public async Task R3WhatModDoes() {
-            await vm.GoEditor();
+            await GoEditor();
             // The ordinal comparer keeps the entry order independent of the current culture.
             var files = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);
             // Three records carry {bpatch} and FakeSuit does not, so this one file has to produce

@@ -87,7 +87,7 @@ public sealed partial class Smoke
     private async Task CardAsync()
     {
         var page = (RewardsPageVm)vm.Dialog!;
-        await Click("RewCard", b => ReferenceEquals(b.DataContext, page.Selected!.Card));
+        await Click("RewCard", b => ReferenceEquals(b.DataContext, page.Selected));
         await Wait(() => vm.Dialog is null && vm.Editor.Card is not null && vm.Editor.Card.IsReward, 3000,
             "the reward card");
         var card = vm.Editor.Card!;

@@ -2,7 +2,7 @@ using System; using System.Collections.Generic; using System.IO; using System.IO
 using System.Linq; using System.Reflection; using System.Threading.Tasks; using System.Windows; using System.Windows.Automation;
 using System.Windows.Controls; using System.Windows.Controls.Primitives;
 using System.Windows.Media; using System.Windows.Media.Effects; using System.Windows.Media.Imaging;
-using System.Windows.Threading; using ZoneModStudio.App.Vm; using ZoneModStudio.Tool.Localize;
+using System.Windows.Threading; using ZoneModStudio.App.Vm;
 
 namespace ZoneModStudio.App.Ui
 {

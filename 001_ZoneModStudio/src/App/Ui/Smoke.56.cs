@@ -48,7 +48,7 @@ public sealed partial class Smoke
         await Click("ProvClose");
         Check(vm.Dialog == null, "closed");
         // both ways in: Ctrl+I on a field, and from inside another page
-        var f = Need<TextBox>("FieldInput", f => f.DataContext is FieldVm w && w.Label == Loc.Get("f.weight"));
+        var f = Need<TextBox>("FieldInput", f => f.DataContext is FieldRowVm w && w.Label == Loc.Get("f.weight"));
         var keys = f.InputBindings.OfType<KeyBinding>().FirstOrDefault(k => k.Key == Key.I && k.Modifiers == ModifierKeys.Control);
         Check(keys != null, "Ctrl+I on the field");
         // The bound command is run directly, without simulating a key press.

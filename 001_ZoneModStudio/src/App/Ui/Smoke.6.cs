@@ -20,6 +20,9 @@ namespace ZoneModStudio.App.Ui;
 
 public sealed partial class Smoke
 {
+    // The R2 mod's project, made by ApplyBarOffer and read by the text and bisect steps.
+    string r2Path;
+
     private async Task R2Flow()
     {
         // Later steps compare Clip.Fake, so the clipboard is faked for the whole flow.
@@ -482,7 +485,7 @@ public sealed partial class Smoke
             vm.OpenRewards(null);
             await Wait(() => vm.Dialog is RewardsPageVm { Loading: false }, 30000, "the rewards page");
             RewardsPageVm rp = (RewardsPageVm)vm.Dialog;
-            RewardBook book = Rewards.All(vm.S.Index);
+            RewardBook book = ZoneModStudio.Core.Present.Rewards.All(vm.S.Index);
             Check(book.Quests.Count == 235 && book.Quests.Count(q => q.Named) == 108, $"235 quests, 108 with a journal title: {book.Quests.Count} / {book.Quests.Count(q => q.Named)}");
             RewardQuestVm? needle = rp.List.FirstOrDefault(q => q.Q.Prefix == "E02_MQ02");
             Check(needle != null && needle.Q.Title("en") == "A Needle in a Haystack" && needle.Q.Title("uk") != null, $"E02_MQ02 by its journal title: {(needle == null ? "-" : needle.Title)}");

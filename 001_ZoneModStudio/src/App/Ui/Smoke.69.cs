@@ -33,7 +33,7 @@ namespace ZoneModStudio.App.Ui
             Check(line.StartsWith(Loc.Get("stats.st.on") + " · ", StringComparison.Ordinal) &&
                   line.Contains(Loc.Get("stats.st.waiting").Split('{')[0]), "the card names the first send time: " + line);
             // The first message goes out a few seconds after the answer: until then the card says so, rather than stay silent.
-            await Wait(() => statsWorker.LinesTo("/api/beat").Length > 0, 20000, "the first message from the timer");
+            await Wait(() => statsWorker.Count("/api/beat") > 0, 20000, "the first message from the timer");
             FakeRequest beatReq = statsWorker.LastTo("/api/beat");
             Check(beatReq.Body == before, "exactly the message the app showed was sent: " + beatReq.Body);
             Check(beatReq.Body.IndexOf(vm.Stats.Store.Bound, StringComparison.Ordinal) < 0, "the binding is not in the message");
@@ -119,12 +119,12 @@ namespace ZoneModStudio.App.Ui
             Check(vm.Stats.Store.PendingInstall == installs + 1 &&
                   vm.Stats.Store.PendingBuild == builds + 2,
                 "the install and its build are counted: " + vm.Stats.Store.PendingBuild + " / " + vm.Stats.Store.PendingInstall);
-            await Task.Run(() => ModStatusOf(mod));
+            await Task.Run(() => vm.S.MakeInstaller().RegistryEntry(mod));
             vm.Mods?.MarkDirty();
             StatsLater();
             // The timer is off: the send is driven by hand.
             vm.Stats.Poke(); vm.Stats.Tick();
-            await Wait(() => statsWorker.LinesTo("/api/beat").Length >= 2, 10000, "the second message");
+            await Wait(() => statsWorker.Count("/api/beat") >= 2, 10000, "the second message");
             JObject ev = Json.ParseObject(statsWorker.LastTo("/api/beat").Body).Obj("ev");
             // The event counts are the whole pending queue at send time. For example, with 3
             // builds and 1 install already pending, the message carries build 5 and install 2.

@@ -25,11 +25,11 @@ namespace ZoneModStudio.App.Ui
             Check(vm.Editor.Results.Any(r => r.R.Key == "FakeMedkit"),
                   "the medkit is found by «радіацію»");
             Check(Find<TextBlock>("ResultSnippet") != null, "the snippet line is on screen");
-            await FullSet("70b-desc-search", withErrors: false);
+            await FullSet("70b-desc-search", false);
 
             await Search("ґрунтовий");
-            Check(vm.Editor.NoResults && vm.Editor.NoResultsText.Contains("описах"),
-                  "nothing found in descriptions: " + vm.Editor.NoResultsText);
+            Check(vm.Editor.NoResults && VisibleTexts().Any(t => t.Contains("описах")),
+                  "nothing found in descriptions: " + string.Join(" | ", VisibleTexts().ToArray()));
             await Shot("70b2-desc-nothing-uk-dark");
 
             await Search("опис: radiation");
@@ -100,14 +100,14 @@ namespace ZoneModStudio.App.Ui
             await Type("InGameDurability", "30");
             // At 30 % condition the card must refuse to buy the weapon; setting 100 % afterwards
             // checks that refusal is lifted again.
-            await Wait(() => !vm.Editor.Card.BuyAllowed, 3000, "a weapon at 30 % is not bought");
+            await Wait(() => vm.Editor.Card.InGame.WontBuy, 3000, "a weapon at 30 % is not bought");
             await Type("InGameDurability", "100");
-            await Wait(() => vm.Editor.Card.BuyAllowed, 3000, "bought again at 100 %");
+            await Wait(() => !vm.Editor.Card.InGame.WontBuy, 3000, "bought again at 100 %");
             // Puts the rank back to newbie before the screenshot set, so the captured prices match
             // the first price check.
             ig.RankPicker.Select("newbie");
             await Idle();
-            await FullSet("71-ingame", withErrors: true);
+            await FullSet("71-ingame", true);
             await Fit("71-ingame-uk-dark-960x560", 1, 960, 560);
             await Fit("71-ingame-uk-dark-150pct", 1.5, 1280, 720);
         }

@@ -30,7 +30,7 @@ namespace ZoneModStudio.App.Ui
             await FullSet("80g-forget-confirm", true);
 
             await Click("StatsForgetYes", null);
-            await Wait(() => ForgetAnswered(forget), 10000, "the delete answer");
+            await Wait(() => forget.IsOver, 10000, "the delete answer");
             Check(forget.IsDone && statsWorker.Count("/api/forget") == 1 && !statsWorker.Knows(id), "the stand-in deleted the install");
             // The result must count at least two records.
             Check(Need<TextBlock>("StatsForgetDone", null).Text == Loc.F("stats.forget.done", Fmt.Count(forget.Deleted)) && !(forget.Deleted < 2),
@@ -76,7 +76,7 @@ namespace ZoneModStudio.App.Ui
 
             var forget = (StatsForgetVm)vm.Dialog;
             await Click("StatsForgetYes", null);
-            await Wait(() => ForgetAnswered(forget), 15000, "the delete answer");
+            await Wait(() => forget.IsOver, 15000, "the delete answer");
             Check(forget.IsFailed && Need<TextBlock>("StatsForgetFail", null).Text == Loc.Get("stats.forget.fail"),
                 "no connection: the failure says Studio retries at the next start");
 

@@ -61,14 +61,14 @@ public sealed partial class Smoke
               "nothing deleted, no retry, the number kept, sending off");
         Check(Find<Button>("StatsForgetCopyId") != null && Find<Button>("StatsForgetPrivacy") != null,
               "Copy the number and Privacy are there");
-        await FullSet("80n-forget-refused", caret: false);
+        await FullSet("80n-forget-refused", false);
         await Click("StatsForgetClose");
         // The settings card is rendered again to show the kept refusal.
         await StatsInView();
         Check(Find<ContentControl>("StatsForgetRefusedNote") != null && Find<Button>("StatsCopyId") != null
               && Need<Button>("StatsForget").IsEnabled,
               "the card keeps the refusal, the number and Delete my data");
-        await FullSet("80o-settings-stats-refused", caret: false);
+        await FullSet("80o-settings-stats-refused", false);
 
         // With no script the fake Worker gives its own answer, so this deletion goes through.
         statsWorker.Script = null;

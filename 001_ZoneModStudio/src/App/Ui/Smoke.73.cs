@@ -36,7 +36,7 @@ namespace ZoneModStudio.App.Ui
             Check(vm.Stats.State == "reask" && !vm.Stats.On && Need<TextBlock>("StatsLine").Text == Loc.Get("stats.st.reask"),
                 "a yes to older terms stops sending and says so");
             await Choose("StatsOn");
-            await Wait(() => vm.Dialog is StatsConsentVm, timeout: 3000, what: "the question from the switch");
+            await Wait(() => vm.Dialog is StatsConsentVm, 3000, "the question from the switch");
             var c = (StatsConsentVm)vm.Dialog!;
             Check(c.Again && !c.IsUpdate && vm.Stats.Store.Pv == 0 && !vm.Stats.On,
                 "the switch opens the renewed question instead of turning on");
@@ -44,7 +44,7 @@ namespace ZoneModStudio.App.Ui
                 b => b.Style == null || b.Style != (Application.Current.TryFindResource("Btn.Ghost") as Style)) != null,
                 "it says the Privacy page describes what changed, with Privacy as a real button");
             AnswersInside("the renewed question");
-            await FullSet("04e-stats-question-again", final: false);
+            await FullSet("04e-stats-question-again", false);
 
             // Yes adopts these terms for this Studio.
             vm.ClearToasts();
@@ -66,7 +66,7 @@ namespace ZoneModStudio.App.Ui
             vm.Stats.Tick();
             await Idle();
             Check(!vm.Stats.InFlight && Beats == before2, "nothing is sent");
-            await FullSet("80q-settings-stats-update", final: false);
+            await FullSet("80q-settings-stats-update", false);
 
             // The dialog is set directly because the switch is locked in this state.
             vm.Dialog = new StatsConsentVm(vm);
@@ -76,7 +76,7 @@ namespace ZoneModStudio.App.Ui
                 && Find<Button>("StatsUpdateNo") != null && Find<Button>("StatsUpdateClose") != null,
                 "the newer-terms notice has no Yes, only No and Close");
             AnswersInside("the newer-terms notice");
-            await FullSet("04f-stats-update", final: false);
+            await FullSet("04f-stats-update", false);
 
             // Close hides the question but keeps the newer terms.
             await Click("StatsUpdateClose");
@@ -98,6 +98,12 @@ namespace ZoneModStudio.App.Ui
         /// Yes from a fresh question, off and on again in Settings, and the kill switch
         /// written into settings.json by hand while the Studio runs.
         /// </summary>
+        // The window reads its high contrast brushes again, as on a change in Windows.
+        void WinHighContrast() { vm.ContrastChanged(); }
+
+        // The run's window takes the focus back.
+        void OnWin() { host.Activate(); }
+
         private async Task StatsOpening()
         {
             var S = vm.S.Settings.Data.Ensure("stats");
@@ -162,7 +168,7 @@ namespace ZoneModStudio.App.Ui
             await Idle();
             Check(Beats == before + 1 && !f.On, "the kill switch sends nothing");
 
-            await FullSet("80k-settings-stats-killswitch", final: false);
+            await FullSet("80k-settings-stats-killswitch", false);
             await InHighContrast(async () =>
             {
                 WinHighContrast();

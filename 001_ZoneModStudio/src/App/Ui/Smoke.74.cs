@@ -39,7 +39,7 @@ namespace ZoneModStudio.App.Ui
             await this.SetField("item.weight", "2,5", null, "InheritOnly");
 
             // Тричі дія — стільки ж кроків історії
-            this.Check(this.vm.S.Project.Format == PackageFormat.Zml || this.vm.S.Project.Format == PackageFormat.Legacy, "project format: " + this.vm.S.Project.Format);
+            this.Check(this.vm.S.Project.Data.Long("formatVersion", 0) >= Project.FormatVersion, "project format: " + this.vm.S.Project.Data.Long("formatVersion", 0));
             // Three acts are the minimum; the check allows extra steps.
             this.Check(this.vm.Editor.History != null && this.vm.Editor.History.Count >= 3, "three acts in the history: " + (this.vm.Editor.History == null ? -1 : this.vm.Editor.History.Count));
 

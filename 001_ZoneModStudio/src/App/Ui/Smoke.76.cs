@@ -48,7 +48,7 @@ public sealed partial class Smoke
             Check(checks.Rows.All(r => r.Chips.All(c => !string.IsNullOrEmpty(c.Tip))), "every test id on the card has a tooltip with the test");
             await ShotLight("57-settings-checks");
             await EnShot("57-settings-checks");
-            await Fit("57-settings-checks-uk-dark-960x560", 1.0);
+            await Fit("57-settings-checks-uk-dark-960x560", 1.0, 960, 560);
             await Fit("57-settings-checks-uk-dark-150pct", 1.5, 1280, 720);
 
             // Rows marked NoCheck are skipped. Every other row is expected to open the gatewhat
@@ -110,7 +110,7 @@ public sealed partial class Smoke
             Check(item.State == GateState.Proven && item.HasLocal && ws.State == GateState.Proven && ws.By.Contains(Loc.F("gate.card.byyou", "").Trim().TrimEnd(',')),
                 "the item and weapon families are checked by you: " + item.StateText + " · " + ws.StateText + " · " + ws.By);
             // Two entries are expected, one for each confirmation above (weapon.setup and item).
-            Check(Evidence.List(vm.S.Settings.Data).Count == 2 && File.ReadAllText(vm.S.Roots.SettingsFile).Contains("gateEvidence"), "the evidence is saved in settings.json");
+            Check((Evidence.Effective(vm.S.Settings.Data)?.Count ?? 0) == 2 && File.ReadAllText(vm.S.Roots.SettingsFile).Contains("gateEvidence"), "the evidence is saved in settings.json");
             await ShotLight("57g-settings-checks-proven");
 
             await ClickMenu(Need<Button>("ChecksMenu", b => b.DataContext is GateRowVm c && c.Family.Id == "weapon.setup"), "ChecksFails");
@@ -122,7 +122,7 @@ public sealed partial class Smoke
             Check(confirm.Effects.Any(e => e.Contains("Фейкова гвинтівка")) && !confirm.Effects.Any(e => e.Contains(itemLabel)),
                 "the lock line names the change, and items are only partly affected: " + string.Join(" | ", confirm.Effects));
             await Shot("57d-check-confirm-fail-uk-dark");
-            await Fit("57d-check-confirm-fail-uk-dark-960x560", 1.0);
+            await Fit("57d-check-confirm-fail-uk-dark-960x560", 1.0, 960, 560);
             await Fit("57d-check-confirm-fail-uk-dark-150pct", 1.5, 1280, 720);
             await Click("GateOk");
 
@@ -133,12 +133,12 @@ public sealed partial class Smoke
                 "items are partly affected and name the test that failed: " + item.StateText + " · " + item.By);
             Check(vm.Toasts.Any(t => t.TextKey == "gate.toast.locked" && t.HasAction),
                 "a toast offers to switch the locked changes off");
-            await ShotLight("57c-settings-checks-confirmed", dark: true);
+            await ShotLight("57c-settings-checks-confirmed", true);
 
             await GoEditor();
             // With a failed change still in the project, the build must stop at the gateblocked
             // sheet instead of running.
-            await vm.BuildCore(openOutput: true);
+            await vm.BuildCore(true);
             await Idle();
             var blocked = vm.Dialog as MessageVm;
             Check(blocked != null && blocked.Id == "gateblocked" && blocked.Actions.Any(x => x.Id == "BlockedOffBuild"),
@@ -159,14 +159,14 @@ public sealed partial class Smoke
             confirm = (GateConfirmVm)vm.Dialog!;
             // The count is still 2 while the sheet is open. Nothing may be removed until GateOk is
             // pressed.
-            Check(Evidence.List(vm.S.Settings.Data).Count == 2 && confirm.Effects.Any(e => e.Contains(ws.Label)) && confirm.Effects.Any(e => e.Contains(itemLabel)),
+            Check((Evidence.Effective(vm.S.Settings.Data)?.Count ?? 0) == 2 && confirm.Effects.Any(e => e.Contains(ws.Label)) && confirm.Effects.Any(e => e.Contains(itemLabel)),
                 "the reset sheet lists every row that changes and nothing is reset yet: " + string.Join(" | ", confirm.Effects));
             await Shot("57i-check-reset-confirm-uk-dark");
-            await Fit("57i-check-reset-confirm-uk-dark-960x560", 1.0);
+            await Fit("57i-check-reset-confirm-uk-dark-960x560", 1.0, 960, 560);
             await Click("GateOk");
 
             // Resetting weapon.setup alone clears both entries, including the item evidence.
-            Check(Evidence.List(vm.S.Settings.Data).Count == 0, "reset removes the local evidence");
+            Check((Evidence.Effective(vm.S.Settings.Data)?.Count ?? 0) == 0, "reset removes the local evidence");
             Check(checks.ReenableText.Contains(MainVm.ProjectTitle(vm.S.Project)), "the card names the mod whose changes can come back: " + checks.ReenableText);
             Check(checks.HasReenable, "the card offers to turn the gate changes back on");
             Need<Button>("ChecksReenable").BringIntoView();

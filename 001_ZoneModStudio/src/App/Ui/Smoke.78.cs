@@ -50,7 +50,7 @@ namespace ZoneModStudio.App.Ui {
 
             // With no toasts left, the next undo toast can only come from this switch.
             vm.ClearToasts();
-            vm.Editor.SwitchKeys(new List<string> { key }, false);
+            vm.Editor.SwitchKeys(new List<string> { key }, false, Switches.ReasonUser, null, true);
             await Idle();
             // The newest toast carrying an undo sequence belongs to the step just made.
             ToastVm first = vm.Toasts.LastOrDefault(x => x.UndoSeq != null);
@@ -60,7 +60,7 @@ namespace ZoneModStudio.App.Ui {
                   && rowName.Contains("Фейкова гвинтівка"), "the history row names the item, the field and the value: " + rowName);
 
             // Back on right away: a newer step on top of it.
-            vm.Editor.SwitchKeys(new List<string> { key }, true);
+            vm.Editor.SwitchKeys(new List<string> { key }, true, null, null, true);
             await Idle();
 
             ToastVm second = vm.Toasts.LastOrDefault(x => x.UndoSeq != null);
@@ -113,7 +113,7 @@ namespace ZoneModStudio.App.Ui {
 
             vm.Editor.OpenProjectFile(w2Path); await Idle();
             await ClickMenu(Need<Button>("MoreButton"), "HistoryButton");
-            await Wait(() => Drawer is HistoryDrawerVm, 3000, "history drawer");
+            await Wait(() => Drawer is HistoryVm, 3000, "history drawer");
             // A dot in the time text is taken as the sign that a date is shown.
             Check(System.Linq.Enumerable.Any(Drawer.Rows, r => r.IsAct && r.Time.Contains("."))
                   && System.Linq.Enumerable.Any(Drawer.Rows, r => r.IsPoint && r.Label == "Третій тест" && r.Time.Contains(".")),

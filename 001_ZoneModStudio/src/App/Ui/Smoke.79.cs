@@ -31,7 +31,7 @@ public sealed partial class Smoke
     await k.Click("WhatButton");
     await k.Wait(() => k.vm.Dialog is ProjectPanelVm, 3000, "project panel");
     // The check box is matched by link key rather than by position in the list.
-    await k.ToggleWhere("WhatLineOn", b => b.DataContext is EditLineVm l && l.LinkKeys.Contains(magKey));
+    await k.ToggleWhere("WhatLineOn", b => b.DataContext is EditLineVm l && l.E.Key == magKey);
     k.Check(k.vm.S.Project.FindEdit(magKey) == null && k.vm.S.Project.FindDisabled(magKey) != null,
       "the magazine change moved to the switched-off list");
     var doc = Json.ReadFile(w2Path);
@@ -39,7 +39,7 @@ public sealed partial class Smoke
     k.Check(doc.Long("formatVersion", 1) == 2 && doc.Arr("disabledEdits").Count == 1,
       "the project file is v2 with one switched-off change");
     var panel = (ProjectPanelVm)k.vm.Dialog!;
-    var onDisk = panel.Lines.FirstOrDefault(l => l.LinkKeys.Contains(magKey));
+    var onDisk = panel.Lines.FirstOrDefault(l => l.E.Key == magKey);
     k.Check(onDisk != null && onDisk.IsOff && onDisk.OffReason == Loc.Get("off.reason.user"),
       "the W7 row stays, muted, with the reason");
     k.Check(panel.HasOff && panel.SummaryText.EndsWith(Loc.F("off.summary", "1", Fmt.Plural(1, "off.forms.summary")), StringComparison.Ordinal),

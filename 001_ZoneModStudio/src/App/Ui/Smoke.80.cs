@@ -24,7 +24,7 @@ namespace ZoneModStudio.App.Ui
         private async Task ShareExportStep(string shareFile)
         {
             await ClickMenu(Need<Button>("MoreButton"), "ShareButton");
-            await Wait(() => vm.Dialog is ShareExportVm, what: "share sheet");
+            await Wait(() => vm.Dialog is ShareExportVm, 3000, "share sheet");
             var s = (ShareExportVm)vm.Dialog!;
             Check(s.Code.StartsWith("ZMSMOD1:", StringComparison.Ordinal), "the code starts with ZMSMOD1:");
             // The serialized share is searched rather than the code line, whose encoded form would
@@ -73,7 +73,7 @@ namespace ZoneModStudio.App.Ui
             // step must run first.
             vm.PasteCmd.Execute(null);
             await Idle();
-            await Wait(() => vm.Dialog is ShareImportVm, what: "share import sheet from the clipboard");
+            await Wait(() => vm.Dialog is ShareImportVm, 3000, "share import sheet from the clipboard");
             var d = (ShareImportVm)vm.Dialog!;
             Check(d.Plan.Banner == "same" && d.Banner == Loc.Get("share.banner.same"), $"same game: the good banner: {d.Banner}");
             // Three rows, not four: the switched-off variant is nested under its active row
@@ -94,12 +94,12 @@ namespace ZoneModStudio.App.Ui
 
             // ...and the Search box taking the same code instead.
             await Type("SearchBox", $"посилання: {Clip.Fake}");
-            await Wait(() => vm.Editor.CodeInSearch, what: "the code hint under the search box");
+            await Wait(() => Find<Button>("SearchCodeOpen") != null, 3000, "the code hint under the search box");
             Check(!vm.Editor.NoResults && Need<Button>("SearchCodeOpen").IsEnabled,
                 "the code hint is not an empty search and its button is on");
             await Shot("55b-code-in-search-uk-dark");
             await Click("SearchCodeOpen");
-            await Wait(() => vm.Dialog is ShareImportVm, what: "share import from the search box");
+            await Wait(() => vm.Dialog is ShareImportVm, 3000, "share import from the search box");
             Check(vm.Editor.Query == "", "opening the code clears the search");
 
             // Counted before the create so the check below can require exactly one more project
@@ -119,7 +119,7 @@ namespace ZoneModStudio.App.Ui
 
             // A .zmsmod, given to the program the way opening a file does, gives the same sheet.
             vm.OpenModFile(shareFile);
-            await Wait(() => vm.Dialog is ShareImportVm, what: "share import from the file");
+            await Wait(() => vm.Dialog is ShareImportVm, 3000, "share import from the file");
             Check(((ShareImportVm)vm.Dialog!).ModName == "W2Mod3", $"the next free name: {((ShareImportVm)vm.Dialog!).ModName}");
             await Click("ShareCancel");
 

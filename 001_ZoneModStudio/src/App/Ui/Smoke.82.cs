@@ -55,7 +55,7 @@ public sealed partial class Smoke
             var mag = smoke.Row("weapon.magazine");
             // Read before typing, so the check below proves that applying on focus loss adds
             // exactly one undo entry.
-            int before = smoke.vm.Editor.UndoDepth;
+            int before = smoke.vm.Editor.History.Position;
             await smoke.Type("FieldInput", "46", t => t.DataContext is FieldRowVm f && f.Dirty);
             smoke.Check(mag.Dirty && smoke.vm.PendingCount == 1, "typed, not applied");
             smoke.vm.WindowDeactivated();
@@ -63,7 +63,7 @@ public sealed partial class Smoke
             smoke.Check(!mag.Dirty && smoke.Row("weapon.magazine").Edit!.Value == "46" && smoke.vm.PendingCount == 0,
                 "the value was applied when the window lost focus: " + smoke.Row("weapon.magazine").Edit!.Value);
             smoke.Check(smoke.LogHas("window left; the typed value is applied as on Enter"), "the apply on leaving is logged");
-            smoke.Check(smoke.vm.Editor.UndoDepth == before + 1, "one undo entry");
+            smoke.Check(smoke.vm.Editor.History.Position == before + 1, "one undo entry");
             smoke.vm.Editor.Undo();
             await smoke.Idle();
             smoke.Check(smoke.Row("weapon.magazine").Edit!.Value == "45", "undo returns to 45");

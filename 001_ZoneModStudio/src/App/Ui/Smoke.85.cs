@@ -94,7 +94,7 @@ namespace ZoneModStudio.App.Ui
                 kix.Check(kix.vm.HasQueued, "editing goes on during the wait");
                 // Typing waits until the text differs from the value just set, so "43" is really
                 // in the box but not yet applied.
-                string magNow = kix.Row("weapon.magazine", null, null);
+                string magNow = kix.Row("weapon.magazine", null, null).Input;
                 await kix.Type("FieldInput", "43", (TextBox t) => t.Text != magNow);
 
                 // A second pak copied under the ZoneCheats name drives the ZoneCheats note and the

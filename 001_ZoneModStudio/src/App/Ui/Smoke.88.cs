@@ -65,7 +65,7 @@ namespace ZoneModStudio.App.Ui
             {
                 // A row whose game value shows as a plain number: the game shows
                 // its own ID there, and we must type the game's decimal number.
-                CheckRowVm second = rows.FirstOrDefault(r => r != first && !r.ValueIsName)
+                CheckRowVm second = rows.FirstOrDefault(r => r != first && r.Row.Def != null && (r.Row.Def.Kind == "float" || r.Row.Def.Kind == "int"))
                     ?? rows[1];
                 await ChooseWhere("CheckNo", r => (r.DataContext as CheckRowVm) == second);
                 Check(second.ShowSeen, "a no answer asks what the game shows");

@@ -93,7 +93,7 @@ namespace ZoneModStudio.App.Ui
             await ModAction("ModRemove", "SmokeMod", r => r != null && r.St.State == "binned", "remove again");
             // Deleting for good drops the mod's row, so the wait ends when no row is found.
             await ModAction("ModPurge", "SmokeMod", r => r == null, "delete for good");
-            ModsInvariant();
+            ModsInvariant(new string[0]);
         }
     }
 }

@@ -25,7 +25,7 @@ namespace ZoneModStudio.App.Ui
             await Click("NewMod2");                                          // explicit New mod path
             // The mod takes the same name as the existing SomeoneElse_P.pak, so the first install
             // below is expected to stop on the E12 card instead of installing.
-            await CreateProject("SomeoneElse");                              // saved at once
+            await CreateProject("SomeoneElse", "");                              // saved at once
             Check(File.Exists(vm.S.Project.FilePath) && LogHas("project created: SomeoneElse", "New mod button"),
                   "an explicit New mod is saved at once and logged");
 
@@ -49,7 +49,7 @@ namespace ZoneModStudio.App.Ui
 
             await Search("фейкова аптечка", "KindAll");
             await SelectResult(r => r.R.Ref == "base:ItemPrototypes:FakeMedkit", "FakeMedkit");
-            await SetField("item.weight", "0,5", scope: "InheritOnly");      // dotted path
+            await SetField("item.weight", "0,5", inheritChoice: "InheritOnly");      // dotted path
             await Click("InstallButton");
             await Wait(() => vm.Dialog is ErrorVm e && e.Code == "E12", 10000, "E12 card");
             await ShotLight("14-error-e12");
@@ -70,7 +70,7 @@ namespace ZoneModStudio.App.Ui
             await GoMods();
             await ModAction("ModRemove", "SomeoneElse2",
                 r => r != null && r.St.State == "binned", "remove renamed mod");
-            ModsInvariant();
+            ModsInvariant(new string[0]);
         }
     }
 }

@@ -19,13 +19,13 @@ namespace ZoneModStudio.App.Ui
             // Baseline: the first edit must add exactly one, and the reset must return to it after
             // both edits.
             int edits = vm.S.Project.Edits.Count;
-            await Type("FieldInput", "2", (TextBox _) => med.Min.Edit.Text == "2");
-            await Click("FieldApply", (Button _) => med.Min.Apply.IsEnabled);
+            await Type("FieldInput", "2", (TextBox t) => t.DataContext == med.Min);
+            await Click("FieldApply", (Button b) => b.DataContext == med.Min);
             await AfterApply("InheritOnly");
             Check(med.IsChanged && med.Min.IsChanged && vm.S.Project.Edits.Count == edits + 1, "a cell edit marks the line");
             Check(med.Min.WasText != null && med.Min.WasText.Contains("1"), "the cell shows the original: " + med.Min.WasText);
-            await Type("FieldInput", "5", (TextBox _) => med.Min.Edit.Text == "5");
-            await Click("FieldApply", (Button _) => med.Min.Apply.IsEnabled);
+            await Type("FieldInput", "5", (TextBox t) => t.DataContext == med.Min);
+            await Click("FieldApply", (Button b) => b.DataContext == med.Min);
             await AfterApply("InheritOnly");
             // Min 5 exceeds the line's max, yet it is flagged as a warning, not an error.
             Check(med.HasProblem && !med.ProblemIsError, "min above max is a warning on the line: " + med.Problem);

@@ -72,7 +72,7 @@ namespace ZoneModStudio.App.Ui
             string before = mag.CurrentRaw;
             // The undo depth is recorded so that the apply can be shown to add exactly one undo
             // entry.
-            int undoDepth = vm.Editor.UndoDepth;
+            int undoDepth = vm.Editor.History.Position;
             await Type("FieldInput", "×1,5", (TextBox t) => t.Text == "×1,5");
             // The magazine base is 30, so ×1,5 gives 30 × 1.5 = 45. The comma is the decimal
             // separator in this input.
@@ -82,7 +82,7 @@ namespace ZoneModStudio.App.Ui
             await Shot("39-relative-input-uk-dark");
             await Click("FieldApply", (Button b) => b.IsVisible);
             await AfterApply("InheritOnly");
-            Check(Row("weapon.magazine").Edit != null && Row("weapon.magazine").Edit.Value == "45" && vm.Editor.UndoDepth == undoDepth + 1, "×1,5 stores 45 with one undo entry");
+            Check(Row("weapon.magazine").Edit != null && Row("weapon.magazine").Edit.Value == "45" && vm.Editor.History.Position == undoDepth + 1, "×1,5 stores 45 with one undo entry");
 
             await Type("FieldInput", "2x", (TextBox t) => t.Text == "2x");
             mag = Row("weapon.magazine");

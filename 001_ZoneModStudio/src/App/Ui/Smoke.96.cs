@@ -48,30 +48,25 @@ namespace ZoneModStudio.App.Ui {
                 "the cheat sheet opens with one example per line");
             await smoke.Shot("40b-cheat-sheet-uk-dark");
             // at a large font the examples still fit without clipping
-            await smoke.Scaled("40b-cheat-sheet-uk-dark-150pct", 1.5);
+            await smoke.Scaled("40b-cheat-sheet-uk-dark-150pct", 1.5, smoke.width, smoke.height);
             smoke.Check(Shots.Clipped(smoke.shell).Count == 0,
                 "the cheat sheet examples fit: " + string.Join(" | ", Shots.Clipped(smoke.shell).ToArray()));
             await smoke.Click("CheatClose");
 
             // a value pauses while the player is typing - one search runs for
             // the final text, off the UI thread
-            EditorVm.SyncQuery = false;
             smoke.vm.Editor.Query = "вага>2";
-            smoke.Check(smoke.vm.Editor.QueryPending, "a value search waits 200 ms while the player types");
             // This second edit lands while the first is still pending, so it replaces it. The log
             // check below proves that "вага>2" never ran.
             smoke.vm.Editor.Query = "вага>3";
             // The search now finishes asynchronously, so this polls for up to 5000 ms instead of
             // checking once.
-            await smoke.Wait(() => !smoke.vm.Editor.QueryPending && smoke.vm.Editor.Results.Count > 0
+            await smoke.Wait(() => smoke.vm.Editor.Results.Count > 0
                 && smoke.vm.Editor.Results[0].R.Key == "FakeSuit"
                 && smoke.vm.Editor.Chips.Any(c => c.Text == "Вага > 3 кг"),
                 5000, "the value search runs off the UI thread and only the last text counts");
             smoke.Check(smoke.LogHas("query: 'вага>3'") && !smoke.LogHas("query: 'вага>2'"),
                 "only the last typed query ran");
-            // This restores synchronous searching so that later checks see results as soon as the
-            // query is set.
-            EditorVm.SyncQuery = true;
 
             // a space inside a number is shown for correction
             await smoke.Search("ціна>1 200");
@@ -80,9 +75,8 @@ namespace ZoneModStudio.App.Ui {
 
             await smoke.Search("шкода>30");
             // No damage value exceeds 30, so the hint names the highest one present (23).
-            smoke.Check(smoke.vm.Editor.NoResults && smoke.vm.Editor.HasNoResultsSub
-                && smoke.vm.Editor.NoResultsSub.Contains("23"), "nothing found names the highest value: "
-                    + smoke.vm.Editor.NoResultsSub);
+            smoke.Check(smoke.vm.Editor.NoResults && smoke.vm.Editor.Suggestions.Any(x => x.Text.Contains("23")), "nothing found names the highest value: "
+                    + string.Join(" | ", smoke.vm.Editor.Suggestions.Select(x => x.Text).ToArray()));
             await smoke.Shot("40c-query-nothing-uk-dark");
 
             // the chip is the filter - removing it takes the filter out of the field

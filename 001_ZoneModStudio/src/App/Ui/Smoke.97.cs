@@ -53,7 +53,7 @@ namespace ZoneModStudio.App.Ui
 
             // ← writes one value with an origin block, and undo removes it.
             int editsBefore = vm.S.Project.Edits.Count;
-            await Click("CompareTake", b => ZoneModStudio.App.Help.Help.TextOf(b) == "←");
+            await Click("CompareTake", b => (b.Content as string) == "←");
             // Exactly one new edit is expected. The stored value is "20000.0" while the B column
             // only has to start with "20", so the display text and the saved value are compared
             // differently.
@@ -78,7 +78,7 @@ namespace ZoneModStudio.App.Ui
 
             // Make-like: the checked rows apply as one undo step, and the
             // sheet says what else changes.
-            int undoBefore = vm.Editor.UndoDepth;
+            int undoBefore = vm.Editor.History.Position;
             await Click("CompareMakeLike");
             await Wait(() => vm.Dialog is MakeLikeVm, 3000, "the make-like sheet");
             var makeLike = (MakeLikeVm)vm.Dialog!;
@@ -88,7 +88,7 @@ namespace ZoneModStudio.App.Ui
             await Click("MakeLikeApply");
             await Idle();
             Check(vm.Dialog == null && vm.S.Project.Edits.Count >= editsBefore + 2
-                  && vm.Editor.UndoDepth == undoBefore + 1,
+                  && vm.Editor.History.Position == undoBefore + 1,
                 "make-like applies the checked rows as one undo step");
             Check(LogHas("make-like: base:ItemPrototypes:FakeRifle like dlc1:ItemPrototypes:FakeDlcRifle"),
                 "make-like is logged");

@@ -13,7 +13,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        async Task FakeStaleIndex()
+        async Task FakeStaleIndex(string game)
         {
             string exe = Path.Combine(game, "Stalker2", "Binaries", "Win64",
                 "Stalker2-Win64-Shipping.exe");

@@ -33,12 +33,12 @@ namespace ZoneModStudio.App.Ui
                 kix.Check(title.IsFocused || title.IsKeyboardFocused, "the dialog's first box has the focus");
                 await kix.CreateProject("SmokeMod", "Димовий тест");
                 await kix.AfterApply();
-                await kix.Wait(kkr, 3000, "magazine edit stored");
+                await kix.Wait(() => kix.Row("weapon.magazine").Edit != null, 3000, "magazine edit stored");
                 kix.Check(kix.Row("weapon.magazine").Edit.Value == "45", "stored value 45");
                 kix.Check(File.Exists(kix.vm.S.Project.FilePath), "project file saved");
                 // Exactly one edit is expected, so the value is written once and not duplicated.
                 kix.Check(Json.ReadFile(kix.vm.S.Project.FilePath).Arr("edits").Count == 1, "project file has 1 edit");
-                kix.Check(kix.vm.Editor.ChangedText.Contains("1"), "project box counts the change");
+                kix.Check(kix.vm.ChangesCount == 1, "project box counts the change");
                 kix.Check(kix.vm.Editor.Results.Any((r) => r.Edited),
                     "the result list marks the changed weapon: " + string.Join("; ", kix.vm.Editor.Results.Select((r) => r.R.Ref + "=" + r.Mark).ToArray()) + " query " + kix.vm.Editor.Query);
                 // The expected chip follows from the typed value: 45 reads as +50 % only against a
@@ -59,7 +59,7 @@ namespace ZoneModStudio.App.Ui
                 // A number row's field steps with + / -; quick steps make one undo entry.
                 var mag = kix.Row("weapon.magazine");
                 // This test relies on StoreFirstEdit having left the magazine at 45.
-                var depth = kix.vm.Editor.UndoDepth;
+                var depth = kix.vm.Editor.History.Position;
                 var watch = Stopwatch.StartNew();
                 await kix.Click("StepUp", (b) => b.Tag == mag);
                 // The value is read before AfterApply, so the first step must show at once, even
@@ -71,7 +71,7 @@ namespace ZoneModStudio.App.Ui
                 await kix.AfterApply();
                 kix.Check(once == "46", "+ adds one round: " + once);
                 kix.Check(kix.Row("weapon.magazine").Edit.Value == "47", "second + adds another: " + kix.Row("weapon.magazine").Edit.Value);
-                kix.Check(kix.vm.Editor.UndoDepth == depth + 1, "quick steps make one undo entry: " + (kix.vm.Editor.UndoDepth - depth));
+                kix.Check(kix.vm.Editor.History.Position == depth + 1, "quick steps make one undo entry: " + (kix.vm.Editor.History.Position - depth));
                 kix.vm.Editor.Undo();
                 await kix.Idle();
                 // One undo goes back past both steps, 47 to 45.
@@ -121,14 +121,14 @@ namespace ZoneModStudio.App.Ui
                 // If focus did not land, the Ctrl+wheel checks are skipped rather than failed.
                 if (box.IsKeyboardFocusWithin)
                 {
-                    var before = kix.vm.Editor.UndoDepth;
+                    var before = kix.vm.Editor.History.Position;
                     kix.Check(Ui.Wheel(box, 120, ModifierKeys.Control), "Ctrl+wheel steps a focused field");
                     await kix.AfterApply();
                     // One notch up (+120) steps by one: 45 becomes 46.
                     kix.Check(kix.Row("weapon.magazine").Edit.Value == "46", "Ctrl+wheel up adds one: " + kix.Row("weapon.magazine").Edit.Value);
                     kix.vm.Editor.Undo();
                     await kix.Idle();
-                    kix.Check(kix.Row("weapon.magazine").Edit.Value == "45" && kix.vm.Editor.UndoDepth == before, "undo after Ctrl+wheel");
+                    kix.Check(kix.Row("weapon.magazine").Edit.Value == "45" && kix.vm.Editor.History.Position == before, "undo after Ctrl+wheel");
                 }
             }
 

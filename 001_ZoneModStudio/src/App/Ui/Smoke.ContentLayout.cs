@@ -9,7 +9,6 @@ using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using ZoneModStudio.App.Vm;
-using Cat = ZoneModStudio.Catalog.Catalog;
 using J = ZoneModStudio.Core.Text.Json;
 using JO = ZoneModStudio.Core.Text.JObject;
 

@@ -16,7 +16,7 @@ public sealed partial class Smoke
     public async Task RunImport()
     {
         // v3: a file that is a mod offers the graft read-only; nothing is created before the page asks
-        var mixPak = Path.Combine(_tmp, "MixMod_P.pak");
+        var mixPak = Path.Combine(W2Tmp, "MixMod_P.pak");
         // ordinal sorting hands the entries to the writer in path order, whatever order they are
         // added in.
         var w = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);

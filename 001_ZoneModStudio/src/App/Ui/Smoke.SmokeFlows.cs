@@ -11,7 +11,7 @@ namespace ZoneModStudio.App.Ui;
 
 public sealed partial class Smoke
 {
-    async Task ShareExport()
+    async Task ShareExport(string shareFile)
     {
         Check(Find<Button>("ShareButton", null).Visibility == System.Windows.Visibility.Collapsed, "share is not on the main bar");
         await ClickMenu(Need<Button>("MoreButton"), "ShareButton");
@@ -53,7 +53,7 @@ public sealed partial class Smoke
         Check(vm.Dialog is null, "the share sheet closes");
     }
 
-    async Task ShareImport()
+    async Task ShareImport(string shareFile)
     {
         await GoEditor();
 
@@ -83,7 +83,7 @@ public sealed partial class Smoke
 
         // Opening a code from the search box instead of clipboard auto-detect.
         await Type("SearchBox", "посилання: " + Clip.Fake);
-        await Wait(() => vm.Editor.CodeInSearch, 3000, "the code hint under the search box");
+        await Wait(() => Find<Button>("SearchCodeOpen") != null, 3000, "the code hint under the search box");
         Check(!vm.Editor.NoResults && Need<Button>("SearchCodeOpen").IsEnabled, "the code hint is not an empty search and its button is on");
         await Shot("55b-code-in-search-uk-dark");
         await Click("SearchCodeOpen", null);

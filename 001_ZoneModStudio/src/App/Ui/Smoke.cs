@@ -312,7 +312,7 @@ namespace ZoneModStudio.App.Ui
         async Task Build() => await ClickMenu(Need<Button>("MoreButton"), "BuildButton");
 
         // Wait until a build newer than the mark has finished.
-        async Task WaitBuilt(BuildResultMark mark, int ms)
+        async Task WaitBuilt(BuildResultMark mark, int ms = 20000)
         {
             // ReferenceEquals against the mark keeps an older result from counting; !IsBusy waits
             // for the build to end.

@@ -77,7 +77,7 @@ namespace ZoneModStudio.App.Ui
                 60000, "the install");
             // Closes the install dialog before the file checks and the move to My mods.
             vm.Dialog = null;
-            string paks = Path.Combine(opts.GameRoot, "Stalker2", "Content", "Paks", "~mods");
+            string paks = Path.Combine(a.GameRoot, "Stalker2", "Content", "Paks", "~mods");
             foreach (string ext in new[] { ".pak", ".utoc", ".ucas" })
                 Check(File.Exists(Path.Combine(paks, trio + "_P" + ext)), "the trio file " + trio + "_P" + ext);
             var re = vm.S.MakeInstaller().RegistryEntry(trio);

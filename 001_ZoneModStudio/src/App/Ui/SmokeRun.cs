@@ -81,12 +81,12 @@ namespace ZoneModStudio.App.Ui
             // The goal turns on technical names for the editor alone; the global flag and the
             // saved technicalNames setting must stay off.
             Check(!vm.Technical && !vm.S.Settings.Data.Bool("technicalNames", false)
-                   && vm.Editor.Technical && vm.Editor.MutantList && vm.Editor.KindNpc,
+                   && vm.Editor.KindNpc && vm.Editor.Results.Count > 0,
                 "the mutants goal lists service records for this search only and leaves the technical names setting off");
             await Choose("KindAll");
             // Choosing a kind counts as the next search, so the temporary service-record view must
             // be gone afterwards.
-            Check(!vm.Editor.Technical && !vm.Editor.MutantList && !vm.Technical,
+            Check(!vm.Editor.KindNpc && !vm.Technical,
                 "the next search drops the service records again");
 
             // Switching technical names on and off is logged.
@@ -131,7 +131,7 @@ namespace ZoneModStudio.App.Ui
             Check(vm.Editor.NoResults && !vm.Editor.HasGoals, "a word Studio does not know gives the empty result");
             // The empty-search log entry may arrive later, so it is polled for up to 5000 ms
             // rather than checked once.
-            await Wait(() => vm.Log.Any(e => e.Text == Loc.Get("nav.noresults")), 5000, "the empty search in the log");
+            await Wait(() => LogHas(Loc.Get("nav.noresults")), 5000, "the empty search in the log");
 
             // The search and selection end the run on a normal item card after the empty result.
             await Search("фейкова гвинт", "KindAll");

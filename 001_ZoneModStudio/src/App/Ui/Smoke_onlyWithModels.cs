@@ -15,6 +15,9 @@ public sealed partial class Smoke
 
     // ══════════════════════════════════════════ своя модель оружия
 
+    // The mod key the model's trio of files is named after; the build and install step reads it.
+    string trio;
+
     /// <summary>Шаг 1 листа своей модели: основа — АК из игры, два способа и семь шагов.</summary>
         private async Task ModelOpen(string rifle)
     {
@@ -27,7 +30,7 @@ public sealed partial class Smoke
         await Click("NewMod2");
         await CreateProject("ModelSmoke", "Моя модель");
         string modKey = vm.S.Project.ModKey;
-        ulong trio = PackageSet.ModKeyOf(vm.S.Project.Id);
+        trio = PackageSet.ModKeyOf(vm.S.Project.Id);
 
         await Search("АКМ-74С", "KindAll");
         await SelectResult(r => r.R.Key == "GunAK74_ST", "the AK");

@@ -20,7 +20,7 @@ public sealed partial class Smoke
     /// </summary>
     async Task MyModsRow()
     {
-        var target = Path.Combine(vm.S.ModsDir, "SmokeMod_P.pak");
+        var target = Path.Combine(ModsDir, "SmokeMod_P.pak");
         // Hash of the installed pak before the edit, so the update can be shown to have replaced
         // the file.
         var sha1 = Sha(target);
@@ -75,7 +75,7 @@ public sealed partial class Smoke
         Directory.CreateDirectory(vm.S.GameLogDir);
         // The session is stamped two minutes ahead of now, so it counts as after the removal. The
         // file is written in UTF-8 without a BOM.
-        File.WriteAllText(log, SyntheticLog(DateTime.UtcNow.AddMinutes(2), "SmokeMod_P.pak"), new UTF8Encoding(false));
+        File.WriteAllText(log, SyntheticLog(DateTime.UtcNow.AddMinutes(2), "SmokeMod_P.pak", true), new UTF8Encoding(false));
         vm.OpenLogCheck("SmokeMod");
         await Idle();
         var lc = vm.Dialog as LogCheckVm;
@@ -99,6 +99,6 @@ public sealed partial class Smoke
 
         await ModAction("ModRemove", "SmokeMod", r => r is not null && r.St.State == "binned", "remove again");
         await ModAction("ModPurge", "SmokeMod", r => r is null, "delete for good");
-        ModsInvariant();
+        ModsInvariant(new string[0]);
     }
 }

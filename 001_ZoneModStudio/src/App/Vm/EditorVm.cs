@@ -268,6 +268,7 @@ namespace ZoneModStudio.App.Vm
         private List<string> aim;
         /// <summary>The row the last aimed card opened at.</summary>
         public FieldRowVm LastAimed { get; private set; }
+        public bool AimPending { get { return aim != null; } }
 
         /// <summary>The next card opens at the first of these fields; an open card that has one turns to it now.</summary>
         public void AimAt(List<string> fields)
