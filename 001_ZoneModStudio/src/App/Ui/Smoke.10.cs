@@ -52,7 +52,7 @@ public sealed partial class Smoke
             "the stat strip shows the magazine");
         Check(Row("weapon.rpm").HasHonest,
             "the semi-automatic Kora says a rate change is barely noticeable");
-        var section = vm.Editor.Card.Sections.First(x => x.Cr.Role == "magazine-extra");
+        var section = vm.Editor.Card.Sections.First(x => x.Cr.Role.StartsWith("magazine", StringComparison.Ordinal));
         Check(section.Header.Contains("Kora"), $"the extended magazine section is named after the item: {section.Header}");
         // Scroll to the notes and wait for idle so the screenshot captures the settled layout.
         vm.Editor.RequestScroll(vm.Editor.Card.Sections.First(x => x.HasNote));
@@ -66,7 +66,7 @@ public sealed partial class Smoke
         mag = Row("weapon.magazine");
         Check(mag.F.Record.Key == "GunAK74_MagDefault" && mag.F.Vanilla == "30",
             "AKM-74S: GunAK74_MagDefault 30");
-        section = vm.Editor.Card.Sections.First(x => x.Cr.Role == "magazine-extra");
+        section = vm.Editor.Card.Sections.First(x => x.Cr.Role.StartsWith("magazine", StringComparison.Ordinal));
         // A lower bound rather than an exact count: at least five other weapons share
         // GunAK74_MagDefault, one of them GunAK74_Phantom_ST.
         Check(section.HasAlso && section.Also.Count >= 5

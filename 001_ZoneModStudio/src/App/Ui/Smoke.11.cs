@@ -21,6 +21,13 @@ public sealed partial class Smoke {
         internal Smoke smoke;
         internal string replica;
 
+        // The weapon-record row of the old change and the magazine row it moves to.
+        sealed class MagazineRows {
+            public FieldRowVm dead, mag;
+            public bool IsDeadRowButton(Button b) { return b.DataContext == dead; }
+            public bool HoldsMagazineRow(SectionVm s) { return s.Fields.Contains(mag); }
+        }
+
         internal async Task KeepThenMoveOnWeapon() {
             var rows = new MagazineRows();
             replica = smoke.KoraReplica("KoraMagTest", "Тест магазина Кори");

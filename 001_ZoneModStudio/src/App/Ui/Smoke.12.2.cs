@@ -39,6 +39,16 @@ namespace ZoneModStudio.App.Ui
             internal Smoke cvb;
             internal string w2Path;
 
+            // The magazine change and its row, and the controls that belong to them.
+            sealed class lz
+            {
+                public string magKey;
+                public FieldRowVm mag;
+                public bool cxs(CheckBox b) { return b.DataContext is EditLineVm l && l.E.Key == magKey; }
+                public bool cxt(EditLineVm l) { return l.E.Key == magKey; }
+                public bool cxu(Button b) { return b.DataContext == mag; }
+            }
+
             /// <summary>
             /// Switched-off changes: switching off, reset confirmation, parked values, swap, build and undo/redo.
             /// </summary>

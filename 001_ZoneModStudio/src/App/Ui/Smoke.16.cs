@@ -18,6 +18,22 @@ namespace ZoneModStudio.App.Ui
             internal Smoke smoke;
             internal string modKey, projectPath, sha1, spawnBefore;
 
+            // What the stash checks wait for on the sheet.
+            bool PositionsRead() => smoke.StashSheet != null && !smoke.StashSheet.Loading;
+            bool PointAndRuleA() => smoke.StashSheet.HasPoint && smoke.StashSheet.ZAuto;
+            bool TypedHeight() => !smoke.StashSheet.ZAuto && smoke.StashSheet.ZLine != null && smoke.StashSheet.ZLine.Contains("210");
+            bool BackToRuleA() => smoke.StashSheet.ZAuto && smoke.StashSheet.ZLine != null && smoke.StashSheet.ZLine.Contains("197,4");
+            bool OwnHitShown() => smoke.StashSheet.Hits.Any(h => h.Mine);
+            bool AmmoHitShown() => smoke.StashSheet.Hits.Any(h => h.R != null && h.R.Key == "FakeAmmo545");
+            bool ContentReady() => smoke.StashSheet.ContentProblem == null;
+
+            // One own item to pick: the hit for the query typed.
+            sealed class OwnHitFilter
+            {
+                public string q;
+                public bool Matches(Button b) { return b.DataContext is StashHitVm h && h.Mine && h.Name.Contains(q); }
+            }
+
             internal async Task Stash()
             {
                 await smoke.GoEditor();

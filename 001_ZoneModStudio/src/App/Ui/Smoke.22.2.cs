@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
@@ -36,7 +37,7 @@ namespace ZoneModStudio.App.Ui
             var dur = t.Row("item.durability");
             // The typed value is left unapplied on purpose. The close question only appears while
             // a field holds a pending value.
-            await t.Type("FieldInput", "1888", x => x.TryValue<int>(out _));
+            await t.Type("FieldInput", "1888", x => int.TryParse(x.Text, out _));
             t.Check(!t.vm.ReadyToClose() && t.vm.Dialog is MessageVm, "closing with a typed value that needs a choice asks first");
             var ask = (MessageVm)t.vm.Dialog!;
             t.Check(ask.Id == "closeunapplied" && ask.Text.Contains("1888") && ask.Text.Contains(dur.Label), $"the question names the value and the field: {ask.Text}");
@@ -50,7 +51,7 @@ namespace ZoneModStudio.App.Ui
             await t.Click("CloseApply");
             // Apply does not finish the close. It opens the inheritors question first, so the
             // window must still be open (closes == 0) until that question is answered.
-            await t.Wait(() => t.vm.Dialog is MessageVm m && m.Id == "inheritors", what: "the copies question after Apply");
+            await t.Wait(() => t.vm.Dialog is MessageVm m && m.Id == "inheritors", 3000, "the copies question after Apply");
             t.Check(closes == 0, "Apply does not close while a question is open");
             await t.Click("InheritCancel");
             // Cancelling the inheritors question still clears the typed value, since dur is no
@@ -58,7 +59,7 @@ namespace ZoneModStudio.App.Ui
             t.Check(t.vm.Dialog == null && !dur.Dirty && closes == 0, "cancelling the question keeps the window");
 
             // Back keeps the window and the value.
-            await t.Type("FieldInput", "1888", x => x.TryValue<int>(out _));
+            await t.Type("FieldInput", "1888", x => int.TryParse(x.Text, out _));
             t.Check(!t.vm.ReadyToClose() && t.vm.Dialog is MessageVm, "asked again");
             await t.Click("CloseBack");
             // Unlike the inheritors cancel, Back keeps dur dirty. The next close attempt therefore
@@ -70,7 +71,7 @@ namespace ZoneModStudio.App.Ui
             await t.Click("CloseConfirm");
             // Waits, rather than checks at once, because the close happens asynchronously after
             // the click.
-            await t.Wait(() => closes == 1, what: "the window close after confirming");
+            await t.Wait(() => closes == 1, 3000, "the window close after confirming");
 
             // After confirming, the not-in-game question must not follow. One confirmation covers
             // both reasons to ask.
@@ -136,7 +137,7 @@ namespace ZoneModStudio.App.Ui
         async void NoSaveBar() => await Run(async t =>
         {
             await t.Choose("NavSettings");
-            await t.Wait(() => t.vm.Page is SettingsVm, what: "settings");
+            await t.Wait(() => t.vm.Page is SettingsVm, 3000, "settings");
             t.Check(t.Find<FrameworkElement>("SavedState") == null, "no bottom bar on Settings");
             await t.Shot("16-settings-uk-dark");
         });

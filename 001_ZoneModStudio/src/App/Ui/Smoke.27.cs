@@ -29,7 +29,7 @@ namespace ZoneModStudio.App.Ui
             Check(owned.OwnMakeLabel == Loc.Get("wpn.make") && owned.OwnMakeCmd.CanExecute(null),
                   "the card menu offers «Зробити свою зброю на основі цієї»: " + owned.OwnMakeLabel);
             await ClickMenu(Need<Button>("CardMore"), "CardMenuOwn");
-            await Wait(() => vm.Dialog is OwnSheetVm s && s.Title == Loc.Get("wpn.title"),
+            await Wait(() => vm.Dialog is OwnSheetVm s && s.Title == Loc.Get("wpn.title"), 3000,
                        "the weapon sheet on the AK");
             // five steps: the weapon wizard
             Check(OwnSheet.Title == Loc.Get("wpn.title")

@@ -1,5 +1,7 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Controls;
 using ZoneModStudio.App.Vm;
 
 namespace ZoneModStudio.App.Ui;
@@ -8,6 +10,19 @@ public sealed partial class Smoke
 {
     private sealed partial class ny
     {
+        // The magazine rows of the open card, and what the checks look for beside them.
+        sealed class nz
+        {
+            public FieldRowVm mag, ext;
+            public bool diy(StatVm x) { return x.Row.F.Def.Id == "weapon.magazine"; }
+            public bool diz(SectionVm x) { return x.Cr.Role.StartsWith("magazine", StringComparison.Ordinal); }
+            public bool dja(SectionVm x) { return x.HasNote; }
+            public bool djb(SectionVm x) { return x.Cr.Role.StartsWith("magazine", StringComparison.Ordinal); }
+            public bool djc(TextBox t) { return t.DataContext == mag; }
+            public bool djd(Button b) { return b.DataContext == mag; }
+            public bool dje(SectionVm x) { return x.HasNote; }
+        }
+
         // The runner and the values of the flow that this step class reads.
         internal Smoke dik;
 

@@ -12,7 +12,7 @@ namespace ZoneModStudio.App.Ui
         {
             /// <summary>Every change the mods' own files make against the game's, per field
             /// and per string, each with its old and new value.</summary>
-            async Task DiffPage()
+            internal async Task DiffPage()
             {
                 if (!(smoke.vm.Dialog is DiffPageVm)) smoke.vm.OpenDiff();
                 // Waits up to 20000 ms for loading to finish, because rows, groups and the head
@@ -69,7 +69,7 @@ namespace ZoneModStudio.App.Ui
                 smoke.Check(smoke.vm.Dialog == null, "closed");
             }
             // a new mod of one's own that sets the medkit's cost, shown beside the game's change
-            async Task MyMods()
+            internal async Task MyMods()
             {
                 await smoke.GoEditor(); await smoke.Click("NewMod2"); await smoke.CreateProject("R4Mod", "R4 test");
                 projectPath = smoke.vm.S.Project.FilePath;

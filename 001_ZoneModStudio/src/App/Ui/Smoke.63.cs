@@ -15,7 +15,7 @@ namespace ZoneModStudio.App.Ui
             // The runner and the values of the flow that this step class reads.
             internal Smoke kah;
 
-            async Task OldAll()
+            internal async Task OldAll()
             {
                 var tbl = await kah.OpenTableHome("weapon");
                 kah.ResetFilters(tbl);

@@ -15,7 +15,7 @@ using ZoneModStudio.Core.Text;
 namespace ZoneModStudio.App.Ui {
 public sealed partial class Smoke {
  private sealed partial class ami {
-  async Task Unit145()
+  internal async Task Unit145()
   {
     var t = await kah.OpenTableHome("npc");
     kah.ResetFilters(t);

@@ -128,7 +128,7 @@ public sealed partial class Smoke
             var t = await OpenTableHome("weapon");
             foreach (double scale in new[] { 1.0, 1.5 })
             {
-                await AtTextScale(scale, 960, 560, async () =>
+                await AtSize(960, 560, scale, async () =>
                 {
                     await Idle();
                     Check(vm.Editor.TableCompact && vm.Editor.TableWide,
@@ -195,7 +195,7 @@ public sealed partial class Smoke
         await Soft("r5 130: 150 % text: table, chooser and preview", async () =>
         {
             var t = await OpenTableHome("weapon");
-            await AtTextScale(1.5, 1280, 800, async () =>
+            await AtSize(1280, 800, 1.5, async () =>
             {
                 var g = TGrid();
                 Check(g.Surface.HeaderLines >= 1 && g.Surface.VisibleRows >= 6,

@@ -31,7 +31,7 @@ public sealed partial class Smoke
     await k.Click("WhatButton");
     await k.Wait(() => k.vm.Dialog is ProjectPanelVm, 3000, "project panel");
     // The check box is matched by link key rather than by position in the list.
-    await k.ToggleWhere("WhatLineOn", b => b.DataContext is EditLineVm l && l.E.Key == magKey);
+    await k.ToggleWhere("WhatLineOn", b => b.DataContext is EditLineVm l && l.E.Key == magKey, false);
     k.Check(k.vm.S.Project.FindEdit(magKey) == null && k.vm.S.Project.FindDisabled(magKey) != null,
       "the magazine change moved to the switched-off list");
     var doc = Json.ReadFile(w2Path);

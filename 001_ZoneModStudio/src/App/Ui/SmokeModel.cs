@@ -17,7 +17,7 @@ namespace ZoneModStudio.App.Ui
         {
             Check(ModelSheet != null, "the model sheet");
             await ModelNext();
-            await Wait(() => !(vm.Dialog is ModelSummaryVm) && !vm.IsBusy, 60000, "the check");
+            await Wait(() => ModelSheet != null && !ModelSheet.Checking && !vm.IsBusy, 60000, "the check");
             Check(ModelSheet.LastCheck != null && !ModelSheet.LastCheck.Blocked, "the check passed: " + ModelSheet.CheckError);
             Check(ModelSheet.CheckList.Count >= 7 && ModelSheet.CheckList.All(c => c.State != "bad"),
                 "the rows: " + string.Join(" | ", ModelSheet.CheckList.Select(c => c.Mark + " " + c.Text).ToArray()));
@@ -33,18 +33,18 @@ namespace ZoneModStudio.App.Ui
             await Wait(() => vm.Dialog is MessageVm m && m.Id == "modelclose", 3000, "Esc asks before the model is dropped");
             await ShotLight("156b-model-close-ask");
             ((MessageVm)vm.Dialog).OnEscape();
-            await Wait(() => vm.Dialog is WeaponModelVm && ModelSheet.Draft.Fitted, 3000, "Esc again goes back to the sheet, nothing lost");
+            await Wait(() => vm.Dialog is ModelSheetVm && ModelSheet.Draft.Fitted, 3000, "Esc again goes back to the sheet, nothing lost");
             Check(ModelSheet.Draft.Fitted, "the fitted model is still there");
             // Step 3 is already finished, so it is clickable; step 7 is not at this point.
             Check(ModelSheet.StepCmd.CanExecute("3") && !ModelSheet.StepCmd.CanExecute("7"), "finished steps are clickable");
             ModelSheet.StepCmd.Execute("3");
-            await Wait(() => !(vm.Dialog is WeaponModelVm), 3000, "a click on step 3 jumps there");
+            await Wait(() => ModelSheet != null && ModelSheet.IsStep3, 3000, "a click on step 3 jumps there");
             // Going back to step 7 runs the check again, so it gets the same 60-second limit as
             // the first check.
             ModelSheet.StepCmd.Execute("7");
-            await Wait(() => vm.Dialog is ModelSummaryVm, 60000, "and back to the check");
+            await Wait(() => ModelSheet != null && ModelSheet.IsStep7 && !ModelSheet.Checking, 60000, "and back to the check");
             await Click("ModelAdd");
-            await Wait(() => vm.Dialog is OwnWeaponVm, 3000, "back on the weapon sheet");
+            await Wait(() => vm.Dialog is OwnSheetVm, 3000, "back on the weapon sheet");
             Check(vm.Toasts.Any(t => t.TextKey == "wmodel.added.pending"), "the toast says the weapon must still be saved");
             Check(OwnSheet.AskBeforeClose, "the weapon sheet now asks before it closes");
             Check(OwnSheet.ModelLine == Loc.F("wmodel.has", "zms_test_rifle.glb") && OwnSheet.HasModel,

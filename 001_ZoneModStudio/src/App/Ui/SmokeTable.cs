@@ -11,8 +11,11 @@ namespace ZoneModStudio.App.Ui
     {
         private sealed partial class TableChecks
         {
+            // The runner and the values of the flow that this step class reads.
+            internal Smoke host;
+
             /// <summary>The game numbers: first in an edited cell, then as a read-only column beside each column, then hidden again.</summary>
-            private async Task TestTableGameCols()
+            internal async Task TestTableGameCols()
             {
                 var t = await host.OpenTableHome("weapon");
                 await host.Choose("Choice_TableGame_cell");
@@ -41,7 +44,7 @@ namespace ZoneModStudio.App.Ui
             ///   Copy puts the selected block on the clipboard as TSV; copy with headers adds the
             ///   meta cell, keys and refs.
             /// </summary>
-            private async Task TestTableCopy()
+            internal async Task TestTableCopy()
             {
                 var t = await host.OpenTableHome("weapon");
                 var head = host.ColPos(t, "f:item.cost");
@@ -70,7 +73,7 @@ namespace ZoneModStudio.App.Ui
             ///   Paste like a sheet: a block lands from the focused cell as one undo step, and one
             ///   value fills a multi-cell selection.
             /// </summary>
-            private async Task TestTablePaste()
+            internal async Task TestTablePaste()
             {
                 var t = await host.OpenTableHome("weapon");
                 var dec = Dialect.DecimalOf(System.Globalization.CultureInfo.CurrentCulture);
