@@ -32,7 +32,7 @@ public sealed partial class Smoke
             "weapons, all classes, the main set: " + wh.Model.Rows.Count + " x " + wh.ColOrder.Count); 
         Check(Find<FrameworkElement>("TableGrid") != null && Find<FrameworkElement>("TableStatus") != null,  
             "the grid and the status line"); 
-        Check(vm.Editor.HasTable && !vm.Editor.ShowCardArea && !vm.Editor.ShowHome,  
+        Check(vm.Editor.HasTable && !vm.Editor.ShowCardArea && !vm.Editor.ShowHomePage,  
             "the table replaces the right pane"); 
         Check(wh.Title.Contains(Loc.Get("tbl.kind.weapon")), "the title names the kind: " + wh.Title); 
         await ShotLight("110-table"); 
@@ -81,7 +81,8 @@ public sealed partial class Smoke
             "the card's row is focused: " + (d.FocusedRow == null ? "-" : d.FocusedRow.Main.Ref)); 
         // EscapeStep runs before the state is read. One step should close only the table and leave
         // the card open.
-        Check(vm.Editor.EscapeStep() && !vm.Editor.HasTable && vm.Editor.Card != null,  
+        vm.Editor.EscapeStep();
+        Check(!vm.Editor.HasTable && vm.Editor.Card != null,  
             "Esc closes the table and returns to the card"); 
         NoTableDirs(); 
     } 

@@ -1,7 +1,7 @@
 using System;using System.Collections.Generic;using System.Diagnostics;using System.IO;
 using System.Linq;using System.Threading.Tasks;using System.Windows;
 using System.Windows.Controls;using System.Windows.Input;
-using ZoneModStudio.App.Services;using ZoneModStudio.App.Vm;
+using ZoneModStudio.App.Vm;
 namespace ZoneModStudio.App.Ui {
 public sealed partial class Smoke {
   async Task Bulk() {

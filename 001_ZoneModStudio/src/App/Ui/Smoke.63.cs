@@ -46,7 +46,7 @@ namespace ZoneModStudio.App.Ui
                 // Rounded to two places, away from zero. For example, damage 50 at 600 rpm gives
                 // 50 × 600 / 60 = 500.00. If either value is missing, the expected value stays 0.
                 if (damage.HasValue && spin.HasValue) dps = Math.Round(damage.Value * spin.Value / 60.0, 2, MidpointRounding.AwayFromZero);
-                kah.Check(cell.Calc && !cell.Missing && cell.Text == tbl.Num(dps), "damage per second = damage × rate / 60: " + cell.Text + " (want " + dps + ")");
+                kah.Check(cell.Calc && !cell.Missing && cell.Text == tbl.Num(dps, tbl.CellAt(frow, dcol)), "damage per second = damage × rate / 60: " + cell.Text + " (want " + dps + ")");
 
                 tbl.MoveTo(frow, dcol);
                 await kah.Idle();
@@ -70,10 +70,10 @@ namespace ZoneModStudio.App.Ui
                     if (kah.vm.Dialog is MessageVm m && m.Id == "inheritors") await kah.Click("InheritOnly");
                     // With damage 50 at 600 rpm, this gives 60 × 600 / 60 = 600.00.
                     double after = Math.Round((damage.Value + 10.0) * spin.Value / 60.0, 2, MidpointRounding.AwayFromZero);
-                    kah.Check(tbl.Look(frow, dcol).Text == tbl.Num(after), "the estimate follows an edit at once: " + tbl.Look(frow, dcol).Text + " (want " + after + ")");
+                    kah.Check(tbl.Look(frow, dcol).Text == tbl.Num(after, tbl.CellAt(frow, dcol)), "the estimate follows an edit at once: " + tbl.Look(frow, dcol).Text + " (want " + after + ")");
                     kah.vm.UndoCmd.Execute(null);
                     await kah.Idle();
-                    kah.Check(tbl.Look(frow, dcol).Text == tbl.Num(dps), "and the undo");
+                    kah.Check(tbl.Look(frow, dcol).Text == tbl.Num(dps, tbl.CellAt(frow, dcol)), "and the undo");
                 }
 
                 tbl.MoveTo(frow, dcol);
@@ -88,7 +88,7 @@ namespace ZoneModStudio.App.Ui
                 await kah.Idle();
 
                 await kah.Click("GoalTile:price");
-                kah.Check(kah.vm.Editor.HasSheet && kah.vm.Editor.Sheet.CanTable, "the price goal sheet offers the table");
+                kah.Check(kah.vm.Editor.HasSheet && kah.vm.Editor.Sheet.IsFieldGoal, "the price goal sheet offers the table");
                 await kah.Click("GoalSheetTable");
                 await kah.TableReady();
                 // Opening the table from the goal sheet must also close the sheet.

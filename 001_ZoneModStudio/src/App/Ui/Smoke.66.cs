@@ -28,13 +28,13 @@ namespace ZoneModStudio.App.Ui
             var all = t.RowOrder.Count;
 
             await this.Type("TableSearch", "фейк");
-            await this.Wait(() => this.vm.Tbl == t && this.TGrid().ItemsSource != null, 3000, "the search");
+            await this.Wait(() => this.Tbl == t && this.TGrid() != null, 3000, "the search");
             this.Check(t.RowOrder.Count > 0 && t.RowOrder.Count <= all, "search over names");
 
             await this.Choose("Choice_TableLayer_dlc1");
             // Count > 0 is required because All is true on an empty sequence; an empty layer would
             // otherwise pass.
-            this.Check(t.RowOrder.Count > 0 && t.RowOrder.All(r => t.Model.Rows[r].Provenance == ZoneModStudio.Core.Runtime.Origin.mod), "the DLC1 layer only");
+            this.Check(t.RowOrder.Count > 0 && t.RowOrder.All(r => t.Model.Rows[r].Main.Layer == "dlc1"), "the DLC1 layer only");
             await this.Choose("Choice_TableLayer_all");
 
             await this.FocusCell(t, "base:ItemPrototypes:GunPM_HG", "f:item.cost");
@@ -46,7 +46,7 @@ namespace ZoneModStudio.App.Ui
             await this.Toggle("TableChangedOnly", true);
             // The price edit above guarantees at least one changed row, so an empty list here
             // means the filter failed.
-            this.Check(t.RowOrder.Count > 0 && Enumerable.Range(0, t.RowOrder.Count).All(i => t.IsChanged(t.RowOrder[i])), "changed only: " + t.RowOrder.Count);
+            this.Check(t.RowOrder.Count > 0 && Enumerable.Range(0, t.RowOrder.Count).All(i => t.RowEdited(i)), "changed only: " + t.RowOrder.Count);
             await this.Toggle("TableChangedOnly", false);
 
             await this.Click("TableAddCondition");
@@ -57,7 +57,7 @@ namespace ZoneModStudio.App.Ui
             await this.Shot("123c-condition-uk-dark");
             await this.Click("CondAdd");
             var cost = t.Model.ColumnIndex(ColumnKey.Field("item.cost", "mine"));
-            this.Check(t.Chips.Count == 1 && t.RowOrder.All(r => t.Model.Rows[r].Cells[cost].Value.Num >= 9000),
+            this.Check(t.Chips.Count == 1 && t.RowOrder.All(r => t.Model.ValueOf(r, t.ColOrder[cost], this.vm.S.Project) >= 9000),
                 "one condition chip, rows with a price ≥ 9 000: " + t.RowOrder.Count);
 
             var weight = this.ColPos(t, "f:item.weight");
@@ -82,7 +82,7 @@ namespace ZoneModStudio.App.Ui
             await this.MenuShot(this.Need<Button>("TableViewMenu"), "123b-views-menu-uk-dark");
             await this.Click("TableClose");
             await this.Click("HomeTable");
-            await this.Wait(() => this.vm.Screen == Screen.Table && this.vm.Tbl != null && this.TGrid().CurrentDetail is CellDetailVm,
+            await this.Wait(() => this.vm.Editor.HasTable && this.Tbl != null && this.TGrid() != null,
                 20000, "the table again");
             // Reopening yields a new table object; checks on the old reference would read stale
             // state.

@@ -200,14 +200,14 @@ namespace ZoneModStudio.App.Ui {
 			Check(pair != null, "two plot points apart: " + pts.Count);
 			var h = pc.Tips;
 			pc.SimHover(pair.A.At); await TipOpens(h, 2000, "the first point");
-			Check(h.Text == pv.Tip(pair.A.P), "the first point's text");
+			Check(h.Text == pv.TipFor(pair.A.P), "the first point's text");
 			var ra = h.Cell;
 			// moving to the other point closes the old tip; the new one opens on that point
 			pc.SimHover(pair.B.At);
 			// Moving to another point closes the old tip at once, before any delay.
 			Check(!h.IsOpen, "moving to another point closes the old tip");
 			await TipOpens(h, 2000, "the second point");
-			Check(h.Text == pv.Tip(pair.B.P) && h.Cell != ra && h.Cell.Contains(pair.B.At), "the tip moved to the second point: " + h.Cell);
+			Check(h.Text == pv.TipFor(pair.B.P) && h.Cell != ra && h.Cell.Contains(pair.B.At), "the tip moved to the second point: " + h.Cell);
 			// a click is a new act
 			h.Press();
 			Check(!h.IsOpen, "a click closes it");

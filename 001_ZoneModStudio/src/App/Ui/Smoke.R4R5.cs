@@ -133,9 +133,9 @@ namespace ZoneModStudio.App.Ui
             await Wait(() => Tbl != null && Tbl.Model != null && !Tbl.Loading && TGrid() != null, 30000, "the table read");
         }
 
-        private static int ColPos(TableVm t, string key) => t.ColOrder.FindIndex(c => t.Model.Columns[c].Key.Format() == key);
+        private int ColPos(TableVm t, string key) => t.ColOrder.FindIndex(c => t.Model.Columns[c].Key.Format() == key);
 
-        private static int RowPos(TableVm t, string reference) => t.RowOrder.FindIndex(r => t.Model.Rows[r].Main.Ref == reference);
+        private int RowPos(TableVm t, string reference) => t.RowOrder.FindIndex(r => t.Model.Rows[r].Main.Ref == reference);
 
         private string CellNow(TableVm t, string reference, string key) => t.Look(RowPos(t, reference), ColPos(t, key)).Text;
 
@@ -147,7 +147,7 @@ namespace ZoneModStudio.App.Ui
             await Idle();
         }
 
-        private static void ResetFilters(TableVm t)
+        private void ResetFilters(TableVm t)
         {
             if (t.ResetFiltersCmd.CanExecute(null)) t.ResetFiltersCmd.Execute(null);
         }

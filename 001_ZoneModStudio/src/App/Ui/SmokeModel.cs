@@ -105,5 +105,58 @@ namespace ZoneModStudio.App.Ui
             Check(File.Exists(Path.Combine(paks, trio + "_P.utoc")) && File.Exists(Path.Combine(paks, trio + "_P.ucas")),
                 "all three come back");
         }
+
+        // Step 2: the test rifle is read; the origin sheet asks where it comes from, and "my own
+        // work" brings the model sheet back with the file.
+        async Task ModelFile(string rifle)
+        {
+            Check(ModelSheet != null && ModelSheet.IsStep1, "the model sheet at its first step");
+            await ModelNext();
+            var sheet = ModelSheet;
+            Check(sheet.IsStep2 && !sheet.HasFile, "the file step, with no file yet");
+            Check(sheet.LoadFile(rifle), "the rifle is read: " + sheet.FileError);
+            await Wait(() => vm.Dialog is RightsSheetVm, 3000, "the origin question");
+            var rights = (RightsSheetVm)vm.Dialog;
+            rights.IsOwn = true;
+            rights.SaveCmd.Execute(null);
+            await Wait(() => ModelSheet == sheet, 3000, "back on the model sheet");
+            Check(sheet.HasFile && sheet.Summary != null, "the file and what it holds: " + sheet.Summary);
+            await OwnVariants("151-model-step2");
+        }
+
+        // A file that is no model is refused with its reason, and the rifle read before stays.
+        async Task ModelRefusals()
+        {
+            Check(ModelSheet != null && ModelSheet.HasFile, "the model sheet with the rifle");
+            string file = ModelSheet.FileName;
+            string empty = SmokeTmp("no-mesh.glb");
+            File.WriteAllBytes(empty, GlbWith("{\"asset\":{\"version\":\"2.0\"}}"));
+            Check(!ModelSheet.LoadFile(empty) && ModelSheet.HasFileError, "a glTF with no mesh is refused: " + ModelSheet.FileError);
+            Check(ModelSheet.HasFile && ModelSheet.FileName == file, "the rifle stays: " + ModelSheet.FileName);
+            await Shot("151b-model-refused-uk-dark");
+        }
+
+        // The game's exe changes after the mod with its own model was installed: Studio offers to
+        // rebuild the mod, and keeping it as it is closes the prompt. The exe is put back.
+        async Task ModelRebuildPrompt(string exePath, byte[] exeBytes, string exeSha)
+        {
+            Check(exeBytes != null, "the synthetic game's exe");
+            try
+            {
+                File.WriteAllBytes(exePath, exeBytes.Concat(new byte[] { 0 }).ToArray());
+                vm.CheckModelRebuild(true);
+                await Wait(() => vm.Dialog is RebuildPromptVm, 10000, "the rebuild prompt");
+                var prompt = (RebuildPromptVm)vm.Dialog;
+                Check(prompt.Rows.Any(r => r.ModName == trio), "the prompt names the mod: " + string.Join(", ", prompt.Rows.Select(r => r.ModName).ToArray()));
+                await OwnVariants("157-model-rebuild");
+                prompt.KeepCmd.Execute(null);
+                Check(vm.Dialog == null, "keeping it closes the prompt");
+            }
+            finally
+            {
+                File.WriteAllBytes(exePath, exeBytes);
+                vm.S.Game.ExeSha256 = exeSha;
+            }
+        }
     }
 }

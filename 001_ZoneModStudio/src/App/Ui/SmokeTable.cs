@@ -53,11 +53,11 @@ namespace ZoneModStudio.App.Ui
                 // Cleared first so the check below can only pass if Copy itself wrote the
                 // clipboard.
                 Clip.Fake = null;
-                t.Copy();
+                t.Copy(false);
                 // The expected text uses the culture's decimal separator, the same one Copy
                 // formats with, so the comparison holds in any culture.
                 var dec = Dialect.DecimalOf(System.Globalization.CultureInfo.CurrentCulture);
-                var expected = TableExport.CopyText(t.Model, host.vm.S.Project, new[] { t.RowOrder[0], t.RowOrder[1] },
+                var expected = ZoneModStudio.Core.Table.TableExport.CopyText(t.Model, host.vm.S.Project, new[] { t.RowOrder[0], t.RowOrder[1] },
                   new[] { t.ColOrder[head], t.ColOrder[head + 1], t.ColOrder[head + 2] }, dec, false, null, "uk");
                 host.Check(Clip.Fake == expected, "the clipboard holds the 2 x 3 block as TSV: " + (Clip.Fake ?? "null")
                   .Replace("\t", "→").Replace("\r\n", "¶"));
