@@ -94,7 +94,7 @@ namespace ZoneModStudio.App.Vm
 
         public void Undo()
         {
-            if (!CanUndo || !CommitPending()) return;
+            if (!CanUndo) return;
             try
             {
                 HistoryAct a = History.Undo();
@@ -114,7 +114,7 @@ namespace ZoneModStudio.App.Vm
 
         public void Redo()
         {
-            if (!CanRedo || !CommitPending()) return;
+            if (!CanRedo) return;
             try
             {
                 HistoryAct a = History.Redo();
