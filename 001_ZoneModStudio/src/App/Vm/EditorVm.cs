@@ -46,12 +46,12 @@ namespace ZoneModStudio.App.Vm
         private string kind = "all";
         private string sort;
         private bool sortable;
-        private List<string> suggestions = new List<string>();
 
-        public readonly ObservableCollection<ResultVm> Results = new ObservableCollection<ResultVm>();
-        public readonly ObservableCollection<GoalVm> Goals = new ObservableCollection<GoalVm>();
-        public readonly ObservableCollection<QueryChipVm> Chips = new ObservableCollection<QueryChipVm>();
-        public readonly ObservableCollection<ExampleVm> Suggestions = new ObservableCollection<ExampleVm>();
+        // Properties, not fields: the view binds them.
+        public ObservableCollection<ResultVm> Results { get; } = new ObservableCollection<ResultVm>();
+        public ObservableCollection<GoalVm> Goals { get; } = new ObservableCollection<GoalVm>();
+        public ObservableCollection<QueryChipVm> Chips { get; } = new ObservableCollection<QueryChipVm>();
+        public ObservableCollection<ExampleVm> Suggestions { get; } = new ObservableCollection<ExampleVm>();
 
         /// <summary>What is typed in the search box; every change searches again.</summary>
         public string Query

@@ -10,11 +10,11 @@ namespace ZoneModStudio.App.Vm
     /// </summary>
     public sealed class ProofRowVm : Bindable
     {
-        public EditProof P;
+        public EditProof P { get; set; }
         /// <summary>The record and field, as a person reads them.</summary>
-        public string Name;
+        public string Name { get; set; }
         /// <summary>The mod's name is shown when the sheet lists more than one mod.</summary>
-        public bool ShowMod;
+        public bool ShowMod { get; set; }
 
         public StatusKind Kind { get { return P.Status; } }
         public string KindText { get { return StatusKinds.Word(P.Status, Loc.I.Lang); } }
