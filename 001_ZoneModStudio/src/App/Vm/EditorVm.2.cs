@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Input;
 using ZoneModStudio.App.Ui;
 using ZoneModStudio.Core.Cfg;
@@ -656,27 +657,52 @@ namespace ZoneModStudio.App.Vm
             if (res.Changed > 0) Main.Toast("done", "tbl.toast.applied", new object[] { Fmt.Changes(res.Changed) }, "ui.act.undo", Undo, "table");
         }
 
-        /// <summary>Reads a table file back into a preview of what it changes.</summary>
-        public void ImportFile(string path)
+        /// <summary>A table file is being read and planned, behind its busy sheet.</summary>
+        public bool ImportRunning { get; private set; }
+
+        /// <summary>
+        /// Reads a table file back into a preview of what it changes. The read runs off the
+        /// window's thread behind a busy sheet that can be cancelled.
+        /// </summary>
+        public async void ImportFile(string path)
         {
-            if (path == null || Gi == null) return;
-            TableFile file;
-            try { file = TableFile.Read(path); }
-            catch (TableFileException ex) { Main.Toast("caution", "tbl.edit.error", new object[] { TableSheets.FileError(ex) }, null, null, "tableimport"); return; }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
-            { Main.Toast("caution", "tbl.edit.error", new object[] { Loc.F("timp.err.read", ex.Message) }, null, null, "tableimport"); return; }
-            ImportPlan(file, "file", null);
+            if (path == null || Gi == null || ImportRunning || !CommitPending()) return;
+            string name = Path.GetFileName(path);
+            bool cancelled = false;
+            var busy = new TableBusyVm(Main, "ui.busy.opening", name, () => { cancelled = true; Main.Dialog = null; });
+            Main.Dialog = busy;
+            ImportRunning = true; Raise("ImportRunning");
+            TableContext ctx = Context();
+            TablePlan plan = null;
+            Exception fail = null;
+            try { plan = await Task.Run(() => TableImport.Plan(TableFile.Read(path), ctx)); }
+            catch (Exception ex) { fail = ex; }
+            ImportRunning = false; Raise("ImportRunning");
+            if (cancelled) { Log.Info("table import cancelled: " + name); return; }
+            if (Main.Dialog == busy) Main.Dialog = null;
+            if (fail is TableFileException tf) Main.Toast("caution", "tbl.edit.error", new object[] { TableSheets.FileError(tf) }, null, null, "tableimport");
+            else if (fail is IOException || fail is UnauthorizedAccessException) Main.Toast("caution", "tbl.edit.error", new object[] { Loc.F("timp.err.read", fail.Message) }, null, null, "tableimport");
+            else if (fail != null) Main.ShowError(fail);
+            else ShowPlan(plan, "file", name, null);
         }
 
         /// <summary>Plans a keyed table (a file, or a paste of one) and shows the preview.</summary>
         public void ImportPlan(TableFile file, string source, string note)
         {
             if (file == null || Gi == null || !CommitPending()) return;
-            var ctx = new TableContext { Gi = Gi, P = P, History = History, Roots = Main.S.Roots, Lang = Loc.I.Lang,
+            ShowPlan(TableImport.Plan(file, Context()), source, file.FileName, note);
+        }
+
+        private TableContext Context()
+        {
+            return new TableContext { Gi = Gi, P = P, History = History, Roots = Main.S.Roots, Lang = Loc.I.Lang,
                 Names = (r, lang) => Labels.Display(r, lang), Sources = table == null ? null : table.LoadedSources };
-            TablePlan plan = TableImport.Plan(file, ctx);
+        }
+
+        private void ShowPlan(TablePlan plan, string source, string fileName, string note)
+        {
             plan.Source = source;
-            plan.FileName = file.FileName;
+            plan.FileName = fileName;
             Log.Info("table import (" + source + "): " + plan.ApplyCount + " change(s), " + plan.Errors.Count + " error(s)"
                 + (plan.HardError != null ? ", refused: " + plan.HardError : ""));
             Main.Dialog = new ImportPreviewVm(this, plan, note);
