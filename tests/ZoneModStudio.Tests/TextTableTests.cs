@@ -1,9 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
-using ZoneModStudio.Core.Diag;
+using ZoneModStudio.Cli;
 using ZoneModStudio.Core.Present;
 using ZoneModStudio.Core.Text;
 
@@ -11,7 +12,7 @@ namespace ZoneModStudio.Tests {
     public class TextTableTests {
         static readonly string[] Langs = { "uk", "en" };
         // A literal key as the first text argument of a lookup, calls over several lines included.
-        static readonly Regex KeyCall = new Regex(@"\b(?:Strings\.Get\((?:[^,()""]*,\s*)?|Strings\.Format\(\s*|Loc\.(?:Get|F)\(\s*|CountOf\([^,()""]*,\s*|TableReport\.F\(\s*lang\s*,\s*)""([A-Za-z][\w\-]*(?:\.[\w\-]+)+)""");
+        static readonly Regex KeyCall = new Regex(@"\b(?:Strings\.Get\((?:[^,()""]*,\s*)?|Strings\.Format\(\s*|Loc\.(?:Get|F)\(\s*|CountOf\([^,()""]*,\s*|TableReport\.F\(\s*lang\s*,\s*)""([A-Za-z][\w\-]*(?:\.[\w\-]+)+)""(?=\s*[,)])");
         static readonly Regex Thrown = new Regex(@"new\s+(?:[\w.]*\.)?ZmsException\(\s*""(E\d\d)""");
         static readonly Regex Placeholder = new Regex(@"\{\d+\}");
 
@@ -52,16 +53,6 @@ namespace ZoneModStudio.Tests {
             Assert.True(unlike.Count == 0, "placeholders differ between uk and en: " + string.Join(", ", unlike));
         }
 
-        [Theory]
-        [InlineData("uk", "ZMS-E22 Не вдається прочитати файл")]
-        [InlineData("en", "ZMS-E22 The file cannot be read")]
-        public void A_missing_project_is_described_in_the_chosen_language(string lang, string start) {
-            // What the command line prints for "edits missing.zmsproj".
-            var x = new ZmsException("E22", "missing.zmsproj: Could not find file", null);
-            Assert.StartsWith(start + ". ", x.Describe(lang));
-            Assert.EndsWith("[missing.zmsproj: Could not find file]", x.Describe(lang));
-        }
-
         [Fact]
         public void Plural_forms_have_the_shape_Plural_Pick_reads() {
             Assert.Equal("змін", Plural.Pick("uk", 5, Strings.Get("uk", "ui.forms.change")));
@@ -83,6 +74,31 @@ namespace ZoneModStudio.Tests {
                 foreach (var lang in Langs) Assert.NotEqual("goal." + g.Str("id") + ".title", Strings.Get(lang, "goal." + g.Str("id") + ".title"));
             }
             foreach (var f in fields) Assert.Contains(f.Str("family"), families);
+        }
+    }
+
+    // The command line in each language on the fake game (CliFixture: indexed by the index verb).
+    [Collection("cli")]
+    public class TextTableCliTests : IClassFixture<CliFixture> {
+        readonly CliFixture fx;
+        public TextTableCliTests(CliFixture f) { fx = f; }
+
+        string Run(params string[] argv) {
+            TextWriter o = Console.Out, e = Console.Error;
+            var w = new StringWriter();
+            Console.SetOut(w); Console.SetError(w);
+            try { CliEntry.Run(argv.Concat(new[] { "--data-root", fx.Data }).ToArray()); }
+            finally { Console.SetOut(o); Console.SetError(e); }
+            return w.ToString();
+        }
+
+        [Theory]
+        [InlineData("uk", "Зброя ", "goal: Шкода зброї - weapon.damage", "ZMS-E22 Не вдається прочитати файл. Файл відсутній")]
+        [InlineData("en", "Weapon ", "goal: Weapon damage - weapon.damage", "ZMS-E22 The file cannot be read. The file is missing")]
+        public void Search_and_a_missing_project_read_in_the_chosen_language(string lang, string kind, string goal, string error) {
+            Assert.StartsWith(kind, Run("find", "fake rifle", "--lang", lang));
+            Assert.Contains(goal, Run("find", "damage", "--lang", lang));
+            Assert.StartsWith(error, Run("edits", Path.Combine(fx.Dir, "missing.zmsproj"), "--lang", lang));
         }
     }
 }
