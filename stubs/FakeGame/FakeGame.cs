@@ -82,12 +82,13 @@ namespace ZoneModStudio.Stubs
             files[GamePath("Config/DefaultGame.ini")] = Encoding.UTF8.GetBytes("[/Script/EngineSettings.GeneralProjectSettings]\nProjectVersion=" + projectVersion + "\n");
             File.WriteAllBytes(Path.Combine(paks, "pakchunk0-Windows.pak"), PakWriterV8.Build(files));
             File.WriteAllBytes(Path.Combine(paks, "pakchunk1-Windows.pak"), CompressedPak(Packs.BinPath("BaseGame", Items), CfgBinBytes(items)));
+            FakeModels.Write(root, exe, paks);
         }
 
         /// <summary>A record root of a group: key, optional parent (refkey) and leaves; a '/' in a path nests.</summary>
         public static CfgNode Root(string group, string key, string parent, string fields)
         {
-            var root = new CfgNode { Name = key, Kids = new List<CfgNode>(), Src = "GameLite/GameData/" + group + ".cfg" };
+            var root = new CfgNode { Name = key, Kids = new List<CfgNode>(), Src = "GameData/" + group + ".cfg" };
             if (parent != null) { root.Flags = 1; root.RefKey = parent; root.RefUrl = ""; }
             foreach (string f in fields.Split('|'))
             {
