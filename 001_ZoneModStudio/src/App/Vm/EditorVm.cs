@@ -46,6 +46,8 @@ namespace ZoneModStudio.App.Vm
         private string kind = "all";
         private string sort;
         private bool sortable;
+        private bool descScope, inDescriptions;
+        private string noResultsSub;
 
         // Properties, not fields: the view binds them.
         public ObservableCollection<ResultVm> Results { get; } = new ObservableCollection<ResultVm>();
@@ -85,6 +87,17 @@ namespace ZoneModStudio.App.Vm
         /// <summary>Nothing listed for a typed search, and no goal either.</summary>
         public bool NoResults { get { return query.Trim().Length > 0 && Results.Count == 0 && Goals.Count == 0; } }
         public bool HasSuggestions { get { return Suggestions.Count > 0; } }
+        /// <summary>The description chip beside the search box: the text is looked for in descriptions too.</summary>
+        public bool DescScope
+        {
+            get { return descScope; }
+            set { if (Set(ref descScope, value, "DescScope")) Search(); }
+        }
+        /// <summary>What the empty list says: nothing by name, or nothing in the descriptions.</summary>
+        public string NoResultsText { get { return Loc.Get(inDescriptions ? "ui.results.none.desc" : "ui.results.none"); } }
+        /// <summary>For a number bound nobody reaches, the best value the game has.</summary>
+        public string NoResultsSub { get { return noResultsSub; } }
+        public bool HasNoResultsSub { get { return noResultsSub != null; } }
         /// <summary>The results get their own header under the goals.</summary>
         public bool ShowResultsKicker { get { return HasResults && HasGoals; } }
         public string ResultsKicker { get { return Loc.F("ui.results.kicker", Fmt.CountOf(Results.Count, "ui.forms.item")); } }
@@ -135,12 +148,14 @@ namespace ZoneModStudio.App.Vm
         private void Search()
         {
             Results.Clear(); Chips.Clear(); Goals.Clear(); Suggestions.Clear();
-            sortable = false;
+            sortable = false; inDescriptions = false; noResultsSub = null;
             GameIndex gi = Gi;
             string q = query.Trim(), lang = Loc.I.Lang;
             if (gi != null)
             {
                 QueryAst ast = q.Length == 0 ? null : QueryParser.Parse(q, lang);
+                if (ast != null && descScope) ast.Scope = QueryAst.ScopeDescriptions;
+                inDescriptions = ast != null && ast.InDescriptions;
                 if (ast != null && ast.IsQuery)
                 {
                     Log.Info("query: '" + q + "'");
@@ -151,6 +166,11 @@ namespace ZoneModStudio.App.Vm
                     foreach (QueryHit h in res.Hits)
                         Results.Add(new ResultVm { R = h.Record, Root = h.Record, Ed = this, Query = ast.TextQuery,
                             Matched = h.Matched, Snippet = h.Snippet, SnippetLang = h.SnippetLang });
+                    double? best = res.Max ?? res.Min;
+                    QueryFilter bound = ast.Filters.FirstOrDefault(f => f.Field != null);
+                    if (res.Total == 0 && best.HasValue && bound != null)
+                        noResultsSub = Loc.F(res.Max.HasValue ? "ui.results.none.max" : "ui.results.none.min",
+                            FieldCatalog.Get(bound.Field).Label(lang), Fmt.Number(best.Value));
                 }
                 else
                 {
@@ -174,7 +194,7 @@ namespace ZoneModStudio.App.Vm
                 MarkResults();
             }
             RefreshOwnHits();
-            RaiseMany("HasResults", "HasGoals", "NoResults", "ShowResultsKicker", "ResultsKicker", "ShowSort", "SortByValue",
+            RaiseMany("HasResults", "HasGoals", "NoResults", "NoResultsText", "NoResultsSub", "HasNoResultsSub", "ShowResultsKicker", "ResultsKicker", "ShowSort", "SortByValue",
                 "SortByName", "QueryMode", "HasChips", "HasSuggestions", "KindAll", "KindWeapon", "KindArmor", "KindItem",
                 "KindNpc", "KindTrader");
         }
