@@ -73,7 +73,7 @@ namespace ZoneModStudio.App.Ui
         // editing, including the move that mints new codes and retires the old lair
         async Task WorldSceneMove()
         {
-            // WorldScene left exactly one scene, so index 0 is that scene.
+            // WorldCampfire left exactly one scene, so index 0 is that scene.
             var scene = vm.S.Project.RecordsOf("scene")[0];
             vm.OpenWorld(scene.Str("id"));
             await Wait(() => World is SceneSheetVm, 10000, "the scene opens for editing");

@@ -81,7 +81,7 @@ namespace ZoneModStudio.App.Ui
 
         async Task R2CleanUp()
         {
-            // This also runs after a BisectSmoke that stopped midway, so a bisect left open there
+            // This also runs after an R2FaultyChange that stopped midway, so a bisect left open there
             // is ended before the mod list is touched.
             if (vm.Bisect != null) vm.BisectFinish(false);       // shared state between the two smokes
             vm.Dialog = null;

@@ -56,7 +56,7 @@ namespace ZoneModStudio.App.Ui
             await OwnNames("АК «Модель»", "AK Model");
             while (OwnSheet.Step < OwnSheet.Draft.Steps) await OwnNext();
             await OwnFinish(1);
-            // Stored in a field because RunModelBuild starts by requiring it, so this check must
+            // Stored in a field because ModelBuildInstall starts by requiring it, so this check must
             // run first.
             ak = WpnRecord("АК «Модель»");
             var file = ak == null ? null : vm.S.Project.FindAsset(ak.ModelAssetId);
