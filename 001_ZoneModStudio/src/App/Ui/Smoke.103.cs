@@ -64,8 +64,8 @@ namespace ZoneModStudio.App.Ui
 
                 // nothing found, and the least demand that would have matched
                 await smoke.Search("шкода>1000 тип:зброя", "KindAll");
-                smoke.Check(smoke.vm.Editor.NoResults && smoke.vm.Editor.HasSuggestions,
-                    "nothing found names the highest damage: " + string.Join(" | ", smoke.vm.Editor.Suggestions.Select(x => x.Text).ToArray()));
+                smoke.Check(smoke.vm.Editor.NoResults && smoke.vm.Editor.HasNoResultsSub,
+                    "nothing found names the highest damage: " + smoke.vm.Editor.NoResultsSub);
                 await smoke.Shot("44b-query-real-nothing-uk-dark");
                 // Clearing the query and waiting for idle leaves the editor without a search for
                 // the next step.

@@ -61,8 +61,8 @@ namespace ZoneModStudio.App.Ui
                 await Matrix("44-query-real");
                 // 05b: a query with no answer names the highest value.
                 await Search("шкода>1000 тип:зброя", "KindAll");
-                Check(vm.Editor.NoResults && vm.Editor.HasSuggestions,
-                    $"nothing found names the highest damage: {string.Join(" | ", vm.Editor.Suggestions.Select(x => x.Text).ToArray())}");
+                Check(vm.Editor.NoResults && vm.Editor.HasNoResultsSub,
+                    $"nothing found names the highest damage: {vm.Editor.NoResultsSub}");
                 await Shot("44b-query-real-nothing-uk-dark");
                 // Clearing the query leaves the editor out of query mode for the NPC search that
                 // follows.

@@ -33,7 +33,7 @@ public sealed partial class Smoke
         await FullSet("70b-desc-search", false);
 
         await Search("ґрунтовий", "KindAll");
-        Check(vm.Editor.NoResults && VisibleTexts().Any(t => t.Contains("описах")), "nothing found in descriptions: " + string.Join(" | ", VisibleTexts().ToArray()));
+        Check(vm.Editor.NoResults && vm.Editor.NoResultsText.Contains("описах"), "nothing found in descriptions: " + vm.Editor.NoResultsText);
         await Shot("70b2-desc-nothing-uk-dark", false);
 
         await Search("опис: radiation", "KindAll");

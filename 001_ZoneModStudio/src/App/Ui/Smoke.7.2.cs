@@ -28,8 +28,8 @@ namespace ZoneModStudio.App.Ui
             await FullSet("70b-desc-search", false);
 
             await Search("ґрунтовий");
-            Check(vm.Editor.NoResults && VisibleTexts().Any(t => t.Contains("описах")),
-                  "nothing found in descriptions: " + string.Join(" | ", VisibleTexts().ToArray()));
+            Check(vm.Editor.NoResults && vm.Editor.NoResultsText.Contains("описах"),
+                  "nothing found in descriptions: " + vm.Editor.NoResultsText);
             await Shot("70b2-desc-nothing-uk-dark");
 
             await Search("опис: radiation");

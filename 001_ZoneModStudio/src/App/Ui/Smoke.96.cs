@@ -75,8 +75,9 @@ namespace ZoneModStudio.App.Ui {
 
             await smoke.Search("шкода>30");
             // No damage value exceeds 30, so the hint names the highest one present (23).
-            smoke.Check(smoke.vm.Editor.NoResults && smoke.vm.Editor.Suggestions.Any(x => x.Text.Contains("23")), "nothing found names the highest value: "
-                    + string.Join(" | ", smoke.vm.Editor.Suggestions.Select(x => x.Text).ToArray()));
+            smoke.Check(smoke.vm.Editor.NoResults && smoke.vm.Editor.HasNoResultsSub
+                && smoke.vm.Editor.NoResultsSub.Contains("23"), "nothing found names the highest value: "
+                    + smoke.vm.Editor.NoResultsSub);
             await smoke.Shot("40c-query-nothing-uk-dark");
 
             // the chip is the filter - removing it takes the filter out of the field
