@@ -2,8 +2,9 @@
 // a small synthetic install into the folder it is given (see README, "Fake game"): the fake-game
 // marker, the pak the locator looks for (written with the project's PakWriterV8) holding cfg.bin
 // records, uk/en locres and DefaultGame.ini, a second pak whose one entry is block-compressed in
-// stored frames (what the BlockDecoder stand-in decodes), a dummy game exe and an empty ~mods.
-// The game's folder name is taken from the project's own constants.
+// stored frames (what the BlockDecoder stand-in decodes), a dummy game exe and an empty ~mods;
+// FakeFlowData adds what the window app's self-check reads. The game's folder name is taken from
+// the project's own constants.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,11 +30,10 @@ namespace ZoneModStudio.Stubs
         // key, parent key, fields ("Path/To/Leaf=value"), English name, Ukrainian name
         static readonly string[][] ItemRecords =
         {
-            new[] { "FakeRifle", null, "Type=EItemType::Weapon|Cost=20000.0|Weight=3.2|PlayerWeaponAttributes=FakeRifle_Player", "Fake rifle", "Фейкова гвинтівка" },
-            new[] { "FakeRifleVariant", "FakeRifle", "Type=EItemType::Weapon|Cost=24000.0", null, null },
+            new[] { "FakeRifle", null, "Type=EItemType::Weapon|Cost=20000.0|Weight=3.2|BaseDurability=1880.0077|GeneralWeaponSetup=FakeRifle_GS|PlayerWeaponAttributes=FakeRifle_Player", "Fake rifle", "Фейкова гвинтівка" },
+            new[] { "FakeRifleVariant", "FakeRifle", "Type=EItemType::Weapon|Cost=24000.0|GeneralWeaponSetup=FakeRifle_GS|PlayerWeaponAttributes=FakeRifle_Player", null, null },
             new[] { "FakePistol", null, "Type=EItemType::Weapon|Cost=6000.0|Weight=1.1", "Fake pistol", "Фейковий пістолет" },
-            new[] { "FakeAmmo545", null, "Type=EItemType::Ammo|Cost=12.0|Weight=0.02", "Fake 5.45 rounds", "Фейкові набої 5.45" },
-            new[] { "FakeMedkit", null, "Type=EItemType::Consumable|Cost=400.0|Weight=0.5", "Fake medkit", "Фейкова аптечка" },
+            new[] { "FakeAmmo545", null, "Type=EItemType::Ammo|Cost=12.0|Weight=0.0134|Caliber=EAmmoCaliber::A545|AmmoType=EAmmoType::Default", "Fake 5.45 rounds", "Фейкові набої 5.45" },
             new[] { "FakeSuit", null, "Type=EItemType::Armor|Cost=40000.0|Weight=8.0|Protection/Burn=20.0", "Fake suit", "Фейковий комбінезон" },
         };
 
@@ -45,17 +45,20 @@ namespace ZoneModStudio.Stubs
                 return 1;
             }
             string root = Path.GetFullPath(args[0]).TrimEnd('\\', '/');
-            Write(root);
-            // The window app's self-check swaps in the next game version's pak from this sibling.
-            Write(root + "-update", "1.0.1");
+            // The window app's self-check swaps in the next game version's pakchunk0 from the
+            // sibling, so every record sits in that pak; both builds carry one version string.
+            Write(root, "0.0.1-fake", true);
+            Write(root + "-update", "0.0.1-fake", true, true);
             Console.WriteLine("fake game written to " + root + " and " + root + "-update");
             return 0;
         }
 
         public static string GamePath(string rest) { return GameDir + "/" + rest; }
 
-        /// <summary>Writes the fake install into root; projectVersion goes into DefaultGame.ini.</summary>
-        public static void Write(string root, string projectVersion = "1.0.0")
+        /// <summary>Writes the fake install into root; projectVersion goes into DefaultGame.ini. flat
+        /// puts the item file, stored, into pakchunk0 instead of the compressed pakchunk1; update
+        /// writes the next game version's numbers (FakeFlowData).</summary>
+        public static void Write(string root, string projectVersion = "1.0.0", bool flat = false, bool update = false)
         {
             string paks = Path.Combine(root, GameDir, "Content", "Paks");
             Directory.CreateDirectory(paks);
@@ -76,12 +79,13 @@ namespace ZoneModStudio.Stubs
                 uk["sid_items_" + r[0] + "_name"] = r[4];
             }
             var files = new Dictionary<string, byte[]>();
-            files[Packs.BinPath("BaseGame", Attributes)] = CfgBinBytes(new List<CfgNode> { Root(Attributes, "FakeRifle_Player", null, "SID=FakeRifle_Player|BaseDamage=25.0") });
+            FakeFlowData.Write(root, files, items, uk, en, update);
             files[GamePath("Content/Localization/Game/uk/Game.locres")] = LegacyLocresWriter.Write(LocresReader.GameNamespace, uk);
             files[GamePath("Content/Localization/Game/en/Game.locres")] = LegacyLocresWriter.Write(LocresReader.GameNamespace, en);
             files[GamePath("Config/DefaultGame.ini")] = Encoding.UTF8.GetBytes("[/Script/EngineSettings.GeneralProjectSettings]\nProjectVersion=" + projectVersion + "\n");
+            if (flat) files[Packs.BinPath("BaseGame", Items)] = CfgBinBytes(items);
+            else File.WriteAllBytes(Path.Combine(paks, "pakchunk1-Windows.pak"), CompressedPak(Packs.BinPath("BaseGame", Items), CfgBinBytes(items)));
             File.WriteAllBytes(Path.Combine(paks, "pakchunk0-Windows.pak"), PakWriterV8.Build(files));
-            File.WriteAllBytes(Path.Combine(paks, "pakchunk1-Windows.pak"), CompressedPak(Packs.BinPath("BaseGame", Items), CfgBinBytes(items)));
             FakeModels.Write(root, exe, paks);
         }
 

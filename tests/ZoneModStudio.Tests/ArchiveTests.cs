@@ -57,8 +57,8 @@ namespace ZoneModStudio.Tests {
             Assert.True(fx.WasBuilt);
             Assert.Equal("1.0.0", fx.Built.Meta.Obj("game").Str("projectVersion"));
             var counts = fx.Built.Meta.Obj("counts");
-            Assert.Equal(6, counts.Long("items", 0));
-            Assert.Equal(6, counts.Long("itemsNamed", 0));
+            Assert.Equal(28, counts.Long("items", 0));
+            Assert.Equal(26, counts.Long("itemsNamed", 0));
             Assert.Equal("weapon", fx.Built.Get("base", "ItemPrototypes", "FakeRifle").Kind);
             bool built;
             var again = Index(fx.Game, fx.Data, out built);
@@ -98,9 +98,9 @@ namespace ZoneModStudio.Tests {
             using (var src = GameSource.Open(GameInstall.Inspect(fx.Game, "manual", null, null))) {
                 DecoderSelfTest.Require(src);
                 var bins = src.Files.Keys.Where(f => f.EndsWith(".cfg.bin", StringComparison.OrdinalIgnoreCase)).ToList();
-                Assert.Equal(2, bins.Count);
+                Assert.Equal(13, bins.Count);
                 foreach (string f in bins) Assert.True(CfgBin.Parse(src.Read(f), f).RootCount > 0);
-                Assert.Equal(6, CfgBin.Parse(src.Read(ItemsBin), ItemsBin).RootCount);
+                Assert.Equal(25, CfgBin.Parse(src.Read(ItemsBin), ItemsBin).RootCount);
             }
         }
 
@@ -138,7 +138,7 @@ namespace ZoneModStudio.Tests {
             }
             using (var f = File.Open(Pak(game, "pakchunk0-Windows.pak"), FileMode.Open)) { f.Position = at; f.WriteByte((byte)'#'); }
             using (var src = GameSource.Open(GameInstall.Inspect(game, "manual", null, null))) {
-                Assert.Equal(2, src.Paks.Count);
+                Assert.Equal(4, src.Paks.Count);
                 Assert.Equal("E04", Assert.Throws<ZmsException>(() => src.Read(ini)).Code);
             }
         }

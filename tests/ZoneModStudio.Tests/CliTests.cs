@@ -63,7 +63,7 @@ namespace ZoneModStudio.Tests {
 
         [Fact]
         public void Index_find_show_dump_and_decoder_read_the_fake_game() {
-            Assert.Contains("records: 7; nodes: 35; items named 6/6", fx.IndexOut);
+            Assert.Contains("records: 64; nodes: 444; items named 26/28", fx.IndexOut);
             string t;
             Assert.Equal(0, Zms(out t, "index", "--game-root", fx.Game));
             Assert.Contains("already up to date", t);
