@@ -2,7 +2,7 @@
 // a small synthetic install into the folder it is given (see README, "Fake game"): the fake-game
 // marker, the pak the locator looks for (written with the project's PakWriterV8) holding cfg.bin
 // records, uk/en locres and DefaultGame.ini, a second pak whose one entry is block-compressed in
-// stored frames (what the BlockDecoder stand-in decodes), a dummy game exe and an empty ~mods;
+// stored frames (what the BlockDecoder stand-in decodes), a dummy game exe and ~mods;
 // FakeFlowData adds what the window app's self-check reads. The game's folder name is taken from
 // the project's own constants.
 using System;
