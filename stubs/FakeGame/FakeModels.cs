@@ -76,7 +76,7 @@ namespace ZoneModStudio.Stubs
             var files = new Dictionary<string, byte[]>();
             Action<string, string[]> add = (group, roots) => files[Packs.BinPath("BaseGame", group)] =
                 FakeGame.CfgBinBytes(roots.Select(r => FakeGame.Root(group, r.Split(' ')[0], null, "SID=" + r.Replace(' ', '|'))).ToList());
-            add(FakeGame.Items, new[] { "FakeRifle Type=EItemType::Weapon Cost=20000.0 Weight=3.2 MeshPrototypeSID=FakeRifleHand MeshInWorldPrototypeSID=FakeRifleWorld GeneralWeaponSetup=FakeRifle_GS PlayerWeaponAttributes=FakeRifle_Player",
+            add(FakeGame.Items, new[] { "FakeRifle Type=EItemType::Weapon Cost=20000.0 Weight=3.3 MeshPrototypeSID=FakeRifleHand MeshInWorldPrototypeSID=FakeRifleWorld GeneralWeaponSetup=FakeRifle_GS PlayerWeaponAttributes=FakeRifle_Player",
                 "FakeAmmo545 Type=EItemType::Ammo Cost=12.0 Caliber=EAmmoCaliber::A545 AmmoType=EAmmoType::Default" });
             add("WeaponData/WeaponGeneralSetupPrototypes", new[] { "FakeRifle_GS AmmoCaliber=EAmmoCaliber::A545 AmmoTypeProjectiles/[0]/AmmoType=EAmmoType::Default AmmoTypeProjectiles/[0]/ProjectilePrototypeSID=FakeBullet "
                 + "WeaponStaticMeshParts/[0]/SocketName=jnt_offset WeaponStaticMeshParts/[0]/MeshPath=" + PackageSet.ObjectPath("StaticMesh", Body) });

@@ -21,7 +21,7 @@ namespace ZoneModStudio.Tests {
             void Add(string group, params string[] roots) {
                 files[Packs.BinPath("BaseGame", group)] = FakeGame.CfgBinBytes(roots.Select(r => FakeGame.Root(group, r.Split(' ')[0], null, "SID=" + r.Replace(' ', '|'))).ToList());
             }
-            Add(FakeGame.Items, "FakeRifle Type=EItemType::Weapon Cost=20000.0 Weight=3.2 MeshPrototypeSID=FakeRifleMesh GeneralWeaponSetup=FakeRifle_GS PlayerWeaponAttributes=FakeRifle_Player",
+            Add(FakeGame.Items, "FakeRifle Type=EItemType::Weapon Cost=20000.0 Weight=3.3 MeshPrototypeSID=FakeRifleMesh GeneralWeaponSetup=FakeRifle_GS PlayerWeaponAttributes=FakeRifle_Player",
                 "FakeAmmo545 Type=EItemType::Ammo Cost=12.0 Caliber=EAmmoCaliber::A545 AmmoType=EAmmoType::Default");
             Add("WeaponData/WeaponGeneralSetupPrototypes", "FakeRifle_GS AmmoCaliber=EAmmoCaliber::A545 FireInterval=0.1 AmmoTypeProjectiles/[0]/AmmoType=EAmmoType::Default AmmoTypeProjectiles/[0]/ProjectilePrototypeSID=FakeBullet");
             Add(FakeGame.Attributes, "FakeRifle_Player DefaultWeaponSettingsSID=FakeRifle_Dmg");
