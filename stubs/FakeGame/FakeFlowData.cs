@@ -34,13 +34,17 @@ namespace ZoneModStudio.Stubs
             new[] { "TemplateConsumable", null, "Type=EItemType::Consumable|Weight=0.1", null, null },
             new[] { "A545D", null, "Type=EItemType::Ammo|Cost=14.0|Weight=0.01|Caliber=EAmmoCaliber::A545|AmmoType=EAmmoType::AP", "5.45x39 mm PS", "5,45×39 мм ПС" },
             new[] { "A556D", null, "Type=EItemType::Ammo|Cost=16.0|Weight=0.012|Caliber=EAmmoCaliber::A556|AmmoType=EAmmoType::Default", "5.56x45 mm", "5,56×45 мм" },
-            new[] { "Medkit", null, "Type=EItemType::Consumable|ConsumableType=EConsumableType::Medicine|Cost=189.0|Weight=0.5", "Medkit", "Аптечка" },
+            new[] { "Medkit", null, "Type=EItemType::Consumable|ConsumableType=EConsumableType::Medicine|Cost=189.0|Weight=0.6", "Medkit", "Аптечка" },
             new[] { "QuestMedkit", null, "Type=EItemType::Consumable|ConsumableType=EConsumableType::Medicine|IsQuestItem=true|Cost=0.0|Weight=0.5", "Quest medkit", "Аптечка для завдання" },
             new[] { "Bandage", null, "Type=EItemType::Consumable|ConsumableType=EConsumableType::Medicine|Cost=60.0|Weight=0.1", "Bandage", "Бинт" },
             new[] { "FreshBread", null, "Type=EItemType::Consumable|ConsumableType=EConsumableType::Food|Cost=40.0|Weight=0.3", null, null },
             new[] { "GrenadeRGD5", null, "Type=EItemType::Grenade|Cost=300.0|Weight=0.3", "RGD-5 grenade", "Граната РГД-5" },
             new[] { "Exoskeleton_Neutral_Armor", null, "Type=EItemType::Armor|Cost=90000.0|Weight=7.0|Protection/Burn=30.0|Protection/Radiation=40.0", "Exoskeleton", "Екзоскелет" },
             new[] { "EArtifactFlash", null, "Type=EItemType::Artifact|Cost=5000.0|Weight=0.5", "Flash", "Спалах" },
+            // the records `samples` edits
+            new[] { "Bread", null, "Type=EItemType::Consumable|ConsumableType=EConsumableType::Food|Cost=30.0|Weight=0.3", "Bread", "Хліб" },
+            new[] { "SEVA_Neutral_Armor", null, "Type=EItemType::Armor|Cost=60000.0|Weight=5.0|Protection/Burn=20.0|Protection/Radiation=50.0", "SEVA suit", "Костюм СЕВА" },
+            new[] { "GrenadeF1", null, "Type=EItemType::Grenade|Cost=350.0|Weight=0.6", "F1 grenade", "Граната Ф-1" },
         };
 
         // other records: pack, group, key, parent, fields
@@ -90,6 +94,10 @@ namespace ZoneModStudio.Stubs
             new[] { "DLC1", FakeGame.Items, "FakeDlcRifle", null, Gun + "Cost=20000.0|Weight=3.5|BaseDurability=2500.0|GeneralWeaponSetup=FakeRifle_GS|PlayerWeaponAttributes=FakeRifle_Player" },
             new[] { "DLC1", FakeGame.Items, "GunAK9_ST", null, Gun + "Cost=14000.0|Weight=3.4|BaseDurability=2200.0|GeneralWeaponSetup=GunAK9_ST|PlayerWeaponAttributes=GunAK9_ST" },
             new[] { "DLC1", Setup, "GunAK9_ST", null, "AmmoCaliber=EAmmoCaliber::A545|MaxAmmo=30|FireInterval=0.09" },
+            new[] { "DLC1", Setup, "GunAK9_ST_GS", null, "AmmoCaliber=EAmmoCaliber::A545|MaxAmmo=30|FireInterval=0.09" },
+            new[] { "BaseGame", "ItemGeneratorPrototypes", "NewbeeVillageTrader_TradeItemGenerator", null, "ItemGenerator/[0]/Category=EItemGenerationCategory::Weapon"
+                + "|ItemGenerator/[1]/Category=EItemGenerationCategory::Artifact|ItemGenerator/[1]/PossibleItems/[0]/ItemPrototypeSID=GrenadeF1"
+                + "|ItemGenerator/[1]/PossibleItems/[0]/MinCount=1|ItemGenerator/[1]/PossibleItems/[0]/MaxCount=2" },
             new[] { "DLC1", FakeGame.Attributes, "GunAK9_ST", null, "DefaultWeaponSettingsSID=GunAK9_ST" },
             new[] { "DLC1", Damage, "GunAK9_ST", null, "BaseDamage=22.0|ArmorPiercing=2.0" + Bars },
             new[] { "Ultimate", FakeGame.Items, "FakeVeteranRifle", null, Gun + "Cost=22000.0|Weight=3.0" },

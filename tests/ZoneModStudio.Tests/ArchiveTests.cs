@@ -57,8 +57,8 @@ namespace ZoneModStudio.Tests {
             Assert.True(fx.WasBuilt);
             Assert.Equal("1.0.0", fx.Built.Meta.Obj("game").Str("projectVersion"));
             var counts = fx.Built.Meta.Obj("counts");
-            Assert.Equal(28, counts.Long("items", 0));
-            Assert.Equal(26, counts.Long("itemsNamed", 0));
+            Assert.Equal(31, counts.Long("items", 0));
+            Assert.Equal(29, counts.Long("itemsNamed", 0));
             Assert.Equal("weapon", fx.Built.Get("base", "ItemPrototypes", "FakeRifle").Kind);
             bool built;
             var again = Index(fx.Game, fx.Data, out built);
@@ -100,7 +100,7 @@ namespace ZoneModStudio.Tests {
                 var bins = src.Files.Keys.Where(f => f.EndsWith(".cfg.bin", StringComparison.OrdinalIgnoreCase)).ToList();
                 Assert.Equal(13, bins.Count);
                 foreach (string f in bins) Assert.True(CfgBin.Parse(src.Read(f), f).RootCount > 0);
-                Assert.Equal(25, CfgBin.Parse(src.Read(ItemsBin), ItemsBin).RootCount);
+                Assert.Equal(28, CfgBin.Parse(src.Read(ItemsBin), ItemsBin).RootCount);
             }
         }
 

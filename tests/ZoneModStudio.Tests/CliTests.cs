@@ -63,7 +63,7 @@ namespace ZoneModStudio.Tests {
 
         [Fact]
         public void Index_find_show_dump_and_decoder_read_the_fake_game() {
-            Assert.Contains("records: 64; nodes: 444; items named 26/28", fx.IndexOut);
+            Assert.Contains("records: 69; nodes: 480; items named 29/31", fx.IndexOut);
             string t;
             Assert.Equal(0, Zms(out t, "index", "--game-root", fx.Game));
             Assert.Contains("already up to date", t);
@@ -163,21 +163,10 @@ namespace ZoneModStudio.Tests {
             Assert.Contains("replaced 1 of 1", t);
         }
 
-        // The records samples edits, in a later base pak of a second fake game that wins.
         [Fact]
         public void Samples_and_proofc_write_their_paks() {
             string game = Out("game"), data = Out("data"), outDir = Out("samples"), t;
             FakeGame.Write(game);
-            var files = new Dictionary<string, byte[]>();
-            Action<string, string, string> add = (pack, group, roots) => files[Packs.BinPath(pack, group)] =
-                FakeGame.CfgBinBytes(roots.Split(' ').Select(r => FakeGame.Root(group, r.Split(';')[0], null, "SID=" + r.Replace(';', '|'))).ToList());
-            add("BaseGame", FakeGame.Items, "Medkit;Weight=0.6;Cost=400.0 GunAK74_ST;Cost=2000.0 Bread;Weight=0.3 SEVA_Neutral_Armor;Protection/Radiation=50.0");
-            add("BaseGame", "WeaponData/WeaponGeneralSetupPrototypes", "GunAK74_ST;MaxAmmo=30 GunM860_SG;MaxAmmo=6");
-            add("DLC1", "WeaponData/WeaponGeneralSetupPrototypes", "GunAK9_ST_GS;MaxAmmo=30");
-            string gen = "ItemGenerator/[1]/", item = gen + "PossibleItems/[0]/";
-            add("BaseGame", "ItemGeneratorPrototypes", "NewbeeVillageTrader_TradeItemGenerator;ItemGenerator/[0]/Category=EItemGenerationCategory::Weapon;"
-                + gen + "Category=EItemGenerationCategory::Artifact;" + item + "ItemPrototypeSID=GrenadeF1;" + item + "MinCount=1;" + item + "MaxCount=2");
-            File.WriteAllBytes(Path.Combine(game, FakeGame.GameDir, "Content", "Paks", "pakchunk2-Windows.pak"), PakWriterV8.Build(files));
             Assert.Equal(0, Zms(data, out t, "index", "--game-root", game));
             Assert.Equal(0, Zms(data, out t, "samples", "--out", outDir));
             var sums = File.ReadAllLines(Path.Combine(outDir, "SHA256SUMS"));
