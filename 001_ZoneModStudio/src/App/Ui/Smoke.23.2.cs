@@ -19,7 +19,7 @@ namespace ZoneModStudio.App.Ui
             await Choose("KindAll");
             await Idle();
 
-            var weapons = new TileVm { Kind = "weapon", Count = vm.S.Index.KindCounts(false, "uk").GroupCount("weapon") };
+            var weapons = vm.Editor.Tiles.FirstOrDefault(x => x.Kind == "weapon");
             // The expected count comes from the index in Ukrainian with the false flag, the same
             // arguments the tile count must agree with.
             Check(weapons != null && weapons.Count == vm.S.Index.KindCounts(false, "uk").GroupCount("weapon"),
@@ -54,7 +54,7 @@ namespace ZoneModStudio.App.Ui
                 && vm.Editor.GoalTiles[2].Id == "mutants"
                 && vm.Editor.GoalTiles[7].Id == "difficulty",
                 "eight goal tiles, the editable ones first");
-            Check(Find<FrameworkElement>("CoreStrip") != null && vm.Editor.P != null,
+            Check(Find<FrameworkElement>("CoreStrip") != null && vm.Editor.CoreStrip && vm.Editor.P != null,
                 "the core strip shows once a mod exists while the checks of this game version are unknown");
             Check(!vm.Editor.HomeCompact && vm.Editor.TileColumns == 4, "four columns on a wide window");
 

@@ -25,7 +25,7 @@ public sealed partial class Smoke
         await Choose("KindAll");
         await Idle();
 
-        var weapons = new TileVm { Kind = "weapon", Count = vm.S.Index.KindCounts(false, "uk").GroupCount("weapon") };
+        var weapons = vm.Editor.Tiles.FirstOrDefault(x => x.Kind == "weapon");
         // The counts are taken for "uk", the language these checks run in. English is used only
         // briefly at the end.
         Check(weapons != null && weapons.Count == vm.S.Index.KindCounts(false, "uk").GroupCount("weapon"), "the weapon tile counts weapon groups");
@@ -48,7 +48,7 @@ public sealed partial class Smoke
         await Idle();
 
         Check(vm.Editor.GoalTiles.Count == 8 && vm.Editor.GoalTiles[0].Id == "price" && vm.Editor.GoalTiles[1].Id == "durability" && vm.Editor.GoalTiles[2].Id == "mutants" && vm.Editor.GoalTiles[7].Id == "difficulty", "eight goal tiles, the editable ones first");
-        Check(Find<FrameworkElement>("CoreStrip", null) != null && vm.Editor.P != null, "the core strip shows once a mod exists while the checks of this game version are unknown");
+        Check(Find<FrameworkElement>("CoreStrip", null) != null && vm.Editor.CoreStrip && vm.Editor.P != null, "the core strip shows once a mod exists while the checks of this game version are unknown");
         Check(!vm.Editor.HomeCompact && vm.Editor.TileColumns == 4, "four columns on a wide window");
 
         var carry = vm.Editor.GoalTiles.First(t => t.Id == "carry");

@@ -55,7 +55,7 @@ namespace ZoneModStudio.App.Vm
             table?.ProjectChanged();
             MarkResults();
             RefreshOwnHits();
-            foreach (GoalTileVm t in Tiles) t.RaiseAll();
+            foreach (GoalTileVm t in GoalTiles) t.RaiseAll();
             foreach (RecentVm r in Recent) r.Current = P != null && string.Equals(r.Path, P.FilePath, StringComparison.OrdinalIgnoreCase);
             RaiseInstallState();
             RaiseMany("CanUndo", "CanRedo", "PendingCount", "HasPendingInput");

@@ -32,7 +32,8 @@ namespace ZoneModStudio.App.Vm
         public EditorVm(MainVm main)
         {
             Main = main;
-            foreach (GoalTile t in Core.Index.GoalTiles.All()) Tiles.Add(new GoalTileVm(this, t));
+            foreach (GoalTile t in Core.Index.GoalTiles.All()) GoalTiles.Add(new GoalTileVm(this, t));
+            FillTiles();
             LoadRecent();
             Search();
         }
@@ -273,8 +274,9 @@ namespace ZoneModStudio.App.Vm
 
         // ---- goals ------------------------------------------------------
 
-        public readonly ObservableCollection<GoalTileVm> Tiles = new ObservableCollection<GoalTileVm>();
-        public ObservableCollection<GoalTileVm> GoalTiles { get { return Tiles; } }
+        public ObservableCollection<GoalTileVm> GoalTiles { get; } = new ObservableCollection<GoalTileVm>();
+        /// <summary>The kind tiles on home: each counts the groups of its kind and opens that list.</summary>
+        public ObservableCollection<TileVm> Tiles { get; } = new ObservableCollection<TileVm>();
         public int TileColumns { get { return homeCompact ? 2 : 4; } }
 
         private bool goalsCompact;
@@ -339,6 +341,19 @@ namespace ZoneModStudio.App.Vm
         }
 
         public void CloseSheet() { Sheet = null; }
+
+        /// <summary>The counts are the groups the kind's list shows for an empty search.</summary>
+        private void FillTiles()
+        {
+            Tiles.Clear();
+            if (Gi == null) return;
+            SearchResult all = Gi.KindCounts(Main.Technical, Loc.I.Lang);
+            foreach (string k in GameIndex.Kinds)
+            {
+                string kind = k;
+                Tiles.Add(new TileVm { Kind = k, Count = all.GroupCount(k), Command = new Cmd(() => ShowKind(kind)) });
+            }
+        }
 
         // ---- home -------------------------------------------------------
 
@@ -508,7 +523,10 @@ namespace ZoneModStudio.App.Vm
         public string ProjectTone { get { return P == null ? "idle" : Main.ProjectInstalled && !Main.ProjectOutdatedInGame ? "good" : Main.ChangesCount > 0 ? "caution" : "idle"; } }
         public string ProjectHeader { get { return P == null ? Loc.Get("ui.project.none") : MainVm.ProjectTitle(P); } }
         public bool HasInstalledOld { get { return Main.ProjectInstalled && Main.ProjectOutdatedInGame; } }
-        public void RaiseInstallState() { RaiseMany("ProjectState", "ProjectTone", "ProjectHeader", "HasInstalledOld"); }
+        /// <summary>A mod is open while the checks of this game version are unknown: its changes are experimental.</summary>
+        public bool CoreStrip { get { return P != null && Gi != null && Gi.GatesFor(P.Placement).CoreStrip; } }
+        public string CoreStripText { get { return Loc.F("gate.strip", (Gi == null ? null : Gi.ProjectVersion) ?? Loc.Get("gate.strip.version.unknown")); } }
+        public void RaiseInstallState() { RaiseMany("ProjectState", "ProjectTone", "ProjectHeader", "HasInstalledOld", "CoreStrip", "CoreStripText"); }
 
         public void RaiseTheme() { RaiseAll(); card?.RaiseAll(); foreach (ResultVm r in Results) r.RaiseAll(); }
         public void RaiseScale() { RaiseMany("KindColumns", "TileColumns"); card?.RaiseDesc(); card?.Raise("BarStacked"); }
@@ -524,6 +542,7 @@ namespace ZoneModStudio.App.Vm
         public void TechnicalChanged()
         {
             Search();
+            FillTiles();
             card?.Relocalize();
             compare?.Relocalize();
             Raise("ShowTech");
@@ -533,7 +552,8 @@ namespace ZoneModStudio.App.Vm
         public void GatesChanged()
         {
             if (card != null && compare == null) Card = new CardVm(this, card.Rec);
-            foreach (GoalTileVm t in Tiles) t.RaiseAll();
+            foreach (GoalTileVm t in GoalTiles) t.RaiseAll();
+            RaiseMany("CoreStrip", "CoreStripText");
         }
 
         public void Relocalize()
@@ -543,7 +563,8 @@ namespace ZoneModStudio.App.Vm
             compare?.Relocalize();
             sheet?.Relocalize();
             table?.Relocalize();
-            foreach (GoalTileVm t in Tiles) t.RaiseAll();
+            FillTiles();
+            foreach (GoalTileVm t in GoalTiles) t.RaiseAll();
             foreach (RecentVm r in Recent) r.RaiseAll();
             RaiseAll();
         }
