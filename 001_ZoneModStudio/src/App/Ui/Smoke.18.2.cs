@@ -31,7 +31,7 @@ public sealed partial class Smoke
         await Search("фейков", "KindAll");
         // The chip text is read under the broad filter, then compared with the top-level row count
         // under the weapon filter.
-        var weaponChip = Fmt.Count(vm.Editor.Results.Count(r => !r.IsChild && r.R.Kind == "weapon"));
+        var weaponChip = vm.Editor.CountWeapon;
         await Search("фейков", "KindWeapon");
         // Child rows are copies inside a group, so only top-level rows count toward the chip.
         var weaponRows = vm.Editor.Results.Count(r => !r.IsChild);

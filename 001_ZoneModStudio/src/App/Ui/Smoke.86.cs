@@ -28,7 +28,7 @@ public sealed partial class Smoke
             kix.Check(kix.vm.Editor.Query == "Фейкова аптечка" && kix.vm.Editor.Results.Count > 0, "a suggestion fills the search");
 
             await kix.Search("фейков", "KindAll");
-            string weaponCount = Fmt.Count(kix.vm.Editor.Results.Count((ResultVm r) => !r.IsChild && r.R.Kind == "weapon"));
+            string weaponCount = kix.vm.Editor.CountWeapon;
             await kix.Search("фейков", "KindWeapon");
             // Only top-level rows count, because copies nested under a group would inflate the
             // total. The chip's text was read under KindAll, so it must match the formatted row

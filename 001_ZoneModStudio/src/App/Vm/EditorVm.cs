@@ -49,6 +49,7 @@ namespace ZoneModStudio.App.Vm
         private bool sortable;
         private bool descScope, inDescriptions;
         private string noResultsSub;
+        private readonly Dictionary<string, int> counts = new Dictionary<string, int>(StringComparer.Ordinal);
 
         // Properties, not fields: the view binds them.
         public ObservableCollection<ResultVm> Results { get; } = new ObservableCollection<ResultVm>();
@@ -75,6 +76,8 @@ namespace ZoneModStudio.App.Vm
         public bool KindItem { get { return kind == "item"; } set { if (value) Kind = "item"; } }
         public bool KindNpc { get { return kind == "npc"; } set { if (value) Kind = "npc"; } }
         public bool KindTrader { get { return kind == "trader"; } set { if (value) Kind = "trader"; } }
+        /// <summary>The weapon chip's count for the search: the groups the weapon list shows.</summary>
+        public string CountWeapon { get { int n; counts.TryGetValue("weapon", out n); return Fmt.Count(n); } }
         /// <summary>Columns of the kind chips: two once the text is large.</summary>
         public int KindColumns { get { return TextScale.Current >= 1.25 ? 2 : 3; } }
         /// <summary>The item chip shows its sub-kinds under the kind row.</summary>
@@ -148,7 +151,7 @@ namespace ZoneModStudio.App.Vm
 
         private void Search()
         {
-            Results.Clear(); Chips.Clear(); Goals.Clear(); Suggestions.Clear();
+            Results.Clear(); Chips.Clear(); Goals.Clear(); Suggestions.Clear(); counts.Clear();
             sortable = false; inDescriptions = false; noResultsSub = null;
             GameIndex gi = Gi;
             string q = query.Trim(), lang = Loc.I.Lang;
@@ -164,6 +167,7 @@ namespace ZoneModStudio.App.Vm
                     sortable = ast.Filters.Any(f => f.Field != null || f.Raw != null);
                     QueryResult res = QueryEval.Run(gi, ast, kind, Main.Technical, lang,
                         new QueryContext { Project = P }, MaxResults, sortable ? sort : null);
+                    foreach (KeyValuePair<string, int> c in res.Counts) counts[c.Key] = c.Value;
                     foreach (QueryHit h in res.Hits)
                         Results.Add(new ResultVm { R = h.Record, Root = h.Record, Ed = this, Query = ast.TextQuery,
                             Matched = h.Matched, Snippet = h.Snippet, SnippetLang = h.SnippetLang });
@@ -176,6 +180,7 @@ namespace ZoneModStudio.App.Vm
                 else
                 {
                     SearchResult res = gi.Find(q, kind, null, Main.Technical, lang, MaxResults);
+                    foreach (string k in GameIndex.Kinds) counts[k] = res.GroupCount(k);
                     var seen = new HashSet<int>();
                     foreach (GameIndex.Hit h in res.Hits)
                     {
@@ -197,7 +202,7 @@ namespace ZoneModStudio.App.Vm
             RefreshOwnHits();
             RaiseMany("HasResults", "HasGoals", "NoResults", "NoResultsText", "NoResultsSub", "HasNoResultsSub", "ShowResultsKicker", "ResultsKicker", "ShowSort", "SortByValue",
                 "SortByName", "QueryMode", "HasChips", "HasSuggestions", "KindAll", "KindWeapon", "KindArmor", "KindItem",
-                "KindNpc", "KindTrader");
+                "KindNpc", "KindTrader", "CountWeapon");
         }
 
         public readonly ObservableCollection<OwnHitVm> OwnHits = new ObservableCollection<OwnHitVm>();
