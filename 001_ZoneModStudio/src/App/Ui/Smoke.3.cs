@@ -153,7 +153,7 @@ namespace ZoneModStudio.App.Ui
                 Check(goals.ScrollableHeight <= 0 || goals.ComputedVerticalScrollBarVisibility == Visibility.Visible, "a goal box taller than its room scrolls");
                 // Goal reasons may only show when the box does not scroll with them, with a
                 // tolerance of 1.
-                Check(vm.Editor.GoalsCompact || goals.ScrollableHeight <= 1, "the goal reasons for «" + query + "» at " + w + "x" + h + " show only when the box fits with them: compact " + vm.Editor.GoalsCompact + ", scrollable " + Math.Round(goals.ScrollableHeight) + ", height " + Math.Round(goals.ActualHeight) + " of max " + Math.Round(goals.MaxHeight) + ", tech " + vm.Technical);
+                Check(vm.Editor.GoalsCompact || goals.ScrollableHeight <= 1, "the goal reasons for «" + query + "» at " + w + "x" + h + " show only when the box fits with them: compact " + vm.Editor.GoalsCompact + ", scrollable " + Math.Round(goals.ScrollableHeight) + ", height " + Math.Round(goals.ActualHeight) + " of max " + Math.Round(goals.MaxHeight) + ", tech " + vm.Editor.Technical);
                 // Only at this query and this size must the full, non-compact goals stay.
                 if (query == "переносна вага" && w == 1280 && h == 720)
                     Check(!vm.Editor.GoalsCompact && vm.Editor.Goals.Any(g => g.ShowSub), "at 1280x720 the carry goal keeps its reason: there is room for it");

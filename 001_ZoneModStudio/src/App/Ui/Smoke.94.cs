@@ -68,12 +68,12 @@ namespace ZoneModStudio.App.Ui
             await Click("GoalMutants", null);
             // Both the app-wide flag and the stored setting must stay off; only the editor's own
             // technical flag is set.
-            Check(!vm.Technical && !vm.S.Settings.Data.Bool("technicalNames", false) && vm.Editor.KindNpc && vm.Editor.Results.Count > 0,
+            Check(!vm.Technical && !vm.S.Settings.Data.Bool("technicalNames", false) && vm.Editor.Technical && vm.Editor.MutantList && vm.Editor.KindNpc,
                 "the mutants goal lists service records for this search only and leaves the technical names setting off");
             // A new kind choice counts as the next search and must clear the mutant list and the
             // editor's technical flag.
             await Choose("KindAll");
-            Check(!vm.Editor.KindNpc && !vm.Technical, "the next search drops the service records again");
+            Check(!vm.Editor.Technical && !vm.Editor.MutantList && !vm.Technical, "the next search drops the service records again");
 
             // Turned on and then off, each followed by Idle, so both log entries appear and the
             // setting ends off as before.

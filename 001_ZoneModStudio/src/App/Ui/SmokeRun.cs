@@ -81,12 +81,12 @@ namespace ZoneModStudio.App.Ui
             // The goal turns on technical names for the editor alone; the global flag and the
             // saved technicalNames setting must stay off.
             Check(!vm.Technical && !vm.S.Settings.Data.Bool("technicalNames", false)
-                   && vm.Editor.KindNpc && vm.Editor.Results.Count > 0,
+                   && vm.Editor.Technical && vm.Editor.MutantList && vm.Editor.KindNpc,
                 "the mutants goal lists service records for this search only and leaves the technical names setting off");
             await Choose("KindAll");
             // Choosing a kind counts as the next search, so the temporary service-record view must
             // be gone afterwards.
-            Check(!vm.Editor.KindNpc && !vm.Technical,
+            Check(!vm.Editor.Technical && !vm.Editor.MutantList && !vm.Technical,
                 "the next search drops the service records again");
 
             // Switching technical names on and off is logged.

@@ -50,6 +50,7 @@ namespace ZoneModStudio.App.Vm
         private bool descScope, inDescriptions;
         private string noResultsSub;
         private readonly Dictionary<string, int> counts = new Dictionary<string, int>(StringComparer.Ordinal);
+        private bool technical, techOnce, mutantList;
 
         // Properties, not fields: the view binds them.
         public ObservableCollection<ResultVm> Results { get; } = new ObservableCollection<ResultVm>();
@@ -83,6 +84,10 @@ namespace ZoneModStudio.App.Vm
         /// <summary>The item chip shows its sub-kinds under the kind row.</summary>
         public bool ShowSubs { get { return kind == "item"; } }
         public bool ShowTech { get { return Main.Technical; } }
+        /// <summary>Service records for this search alone (the mutants goal); the next search drops them.</summary>
+        public bool Technical { get { return technical; } }
+        /// <summary>The list holds the mutants the goal asked for.</summary>
+        public bool MutantList { get { return mutantList; } }
 
         public bool QueryMode { get { return Chips.Count > 0; } }
         public bool HasChips { get { return Chips.Count > 0; } }
@@ -121,7 +126,10 @@ namespace ZoneModStudio.App.Vm
         {
             CloseSheet();
             query = ""; Raise("Query");
+            techOnce = true;
             if (kind == "npc") Search(); else Kind = "npc";
+            mutantList = true;
+            RaiseMany("Technical", "MutantList");
             RelationModel rel = Gi == null ? null : RelationsVm.ModelOf(Gi);
             if (rel == null || !rel.Factions.Contains("Mutant")) return;
             var keep = Results.Where(r => { CfgNode t = Gi.Tree(r.R); string f = t == null ? null : t.Leaf("Faction"); return f != null && rel.IsMutant(f); }).ToList();
@@ -153,6 +161,8 @@ namespace ZoneModStudio.App.Vm
         {
             Results.Clear(); Chips.Clear(); Goals.Clear(); Suggestions.Clear(); counts.Clear();
             sortable = false; inDescriptions = false; noResultsSub = null;
+            technical = techOnce; techOnce = false; mutantList = false;
+            bool tech = Main.Technical || technical;
             GameIndex gi = Gi;
             string q = query.Trim(), lang = Loc.I.Lang;
             if (gi != null)
@@ -165,7 +175,7 @@ namespace ZoneModStudio.App.Vm
                     Log.Info("query: '" + q + "'");
                     foreach (QueryChip c in ast.Chips(lang)) Chips.Add(new QueryChipVm(this, c));
                     sortable = ast.Filters.Any(f => f.Field != null || f.Raw != null);
-                    QueryResult res = QueryEval.Run(gi, ast, kind, Main.Technical, lang,
+                    QueryResult res = QueryEval.Run(gi, ast, kind, tech, lang,
                         new QueryContext { Project = P }, MaxResults, sortable ? sort : null);
                     foreach (KeyValuePair<string, int> c in res.Counts) counts[c.Key] = c.Value;
                     foreach (QueryHit h in res.Hits)
@@ -179,14 +189,14 @@ namespace ZoneModStudio.App.Vm
                 }
                 else
                 {
-                    SearchResult res = gi.Find(q, kind, null, Main.Technical, lang, MaxResults);
+                    SearchResult res = gi.Find(q, kind, null, tech, lang, MaxResults);
                     foreach (string k in GameIndex.Kinds) counts[k] = res.GroupCount(k);
                     var seen = new HashSet<int>();
                     foreach (GameIndex.Hit h in res.Hits)
                     {
                         // Copies of one name list under the card they copy; the group opens on it.
                         Record root = gi.SameNameAncestor(h.Record, lang) ?? h.Record;
-                        if (!Main.Technical && root.Hidden) root = h.Record;
+                        if (!tech && root.Hidden) root = h.Record;
                         if (!seen.Add(root.Id)) continue;
                         Results.Add(new ResultVm { R = root, Root = root, Ed = this, Query = q, CopyCount = CopiesOf(root).Count });
                     }
@@ -202,7 +212,7 @@ namespace ZoneModStudio.App.Vm
             RefreshOwnHits();
             RaiseMany("HasResults", "HasGoals", "NoResults", "NoResultsText", "NoResultsSub", "HasNoResultsSub", "ShowResultsKicker", "ResultsKicker", "ShowSort", "SortByValue",
                 "SortByName", "QueryMode", "HasChips", "HasSuggestions", "KindAll", "KindWeapon", "KindArmor", "KindItem",
-                "KindNpc", "KindTrader", "CountWeapon");
+                "KindNpc", "KindTrader", "CountWeapon", "Technical", "MutantList");
         }
 
         public readonly ObservableCollection<OwnHitVm> OwnHits = new ObservableCollection<OwnHitVm>();
