@@ -55,18 +55,23 @@ namespace ZoneModStudio.App.Ui {
 
             // a value pauses while the player is typing - one search runs for
             // the final text, off the UI thread
+            EditorVm.SyncQuery = false;
             smoke.vm.Editor.Query = "вага>2";
+            smoke.Check(smoke.vm.Editor.QueryPending, "a value search waits 200 ms while the player types");
             // This second edit lands while the first is still pending, so it replaces it. The log
             // check below proves that "вага>2" never ran.
             smoke.vm.Editor.Query = "вага>3";
             // The search now finishes asynchronously, so this polls for up to 5000 ms instead of
             // checking once.
-            await smoke.Wait(() => smoke.vm.Editor.Results.Count > 0
+            await smoke.Wait(() => !smoke.vm.Editor.QueryPending && smoke.vm.Editor.Results.Count > 0
                 && smoke.vm.Editor.Results[0].R.Key == "FakeSuit"
                 && smoke.vm.Editor.Chips.Any(c => c.Text == "Вага > 3 кг"),
                 5000, "the value search runs off the UI thread and only the last text counts");
             smoke.Check(smoke.LogHas("query: 'вага>3'") && !smoke.LogHas("query: 'вага>2'"),
                 "only the last typed query ran");
+            // This restores synchronous searching so that later checks see results as soon as the
+            // query is set.
+            EditorVm.SyncQuery = true;
 
             // a space inside a number is shown for correction
             await smoke.Search("ціна>1 200");

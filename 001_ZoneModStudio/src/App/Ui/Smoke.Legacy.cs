@@ -199,7 +199,7 @@ namespace ZoneModStudio.App.Ui
             /// </summary>
             internal bool HeavySuitQueryDone()
             {
-                if (cyy.vm.Editor.Results.Count > 0 && cyy.vm.Editor.Results[0].R.Key == "FakeSuit")
+                if (!cyy.vm.Editor.QueryPending && cyy.vm.Editor.Results.Count > 0 && cyy.vm.Editor.Results[0].R.Key == "FakeSuit")
                 {
                     return cyy.vm.Editor.Chips.Any(c => c.Text == "Вага > 3 кг");
                 }

@@ -613,6 +613,9 @@ namespace ZoneModStudio.App.Ui
         async Task<int> Main()
         {
             Shown.Public = a.PublicShots;
+            // A run's value searches run at once, so each check sees the results of the query it
+            // set; the typing-pause step turns this off for itself.
+            EditorVm.SyncQuery = true;
             PresentationTraceSources.Refresh();
             PresentationTraceSources.DataBindingSource.Listeners.Add(bindingErrors);
             PresentationTraceSources.DataBindingSource.Switch.Level = SourceLevels.Error;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Input;
 using ZoneModStudio.App.Ui;
 using ZoneModStudio.Core.Cfg;
@@ -51,6 +52,13 @@ namespace ZoneModStudio.App.Vm
         private string noResultsSub;
         private readonly Dictionary<string, int> counts = new Dictionary<string, int>(StringComparer.Ordinal);
         private bool technical, techOnce, mutantList;
+        private bool queryPending;
+        private int queryTicket;
+
+        /// <summary>A value search runs at once rather than after the typing pause (self-check runs).</summary>
+        public static bool SyncQuery;
+        /// <summary>The typing pause before a value search runs.</summary>
+        public const int QueryDelayMs = 200;
 
         // Properties, not fields: the view binds them.
         public ObservableCollection<ResultVm> Results { get; } = new ObservableCollection<ResultVm>();
@@ -93,8 +101,10 @@ namespace ZoneModStudio.App.Vm
         public bool HasChips { get { return Chips.Count > 0; } }
         public bool HasResults { get { return Results.Count > 0; } }
         public bool HasGoals { get { return Goals.Count > 0; } }
+        /// <summary>A value search waits for the typing to pause, or is running off the window's thread.</summary>
+        public bool QueryPending { get { return queryPending; } }
         /// <summary>Nothing listed for a typed search, and no goal either.</summary>
-        public bool NoResults { get { return query.Trim().Length > 0 && Results.Count == 0 && Goals.Count == 0; } }
+        public bool NoResults { get { return !queryPending && query.Trim().Length > 0 && Results.Count == 0 && Goals.Count == 0; } }
         public bool HasSuggestions { get { return Suggestions.Count > 0; } }
         /// <summary>The description chip beside the search box: the text is looked for in descriptions too.</summary>
         public bool DescScope
@@ -163,6 +173,8 @@ namespace ZoneModStudio.App.Vm
             sortable = false; inDescriptions = false; noResultsSub = null;
             technical = techOnce; techOnce = false; mutantList = false;
             bool tech = Main.Technical || technical;
+            int ticket = ++queryTicket;
+            queryPending = false;
             GameIndex gi = Gi;
             string q = query.Trim(), lang = Loc.I.Lang;
             if (gi != null)
@@ -172,20 +184,20 @@ namespace ZoneModStudio.App.Vm
                 inDescriptions = ast != null && ast.InDescriptions;
                 if (ast != null && ast.IsQuery)
                 {
-                    Log.Info("query: '" + q + "'");
                     foreach (QueryChip c in ast.Chips(lang)) Chips.Add(new QueryChipVm(this, c));
                     sortable = ast.Filters.Any(f => f.Field != null || f.Raw != null);
-                    QueryResult res = QueryEval.Run(gi, ast, kind, tech, lang,
-                        new QueryContext { Project = P }, MaxResults, sortable ? sort : null);
-                    foreach (KeyValuePair<string, int> c in res.Counts) counts[c.Key] = c.Value;
-                    foreach (QueryHit h in res.Hits)
-                        Results.Add(new ResultVm { R = h.Record, Root = h.Record, Ed = this, Query = ast.TextQuery,
-                            Matched = h.Matched, Snippet = h.Snippet, SnippetLang = h.SnippetLang });
-                    double? best = res.Max ?? res.Min;
-                    QueryFilter bound = ast.Filters.FirstOrDefault(f => f.Field != null);
-                    if (res.Total == 0 && best.HasValue && bound != null)
-                        noResultsSub = Loc.F(res.Max.HasValue ? "ui.results.none.max" : "ui.results.none.min",
-                            FieldCatalog.Get(bound.Field).Label(lang), Fmt.Number(best.Value));
+                    string k = kind, by = sortable ? sort : null;
+                    var ctx = new QueryContext { Project = P };
+                    if (SyncQuery)
+                    {
+                        Log.Info("query: '" + q + "'");
+                        ShowQuery(ast, QueryEval.Run(gi, ast, k, tech, lang, ctx, MaxResults, by), lang);
+                    }
+                    else
+                    {
+                        queryPending = true;
+                        QueryLater(ticket, () => QueryEval.Run(gi, ast, k, tech, lang, ctx, MaxResults, by), ast, q, lang);
+                    }
                 }
                 else
                 {
@@ -210,6 +222,44 @@ namespace ZoneModStudio.App.Vm
                 MarkResults();
             }
             RefreshOwnHits();
+            RaiseResults();
+        }
+
+        /// <summary>
+        /// The value search runs once the typing pauses, off the window's thread; a newer search
+        /// in the meantime drops it, so only the last text runs.
+        /// </summary>
+        private async void QueryLater(int ticket, Func<QueryResult> run, QueryAst ast, string q, string lang)
+        {
+            await Task.Delay(QueryDelayMs);
+            if (ticket != queryTicket) return;
+            Log.Info("query: '" + q + "'");
+            QueryResult res = null;
+            Exception fail = null;
+            try { res = await Task.Run(run); }
+            catch (Exception ex) { fail = ex; }
+            if (ticket != queryTicket) return;
+            queryPending = false;
+            if (fail != null) Main.ShowError(fail);
+            else { ShowQuery(ast, res, lang); MarkResults(); }
+            RaiseResults();
+        }
+
+        private void ShowQuery(QueryAst ast, QueryResult res, string lang)
+        {
+            foreach (KeyValuePair<string, int> c in res.Counts) counts[c.Key] = c.Value;
+            foreach (QueryHit h in res.Hits)
+                Results.Add(new ResultVm { R = h.Record, Root = h.Record, Ed = this, Query = ast.TextQuery,
+                    Matched = h.Matched, Snippet = h.Snippet, SnippetLang = h.SnippetLang });
+            double? best = res.Max ?? res.Min;
+            QueryFilter bound = ast.Filters.FirstOrDefault(f => f.Field != null);
+            if (res.Total == 0 && best.HasValue && bound != null)
+                noResultsSub = Loc.F(res.Max.HasValue ? "ui.results.none.max" : "ui.results.none.min",
+                    FieldCatalog.Get(bound.Field).Label(lang), Fmt.Number(best.Value));
+        }
+
+        private void RaiseResults()
+        {
             RaiseMany("HasResults", "HasGoals", "NoResults", "NoResultsText", "NoResultsSub", "HasNoResultsSub", "ShowResultsKicker", "ResultsKicker", "ShowSort", "SortByValue",
                 "SortByName", "QueryMode", "HasChips", "HasSuggestions", "KindAll", "KindWeapon", "KindArmor", "KindItem",
                 "KindNpc", "KindTrader", "CountWeapon", "Technical", "MutantList");
