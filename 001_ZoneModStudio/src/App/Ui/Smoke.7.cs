@@ -533,6 +533,12 @@ public sealed partial class Smoke
             var g = ExportedGrid(t, "csv-uk", true);
             var csv = Path.Combine(R5Tmp, "r5-busy.csv");
             File.WriteAllBytes(csv, ExcelUkShape(g));
+            // A fast machine reads the smoke file between two clicks, so the dialog
+            // itself waits long enough here to hold still for the screenshot.
+            EditorVm.SmokeImportDelayMs = 4000;
+            // The finally puts the delay back to 0 even if a check throws, so later imports are
+            // not held for 4 s.
+            try
             {
                 vm.Editor.ImportFile(csv);
                 // Checked with no await after ImportFile, so the busy sheet must already be set
@@ -541,7 +547,7 @@ public sealed partial class Smoke
                 if (vm.Dialog is TableBusyVm busy)
                 {
                     await Idle();
-                    Check(vm.Dialog == busy, "the busy sheet stays while the file is read");
+                    Check(vm.Dialog == busy && vm.Editor.ImportRunning, "the busy sheet stays while the file is read");
                     await Shot("141-import-busy-uk-dark");
                     await Click("TableBusyCancel");
                     // The cancel command is the fallback for when the click did not close the busy
@@ -550,9 +556,13 @@ public sealed partial class Smoke
                         busy.CancelCmd.Execute(null);
                 }
                 // 8000 ms leaves room past the 4000 ms held delay.
-                await Wait(() => !(vm.Dialog is TableBusyVm), 8000, "the import stopped");
+                await Wait(() => !vm.Editor.ImportRunning, 8000, "the import stopped");
                 await Idle();
                 Check(vm.Dialog == null, "cancel closes the sheet and opens no preview: " + (vm.Dialog == null ? "none" : vm.Dialog.GetType().Name));
+            }
+            finally
+            {
+                EditorVm.SmokeImportDelayMs = 0;
             }
             // If the read had won the race after all, close whatever it opened too.
             if (vm.Dialog is ImportPreviewVm)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using ZoneModStudio.App.Ui;
@@ -659,6 +660,8 @@ namespace ZoneModStudio.App.Vm
 
         /// <summary>A table file is being read and planned, behind its busy sheet.</summary>
         public bool ImportRunning { get; private set; }
+        /// <summary>Holds the read this long, so a self-check run sees the busy sheet before a small file is read.</summary>
+        public static int SmokeImportDelayMs;
 
         /// <summary>
         /// Reads a table file back into a preview of what it changes. The read runs off the
@@ -675,7 +678,8 @@ namespace ZoneModStudio.App.Vm
             TableContext ctx = Context();
             TablePlan plan = null;
             Exception fail = null;
-            try { plan = await Task.Run(() => TableImport.Plan(TableFile.Read(path), ctx)); }
+            int hold = SmokeImportDelayMs;
+            try { plan = await Task.Run(() => { if (hold > 0) Thread.Sleep(hold); return TableImport.Plan(TableFile.Read(path), ctx); }); }
             catch (Exception ex) { fail = ex; }
             ImportRunning = false; Raise("ImportRunning");
             if (cancelled) { Log.Info("table import cancelled: " + name); return; }
