@@ -94,7 +94,7 @@ namespace ZoneModStudio.App.Ui
 
             // ...and the Search box taking the same code instead.
             await Type("SearchBox", $"посилання: {Clip.Fake}");
-            await Wait(() => Find<Button>("SearchCodeOpen") != null, 3000, "the code hint under the search box");
+            await Wait(() => vm.Editor.CodeInSearch, 3000, "the code hint under the search box");
             Check(!vm.Editor.NoResults && Need<Button>("SearchCodeOpen").IsEnabled,
                 "the code hint is not an empty search and its button is on");
             await Shot("55b-code-in-search-uk-dark");

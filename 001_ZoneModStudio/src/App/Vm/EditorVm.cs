@@ -13,6 +13,7 @@ using ZoneModStudio.Core.Index;
 using ZoneModStudio.Core.Model;
 using ZoneModStudio.Core.Present;
 using ZoneModStudio.Core.Records;
+using ZoneModStudio.Core.Share;
 using ZoneModStudio.Core.Table;
 
 namespace ZoneModStudio.App.Vm
@@ -101,10 +102,14 @@ namespace ZoneModStudio.App.Vm
         public bool HasChips { get { return Chips.Count > 0; } }
         public bool HasResults { get { return Results.Count > 0; } }
         public bool HasGoals { get { return Goals.Count > 0; } }
+        /// <summary>A share code is in the search box: the hint under it opens the code.</summary>
+        public bool CodeInSearch { get { return ModShare.LooksLikeCode(query); } }
+        /// <summary>Opens the code in the search box as a shared mod, and clears the search.</summary>
+        public ICommand OpenCodeCmd { get { return new Cmd(() => { string text = query; Query = ""; Main.OpenShareCode(text); }, () => CodeInSearch && Main.Dialog == null); } }
         /// <summary>A value search waits for the typing to pause, or is running off the window's thread.</summary>
         public bool QueryPending { get { return queryPending; } }
         /// <summary>Nothing listed for a typed search, and no goal either.</summary>
-        public bool NoResults { get { return !queryPending && query.Trim().Length > 0 && Results.Count == 0 && Goals.Count == 0; } }
+        public bool NoResults { get { return !queryPending && !CodeInSearch && query.Trim().Length > 0 && Results.Count == 0 && Goals.Count == 0; } }
         public bool HasSuggestions { get { return Suggestions.Count > 0; } }
         /// <summary>The description chip beside the search box: the text is looked for in descriptions too.</summary>
         public bool DescScope
@@ -262,7 +267,7 @@ namespace ZoneModStudio.App.Vm
         {
             RaiseMany("HasResults", "HasGoals", "NoResults", "NoResultsText", "NoResultsSub", "HasNoResultsSub", "ShowResultsKicker", "ResultsKicker", "ShowSort", "SortByValue",
                 "SortByName", "QueryMode", "HasChips", "HasSuggestions", "KindAll", "KindWeapon", "KindArmor", "KindItem",
-                "KindNpc", "KindTrader", "CountWeapon", "Technical", "MutantList");
+                "KindNpc", "KindTrader", "CountWeapon", "Technical", "MutantList", "CodeInSearch");
         }
 
         public readonly ObservableCollection<OwnHitVm> OwnHits = new ObservableCollection<OwnHitVm>();
