@@ -46,7 +46,7 @@ namespace ZoneModStudio.App.Ui
                 var Again = Host.Row("item.durability", null, null);
                 await Host.Type("FieldInput", "77", Box => Box.DataContext == Again);
                 Host.Check(Again.Dirty, "typed again");
-                Host.vm.Editor.Card.PendingRow().Revert();
+                Host.Check(Host.vm.Editor.RevertPending(), "Esc reverts the typed value");
                 // The no-break space is removed first because the field may display the number
                 // with one as a group separator.
                 Host.Check(!Again.Dirty
@@ -58,11 +58,9 @@ namespace ZoneModStudio.App.Ui
                 string Query = Host.vm.Editor.Query;
                 // Esc works in steps: the first closes the card and keeps the query, and only the
                 // second clears the search.
-                Host.vm.Editor.EscapeStep();
-                Host.Check(Host.vm.Editor.Card == null
+                Host.Check(Host.vm.Editor.EscapeStep() && Host.vm.Editor.Card == null
                     && Host.vm.Editor.Query == Query, "Esc closes the card before clearing the search");
-                Host.vm.Editor.EscapeStep();
-                Host.Check(Host.vm.Editor.Query == "",
+                Host.Check(Host.vm.Editor.EscapeStep() && Host.vm.Editor.Query == "",
                     "the next Esc clears the search");
                 await Host.Search("фейкова гвинт", "KindAll");
                 await Host.SelectResult(R => R.R.Ref == "base:ItemPrototypes:FakeRifle", "FakeRifle again");

@@ -81,8 +81,7 @@ public sealed partial class Smoke
             "the card's row is focused: " + (d.FocusedRow == null ? "-" : d.FocusedRow.Main.Ref)); 
         // EscapeStep runs before the state is read. One step should close only the table and leave
         // the card open.
-        vm.Editor.EscapeStep();
-        Check(!vm.Editor.HasTable && vm.Editor.Card != null,  
+        Check(vm.Editor.EscapeStep() && !vm.Editor.HasTable && vm.Editor.Card != null,  
             "Esc closes the table and returns to the card"); 
         NoTableDirs(); 
     } 

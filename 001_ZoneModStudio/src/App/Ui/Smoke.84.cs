@@ -42,7 +42,7 @@ public sealed partial class Smoke
             smoke.Check(d2.Dirty, "typed again");
             // The field text may contain non-breaking spaces, which the check below strips before
             // comparing with 2100.
-            smoke.vm.Editor.Card.PendingRow().Revert();
+            smoke.Check(smoke.vm.Editor.RevertPending(), "Esc reverts the typed value");
             smoke.Check(!d2.Dirty && smoke.Row("item.durability").Input.Replace("\u00A0", "") == "2100",
                 "the field shows the last applied value again: " + smoke.Row("item.durability").Input);
 
@@ -50,11 +50,9 @@ public sealed partial class Smoke
             var query = smoke.vm.Editor.Query;
             // The query is captured first so this check can show that the first Esc leaves the
             // search untouched.
-            smoke.vm.Editor.EscapeStep();
-            smoke.Check(smoke.vm.Editor.Card == null && smoke.vm.Editor.Query == query,
+            smoke.Check(smoke.vm.Editor.EscapeStep() && smoke.vm.Editor.Card == null && smoke.vm.Editor.Query == query,
                 "Esc closes the card before clearing the search");
-            smoke.vm.Editor.EscapeStep();
-            smoke.Check(smoke.vm.Editor.Query == "", "the next Esc clears the search");
+            smoke.Check(smoke.vm.Editor.EscapeStep() && smoke.vm.Editor.Query == "", "the next Esc clears the search");
             // The two Esc steps left no card and no search; searching and selecting FakeRifle
             // again puts the editor back on that item.
             await smoke.Search("фейкова гвинт", "KindAll");

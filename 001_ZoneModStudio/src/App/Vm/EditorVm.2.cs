@@ -178,6 +178,15 @@ namespace ZoneModStudio.App.Vm
             return true;
         }
 
+        /// <summary>Esc on a typed value: its row shows the applied value again. False when nothing was typed.</summary>
+        public bool RevertPending()
+        {
+            FieldRowVm row = PendingRow;
+            if (row == null) return false;
+            row.Revert();
+            return true;
+        }
+
         /// <summary>Applying what is typed would ask first: for the mod's name, or about the copies.</summary>
         public bool PendingNeedsQuestion()
         {

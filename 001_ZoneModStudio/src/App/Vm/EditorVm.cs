@@ -541,14 +541,19 @@ namespace ZoneModStudio.App.Vm
             Raise("HasBack");
         }
 
-        /// <summary>Escape on the page: a comparison, then a sheet, the table, the card and last the search.</summary>
-        public void EscapeStep()
+        /// <summary>
+        /// Escape on the page: a comparison, then a sheet, the table, the card and last the search.
+        /// False when nothing stepped back: all is closed, or a typed value could not be applied.
+        /// </summary>
+        public bool EscapeStep()
         {
             if (compare != null) CloseCompare();
             else if (sheet != null) CloseSheet();
             else if (table != null) CloseTable();
-            else if (card != null) { if (CommitPending()) CloseCard(); }
+            else if (card != null) { if (!CommitPending()) return false; CloseCard(); }
             else if (query.Length > 0) Query = "";
+            else return false;
+            return true;
         }
 
         public void RequestScroll(object target) { if (target != null) ScrollRequest?.Invoke(target); }
