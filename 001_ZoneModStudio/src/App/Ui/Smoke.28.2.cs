@@ -28,7 +28,7 @@ namespace ZoneModStudio.App.Ui {
 			Check(Row("weapon.magazine").Edit.Value=="45", "stored value 45");
 			Check(File.Exists(vm.S.Project.FilePath), "project file saved");
 			Check(Json.ReadFile(vm.S.Project.FilePath).Arr("edits").Count==1, "project file has 1 edit");
-			Check(vm.ChangesCount == 1, "project box counts the change");
+			Check(vm.Editor.ChangedText.Contains("1"), "project box counts the change");
 			Check(vm.Editor.Results.Any(r => r.Edited),
 				"the result list marks the changed weapon: "+string.Join("; ", vm.Editor.Results.Select(r => r.R.Ref+"="+r.Mark.ToString()).ToArray())+" query "+vm.Editor.Query);
 			// The stored value is 45, and the diff chip must show "+50 %", which fits an original

@@ -38,7 +38,7 @@ namespace ZoneModStudio.App.Ui
                 kix.Check(File.Exists(kix.vm.S.Project.FilePath), "project file saved");
                 // Exactly one edit is expected, so the value is written once and not duplicated.
                 kix.Check(Json.ReadFile(kix.vm.S.Project.FilePath).Arr("edits").Count == 1, "project file has 1 edit");
-                kix.Check(kix.vm.ChangesCount == 1, "project box counts the change");
+                kix.Check(kix.vm.Editor.ChangedText.Contains("1"), "project box counts the change");
                 kix.Check(kix.vm.Editor.Results.Any((r) => r.Edited),
                     "the result list marks the changed weapon: " + string.Join("; ", kix.vm.Editor.Results.Select((r) => r.R.Ref + "=" + r.Mark).ToArray()) + " query " + kix.vm.Editor.Query);
                 // The expected chip follows from the typed value: 45 reads as +50 % only against a

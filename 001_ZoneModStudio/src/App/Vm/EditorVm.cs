@@ -597,11 +597,13 @@ namespace ZoneModStudio.App.Vm
         }
         public string ProjectTone { get { return P == null ? "idle" : Main.ProjectInstalled && !Main.ProjectOutdatedInGame ? "good" : Main.ChangesCount > 0 ? "caution" : "idle"; } }
         public string ProjectHeader { get { return P == null ? Loc.Get("ui.project.none") : MainVm.ProjectTitle(P); } }
+        /// <summary>The project box counts the mod's changes; empty without a mod.</summary>
+        public string ChangedText { get { return P == null ? "" : Fmt.Changes(Main.ChangesCount); } }
         public bool HasInstalledOld { get { return Main.ProjectInstalled && Main.ProjectOutdatedInGame; } }
         /// <summary>A mod is open while the checks of this game version are unknown: its changes are experimental.</summary>
         public bool CoreStrip { get { return P != null && Gi != null && Gi.GatesFor(P.Placement).CoreStrip; } }
         public string CoreStripText { get { return Loc.F("gate.strip", (Gi == null ? null : Gi.ProjectVersion) ?? Loc.Get("gate.strip.version.unknown")); } }
-        public void RaiseInstallState() { RaiseMany("ProjectState", "ProjectTone", "ProjectHeader", "HasInstalledOld", "CoreStrip", "CoreStripText"); }
+        public void RaiseInstallState() { RaiseMany("ProjectState", "ProjectTone", "ProjectHeader", "ChangedText", "HasInstalledOld", "CoreStrip", "CoreStripText"); }
 
         public void RaiseTheme() { RaiseAll(); card?.RaiseAll(); foreach (ResultVm r in Results) r.RaiseAll(); }
         public void RaiseScale() { RaiseMany("KindColumns", "TileColumns"); card?.RaiseDesc(); card?.Raise("BarStacked"); }
