@@ -210,14 +210,14 @@ namespace ZoneModStudio.App.Ui
                 var mark = MarkBuild();
                 await Build();
                 await WaitBuilt(mark, 20000);
-                Check(vm.Dialog is BuildCardVm c && c.Records > 0, "the build sheet names the shared names file");
+                Check(vm.Dialog is BuildCardVm c && c.HasOwn, "the build sheet names the shared names file");
                 // GateText?.Contains("()") == false also fails when GateText is null, because null
                 // is not equal to false.
-                Check(VisibleTexts().Contains(Loc.Get("own.build.items"))
+                Check(((BuildCardVm)vm.Dialog).FieldsLabel == Loc.Get("own.build.items")
                     && ((BuildCardVm)vm.Dialog).FieldsText == "5"
                     && ((BuildCardVm)vm.Dialog).GateText?.Contains("()") == false,
                     "an own-only build counts its items and names what is untested: "
-                    + ((BuildCardVm)vm.Dialog).FieldsText + " · " + ((BuildCardVm)vm.Dialog).GateText);
+                    + ((BuildCardVm)vm.Dialog).FieldsLabel + " " + ((BuildCardVm)vm.Dialog).FieldsText + " · " + ((BuildCardVm)vm.Dialog).GateText);
                 await Shot("86-own-build-uk-dark", false);
                 vm.Dialog = null;
 

@@ -28,6 +28,8 @@ namespace ZoneModStudio.App.Vm
         public readonly ObservableCollection<string> Warnings = new ObservableCollection<string>();
         public int Untested;
         public bool CoreStrip;
+        /// <summary>The mod's own items; their names go into the shared names file.</summary>
+        public int OwnItems;
         public string GameVersion;
         public bool Technical;
 
@@ -69,6 +71,7 @@ namespace ZoneModStudio.App.Vm
             c.CoreStrip = gate != null && gate.CoreStrip;
             c.GameVersion = gi == null ? null : gi.ProjectVersion;
             c.Records = records.Count;
+            c.OwnItems = m.S.Project == null ? 0 : m.S.Project.RecordsOf("clone").Count;
             foreach (var w in warnings) c.Warnings.Add(w);
             c.Actions.Add(new ActionVm("ui.act.openfolder", () => Native.ShowInExplorer(r.PakPath), "BuildOpenFolder"));
             c.Actions.Add(new ActionVm("ui.act.close", () => m.Dialog = null, "BuildClose"));
@@ -86,7 +89,12 @@ namespace ZoneModStudio.App.Vm
             Actions = { new ActionVm("ui.act.toeditor", () => m.Dialog = null, "BuildToEditor", "primary") } };
 
         public string Title => Nothing ? Loc.Get("err.E09.title") : Loc.Get("ui.build.done");
-        public string FieldsText => Fmt.Count(Fields);
+        public bool HasOwn => OwnItems > 0;
+        public string OwnText => HasOwn ? Loc.F("own.build.texts", ZoneModStudio.Core.Records.TextsPak.FileName) : null;
+        /// <summary>An own-only build counts its items; any other build the values it writes.</summary>
+        private bool OwnOnly => Fields == 0 && HasOwn;
+        public string FieldsLabel => Loc.Get(OwnOnly ? "own.build.items" : "ui.build.fields");
+        public string FieldsText => Fmt.Count(OwnOnly ? OwnItems : Fields);
         public string RecordsText => Fmt.Count(Records);
         public string SizeText => Fmt.Bytes(PakBytes);
         public string FileText => PakName;
