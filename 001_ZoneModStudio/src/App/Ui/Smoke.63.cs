@@ -88,7 +88,7 @@ namespace ZoneModStudio.App.Ui
                 await kah.Idle();
 
                 await kah.Click("GoalTile:price");
-                kah.Check(kah.vm.Editor.HasSheet && kah.vm.Editor.Sheet.IsFieldGoal, "the price goal sheet offers the table");
+                kah.Check(kah.vm.Editor.HasSheet && kah.vm.Editor.Sheet.CanTable, "the price goal sheet offers the table");
                 await kah.Click("GoalSheetTable");
                 await kah.TableReady();
                 // Opening the table from the goal sheet must also close the sheet.

@@ -101,6 +101,27 @@ namespace ZoneModStudio.App.Vm
 		public string TitleUpper { get { return Title.ToUpper(Loc.Culture); } }
 		public bool IsNotYet { get { return Goal.NotYet; } }
 		public bool IsFieldGoal { get { return !Goal.NotYet; } }
+		/// <summary>The goal's fields as the table's columns, on the rows of its first card.</summary>
+		public bool CanTable { get { return TableKind != null; } }
+		string TableKind
+		{
+			get
+			{
+				string k = Goal.NotYet || Inner.Hit.Fields.Count == 0 ? null : Inner.Hit.Cards().FirstOrDefault();
+				return k != null && Array.IndexOf(ZoneModStudio.Core.Table.RowSets.Kinds, k) >= 0 ? k : null;
+			}
+		}
+		public ICommand TableCmd
+		{
+			get
+			{
+				return new Cmd(() =>
+				{
+					ed.OpenTable(new ZoneModStudio.Core.Table.RowSet { Kind = TableKind }, null);
+					ed.Table?.UseColumns(Inner.Hit.Fields.Select(f => ZoneModStudio.Core.Table.ColumnKey.Field(f)).ToList());
+				}, () => CanTable);
+			}
+		}
 		public string NotYetText { get { return Loc.Get("ui.goal.notyet"); } }
 		/// <summary>
 		/// The reason shows only for goals that are not yet done or are partial; otherwise it is
