@@ -57,7 +57,7 @@ namespace ZoneModStudio.App.Ui
             await this.Shot("123c-condition-uk-dark");
             await this.Click("CondAdd");
             var cost = t.Model.ColumnIndex(ColumnKey.Field("item.cost", "mine"));
-            this.Check(t.Chips.Count == 1 && t.RowOrder.All(r => t.Model.ValueOf(r, t.ColOrder[cost], this.vm.S.Project) >= 9000),
+            this.Check(t.Chips.Count == 1 && t.RowOrder.All(r => t.Model.ValueOf(r, cost, this.vm.S.Project) >= 9000),
                 "one condition chip, rows with a price ≥ 9 000: " + t.RowOrder.Count);
 
             var weight = this.ColPos(t, "f:item.weight");
