@@ -113,7 +113,7 @@ namespace ZoneModStudio.App.Ui
             Check(c.HasPoints && c.Model!.Points.Any(p => p.Changed), "a mod point on the plot");
             // Align is not available on the plot.
             Check(!c.AlignCmd.CanExecute(null), "align is disabled");
-            Check(Find<FrameworkElement>("PlotCanvas") != null, "the plot is drawn");
+            Check(Find<PlotCanvas>("PlotCanvas") != null, "the plot is drawn");
 
             // The same data as a table.
             await FullSet("77-plot", true);

@@ -31,7 +31,7 @@ namespace ZoneModStudio.App.Ui {
             // changed.
             Check(plot.HasPoints && plot.Model.Points.Any(p => p.Changed), "a mod point on the plot");
             Check(!plot.AlignCmd.CanExecute(null), "align is disabled");
-            Check(Find<FrameworkElement>("PlotCanvas", null) != null, "the plot is drawn");
+            Check(Find<PlotCanvas>("PlotCanvas", null) != null, "the plot is drawn");
             await FullSet("77-plot", true);
             plot.TableOpen = true;
             await Idle();
