@@ -124,7 +124,8 @@ namespace ZoneModStudio.App.Vm
         public bool HasNoResultsSub { get { return noResultsSub != null; } }
         /// <summary>The results get their own header under the goals.</summary>
         public bool ShowResultsKicker { get { return HasResults && HasGoals; } }
-        public string ResultsKicker { get { return Loc.F("ui.results.kicker", Fmt.CountOf(Results.Count, "ui.forms.item")); } }
+        /// <summary>Counts the listed groups as the kind chips do, copies opened under them left out.</summary>
+        public string ResultsKicker { get { return Loc.F("ui.results.kicker", Fmt.Count(Results.Count(r => !r.IsChild))); } }
         /// <summary>A number filter gives the results an order by value or by name.</summary>
         public bool ShowSort { get { return HasResults && sortable; } }
         public bool SortByValue { get { return sort != "name"; } set { if (value && sort == "name") { sort = "value"; Search(); } } }
