@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using ZoneModStudio.App.Ui;
@@ -55,7 +56,7 @@ namespace ZoneModStudio.App.Vm
             table?.ProjectChanged();
             MarkResults();
             RefreshOwnHits();
-            foreach (GoalTileVm t in Tiles) t.RaiseAll();
+            foreach (GoalTileVm t in GoalTiles) t.RaiseAll();
             foreach (RecentVm r in Recent) r.Current = P != null && string.Equals(r.Path, P.FilePath, StringComparison.OrdinalIgnoreCase);
             RaiseInstallState();
             RaiseMany("CanUndo", "CanRedo", "PendingCount", "HasPendingInput");
@@ -174,6 +175,15 @@ namespace ZoneModStudio.App.Vm
                 r.Apply();
                 if (r.Dirty) return false;
             }
+            return true;
+        }
+
+        /// <summary>Esc on a typed value: its row shows the applied value again. False when nothing was typed.</summary>
+        public bool RevertPending()
+        {
+            FieldRowVm row = PendingRow;
+            if (row == null) return false;
+            row.Revert();
             return true;
         }
 
@@ -659,6 +669,8 @@ namespace ZoneModStudio.App.Vm
 
         /// <summary>A table file is being read and planned, behind its busy sheet.</summary>
         public bool ImportRunning { get; private set; }
+        /// <summary>Holds the read this long, so a self-check run sees the busy sheet before a small file is read.</summary>
+        public static int SmokeImportDelayMs;
 
         /// <summary>
         /// Reads a table file back into a preview of what it changes. The read runs off the
@@ -675,7 +687,8 @@ namespace ZoneModStudio.App.Vm
             TableContext ctx = Context();
             TablePlan plan = null;
             Exception fail = null;
-            try { plan = await Task.Run(() => TableImport.Plan(TableFile.Read(path), ctx)); }
+            int hold = SmokeImportDelayMs;
+            try { plan = await Task.Run(() => { if (hold > 0) Thread.Sleep(hold); return TableImport.Plan(TableFile.Read(path), ctx); }); }
             catch (Exception ex) { fail = ex; }
             ImportRunning = false; Raise("ImportRunning");
             if (cancelled) { Log.Info("table import cancelled: " + name); return; }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Input;
 using ZoneModStudio.App.Ui;
 using ZoneModStudio.Core.Cfg;
@@ -12,6 +13,7 @@ using ZoneModStudio.Core.Index;
 using ZoneModStudio.Core.Model;
 using ZoneModStudio.Core.Present;
 using ZoneModStudio.Core.Records;
+using ZoneModStudio.Core.Share;
 using ZoneModStudio.Core.Table;
 
 namespace ZoneModStudio.App.Vm
@@ -32,7 +34,8 @@ namespace ZoneModStudio.App.Vm
         public EditorVm(MainVm main)
         {
             Main = main;
-            foreach (GoalTile t in Core.Index.GoalTiles.All()) Tiles.Add(new GoalTileVm(this, t));
+            foreach (GoalTile t in Core.Index.GoalTiles.All()) GoalTiles.Add(new GoalTileVm(this, t));
+            FillTiles();
             LoadRecent();
             Search();
         }
@@ -48,6 +51,15 @@ namespace ZoneModStudio.App.Vm
         private bool sortable;
         private bool descScope, inDescriptions;
         private string noResultsSub;
+        private readonly Dictionary<string, int> counts = new Dictionary<string, int>(StringComparer.Ordinal);
+        private bool technical, techOnce, mutantList;
+        private bool queryPending;
+        private int queryTicket;
+
+        /// <summary>A value search runs at once rather than after the typing pause (self-check runs).</summary>
+        public static bool SyncQuery;
+        /// <summary>The typing pause before a value search runs.</summary>
+        public const int QueryDelayMs = 200;
 
         // Properties, not fields: the view binds them.
         public ObservableCollection<ResultVm> Results { get; } = new ObservableCollection<ResultVm>();
@@ -74,18 +86,30 @@ namespace ZoneModStudio.App.Vm
         public bool KindItem { get { return kind == "item"; } set { if (value) Kind = "item"; } }
         public bool KindNpc { get { return kind == "npc"; } set { if (value) Kind = "npc"; } }
         public bool KindTrader { get { return kind == "trader"; } set { if (value) Kind = "trader"; } }
+        /// <summary>The weapon chip's count for the search: the groups the weapon list shows.</summary>
+        public string CountWeapon { get { int n; counts.TryGetValue("weapon", out n); return Fmt.Count(n); } }
         /// <summary>Columns of the kind chips: two once the text is large.</summary>
         public int KindColumns { get { return TextScale.Current >= 1.25 ? 2 : 3; } }
         /// <summary>The item chip shows its sub-kinds under the kind row.</summary>
         public bool ShowSubs { get { return kind == "item"; } }
         public bool ShowTech { get { return Main.Technical; } }
+        /// <summary>Service records for this search alone (the mutants goal); the next search drops them.</summary>
+        public bool Technical { get { return technical; } }
+        /// <summary>The list holds the mutants the goal asked for.</summary>
+        public bool MutantList { get { return mutantList; } }
 
         public bool QueryMode { get { return Chips.Count > 0; } }
         public bool HasChips { get { return Chips.Count > 0; } }
         public bool HasResults { get { return Results.Count > 0; } }
         public bool HasGoals { get { return Goals.Count > 0; } }
+        /// <summary>A share code is in the search box: the hint under it opens the code.</summary>
+        public bool CodeInSearch { get { return ModShare.LooksLikeCode(query); } }
+        /// <summary>Opens the code in the search box as a shared mod, and clears the search.</summary>
+        public ICommand OpenCodeCmd { get { return new Cmd(() => { string text = query; Query = ""; Main.OpenShareCode(text); }, () => CodeInSearch && Main.Dialog == null); } }
+        /// <summary>A value search waits for the typing to pause, or is running off the window's thread.</summary>
+        public bool QueryPending { get { return queryPending; } }
         /// <summary>Nothing listed for a typed search, and no goal either.</summary>
-        public bool NoResults { get { return query.Trim().Length > 0 && Results.Count == 0 && Goals.Count == 0; } }
+        public bool NoResults { get { return !queryPending && !CodeInSearch && query.Trim().Length > 0 && Results.Count == 0 && Goals.Count == 0; } }
         public bool HasSuggestions { get { return Suggestions.Count > 0; } }
         /// <summary>The description chip beside the search box: the text is looked for in descriptions too.</summary>
         public bool DescScope
@@ -100,7 +124,8 @@ namespace ZoneModStudio.App.Vm
         public bool HasNoResultsSub { get { return noResultsSub != null; } }
         /// <summary>The results get their own header under the goals.</summary>
         public bool ShowResultsKicker { get { return HasResults && HasGoals; } }
-        public string ResultsKicker { get { return Loc.F("ui.results.kicker", Fmt.CountOf(Results.Count, "ui.forms.item")); } }
+        /// <summary>Counts the listed groups as the kind chips do, copies opened under them left out.</summary>
+        public string ResultsKicker { get { return Loc.F("ui.results.kicker", Fmt.Count(Results.Count(r => !r.IsChild))); } }
         /// <summary>A number filter gives the results an order by value or by name.</summary>
         public bool ShowSort { get { return HasResults && sortable; } }
         public bool SortByValue { get { return sort != "name"; } set { if (value && sort == "name") { sort = "value"; Search(); } } }
@@ -117,7 +142,10 @@ namespace ZoneModStudio.App.Vm
         {
             CloseSheet();
             query = ""; Raise("Query");
+            techOnce = true;
             if (kind == "npc") Search(); else Kind = "npc";
+            mutantList = true;
+            RaiseMany("Technical", "MutantList");
             RelationModel rel = Gi == null ? null : RelationsVm.ModelOf(Gi);
             if (rel == null || !rel.Factions.Contains("Mutant")) return;
             var keep = Results.Where(r => { CfgNode t = Gi.Tree(r.R); string f = t == null ? null : t.Leaf("Faction"); return f != null && rel.IsMutant(f); }).ToList();
@@ -147,8 +175,12 @@ namespace ZoneModStudio.App.Vm
 
         private void Search()
         {
-            Results.Clear(); Chips.Clear(); Goals.Clear(); Suggestions.Clear();
+            Results.Clear(); Chips.Clear(); Goals.Clear(); Suggestions.Clear(); counts.Clear();
             sortable = false; inDescriptions = false; noResultsSub = null;
+            technical = techOnce; techOnce = false; mutantList = false;
+            bool tech = Main.Technical || technical;
+            int ticket = ++queryTicket;
+            queryPending = false;
             GameIndex gi = Gi;
             string q = query.Trim(), lang = Loc.I.Lang;
             if (gi != null)
@@ -158,29 +190,31 @@ namespace ZoneModStudio.App.Vm
                 inDescriptions = ast != null && ast.InDescriptions;
                 if (ast != null && ast.IsQuery)
                 {
-                    Log.Info("query: '" + q + "'");
                     foreach (QueryChip c in ast.Chips(lang)) Chips.Add(new QueryChipVm(this, c));
                     sortable = ast.Filters.Any(f => f.Field != null || f.Raw != null);
-                    QueryResult res = QueryEval.Run(gi, ast, kind, Main.Technical, lang,
-                        new QueryContext { Project = P }, MaxResults, sortable ? sort : null);
-                    foreach (QueryHit h in res.Hits)
-                        Results.Add(new ResultVm { R = h.Record, Root = h.Record, Ed = this, Query = ast.TextQuery,
-                            Matched = h.Matched, Snippet = h.Snippet, SnippetLang = h.SnippetLang });
-                    double? best = res.Max ?? res.Min;
-                    QueryFilter bound = ast.Filters.FirstOrDefault(f => f.Field != null);
-                    if (res.Total == 0 && best.HasValue && bound != null)
-                        noResultsSub = Loc.F(res.Max.HasValue ? "ui.results.none.max" : "ui.results.none.min",
-                            FieldCatalog.Get(bound.Field).Label(lang), Fmt.Number(best.Value));
+                    string k = kind, by = sortable ? sort : null;
+                    var ctx = new QueryContext { Project = P };
+                    if (SyncQuery)
+                    {
+                        Log.Info("query: '" + q + "'");
+                        ShowQuery(ast, QueryEval.Run(gi, ast, k, tech, lang, ctx, MaxResults, by), lang);
+                    }
+                    else
+                    {
+                        queryPending = true;
+                        QueryLater(ticket, () => QueryEval.Run(gi, ast, k, tech, lang, ctx, MaxResults, by), ast, q, lang);
+                    }
                 }
                 else
                 {
-                    SearchResult res = gi.Find(q, kind, null, Main.Technical, lang, MaxResults);
+                    SearchResult res = gi.Find(q, kind, null, tech, lang, MaxResults);
+                    foreach (string k in GameIndex.Kinds) counts[k] = res.GroupCount(k);
                     var seen = new HashSet<int>();
                     foreach (GameIndex.Hit h in res.Hits)
                     {
                         // Copies of one name list under the card they copy; the group opens on it.
                         Record root = gi.SameNameAncestor(h.Record, lang) ?? h.Record;
-                        if (!Main.Technical && root.Hidden) root = h.Record;
+                        if (!tech && root.Hidden) root = h.Record;
                         if (!seen.Add(root.Id)) continue;
                         Results.Add(new ResultVm { R = root, Root = root, Ed = this, Query = q, CopyCount = CopiesOf(root).Count });
                     }
@@ -194,9 +228,47 @@ namespace ZoneModStudio.App.Vm
                 MarkResults();
             }
             RefreshOwnHits();
+            RaiseResults();
+        }
+
+        /// <summary>
+        /// The value search runs once the typing pauses, off the window's thread; a newer search
+        /// in the meantime drops it, so only the last text runs.
+        /// </summary>
+        private async void QueryLater(int ticket, Func<QueryResult> run, QueryAst ast, string q, string lang)
+        {
+            await Task.Delay(QueryDelayMs);
+            if (ticket != queryTicket) return;
+            Log.Info("query: '" + q + "'");
+            QueryResult res = null;
+            Exception fail = null;
+            try { res = await Task.Run(run); }
+            catch (Exception ex) { fail = ex; }
+            if (ticket != queryTicket) return;
+            queryPending = false;
+            if (fail != null) Main.ShowError(fail);
+            else { ShowQuery(ast, res, lang); MarkResults(); }
+            RaiseResults();
+        }
+
+        private void ShowQuery(QueryAst ast, QueryResult res, string lang)
+        {
+            foreach (KeyValuePair<string, int> c in res.Counts) counts[c.Key] = c.Value;
+            foreach (QueryHit h in res.Hits)
+                Results.Add(new ResultVm { R = h.Record, Root = h.Record, Ed = this, Query = ast.TextQuery,
+                    Matched = h.Matched, Snippet = h.Snippet, SnippetLang = h.SnippetLang });
+            double? best = res.Max ?? res.Min;
+            QueryFilter bound = ast.Filters.FirstOrDefault(f => f.Field != null);
+            if (res.Total == 0 && best.HasValue && bound != null)
+                noResultsSub = Loc.F(res.Max.HasValue ? "ui.results.none.max" : "ui.results.none.min",
+                    FieldCatalog.Get(bound.Field).Label(lang), Fmt.Number(best.Value));
+        }
+
+        private void RaiseResults()
+        {
             RaiseMany("HasResults", "HasGoals", "NoResults", "NoResultsText", "NoResultsSub", "HasNoResultsSub", "ShowResultsKicker", "ResultsKicker", "ShowSort", "SortByValue",
                 "SortByName", "QueryMode", "HasChips", "HasSuggestions", "KindAll", "KindWeapon", "KindArmor", "KindItem",
-                "KindNpc", "KindTrader");
+                "KindNpc", "KindTrader", "CountWeapon", "Technical", "MutantList", "CodeInSearch");
         }
 
         public readonly ObservableCollection<OwnHitVm> OwnHits = new ObservableCollection<OwnHitVm>();
@@ -273,8 +345,9 @@ namespace ZoneModStudio.App.Vm
 
         // ---- goals ------------------------------------------------------
 
-        public readonly ObservableCollection<GoalTileVm> Tiles = new ObservableCollection<GoalTileVm>();
-        public ObservableCollection<GoalTileVm> GoalTiles { get { return Tiles; } }
+        public ObservableCollection<GoalTileVm> GoalTiles { get; } = new ObservableCollection<GoalTileVm>();
+        /// <summary>The kind tiles on home: each counts the groups of its kind and opens that list.</summary>
+        public ObservableCollection<TileVm> Tiles { get; } = new ObservableCollection<TileVm>();
         public int TileColumns { get { return homeCompact ? 2 : 4; } }
 
         private bool goalsCompact;
@@ -339,6 +412,19 @@ namespace ZoneModStudio.App.Vm
         }
 
         public void CloseSheet() { Sheet = null; }
+
+        /// <summary>The counts are the groups the kind's list shows for an empty search.</summary>
+        private void FillTiles()
+        {
+            Tiles.Clear();
+            if (Gi == null) return;
+            SearchResult all = Gi.KindCounts(Main.Technical, Loc.I.Lang);
+            foreach (string k in GameIndex.Kinds)
+            {
+                string kind = k;
+                Tiles.Add(new TileVm { Kind = k, Count = all.GroupCount(k), Command = new Cmd(() => ShowKind(kind)) });
+            }
+        }
 
         // ---- home -------------------------------------------------------
 
@@ -456,14 +542,19 @@ namespace ZoneModStudio.App.Vm
             Raise("HasBack");
         }
 
-        /// <summary>Escape on the page: a comparison, then a sheet, the table, the card and last the search.</summary>
-        public void EscapeStep()
+        /// <summary>
+        /// Escape on the page: a comparison, then a sheet, the table, the card and last the search.
+        /// False when nothing stepped back: all is closed, or a typed value could not be applied.
+        /// </summary>
+        public bool EscapeStep()
         {
             if (compare != null) CloseCompare();
             else if (sheet != null) CloseSheet();
             else if (table != null) CloseTable();
-            else if (card != null) { if (CommitPending()) CloseCard(); }
+            else if (card != null) { if (!CommitPending()) return false; CloseCard(); }
             else if (query.Length > 0) Query = "";
+            else return false;
+            return true;
         }
 
         public void RequestScroll(object target) { if (target != null) ScrollRequest?.Invoke(target); }
@@ -507,8 +598,13 @@ namespace ZoneModStudio.App.Vm
         }
         public string ProjectTone { get { return P == null ? "idle" : Main.ProjectInstalled && !Main.ProjectOutdatedInGame ? "good" : Main.ChangesCount > 0 ? "caution" : "idle"; } }
         public string ProjectHeader { get { return P == null ? Loc.Get("ui.project.none") : MainVm.ProjectTitle(P); } }
+        /// <summary>The project box counts the mod's changes; empty without a mod.</summary>
+        public string ChangedText { get { return P == null ? "" : Fmt.Changes(Main.ChangesCount); } }
         public bool HasInstalledOld { get { return Main.ProjectInstalled && Main.ProjectOutdatedInGame; } }
-        public void RaiseInstallState() { RaiseMany("ProjectState", "ProjectTone", "ProjectHeader", "HasInstalledOld"); }
+        /// <summary>A mod is open while the checks of this game version are unknown: its changes are experimental.</summary>
+        public bool CoreStrip { get { return P != null && Gi != null && Gi.GatesFor(P.Placement).CoreStrip; } }
+        public string CoreStripText { get { return Loc.F("gate.strip", (Gi == null ? null : Gi.ProjectVersion) ?? Loc.Get("gate.strip.version.unknown")); } }
+        public void RaiseInstallState() { RaiseMany("ProjectState", "ProjectTone", "ProjectHeader", "ChangedText", "HasInstalledOld", "CoreStrip", "CoreStripText"); }
 
         public void RaiseTheme() { RaiseAll(); card?.RaiseAll(); foreach (ResultVm r in Results) r.RaiseAll(); }
         public void RaiseScale() { RaiseMany("KindColumns", "TileColumns"); card?.RaiseDesc(); card?.Raise("BarStacked"); }
@@ -524,6 +620,7 @@ namespace ZoneModStudio.App.Vm
         public void TechnicalChanged()
         {
             Search();
+            FillTiles();
             card?.Relocalize();
             compare?.Relocalize();
             Raise("ShowTech");
@@ -533,7 +630,8 @@ namespace ZoneModStudio.App.Vm
         public void GatesChanged()
         {
             if (card != null && compare == null) Card = new CardVm(this, card.Rec);
-            foreach (GoalTileVm t in Tiles) t.RaiseAll();
+            foreach (GoalTileVm t in GoalTiles) t.RaiseAll();
+            RaiseMany("CoreStrip", "CoreStripText");
         }
 
         public void Relocalize()
@@ -543,7 +641,8 @@ namespace ZoneModStudio.App.Vm
             compare?.Relocalize();
             sheet?.Relocalize();
             table?.Relocalize();
-            foreach (GoalTileVm t in Tiles) t.RaiseAll();
+            FillTiles();
+            foreach (GoalTileVm t in GoalTiles) t.RaiseAll();
             foreach (RecentVm r in Recent) r.RaiseAll();
             RaiseAll();
         }
