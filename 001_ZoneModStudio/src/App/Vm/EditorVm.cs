@@ -229,6 +229,7 @@ namespace ZoneModStudio.App.Vm
             }
             RefreshOwnHits();
             RaiseResults();
+            if (NoResults) Log.Info(Loc.Get("nav.noresults") + ": '" + q + "'");
         }
 
         /// <summary>
@@ -249,6 +250,7 @@ namespace ZoneModStudio.App.Vm
             if (fail != null) Main.ShowError(fail);
             else { ShowQuery(ast, res, lang); MarkResults(); }
             RaiseResults();
+            if (NoResults) Log.Info(Loc.Get("nav.noresults") + ": '" + q + "'");
         }
 
         private void ShowQuery(QueryAst ast, QueryResult res, string lang)
