@@ -56,7 +56,7 @@ namespace ZoneModStudio.Stubs
         public static string GamePath(string rest) { return GameDir + "/" + rest; }
 
         /// <summary>Writes the fake install into root; projectVersion goes into DefaultGame.ini. flat
-        /// puts the item file, stored, into pakchunk0 instead of the compressed pakchunk1; update
+        /// puts the item file, stored, into pakchunk0 and compresses the NPC file instead; update
         /// writes the next game version's numbers (FakeFlowData).</summary>
         public static void Write(string root, string projectVersion = "1.0.0", bool flat = false, bool update = false)
         {
@@ -83,8 +83,13 @@ namespace ZoneModStudio.Stubs
             files[GamePath("Content/Localization/Game/uk/Game.locres")] = LegacyLocresWriter.Write(LocresReader.GameNamespace, uk);
             files[GamePath("Content/Localization/Game/en/Game.locres")] = LegacyLocresWriter.Write(LocresReader.GameNamespace, en);
             files[GamePath("Config/DefaultGame.ini")] = Encoding.UTF8.GetBytes("[/Script/EngineSettings.GeneralProjectSettings]\nProjectVersion=" + projectVersion + "\n");
+            // One file is block-compressed in pakchunk1: the item file, or flat, the NPC file, which no
+            // update changes.
+            string packed = Packs.BinPath("BaseGame", flat ? "ObjPrototypes" : Items);
             if (flat) files[Packs.BinPath("BaseGame", Items)] = CfgBinBytes(items);
-            else File.WriteAllBytes(Path.Combine(paks, "pakchunk1-Windows.pak"), CompressedPak(Packs.BinPath("BaseGame", Items), CfgBinBytes(items)));
+            byte[] bytes = flat ? files[packed] : CfgBinBytes(items);
+            files.Remove(packed);
+            File.WriteAllBytes(Path.Combine(paks, "pakchunk1-Windows.pak"), CompressedPak(packed, bytes));
             File.WriteAllBytes(Path.Combine(paks, "pakchunk0-Windows.pak"), PakWriterV8.Build(files));
             FakeModels.Write(root, exe, paks);
         }
