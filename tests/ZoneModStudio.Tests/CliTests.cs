@@ -97,7 +97,7 @@ namespace ZoneModStudio.Tests {
             Assert.Equal(0, Zms(out t, "text", "apply", p, file));
             Assert.Contains("applied: added 1, changed 1, removed 0", t);
             Assert.Equal(0, Zms(out t, "edits", p));
-            Assert.Contains("FakeRifle/Cost  20000.0 -> 27000.0", t);
+            Assert.Contains("FakeRifle/Cost  10000.0 -> 27000.0", t);
             Assert.Contains("FakePistol/Weight  1.1 -> 1.5", t);
         }
 
@@ -157,7 +157,7 @@ namespace ZoneModStudio.Tests {
             const string pre = "[2026.01.02-10.00.01:000][  0]LogParserNodePatching: ";
             File.WriteAllLines(log, new[] { "Log file open, 01/02/26 10:00:00",
                 pre + "Verbose: Applying cfg file '../../../" + file + "' as patch to 'ItemPrototypes.cfg'",
-                pre + "Verbose: Replacing node 'FakeRifle --> Cost': '20000.0' to '26000.0'" });
+                pre + "Verbose: Replacing node 'FakeRifle --> Cost': '10000.0' to '26000.0'" });
             Assert.Equal(0, Zms(out t, "patchlog", "--log", log, "--build", Path.Combine(b, "build.json")));
             Assert.Contains("LogMod\tFakeRifle/Cost\tyes\treplaced", t);
             Assert.Contains("replaced 1 of 1", t);
@@ -180,7 +180,7 @@ namespace ZoneModStudio.Tests {
         public void Table_model_and_asset_run_as_far_as_the_fake_game_goes() {
             string p = NewProject("TableMod", "25000"), t, csv = Out("t") + ".csv", obj = Out("tri") + ".obj";
             Assert.Equal(0, Zms(out t, "table", "export", p, csv, "--rows", "weapon", "--format", "csv-en"));
-            Assert.Contains("base:ItemPrototypes:FakeRifle,Fake rifle,25000,20000", File.ReadAllText(csv));
+            Assert.Contains("base:ItemPrototypes:FakeRifle,Fake rifle,25000,10000", File.ReadAllText(csv));
             Assert.Equal(0, Zms(out t, "table", "import", p, csv, "--dry-run"));
             File.WriteAllText(obj, "v 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3\n");
             Assert.Equal(0, Zms(out t, "model", "inspect", obj));

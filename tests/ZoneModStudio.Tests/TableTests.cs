@@ -123,7 +123,7 @@ namespace ZoneModStudio.Tests {
             List<List<FileCell>> grid = TableExport.Grid(m, null, null, o, out meta, out written);
             int r = m.RowIndex("base:ItemPrototypes:FakeRifle");
             FileCell calc = grid[1 + o.Rows.IndexOf(r)][4];
-            Assert.Equal("6060.61", calc.Text);   // 20000 / 3.3
+            Assert.Equal("3030.3", calc.Text);   // 10000 / 3.3
             Assert.StartsWith("IF(AND(ISNUMBER(C", calc.Formula);
             Assert.Contains("ROUND(C" + (2 + o.Rows.IndexOf(r)) + "/D" + (2 + o.Rows.IndexOf(r)) + ",2)", calc.Formula);
         }
