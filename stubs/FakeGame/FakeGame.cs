@@ -30,7 +30,7 @@ namespace ZoneModStudio.Stubs
         // key, parent key, fields ("Path/To/Leaf=value"), English name, Ukrainian name
         static readonly string[][] ItemRecords =
         {
-            new[] { "FakeRifle", null, "Type=EItemType::Weapon|Cost=10000.0|Weight=3.3|BaseDurability=1880.0077|GeneralWeaponSetup=FakeRifle_GS|PlayerWeaponAttributes=FakeRifle_Player", "Fake rifle", "Фейкова гвинтівка" },
+            new[] { "FakeRifle", "TemplateWeapon", "Type=EItemType::Weapon|Cost=10000.0|Weight=3.3|BaseDurability=1880.0077|GeneralWeaponSetup=FakeRifle_GS|PlayerWeaponAttributes=FakeRifle_Player", "Fake rifle", "Фейкова гвинтівка" },
             new[] { "FakeRifleVariant", "FakeRifle", "Type=EItemType::Weapon|Cost=24000.0|GeneralWeaponSetup=FakeRifle_GS|PlayerWeaponAttributes=FakeRifle_Player", null, null },
             new[] { "FakePistol", null, "Type=EItemType::Weapon|Cost=6000.0|Weight=1.1", "Fake pistol", "Фейковий пістолет" },
             new[] { "FakeAmmo545", null, "Type=EItemType::Ammo|Cost=12.0|Weight=0.01|Caliber=EAmmoCaliber::A545|AmmoType=EAmmoType::Default", "Fake 5.45 rounds", "Фейкові набої 5.45" },

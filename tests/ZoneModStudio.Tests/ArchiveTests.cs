@@ -81,7 +81,7 @@ namespace ZoneModStudio.Tests {
         public void Show_gives_the_variant_its_parent_chain_and_inherited_names() {
             var gi = fx.Loaded;
             var v = gi.ResolveRecordRef("FakeRifleVariant").Single();
-            Assert.Equal(new[] { "base:ItemPrototypes:FakeRifle" }, Resolver.Chain(v, gi.Records).Select(r => r.Ref));
+            Assert.Equal(new[] { "base:ItemPrototypes:FakeRifle", "base:ItemPrototypes:TemplateWeapon" }, Resolver.Chain(v, gi.Records).Select(r => r.Ref));
             Assert.Equal("same_file", v.ResolveHow);
             Assert.Equal("Fake rifle", v.NameEn);
             Assert.Equal("Фейкова гвинтівка", v.NameUk);
