@@ -57,8 +57,8 @@ namespace ZoneModStudio.Tests {
             Assert.True(fx.WasBuilt);
             Assert.Equal("1.0.0", fx.Built.Meta.Obj("game").Str("projectVersion"));
             var counts = fx.Built.Meta.Obj("counts");
-            Assert.Equal(31, counts.Long("items", 0));
-            Assert.Equal(29, counts.Long("itemsNamed", 0));
+            Assert.Equal(32, counts.Long("items", 0));
+            Assert.Equal(30, counts.Long("itemsNamed", 0));
             Assert.Equal("weapon", fx.Built.Get("base", "ItemPrototypes", "FakeRifle").Kind);
             bool built;
             var again = Index(fx.Game, fx.Data, out built);

@@ -63,7 +63,7 @@ namespace ZoneModStudio.Tests {
 
         [Fact]
         public void Index_find_show_dump_and_decoder_read_the_fake_game() {
-            Assert.Contains("records: 69; nodes: 480; items named 29/31", fx.IndexOut);
+            Assert.Contains("records: 70; nodes: 486; items named 30/32", fx.IndexOut);
             string t;
             Assert.Equal(0, Zms(out t, "index", "--game-root", fx.Game));
             Assert.Contains("already up to date", t);

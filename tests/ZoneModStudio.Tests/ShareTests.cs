@@ -61,6 +61,7 @@ namespace ZoneModStudio.Tests {
                 r.Raw.Obj("donor")["layer"] = "dlc1";
                 r.Raw.Obj("donor")["root"] = "DlcRation";
                 Assert.Equal("own.refuse.dlc1", ModShare.RecordRefusal(r.Raw, Gi, false));
+                r.Raw.Obj("donor")["root"] = "GoneRation";
                 Assert.Equal("own.refuse.kind", ModShare.RecordRefusal(r.Raw, Gi, true));
             } finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
         }
