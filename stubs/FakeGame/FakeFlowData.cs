@@ -1,6 +1,6 @@
 // STAND-IN: the part of the fake game (see FakeGame.cs) that the window app's self-check
 // (--smoke fake) reads: weapons with their setup, attribute and damage records, ammo, medicine,
-// quest and template items, a trader with its stock, two NPCs, quest rewards, uk/en names and
+// quest and template items, a trader with its stock, two NPCs, faction relations, quest rewards, uk/en names and
 // descriptions, the difficulty names, a DLC1 pak, an edition pak and a foreign mod in ~mods. The
 // update build (update) differs in a few numbers and records, as a game update would. Every record
 // and text is made up for the self-check; nothing here describes the real game.
@@ -91,6 +91,16 @@ namespace ZoneModStudio.Stubs
                 + "|BoneDamageCoefficients/[0]/DamageBone=EDamageBone::Head|BoneDamageCoefficients/[0]/DamageCoef=2.0|BoneDamageCoefficients/[1]/DamageBone=EDamageBone::Body|BoneDamageCoefficients/[1]/DamageCoef=1.0"
                 + "|BoneDamageCoefficients/[2]/DamageBone=EDamageBone::Limbs|BoneDamageCoefficients/[2]/DamageCoef=0.5" },
             new[] { "BaseGame", "ObjPrototypes", "FakeVillageTrader", null, "Type=EObjType::NPC|NPCPrototypeSID=FakeVillageTrader|TradePrototypeSID=Trader_FakeVillage_TradePrototype|Faction=Neutrals" },
+            // The faction relations the relations sheet reads beside the index: bands, factions with
+            // their parents, pairs (Duty and Freedom are left unpaired).
+            new[] { "BaseGame", "RelationPrototypes", "Default", null, "RelationVersion=1"
+                + "|RelationLevelRanges/[0]/start=-1000|RelationLevelRanges/[0]/end=-600|RelationLevelRanges/[1]/start=-599|RelationLevelRanges/[1]/end=-200"
+                + "|RelationLevelRanges/[2]/start=-199|RelationLevelRanges/[2]/end=299|RelationLevelRanges/[3]/start=300|RelationLevelRanges/[3]/end=1000"
+                + "|Factions/Humanoid=|Factions/Player=Humanoid|Factions/Neutrals=Humanoid|Factions/Bandits=Humanoid|Factions/Duty=Humanoid|Factions/Freedom=Humanoid"
+                + "|Factions/Mutant=|Factions/Bloodsuckers=Mutant"
+                + "|Relations/Player<->Bandits=-800|Relations/Player<->Bloodsuckers=-1000|Relations/Player<->Duty=-300|Relations/Player<->Neutrals=0"
+                + "|Relations/Player<->Freedom=500|Relations/Neutrals<->Bandits=-700|Relations/Duty<->Bandits=-900|Relations/Freedom<->Bandits=-400"
+                + "|Relations/Neutrals<->Duty=100|Relations/Neutrals<->Freedom=200" },
             new[] { "DLC1", FakeGame.Items, "FakeDlcRifle", null, Gun + "Cost=20000.0|Weight=3.5|BaseDurability=2500.0|GeneralWeaponSetup=FakeRifle_GS|PlayerWeaponAttributes=FakeRifle_Player" },
             new[] { "DLC1", FakeGame.Items, "DlcRation", null, "Type=EItemType::Consumable|ConsumableType=EConsumableType::Food|Cost=80.0|Weight=0.4" },
             new[] { "DLC1", FakeGame.Items, "GunAK9_ST", null, Gun + "Cost=14000.0|Weight=3.4|BaseDurability=2200.0|GeneralWeaponSetup=GunAK9_ST|PlayerWeaponAttributes=GunAK9_ST" },

@@ -98,7 +98,7 @@ namespace ZoneModStudio.Tests {
             using (var src = GameSource.Open(GameInstall.Inspect(fx.Game, "manual", null, null))) {
                 DecoderSelfTest.Require(src);
                 var bins = src.Files.Keys.Where(f => f.EndsWith(".cfg.bin", StringComparison.OrdinalIgnoreCase)).ToList();
-                Assert.Equal(13, bins.Count);
+                Assert.Equal(14, bins.Count);
                 foreach (string f in bins) Assert.True(CfgBin.Parse(src.Read(f), f).RootCount > 0);
                 Assert.Equal(28, CfgBin.Parse(src.Read(ItemsBin), ItemsBin).RootCount);
             }

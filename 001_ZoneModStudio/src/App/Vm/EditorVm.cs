@@ -146,7 +146,8 @@ namespace ZoneModStudio.App.Vm
             if (kind == "npc") Search(); else Kind = "npc";
             mutantList = true;
             RaiseMany("Technical", "MutantList");
-            RelationModel rel = Gi == null ? null : RelationsVm.ModelOf(Gi);
+            RelationModel rel = null;
+            try { rel = Gi == null ? null : RelationsVm.ModelOf(Main.S.Game, Gi); } catch (ZmsException) { }
             if (rel == null || !rel.Factions.Contains("Mutant")) return;
             var keep = Results.Where(r => { CfgNode t = Gi.Tree(r.R); string f = t == null ? null : t.Leaf("Faction"); return f != null && rel.IsMutant(f); }).ToList();
             if (keep.Count == 0) return;

@@ -4,7 +4,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using ZoneModStudio.App.Ui;
+using ZoneModStudio.Core.Cfg;
 using ZoneModStudio.Core.Diag;
+using ZoneModStudio.Core.Game;
 using ZoneModStudio.Core.Index;
 using ZoneModStudio.Core.Model;
 using ZoneModStudio.Core.Present;
@@ -33,19 +35,21 @@ namespace ZoneModStudio.App.Vm
             Read();
         }
 
-        /// <summary>The relation table of the game's index, or an empty model when it has none.</summary>
-        public static RelationModel ModelOf(GameIndex gi)
+        /// <summary>The game's relation table, read from its archives beside the index (SideBins:
+        /// the index holds no relation records).</summary>
+        public static RelationModel ModelOf(GameInstall g, GameIndex gi)
         {
-            Record r = gi == null ? null : gi.Records.FirstOrDefault(x => x.Group == Relations.Group);
-            return Relations.From(r == null ? null : gi.Tree(r));
+            CfgBin bin = CfgBin.Parse(SideBins.Read(g, gi, "BaseGame", Relations.Group), Relations.Group);
+            return Relations.From(bin.RootCount == 0 ? null : bin.ReadRoot(0));
         }
 
         private async void Read()
         {
             GameIndex gi = main.S.Index;
+            GameInstall g = main.S.Game;
             try
             {
-                model = await Task.Run(() => ModelOf(gi));
+                model = await Task.Run(() => ModelOf(g, gi));
                 ready = true;
                 Log.Info("relations read: " + model.Factions.Count + " faction(s), " + model.Pairs.Count + " pair(s)");
                 Fill();
