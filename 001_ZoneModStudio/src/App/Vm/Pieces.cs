@@ -72,6 +72,10 @@ namespace ZoneModStudio.App.Vm
             {
                 Actions.Add(new ActionVm("ui.goal.mutants", delegate { ed.ShowMutants(); ed.AimAt(fields); }, "GoalMutants", null));
             }
+            else if (hit.Goal != null && hit.Goal.Show == "rewards")
+            {
+                Actions.Add(new ActionVm("ui.goal.rewards", delegate { ed.Main.OpenRewards(null); }, "GoalRewards", null));
+            }
             else if (!hit.NotYet)
             {
                 // At most four "show" buttons; more cards are dropped. Goals that are not yet
