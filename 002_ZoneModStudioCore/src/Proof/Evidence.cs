@@ -118,7 +118,9 @@ namespace ZoneModStudio.Core.Proof
             {
                 var c = new EvidenceEffect.FamilyChange { Family = f.Id, Before = before.FamilyState(f.Id), After = after.FamilyState(f.Id),
                     BeforeLook = before.Look(f.Id), AfterLook = after.Look(f.Id), TagBefore = before.FamilyTagged(f.Id), TagAfter = after.FamilyTagged(f.Id) };
-                if (c.Before != c.After || c.TagBefore != c.TagAfter || c.BeforeLook.State != c.AfterLook.State || c.BeforeLook.Partial != c.AfterLook.Partial)
+                // Listed when the family's row state or its tag changes: a family that only comes
+                // to work in part keeps its state and is left out.
+                if (c.TagBefore != c.TagAfter || c.BeforeLook.State != c.AfterLook.State)
                     r.Families.Add(c);
             }
             if (p == null) return r;
