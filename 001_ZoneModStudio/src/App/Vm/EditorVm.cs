@@ -406,11 +406,12 @@ namespace ZoneModStudio.App.Vm
             Log.Info("tile used: " + tile.Id + " -> " + t.Target);
             CloseCard();
             Sheet = new GoalSheetVm(this, tile.Tile.Goal);
-            // A goal that can be edited lists the cards it is edited on under its sheet.
+            // A goal that can be edited lists the cards it is edited on under its sheet: the items
+            // when its fields are on them (as the goal's instead action prefers), else the first.
             if (!tile.Tile.Goal.NotYet)
             {
                 List<string> cards = sheet.Inner.Hit.Cards();
-                if (cards.Count > 0) Kind = cards[0];
+                if (cards.Count > 0) Kind = cards.Contains("item") ? "item" : cards[0];
             }
         }
 
