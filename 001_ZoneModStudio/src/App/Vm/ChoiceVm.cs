@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Input;
 using ZoneModStudio.App.Ui;
 
 namespace ZoneModStudio.App.Vm
@@ -37,7 +36,5 @@ namespace ZoneModStudio.App.Vm
             get { return isChecked(); }
             set { if (value && !isChecked()) pick(); Raise("IsChecked"); }
         }
-
-        public ICommand PickCmd { get { return new Cmd(() => IsChecked = true); } }
     }
 }

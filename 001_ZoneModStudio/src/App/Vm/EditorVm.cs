@@ -464,7 +464,7 @@ namespace ZoneModStudio.App.Vm
 
         public bool ShowHomePage { get { return card == null && compare == null && sheet == null && table == null; } }
         public bool ShowCardArea { get { return card != null && compare == null && sheet == null && table == null; } }
-        private void RaiseArea() { RaiseMany("ShowHomePage", "ShowCardArea", "HasSheet", "HasCompare", "HasTable", "HasCard"); }
+        private void RaiseArea() { RaiseMany("ShowHomePage", "ShowCardArea", "HasSheet", "HasCompare", "HasTable"); }
 
         public ICommand NewProjectCmd { get { return new Cmd(() => { if (CommitPending()) Main.NewProject(null); }, () => Main.Dialog == null); } }
         public ICommand OpenProjectCmd
@@ -496,7 +496,6 @@ namespace ZoneModStudio.App.Vm
 
         private CardVm card;
         public CardVm Card { get { return card; } private set { if (Set(ref card, value, "Card")) RaiseArea(); } }
-        public bool HasCard { get { return card != null; } }
         /// <summary>Cards opened lately, newest first; the compare picker offers them.</summary>
         public readonly List<Record> RecentCards = new List<Record>();
         private readonly Stack<object> back = new Stack<object>();

@@ -64,7 +64,6 @@ namespace ZoneModStudio.App.Vm
         public string FocusId { get { return "RelClose"; } }
 
         public List<RelGroupVm> PlayerGroups { get; private set; } = new List<RelGroupVm>();
-        public bool HasPlayer { get { return PlayerGroups.Any(g => !g.Empty); } }
         public string PlayerKicker { get { return string.Join(" · ", PlayerGroups.Where(g => !g.Empty).Select(g => g.Title + " " + g.Chips.Count).ToArray()); } }
         public List<RelCellVm> Cells { get; private set; } = new List<RelCellVm>();
         /// <summary>The table's width: a name column and one for each main faction the game has.</summary>
