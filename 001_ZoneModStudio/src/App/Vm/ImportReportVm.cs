@@ -106,7 +106,7 @@ namespace ZoneModStudio.App.Vm
 			string n = s;
 			// Tries suffixes 2 to 999; if all are taken the last tried name is returned even
 			// though it is taken.
-			for (int i = 2; main.S.NameTaken(n, null) && i < 1000; i++)
+			for (int i = 2; main.S.NameTaken(n) && i < 1000; i++)
 			{
 				string x = i.ToString(System.Globalization.CultureInfo.InvariantCulture);
 				// The base is cut so base plus number stay within 32 characters: a 31-character
