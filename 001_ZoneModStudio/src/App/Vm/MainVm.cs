@@ -301,11 +301,11 @@ namespace ZoneModStudio.App.Vm
             return band;
         }
 
-        // Help when a session crashed; with a known project the search for the change can start right away
         /// <summary>Why a mod was not loaded, or another copy was: the game's log says it, for that mod.</summary>
         public void NotMountedHelp(SessionMod m) { OpenLogCheck(m == null ? null : m.ModName); }
         public void ElsewhereHelp(SessionMod m) { OpenLogCheck(m == null ? null : m.ModName); }
 
+        // Help when a session crashed; with a known project the search for the change can start right away
         public void ShowCrashHelp() { ShowCrashHelp(null); }
         public void ShowCrashHelp(SessionMod m)
         {
