@@ -48,10 +48,11 @@ namespace ZoneModStudio.App.Ui
         {
             InvalidateVisual();
             if (Vm == null || Vm.Model == null) { tips.Reset(); return; }
+            Rect? span = Span();
             for (int i = 0; i < Vm.Model.Points.Count; i++)
             {
                 PlotPoint p = Vm.Model.Points[i];
-                tips.Follow(Key(i, p), Shown(p) ? PointRect(p) : Rect.Empty);
+                tips.Follow(Key(i, p), Shown(p) ? PointRect(p, span) : Rect.Empty);
             }
         }
 
@@ -62,24 +63,37 @@ namespace ZoneModStudio.App.Ui
         static double Axis(double v, bool log) => log ? (v > 0 ? Math.Log10(v) : double.NaN) : v;
 
         /// <summary>Where a record's dot sits on the canvas; NaN when it has no place on it.</summary>
-        public Point PointAt(PlotPoint p)
+        public Point PointAt(PlotPoint p) { return PointAt(p, Span()); }
+
+        /// <summary>The dot's square, which its tip describes.</summary>
+        public Rect PointRect(PlotPoint p) { return PointRect(p, Span()); }
+
+        // The lowest and highest placed value on each axis, game and edited alike; null when none
+        // has a place. Taken once per drawing or pointer move, not once per dot.
+        Rect? Span()
         {
-            PlotVm vm = Vm;
-            if (vm == null || vm.Model == null || !Shown(p) || ActualWidth <= 2 * Pad || ActualHeight <= 2 * Pad) return new Point(double.NaN, double.NaN);
-            var m = vm.Model;
+            PlotModel m = Vm?.Model;
+            if (m == null) return null;
             var xs = m.Points.SelectMany(q => new[] { Axis(q.X, m.LogX), Axis(q.XNow, m.LogX) }).Where(v => !double.IsNaN(v)).ToList();
             var ys = m.Points.SelectMany(q => new[] { Axis(q.Y, m.LogY), Axis(q.YNow, m.LogY) }).Where(v => !double.IsNaN(v)).ToList();
+            if (xs.Count == 0 || ys.Count == 0) return null;
+            return new Rect(new Point(xs.Min(), ys.Min()), new Point(xs.Max(), ys.Max()));
+        }
+
+        Point PointAt(PlotPoint p, Rect? span)
+        {
+            PlotModel m = Vm?.Model;
+            if (m == null || span == null || !Shown(p) || ActualWidth <= 2 * Pad || ActualHeight <= 2 * Pad) return new Point(double.NaN, double.NaN);
             double x = Axis(p.XNow, m.LogX), y = Axis(p.YNow, m.LogY);
-            if (xs.Count == 0 || double.IsNaN(x) || double.IsNaN(y)) return new Point(double.NaN, double.NaN);
-            double x0 = xs.Min(), x1 = xs.Max(), y0 = ys.Min(), y1 = ys.Max();
-            double fx = x1 > x0 ? (x - x0) / (x1 - x0) : 0.5, fy = y1 > y0 ? (y - y0) / (y1 - y0) : 0.5;
+            if (double.IsNaN(x) || double.IsNaN(y)) return new Point(double.NaN, double.NaN);
+            Rect s = span.Value;
+            double fx = s.Width > 0 ? (x - s.X) / s.Width : 0.5, fy = s.Height > 0 ? (y - s.Y) / s.Height : 0.5;
             return new Point(Pad + fx * (ActualWidth - 2 * Pad), ActualHeight - Pad - fy * (ActualHeight - 2 * Pad));
         }
 
-        /// <summary>The dot's square, which its tip describes.</summary>
-        public Rect PointRect(PlotPoint p)
+        Rect PointRect(PlotPoint p, Rect? span)
         {
-            Point c = PointAt(p);
+            Point c = PointAt(p, span);
             return double.IsNaN(c.X) ? Rect.Empty : new Rect(c.X - Dot, c.Y - Dot, 2 * Dot, 2 * Dot);
         }
 
@@ -90,9 +104,10 @@ namespace ZoneModStudio.App.Ui
             if (vm == null || vm.Model == null) return;
             Brush dot = TryFindResource("TextB") as Brush ?? Brushes.Gray;
             Brush far = TryFindResource("CautionB") as Brush ?? Brushes.Orange;
+            Rect? span = Span();
             foreach (PlotPoint p in vm.Model.Points)
             {
-                Point c = PointAt(p);
+                Point c = PointAt(p, span);
                 if (double.IsNaN(c.X)) continue;
                 dc.DrawEllipse(p.Outlier || p.OutlierNow ? far : dot, null, c, Dot, Dot);
             }
@@ -107,9 +122,10 @@ namespace ZoneModStudio.App.Ui
             {
                 int best = -1;
                 double d = Reach;
+                Rect? span = Span();
                 for (int i = 0; i < vm.Model.Points.Count; i++)
                 {
-                    Point c = PointAt(vm.Model.Points[i]);
+                    Point c = PointAt(vm.Model.Points[i], span);
                     if (double.IsNaN(c.X)) continue;
                     double l = (c - pt).Length;
                     if (l <= d) { d = l; best = i; }
@@ -119,7 +135,7 @@ namespace ZoneModStudio.App.Ui
                     PlotPoint p = vm.Model.Points[best];
                     text = vm.TipFor(p);
                     key = Key(best, p);
-                    cell = PointRect(p);
+                    cell = PointRect(p, span);
                 }
             }
             tips.Pointer(key, text, cell, pt, true);
