@@ -103,7 +103,8 @@ namespace ZoneModStudio.App.Ui
             return v.Count > 0 && RangeMath.UseLog(v.Min(), v.Max());
         }
 
-        static double Scale(double v, bool log) { return !log ? v : v > 0 ? Math.Log10(v) : double.NaN; }
+        /// <summary>A value on the plot's scale: log10 on a logarithmic axis, NaN where that has no place.</summary>
+        internal static double Scale(double v, bool log) { return !log ? v : v > 0 ? Math.Log10(v) : double.NaN; }
 
         // Least squares through the game's values; points a log axis cannot place stay off the fit.
         static void Fit(PlotModel m)

@@ -60,8 +60,6 @@ namespace ZoneModStudio.App.Ui
 
         string Key(int i, PlotPoint p) => HoverTip.CellKey("p", i, 0, Vm.TipFor(p));
 
-        static double Axis(double v, bool log) => log ? (v > 0 ? Math.Log10(v) : double.NaN) : v;
-
         /// <summary>Where a record's dot sits on the canvas; NaN when it has no place on it.</summary>
         public Point PointAt(PlotPoint p) { return PointAt(p, Span()); }
 
@@ -74,8 +72,8 @@ namespace ZoneModStudio.App.Ui
         {
             PlotModel m = Vm?.Model;
             if (m == null) return null;
-            var xs = m.Points.SelectMany(q => new[] { Axis(q.X, m.LogX), Axis(q.XNow, m.LogX) }).Where(v => !double.IsNaN(v)).ToList();
-            var ys = m.Points.SelectMany(q => new[] { Axis(q.Y, m.LogY), Axis(q.YNow, m.LogY) }).Where(v => !double.IsNaN(v)).ToList();
+            var xs = m.Points.SelectMany(q => new[] { ClassPlot.Scale(q.X, m.LogX), ClassPlot.Scale(q.XNow, m.LogX) }).Where(v => !double.IsNaN(v)).ToList();
+            var ys = m.Points.SelectMany(q => new[] { ClassPlot.Scale(q.Y, m.LogY), ClassPlot.Scale(q.YNow, m.LogY) }).Where(v => !double.IsNaN(v)).ToList();
             if (xs.Count == 0 || ys.Count == 0) return null;
             return new Rect(new Point(xs.Min(), ys.Min()), new Point(xs.Max(), ys.Max()));
         }
@@ -84,7 +82,7 @@ namespace ZoneModStudio.App.Ui
         {
             PlotModel m = Vm?.Model;
             if (m == null || span == null || !Shown(p) || ActualWidth <= 2 * Pad || ActualHeight <= 2 * Pad) return new Point(double.NaN, double.NaN);
-            double x = Axis(p.XNow, m.LogX), y = Axis(p.YNow, m.LogY);
+            double x = ClassPlot.Scale(p.XNow, m.LogX), y = ClassPlot.Scale(p.YNow, m.LogY);
             if (double.IsNaN(x) || double.IsNaN(y)) return new Point(double.NaN, double.NaN);
             Rect s = span.Value;
             double fx = s.Width > 0 ? (x - s.X) / s.Width : 0.5, fy = s.Height > 0 ? (y - s.Y) / s.Height : 0.5;
