@@ -54,8 +54,7 @@ namespace ZoneModStudio.App.Vm
                 Log.Info("relations read: " + model.Factions.Count + " faction(s), " + model.Pairs.Count + " pair(s)");
                 Fill();
             }
-            catch (Exception ex) { error = ex.Message; Log.Warn("relations not read: " + ex.Message); }
-            RaiseAll();
+            catch (Exception ex) { error = ex.Message; Log.Warn("relations not read: " + ex.Message); RaiseAll(); }
         }
 
         public bool Ready { get { return ready; } }
