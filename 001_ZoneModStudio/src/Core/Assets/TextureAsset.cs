@@ -192,7 +192,7 @@ namespace ZoneModStudio.Core.Assets
             var starts = new long[vt.Chunks.Count];
             for (int i = 0; i < vt.Chunks.Count; i++) starts[i] = bulkInfo[vt.Chunks[i].BulkIndex].Offset;
             int tileBytes = (int)vt.TileBytes, ts = (int)vt.TileSize, border = (int)vt.TileBorder, phys = ts + 2 * border;
-            var tiles = new List<TextureNative.VtTile>(TextureNative.Tiles(vt));
+            var tiles = new List<VtTile>(TextureNative.Tiles(vt));
             // Out parameters cannot be used inside a lambda, so the loop body reads these copies.
             string format = pf;
             VtData local = vt;
@@ -200,7 +200,7 @@ namespace ZoneModStudio.Core.Assets
                 MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount - 1) };
             System.Threading.Tasks.Parallel.For(0, tiles.Count, par, (i) =>
             {
-                TextureNative.VtTile tl = tiles[i];
+                VtTile tl = tiles[i];
                 // Mip size halves per level but never goes below 1, e.g. 4096 >> 3 = 512.
                 int w = (int)Math.Max(1u, local.Width >> tl.Mip), h = (int)Math.Max(1u, local.Height >> tl.Mip);
                 byte[] tile = TileFromMip(mips[tl.Mip], w, h, ts, border, tl.Tx, tl.Ty);
