@@ -177,16 +177,8 @@ namespace ZoneModStudio.Core.Edit
         {
             string v = named.Length > 0 && el.Kids != null ? el.Leaf(named) : null;
             if (v != null) return v;
-            string k = AnchorKeyOf(el, out v);
+            string k = Table.LeafPaths.AnchorKeyOf(el, out v);
             return k != null ? v : el.Name;
-        }
-
-        private static string AnchorKeyOf(CfgNode el, out string value)
-        {
-            value = null;
-            if (el == null || el.Kids == null) return null;
-            foreach (string k in AnchorKeys) { value = el.Leaf(k); if (value != null) return k; }
-            return null;
         }
 
         /// <summary>
@@ -201,7 +193,7 @@ namespace ZoneModStudio.Core.Edit
             {
                 n = n.Child(path[i]);
                 string v = null;
-                string k = GameIndex.IsIndexKey(path[i]) ? AnchorKeyOf(n, out v) : null;
+                string k = GameIndex.IsIndexKey(path[i]) ? Table.LeafPaths.AnchorKeyOf(n, out v) : null;
                 if (k != null) a[string.Join("/", new List<string>(path).GetRange(0, i + 1).ToArray()) + "/" + k] = v;
             }
             return a;
