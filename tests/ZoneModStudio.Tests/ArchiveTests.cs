@@ -17,32 +17,20 @@ using ZoneModStudio.Stubs;
 
 namespace ZoneModStudio.Tests {
     // A fake game made by stubs/FakeGame, indexed once into a data root outside it.
-    public sealed class FakeGameFixture : IDisposable {
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "zms-archives-" + Guid.NewGuid().ToString("N"));
+    public sealed class FakeGameFixture : FakeGameDir {
         public readonly GameIndex Built, Loaded;
         public readonly bool WasBuilt;
-        public string Game { get { return Path.Combine(Dir, "game"); } }
-        public string Data { get { return Path.Combine(Dir, "data"); } }
 
         public FakeGameFixture() {
-            FakeGame.Write(Game);
-            Built = ArchiveTests.Index(Game, Data, out WasBuilt);
+            Built = Index(Game, Data, out WasBuilt);
             Loaded = CacheStore.Load(Built.Dir);   // what find, show and dump load
         }
-
-        public void Dispose() { try { Directory.Delete(Dir, true); } catch (IOException) { } }
     }
 
     public class ArchiveTests : IClassFixture<FakeGameFixture> {
         static readonly string ItemsBin = Packs.BinPath("BaseGame", FakeGame.Items);
         readonly FakeGameFixture fx;
         public ArchiveTests(FakeGameFixture f) { fx = f; }
-
-        // The index verb: inspect the install, then open the cache or build it.
-        internal static GameIndex Index(string game, string data, out bool built) {
-            var roots = DataRoots.Resolve(data);
-            return IndexBuilder.OpenOrBuild(GameInstall.Inspect(game, "manual", null, null), roots, Settings.Load(roots), new IndexOptions(), out built);
-        }
 
         string CopyOfGame() {
             string g = Path.Combine(fx.Dir, Guid.NewGuid().ToString("N"));
@@ -61,7 +49,7 @@ namespace ZoneModStudio.Tests {
             Assert.Equal(30, counts.Long("itemsNamed", 0));
             Assert.Equal("weapon", fx.Built.Get("base", "ItemPrototypes", "FakeRifle").Kind);
             bool built;
-            var again = Index(fx.Game, fx.Data, out built);
+            var again = FakeGameDir.Index(fx.Game, fx.Data, out built);
             Assert.False(built);
             Assert.Equal(fx.Built.Dir, again.Dir);
             Assert.Equal(fx.Built.Records.Count, again.Records.Count);
@@ -122,7 +110,7 @@ namespace ZoneModStudio.Tests {
             using (var src = GameSource.Open(GameInstall.Inspect(game, "manual", null, null)))
                 Assert.Equal("first block of ItemPrototypes.cfg.bin: unsupported codec: codec 6 is not decoded by this stand-in", DecoderSelfTest.Run(src));
             bool built;
-            var e = Assert.Throws<ZmsException>(() => Index(game, Path.Combine(fx.Dir, "data2"), out built));
+            var e = Assert.Throws<ZmsException>(() => FakeGameDir.Index(game, Path.Combine(fx.Dir, "data2"), out built));
             Assert.Equal("E19", e.Code);
         }
 
@@ -190,7 +178,7 @@ namespace ZoneModStudio.Tests {
                 Assert.Equal(new[] { ItemsBin, ini }, pak.Entries.Select(e => e.GamePath));
             }
             bool built;
-            var gi = Index(game, Path.Combine(fx.Dir, "data3"), out built);
+            var gi = FakeGameDir.Index(game, Path.Combine(fx.Dir, "data3"), out built);
             Assert.Equal("2.0.0", gi.Meta.Obj("game").Str("projectVersion"));
             Assert.Equal(2, gi.Meta.Obj("counts").Long("duplicatePaths", 0));
             Assert.Equal(Hex.Sha256(items), gi.Meta.Obj("binSha256").Str("base:ItemPrototypes"));

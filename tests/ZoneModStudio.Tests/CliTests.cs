@@ -12,21 +12,10 @@ using ZoneModStudio.Core.Text;
 using ZoneModStudio.Stubs;
 
 namespace ZoneModStudio.Tests {
-    // CliEntry keeps its run in statics and the tests swap Console's writers: nothing runs beside them.
-    [CollectionDefinition("cli", DisableParallelization = true)]
-    public class CliCollection { }
-
     // A fake game indexed by the index verb into a data root beside it.
-    public sealed class CliFixture : IDisposable {
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "zms-cli-" + Guid.NewGuid().ToString("N"));
-        public string Game { get { return Path.Combine(Dir, "game"); } }
-        public string Data { get { return Path.Combine(Dir, "data"); } }
+    public sealed class CliFixture : FakeGameDir {
         public readonly string IndexOut;
-        public CliFixture() {
-            FakeGame.Write(Game);
-            Assert.Equal(0, CliTests.Zms(Data, out IndexOut, "index", "--game-root", Game));
-        }
-        public void Dispose() { try { Directory.Delete(Dir, true); } catch (IOException) { } }
+        public CliFixture() { Assert.Equal(0, CliTests.Zms(Data, out IndexOut, "index", "--game-root", Game)); }
     }
 
     [Collection("cli")]
@@ -36,11 +25,10 @@ namespace ZoneModStudio.Tests {
 
         // What zms prints (out, then error) for argv run with the data root given and English texts.
         internal static int Zms(string data, out string text, params string[] argv) {
-            TextWriter o = Console.Out, e = Console.Error;
             var w = new StringWriter();
-            Console.SetOut(w); Console.SetError(w);
-            try { return CliEntry.Run(argv.Concat(new[] { "--data-root", data, "--lang", "en" }).ToArray()); }
-            finally { Console.SetOut(o); Console.SetError(e); text = w.ToString(); }
+            int code = FakeGameDir.Zms(w, w, argv.Concat(new[] { "--data-root", data, "--lang", "en" }));
+            text = w.ToString();
+            return code;
         }
         int Zms(out string text, params string[] argv) { return Zms(fx.Data, out text, argv); }
         string Out(string name) { return Path.Combine(fx.Dir, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 6)); }

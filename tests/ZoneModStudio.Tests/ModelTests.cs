@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -18,18 +19,14 @@ namespace ZoneModStudio.Tests
     // The model and asset verbs of the command line, run as the command line runs them, on model
     // files made here and on the fake game (stubs/FakeGame, whose exe schema is registered through
     // the test hook the code has, with the donor records of FakeModels.Donor).
-    public sealed class FakeModelGame : IDisposable
+    public sealed class FakeModelGame : FakeGameDir
     {
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "zms-models-" + Guid.NewGuid().ToString("N"));
-        public string Game { get { return Path.Combine(Dir, "game"); } }
-        public string Data { get { return Path.Combine(Dir, "data"); } }
         public string Project { get { return Path.Combine(Dir, "proj", "ModelRifle.zmsproj"); } }
         readonly SchemaSet schema;
         Tuple<int, string, string> built;
 
         public FakeModelGame()
         {
-            FakeGame.Write(Game);
             FakeModels.Donor(Game);
             schema = SchemaSet.FromJson(System.IO.File.ReadAllText(Path.Combine(Game, FakeModels.SchemaFile)));
             Hook("RegisterForTests", schema);
@@ -41,7 +38,7 @@ namespace ZoneModStudio.Tests
         {
             if (System.IO.File.Exists(Project)) return;
             bool fresh;
-            var gi = ArchiveTests.Index(Game, Data, out fresh);
+            var gi = Index(Game, Data, out fresh);
             var donor = gi.Get("base", FakeGame.Items, "FakeRifle");
             var p = ZoneModStudio.Core.Edit.Project.Create("ModelRifle", "", "", "");
             p.Save(Project);
@@ -99,10 +96,10 @@ namespace ZoneModStudio.Tests
             return p;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Hook("UnregisterForTests", schema.ExeSha256);
-            try { Directory.Delete(Dir, true); } catch (IOException) { }
+            base.Dispose();
         }
     }
 
@@ -115,12 +112,9 @@ namespace ZoneModStudio.Tests
         /// <summary>CliEntry.Run with the console caught: exit code, standard output, error output.</summary>
         Tuple<int, string, string> Cli(params string[] args)
         {
-            var all = new List<string>(args) { "--data-root", fx.Data, "--lang", "en" };
-            TextWriter o = Console.Out, e = Console.Error;
             var so = new StringWriter(); var se = new StringWriter();
-            Console.SetOut(so); Console.SetError(se);
-            try { return Tuple.Create(CliEntry.Run(all.ToArray()), so.ToString(), se.ToString()); }
-            finally { Console.SetOut(o); Console.SetError(e); }
+            int code = FakeGameDir.Zms(so, se, args.Concat(new[] { "--data-root", fx.Data, "--lang", "en" }));
+            return Tuple.Create(code, so.ToString(), se.ToString());
         }
 
         /// <summary>A .glb with one triangle in a node named Stock, and the given asset block.</summary>

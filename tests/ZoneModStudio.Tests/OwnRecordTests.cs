@@ -32,11 +32,9 @@ namespace ZoneModStudio.Tests {
         // The own-item sheet's path: a draft on the rifle, names, a value, Commit; then the build's pak holds the new record.
         [Fact]
         public void An_own_weapon_cloned_from_the_fake_rifle_is_built_into_the_pak() {
-            string dir = Path.Combine(Path.GetTempPath(), "zms-own-" + Guid.NewGuid().ToString("N"));
-            try {
-                FakeGame.Write(Path.Combine(dir, "game"));
-                WholeRifle(Path.Combine(dir, "game"));
-                var gi = ArchiveTests.Index(Path.Combine(dir, "game"), Path.Combine(dir, "data"), out bool built);
+            using (var g = new FakeGameDir()) {
+                WholeRifle(g.Game);
+                var gi = FakeGameDir.Index(g.Game, g.Data, out bool built);
                 var p = Project.Create("OwnRifle", "", "", "");
                 var draft = new OwnDraft(gi, p, gi.Get("base", FakeGame.Items, "FakeRifle"));
                 Assert.Null(draft.Problem);
@@ -51,7 +49,7 @@ namespace ZoneModStudio.Tests {
                 OwnRecord r = draft.Commit(null);
                 Assert.Matches(OwnSid.AnyRx, r.Sid);
 
-                var res = ModBuilder.Build(p, gi, Path.Combine(dir, "out"));
+                var res = ModBuilder.Build(p, gi, Path.Combine(g.Dir, "out"));
                 using (var pak = PakFile.Open(res.PakPath)) {
                     var entry = pak.Entries.Single(e => e.GamePath.EndsWith("ItemPrototypes/ZMS_" + p.ModKey + "_new.cfg", StringComparison.Ordinal));
                     string cfg = Encoding.UTF8.GetString(pak.Read(entry, null, true));
@@ -59,7 +57,7 @@ namespace ZoneModStudio.Tests {
                     Assert.Contains("Cost = 30000.0", cfg);
                 }
                 Assert.True(new OwnRecord(p.Records[0]).Frozen);
-            } finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
+            }
         }
 
         // Names: empty, too long and broken names are refused; a description may stay empty.

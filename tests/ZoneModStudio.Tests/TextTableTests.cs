@@ -84,11 +84,8 @@ namespace ZoneModStudio.Tests {
         public TextTableCliTests(CliFixture f) { fx = f; }
 
         string Run(params string[] argv) {
-            TextWriter o = Console.Out, e = Console.Error;
             var w = new StringWriter();
-            Console.SetOut(w); Console.SetError(w);
-            try { CliEntry.Run(argv.Concat(new[] { "--data-root", fx.Data }).ToArray()); }
-            finally { Console.SetOut(o); Console.SetError(e); }
+            FakeGameDir.Zms(w, w, argv.Concat(new[] { "--data-root", fx.Data }));
             return w.ToString();
         }
 
