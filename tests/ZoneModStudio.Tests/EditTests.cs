@@ -1,74 +1,36 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Text;
 using Xunit;
 using ZoneModStudio.Core.Cfg;
 using ZoneModStudio.Core.Diag;
 using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Index;
-using ZoneModStudio.Core.Loc;
 using ZoneModStudio.Core.Model;
 using ZoneModStudio.Core.Patch;
 using ZoneModStudio.Core.Share;
 using ZoneModStudio.Core.Text;
+using ZoneModStudio.Stubs;
 using Record = ZoneModStudio.Core.Model.Record;
 
 namespace ZoneModStudio.Tests {
     public class EditTests {
-        const string Items = "ItemPrototypes";
+        const string Items = FakeGame.Items;
 
         // An index held in memory: a medkit, a copy that inherits it, and a suit with an element list.
         static GameIndex Index() {
             var gi = new GameIndex { Meta = new JObject { ["buildKey"] = "0123456789abcdef0123", ["game"] = new JObject { ["projectVersion"] = "1.0.0" } } };
             var roots = new List<CfgNode> {
-                Root("Medkit", null, "SID=Medkit", "Weight=0.5", "Cost=400.0"),
-                Root("MedkitCopy", "Medkit", "SID=MedkitCopy", "Cost=400.0"),
-                Root("Suit", null, "SID=Suit", "Weight=8.0", "Protection/[0]/SID=Burn", "Protection/[0]/Value=20.0"),
+                FakeGame.Root(Items, "Medkit", null, "SID=Medkit|Weight=0.5|Cost=400.0"),
+                FakeGame.Root(Items, "MedkitCopy", "Medkit", "SID=MedkitCopy|Cost=400.0"),
+                FakeGame.Root(Items, "Suit", null, "SID=Suit|Weight=8.0|Protection/[0]/SID=Burn|Protection/[0]/Value=20.0"),
             };
             for (int i = 0; i < roots.Count; i++)
                 gi.AddRecord(new Record { Layer = "base", Group = Items, Key = roots[i].Name, Sid = roots[i].Name, RootIndex = i, Kind = "item",
                     Src = roots[i].Src, RefKey = roots[i].RefKey, Flags = roots[i].Flags });
             Resolver.Resolve(gi.Records);
-            byte[] bin = Bin(roots);
+            byte[] bin = FakeGame.CfgBinBytes(roots);
             gi.PutBin("base", Items, bin, CfgBin.Parse(bin));
             return gi;
-        }
-
-        static CfgNode Root(string key, string parent, params string[] leaves) {
-            var root = new CfgNode { Name = key, Kids = new List<CfgNode>(), Src = "GameLite/GameData/" + Items + ".cfg" };
-            if (parent != null) { root.Flags = 1; root.RefKey = parent; root.RefUrl = ""; }
-            foreach (string l in leaves) {
-                string[] path = l.Substring(0, l.IndexOf('=')).Split('/');
-                CfgNode at = root;
-                for (int i = 0; i < path.Length - 1; i++)
-                    at = at.Child(path[i]) ?? Add(at, new CfgNode { Name = path[i], Kids = new List<CfgNode>() });
-                Add(at, new CfgNode { Name = path[path.Length - 1], Value = l.Substring(l.IndexOf('=') + 1) });
-            }
-            return root;
-        }
-
-        static CfgNode Add(CfgNode at, CfgNode n) { at.Kids.Add(n); return n; }
-
-        // cfg.bin v2 as CfgBin reads it: header, string pool, root count, nodes in pre-order.
-        static byte[] Bin(List<CfgNode> roots) {
-            var pool = new List<string>();
-            var nodes = new BinaryWriter(new MemoryStream());
-            Func<string, int> slot = s => { if (s == null) return 0; int i = pool.IndexOf(s); if (i < 0) { pool.Add(s); i = pool.Count - 1; } return i + 1; };
-            Action<CfgNode> node = null;
-            node = n => {
-                nodes.Write(slot(n.Name)); nodes.Write(0); nodes.Write(slot(n.Value)); nodes.Write(slot(n.Src)); nodes.Write(n.Flags);
-                if ((n.Flags & 1) != 0) { LegacyLocresWriter.FString(nodes, n.RefKey); LegacyLocresWriter.FString(nodes, n.RefUrl); }
-                nodes.Write(n.Kids == null ? 0 : n.Kids.Count);
-                if (n.Kids != null) foreach (CfgNode k in n.Kids) node(k);
-            };
-            nodes.Write(0); nodes.Write(0); nodes.Write((byte)0); nodes.Write(roots.Count);
-            foreach (CfgNode r in roots) node(r);
-            var f = new BinaryWriter(new MemoryStream());
-            f.Write(2); f.Write(pool.Count); f.Write(0);
-            foreach (string s in pool) LegacyLocresWriter.FString(f, s);
-            f.Write(((MemoryStream)nodes.BaseStream).ToArray());
-            return ((MemoryStream)f.BaseStream).ToArray();
         }
 
         [Fact]
