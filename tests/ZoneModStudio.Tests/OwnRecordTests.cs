@@ -1,12 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using Xunit;
 using ZoneModStudio.Core.Archive;
 using ZoneModStudio.Core.Build;
-using ZoneModStudio.Core.Cfg;
 using ZoneModStudio.Core.Diag;
 using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Model;
@@ -15,25 +13,12 @@ using ZoneModStudio.Stubs;
 
 namespace ZoneModStudio.Tests {
     public class OwnRecordTests {
-        // The fake game's rifle as a whole weapon (item, setup, attributes, settings) with its rounds, in a later base pak that wins.
-        static void WholeRifle(string game) {
-            var files = new Dictionary<string, byte[]>();
-            void Add(string group, params string[] roots) {
-                files[Packs.BinPath("BaseGame", group)] = FakeGame.CfgBinBytes(roots.Select(r => FakeGame.Root(group, r.Split(' ')[0], null, "SID=" + r.Replace(' ', '|'))).ToList());
-            }
-            Add(FakeGame.Items, "FakeRifle Type=EItemType::Weapon Cost=20000.0 Weight=3.3 MeshPrototypeSID=FakeRifleMesh GeneralWeaponSetup=FakeRifle_GS PlayerWeaponAttributes=FakeRifle_Player",
-                "FakeAmmo545 Type=EItemType::Ammo Cost=12.0 Caliber=EAmmoCaliber::A545 AmmoType=EAmmoType::Default");
-            Add("WeaponData/WeaponGeneralSetupPrototypes", "FakeRifle_GS AmmoCaliber=EAmmoCaliber::A545 FireInterval=0.1 AmmoTypeProjectiles/[0]/AmmoType=EAmmoType::Default AmmoTypeProjectiles/[0]/ProjectilePrototypeSID=FakeBullet");
-            Add(FakeGame.Attributes, "FakeRifle_Player DefaultWeaponSettingsSID=FakeRifle_Dmg");
-            Add("WeaponData/CharacterWeaponSettingsPrototypes", "FakeRifle_Dmg BaseDamage=25.0");
-            File.WriteAllBytes(Path.Combine(game, FakeGame.GameDir, "Content", "Paks", "pakchunk2-Windows.pak"), PakWriterV8.Build(files));
-        }
-
-        // The own-item sheet's path: a draft on the rifle, names, a value, Commit; then the build's pak holds the new record.
+        // The own-item sheet's path: a draft on the rifle (a whole weapon once FakeModels.Donor's pak is in), names, a value,
+        // Commit; then the build's pak holds the new record.
         [Fact]
         public void An_own_weapon_cloned_from_the_fake_rifle_is_built_into_the_pak() {
             using (var g = new FakeGameDir()) {
-                WholeRifle(g.Game);
+                FakeModels.Donor(g.Game);
                 var gi = FakeGameDir.Index(g.Game, g.Data, out bool built);
                 var p = Project.Create("OwnRifle", "", "", "");
                 var draft = new OwnDraft(gi, p, gi.Get("base", FakeGame.Items, "FakeRifle"));
