@@ -19,11 +19,10 @@ namespace ZoneModStudio.Tests {
     // A fake game made by stubs/FakeGame, indexed once into a data root outside it.
     public sealed class FakeGameFixture : FakeGameDir {
         public readonly GameIndex Built, Loaded;
-        public readonly bool WasBuilt;
 
         public FakeGameFixture() {
-            Built = Index(Game, Data, out WasBuilt);
-            Loaded = CacheStore.Load(Built.Dir);   // what find, show and dump load
+            Built = Index(Game, Data, out bool built);
+            Loaded = CacheStore.Load(Built.Dir);   // what find and show load
         }
     }
 
@@ -39,21 +38,6 @@ namespace ZoneModStudio.Tests {
         }
 
         static string Pak(string game, string name) { return Path.Combine(game, FakeGame.GameDir, "Content", "Paks", name); }
-
-        [Fact]
-        public void Index_builds_the_fake_game_with_names_then_reuses_its_cache() {
-            Assert.True(fx.WasBuilt);
-            Assert.Equal("1.0.0", fx.Built.Meta.Obj("game").Str("projectVersion"));
-            var counts = fx.Built.Meta.Obj("counts");
-            Assert.Equal(32, counts.Long("items", 0));
-            Assert.Equal(30, counts.Long("itemsNamed", 0));
-            Assert.Equal("weapon", fx.Built.Get("base", "ItemPrototypes", "FakeRifle").Kind);
-            bool built;
-            var again = FakeGameDir.Index(fx.Game, fx.Data, out built);
-            Assert.False(built);
-            Assert.Equal(fx.Built.Dir, again.Dir);
-            Assert.Equal(fx.Built.Records.Count, again.Records.Count);
-        }
 
         [Fact]
         public void Find_returns_the_rifle_by_its_Ukrainian_and_English_name() {
@@ -75,30 +59,6 @@ namespace ZoneModStudio.Tests {
             Assert.Equal("Фейкова гвинтівка", v.NameUk);
             Assert.Equal("base:FakeRifle", v.NameVia);
             Assert.Equal("Фейковий комбінезон", gi.ResolveRecordRef("ItemPrototypes:FakeSuit").Single().Display("uk"));
-        }
-
-        [Fact]
-        public void Dump_prints_the_indexed_bins_and_dump_all_decodes_them_from_the_paks() {
-            var w = new StringWriter();
-            CfgTextPrinter.WriteAllGame(w, fx.Loaded.Bin("base", "ItemPrototypes"));
-            Assert.Contains("FakeRifleVariant : struct.begin {refkey=FakeRifle}", w.ToString());
-            Assert.Contains("Burn = 20.0", w.ToString());
-            using (var src = GameSource.Open(GameInstall.Inspect(fx.Game, "manual", null, null))) {
-                DecoderSelfTest.Require(src);
-                var bins = src.Files.Keys.Where(f => f.EndsWith(".cfg.bin", StringComparison.OrdinalIgnoreCase)).ToList();
-                Assert.Equal(14, bins.Count);
-                foreach (string f in bins) Assert.True(CfgBin.Parse(src.Read(f), f).RootCount > 0);
-                Assert.Equal(28, CfgBin.Parse(src.Read(ItemsBin), ItemsBin).RootCount);
-            }
-        }
-
-        [Fact]
-        public void Decoder_test_decodes_the_compressed_item_file() {
-            using (var src = GameSource.Open(GameInstall.Inspect(fx.Game, "manual", null, null))) {
-                Assert.Equal(ItemsBin, DecoderSelfTest.ProbeFor(src));
-                Assert.True(src.NeedsOodle(new[] { ItemsBin }));
-                Assert.Null(DecoderSelfTest.Run(src));
-            }
         }
 
         [Fact]

@@ -63,8 +63,13 @@ namespace ZoneModStudio.Tests {
             string dump = Out("dump"), all = Out("all");
             Assert.Equal(0, Zms(out t, "dump", "--out", dump));
             Assert.Equal(0, Zms(out t, "dump", "--all", "--out", all, "--game-root", fx.Game));
-            foreach (string d in new[] { dump, all })
+            Assert.Contains("14 cfg.bin decoded to text", t);
+            foreach (string d in new[] { dump, all }) {
                 Assert.Contains("FakeRifle_Player", File.ReadAllText(Path.Combine(d, "base", "WeaponData", "WeaponAttributesPrototypes.cfg.txt")));
+                string items = File.ReadAllText(Path.Combine(d, "base", "ItemPrototypes.cfg.txt"));
+                Assert.Contains("FakeRifleVariant : struct.begin {refkey=FakeRifle}", items);
+                Assert.Contains("Burn = 20.0", items);
+            }
             foreach (string verb in new[] { "decoder test", "oodle" }) {
                 Assert.Equal(0, Zms(out t, (verb + " --game-root " + fx.Game).Split(' ')));
                 Assert.Contains("OK: decodes ItemPrototypes.cfg.bin", t);
