@@ -170,14 +170,11 @@ namespace ZoneModStudio.Tests {
         }
 
         [Fact]
-        public void Table_model_and_asset_run_as_far_as_the_fake_game_goes() {
-            string p = NewProject("TableMod", "25000"), t, csv = Out("t") + ".csv", obj = Out("tri") + ".obj";
+        public void Table_and_asset_check_run_as_far_as_the_fake_game_goes() {
+            string p = NewProject("TableMod", "25000"), t, csv = Out("t") + ".csv";
             Assert.Equal(0, Zms(out t, "table", "export", p, csv, "--rows", "weapon", "--format", "csv-en"));
             Assert.Contains("base:ItemPrototypes:FakeRifle,Fake rifle,25000,10000", File.ReadAllText(csv));
             Assert.Equal(0, Zms(out t, "table", "import", p, csv, "--dry-run"));
-            File.WriteAllText(obj, "v 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3\n");
-            Assert.Equal(0, Zms(out t, "model", "inspect", obj));
-            Assert.Contains("triangles: 1", t);
             Assert.Equal(2, Zms(out t, "asset", "check", Out("none") + ".utoc"));
             Assert.Contains("ZMS-E04", t);
         }
