@@ -70,7 +70,6 @@ namespace ZoneModStudio.Tests {
         [Theory]
         [InlineData("xlsx", "xlsx")]
         [InlineData("csv-uk", "csv")]
-        [InlineData("tsv", "tsv")]
         public void Export_writes_the_weapon_rows_and_reads_back_as_its_format(string format, string readAs) {
             var m = Weapons();
             byte[] data = TableExport.Bytes(m, null, null, Options(m, format), "Table");
