@@ -11,11 +11,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Text;
 using ZoneModStudio.Core.Archive;
 using ZoneModStudio.Core.Assets;
 using ZoneModStudio.Core.Cfg;
 using ZoneModStudio.Core.Import3d;
+using ZoneModStudio.Core.Loc;
 using ZoneModStudio.Core.Model;
 using ZoneModStudio.Core.Text;
 using ZoneModStudio.Core.Zen;
@@ -212,7 +212,7 @@ namespace ZoneModStudio.Stubs
             v.Write(2); v.Write(2); v.Write(4); arr(new[] { 0 }); arr(new[] { 0 });
             v.Write(1); v.Write(1); v.Write(1); arr(new[] { 0 }); arr(new[] { 0 });
             arr(new[] { 0 }); arr(new[] { 0, 4 }); arr(new int[0]);
-            FString(v, pf); v.Write(new byte[16]);
+            LegacyLocresWriter.FString(v, pf); v.Write(new byte[16]);
             v.Write(1);
             using (var h = SHA1.Create()) v.Write(h.ComputeHash(bulk));
             v.Write(bulk.Length); v.Write(0); v.Write((byte)0); v.Write(0); v.Write(0);
@@ -225,7 +225,7 @@ namespace ZoneModStudio.Stubs
             long skipBase = e.Length;
             w.Write(0L); w.Write(new byte[16]);
             w.Write(64); w.Write(64); w.Write(0);
-            FString(w, pf);
+            LegacyLocresWriter.FString(w, pf);
             w.Write(0); w.Write(0);                        // no inline mips
             w.Write(1);                                    // virtual
             w.Write(block);
@@ -235,8 +235,6 @@ namespace ZoneModStudio.Stubs
             BitConverter.GetBytes(end - skipBase).CopyTo(o, (int)skipBase);
             return o;
         }
-
-        static void FString(BinaryWriter w, string s) { w.Write(s.Length + 1); w.Write(Encoding.ASCII.GetBytes(s)); w.Write((byte)0); }
 
         static void Add(PackageSet set, string path, string classPath, byte[] export, IList<string> names, IList<string> imports, byte[] bulk)
         {
