@@ -158,10 +158,8 @@ namespace ZoneModStudio.Tests {
 
         [Fact]
         public void Samples_and_proofc_write_their_paks() {
-            string game = Out("game"), data = Out("data"), outDir = Out("samples"), t;
-            FakeGame.Write(game);
-            Assert.Equal(0, Zms(data, out t, "index", "--game-root", game));
-            Assert.Equal(0, Zms(data, out t, "samples", "--out", outDir));
+            string outDir = Out("samples"), t;
+            Assert.Equal(0, Zms(out t, "samples", "--out", outDir));
             var sums = File.ReadAllLines(Path.Combine(outDir, "SHA256SUMS"));
             Assert.Equal(10, sums.Length);
             foreach (string l in sums) Assert.Equal(l.Substring(0, 64), Hex.Sha256File(Path.Combine(outDir, l.Substring(66))));
