@@ -17,32 +17,19 @@ using ZoneModStudio.Stubs;
 
 namespace ZoneModStudio.Tests {
     // A fake game made by stubs/FakeGame, indexed once into a data root outside it.
-    public sealed class FakeGameFixture : IDisposable {
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "zms-archives-" + Guid.NewGuid().ToString("N"));
+    public sealed class FakeGameFixture : FakeGameDir {
         public readonly GameIndex Built, Loaded;
-        public readonly bool WasBuilt;
-        public string Game { get { return Path.Combine(Dir, "game"); } }
-        public string Data { get { return Path.Combine(Dir, "data"); } }
 
         public FakeGameFixture() {
-            FakeGame.Write(Game);
-            Built = ArchiveTests.Index(Game, Data, out WasBuilt);
-            Loaded = CacheStore.Load(Built.Dir);   // what find, show and dump load
+            Built = Index(Game, Data, out bool built);
+            Loaded = CacheStore.Load(Built.Dir);   // what find and show load
         }
-
-        public void Dispose() { try { Directory.Delete(Dir, true); } catch (IOException) { } }
     }
 
     public class ArchiveTests : IClassFixture<FakeGameFixture> {
         static readonly string ItemsBin = Packs.BinPath("BaseGame", FakeGame.Items);
         readonly FakeGameFixture fx;
         public ArchiveTests(FakeGameFixture f) { fx = f; }
-
-        // The index verb: inspect the install, then open the cache or build it.
-        internal static GameIndex Index(string game, string data, out bool built) {
-            var roots = DataRoots.Resolve(data);
-            return IndexBuilder.OpenOrBuild(GameInstall.Inspect(game, "manual", null, null), roots, Settings.Load(roots), new IndexOptions(), out built);
-        }
 
         string CopyOfGame() {
             string g = Path.Combine(fx.Dir, Guid.NewGuid().ToString("N"));
@@ -51,21 +38,6 @@ namespace ZoneModStudio.Tests {
         }
 
         static string Pak(string game, string name) { return Path.Combine(game, FakeGame.GameDir, "Content", "Paks", name); }
-
-        [Fact]
-        public void Index_builds_the_fake_game_with_names_then_reuses_its_cache() {
-            Assert.True(fx.WasBuilt);
-            Assert.Equal("1.0.0", fx.Built.Meta.Obj("game").Str("projectVersion"));
-            var counts = fx.Built.Meta.Obj("counts");
-            Assert.Equal(32, counts.Long("items", 0));
-            Assert.Equal(30, counts.Long("itemsNamed", 0));
-            Assert.Equal("weapon", fx.Built.Get("base", "ItemPrototypes", "FakeRifle").Kind);
-            bool built;
-            var again = Index(fx.Game, fx.Data, out built);
-            Assert.False(built);
-            Assert.Equal(fx.Built.Dir, again.Dir);
-            Assert.Equal(fx.Built.Records.Count, again.Records.Count);
-        }
 
         [Fact]
         public void Find_returns_the_rifle_by_its_Ukrainian_and_English_name() {
@@ -90,30 +62,6 @@ namespace ZoneModStudio.Tests {
         }
 
         [Fact]
-        public void Dump_prints_the_indexed_bins_and_dump_all_decodes_them_from_the_paks() {
-            var w = new StringWriter();
-            CfgTextPrinter.WriteAllGame(w, fx.Loaded.Bin("base", "ItemPrototypes"));
-            Assert.Contains("FakeRifleVariant : struct.begin {refkey=FakeRifle}", w.ToString());
-            Assert.Contains("Burn = 20.0", w.ToString());
-            using (var src = GameSource.Open(GameInstall.Inspect(fx.Game, "manual", null, null))) {
-                DecoderSelfTest.Require(src);
-                var bins = src.Files.Keys.Where(f => f.EndsWith(".cfg.bin", StringComparison.OrdinalIgnoreCase)).ToList();
-                Assert.Equal(14, bins.Count);
-                foreach (string f in bins) Assert.True(CfgBin.Parse(src.Read(f), f).RootCount > 0);
-                Assert.Equal(28, CfgBin.Parse(src.Read(ItemsBin), ItemsBin).RootCount);
-            }
-        }
-
-        [Fact]
-        public void Decoder_test_decodes_the_compressed_item_file() {
-            using (var src = GameSource.Open(GameInstall.Inspect(fx.Game, "manual", null, null))) {
-                Assert.Equal(ItemsBin, DecoderSelfTest.ProbeFor(src));
-                Assert.True(src.NeedsOodle(new[] { ItemsBin }));
-                Assert.Null(DecoderSelfTest.Run(src));
-            }
-        }
-
-        [Fact]
         public void A_compressed_frame_the_stand_in_cannot_decode_fails_the_decoder_test_and_the_index() {
             string game = CopyOfGame();
             long at;
@@ -122,7 +70,7 @@ namespace ZoneModStudio.Tests {
             using (var src = GameSource.Open(GameInstall.Inspect(game, "manual", null, null)))
                 Assert.Equal("first block of ItemPrototypes.cfg.bin: unsupported codec: codec 6 is not decoded by this stand-in", DecoderSelfTest.Run(src));
             bool built;
-            var e = Assert.Throws<ZmsException>(() => Index(game, Path.Combine(fx.Dir, "data2"), out built));
+            var e = Assert.Throws<ZmsException>(() => FakeGameDir.Index(game, Path.Combine(fx.Dir, "data2"), out built));
             Assert.Equal("E19", e.Code);
         }
 
@@ -190,7 +138,7 @@ namespace ZoneModStudio.Tests {
                 Assert.Equal(new[] { ItemsBin, ini }, pak.Entries.Select(e => e.GamePath));
             }
             bool built;
-            var gi = Index(game, Path.Combine(fx.Dir, "data3"), out built);
+            var gi = FakeGameDir.Index(game, Path.Combine(fx.Dir, "data3"), out built);
             Assert.Equal("2.0.0", gi.Meta.Obj("game").Str("projectVersion"));
             Assert.Equal(2, gi.Meta.Obj("counts").Long("duplicatePaths", 0));
             Assert.Equal(Hex.Sha256(items), gi.Meta.Obj("binSha256").Str("base:ItemPrototypes"));

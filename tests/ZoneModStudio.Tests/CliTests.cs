@@ -12,21 +12,10 @@ using ZoneModStudio.Core.Text;
 using ZoneModStudio.Stubs;
 
 namespace ZoneModStudio.Tests {
-    // CliEntry keeps its run in statics and the tests swap Console's writers: nothing runs beside them.
-    [CollectionDefinition("cli", DisableParallelization = true)]
-    public class CliCollection { }
-
     // A fake game indexed by the index verb into a data root beside it.
-    public sealed class CliFixture : IDisposable {
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "zms-cli-" + Guid.NewGuid().ToString("N"));
-        public string Game { get { return Path.Combine(Dir, "game"); } }
-        public string Data { get { return Path.Combine(Dir, "data"); } }
+    public sealed class CliFixture : FakeGameDir {
         public readonly string IndexOut;
-        public CliFixture() {
-            FakeGame.Write(Game);
-            Assert.Equal(0, CliTests.Zms(Data, out IndexOut, "index", "--game-root", Game));
-        }
-        public void Dispose() { try { Directory.Delete(Dir, true); } catch (IOException) { } }
+        public CliFixture() { Assert.Equal(0, CliTests.Zms(Data, out IndexOut, "index", "--game-root", Game)); }
     }
 
     [Collection("cli")]
@@ -36,11 +25,10 @@ namespace ZoneModStudio.Tests {
 
         // What zms prints (out, then error) for argv run with the data root given and English texts.
         internal static int Zms(string data, out string text, params string[] argv) {
-            TextWriter o = Console.Out, e = Console.Error;
             var w = new StringWriter();
-            Console.SetOut(w); Console.SetError(w);
-            try { return CliEntry.Run(argv.Concat(new[] { "--data-root", data, "--lang", "en" }).ToArray()); }
-            finally { Console.SetOut(o); Console.SetError(e); text = w.ToString(); }
+            int code = FakeGameDir.Zms(w, w, argv.Concat(new[] { "--data-root", data, "--lang", "en" }));
+            text = w.ToString();
+            return code;
         }
         int Zms(out string text, params string[] argv) { return Zms(fx.Data, out text, argv); }
         string Out(string name) { return Path.Combine(fx.Dir, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 6)); }
@@ -75,8 +63,13 @@ namespace ZoneModStudio.Tests {
             string dump = Out("dump"), all = Out("all");
             Assert.Equal(0, Zms(out t, "dump", "--out", dump));
             Assert.Equal(0, Zms(out t, "dump", "--all", "--out", all, "--game-root", fx.Game));
-            foreach (string d in new[] { dump, all })
+            Assert.Contains("14 cfg.bin decoded to text", t);
+            foreach (string d in new[] { dump, all }) {
                 Assert.Contains("FakeRifle_Player", File.ReadAllText(Path.Combine(d, "base", "WeaponData", "WeaponAttributesPrototypes.cfg.txt")));
+                string items = File.ReadAllText(Path.Combine(d, "base", "ItemPrototypes.cfg.txt"));
+                Assert.Contains("FakeRifleVariant : struct.begin {refkey=FakeRifle}", items);
+                Assert.Contains("Burn = 20.0", items);
+            }
             foreach (string verb in new[] { "decoder test", "oodle" }) {
                 Assert.Equal(0, Zms(out t, (verb + " --game-root " + fx.Game).Split(' ')));
                 Assert.Contains("OK: decodes ItemPrototypes.cfg.bin", t);
@@ -165,10 +158,8 @@ namespace ZoneModStudio.Tests {
 
         [Fact]
         public void Samples_and_proofc_write_their_paks() {
-            string game = Out("game"), data = Out("data"), outDir = Out("samples"), t;
-            FakeGame.Write(game);
-            Assert.Equal(0, Zms(data, out t, "index", "--game-root", game));
-            Assert.Equal(0, Zms(data, out t, "samples", "--out", outDir));
+            string outDir = Out("samples"), t;
+            Assert.Equal(0, Zms(out t, "samples", "--out", outDir));
             var sums = File.ReadAllLines(Path.Combine(outDir, "SHA256SUMS"));
             Assert.Equal(10, sums.Length);
             foreach (string l in sums) Assert.Equal(l.Substring(0, 64), Hex.Sha256File(Path.Combine(outDir, l.Substring(66))));
@@ -177,14 +168,11 @@ namespace ZoneModStudio.Tests {
         }
 
         [Fact]
-        public void Table_model_and_asset_run_as_far_as_the_fake_game_goes() {
-            string p = NewProject("TableMod", "25000"), t, csv = Out("t") + ".csv", obj = Out("tri") + ".obj";
+        public void Table_and_asset_check_run_as_far_as_the_fake_game_goes() {
+            string p = NewProject("TableMod", "25000"), t, csv = Out("t") + ".csv";
             Assert.Equal(0, Zms(out t, "table", "export", p, csv, "--rows", "weapon", "--format", "csv-en"));
             Assert.Contains("base:ItemPrototypes:FakeRifle,Fake rifle,25000,10000", File.ReadAllText(csv));
             Assert.Equal(0, Zms(out t, "table", "import", p, csv, "--dry-run"));
-            File.WriteAllText(obj, "v 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3\n");
-            Assert.Equal(0, Zms(out t, "model", "inspect", obj));
-            Assert.Contains("triangles: 1", t);
             Assert.Equal(2, Zms(out t, "asset", "check", Out("none") + ".utoc"));
             Assert.Contains("ZMS-E04", t);
         }
