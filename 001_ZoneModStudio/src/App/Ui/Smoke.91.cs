@@ -34,8 +34,8 @@ namespace ZoneModStudio.App.Ui
                 await smoke.Search("фейкова гвинт");
                 await smoke.SelectResult(r => r.R.Ref == "base:ItemPrototypes:FakeRifle", "FakeRifle for the close checks");
                 var dur = smoke.Row("item.durability");
-                // "1888" is picked up: 1880.0077.
-                await smoke.Type("FieldInput", "1888", tb => tb.Text == "1880.0077");
+                // "1888" goes into the box that shows 1880.0077, as the field shows it in the current language.
+                await smoke.Type("FieldInput", "1888", tb => tb.Text == dur.Show("1880.0077"));
                 smoke.Check(!smoke.vm.ReadyToClose() && smoke.vm.Dialog is MessageVm, "closing with a typed value that needs a choice asks first");
                 var ask = (MessageVm)smoke.vm.Dialog;
                 smoke.Check(ask.Id == "closeunapplied" && ask.Text.Contains("1888") && ask.Text.Contains(dur.Label),
@@ -53,7 +53,7 @@ namespace ZoneModStudio.App.Ui
                 // After cancelling the copies question, the field is no longer dirty, so the value
                 // has to be typed again to get the close question back.
                 smoke.Check(smoke.vm.Dialog is null && !dur.Dirty && closes == 0, "cancelling the question keeps the window");
-                await smoke.Type("FieldInput", "1888", tb => tb.Text == "1880.0077");
+                await smoke.Type("FieldInput", "1888", tb => tb.Text == dur.Show("1880.0077"));
                 smoke.Check(!smoke.vm.ReadyToClose() && smoke.vm.Dialog is MessageVm, "asked again");
                 await smoke.Click("CloseBack");
                 smoke.Check(smoke.vm.Dialog is null && closes == 0 && dur.Dirty, "going back keeps the window and the value");
