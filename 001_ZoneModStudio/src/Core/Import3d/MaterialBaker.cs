@@ -51,9 +51,12 @@ namespace ZoneModStudio.Core.Import3d
                 }, null, false);
             else
             {
-                var rough = Slot(s, m == null ? null : m.Rough, w, h, b, 1);
-                var metal = Slot(s, m == null ? null : m.Metal, w, h, b, 0);
-                var ao = Slot(s, m == null ? null : m.Ao, w, h, b, 1);
+                // Slots that read one image (glTF keeps roughness and metalness in one) share it
+                // scaled once.
+                var sized = new Dictionary<int, Rgb8>();
+                var rough = Slot(s, m == null ? null : m.Rough, w, h, b, 1, sized);
+                var metal = Slot(s, m == null ? null : m.Metal, w, h, b, 0, sized);
+                var ao = Slot(s, m == null ? null : m.Ao, w, h, b, 1, sized);
                 var px = new byte[w * h * 3];
                 for (int i = 0; i < w * h; i++) { px[3 * i] = rough[i]; px[3 * i + 1] = metal[i]; px[3 * i + 2] = ao[i]; }
                 b.Rma = new Rgb8(w, h, px);
@@ -89,14 +92,19 @@ namespace ZoneModStudio.Core.Import3d
 
         /// <summary>One channel: the slot's image channel times its factor, or the factor alone;
         /// a slot the file says nothing about (no image, no factor) takes unstated.</summary>
-        static byte[] Slot(Scene s, TexSlot t, int w, int h, BakedSet b, double unstated)
+        static byte[] Slot(Scene s, TexSlot t, int w, int h, BakedSet b, double unstated, Dictionary<int, Rgb8> sized)
         {
             var o = new byte[w * h];
             double factor = t == null || (t.Image < 0 && !t.FactorGiven) ? unstated : t.Factor;
             Rgba8 img = t == null ? null : Image(s, t.Image, b);
             if (img == null) { for (int i = 0; i < o.Length; i++) o[i] = Byte(255 * factor); return o; }
-            Rgb8 r = new Rgb8(img.W, img.H, img.Rgb());
-            if (r.W != w || r.H != h) r = Resample.BicubicRgb(r, w, h);
+            Rgb8 r;
+            if (!sized.TryGetValue(t.Image, out r))
+            {
+                r = new Rgb8(img.W, img.H, img.Rgb());
+                if (r.W != w || r.H != h) r = Resample.BicubicRgb(r, w, h);
+                sized[t.Image] = r;
+            }
             int ch = Math.Max(0, Math.Min(2, t.Channel));
             for (int i = 0; i < o.Length; i++) o[i] = Byte(r.Px[3 * i + ch] * factor);
             return o;
