@@ -567,7 +567,7 @@ namespace ZoneModStudio.Core.Index
             if (current == null || !IsKey(current.BuildKey)) return made;
             SnapshotInfo have = ReadInfo(FileFor(roots, current.BuildKey));
             if (have == null) made.Add(Write(current, roots));
-            else UpgradeCurrent(current, roots);
+            else if (have.Outdated) UpgradeCurrent(current, roots);
             Prune(roots, Cap(roots), current.BuildKey);
             return made;
         }
