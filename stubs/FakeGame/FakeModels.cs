@@ -35,7 +35,7 @@ namespace ZoneModStudio.Stubs
         /// <summary>The schema (for the exe at exePath) and the container, into the install at root.</summary>
         public static void Write(string root, string exePath, string paksDir)
         {
-            string sha = Hex.Sha256(File.ReadAllBytes(exePath));
+            string sha = Hex.Sha256File(exePath);
             var classes = new JObject();
             foreach (string c in new[] { "StaticMesh", "SkeletalMesh", "Texture2D", "StaticMeshSocket", "SkeletalMeshSocket" })
                 classes["/Script/Engine." + c] = new JObject { ["props"] = new List<object>() };
