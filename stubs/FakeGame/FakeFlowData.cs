@@ -145,13 +145,7 @@ namespace ZoneModStudio.Stubs
             var rows = new List<string[]>(Items);
             rows.Add(new[] { "FakeMedkit", null, "Type=EItemType::Consumable|ConsumableType=EConsumableType::Medicine|Cost=" + (update ? "210.0" : "189.0") + "|Weight=0.1", "Fake medkit", "Фейкова аптечка" });
             rows.Add(new[] { update ? "FakeNewNote" : "FakeOldNote", null, "Type=EItemType::Info|Cost=10.0|Weight=0.1", null, null });
-            foreach (string[] r in rows)
-            {
-                items.Add(FakeGame.Root(FakeGame.Items, r[0], r[1], "SID=" + r[0] + "|" + r[2]));
-                if (r[3] == null) continue;
-                en["sid_items_" + r[0] + "_name"] = r[3];
-                uk["sid_items_" + r[0] + "_name"] = r[4];
-            }
+            FakeGame.AddItems(rows, items, uk, en);
             foreach (string[] t in Texts)
             {
                 en[t[0]] = t[1];

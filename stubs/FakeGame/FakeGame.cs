@@ -55,6 +55,19 @@ namespace ZoneModStudio.Stubs
 
         public static string GamePath(string rest) { return GameDir + "/" + rest; }
 
+        /// <summary>Item rows (key, parent key, fields, English name, Ukrainian name; no name: a
+        /// hidden record) into the item list, their names into the texts.</summary>
+        internal static void AddItems(IEnumerable<string[]> rows, List<CfgNode> items, Dictionary<string, string> uk, Dictionary<string, string> en)
+        {
+            foreach (string[] r in rows)
+            {
+                items.Add(Root(Items, r[0], r[1], "SID=" + r[0] + "|" + r[2]));
+                if (r[3] == null) continue;
+                en["sid_items_" + r[0] + "_name"] = r[3];
+                uk["sid_items_" + r[0] + "_name"] = r[4];
+            }
+        }
+
         /// <summary>Writes the fake install into root; projectVersion goes into DefaultGame.ini. flat
         /// puts the item file, stored, into pakchunk0 and compresses the NPC file instead; update
         /// writes the next game version's numbers (FakeFlowData).</summary>
@@ -71,13 +84,7 @@ namespace ZoneModStudio.Stubs
             var items = new List<CfgNode>();
             var uk = new Dictionary<string, string>();
             var en = new Dictionary<string, string>();
-            foreach (string[] r in ItemRecords)
-            {
-                items.Add(Root(Items, r[0], r[1], "SID=" + r[0] + "|" + r[2]));
-                if (r[3] == null) continue;
-                en["sid_items_" + r[0] + "_name"] = r[3];
-                uk["sid_items_" + r[0] + "_name"] = r[4];
-            }
+            AddItems(ItemRecords, items, uk, en);
             var files = new Dictionary<string, byte[]>();
             FakeFlowData.Write(root, files, items, uk, en, update);
             files[GamePath("Content/Localization/Game/uk/Game.locres")] = LegacyLocresWriter.Write(LocresReader.GameNamespace, uk);
