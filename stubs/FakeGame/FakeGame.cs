@@ -158,18 +158,33 @@ namespace ZoneModStudio.Stubs
             return file.ToArray();
         }
 
+        /// <summary>data cut into frames of BlockSize bytes, each a single stored block (header 0xCC
+        /// 0x06, then the bytes): the frame the stand-in decodes.</summary>
+        public static List<byte[]> StoredFrames(byte[] data)
+        {
+            var frames = new List<byte[]>();
+            for (int at = 0; at < data.Length; at += BlockSize)
+            {
+                int n = Math.Min(BlockSize, data.Length - at);
+                var frame = new byte[2 + n];
+                frame[0] = 0xCC; frame[1] = 0x06;
+                Buffer.BlockCopy(data, at, frame, 2, n);
+                frames.Add(frame);
+            }
+            return frames;
+        }
+
         /// <summary>
-        /// A pak v8 with one entry compressed under the method "Oodle": each block is one frame of
-        /// a single stored block (header 0xCC 0x06, then the bytes), the frame the stand-in decodes.
+        /// A pak v8 with one entry compressed under the method "Oodle": each block is one of the
+        /// StoredFrames.
         /// </summary>
         public static byte[] CompressedPak(string name, byte[] data)
         {
             var packed = new MemoryStream();
             var ends = new List<long>();
-            for (int at = 0; at < data.Length; at += BlockSize)
+            foreach (byte[] frame in StoredFrames(data))
             {
-                packed.WriteByte(0xCC); packed.WriteByte(0x06);
-                packed.Write(data, at, Math.Min(BlockSize, data.Length - at));
+                packed.Write(frame, 0, frame.Length);
                 ends.Add(packed.Length);
             }
             byte[] body = packed.ToArray();

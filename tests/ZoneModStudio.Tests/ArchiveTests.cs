@@ -92,16 +92,14 @@ namespace ZoneModStudio.Tests {
         }
 
         // A pak v11 as games ship them: entries encoded in the primary index, named by the full
-        // directory index; compressed files are cut into stored frames of FakeGame.BlockSize.
+        // directory index; compressed files are cut into FakeGame.StoredFrames.
         static byte[] PakV11(IDictionary<string, byte[]> files, ICollection<string> compressed) {
             var body = new MemoryStream(); var enc = new MemoryStream(); var fdi = new MemoryStream();
             var ew = new BinaryWriter(enc); var fw = new BinaryWriter(fdi);
             fw.Write(files.Count);
             foreach (var f in files) {
                 bool pack = compressed.Contains(f.Key);
-                var blocks = new List<byte[]>();
-                for (int at = 0; pack && at < f.Value.Length; at += FakeGame.BlockSize)
-                    blocks.Add(new byte[] { 0xCC, 6 }.Concat(f.Value.Skip(at).Take(FakeGame.BlockSize)).ToArray());
+                var blocks = pack ? FakeGame.StoredFrames(f.Value) : new List<byte[]>();
                 byte[] stored = pack ? blocks.SelectMany(b => b).ToArray() : f.Value;
                 int slash = f.Key.LastIndexOf('/') + 1;
                 LegacyLocresWriter.FString(fw, f.Key.Substring(0, slash)); fw.Write(1);
