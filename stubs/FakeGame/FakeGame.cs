@@ -1,5 +1,5 @@
 // STAND-IN: this program stands in for an install of the game, which cannot be had here. It writes
-// a small synthetic install into the folder it is given (see README, "Fake game"): the fake-game
+// a small synthetic install into the folder it is given (see README, "Stand-ins"): the fake-game
 // marker, the pak the locator looks for (written with the project's PakWriterV8) holding cfg.bin
 // records, uk/en locres and DefaultGame.ini, a second pak whose one entry is block-compressed in
 // stored frames (what the BlockDecoder stand-in decodes), a dummy game exe and ~mods;
