@@ -1,5 +1,5 @@
 // STAND-IN: this program stands in for an install of the game, which cannot be had here. It writes
-// a small synthetic install into the folder it is given (see README, "Fake game"): the fake-game
+// a small synthetic install into the folder it is given (see README, "Stand-ins"): the fake-game
 // marker, the pak the locator looks for (written with the project's PakWriterV8) holding cfg.bin
 // records, uk/en locres and DefaultGame.ini, a second pak whose one entry is block-compressed in
 // stored frames (what the BlockDecoder stand-in decodes), a dummy game exe and ~mods;
@@ -55,6 +55,19 @@ namespace ZoneModStudio.Stubs
 
         public static string GamePath(string rest) { return GameDir + "/" + rest; }
 
+        /// <summary>Item rows (key, parent key, fields, English name, Ukrainian name; no name: a
+        /// hidden record) into the item list, their names into the texts.</summary>
+        internal static void AddItems(IEnumerable<string[]> rows, List<CfgNode> items, Dictionary<string, string> uk, Dictionary<string, string> en)
+        {
+            foreach (string[] r in rows)
+            {
+                items.Add(Root(Items, r[0], r[1], "SID=" + r[0] + "|" + r[2]));
+                if (r[3] == null) continue;
+                en["sid_items_" + r[0] + "_name"] = r[3];
+                uk["sid_items_" + r[0] + "_name"] = r[4];
+            }
+        }
+
         /// <summary>Writes the fake install into root; projectVersion goes into DefaultGame.ini. flat
         /// puts the item file, stored, into pakchunk0 and compresses the NPC file instead; update
         /// writes the next game version's numbers (FakeFlowData).</summary>
@@ -71,13 +84,7 @@ namespace ZoneModStudio.Stubs
             var items = new List<CfgNode>();
             var uk = new Dictionary<string, string>();
             var en = new Dictionary<string, string>();
-            foreach (string[] r in ItemRecords)
-            {
-                items.Add(Root(Items, r[0], r[1], "SID=" + r[0] + "|" + r[2]));
-                if (r[3] == null) continue;
-                en["sid_items_" + r[0] + "_name"] = r[3];
-                uk["sid_items_" + r[0] + "_name"] = r[4];
-            }
+            AddItems(ItemRecords, items, uk, en);
             var files = new Dictionary<string, byte[]>();
             FakeFlowData.Write(root, files, items, uk, en, update);
             files[GamePath("Content/Localization/Game/uk/Game.locres")] = LegacyLocresWriter.Write(LocresReader.GameNamespace, uk);
@@ -151,18 +158,33 @@ namespace ZoneModStudio.Stubs
             return file.ToArray();
         }
 
+        /// <summary>data cut into frames of BlockSize bytes, each a single stored block (header 0xCC
+        /// 0x06, then the bytes): the frame the stand-in decodes.</summary>
+        public static List<byte[]> StoredFrames(byte[] data)
+        {
+            var frames = new List<byte[]>();
+            for (int at = 0; at < data.Length; at += BlockSize)
+            {
+                int n = Math.Min(BlockSize, data.Length - at);
+                var frame = new byte[2 + n];
+                frame[0] = 0xCC; frame[1] = 0x06;
+                Buffer.BlockCopy(data, at, frame, 2, n);
+                frames.Add(frame);
+            }
+            return frames;
+        }
+
         /// <summary>
-        /// A pak v8 with one entry compressed under the method "Oodle": each block is one frame of
-        /// a single stored block (header 0xCC 0x06, then the bytes), the frame the stand-in decodes.
+        /// A pak v8 with one entry compressed under the method "Oodle": each block is one of the
+        /// StoredFrames.
         /// </summary>
         public static byte[] CompressedPak(string name, byte[] data)
         {
             var packed = new MemoryStream();
             var ends = new List<long>();
-            for (int at = 0; at < data.Length; at += BlockSize)
+            foreach (byte[] frame in StoredFrames(data))
             {
-                packed.WriteByte(0xCC); packed.WriteByte(0x06);
-                packed.Write(data, at, Math.Min(BlockSize, data.Length - at));
+                packed.Write(frame, 0, frame.Length);
                 ends.Add(packed.Length);
             }
             byte[] body = packed.ToArray();
