@@ -57,7 +57,7 @@ namespace ZoneModStudio.Core.Edit
             string literal;
             try { literal = ValueLexer.Render(f.Kind, stored); }
             catch (ArgumentException) { throw new ZmsException(Codes.NotANumber, null); }
-            return SetLiteral(p, gi, r, path, fieldId, literal, inheritors, null);
+            return SetLiteral(p, gi, r, path, fieldId, literal, inheritors, null, f);
         }
 
         /// <summary>
@@ -66,7 +66,12 @@ namespace ZoneModStudio.Core.Edit
         /// </summary>
         public static SetResult SetLiteral(Project p, GameIndex gi, Record r, List<string> path, string fieldId, string literal, bool inheritors, string source)
         {
-            CardField f = FieldOf(gi, r, path, fieldId);
+            return SetLiteral(p, gi, r, path, fieldId, literal, inheritors, source, FieldOf(gi, r, path, fieldId));
+        }
+
+        // f is the field as FieldOf reads it, passed in by Set so it is read once.
+        private static SetResult SetLiteral(Project p, GameIndex gi, Record r, List<string> path, string fieldId, string literal, bool inheritors, string source, CardField f)
+        {
             var res = new SetResult { Vanilla = f.Vanilla };
             var origin = EditEntry.UserOrigin();
             if (source != null) origin["from"] = source;
