@@ -85,8 +85,7 @@ namespace ZoneModStudio.Core.Share
         public static string Exe16(GameIndex gi)
         {
             JObject g = gi == null || gi.Meta == null ? null : gi.Meta.Obj("game");
-            string sha = g == null ? null : g.Str("exeSha256");
-            return sha == null ? null : sha.Substring(0, Math.Min(16, sha.Length));
+            return Proof.Evidence.Exe16(g == null ? null : g.Str("exeSha256"));
         }
 
         public static byte[] FileBytes(JObject share)
