@@ -16,8 +16,13 @@ namespace ZoneModStudio.Core.Proof
 
         public string Label(string lang) { return (lang == "uk" ? LabelUk ?? LabelEn : LabelEn ?? LabelUk) ?? Id; }
 
+        // The sections as read, by name: gates.json is loaded once, so each is read once.
+        static readonly Dictionary<string, List<OwnGateTest>> sections = new Dictionary<string, List<OwnGateTest>>();
+
         internal static List<OwnGateTest> Read(string section)
         {
+            lock (sections)
+                if (sections.TryGetValue(section, out var read)) return read;
             var list = new List<OwnGateTest>();
             foreach (object o in Gates.Data.Arr(section) ?? new List<object>())
             {
@@ -28,6 +33,7 @@ namespace ZoneModStudio.Core.Proof
                 foreach (object m in t.Arr("mechanisms") ?? new List<object>()) if (m is string) g.Mechanisms.Add((string)m);
                 list.Add(g);
             }
+            lock (sections) sections[section] = list;
             return list;
         }
 
