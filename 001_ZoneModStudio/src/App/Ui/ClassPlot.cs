@@ -80,10 +80,11 @@ namespace ZoneModStudio.App.Ui
             foreach (Record r in pop)
             {
                 bool ex, ey;
-                double? x = Value(gi, edits, r, m.FieldX, false, out ex), y = Value(gi, edits, r, m.FieldY, false, out ey);
+                double? xNow, yNow;
+                double? x = Value(gi, edits, r, m.FieldX, out xNow, out ex), y = Value(gi, edits, r, m.FieldY, out yNow, out ey);
                 if (x == null || y == null) continue;
                 m.Points.Add(new PlotPoint { Record = r, X = x.Value, Y = y.Value, Changed = ex || ey,
-                    XNow = Value(gi, edits, r, m.FieldX, true, out ex) ?? x.Value, YNow = Value(gi, edits, r, m.FieldY, true, out ey) ?? y.Value });
+                    XNow = xNow ?? x.Value, YNow = yNow ?? y.Value });
             }
             m.LogX = logX ?? WantsLog(m.Points.Select(q => q.X));
             m.LogY = logY ?? WantsLog(m.Points.Select(q => q.Y));
@@ -133,10 +134,13 @@ namespace ZoneModStudio.App.Ui
             }
         }
 
-        // The record's first value of the field as the reader sees it (rpm as shots a minute),
-        // with the project's edit at that place when now; edited tells whether there is one.
-        static double? Value(GameIndex gi, Dictionary<string, EditEntry> edits, Record r, FieldDef def, bool now, out bool edited)
+        // The record's first value of the field as the reader sees it (rpm as shots a minute), read
+        // from one walk of the record's tree: the game's value, and as now the value with the
+        // project's edit at that place (null when the edit is no number); edited tells whether
+        // there is one.
+        static double? Value(GameIndex gi, Dictionary<string, EditEntry> edits, Record r, FieldDef def, out double? now, out bool edited)
         {
+            now = null;
             edited = false;
             foreach (KeyValuePair<Record, FieldDef> t in CardLinks.TargetsOf(gi, r, def))
             {
@@ -144,17 +148,24 @@ namespace ZoneModStudio.App.Ui
                 try { tree = gi.Tree(t.Key); } catch (Exception) { tree = null; }
                 CfgNode node = tree == null ? null : tree.Find(t.Value.Path);
                 if (node == null || node.Kids != null) continue;
-                string raw = node.Value;
                 EditEntry e;
-                if (edits.TryGetValue(RecordCompare.KeyOf(t.Key, t.Value.Path), out e)) { edited = true; if (now) raw = e.Value; }
-                string k = raw == null ? null : ValueLexer.KindOf(raw);
-                if (k != "int" && k != "float" && k != "percent") return null;
-                double v;
-                try { v = ValueLexer.Scalar(raw); } catch (FormatException) { return null; }
-                if (def.Converter == "rpm") return v > 0 ? NumberInput.ToDisplay("rpm", v) : (double?)null;
-                return v;
+                edited = edits.TryGetValue(RecordCompare.KeyOf(t.Key, t.Value.Path), out e);
+                double? game = Number(node.Value, def);
+                now = edited ? Number(e.Value, def) : game;
+                return game;
             }
             return null;
+        }
+
+        // A stored value as the reader sees it; null when it is no number.
+        static double? Number(string raw, FieldDef def)
+        {
+            string k = raw == null ? null : ValueLexer.KindOf(raw);
+            if (k != "int" && k != "float" && k != "percent") return null;
+            double v;
+            try { v = ValueLexer.Scalar(raw); } catch (FormatException) { return null; }
+            if (def.Converter == "rpm") return v > 0 ? NumberInput.ToDisplay("rpm", v) : (double?)null;
+            return v;
         }
     }
 }
