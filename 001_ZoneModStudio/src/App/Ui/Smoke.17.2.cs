@@ -74,8 +74,6 @@ namespace ZoneModStudio.App.Ui
             vm.CloseWindow = () => { closes = closes + 1; };
             Check(!vm.ReadyToClose() && vm.Dialog is MessageVm, "asked again");
             await Click("CloseConfirm");
-            // A null PendingCloseAction means no close is still held back, so a second question
-            // would have shown up here.
             await Wait(() => closes > 0, 3000, "the close after one confirmation");
             Check(vm.Dialog == null && !vm.HasQueued && LogHas("waiting operation cancelled (Studio closed)"),
                   "one confirmation closes Studio and cancels the wait; no second question");

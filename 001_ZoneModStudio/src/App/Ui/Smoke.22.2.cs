@@ -15,13 +15,13 @@ namespace ZoneModStudio.App.Ui
     /// </summary>
     public sealed partial class Smoke
     {
+        // Runs a check with this runner as its test driver.
+        Task Run(Func<Smoke, Task> body) => body(this);
+
         /// <summary>
         /// Each check runs inside Run with the test driver t. Closing is never actually performed:
         /// CloseWindow is swapped for a counter, so "closed" means the counter went up.
         /// </summary>
-        // Runs a check with this runner as its test driver.
-        Task Run(Func<Smoke, Task> body) => body(this);
-
         async void Closing() => await Run(async t =>
         {
             await t.GoEditor();

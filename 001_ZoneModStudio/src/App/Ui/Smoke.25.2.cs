@@ -15,10 +15,6 @@ namespace ZoneModStudio.App.Ui
             internal Smoke cyy;
             internal string target, sha1;
 
-            /// <summary>
-            /// Hint checks drive the real editor window; each edit is reverted before the next
-            /// record so later checks start from unedited rows.
-            /// </summary>
             // The rows a hint check reads, and the controls that belong to them.
             sealed class nb
             {
@@ -41,6 +37,10 @@ namespace ZoneModStudio.App.Ui
             // The magazine row's box, looked up again after an apply may have rebuilt the row.
             bool dco(TextBox t) { return t.DataContext is FieldRowVm r && r.F.Def.Id == "weapon.magazine"; }
 
+            /// <summary>
+            /// Hint checks drive the real editor window; each edit is reverted before the next
+            /// record so later checks start from unedited rows.
+            /// </summary>
             internal async Task CheckHints()
             {
                 nb f = new nb();

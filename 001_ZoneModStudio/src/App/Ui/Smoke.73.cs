@@ -94,16 +94,16 @@ namespace ZoneModStudio.App.Ui
             await Choose("StatsOff");
         }
 
-        /// <summary>
-        /// Yes from a fresh question, off and on again in Settings, and the kill switch
-        /// written into settings.json by hand while the Studio runs.
-        /// </summary>
         // The window reads its high contrast brushes again, as on a change in Windows.
         void WinHighContrast() { vm.ContrastChanged(); }
 
         // The run's window takes the focus back.
         void OnWin() { host.Activate(); }
 
+        /// <summary>
+        /// Yes from a fresh question, off and on again in Settings, and the kill switch
+        /// written into settings.json by hand while the Studio runs.
+        /// </summary>
         private async Task StatsOpening()
         {
             var S = vm.S.Settings.Data.Ensure("stats");
