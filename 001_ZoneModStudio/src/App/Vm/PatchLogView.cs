@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using ZoneModStudio.Core.Check;
 using ZoneModStudio.Core.Text;
 
@@ -26,10 +25,7 @@ namespace ZoneModStudio.App.Vm
                     : System.IO.Path.Combine(System.IO.Path.GetDirectoryName(mod.Str("buildPath")), "build.json");
                 // Only installed mods whose build.json is still beside their build take part.
                 if (man == null || mod.Str("state") != "installed" || !System.IO.File.Exists(man)) continue;
-                DateTime when;
-                var at = DateTime.TryParse(mod.Str("installedUtc"), CultureInfo.InvariantCulture,
-                    DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out when) ? (DateTime?)when : null;
-                builds.Add(BuildManifest.From(Json.ReadFile(man), mod.Str("modName"), at));
+                builds.Add(BuildManifest.From(Json.ReadFile(man), mod.Str("modName"), MainVm.ParseUtc(mod.Str("installedUtc"))));
             }
             LogCheckResult session;
             string dir = main.S.GameLogDir;
