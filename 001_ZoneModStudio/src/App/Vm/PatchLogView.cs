@@ -28,8 +28,7 @@ namespace ZoneModStudio.App.Vm
                 builds.Add(BuildManifest.From(Json.ReadFile(man), mod.Str("modName"), MainVm.ParseUtc(mod.Str("installedUtc"))));
             }
             LogCheckResult session;
-            string dir = main.S.GameLogDir;
-            v.Log = PatchLog.ReadFile(dir == null ? null : System.IO.Path.Combine(dir, Core.Game.GameLog.FileName), out session);
+            v.Log = PatchLog.ReadFile(InstalledMods.LogFile(main), out session);
             v.SessionUtc = session == null ? v.Log.SessionStartUtc : session.SessionStartUtc;
             v.Proofs = PatchLog.Match(v.Log, builds, v.SessionUtc);
             try { v.Running = main.S.Guard.Running().Count > 0; } catch (Exception) { v.Running = false; }
