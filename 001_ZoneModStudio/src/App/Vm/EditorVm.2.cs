@@ -42,7 +42,7 @@ namespace ZoneModStudio.App.Vm
         {
             if (!ReferenceEquals(shownP, P))
             {
-                try { History?.Flush(); } catch (Exception ex) { Log.Warn("history not written: " + ex.Message); }
+                FlushHistory();
                 shownP = P;
                 History = P == null ? null : ProjectHistory.Open(P);
                 if (History != null && History.Problem != null) Log.Warn("history: " + History.Problem);
