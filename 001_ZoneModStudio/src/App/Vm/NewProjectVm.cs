@@ -2,6 +2,7 @@ using System;
 using System.Windows.Input;
 using ZoneModStudio.App.Ui;
 using ZoneModStudio.Core.Edit;
+using ZoneModStudio.Core.Platform;
 using ZoneModStudio.Core.Safety;
 using ZoneModStudio.Core.Text;
 using ZoneModStudio.Core.Diag;

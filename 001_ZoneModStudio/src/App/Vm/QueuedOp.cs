@@ -1,9 +1,12 @@
 using System;
 using ZoneModStudio.App.Ui;
+using ZoneModStudio.App.View;
 using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Index;
+using ZoneModStudio.Core.Mods;
 using ZoneModStudio.Core.Present;
 using ZoneModStudio.Core.Safety;
+using ZoneModStudio.Core.Update;
 
 namespace ZoneModStudio.App.Vm
 {
