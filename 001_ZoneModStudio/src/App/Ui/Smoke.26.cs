@@ -2,7 +2,12 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Controls;
+using ZoneModStudio.App.Pipeline;
+using ZoneModStudio.App.Pipeline.Operations;
+using ZoneModStudio.App.State;
 using ZoneModStudio.App.Vm;
+using ZoneModStudio.Core.Cll;
+using ZoneModStudio.Core.Forge;
 using ZoneModStudio.Core.Records;
 
 namespace ZoneModStudio.App.Ui
