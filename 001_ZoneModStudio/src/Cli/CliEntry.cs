@@ -454,8 +454,10 @@ namespace ZoneModStudio.Cli
                     + (f.Editable ? f.Kind : "locked:" + f.Lock) + (f.Experimental ? " " + Text.Strings.Get("label.experimental") : "") + census);
                 Console.WriteLine("      " + f.Record.Ref + "  " + f.PathText
                     + (f.Shadowed ? "  (not used by the game: the magazine " + f.ShadowedBy.Key + " sets the capacity)" : ""));
-                // The "shadowed" note is skipped because the line above already explains it.
-                foreach (var n in f.Notes) if (n != "shadowed") Console.WriteLine("      note: " + n);
+                // The "shadowed" note is skipped because the line above already explains it; an
+                // inherited value names the parent it comes from.
+                foreach (var n in f.Notes) if (n != "shadowed") Console.WriteLine("      note: " + (n.StartsWith("inherited:", StringComparison.Ordinal)
+                    ? Text.Strings.Format("ui.field.inherited", n.Substring("inherited:".Length)) : n));
             }
             if (a.Has("--all-fields") || a.Has("--text"))
                 foreach (var c in card.Records)

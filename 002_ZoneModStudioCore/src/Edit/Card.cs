@@ -53,7 +53,8 @@ namespace ZoneModStudio.Core.Edit
 
     /// <summary>
     /// The card of one record: the records its catalogued fields sit on (the record and the
-    /// cards linked from it), the records that inherit it, and each catalogued field found there.
+    /// cards linked from it), the records that inherit it, and each catalogued field found there
+    /// or handed down to such a record by a parent (noted "inherited:" and the parent's ref).
     /// </summary>
     public sealed class RecordCard
     {
@@ -91,6 +92,15 @@ namespace ZoneModStudio.Core.Edit
                     foreach (var leaf in Expand(tree, t.Value.Path))
                     {
                         CfgNode n = tree.Find(leaf.Key);
+                        // A value the record lacks is the one its nearest parent of its group holds.
+                        Record from = null;
+                        if (n == null)
+                            foreach (Record c in Resolver.Chain(t.Key, gi.Records))
+                            {
+                                if (c.Group != t.Key.Group) break;
+                                CfgNode ct = gi.Tree(c);
+                                if (ct != null && (n = ct.Find(leaf.Key)) != null) { from = c; break; }
+                            }
                         if (n == null || n.Kids != null) continue;
                         var f = new CardField { Def = t.Value, Record = t.Key, Path = leaf.Key, Element = leaf.Value, Vanilla = n.Value };
                         f.Census = gi.CensusFor(t.Key.Group, leaf.Key);
@@ -100,6 +110,7 @@ namespace ZoneModStudio.Core.Edit
                         if (mags != null && mags.HasMagazine && t.Key.Group == Magazines.SetupGroup
                             && string.Join("/", leaf.Key.ToArray()) == string.Join("/", Magazines.WeaponCapacityPath))
                         { f.Shadowed = true; f.ShadowedBy = mags.Default[0]; f.Notes.Add("shadowed"); }
+                        if (from != null) f.Notes.Add("inherited:" + from.Ref);
                         Classify(gi, f);
                         card.Fields.Add(f);
                     }
