@@ -112,7 +112,8 @@ namespace ZoneModStudio.Core.Edit
             CfgNode tree;
             if (!trees.TryGetValue(rec.Id, out tree)) trees[rec.Id] = tree = gi.Tree(rec);
             if (tree == null) return Refuse(it, "record", null);
-            CfgNode node = tree.Find(it.Path);
+            // A leaf the record lacks is read from its parents: the edit adds it to the record.
+            CfgNode node = tree.Find(it.Path) ?? Magazines.Inherited(gi, rec, it.Path);
             // Only leaf nodes can be edited; a node with children is a section.
             if (node == null || node.Kids != null) return Refuse(it, "field", null);
             FieldDef def = it.FieldId == null ? null : FieldCatalog.Get(it.FieldId, rec.Group);

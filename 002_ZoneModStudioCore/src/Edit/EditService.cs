@@ -137,7 +137,8 @@ namespace ZoneModStudio.Core.Edit
         private static CardField FieldOf(GameIndex gi, Record r, List<string> path, string fieldId)
         {
             CfgNode tree = gi.Tree(r);
-            CfgNode n = tree == null ? null : tree.Find(path);
+            // A field the record lacks is set on the record from the value its parents hand down.
+            CfgNode n = tree == null ? null : tree.Find(path) ?? Magazines.Inherited(gi, r, path);
             if (n == null || n.Kids != null) throw new ZmsException(Codes.NoSuchField, r.Ref + "/" + string.Join("/", path.ToArray()));
             var f = new CardField { Record = r, Path = path, Vanilla = n.Value,
                 Def = fieldId != null ? FieldCatalog.Get(fieldId, r.Group) : FieldCatalog.ByPath(r.Group, path) };

@@ -331,7 +331,8 @@ namespace ZoneModStudio.Core.Edit {
 			}
 			var segs = new List<string>(path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries));
 			CfgNode tree = gi.Tree(rec);
-			CfgNode node = tree == null ? null : tree.Find(segs);
+			// A field the record lacks names the value its parents hand down.
+			CfgNode node = tree == null ? null : tree.Find(segs) ?? Magazines.Inherited(gi, rec, segs);
 			// Only a leaf can be set: a node with children is a section, and an empty path would
 			// name the whole record.
 			if (node == null || node.Kids != null || segs.Count == 0) {
@@ -546,7 +547,7 @@ namespace ZoneModStudio.Core.Edit {
 		static void Value(TextParse t, TextLine l, GameIndex gi, string lang) {
 			string raw = l.ValueText ?? "";
 			CfgNode tree = gi.Tree(l.Record);
-			CfgNode node = tree == null ? null : tree.Find(l.Path);
+			CfgNode node = tree == null ? null : tree.Find(l.Path) ?? Magazines.Inherited(gi, l.Record, l.Path);
 			FieldDef def = l.FieldId == null ? null : FieldCatalog.Get(l.FieldId, l.Record.Group);
 			// The field is classified from the record's unedited value and the census of that path
 			// across the group, not from the typed value.
