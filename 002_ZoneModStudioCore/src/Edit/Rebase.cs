@@ -35,7 +35,8 @@ namespace ZoneModStudio.Core.Edit
                 return r;
             }
             var path = e.Path;
-            var here = root.Find(path);
+            // A field the record lacks is checked against the value its parents hand down.
+            var here = root.Find(path) ?? v.Inherited(e.Pack, e.Bin, e.Root, path);
             var anchor = e.Anchor;
             // An empty anchor always matches, so such an edit is checked at its old path only.
             if (!AnchorMatches(root, anchor))

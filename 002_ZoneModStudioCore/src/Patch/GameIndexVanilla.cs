@@ -68,5 +68,11 @@ namespace ZoneModStudio.Core.Patch
             return bin.EndsWith(".cfg.bin", StringComparison.Ordinal)
                 && gi.DuplicateRefs.Contains(Model.Packs.LayerOf(pack) + ":" + bin.Substring(0, bin.Length - ".cfg.bin".Length) + ":" + root);
         }
+
+        public CfgNode Inherited(string pack, string bin, string root, IList<string> path)
+        {
+            var r = Rec(pack, bin, root);
+            return r == null ? null : Edit.Magazines.Inherited(gi, r, path);
+        }
     }
 }

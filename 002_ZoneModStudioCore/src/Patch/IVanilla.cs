@@ -23,5 +23,9 @@ namespace ZoneModStudio.Core.Patch {
 
         /// <summary>True when more than one pack defines that root.</summary>
         bool Ambiguous(string pack, string bin, string root);
+
+        /// <summary>The node at that path of the root or, where the root lacks it, of its nearest
+        /// parent of the same group that holds it.</summary>
+        CfgNode Inherited(string pack, string bin, string root, IList<string> path);
     }
 }

@@ -120,6 +120,10 @@ namespace ZoneModStudio.Core.Patch {
                         indexes.Add(idx);
                         cur = cur.Kids[idx];
                     }
+                    // A leaf the root takes from its parents is added to the root, after its own
+                    // children at each level it lacks.
+                    if (cur == null && (cur = v.Inherited(edit.Pack, edit.Bin, edit.Root, edit.Path)) != null)
+                        while (indexes.Count < edit.Path.Count) indexes.Add(int.MaxValue);
                     // Path.Count == 0 leaves cur at the root, which has children, so an empty path
                     // is reported missing here and never reaches the leaf lookups further down.
                     if (cur == null || cur.Kids != null || edit.Path.Count == 0) {
@@ -275,13 +279,32 @@ namespace ZoneModStudio.Core.Patch {
                 CfgNode vn = v.Root(pack, bin, n.Name);
                 // Roots missing from vanilla get no Diff, so their edits show up as expected
                 // changes that are missing.
-                if (vn != null) target[n.Name] = vn;
+                if (vn != null) { target[n.Name] = vn = vn.Clone(); Inherit(v, pack, bin, n.Name, vn, n, new List<string>()); }
             }
             Dictionary<string, CfgNode> merged = PatchSimulator.Simulate(target, nodes);
             // Changed entries are compared by [0] path and [2] new value, matching the layout of
             // Expected.
             foreach (var kv in target) fc.Roots[kv.Key] = PatchSimulator.Compare(kv.Value, merged[kv.Key]);
             return fc;
+        }
+
+        // Each leaf the patch sets that the root takes from its parents is put in the root's copy
+        // with the inherited value, so the replay shows setting it as a change, not an addition.
+        static void Inherit(IVanilla v, string pack, string bin, string root, CfgNode vn, PatchNode p, List<string> path) {
+            if (p.Kids != null) {
+                foreach (PatchNode k in p.Kids) { path.Add(k.Name); Inherit(v, pack, bin, root, vn, k, path); path.RemoveAt(path.Count - 1); }
+                return;
+            }
+            CfgNode from = vn.Find(path) == null ? v.Inherited(pack, bin, root, path) : null;
+            if (from == null || from.Kids != null) return;
+            CfgNode at = vn;
+            // A leaf of the root's own on the way stops the walk: the replay then shows the addition.
+            for (int i = 0; i < path.Count - 1 && at.Kids != null; i++) {
+                CfgNode k = at.Child(path[i]);
+                if (k == null) at.Kids.Add(k = new CfgNode { Name = path[i], Kids = new List<CfgNode>() });
+                at = k;
+            }
+            if (at.Kids != null) at.Kids.Add(new CfgNode { Name = path[path.Count - 1], Value = from.Value });
         }
 
         public static List<FileCheck> Verify(PatchPlan plan, IVanilla v) {
