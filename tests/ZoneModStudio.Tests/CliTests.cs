@@ -95,6 +95,23 @@ namespace ZoneModStudio.Tests {
         }
 
         [Fact]
+        public void A_field_the_variant_inherits_is_shown_set_listed_exported_and_built_on_the_variant() {
+            string p = Out("InhMod") + ".zmsproj", t, file = Out("inh") + ".txt", b = Out("inh");
+            Assert.Equal(0, Zms(out t, "show", "FakeRifleVariant"));
+            Assert.Matches(@"item\.weight +Weight, kg +3\.3 [^\n]*\n +base:ItemPrototypes:FakeRifleVariant  Weight\n +note: inherited from base:ItemPrototypes:FakeRifle\n", t);
+            Assert.Equal(0, Zms(out t, "new", p, "--name", "InhMod"));
+            Assert.Equal(0, Zms(out t, "set", p, "FakeRifleVariant", "item.weight", "4"));
+            Assert.Equal(0, Zms(out t, "edits", p));
+            Assert.Contains("ok              BaseGame FakeRifleVariant/Weight  3.3 -> 4.0", t);
+            Assert.Equal(0, Zms(out t, "text", "export", p, file));
+            Assert.Contains("(FakeRifleVariant) · Weight = 4", File.ReadAllText(file));
+            Assert.Equal(0, Zms(out t, "build", p, "--out", b));
+            using (var pak = PakFile.Open(Path.Combine(b, "InhMod_P.pak")))
+                Assert.Contains("FakeRifleVariant : struct.begin {bpatch}\n   Weight = 4.0\nstruct.end",
+                    System.Text.Encoding.UTF8.GetString(pak.Read(pak.Entries.Single(), null, true)));
+        }
+
+        [Fact]
         public void A_build_is_installed_updated_rolled_back_removed_restored_and_purged() {
             string p = NewProject("LifeMod", "25000"), t, b1 = Out("b1"), b2 = Out("b2");
             string mods = GameWriteGate.ModsDir(fx.Game), pak = Path.Combine(mods, "LifeMod_P.pak");
