@@ -25,8 +25,314 @@ public sealed partial class Smoke
 
     private async Task R2Flow()
     {
+#if ZMS_INLINE_STEPS // the first commit's text: the build runs the #else
+        // Later steps compare Clip.RecordedText, so the clipboard is faked for the whole flow.
+#else
         // Later steps compare Clip.Fake, so the clipboard is faked for the whole flow.
+#endif
         Clip.UseFake = true;
+#if ZMS_INLINE_STEPS // the first commit's inline steps, written against screens this Studio lacks: the build runs this Studio's own steps (#else)
+        await Soft("r2: game description on the card", async () =>
+        {
+            await OpenRecord(FakeRecord.First);
+            Check(Find<FrameworkElement>("CardDescription") != null, "description block is shown");
+            await ShotLight("50-r2-desc-card", false);
+            await FullSet("62a-r2-desc-card-dark", false);
+        });
+        await Soft("r2: search in descriptions", async () =>
+        {
+            await GoEditor();
+            await Focus("EditorSearch");
+            await Type("EditorSearch", "metal pipe");
+            await Wait(() => (vm.Page as EditorPageVm)?.Browser.Count > 0, 10000, "the description search");
+            await ShotLight("51-r2-desc-search", false);
+        });
+        await Soft("r2: description in the other language", async () =>
+        {
+            await GoEditor();
+            await Focus("EditorSearch");
+            await Type("EditorSearch", "коса");
+            await Wait(() => (vm.Page as EditorPageVm)?.Browser.Count > 0, 10000, "an action in the other language");
+            Check(((EditorPageVm)vm.Page).Browser.HasRus, "the result is marked untranslated");
+            MouseArrow(Need<Border>("EditorSearchBox").TranslatePoint(new Point(300, 180), shell), 1360, 320);
+            await ShotLight("52-r2-locale-other", false);
+            MouseArrow(Need<Border>("EditorSearchBox").TranslatePoint(new Point(300, 180), shell), 180, 760);
+        });
+        await Soft("r2: as in the game (weapon)", async () =>
+        {
+            await GoEditor();
+            await OpenRecord(FakeRecord.Weapon);
+            Check(Need<FrameworkElement>("CardResolve").Visibility == Visibility.Visible, "the switch is shown");
+            await ShotLight("53-r2-resolved-switch", false);
+            await Click("CardResolve");
+            // The card may report Resolved before its resolve work ends, so the wait also requires
+            // ResolveBusy to be false.
+            await Wait(() => (bool)vm.Editor.Card.Resolved && !vm.Editor.Card.ResolveBusy, 30000, "resolved with its parent");
+            await ShotLight("53b-r2-resolved-card", false);
+        });
+        string? r2Path = null;
+        await Soft("r2: damage bar follows the damage", async () =>
+        {
+            await Create(OpenPage.Duplicate);
+            await Page<DialogCreateVm>("DialogCreateBox");
+            FieldRowVm? b = DialogRowFor("RecordName");
+            Check(b?.Input != null, "the name field");
+            b!.Input!.Text = "SmokeDuplicate";
+            await Idle();
+            await Click("DialogApply");
+            await Wait(() => vm.Page is RecordVm r && r.OriginalPath == r2Path, 30000, "opened on the copy");
+            await Invoke<RecordVm>(r =>
+            {
+                IField f = r.Doc.Value.Field("GunDamageConfig.DamagePerDistance");
+                Num n = Need<FieldRowVm>("r->" + f.FullPath).Number!;
+                // Parsing and formatting use invariant culture, so the field text keeps "." as the
+                // decimal mark whatever the UI language. For example, "0.4" becomes "20".
+                n.Text = (double.Parse(n.Text, System.Globalization.CultureInfo.InvariantCulture) * 50.0).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            });
+            await InHighContrast(async () =>
+            {
+                var rec = (RecordVm)vm.Page;
+                MouseArrow(FramePoint(rec), 80, 720);
+                await ShotLight("54-r2-damage-bar-high", false);
+                NoColourOnlyState("high contrast record page");
+                await Shot("54-r2-damage-bar-high-dark", true);
+                await FullSet("69-r2-record-high-dark", true);
+            });
+            // Reloading from the original path drops the edited damage value. The wait below
+            // confirms nothing is left unsaved.
+            await Invoke<RecordVm>(r => r.ReloadTo(r.OriginalPath!));
+            await Wait(() => vm.Page is RecordVm x && !x.Dirty, 10000, "the copy reloaded");
+        });
+        await Soft("r2: as in the game (item)", async () =>
+        {
+            await GoEditor();
+            await OpenRecord(FakeRecord.Item);
+            Check(Find<FrameworkElement>("CardResolve") == null, "no switch without a parent");
+            await ShotLight("55-r2-resolved-item", false);
+            await HoverHelp("FieldStatWeight", "resolved.help");
+        });
+        await Soft("r2: high contrast", async () =>
+        {
+            await InHighContrast(async () =>
+            {
+                NoColourOnlyState("high contrast");
+                await Shot("56-r2-high-contrast-dark", true);
+                await FullSet("67-r2-editor-high-dark", false);
+            });
+        });
+        await Soft("r2: text size 200 % and 150 %", async () =>
+        {
+            // The window size is saved first and restored in the finally block, together with the
+            // scale "1". A failed check therefore cannot leave the shell small or scaled for the
+            // later steps.
+            int ow = width, oh = height;
+            width = 640;
+            height = 560;
+            try
+            {
+                foreach (var s in new[] { 2.0, 1.5 })
+                {
+                    // The scale is written with invariant culture as "2" or "1.5", never "1,5".
+                    Analysis = s.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    await Idle();
+                    await Shot("57-r2-scale-" + (s == 2 ? "200" : "150") + "-dark", true);
+                    // Nothing may be clipped at 640 × 560 under either scale.
+                    Check(Shots.Clipped(Need<FrameworkElement>("Toasts")).Count == 0, "the toasts fit at " + new Size(width, height));
+                    Check(Shots.Clipped(Need<FrameworkElement>("EditorSearchBox")).Count == 0, "the search fits at " + s + "×");
+                }
+            }
+            finally
+            {
+                Analysis = "1";
+                width = ow;
+                height = oh;
+                await Resize(ow, oh);
+            }
+            await GoEditor();
+            await JumpMenu();
+            await ShotMenu("66-r2-jump-menu-uk-dark");
+        });
+        await Soft("r2: settings accessibility", async () =>
+        {
+            await Choose("NavSettings");
+            await Wait(() => vm.Page is SettingsVm, 3000, "settings");
+            await ModsInView("DescriptionsRow");
+            await ShotLight("58-r2-settings-access", false);
+            await Shot("58b-r2-settings-access-dark", false);
+            await Click("SettingsLoadLast");
+            Check(LogHas(["read", "log sheet done"]), "the game log re-read is logged");
+            await Choose("NavEditor");
+        });
+        await Soft("r2: faction relations", async () =>
+        {
+            await Create(OpenPage.Relations);
+            await Wait(() => vm.Dialog is RelationsPageVm d && !d.Loading, 30000, "the relations page");
+            await Invoke<RelationsPageVm>(r =>
+            {
+                var unusual = r.Rows.Find(x => x.Unusual) ?? throw new Exception("an unusual pair");
+                r.Apply("SmokeGrudge", unusual.Child);
+                Check(Load(RecordKey.Make(r.Target!, RecordType.Factions))?.Root.Field(RelAlgo.Field(unusual.Child))?.Current == "SmokeGrudge", "applied to the file");
+                // The change has already been checked in the file above, so the page is marked
+                // clean before it is cancelled.
+                r.Dirty = false;
+            });
+            await ModsInView("RelationsScroll");
+            await ShotLight("59-r2-relations", false);
+            await ModsInView("DetailPanel");
+            await FullSet("65-r2-relations-dark", false);
+            await Invoke<RelationsPageVm>(r => r.Cancel());
+        });
+        await Soft("r2: detailed game log sheet", async () =>
+        {
+            await Choose("NavSettings");
+            await Wait(() => vm.Page is SettingsVm, 3000, "settings");
+            await ModsInView("GameLogState");
+            await Wait(() => ((SettingsVm)vm.Page).GameLog == null || true, 5000, "the log snapshot");
+            await ShotLight("60-r2-settings-log-sheet", false);
+            await Shot("60-r2-settings-log-sheet-uk-dark", false);
+        });
+        await Soft("r2: replaced values from a synthetic log", async () =>
+        {
+            // The real game log path is kept and written back in the finally block, so the
+            // synthetic log never outlives this step.
+            string saved = a.GameLog!;
+            a.GameLog = FakeLog.Write(vm.S.Roots.TmpDir, 2, 6);
+            try
+            {
+                await Invoke<SettingsVm>(s => s.LoadGameLog());
+                await Wait(() => !((SettingsVm)vm.Page).LogBusy, 8000, "the synthetic log");
+                await ModsInView("GameLogState");
+                await ShotLight("81-r2-gamelog-note", false);
+                await Shot("81-r2-gamelog-note-uk-dark", false);
+                long n = vm.Findings.BadCount;
+                Check(n > 0, "badged records: " + n);
+                await GoEditor();
+                Check(vm.Editor!.Card.Notice == Loc.F("replaced.notice", Fmt.Count(2)), "the card notice of ItemPrototypes/Medkit");
+                TextBlock t = Need<TextBlock>("CardNotice");
+                Check(t.IsVisible && ReferenceEquals(t.DataContext, vm.Editor.Card), "the notice sits at the foot of the card");
+                await Shot("81-r2-gamelog-card-uk-dark", true);
+                await Type("EditorSearch", "Medkit");
+                await Wait(() => vm.Editor!.Browser.Count > 0, 5000, "the medkit in search");
+                FindingsVm f = vm.Editor!.Browser.First!.Findings;
+                Check(f.BadCount == 2 && f.Summary == Loc.F("finding.changed.many", "2"), "the badge lists two changed values");
+                await ModsInView("EditorSearchBox");
+                await ShotSearchMenu("81-r2-gamelog-changed-menu-uk");
+                await ShotLight("81-r2-gamelog-changed-menu-lt", false);
+                await InHighContrast(async () =>
+                {
+                    NoColourOnlyState("replaced values in high contrast");
+                    await ShotSearchMenu("81-r2-gamelog-changed-menu-hc-dark");
+                });
+                await HoverHelp("FieldBadge", "badge.note", "factionModifier.d");
+                await Shot("81-r2-gamelog-badge-help-dark", true);
+            }
+            finally
+            {
+                a.GameLog = saved;
+                await GoEditor();
+            }
+        });
+        await Soft("r2: mod as text", async () =>
+        {
+            string it = RecordPath(0);
+            while (File.Exists(it)) File.Delete(it);
+            var list = new List<Ops.PlannedEdit>();
+            // Forty records, which the lead line of the text view below counts twice.
+            for (int i = 0; i < 40; i++)
+            {
+                string nm = "SmokeText" + i;
+                // For example, "SmokeText0" gives "dev\GameData\ItemPrototypes\SmokeText0.json".
+                const string T = @"dev\GameData\ItemPrototypes\{0}.json";
+                list.Add(new Ops.PlannedEdit(string.Format(T, nm),
+                    Templates.Item(RecordType.ItemPrototypes, nm, vm.S.Settings.Language).Serialize(vm.S.Settings.Language), true));
+            }
+            Check(vm.Actions.CreateMod("SmokeText", Rows(), list, "Smoke", "Smoke"), "set made");
+            await GoMods();
+            ModsVm k = Card("SmokeText");
+            await ModsInView(k.Id);
+            MouseArrow(k.Button().TranslatePoint(new Point(200, 14), shell));
+            await Shot("83-r2-card-more-uk-dark", false);
+            await Click(k.Button());
+            await Wait(() => vm.Page is TextModVm && !((TextModVm)vm.Page).Loading, 30000, "the text view");
+            await Wait(() => Find<TextBlock>("TextBody") != null, 10000, "the listing drawn");
+            Check(A0(Need<TextBlock>("TextTitle").Text) == k.Row.Name && A0(Need<TextBlock>("TextTitle").Text).Contains("SmokeText.zmspak", StringComparison.Ordinal), "the listing is headed with the mod's file name");
+            Check(Need<TextBlock>("TextLead").Text.StartsWith(Loc.F("text.lead", Fmt.Count(40), Fmt.Count(40)), StringComparison.Ordinal), "who must load it is said above the text: " + Need<TextBlock>("TextLead").Text);
+            // The listing separates path parts with " / ".
+            Check(Need<TextBlock>("TextBody").Text.Contains("/ GameData / ItemPrototypes / SmokeText0.json"), "the file's place in the mod is shown");
+            await FullSet("84-r2-text-mod-dark");
+            await ShotLight("84b-r2-text-mod", true);
+            Check(await Row(TextModVm.Max + 1, Loading.Key("textConnecting")), "the notice stays while the listing is assembled");
+            await HoverHelp("TextCopy", "text.help");
+            MouseArrow(Need<Button>("TextCopy").TranslatePoint(new Point(20, 10), shell));
+            await Shot("84b-r2-text-copy-dark", false);
+            // The in-process delay is raised only around the copy and set back to 0 once the copy
+            // row has appeared.
+            Loading.InProcessDelayMs = 2000;
+            await Click("TextCopy");
+            Check(await Row(40, Strip(Q.Get("text.copied"))), "the copy finishes in the background");
+            Loading.InProcessDelayMs = 0;
+            await Click("TextClear");
+            await Wait(() => Find<TextBlock>("TextBody") != null,
+                30000, "after clear");
+            Check(Need<TextBlock>("TextBody").Text.StartsWith(A0(Fmt.Count(999) + " 000 / 001 000"), StringComparison.Ordinal), "after clear the whole size is shown");
+            Loading.InProcessDelayMs = 150;
+            (bool ok, string reply) = Ipc.Client.Try(StudioRoots.Resolve(), "textcancel " + Ipc.Escape(k.Row.Zmspak));
+            Check(ok && reply == "cancelled", "the list is cancelled: " + reply);
+            await Click("TextBack");
+            await Wait(() => vm.Page is ModsVm, 10000, "back out");
+            ClearToasts();
+            // A text file is placed in the mod folder, and the list is refreshed so the card sees
+            // it before it is clicked.
+            Directory.CreateDirectory(Path.Combine(k.Row.Path, "Stalker2", "Content", "Paks", "Text"));
+            File.WriteAllText(Path.Combine(k.Row.Path, "Stalker2", "Content", "Paks", "Text", "en.locres"), "!");
+            vm.Mods.Refresh(null);
+            await ModsInView(k.Id);
+            await Click(k.Id);
+            Check(await Row(65535, Strip(Q.Get("text.nocode"))), "a text-only mod names what it lacks: plugins");
+            // The task returned by Delete is not awaited. Drain waits up to ten seconds on the
+            // folder instead.
+            _ = vm.Actions.Delete(k.Row.Zmspak, k.Row.Path);
+            Check(Drain(TimeSpan.FromSeconds(10), () => Directory.Exists(k.Row.Path)) is null, "the test set is deleted");
+            Loading.InProcessDelayMs = 0;
+        });
+        await Soft("r2: class balance", async () =>
+        {
+            await InvokeNoWait(() => vm.OpenBalance());
+            await Wait(() => vm.Dialog is BalanceVm d && !d.Loading, 30000, "the list");
+            Check(Find<BalanceScreen>("BalanceList") is { } b && b.DataContext is BalanceVm, "a class balance list is drawn");
+            List<string> table = new(BalanceModel.Head.Length);
+            foreach (string h in BalanceModel.Head) table.Add(Need<TextBox>("H" + h).Text);
+            Check(table.SequenceEqual(new[] { "28", "14", "7", "4", "2", "1" }), "the headline carries the scores by position");
+            MouseArrow(FramePoint());
+            await ShotLight("81179", false);
+            await Shot("81179", true);
+            await ShotLight("81179", true);
+            temp.RecordFile(string.Concat(Loc.I.Lang, "/data/balance/", A0(Loading.ActivityText())), Ipc.Msg.BalanceListPackage);
+            // "KnowledgeScore " is 15 characters long, so the first "7" in the text must be the
+            // value at index 15, not a digit inside the header.
+            Check(BalanceRules.Cells("KnowledgeScore 7").IndexOf("7", StringComparison.Ordinal) == 15, "a header containing 07 is not read as a true cell");
+        });
+        await Soft("r2: community labels", async () =>
+        {
+            // Emptying the clipboard first means the comparison below sees only this copy. A
+            // missing header compares as an empty string.
+            Clip.Text = "";
+            await Invoke<BalanceVm>(b => b.Copy());
+            Check(Clip.RecordedText == (UserText.CopyAllHeader(Q.Get("balance.title")) ?? ""), "copied with its headline: " + Clip.RecordedText);
+            await Choose("NavSettings");
+            await Wait(() => vm.Page is SettingsVm, 3000, "settings");
+            await Wait(() => ((SettingsVm)vm.Page).TranslationsAllowed, 30000, "what the community labels contain");
+            Check(((SettingsVm)vm.Page).TranslationsStatus == null, "an already read label list names no release to pick");
+            Combo c = Need<Combo>("TranslationOrigin");
+            await ModsInView("TranslationsActions");
+            await Idle();
+            // The drop-down is opened so the shots show its list.
+            c.IsDropDownOpen = true;
+            await ShotLight("81181", false);
+            await Shot("81181", true);
+            await Shot("81182", true);
+        });
+#else
         // The R2 steps of this Studio (Smoke.34 to 41); ApplyBarOffer makes the R2 mod at r2Path.
         await Soft("r2: game description on the card", DescriptionOnCard);
         await Soft("r2: search in descriptions", DescriptionSearch);
@@ -43,6 +349,7 @@ public sealed partial class Smoke
         await Soft("r2: mod as text", ModTextScenarioAsync);
         await Soft("r2: class balance", ClassCompareScenarioAsync);
         await Soft("r2: community labels", ShotLabels);
+#endif
         await Soft("r2: find the faulty change", R2FaultyChange);
         await Soft("r2: clean up", R2CleanUp);
     }
@@ -136,20 +443,292 @@ public sealed partial class Smoke
 
     private async Task R3Flow()
     {
+#if ZMS_INLINE_STEPS // the first commit's text: the build runs the #else
+        // Later steps compare Clip.RecordedText, so the clipboard is faked for the whole flow.
+#else
         // Later steps compare Clip.Fake, so the clipboard is faked for the whole flow.
+#endif
         Clip.UseFake = true;
+#if ZMS_INLINE_STEPS // the first commit's text: the build runs the #else
+        string? r3Path = null;
+        // This starts as the current time and is replaced by the file's write time once the trial
+        // install has run.
+        DateTime installed = DateTime.UtcNow;
+        await Soft("r3: install on trial from the split install button", async () =>
+        {
+            await Choose("NavStore");
+            Check(vm.Page is StoreVm, "the store page");
+            await Wait(() => Find<FrameworkElement>("SearchCard") is not null, 20000, "a card in results");
+            await ModsInView("StoreListScroll");
+            await ShotLight("93-r3-install-split", false);
+            await Shot("93-r3-install-split-uk-dark", true);
+            await HoverModPath("SplitInstall", "trialInstall.more.help");
+            await FullSet("94-r3-trial-menu-dark", true);
+            await Click("SplitInstall");
+            await Wait(() => vm.Dialog is ConfirmTrialInstallPageVm && !((ConfirmTrialInstallPageVm)vm.Dialog).Busy, 60000, "the risk list");
+            // The page can settle in four ways: asking, having no pak, or one of the two notice
+            // rows.
+            await Wait(async () => Find<FrameworkElement>("TrialAsk") is not null || Find<FrameworkElement>("TrialNoPak") is not null || (await Row(500, Strip(Q.Get("trialInstall.empty")))) || (await Row(500, Strip(Q.Get("trialInstall.noWorkshop")))), 15000, "the page to settle");
+            await Shot("93-r3-confirm-dark", true);
+            // A workshop-only card takes the fallback path and returns early, so nothing is
+            // installed in this branch.
+            if (Dialog<ConfirmTrialInstallPageVm>().WorkshopOnly is { } fallbackNotice)
+            {
+                Check(ReferenceEquals(Need<TextBlock>("TrialFallback").DataContext, fallbackNotice), "the path fallback is an explicit highlighted row");
+                await Shot("76-r3-trial-fallback-uk-dark", true);
+                await Click("TrialAbort");
+                await Wait(() => vm.Page is StoreVm, 3000, "confirm to close");
+                await HoverModPath("StoreSearchList.0.SplitInstall", "trialInstall.more.help");
+                await FullSet("95-r3-trial-workshop-fallback-dark", true);
+                Check(detail is not null && vm.Dialog is null && ((ModCardVm?)detail!.DataContext)?.WorkshopOnly == null, "the chosen card opens normally: " + detail?.DataContext);
+                await Click("StoreSearchList.0");
+                await Wait(() => vm.Page is StoreDetailVm && !((StoreDetailVm)vm.Page).Loading, 30000, "the detail");
+                await Shot("97d-update-from-card-uk-dark", false);
+                await FullSet("97d-update-from-card-dark", false);
+                await HoverHelp("ModsInstall", "trialInstall.help");
+                await Shot("95-r3-detail-install-uk-dark", false);
+                GoBack();
+                return;
+            }
+            Check(Find<FrameworkElement>("TrialAsk") != null && Find<FrameworkElement>("TrialNoRollback") != null, "the page asks and names the reversal");
+            Check((await Row(2, Strip(Sub(Q.Get("trialInstall.copyExact"), "Zone Mod Studio"))))
+                && (await Row(7, Strip(Sub(Q.Get("trialInstall.willHappen"), "2 777"))))
+                && (await Row(9, Strip(Sub(Q.Get("trialInstall.noBits"), 2))))
+                && (await Row(10, Strip(Q.Get("trialInstall.what")))),
+                "the checklist lets the Pak+UTOC decide: " + String.Join(" / ", Rows()));
+            await InHighContrast(async () =>
+            {
+                NoColourOnlyState("the install risk list in high contrast");
+                await Shot("95a-r3-install-high-dark", true);
+            });
+            // Emptying the clipboard first means the check below reads only what TrialCopy put
+            // there.
+            Clip.Text = "";
+            await Click("TrialCopy");
+            Check(Strip(Clip.RecordedText).StartsWith(Strip(Sub(Q.Get("trialInstall.copyExact"), "copyrightzonemodstudio")), StringComparison.Ordinal) && Strip(Clip.RecordedText).Contains("Install on trial — this game update only", StringComparison.Ordinal) && Strip(Clip.RecordedText).Contains("Before I install", StringComparison.Ordinal), "the whole workflow list is copyable from the header: " + Clip.RecordedText);
+            await Idle();
+            await ShotLight("95-r3-confirm-lt", false);
+            await FullSet("95-r3-confirm-lt", false);
+            await Click("TrialAsk");
+            Check(await Wait(() => vm.Dialog is null, 20000, "the install to finish"), "trial install finished");
+            Check(Toasts().Exists(t => t.Tone == "warn"), "a warning toast after install");
+            r3Path = RecordPath(12);
+            Check(Load(r3Path)?.Root.Boolean("CanConvertEmailToMoney") == true, "the fix is live");
+            // Length > 8 covers the reads at offsets 0, 1 and 4..7. BitConverter reads those four
+            // bytes in the machine's byte order.
+            Check(File.ReadAllBytes(r3Path) is { Length: > 8 } b && b[0] == 0xFF && b[1] == 0xFE && BitConverter.ToInt32(b, 4) == 0x3ACF1B2A, "conta form with its marker");
+            // The install time is taken from the file itself rather than the clock. The session
+            // log and the restore below then use the same instant.
+            installed = File.GetLastWriteTimeUtc(r3Path);
+            await Soft("r3: the install keeps its undo", async () =>
+            {
+                await Shot("96-r3-undo-row-uk-dark", false);
+                await HoverHelp("ModRemove", "trial.remove");
+                await Soft("r3: remove runs the real checks", () => Collect("96r-remove-trial.log", null, Profile(), async () =>
+                {
+                    await Click("ModRemove");
+                    await Wait(() => vm.Dialog is ValidationVm, 30000, "the remove check");
+                    ValidationVm v = Dialog<ValidationVm>();
+                    await Idle();
+                    await Shot("96-r3-remove-check-uk-dark", true);
+                    await HoverModPath("ValidationContinue", "remove.force.help");
+                    await Click("ValidationContinue");
+                    Check(await Wait(() => vm.Dialog is null, 20000, "remove"), "the set is removed");
+                    Check(LogHas(StripStaged([$"checking your mods: {v.Total} steps"])), $"the checks ran: {v.Total} steps");
+                    // Removing spends the undo, so the undo folder must be empty.
+                    Check(List(vm.S.WakflowDir).Length == 0, "the undo is spent");
+                    await ShotLight("96-r3-undone", false);
+                    vm.Mods.Refresh(null);
+                    await DialogToasts();
+                    await ModsInView("NumbersRow");
+                    await Shot("96-r3-undone-toast-dark", false);
+                }));
+            });
+        });
+#else
         // The R3 steps of this Studio (Smoke.42 to 50); InstallCycleAsync sets r3Path and installed.
         await Soft("r3: install on trial from the split install button", InstallCycleAsync);
+#endif
         string csv = Path.Combine(vm.S.GameLogDir, "Mod conflicts.csv");
         string overview = Path.Combine(vm.S.GameLogDir, "Conflicting mods overview.txt");
+#if ZMS_INLINE_STEPS // the first commit's text: the build runs the #else
+        await Soft("r3: the game's conflict report", async () =>
+        {
+            // The existing report files are kept so the finally block can write them back. When a
+            // file did not exist before, it stays null, and the file written here is left in
+            // place.
+            string? was = File.Exists(csv) ? File.ReadAllText(csv) : null;
+            string? wasNote = File.Exists(overview) ? File.ReadAllText(overview) : null;
+            string insidePaks = RecordFolder("Stalker2/Content/Paks/pakchunk0-Windows.pak");
+            // The third field holds a newline inside its quotes, so this one CSV record spans two
+            // text lines and lists two conflicting mods.
+            File.WriteAllText(csv, "\"Modified File\",\"Last Applied Mod\",\"Conflicting Mods\"\n" + $"\"{insidePaks}\",\"{LastApplied}\",\"{String.Join("\n", ModNames.Take(2))}\"\n");
+            File.WriteAllText(overview, $"There are 2 conflicting mods:\n1.\t{ModNames[0]}\n2.\t{ModNames[1]}\n");
+            int probeBytesWest = west?.LeadBytes ?? 0;
+            try
+            {
+                await GoMods();
+                await Wait(() => vm.Mods.HasGameReport, 5000, "the report");
+                Check(vm.Mods.GameRows[0].Last == Loc.F("gconf.last", Path.GetFileNameWithoutExtension(LastApplied)), "last applied");
+                Check(vm.Mods.GameRows[0].Tone == "warn" && IsReportShape(vm.Mods.GameRows[0].Verdict, null), "conflict report row: " + vm.Mods.GameRows[0].Verdict);
+                await ModsInView("GameReport");
+                await ShotLight("92a-game-report", false);
+                await Shot("92a-game-report-uk-dark", false);
+                await Shot("92b-game-report-lt-lt", true);
+                Check(vm.Status != null && vm.Status.Tone == "warn", "the status tells you to look at the conflict");
+                Check(vm.Status!.Text.Contains(a.ModName + ".pak", StringComparison.Ordinal) && IsReportShape(vm.Status.Text, null) && !vm.Status.Text.Contains(Ui.Text.S("statusOutput"), StringComparison.Ordinal),
+                    "the status reports the whole message: " + vm.Status.Text);
+                if (west is not null)
+                {
+                    // The growth is measured from the value read before the report was written. It
+                    // must be a positive whole number of 512-byte blocks; for example, 1024 going
+                    // to 1536 passes.
+                    long probeBytes = west.LeadBytes - probeBytesWest;
+                    Check(probeBytes > 0 && probeBytes % 512L == 0, $"the conflict changed a lead {probeBytes} B");
+                    await Invoke<EditorPageVm>(e =>
+                    {
+                        e.ShowMod(Ipc.Consts.DataZmspak);
+                        e.JumpToKey(west.Key);
+                    });
+                    await Wait(() => vm.Page is EditorPageVm && !((EditorPageVm)vm.Page).Busy, 30000, "after the report");
+                    ValidationVm v = prepared!;
+                    // The report itself plus at least two more entries.
+                    Check(Dialog<ValidationVm>().Roots.Count >= 1 + 2, "the report is in the check dialog: " + String.Join(", ", Dialog<ValidationVm>().Roots.Select(r => r.Title)));
+                    await Shot("92c-validation-series-full-uk-dark", false);
+                    await FullSet("92c-validation-series-full-dark", false);
+                    await ModsInView("ValidationList");
+                    await Shot("92c-validation-series-uk-dark", false);
+                    Check(v.Roots[0].Body.StartsWith(Loc.F("validation.report.title", UserText.FileName(LastApplied)), StringComparison.Ordinal)
+                        && v.Roots[0].Body.Contains("bare-field update", StringComparison.Ordinal), "the form, word for word");
+                    PlanStep? fix = Ops.PlannedEdit.Gather(prepared.Plan, a.ModName + ".pak").FirstOrDefault();
+                    Check(fix is not null && v.Roots[0].Body.Contains(fix.Path, StringComparison.Ordinal), "the fix file is named: " + fix?.Path);
+                    FieldRowVm? row = Row("item.amount", null, west.Key);
+                    StringBuilder hover = new();
+                    hover.Append(Loc.F("validation.related", Fmt.Decimal(west.Row.Old), Fmt.Decimal(west.Row.New)));
+                    hover.Append("\n\n").Append(Loc.F(row is { Bounds: { Min: not null } } ? "field.changed.only.max" : "field.changed.help", Fmt.Decimal(west.Row.Old), Fmt.Decimal(west.Row.New)));
+                    // The search starts at index 100, so any match is at 100 or later. The check
+                    // then keeps it below 230.
+                    int j0 = text.IndexOf(hover.ToString(), 100, StringComparison.Ordinal);
+                    Check(j0 > 0 && j0 < 230, $"the field's help carries its own change at 100 ({j0})");
+                    ClearMessages();
+                    await FullSet("92c-row-shakes-dark", false);
+                    Dialogs();
+                    Check(text.Contains(hover.ToString(), StringComparison.Ordinal), "hovering the field names its own change");
+                }
+                else
+                {
+                    Fail("the fixture reports no changed row; the validation page was not checked");
+                }
+                ValidationCancel();
+                await ClickGeneral();
+                await NavRecent(a.ModName);
+
+                await NavHub();
+                await Invoke<ModsVm>(m => m.Load(CurrentPaks(), false));
+                await Wait(() => vm.Mods.GameUpToDate == false, 5000, "recheck");
+                Check(vm.Mods.GameUpToDate == false && IsReportShape(vm.Mods.GameRows[0].Verdict, null), "the same conflict on a second look: " + vm.Mods.GameRows[0].Verdict);
+                await ShotLight("92c-game-report-old", false);
+
+                // The option is set to false before the checkbox is ticked, so ticking it is a
+                // real change that gets stored and logged. It is set back to false afterwards.
+                vm.Settings.SetBool("keepOnConflict", false);
+                await Choose("NavSettings");
+                await Wait(() => vm.Page is SettingsVm, 5000, "settings");
+                await ModsInView("KeepOnConflict");
+                Need<CheckBox>("KeepOnConflict").IsChecked = true;
+                Check(vm.Settings.Bool("keepOnConflict") && LogHas(["option: keepOnConflict=true"]), "the game choice is stored");
+                MouseArrow(PagePanel().TranslatePoint(new Point(600, 320), shell));
+                Check(vm.Settings.Row().Text("changeOutput") == "relative" && vm.Settings.Row().Bool("keepOnConflict"), "the same choice on a fresh look");
+                SettingsPageVm copy = SettingsPageVm.Load(vm.S);
+                Check(copy.Explain(75) == vm.Settings.Row().ClearWindowExplain(75) && copy.ConflictReportPath == vm.Settings.Row().ConflictReportPath, "the game report kept its explanation");
+                Check(copy.ClearWindow == vm.Settings.Row().ClearWindow && copy.ClearWindowExplain(75) != copy.Explain(75), "the clear window kept its own position");
+                await ModsInView("GameReport");
+                await ShotLight("92d-game-report-page", false);
+                await Shot("92d-game-report-page-uk-dark", false);
+                Check(vm.Dialog is null, "nothing is asked again");
+                vm.Settings.SetBool("keepOnConflict", false);
+
+                // The UI language is saved and switched to English for the article and grammar
+                // checks, then set back.
+                LangId wasLang = Loc.I.Lang;
+                Loc.Set(LangId.En);
+                await GoMods();
+                Check(vm.Mods.GameRows[0].Verdict == Loc.F("gconf.old", Loc.F("gconf.last", Path.GetFileNameWithoutExtension(LastApplied))), "the English article: " + vm.Mods.GameRows[0].Verdict);
+                Check((vm.Status?.Text).NotContains(a.ModName, StringComparison.Ordinal) && IsReportShape(vm.Status?.Text, LangId.En), "the English grammar case: " + vm.Status?.Text);
+                Loc.Set(wasLang);
+
+                // The "\\?\" prefix is the Windows extended-length path form. The report names the
+                // other mod that way, next to a bare pak name.
+                string others = @"\\?\" + Path.Combine(ModsDir, "SmokeBars.zmspak");
+                File.WriteAllText(csv, "\"Modified File\",\"Last Applied Mod\",\"Conflicting Mods\"\n" + $"\"aa\",\"other.pak\",\"other.pak\n{others}\"\n");
+                // WriteAllText has already stamped the file; the time is set explicitly before the
+                // reload reads it.
+                File.SetLastWriteTimeUtc(csv, DateTime.UtcNow);
+                await Invoke<ModsVm>(m => m.Load(CurrentPaks(), false));
+                await Wait(() => vm.Mods.GameUpToDate, 5000, "recheck");
+                Check(vm.Mods.GameUpToDate && IsReportShape(vm.Mods.GameRows[0].Verdict, null), "mods without this one: " + vm.Mods.GameRows[0].Verdict);
+                await ShotLight("92c-game-report-shared", false);
+                await Shot("92c-game-report-shared-uk-dark", false);
+                await Shot("92c-game-report-shared-lt-lt", true);
+                await FullSet("92c-game-report-shared-dk-dark", false);
+                Check((File.GetLastWriteTimeUtc(csv) - DateTime.UtcNow).Duration() > TimeSpan.FromHours(12), "the file and its paks are never written");
+
+                if (new ValidationVm(isBareField: false, prepared!with { Implicated = ["Total-class-priority-4"] }, vm.S, null).IsBareField) Fail("the report stays unchecked until selected");
+                ValidationVm about = new(isBareField: false, prepared!with { Implicated = ["Total-class-priority-4"], Files = [@"G\items.csv", @"G\items.csv"] }, vm.S, null);
+                Check(!about.FileIsOpen && about.BareFieldBy is { } by && by.Columns is { } columns && columns.Count == 1 && columns[0].Contains("Total-class-priority-4", StringComparison.Ordinal) && by.Summary.File == @"G\items.csv", "the report's own field names drive the by-field form");
+                temp.RecordImport(Loc.F("gconf.date", DateFormat.Moment(installed)), new ValidationVm(isBareField: false, prepared!, vm.S, DateTime.UtcNow).Roots[0].Body);
+            }
+            finally
+            {
+                if (west is not null) await Invoke<EditorPageVm>(v => v.Close());
+                ValidationCancel();
+                Catch(() => vm.EditorToCatalogue());
+                await Idle();
+                // The mod file's write time is put back to the install time, which is also used as
+                // the session start in the next step.
+                if (r3Path is not null && new FileInfo(r3Path).Exists) File.SetLastWriteTimeUtc(r3Path, installed);
+                if (was is not null) File.WriteAllText(csv, was);
+                if (wasNote is not null) File.WriteAllText(overview, wasNote);
+            }
+        });
+        await Soft("r3: after the session: loaded, the trial question, keep", async () =>
+        {
+            vm.S.SetBool("keepOnConflict", false);
+            // The session starts at the install time, is not closed and mounts the mod. The
+            // after-session check then has a loaded session to judge.
+            SessionReport s3 = await Session(installed, false, a.ModName);
+            Check(s3.Verdict == SessionVerdict.Worked && s3.Language != null, "the session worked");
+            await GoEditor();
+            CloseDialog();
+            GoBack();
+            await NavRecent(a.ModName);
+            Check(Dialog<EditorPageVm>().HandoffAsked == Ui.Text.S("handoff.loaded.ask"), "the worked question: " + Dialog<EditorPageVm>().HandoffAsked);
+            await DialogToasts();
+            await ShotLight("96i-worked-ask", false);
+            await Shot("96i-worked-ask-uk-dark", false);
+            await Click("HandoffYes");
+            await Wait(() => vm.Dialog is null && Toasts().Exists((RecordToastVm r) => r.Text == Ui.Text.S("dialog.keep.done")), 10000, "keep");
+            Check(Load(r3Path!)?.Root.Boolean("CanConvertEmailToMoney") == true, "the file stays");
+            s3.Record(vm.S.Settings);
+            // The journal is read back to check it holds no log lines.
+            if (File.ReadAllText(s3.JournalFile).Contains("fromLog", StringComparison.Ordinal)) Fail("journal must not include log lines");
+            Check(s3.Verdict == SessionVerdict.Worked, "the decision is recorded");
+        });
+#else
         await Soft("r3: the game's conflict report", () => GameReport(csv, overview));
         await Soft("r3: after the session: loaded, the trial question, keep", TrialChecks);
+#endif
         await Soft("r3: after the session: crash and not loaded", R3CrashNotLoaded);
         await Soft("r3: trial: undecided after three sessions", R3Undecided);
         await Soft("r3: a session played while Studio was closed", R3ClosedSession);
+#if ZMS_INLINE_STEPS // the first commit's text: the build runs the #else
+        await Soft("r3: trial: remove after the session", R3RemoveAfterSession);
+        await Soft("r3: what happens on remove", R3OnRemove);
+#else
         var trial = new alh { jqf = this };
         await Soft("r3: trial: remove after the session", trial.TrialRemoveAndUndo);
         await Soft("r3: what happens on remove", trial.RemoveSheetCancel);
+#endif
         // Files created by the doctor step are collected here and deleted afterwards, even when
         // that step fails. A file that cannot be deleted is skipped so the rest still go.
         List<string> made = new();
@@ -161,10 +740,18 @@ public sealed partial class Smoke
             catch (Exception) { }
         }
         await Soft("r3: what this mod does", R3WhatModDoes);
+#if ZMS_INLINE_STEPS // the first commit's text: the build runs the #else
+        await Soft("r3: open in Studio", R3OpenInStudio);
+#else
         await Soft("r3: open in Studio", () => R3OpenInStudio(r3Path));
+#endif
         await Soft("r3: quest item badge", R3QuestBadge);
         await Soft("r3: old game numbers", R3OldNumbers);
+#if ZMS_INLINE_STEPS // the first commit's text: the build runs the #else
+        await Soft("r3: clean up", R3CleanUp);
+#else
         await Soft("r3: clean up", () => R3CleanUp(csv, overview));
+#endif
     }
 
     private async Task R3AfterUpdate()

@@ -215,9 +215,50 @@ namespace ZoneModStudio.App.Ui
         async Task StatsFlow()
         {
             vm.StatsTimerOn = true;
+#if ZMS_INLINE_STEPS // the first commit's inline steps, with empty bodies: the build runs this Studio's own steps (#else)
+            await Soft("statistics: Settings card while off, what is sent, privacy link", async () =>
+            {
+            });
+#else
             var suite = new StatsSuite { smoke = this };
             await Soft("statistics: Settings card while off, what is sent, privacy link", StatsOffCard);
+#endif
             ZoneModStudio.Stats.FakeWorker before = null;
+#if ZMS_INLINE_STEPS // the first commit's text: the build runs the #else
+            await Soft("statistics: turned on, the first message goes to the local stand-in by itself", async () =>
+            {
+            });
+            await Soft("statistics: a built and installed mod go with the next message", async () =>
+            {
+            });
+            await Soft("statistics: the server asks to wait, then there is no connection", async () =>
+            {
+            });
+            await Soft("statistics: switching off keeps what was sent and says so", async () =>
+            {
+            });
+            await Soft("statistics: Delete my data", async () =>
+            {
+            });
+            await Soft("statistics: a delete that cannot reach the server waits for the next start", async () =>
+            {
+            });
+            await Soft("statistics: a refused delete deletes nothing and says so", async () =>
+            {
+            });
+            await Soft("statistics: the question again with Yes, switching off, the kill switch", async () =>
+            {
+            });
+            await Soft("statistics: older terms ask again from the switch, newer terms need a newer Studio", async () =>
+            {
+            });
+            await Soft("statistics: the toast leads to the card", async () =>
+            {
+            });
+            await Soft("statistics: small window, large text, high contrast", async () =>
+            {
+            });
+#else
             await Soft("statistics: turned on, the first message goes to the local stand-in by itself", StatsTurnedOn);
             await Soft("statistics: a built and installed mod go with the next message", StatsCountsBuildAndInstall);
             await Soft("statistics: the server asks to wait, then there is no connection", suite.StatsWaitLine);
@@ -229,9 +270,16 @@ namespace ZoneModStudio.App.Ui
             await Soft("statistics: older terms ask again from the switch, newer terms need a newer Studio", StatsUpdate);
             await Soft("statistics: the toast leads to the card", StatsToastOpensSettings);
             await Soft("statistics: small window, large text, high contrast", StatsSettingsLayouts);
+#endif
             // the sending goes to the one server the test started and to the
             // privacy page and to no other address
+#if ZMS_INLINE_STEPS // the first commit's text: the build runs the #else
+            await Soft("statistics: only the local stand-in and the privacy page were contacted", async () =>
+            {
+            });
+#else
             await Soft("statistics: only the local stand-in and the privacy page were contacted", StatsStayedLocal);
+#endif
         }
 
         static string StudioInfoVersion => "0.3.1-beta";
@@ -342,22 +390,72 @@ namespace ZoneModStudio.App.Ui
         async Task W2Flow()
         {
             Clip.UseFake = true;
+#if ZMS_INLINE_STEPS // the first commit's text: the build runs the #else
+            string w2Path = null, otherPath = null;
+            // Remembers the project that was open before these steps.
+#else
             // Remembers the project that was open before these steps; History sets w2Path.
+#endif
             otherPath = vm.S.Project?.FilePath;
+#if ZMS_INLINE_STEPS // the first commit's text: the build runs the #else
+            await Soft("history: drawer, undo and redo, jump", async () =>
+            {
+            });
+            await Soft("history: checkpoints, compare and restore", async () =>
+            {
+            });
+            await Soft("history: undo after a restart", async () =>
+            {
+            });
+            await Soft("history: undo toasts follow the newest step", async () =>
+            {
+            });
+            await Soft("history: steps and points from yesterday", async () =>
+            {
+            });
+            await Soft("switch a change off, on and swap", async () =>
+            {
+            });
+#else
             await Soft("history: drawer, undo and redo, jump", History);
             await Soft("history: checkpoints, compare and restore", Checkpoints);
             await Soft("history: undo after a restart", HistoryAfterRestart);
             await Soft("history: undo toasts follow the newest step", UndoToast);
             await Soft("history: steps and points from yesterday", HistoryYesterday);
             await Soft("switch a change off, on and swap", () => R69_KeepVariant(this, w2Path));
+#endif
             string shareFile = Path.Combine(W2Tmp, "W2Mod.zmsmod");
+#if ZMS_INLINE_STEPS // the first commit's text: the build runs the #else
+            await Soft("share: file and text code without game numbers", async () =>
+            {
+            });
+            await Soft("share: paste a code and create a mod", async () =>
+            {
+            });
+#else
             await Soft("share: file and text code without game numbers", () => ShareExportStep(shareFile));
             await Soft("share: paste a code and create a mod", () => ShareImportStep(shareFile, w2Path));
+#endif
             string mixPak = Path.Combine(W2Tmp, "MixMod_P.pak");
+#if ZMS_INLINE_STEPS // the first commit's text: the build runs the #else
+            await Soft("open a foreign mod: mapped and foreign lines", async () =>
+            {
+            });
+            await Soft("open a mod from the mods folder as a new mod", async () =>
+            {
+            });
+            await Soft("open a mod that has nothing to take over", async () =>
+            {
+            });
+            await Soft("in-game checks in Settings", async () =>
+            {
+            });
+#else
             await Soft("open a foreign mod: mapped and foreign lines", () => ImportGates(mixPak));
             await Soft("open a mod from the mods folder as a new mod", ImportFromModsFolder);
             await Soft("open a mod that has nothing to take over", Scenario_ImportReport);
             await Soft("in-game checks in Settings", () => Gate(w2Path));
+#endif
         }
 
         // a name that is not on any process, so that the check finds nothing
