@@ -18,6 +18,11 @@ using ZoneModStudio.App.Views;
 using ZoneModStudio.App.Vm;
 using ZoneModStudio.Core.Text;
 using ZoneModStudio.Core.Present;
+#if ZMS_INLINE_STEPS // namespaces of the inline steps' screens, which this Studio lacks
+using ZoneModStudio.Core.Detect;
+using ZoneModStudio.Core.Slot;
+using ZoneModStudio.Core.Icons;
+#endif
 using ZoneModStudio.Core.Patch;
 using ZoneModStudio.Core.Records;
 using ZoneModStudio.Core.Proof;
