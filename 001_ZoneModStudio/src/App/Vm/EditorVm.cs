@@ -479,6 +479,20 @@ namespace ZoneModStudio.App.Vm
             }
         }
         public ICommand StashCmd { get { return new Cmd(() => Main.OpenStash(null), () => Main.Dialog == null && Gi != null && (P == null || !P.ReadOnly)); } }
+        // The home's tiles: the sheets that start from nothing (as a new stash does) and the pages that only read the game.
+        private bool CanSheet { get { return Main.Dialog == null && Gi != null && (P == null || !P.ReadOnly); } }
+        public ICommand OwnCmd { get { return new Cmd(() => Main.OpenOwn(null), () => CanSheet); } }
+        public ICommand OwnWeaponCmd { get { return new Cmd(() => Main.OpenOwn(null, "weapon"), () => CanSheet); } }
+        public ICommand GuideCmd { get { return new Cmd(Main.OpenGuide, () => CanSheet); } }
+        public ICommand ZoneCmd { get { return new Cmd(Main.OpenZone, () => CanSheet); } }
+        public ICommand SceneCmd { get { return new Cmd(Main.OpenScene, () => CanSheet); } }
+        public ICommand WorldRelationsCmd { get { return new Cmd(Main.OpenWorldRelations, () => CanSheet); } }
+        public ICommand UpgradeCmd { get { return new Cmd(() => Main.OpenUpgrade(null), () => CanSheet); } }
+        public ICommand RelationsCmd { get { return new Cmd(Main.OpenRelations, () => Main.Dialog == null && Gi != null); } }
+        public ICommand RewardsCmd { get { return new Cmd(() => Main.OpenRewards(null), () => Main.Dialog == null && Gi != null); } }
+        public ICommand TableCmd { get { return Main.OpenTableCmd; } }
+        /// <summary>The own tiles carry the Experimental tag when the own sheet does.</summary>
+        public bool OwnTagged { get { return OwnUi.Tagged(Main); } }
 
         /// <summary>Opens a project file in the editor; what is typed is decided first.</summary>
         public void OpenProjectFile(string path)
@@ -634,7 +648,7 @@ namespace ZoneModStudio.App.Vm
         {
             if (card != null && compare == null) Card = new CardVm(this, card.Rec);
             foreach (GoalTileVm t in GoalTiles) t.RaiseAll();
-            RaiseMany("CoreStrip", "CoreStripText");
+            RaiseMany("CoreStrip", "CoreStripText", "OwnTagged");
         }
 
         public void Relocalize()
