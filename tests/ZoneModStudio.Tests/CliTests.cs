@@ -94,6 +94,16 @@ namespace ZoneModStudio.Tests {
             Assert.Contains("FakePistol/Weight  1.1 -> 1.5", t);
         }
 
+        // A value set cannot take is told in one sentence, the one the window shows, after the shared-record line.
+        [Fact]
+        public void Set_tells_why_it_refuses_a_value_in_one_sentence() {
+            string p = NewProject("BadMod", "25000"), t;
+            foreach (var c in new[] { new[] { "12.5", "A whole number is expected." }, new[] { "×2000", "60000 is above the maximum, 255" } }) {
+                Assert.Equal(2, Zms(out t, "set", p, "FakeRifle", "weapon.magazine", c[0]));
+                Assert.EndsWith("FakeDlcRifle" + Environment.NewLine + c[1] + Environment.NewLine, t);
+            }
+        }
+
         [Fact]
         public void A_build_is_installed_updated_rolled_back_removed_restored_and_purged() {
             string p = NewProject("LifeMod", "25000"), t, b1 = Out("b1"), b2 = Out("b2");

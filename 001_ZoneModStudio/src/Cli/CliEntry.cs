@@ -613,20 +613,22 @@ namespace ZoneModStudio.Cli
             }
             SetResult res;
             try { res = EditService.Set(p, gi, record, path, catalogId, valueArg, a.Has("--inheritors")); }
-            catch (ZmsException x) when (x.Message.StartsWith("rel:", StringComparison.Ordinal))
+            catch (ZmsException x) when (x.Code.StartsWith("rel:", StringComparison.Ordinal) || x.Code.StartsWith(Codes.NotANumber + ".", StringComparison.Ordinal))
             {
-                // Relation errors arrive as "rel:KIND[:A:B]". "rel:max:30:45" formats rel.max with
-                // 30 and 45. For suggest, everything after "rel:suggest:" is passed on, colons
-                // included. The localized line is printed and the exception rethrown, so Run still
-                // reports it and exits with 2.
-                var sp = x.Message.Split(':');
+                // The window's words for the same input. Relation errors arrive as
+                // "rel:KIND[:LIMIT:VALUE]": "rel:max:30:45" formats rel.max with the value 45 and the
+                // limit 30. For suggest, everything after "rel:suggest:" is passed on, colons
+                // included. NumberInput's E06.int and E06.ambiguous read as the table import words
+                // them. The localized line is printed and the verb exits with 2.
+                var sp = x.Code.Split(':');
                 string msg;
-                if (sp.Length >= 3 && sp[1] == "suggest") msg = string.Format(Text.Strings.Get("rel.suggest"), x.Message.Substring("rel:suggest:".Length));
+                if (sp.Length == 1) msg = Core.Table.TableReport.ErrorText(new Core.Table.PlanError { Code = x.Code }, lang);
+                else if (sp.Length >= 3 && sp[1] == "suggest") msg = string.Format(Text.Strings.Get("rel.suggest"), x.Code.Substring("rel:suggest:".Length));
                 else if (sp.Length >= 4 && (sp[1] == "max" || sp[1] == "min"))
-                    msg = string.Format(Text.Strings.Get(sp[1] == "max" ? "rel.max" : "rel.min"), sp[2], sp[3]);
+                    msg = string.Format(Text.Strings.Get(sp[1] == "max" ? "rel.max" : "rel.min"), sp[3], sp[2]);
                 else msg = Text.Strings.Get("rel." + sp[1]);
                 Console.Error.WriteLine(msg);
-                throw;
+                return 2;
             }
             // The project is saved even when nothing was added, because setting the game value can
             // remove an earlier edit.
