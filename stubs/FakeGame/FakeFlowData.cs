@@ -50,7 +50,7 @@ namespace ZoneModStudio.Stubs
         // other records: pack, group, key, parent, fields
         static readonly string[][] Records =
         {
-            new[] { "BaseGame", Setup, "FakeRifle_GS", null, "AmmoCaliber=EAmmoCaliber::A545|MaxAmmo=30|FireInterval=0.1" },
+            new[] { "BaseGame", Setup, "FakeRifle_GS", null, "AmmoCaliber=EAmmoCaliber::A545|MaxAmmo=30|FireInterval=0.1" + FakeModels.SetupPart },
             new[] { "BaseGame", Setup, "GunPTM_HG", null, "AmmoCaliber=EAmmoCaliber::A919|MaxAmmo=8|FireInterval=0.2" },
             new[] { "BaseGame", Setup, "GunFakeSaiga_SG", null, "AmmoCaliber=EAmmoCaliber::A12|MaxAmmo=8|FireInterval=0.25" },
             new[] { "BaseGame", Setup, "GunAK74_ST", null, "AmmoCaliber=EAmmoCaliber::A545|MaxAmmo=30|FireInterval=0.1" },

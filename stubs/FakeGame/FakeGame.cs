@@ -30,7 +30,7 @@ namespace ZoneModStudio.Stubs
         // key, parent key, fields ("Path/To/Leaf=value"), English name, Ukrainian name
         static readonly string[][] ItemRecords =
         {
-            new[] { "FakeRifle", "TemplateWeapon", "Type=EItemType::Weapon|Cost=10000.0|Weight=3.3|BaseDurability=1880.0077|GeneralWeaponSetup=FakeRifle_GS|PlayerWeaponAttributes=FakeRifle_Player", "Fake rifle", "Фейкова гвинтівка" },
+            new[] { "FakeRifle", "TemplateWeapon", "Type=EItemType::Weapon|Cost=10000.0|Weight=3.3|BaseDurability=1880.0077|GeneralWeaponSetup=FakeRifle_GS|PlayerWeaponAttributes=FakeRifle_Player" + FakeModels.RifleMeshes, "Fake rifle", "Фейкова гвинтівка" },
             new[] { "FakeRifleVariant", "FakeRifle", "Type=EItemType::Weapon|Cost=24000.0|GeneralWeaponSetup=FakeRifle_GS|PlayerWeaponAttributes=FakeRifle_Player", null, null },
             new[] { "FakePistol", null, "Type=EItemType::Weapon|Cost=6000.0|Weight=1.1", "Fake pistol", "Фейковий пістолет" },
             new[] { "FakeAmmo545", null, "Type=EItemType::Ammo|Cost=12.0|Weight=0.01|Caliber=EAmmoCaliber::A545|AmmoType=EAmmoType::Default", "Fake 5.45 rounds", "Фейкові набої 5.45" },
@@ -87,6 +87,7 @@ namespace ZoneModStudio.Stubs
             AddItems(ItemRecords, items, uk, en);
             var files = new Dictionary<string, byte[]>();
             FakeFlowData.Write(root, files, items, uk, en, update);
+            FakeModels.Donor(files);
             files[GamePath("Content/Localization/Game/uk/Game.locres")] = LegacyLocresWriter.Write(LocresReader.GameNamespace, uk);
             files[GamePath("Content/Localization/Game/en/Game.locres")] = LegacyLocresWriter.Write(LocresReader.GameNamespace, en);
             files[GamePath("Config/DefaultGame.ini")] = Encoding.UTF8.GetBytes("[/Script/EngineSettings.GeneralProjectSettings]\nProjectVersion=" + projectVersion + "\n");

@@ -1,11 +1,11 @@
 // STAND-IN: the model side of the fake game (see FakeGame.cs). The game's own class schemas and
 // containers cannot be had, so the fake install carries a schema for its own exe only
-// (zms-forge-schema.json in its root, the file the test hook SchemaSet.RegisterForTests is fed
-// from) and an IoStore container, written with the project's own writers, holding a weapon mesh
-// under one of the roots the shape index reads (ShapeIndex.Roots) and the packages a donor weapon
-// lends a model build: its hand skeleton, a body part and world mesh, their material instance and
-// its three virtual textures. Donor(root) adds, in a later pak, the donor's records that point at
-// them. Nothing here describes the real game.
+// (zms-forge-schema.json in its root; the library embeds the same bytes, stubs/Schemas, so the
+// model verbs know the fake exe) and an IoStore container, written with the project's own writers,
+// holding a weapon mesh under one of the roots the shape index reads (ShapeIndex.Roots) and the
+// packages a donor weapon lends a model build: its hand skeleton, a body part and world mesh, their
+// material instance and its three virtual textures. The fake rifle's records point at them
+// (RifleMeshes, SetupPart, Donor). Nothing here describes the real game.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -69,21 +69,18 @@ namespace ZoneModStudio.Stubs
             IoStoreWriter.Write(set.Layout(0x00FA4E0000000001UL, null), paksDir, Container);
         }
 
-        /// <summary>A later pak whose records make the fake rifle a donor of the packages above:
-        /// item, setup (its body part on jnt_offset), attributes, settings and mesh prototypes.</summary>
-        public static void Donor(string root)
+        /// <summary>What makes the fake rifle a whole weapon and a donor of the packages above, on
+        /// the records FakeGame and FakeFlowData write: the rifle's hand and world mesh prototypes
+        /// (RifleMeshes), its setup's projectile and body part on jnt_offset (SetupPart) and, by
+        /// Donor into the base pak's files, the MeshPrototypes rows they name.</summary>
+        public const string RifleMeshes = "|MeshPrototypeSID=FakeRifleHand|MeshInWorldPrototypeSID=FakeRifleWorld";
+        public static readonly string SetupPart = "|AmmoTypeProjectiles/[0]/AmmoType=EAmmoType::Default|AmmoTypeProjectiles/[0]/ProjectilePrototypeSID=FakeBullet"
+            + "|WeaponStaticMeshParts/[0]/SocketName=jnt_offset|WeaponStaticMeshParts/[0]/MeshPath=" + PackageSet.ObjectPath("StaticMesh", Body);
+        public static void Donor(Dictionary<string, byte[]> files)
         {
-            var files = new Dictionary<string, byte[]>();
-            Action<string, string[]> add = (group, roots) => files[Packs.BinPath("BaseGame", group)] =
-                FakeGame.CfgBinBytes(roots.Select(r => FakeGame.Root(group, r.Split(' ')[0], null, "SID=" + r.Replace(' ', '|'))).ToList());
-            add(FakeGame.Items, new[] { "FakeRifle Type=EItemType::Weapon Cost=20000.0 Weight=3.3 MeshPrototypeSID=FakeRifleHand MeshInWorldPrototypeSID=FakeRifleWorld GeneralWeaponSetup=FakeRifle_GS PlayerWeaponAttributes=FakeRifle_Player",
-                "FakeAmmo545 Type=EItemType::Ammo Cost=12.0 Caliber=EAmmoCaliber::A545 AmmoType=EAmmoType::Default" });
-            add("WeaponData/WeaponGeneralSetupPrototypes", new[] { "FakeRifle_GS AmmoCaliber=EAmmoCaliber::A545 AmmoTypeProjectiles/[0]/AmmoType=EAmmoType::Default AmmoTypeProjectiles/[0]/ProjectilePrototypeSID=FakeBullet "
-                + "WeaponStaticMeshParts/[0]/SocketName=jnt_offset WeaponStaticMeshParts/[0]/MeshPath=" + PackageSet.ObjectPath("StaticMesh", Body) });
-            add(FakeGame.Attributes, new[] { "FakeRifle_Player DefaultWeaponSettingsSID=FakeRifle_Dmg" });
-            add("WeaponData/CharacterWeaponSettingsPrototypes", new[] { "FakeRifle_Dmg BaseDamage=25.0" });
-            add("MeshPrototypes", new[] { "FakeRifleHand MeshPath=" + PackageSet.ObjectPath("SkeletalMesh", Hand), "FakeRifleWorld MeshPath=" + PackageSet.ObjectPath("StaticMesh", World) });
-            File.WriteAllBytes(Path.Combine(root, FakeGame.GameDir, "Content", "Paks", "pakchunk3-Windows.pak"), PakWriterV8.Build(files));
+            files[Packs.BinPath("BaseGame", "MeshPrototypes")] = FakeGame.CfgBinBytes(new List<CfgNode> {
+                FakeGame.Root("MeshPrototypes", "FakeRifleHand", null, "SID=FakeRifleHand|MeshPath=" + PackageSet.ObjectPath("SkeletalMesh", Hand)),
+                FakeGame.Root("MeshPrototypes", "FakeRifleWorld", null, "SID=FakeRifleWorld|MeshPath=" + PackageSet.ObjectPath("StaticMesh", World)) });
         }
 
         /// <summary>The fake rifle, in cm: a 64-sided barrel along X and a box receiver, 264

@@ -51,7 +51,7 @@ namespace ZoneModStudio.Tests {
 
         [Fact]
         public void Index_find_show_dump_and_decoder_read_the_fake_game() {
-            Assert.Contains("records: 70; nodes: 486; items named 30/32", fx.IndexOut);
+            Assert.Contains("records: 70; nodes: 496; items named 30/32", fx.IndexOut);
             string t;
             Assert.Equal(0, Zms(out t, "index", "--game-root", fx.Game));
             Assert.Contains("already up to date", t);
@@ -63,7 +63,7 @@ namespace ZoneModStudio.Tests {
             string dump = Out("dump"), all = Out("all");
             Assert.Equal(0, Zms(out t, "dump", "--out", dump));
             Assert.Equal(0, Zms(out t, "dump", "--all", "--out", all, "--game-root", fx.Game));
-            Assert.Contains("14 cfg.bin decoded to text", t);
+            Assert.Contains("15 cfg.bin decoded to text", t);
             foreach (string d in new[] { dump, all }) {
                 Assert.Contains("FakeRifle_Player", File.ReadAllText(Path.Combine(d, "base", "WeaponData", "WeaponAttributesPrototypes.cfg.txt")));
                 string items = File.ReadAllText(Path.Combine(d, "base", "ItemPrototypes.cfg.txt"));

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using Xunit;
 using ZoneModStudio.Cli;
@@ -11,26 +10,16 @@ using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Game;
 using ZoneModStudio.Core.Import3d;
 using ZoneModStudio.Core.Records;
-using ZoneModStudio.Core.Zen;
 using ZoneModStudio.Stubs;
 
 namespace ZoneModStudio.Tests
 {
     // The model and asset verbs of the command line, run as the command line runs them, on model
-    // files made here and on the fake game (stubs/FakeGame, whose exe schema is registered through
-    // the test hook the code has, with the donor records of FakeModels.Donor).
+    // files made here and on the fake game (stubs/FakeGame, whose exe schema the library embeds).
     public sealed class FakeModelGame : FakeGameDir
     {
         public string Project { get { return Path.Combine(Dir, "proj", "ModelRifle.zmsproj"); } }
-        readonly SchemaSet schema;
         Tuple<int, string, string> built;
-
-        public FakeModelGame()
-        {
-            FakeModels.Donor(Game);
-            schema = SchemaSet.FromJson(System.IO.File.ReadAllText(Path.Combine(Game, FakeModels.SchemaFile)));
-            Hook("RegisterForTests", schema);
-        }
 
         /// <summary>The project of the model jobs, made once through the sheets' calls: an own weapon
         /// cloned from the fake rifle and a model of two boxes on it, its four points picked.</summary>
@@ -81,11 +70,6 @@ namespace ZoneModStudio.Tests
             return built ?? (built = cli(new[] { "model", "build", "--project", Project, "--game-root", Game }));
         }
 
-        static void Hook(string name, object arg)
-        {
-            typeof(SchemaSet).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { arg });
-        }
-
         public string File(string name, string text) { return File(name, Encoding.UTF8.GetBytes(text)); }
 
         public string File(string name, byte[] data)
@@ -94,12 +78,6 @@ namespace ZoneModStudio.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(p));
             System.IO.File.WriteAllBytes(p, data);
             return p;
-        }
-
-        public override void Dispose()
-        {
-            Hook("UnregisterForTests", schema.ExeSha256);
-            base.Dispose();
         }
     }
 
@@ -228,12 +206,21 @@ namespace ZoneModStudio.Tests
         }
 
         [Fact]
-        public void Check_rebuilds_the_model_and_finds_no_problem()
+        public void Check_rebuilds_the_model_and_finds_no_problem_until_the_model_file_changes()
         {
             fx.MakeProject();
             var r = Cli("model", "check", "--project", fx.Project, "--game-root", fx.Game);
             Assert.Equal(0, r.Item1);
             Assert.Contains("assets: all pass; cfg: 0 problem(s)", r.Item2);
+            // The project's copy of the model file, changed after the model was made.
+            string obj = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(fx.Project), "assets"), "*.obj")[0];
+            byte[] was = System.IO.File.ReadAllBytes(obj);
+            System.IO.File.AppendAllText(obj, "# changed\n");
+            try { r = Cli("model", "check", "--project", fx.Project, "--game-root", fx.Game); }
+            finally { System.IO.File.WriteAllBytes(obj, was); }
+            Assert.Equal(2, r.Item1);
+            Assert.Contains("ZMS-E64", r.Item3);
+            Assert.Contains(": changed]", r.Item3);
         }
 
         [Fact]

@@ -13,12 +13,11 @@ using ZoneModStudio.Stubs;
 
 namespace ZoneModStudio.Tests {
     public class OwnRecordTests {
-        // The own-item sheet's path: a draft on the rifle (a whole weapon once FakeModels.Donor's pak is in), names, a value,
+        // The own-item sheet's path: a draft on the rifle, names, a value,
         // Commit; then the build's pak holds the new record.
         [Fact]
         public void An_own_weapon_cloned_from_the_fake_rifle_is_built_into_the_pak() {
             using (var g = new FakeGameDir()) {
-                FakeModels.Donor(g.Game);
                 var gi = FakeGameDir.Index(g.Game, g.Data, out bool built);
                 var p = Project.Create("OwnRifle", "", "", "");
                 var draft = new OwnDraft(gi, p, gi.Get("base", FakeGame.Items, "FakeRifle"));
