@@ -51,7 +51,7 @@ namespace ZoneModStudio.Tests {
 
         [Fact]
         public void Index_find_show_dump_and_decoder_read_the_fake_game() {
-            Assert.Contains("records: 70; nodes: 486; items named 30/32", fx.IndexOut);
+            Assert.Contains("records: 70; nodes: 496; items named 30/32", fx.IndexOut);
             string t;
             Assert.Equal(0, Zms(out t, "index", "--game-root", fx.Game));
             Assert.Contains("already up to date", t);
@@ -63,7 +63,7 @@ namespace ZoneModStudio.Tests {
             string dump = Out("dump"), all = Out("all");
             Assert.Equal(0, Zms(out t, "dump", "--out", dump));
             Assert.Equal(0, Zms(out t, "dump", "--all", "--out", all, "--game-root", fx.Game));
-            Assert.Contains("14 cfg.bin decoded to text", t);
+            Assert.Contains("15 cfg.bin decoded to text", t);
             foreach (string d in new[] { dump, all }) {
                 Assert.Contains("FakeRifle_Player", File.ReadAllText(Path.Combine(d, "base", "WeaponData", "WeaponAttributesPrototypes.cfg.txt")));
                 string items = File.ReadAllText(Path.Combine(d, "base", "ItemPrototypes.cfg.txt"));
@@ -92,6 +92,16 @@ namespace ZoneModStudio.Tests {
             Assert.Equal(0, Zms(out t, "edits", p));
             Assert.Contains("FakeRifle/Cost  10000.0 -> 27000.0", t);
             Assert.Contains("FakePistol/Weight  1.1 -> 1.5", t);
+        }
+
+        // A value set cannot take is told in one sentence, the one the window shows, after the shared-record line.
+        [Fact]
+        public void Set_tells_why_it_refuses_a_value_in_one_sentence() {
+            string p = NewProject("BadMod", "25000"), t;
+            foreach (var c in new[] { new[] { "12.5", "A whole number is expected." }, new[] { "×2000", "60000 is above the maximum, 255" } }) {
+                Assert.Equal(2, Zms(out t, "set", p, "FakeRifle", "weapon.magazine", c[0]));
+                Assert.EndsWith("FakeDlcRifle" + Environment.NewLine + c[1] + Environment.NewLine, t);
+            }
         }
 
         [Fact]
