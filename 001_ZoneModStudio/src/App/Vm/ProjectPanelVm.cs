@@ -149,7 +149,7 @@ namespace ZoneModStudio.App.Vm
 	{
 		public string Kind;
 		public int Count;
-		public readonly List<string> Samples = new List<string>();
+		public List<string> Samples { get; } = new List<string>();
 		public string Title { get { return Loc.Get("imp.kind." + Kind); } }
 
 		public string Detail

@@ -7,7 +7,7 @@ namespace ZoneModStudio.App.Vm
     public sealed class StockLineVm : Ui.Bindable
     {
         readonly CardVm card;
-        public readonly List<FieldRowVm> Rows = new List<FieldRowVm>();
+        public List<FieldRowVm> Rows { get; } = new List<FieldRowVm>();
         public StockLineVm(CardVm card) { this.card = card; }
 
         public FieldRowVm Min { get; private set; }
