@@ -100,8 +100,8 @@ namespace ZoneModStudio.App.Ui
             dc.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, ActualWidth, ActualHeight));
             PlotVm vm = Vm;
             if (vm == null || vm.Model == null) return;
-            Brush dot = TryFindResource("TextB") as Brush ?? Brushes.Gray;
-            Brush far = TryFindResource("CautionB") as Brush ?? Brushes.Orange;
+            Brush dot = TryFindResource("Text") as Brush ?? Brushes.Gray;
+            Brush far = TryFindResource("Caution") as Brush ?? Brushes.Orange;
             Rect? span = Span();
             foreach (PlotPoint p in vm.Model.Points)
             {
