@@ -730,6 +730,6 @@ namespace ZoneModStudio.App.Vm
 
         /// <summary>The table file written last; the table offers to read it back.</summary>
         public string LastTableExport { get { return Main.S.Settings.Data.Str("table.lastExport"); } }
-        public void TableExported(string path) { Main.S.Settings.Data["table.lastExport"] = path; Main.S.Save(); }
+        public void TableExported(string path) { Main.S.Settings.Data["table.lastExport"] = path; Main.S.Save(); table?.ExportChanged(); }
     }
 }
