@@ -481,6 +481,7 @@ public sealed class FieldRowVm : Bindable, IFieldSink, IStepper, IPendingText
     public bool HasPlotLink => HasClassLine && F.Def is not null && card.CanPlot && ClassPlot.Fields(card.Rec.Kind).Any(d => d.Id == F.Def.Id);
     public ICommand PlotLinkCmd => new Cmd(() => card.Ed.Main.Dialog = new PlotVm(card.Ed.Main, card.Rec, F.Def.Id),
         () => HasPlotLink && card.Ed.Main.Dialog is null);
+    public ICommand ProvCmd => new Cmd(() => card.Ed.Main.OpenProvenance(this), () => card.Ed.Main.Dialog is null);
 
     /// <summary>
     /// A game-wide range exists only for non-boolean fields with census data that has one for this
