@@ -12,7 +12,7 @@ namespace ZoneModStudio.Cli
         {
             "--force", "--all", "--text", "--inheritors", "--adopt", "--yes", "--all-fields",
             "--json", "--technical", "--discard", "--dry-run", "--no-game-columns",
-            "--changed-only", "--all-records", "--allow-errors", "--nexus", "--high-contrast", "--public-shots",
+            "--changed-only", "--all-records", "--allow-errors", "--nexus", "--high-contrast", "--public-shots", "--matrix",
         };
 
         /// <summary>Switches that take a value under `table`.</summary>
