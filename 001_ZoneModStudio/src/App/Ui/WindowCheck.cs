@@ -63,7 +63,7 @@ namespace ZoneModStudio.App.Ui
 
                     // Caption colour: only Windows 11 build 22000 and later carry it. The colour read
                     // back from the live window has to match the panel colour that was set.
-                    int build = Environment.OSVersion.Version.Build;
+                    int build = ZoneModStudio.Stats.WinVersion.Build();
                     if (build >= 22000)
                     {
                         bool set = Native.PanelColor(out int panel);
