@@ -334,7 +334,7 @@ namespace ZoneModStudio.App.Vm
             Log.Info("edit " + where + " = " + (now == null ? "the game value" : now.Value) + (res.Added.Count > 1 ? " and " + (res.Added.Count - 1) + " inheritor(s)" : ""));
             sink?.FieldError(null);
             Main.ProjectChanged();
-            Main.SetStatus(now == null ? "ui.status.backtogame" : "ui.status.saved");
+            Main.SetStatus(now == null ? "ui.status.backtogame" : Main.ProjectOutdatedInGame ? "ui.status.savedold" : "ui.status.saved");
             return true;
         }
 
