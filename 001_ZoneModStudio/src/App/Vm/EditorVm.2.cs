@@ -334,7 +334,7 @@ namespace ZoneModStudio.App.Vm
             Log.Info("edit " + where + " = " + (now == null ? "the game value" : now.Value) + (res.Added.Count > 1 ? " and " + (res.Added.Count - 1) + " inheritor(s)" : ""));
             sink?.FieldError(null);
             Main.ProjectChanged();
-            Main.SetStatus(now == null ? "ui.status.backtogame" : "ui.status.saved");
+            Main.SetStatus(now == null ? "ui.status.backtogame" : Main.ProjectOutdatedInGame ? "ui.status.savedold" : "ui.status.saved");
             return true;
         }
 
@@ -730,6 +730,6 @@ namespace ZoneModStudio.App.Vm
 
         /// <summary>The table file written last; the table offers to read it back.</summary>
         public string LastTableExport { get { return Main.S.Settings.Data.Str("table.lastExport"); } }
-        public void TableExported(string path) { Main.S.Settings.Data["table.lastExport"] = path; Main.S.Save(); }
+        public void TableExported(string path) { Main.S.Settings.Data["table.lastExport"] = path; Main.S.Save(); table?.ExportChanged(); }
     }
 }
