@@ -478,7 +478,7 @@ namespace ZoneModStudio.App.Vm
                 }, () => Main.Dialog == null);
             }
         }
-        public ICommand StashCmd { get { return new Cmd(() => Main.OpenStash(null), () => Main.Dialog == null && Gi != null && (P == null || !P.ReadOnly)); } }
+        public ICommand StashCmd { get { return new Cmd(() => Main.OpenStash(null), () => CanSheet); } }
         // The home's tiles: the sheets that start from nothing (as a new stash does) and the pages that only read the game.
         private bool CanSheet { get { return Main.Dialog == null && Gi != null && (P == null || !P.ReadOnly); } }
         public ICommand OwnCmd { get { return new Cmd(() => Main.OpenOwn(null), () => CanSheet); } }
