@@ -11,8 +11,11 @@ using ZoneModStudio.Core.Text;
 namespace ZoneModStudio.Tests {
     public class TextTableTests {
         static readonly string[] Langs = { "uk", "en" };
-        // A literal key as the first text argument of a lookup, calls over several lines included.
-        static readonly Regex KeyCall = new Regex(@"\b(?:Strings\.Get\((?:[^,()""]*,\s*)?|Strings\.Format\(\s*|Loc\.(?:Get|F)\(\s*|CountOf\([^,()""]*,\s*|TableReport\.F\(\s*lang\s*,\s*)""([A-Za-z][\w\-]*(?:\.[\w\-]+)+)""(?=\s*[,)])");
+        // A literal key as the first text argument of a lookup, calls over several lines included,
+        // or as a key the window looks up later: a note's, row's or action's key, a toast's, a keyboard row's.
+        static readonly Regex KeyCall = new Regex(@"\b(?:Strings\.Get\((?:[^,()""]*,\s*)?|Strings\.Format\(\s*|Loc\.(?:Get|F)\(\s*|CountOf\([^,()""]*,\s*|TableReport\.F\(\s*lang\s*,\s*|(?:Text|Action|Label)Key\s*=\s*|Toast\(\s*""\w+""\s*,\s*|Add\((?=""(?:ui\.)?keys\.))""([A-Za-z][\w\-]*(?:\.[\w\-]+)+)""(?=\s*[,)}])");
+        // The ids of the own item sheet's fields, whose labels are own.f.<id>.
+        static readonly Regex OwnFieldId = new Regex(@"(?:\bF\(|Id = )""([\w.]+)""");
         static readonly Regex Thrown = new Regex(@"new\s+(?:[\w.]*\.)?ZmsException\(\s*""(E\d\d)""");
         static readonly Regex Placeholder = new Regex(@"\{\d+\}");
 
@@ -45,6 +48,8 @@ namespace ZoneModStudio.Tests {
                 foreach (Match m in KeyCall.Matches(code)) keys.Add(m.Groups[1].Value);
                 foreach (Match m in Thrown.Matches(code)) { keys.Add("err." + m.Groups[1].Value + ".title"); keys.Add("err." + m.Groups[1].Value + ".why"); }
             }
+            foreach (Match m in OwnFieldId.Matches(File.ReadAllText(Path.Combine(Root(), "001_ZoneModStudio/src/Core/Records/OwnFields.cs")))) keys.Add("own.f." + m.Groups[1].Value);
+            foreach (var p in ZoneModStudio.Core.Records.OwnFields.Protections) keys.Add("own.f.armor.protection." + p);
             Assert.True(keys.Count > 1000, "the source scan found only " + keys.Count + " keys");
             var missing = keys.SelectMany(k => Langs.Where(l => Strings.Get(l, k) == k).Select(l => l + ":" + k)).ToList();
             Assert.True(missing.Count == 0, "missing texts: " + string.Join(", ", missing));
