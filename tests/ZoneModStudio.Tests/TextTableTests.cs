@@ -43,12 +43,13 @@ namespace ZoneModStudio.Tests {
         [Fact]
         public void Every_key_the_code_names_has_text_in_both_tables_with_the_same_placeholders() {
             var keys = new SortedSet<string>();
-            foreach (var file in Sources(Root())) {
+            string root = Root();
+            foreach (var file in Sources(root)) {
                 string code = string.Join("\n", File.ReadAllLines(file).Where(l => !l.TrimStart().StartsWith("//")));
                 foreach (Match m in KeyCall.Matches(code)) keys.Add(m.Groups[1].Value);
                 foreach (Match m in Thrown.Matches(code)) { keys.Add("err." + m.Groups[1].Value + ".title"); keys.Add("err." + m.Groups[1].Value + ".why"); }
             }
-            foreach (Match m in OwnFieldId.Matches(File.ReadAllText(Path.Combine(Root(), "001_ZoneModStudio/src/Core/Records/OwnFields.cs")))) keys.Add("own.f." + m.Groups[1].Value);
+            foreach (Match m in OwnFieldId.Matches(File.ReadAllText(Path.Combine(root, "001_ZoneModStudio/src/Core/Records/OwnFields.cs")))) keys.Add("own.f." + m.Groups[1].Value);
             foreach (var p in ZoneModStudio.Core.Records.OwnFields.Protections) keys.Add("own.f.armor.protection." + p);
             Assert.True(keys.Count > 1000, "the source scan found only " + keys.Count + " keys");
             var missing = keys.SelectMany(k => Langs.Where(l => Strings.Get(l, k) == k).Select(l => l + ":" + k)).ToList();
