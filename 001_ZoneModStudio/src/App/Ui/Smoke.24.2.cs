@@ -61,10 +61,10 @@ public sealed partial class Smoke
             "the cell shows the original: " + line.Min.WasText);
 
         // min over max is warned of, and the line and the card say so without anyone opening the cell
-        await Type("FieldInput", "5", t => t.DataContext == line.Max);
+        await Type("FieldInput", "1", t => t.DataContext == line.Max);
         await Click("FieldApply", b => b.DataContext == line.Max);
         await AfterApply("InheritOnly");
-        // With min at 2 and max at 5, the problem is still only a warning and not an error.
+        // With min at 2 and max at 1, the problem is still only a warning and not an error.
         Check(line.HasProblem && !line.ProblemIsError, "min above max is a warning on the line: " + line.Problem);
 
         // the pane leads the eye to it: the section opens and the row is brought on screen
