@@ -150,7 +150,7 @@ namespace ZoneModStudio.App.Ui
             OwnSheet.UseDefaultsCommand.Execute(null);
             if (!vm.S.Project.TryFindStash(id, out var own) || own.Group == null)
                 throw new Exception("own weapon missing");
-            if (!own.Group.SubGroup("kinds").SubGroup("gear")
+            if (!own.Group.SubGroup("wentWrongCapacity").SubGroup("gear")
                 .SubGroup("weaponcapacity").SubGroup("LOOT").Has("bulletCount"))
                 throw new Exception("gear slice was not rendered in the editor");
             Shot("stash-own-weapon");
