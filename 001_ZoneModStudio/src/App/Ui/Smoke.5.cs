@@ -131,7 +131,7 @@ namespace ZoneModStudio.App.Ui
                     vm.Editor.Onboarding = Onboarding.New(false, false);
                     await Wait(delegate { return vm.Editor.Onboarding.Card is NewItemVm; }, 3000, "the new item card");
                     ((NewItemVm)vm.Editor.Onboarding.Card).Apply();
-                    await Wait(delegate { return !(vm.Dialog is OwnSheetVm); }, 5000, "the second item dialog");
+                    await Wait(delegate { return vm.Dialog is OwnSheetVm; }, 5000, "the second item dialog");
 
                     await OwnPickBase("АКМ-74", "AK74_Walnut_GL");
                     await OwnTo(false);
@@ -258,7 +258,7 @@ namespace ZoneModStudio.App.Ui
         private async Task OwnFlowC()
         {
 #if ZMS_INLINE_STEPS // the first commit's text: the build runs the #else
-            string modKey = null;
+            string modKey = vm.Store.Get("learned.own.mod.uk");
             await Soft("world: guide", async delegate
             {
                 await Do(() => { vm.Store.Put("own.diary.chat", "123456789"); });
