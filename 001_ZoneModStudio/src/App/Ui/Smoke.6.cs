@@ -80,7 +80,7 @@ public sealed partial class Smoke
             b!.Input!.Text = "SmokeDuplicate";
             await Idle();
             await Click("DialogApply");
-            await Wait(() => vm.Page is RecordVm r && r.OriginalPath == r2Path, 30000, "opened on the copy");
+            await Wait(() => vm.Page is RecordVm r && Path.GetFileNameWithoutExtension(r.OriginalPath) == "SmokeDuplicate", 30000, "opened on the copy");
             await Invoke<RecordVm>(r =>
             {
                 IField f = r.Doc.Value.Field("GunDamageConfig.DamagePerDistance");
@@ -663,7 +663,8 @@ public sealed partial class Smoke
                 File.WriteAllText(csv, "\"Modified File\",\"Last Applied Mod\",\"Conflicting Mods\"\n" + $"\"aa\",\"other.pak\",\"other.pak\n{others}\"\n");
                 // WriteAllText has already stamped the file; the time is set explicitly before the
                 // reload reads it.
-                File.SetLastWriteTimeUtc(csv, DateTime.UtcNow);
+                DateTime reportStamp = DateTime.UtcNow;
+                File.SetLastWriteTimeUtc(csv, reportStamp);
                 await Invoke<ModsVm>(m => m.Load(CurrentPaks(), false));
                 await Wait(() => vm.Mods.GameUpToDate, 5000, "recheck");
                 Check(vm.Mods.GameUpToDate && IsReportShape(vm.Mods.GameRows[0].Verdict, null), "mods without this one: " + vm.Mods.GameRows[0].Verdict);
@@ -671,7 +672,7 @@ public sealed partial class Smoke
                 await Shot("92c-game-report-shared-uk-dark", false);
                 await Shot("92c-game-report-shared-lt-lt", true);
                 await FullSet("92c-game-report-shared-dk-dark", false);
-                Check((File.GetLastWriteTimeUtc(csv) - DateTime.UtcNow).Duration() > TimeSpan.FromHours(12), "the file and its paks are never written");
+                Check(File.GetLastWriteTimeUtc(csv) == reportStamp, "the file and its paks are never written");
 
                 if (new ValidationVm(isBareField: false, prepared!with { Implicated = ["Total-class-priority-4"] }, vm.S, null).IsBareField) Fail("the report stays unchecked until selected");
                 ValidationVm about = new(isBareField: false, prepared!with { Implicated = ["Total-class-priority-4"], Files = [@"G\items.csv", @"G\items.csv"] }, vm.S, null);
