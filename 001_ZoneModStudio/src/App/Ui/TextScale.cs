@@ -46,8 +46,8 @@ namespace ZoneModStudio.App.Ui
         if (!into.ContainsKey(k))
           into[k] = val;
       }
-      foreach (ResourceDictionary md in d.MergedDictionaries)
-        Collect(md, into);
+      for (int i = d.MergedDictionaries.Count - 1; i >= 0; i--)
+        Collect(d.MergedDictionaries[i], into);
     }
 
     /// <summary>Every known Fs./Lh./Mh. key.</summary>
@@ -65,8 +65,8 @@ namespace ZoneModStudio.App.Ui
       if (bases != null || a == null)
         return;
       Dictionary<string, double> map = new Dictionary<string, double>(StringComparer.Ordinal);
-      foreach (ResourceDictionary d in a.Resources.MergedDictionaries)
-        Collect(d, map);
+      for (int i = a.Resources.MergedDictionaries.Count - 1; i >= 0; i--)
+        Collect(a.Resources.MergedDictionaries[i], map);
       bases = map;
     }
 
