@@ -48,8 +48,9 @@ public sealed partial class Smoke
         var afterUpdate = Sha(target);
         Check(afterUpdate != sha1, "update replaced the pak");
 
-        // After the rollback the row is expected to read "binned".
-        await ModAction("ModRollback", "SmokeMod", r => r.St.State == "binned", "rollback");
+        // After the rollback the row is expected to show the previous pak back in the mods folder.
+        await ModAction("ModRollback", "SmokeMod", r => r is not null && r.St.State != "binned" &&
+            File.Exists(target) && Sha(target) == sha1, "rollback");
         // While this stream is open, another handle holds the pak with read-only sharing, so the
         // remove cannot delete it.
         using (var held = new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read))
