@@ -71,6 +71,8 @@ public partial class EditorView : UserControl
             UpdatePane();
             ApplyLeftWidth();
             UpdateTableCompact();
+            ApplyWide();
+            UpdateScope();
         };
     }
 
