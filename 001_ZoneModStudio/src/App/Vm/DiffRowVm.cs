@@ -98,7 +98,7 @@ namespace ZoneModStudio.App.Vm
         {
             get => restored;
             // Dependents are raised only when the value actually changes.
-            set { if (Set(ref restored, value)) RaiseMany(nameof(HasRestore), nameof(HasUndo), nameof(Automation)); }
+            set { if (Set(ref restored, value)) RaiseMany(nameof(ShowRestored), nameof(HasRestore), nameof(HasUndo), nameof(Automation)); }
         }
         public string RestoredText => Loc.Get("diff.restored.row");
         public string UndoText => Loc.Get("diff.undo");
