@@ -251,7 +251,7 @@ namespace ZoneModStudio.App.Vm
                 var c = e.Parent;
                 e.Made = new SheetLineVm
                 {
-                    Name = "↳ " + TableSheets.RecordName(ed.Gi, e.Descendant) + " · " + c.Column.Label(L),
+                    Name = "↳ " + TableSheets.RecordName(ed.Gi, e.Descendant) + " · " + c.Column?.Label(L),
                     Body = TableSheets.Num(c.Cell.GameDisplay, c.Cell) + " → " + TableSheets.Num(c.New, c.Cell),
                     Group = e.Group,
                     IsSub = true,
@@ -326,7 +326,7 @@ namespace ZoneModStudio.App.Vm
         private SheetLineVm Line(PlanCell c, string group)
         {
             var what = TableSheets.Num(c.Current, c.Cell) + " → " + TableSheets.Num(c.New, c.Cell);
-            string name = (c.Row != null ? c.Row.Name(L) : c.Cell.Target.Key) + " · " + c.Column.Label(L), body, chip;
+            string name = (c.Row != null ? c.Row.Name(L) : c.Cell.Target.Key) + " · " + c.Column?.Label(L), body, chip;
             string tone = "neutral";
             ObservableCollection<ChoiceVm> choices = null;
 
