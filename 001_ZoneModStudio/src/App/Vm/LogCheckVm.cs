@@ -140,7 +140,7 @@ public sealed class LogCheckVm : Bindable, IRelocalize, IFocusFirst {
       Lines.Add(new LogLineVm { Tone = "info",
         Text = Loc.F("logcheck.removed", title, When(m.RemovedUtc)),
         Sub = Loc.F("logcheck.removed.sub", When(result.SessionStartUtc)) });
-    else
+    else if (state != null)
       Lines.Add(new LogLineVm { Tone = "bad", Text = Loc.F("logcheck.notmounted", When(result.SessionStartUtc), title),
         Sub = Loc.Get("logcheck.notmounted.steps") });
 
