@@ -401,7 +401,7 @@ namespace ZoneModStudio.App.Vm
                 string note = await Task.Run(() => S.MakeInstaller().Recover());
                 // Whether an earlier run was waiting on the game decides below whether a "pending"
                 // note gets cleared.
-                bool was = recoverPending; recoverPending = false;
+                bool was = recoverPending || S.LastRecover == "pending"; recoverPending = false;
                 if (note != null) S.LastRecover = note;
                 else if (was) S.LastRecover = null;
                 // Banners, the mods list and install state are redrawn only when something was
