@@ -953,7 +953,16 @@ public sealed class ModelSheetVm : Bindable, IRelocalize, IFocusFirst, IEscape
 	/// <summary>Saves the UV layout of all parts as one PNG, for repainting outside the tool.</summary>
 	public void ExportUv(string path)
 	{
-		File.WriteAllBytes(path, UvLayout.Png(Draft.Scene, -1, 1024));
+		try
+		{
+			File.WriteAllBytes(path, UvLayout.Png(Draft.Scene, -1, 1024));
+		}
+		catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+		{
+			CoreLog.Warn("model sheet: the UV layout was not saved: " + e.Message);
+			main.Toast("caution", "wmodel.file.ioerror", null, null, null, "model");
+			return;
+		}
 		uvSaved = Loc.F("wmodel.mat.uvSaved", Path.GetFileName(path));
 		uvFolder = Path.GetFullPath(path);
 		CoreLog.Info("model sheet: UV layout saved as " + Path.GetFileName(path));
