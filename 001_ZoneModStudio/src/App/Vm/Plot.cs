@@ -110,7 +110,7 @@ namespace ZoneModStudio.App.Vm
 
 		/// <summary>Keeps only the changed points in the table.</summary>
 		bool onlyChanged;
-		public bool OnlyChanged { get => onlyChanged; set => Set(ref onlyChanged, value); }
+		public bool OnlyChanged { get => onlyChanged; set { if (Set(ref onlyChanged, value)) Raise(nameof(Table)); } }
 
 		public bool   HasPoints { get => model.Points.Count > 0; }
 		public string EmptyText => Loc.Get("plot.empty");
