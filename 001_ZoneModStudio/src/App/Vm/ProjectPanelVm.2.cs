@@ -306,6 +306,7 @@ namespace ZoneModStudio.App.Vm
         /// <summary>The item this edit belongs to, one level up (r31).</summary>
         public static Record NamedOwner(GameIndex gi, EditEntry e)
         {
+            if (gi == null) return null;
             var self = gi.Get(e.Layer, e.Group, e.Root) ?? gi.Get("base", e.Group, e.Root);
             var m = MagazineOwner(gi, e, self);
             if (m != null) return m;
