@@ -220,6 +220,8 @@ namespace ZoneModStudio.App.Vm {
             // The stored cell belonged to the previous target's tree, so it is cleared rather than
             // carried over to a tree where it may not exist.
             Rec.Remove("cell");
+            // Either/or partner and icon source named upgrades of the previous tree as well.
+            Rec.Remove("eitherOr"); Rec.Remove("base"); Rec.Remove("iconLike");
             // Clearing the query also empties the hit list, since SearchTargets returns after
             // clearing when the query is shorter than two characters.
             TargetQuery = "";
