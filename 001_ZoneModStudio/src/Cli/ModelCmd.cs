@@ -206,6 +206,7 @@ namespace ZoneModStudio.Cli
             var project = LoadProject(a);
             string asset = a.Get("--asset");
             var index = loadIndex();
+            index.Placement = project.Placement;
             var install = inspect(a.Get("--game-root"));
             // The default out folder is build/<mod key> under the project folder, or under the
             // working folder when the project has no folder.
