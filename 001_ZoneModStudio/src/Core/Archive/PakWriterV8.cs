@@ -214,7 +214,7 @@ namespace ZoneModStudio.Core.Archive {
                         int blocks = BitConverter.ToInt32(index, at + 49);
                         // Records must be contiguous in table order. Each offset must equal the
                         // end of the previous payload, starting at 0.
-                        if (offset != envelope || uncompressed != compressed || uncompressed <= 0 ||
+                        if (offset != envelope || uncompressed != compressed || uncompressed < 0 ||
                             method != 0 || encrypted != 0 || blocks != 0 ||
                             offset + RecordSize + uncompressed > indexOffset) {
                             problems.Add("record " + name);
