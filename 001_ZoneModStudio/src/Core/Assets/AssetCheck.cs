@@ -287,7 +287,7 @@ namespace ZoneModStudio.Core.Assets
                 bool hashOk = z.ImportIsPackage(z.Imports[matSlot], out pi, out ei2) && ei2 < hs.Count
                     && hs[ei2] == ZenHash.ExportHash(ZenHash.ShortName(matPkg));
                 rep.Add("AC20", hashOk, pkg, "material import hash == CityHash64(object name)");
-                if (ctx.Templates != null && ctx.Templates.HandSkeletal != null && ctx.Templates.Skeleton.SkeletonPackage != null)
+                if (ctx.Templates != null && ctx.Templates.HandSkeletal != null && ctx.Templates.Skeleton != null && ctx.Templates.Skeleton.SkeletonPackage != null)
                 {
                     // SkeletonHashOf returns 0 when no import matches, so a package and template
                     // that both lack the skeleton import compare equal.
