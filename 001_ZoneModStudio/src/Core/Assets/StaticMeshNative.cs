@@ -370,13 +370,15 @@ namespace ZoneModStudio.Core.Assets
         public static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<int, StaticMeshNative>> Scan(byte[] d, int start, int end)
         {
             var o = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<int, StaticMeshNative>>();
-            // Stops 64 bytes short of end so the probes up to p+9 stay in range. Overlapping
+            // Stops 64 bytes short of end so the probes up to p+25 stay in range. Overlapping
             // candidates are each tried.
             for (var p = start; p < end - 64; p++)
             {
                 // Cooked as a little-endian 1 sits at bytes 6 to 9 when GuidFlag is zero: four
-                // flag bytes, then two strip bytes. Only offsets matching that are tried.
-                if (d[p + 6] != 1 || d[p + 7] != 0 || d[p + 8] != 0 || d[p + 9] != 0) continue;
+                // flag bytes, then two strip bytes. With GuidFlag one, sixteen GUID bytes push it
+                // to bytes 22 to 25. Only offsets matching that are tried.
+                var c = d[p] == 1 ? 22 : 6;
+                if (d[p + c] != 1 || d[p + c + 1] != 0 || d[p + c + 2] != 0 || d[p + c + 3] != 0) continue;
                 // These byte checks come before TryAt, so the full parse runs only for offsets
                 // that pass both.
                 if (d[p + 1] != 0 || d[p + 2] != 0 || d[p + 3] != 0 || d[p] > 1) continue;
