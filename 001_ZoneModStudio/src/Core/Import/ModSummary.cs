@@ -245,7 +245,7 @@ namespace ZoneModStudio.Core.Import
                     fields++;
                     // One differing leaf is enough to mark the whole pack.
                     differs |= !SameValue(value, leaf.Value);
-                    var slash = mine.IndexOf('/');
+                    var slash = mine.IndexOf('/', mine.IndexOf('|'));
                     roots.Add(slash < 0 ? mine : mine.Substring(0, slash));
                 }
                 var whole = false;
