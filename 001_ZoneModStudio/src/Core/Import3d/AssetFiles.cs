@@ -142,8 +142,10 @@ namespace ZoneModStudio.Core.Import3d
                     : SceneLimits.Unreadable("wmodel.why.notglb", Path.GetFileName(sourcePath));
             string dir = Dir(p);
             // Removes the numbered companions of the previous import, so a re-import with fewer
-            // buffers or textures leaves no stale files behind.
-            Clean(p, assetId);
+            // buffers or textures leaves no stale files behind. A source that already lies in the
+            // assets folder is read from there, so nothing is removed in that case.
+            if (!string.Equals(Path.GetDirectoryName(Path.GetFullPath(sourcePath)), Path.GetFullPath(dir), StringComparison.OrdinalIgnoreCase))
+                Clean(p, assetId);
             var into = new ImportedFiles();
             into.Name = Path.GetFileName(sourcePath);
             string baseDir = Path.GetDirectoryName(Path.GetFullPath(sourcePath));
