@@ -522,13 +522,19 @@ namespace ZoneModStudio.Core.Import3d
             var scenes = c.Js.Arr("scenes");
             int si = Int(c.Js, "scene", 0);
             // A missing or out-of-range scene index gives an empty scene object, so every node
-            // becomes a root.
+            // without a parent becomes a root.
             JObject sc = scenes != null && si >= 0 && si < scenes.Count ? scenes[si] as JObject : new JObject();
             var roots = new List<int>();
             if (sc != null && sc.Arr("nodes") != null)
                 foreach (object n in sc.Arr("nodes")) roots.Add(ToInt(n, "scene node"));
             else
-                for (int i = 0; i < nodes.Count; i++) roots.Add(i);
+            {
+                var kids = new HashSet<int>();
+                foreach (object o in nodes)
+                    if (o is JObject nd && nd.Arr("children") != null)
+                        foreach (object ch in nd.Arr("children")) kids.Add(ToInt(ch, "child node"));
+                for (int i = 0; i < nodes.Count; i++) if (!kids.Contains(i)) roots.Add(i);
+            }
 
             var seen = new HashSet<int>();
             int tris = 0;
