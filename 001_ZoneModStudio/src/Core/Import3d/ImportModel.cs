@@ -185,6 +185,8 @@ namespace ZoneModStudio.Core.Import3d
             r.SourceFile = src.Str("file");
             r.SourceSha256 = src.Str("sha256");
             r.SourceName = src.Str("name");
+            r.Generator = src.Str("generator");
+            r.Copyright = src.Str("copyright");
             foreach (var o in src.Arr("extra") ?? new List<object>())
             {
                 var b = o as JObject;
