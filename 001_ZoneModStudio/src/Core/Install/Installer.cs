@@ -774,6 +774,7 @@ namespace ZoneModStudio.Core.Install
                         p.Remove(key);
                 TrioPlanned(p, manifest.Obj("assets"));
             }
+            else TrioPlanned(p, null);   // without a manifest no companions are installed
             p["buildPath"] = pakPath;
             p["state"] = state;
             List<object> touches, folders;
