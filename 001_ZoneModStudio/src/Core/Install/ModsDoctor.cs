@@ -359,6 +359,7 @@ namespace ZoneModStudio.Core.Install
                     if (hashed + kv.Key > MaxHashTotal) break;
                     string h;
                     try { h = Hex.Sha256File(p); hashed += kv.Key; } catch (IOException) { continue; }
+                    catch (UnauthorizedAccessException) { Add(r, "unreadable", "caution", Path.GetDirectoryName(p), Path.GetFileName(p)); continue; }
                     if (!byHash.TryGetValue(h, out var l)) byHash[h] = l = new List<string>();
                     l.Add(p);
                 }
