@@ -43,7 +43,9 @@ namespace ZoneModStudio.Core.Records {
                     // Each listing counts. An item listed under Ammo in two generators gets
                     // {"Ammo": 2}.
                     if (!done.Add(gen.Ref)) continue;     // a generator shared by traders counts once
-                    CfgNode tree = gi.Tree(gen);
+                    CfgNode tree = null;
+                    // An unreadable generator is treated as no tree and lists nothing.
+                    try { tree = gi.Tree(gen); } catch (ZmsException) { }
                     CfgNode ig = tree == null ? null : tree.Child("ItemGenerator");
                     foreach (CfgNode cat in ig == null || ig.Kids == null
                             ? new List<CfgNode>() : ig.Kids) {
