@@ -266,11 +266,17 @@ namespace ZoneModStudio.Core.Records
         }
 
         public void AddRegistry(JObject game, string exceptModKey) {
+            AddRegistry(game, exceptModKey, null);
+        }
+
+        private void AddRegistry(JObject game, string exceptModKey, string exceptProjectId) {
             if (game == null) return;
             foreach (var me in game.Arr("mods") ?? new List<object>()) {
                 var m = me as JObject;
                 // The excluded mod (the caller's own) and binned mods are skipped.
-                if (m == null || m.Str("modKey") == exceptModKey || m.Str("state") == "binned") continue;
+                if (m == null || m.Str("modKey") == exceptModKey ||
+                    (exceptProjectId != null && m.Str("projectId") == exceptProjectId) ||
+                    m.Str("state") == "binned") continue;
                 foreach (var p in m.Arr("ammoPairs") ?? new List<object>())
                     AddAmmoPair(p as string, new SidHolder { Kind = "mod", Name = m.Str("modName"), ProjectId = m.Str("projectId") });
                 var sids = m.Obj("sids");
@@ -295,7 +301,7 @@ namespace ZoneModStudio.Core.Records
                 }
             // Registry entries are added before the paks are scanned. Because the first holder
             // wins, the registry owner is reported even if the same mod's pak is scanned later.
-            u.AddRegistry(registryGame, self?.ModKey);
+            u.AddRegistry(registryGame, self?.ModKey, self?.Id);
             if (modsDir != null && Directory.Exists(modsDir))
                 foreach (var pk in Directory.GetFiles(modsDir, "*.pak")) {
                     var f = Path.GetFileName(pk);
