@@ -120,9 +120,10 @@ namespace ZoneModStudio.Core.Records
             if (section == level)
             {
                 type = TypeIndex(spawnType);
-                // e.g. "AnomalyLv3" has no entry in Types, but it ends in "Anomaly" and so takes
-                // the Anomaly index.
-                if (type < 0 && shortType.EndsWith("Anomaly", StringComparison.Ordinal))
+                // e.g. "PsyAnomaly" and "AnomalyLv3" have no entry in Types, but they end or begin
+                // with "Anomaly" and so take the Anomaly index.
+                if (type < 0 && (shortType.EndsWith("Anomaly", StringComparison.Ordinal)
+                    || shortType.StartsWith("Anomaly", StringComparison.Ordinal)))
                 {
                     type = Array.IndexOf(Types, "Anomaly");    // `AnomalyLv3`, `AnomalyLv3_MET`
                 }
