@@ -60,13 +60,13 @@ namespace ZoneModStudio.Core.Records
             var inf = WeaponSpec.Info(gi, r);
             var donor = new List<string>();
             // The donor list only counts while the record has no caliber of its own; with an own
-            // caliber nothing can match, so a non-empty list is always written.
+            // caliber nothing can match, so the list is always written, even when empty.
             if (inf != null && WeaponSpec.Caliber(r) == null)
                 foreach (var t in inf.Types) donor.Add(t[0]);
             // Equality is order-insensitive: same count plus containment both ways. Any own
             // reference in the list blocks the revert, even if the set otherwise matches.
             SetTypes(gi, r,
-                donor.Count == e.Count && donor.TrueForAll(e.Contains) && e.TrueForAll(donor.Contains) && e.TrueForAll(x => WeaponSpec.OwnId(x) == null)
+                donor.Count > 0 && donor.Count == e.Count && donor.TrueForAll(e.Contains) && e.TrueForAll(donor.Contains) && e.TrueForAll(x => WeaponSpec.OwnId(x) == null)
                     ? null                  // the "revert-to-me" case — drop the key, don't re-spell the donor
                     : e);
         }
