@@ -369,7 +369,7 @@ namespace ZoneModStudio.Core.Records {
                 // "Default" fails.
                 if (t.Type == null || !seen.Add(t.Type)) return "err.E54.title";
                 if (t.OwnId != null) { var pat = p.FindRecord(t.OwnId);    // B.2
-                    if (pat != null && EffectiveCaliber(gi, new OwnRecord(pat)) != cal2) continue; return "err.E54.title"; }
+                    if (pat != null && EffectiveCaliber(gi, new OwnRecord(pat)) == cal2) continue; return "err.E54.title"; }
                 if (t.Vanilla == null || string.IsNullOrEmpty(t.Projectile)) return "err.E54.title";
             }
             var offered = Offered(gi, w);
