@@ -111,7 +111,8 @@ namespace ZoneModStudio.Core.Table
                     // When all repeats agree, the first row is kept and the rest are marked
                     // Duplicate. A single missing literal makes the whole set disagree, and every
                     // row of it becomes a "shared" error.
-                    if (kv.Value.All(x => x.NewLiteral != null && kv.Value[0].NewLiteral != null && Close(ValueLexer.Scalar(x.NewLiteral), ValueLexer.Scalar(kv.Value[0].NewLiteral), x.Cell.Kind)))
+                    bool same; try { same = kv.Value.All(x => x.NewLiteral != null && kv.Value[0].NewLiteral != null && Close(ValueLexer.Scalar(x.NewLiteral), ValueLexer.Scalar(kv.Value[0].NewLiteral), x.Cell.Kind)); } catch (FormatException) { same = false; }
+                    if (same)
                     {
                         for (int i = 1; i < kv.Value.Count; i++) kv.Value[i].Duplicate = true;
                         kv.Value[0].SharedRows = kv.Value.Count;
