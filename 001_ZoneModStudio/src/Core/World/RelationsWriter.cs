@@ -108,7 +108,7 @@ namespace ZoneModStudio.Core.World
                 }
                 else   // relations
                 {
-                    string where = rec.Str("apply");
+                    string where = rec.Str("apply") ?? "both";
                     // "new" and "both" write a record for new games. "current" and "both" add
                     // steps for running games.
                     if (where == "new" || where == "both")
