@@ -148,14 +148,14 @@ namespace ZoneModStudio.Core.World
                     break;
             }
             if (!hostOk) problems.Add("world rule 2: " + subject + " is not a game record of " + b.Layer);
-            PatchNode first = n.Kids[0];
+            PatchNode first = n.Kids == null || n.Kids.Count == 0 ? null : n.Kids[0];
             // The block must hold exactly one {bpatch} child, named after the list it extends.
-            if (!n.Bpatch || !first.Bpatch || first.Name != b.List || n.Kids.Count != 1)
+            if (!n.Bpatch || first == null || !first.Bpatch || first.Name != b.List || n.Kids.Count != 1)
                 problems.Add("world rule 2: " + subject + " is not one {bpatch} chain over " + b.List);
             CfgNode before = gameTree == null ? null : gameTree.Child(b.List);
             // Duplicates are found ignoring case, so "Foo" and "foo" count as twice.
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (PatchNode elem in first.Kids)
+            foreach (PatchNode elem in first == null || first.Kids == null ? new List<PatchNode>() : first.Kids)
             {
                 // A leaf block needs leaves whose value equals their name; other blocks need nodes
                 // with kids and no bpatch. Index keys and "[*]" are refused because a new element
