@@ -261,9 +261,9 @@ namespace ZoneModStudio.Core.World
         /// <summary>Build and receipt refuse while any world record uses a failed mechanism (SPEC 19.5, 19.11).</summary>
         public static void EnsureGates(Project p, Proof.GateView v)
         {
-            // This check does not skip switched-off zones, and it throws E21 before any E36 below.
+            // This check skips switched-off zones, and it throws E21 before any E36 below.
             foreach (JObject r in p.RecordsOf("zone"))
-                if (ZoneOps.Type(r) == "psyarea" && !Proof.WorldGates.PsyAreaOpen(v))
+                if (!SafeRemoval.IsOff(r) && ZoneOps.Type(r) == "psyarea" && !Proof.WorldGates.PsyAreaOpen(v))
                     throw new ZmsException("E21", "zone.psyarea.wait: " + (r.Str("id") ?? "?"));
             foreach (JObject r in p.Records)
             {
