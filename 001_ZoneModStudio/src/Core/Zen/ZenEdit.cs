@@ -182,7 +182,8 @@ public static class ZenEdit
             // Flag 0x100 marks a separate-file entry, which has no bytes in Body to move.
             if ((b.Flags & 0x100u) != 0) continue;
             long at = b.Offset;
-            // An entry outside every export keeps its offset.
+            bool moved = false;
+            // An entry outside every export and before the tail keeps its offset.
             foreach (long[] span in spans)
             {
                 int i = (int)span[4];
@@ -197,8 +198,15 @@ public static class ZenEdit
                     if (replacements.ContainsKey(i)) shifted = Math.Min(shifted, newOffsets[i] + newSizes[i]);
                     b.Offset = shifted;
                     p.SetBulk(b);
+                    moved = true;
                     break;
                 }
+            }
+            // An entry in the tail moves with the tail, which follows the new data.
+            if (!moved && at >= oldEnd)
+            {
+                b.Offset = at + ms.Length - oldEnd;
+                p.SetBulk(b);
             }
         }
         // Every export is written, including unchanged ones whose offset moved.
