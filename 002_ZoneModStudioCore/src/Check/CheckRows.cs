@@ -254,7 +254,7 @@ namespace ZoneModStudio.Core.Check
                     var r = new CheckRow { Key = l.Group + ":" + l.Root + "|inh", Owner = l.Record,
                         Def = l.FieldId == null ? null : FieldCatalog.Get(l.FieldId, l.Group), Main = l };
                     r.VisibleWhen = r.Def == null || r.Def.VisibleWhen == null ? "unknown" : r.Def.VisibleWhen; r.Ease = CheckSections.Ease(r.VisibleWhen);
-                    r.Family = r.Def != null ? r.Def.Family : Gates.GroupFamily(l.Group);
+                    r.Family = r.Def != null && r.Def.Family != null ? r.Def.Family : Gates.GroupFamily(l.Group);
                     r.Leaves.Add(l); order.Add(r);
                 }
                 else
