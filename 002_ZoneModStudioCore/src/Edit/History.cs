@@ -164,12 +164,12 @@ namespace ZoneModStudio.Core.Edit {
                 for (int i = 0; i < A.Count; i++) {
                     string avB;
                     aHas[i] = bKeys.TryGetValue(A[i].Key, out avB) && avB == A[i].Value;
-                    if (aHas[i]) matchA.Add(A[i].Key);
+                    if (aHas[i]) matchA.Add(A[i].Key + "\n" + A[i].Value);
                 }
                 for (int i = 0; i < B.Count; i++) {
                     string avA;
                     bHas[i] = aKeys.TryGetValue(B[i].Key, out avA) && avA == B[i].Value;
-                    if (bHas[i]) matchB.Add(B[i].Key);
+                    if (bHas[i]) matchB.Add(B[i].Key + "\n" + B[i].Value);
                 }
                 // 2) If the matched items do not appear in the same order on both sides, nothing is treated
                 //    as unchanged – every item shows per position, a plain positional diff.
