@@ -781,15 +781,15 @@ namespace ZoneModStudio.Core.Edit {
 			}
 			foreach (KeyValuePair<string, EditEntry> kv in ad) {
 				EditEntry was;
-				// An entry that was on and is now only parked is "off"; if it is on in both, it
-				// was already reported above.
+				// An entry that was on and is now only parked is "off"; a parked entry new beside
+				// an active one is "added".
 				if (b.TryGetValue(kv.Key, out was) && !a.ContainsKey(kv.Key)) {
 					plan.Changes.Add(new TextChange { Key = kv.Key, Kind = "off", Line = ln(kv.Key), Old = was.Value, New = kv.Value.Value });
 				} else if (bd.TryGetValue(kv.Key, out was)) {
 					if (was.Value != kv.Value.Value) {
 						plan.Changes.Add(new TextChange { Key = kv.Key, Kind = "changed", Line = ln(kv.Key), Old = was.Value, New = kv.Value.Value });
 					}
-				} else if (!b.ContainsKey(kv.Key)) {
+				} else {
 					plan.Changes.Add(new TextChange { Key = kv.Key, Kind = "added", Line = ln(kv.Key), New = kv.Value.Value });
 				}
 			}
@@ -799,7 +799,7 @@ namespace ZoneModStudio.Core.Edit {
 				}
 			}
 			foreach (KeyValuePair<string, EditEntry> kv in bd) {
-				if (!a.ContainsKey(kv.Key) && !ad.ContainsKey(kv.Key)) {
+				if (!ad.ContainsKey(kv.Key) && (!a.ContainsKey(kv.Key) || b.ContainsKey(kv.Key))) {
 					plan.Changes.Add(new TextChange { Key = kv.Key, Kind = "removed", Old = kv.Value.Value });
 				}
 			}
