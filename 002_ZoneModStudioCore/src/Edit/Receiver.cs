@@ -113,7 +113,7 @@ namespace ZoneModStudio.Core.Edit
 
             c.FinalPath = p;
             c.Vanilla = n.Value;
-            FieldDef def = c.FieldId == null ? null : FieldCatalog.Get(c.FieldId, r.Group);
+            FieldDef def = FieldMatch.Of(r.Group, p);
             CardField f = new CardField { Def = def, Record = r, Path = new List<string>(p), Vanilla = n.Value };
             f.Census = gi.CensusFor(r.Group, p);
             f.Anchor = RecordCard.AnchorFor(tree, p);
