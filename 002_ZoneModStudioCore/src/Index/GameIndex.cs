@@ -193,6 +193,8 @@ namespace ZoneModStudio.Core.Index {
             r.Id = Records.Count;
             Records.Add(r);
             layersCache = null;
+            children = null;
+            reverse = null;
             // A later record with an existing Ref replaces the earlier one in the lookup; the Ref
             // is kept in DuplicateRefs so the clash stays visible.
             if (byRef.ContainsKey(r.Ref)) {
