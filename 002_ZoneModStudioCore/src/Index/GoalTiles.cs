@@ -96,8 +96,8 @@ namespace ZoneModStudio.Core.Index {
         /// shows no controls, never an invented current value.
         /// </summary>
         public static TileTarget Resolve(GoalTile t, bool pageAvailable, string pageGate, string sheetGate) {
-            // An available page wins over the sheet, even for a not-yet goal.
-            if (pageAvailable)
+            // An available page wins over the sheet, except for a not-yet goal.
+            if (pageAvailable && !t.Goal.NotYet)
                 return new TileTarget { Target = "page",
                     Tag = pageGate == "blocked" ? "viewonly" : pageGate == "experimental" ? "experimental" : null };
             if (t.Goal.NotYet) return new TileTarget { Target = "honest", Tag = "notyet" };
