@@ -320,7 +320,7 @@ namespace ZoneModStudio.Core.Index
             }
 
             f.Op = op == "colon" ? "eq" : op; // "field:value" is an equality
-            foreach (string x in v.Split('|'))
+            foreach (string x in (v.Length > 1 && v[0] == '"' && v[v.Length - 1] == '"' ? new[] { v } : v.Split('|')))
                 if (x.Length > 0)
                 {
                     string num, b = QueryLexicon.Bool(x);
