@@ -42,6 +42,7 @@ namespace ZoneModStudio.Core.Patch {
                 List<string> done;
                 if (!seenExpansion.TryGetValue(e.FieldKey, out done)) { done = new List<string>(); seenExpansion[e.FieldKey] = done; }
                 if (!done.Contains(e.Pack)) done.Add(e.Pack);
+                if (e.Packs != null) foreach (string p in e.Packs) if (!done.Contains(p)) done.Add(p);
             }
 
             foreach (PlanEdit input in edits) {
