@@ -41,8 +41,9 @@ namespace ZoneModStudio.App.Ui
             // not replaced.
             var updatedSha = Sha(target);
             Check(updatedSha != sha1, "update replaced the pak");
-            // A rollback restores the backup just taken, so the mod is back on its previous pak.
-            await ModAction("ModRollback", "SmokeMod", r => r != null && r.St.State == "installed", "rollback");
+            // A rollback restores the backup just taken, so the mod is back on its previous pak and
+            // the row reads "newer": the newer build is still there.
+            await ModAction("ModRollback", "SmokeMod", r => r != null && r.St.State == "newer", "rollback");
             // A mod file another program holds is reported with an error card, not waited on for good;
             // the mod stays installed.
             using (var holder = new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read))
