@@ -96,14 +96,14 @@ namespace ZoneModStudio.Tests
         }
 
         /// <summary>A .glb with one triangle in a node named Stock, and the given asset block.</summary>
-        static byte[] Glb(string asset)
+        static byte[] Glb(string asset, string nodes = "\"nodes\":[{\"name\":\"Stock\",\"mesh\":0}],\"scenes\":[{\"nodes\":[0]}]")
         {
             var bin = new MemoryStream();
             var bw = new BinaryWriter(bin);
             foreach (float f in new float[] { 0, 0, 0, 0.5f, 0, 0, 0, 0.1f, 0 }) bw.Write(f);
             string json = "{\"asset\":" + asset + ",\"buffers\":[{\"byteLength\":36}],\"bufferViews\":[{\"buffer\":0,\"byteLength\":36}],"
                 + "\"accessors\":[{\"bufferView\":0,\"componentType\":5126,\"count\":3,\"type\":\"VEC3\"}],"
-                + "\"meshes\":[{\"primitives\":[{\"attributes\":{\"POSITION\":0}}]}],\"nodes\":[{\"name\":\"Stock\",\"mesh\":0}],\"scenes\":[{\"nodes\":[0]}]}";
+                + "\"meshes\":[{\"primitives\":[{\"attributes\":{\"POSITION\":0}}]}]," + nodes + "}";
             while (json.Length % 4 != 0) json += " ";
             var o = new MemoryStream();
             var w = new BinaryWriter(o);
@@ -154,6 +154,16 @@ namespace ZoneModStudio.Tests
             Assert.Contains("Stock -> jnt_offset (stock)", r.Item2);
             // Half a metre read as m is far too big, read as cm far too small: the guess is m.
             Assert.Contains("units: m", r.Item2);
+        }
+
+        [Fact]
+        public void Inspect_glb_without_a_scene_walks_each_child_once_under_its_parent()
+        {
+            string glb = fx.File("tree.glb", Glb("{\"version\":\"2.0\"}",
+                "\"nodes\":[{\"name\":\"Gun\",\"children\":[1]},{\"name\":\"Stock\",\"mesh\":0}]"));
+            var r = Cli("model", "inspect", glb);
+            Assert.Equal(0, r.Item1);
+            Assert.Contains("parts: 1", r.Item2);
         }
 
         [Fact]
