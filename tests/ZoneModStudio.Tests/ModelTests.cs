@@ -167,6 +167,15 @@ namespace ZoneModStudio.Tests
         }
 
         [Fact]
+        public void A_stored_model_keeps_the_generator_and_copyright_of_its_file()
+        {
+            var r = new WeaponModelRecipe { AssetId = "a1", Generator = "Test exporter", Copyright = "CC-BY Someone" };
+            var back = WeaponModelRecipe.FromJson(WeaponModelRecipe.FromJson(r.ToJson()).ToJson());
+            Assert.Equal("Test exporter", back.Generator);
+            Assert.Equal("CC-BY Someone", back.Copyright);
+        }
+
+        [Fact]
         public void A_malformed_model_file_is_refused_with_its_reason()
         {
             // A face naming a vertex the file does not have.
