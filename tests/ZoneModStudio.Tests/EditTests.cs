@@ -103,6 +103,18 @@ namespace ZoneModStudio.Tests {
         }
 
         [Fact]
+        public void A_share_code_value_past_the_field_limit_is_refused() {
+            GameIndex gi = Index();
+            Project p = Project.Create("ShareLimit", "", "", "");
+            // Set without a field id: the code carries none, the path still names item.weight (max 1000).
+            EditService.Set(p, gi, gi.Get("base", Items, "Medkit"), new List<string> { "Weight" }, null, "2000", false);
+            SharePlan plan = ModShare.Plan(ModShare.ParseCode(ModShare.Code(ModShare.Export(p, gi, new ShareOptions()))), gi);
+            ReceivedChange c = Assert.Single(plan.Changes);
+            Assert.Equal("refused", c.State);
+            Assert.Equal("limit", c.Why);
+        }
+
+        [Fact]
         public void The_proof_c_pak_holds_one_file_per_check_and_verifies() {
             byte[] pak = Cli.ProofC.Pak();
             var files = Cli.ProofC.Files();
