@@ -115,6 +115,17 @@ namespace ZoneModStudio.Tests {
         }
 
         [Fact]
+        public void A_parked_line_beside_an_active_one_is_planned() {
+            GameIndex gi = Index();
+            Project p = Project.Create("TextPark", "", "", "");
+            EditService.Set(p, gi, gi.Get("base", Items, "Medkit"), new List<string> { "Weight" }, null, "0.75", false);
+            string text = ModText.Write(p, gi, "en", null);
+            Assert.True(ModText.InSync(text, p, gi, "en", null));
+            TextPlan plan = ModText.Plan(ModText.Parse(text + "~ " + ModText.TechnicalTarget(p.Edits[0]) + " = 0.9\r\n", gi, "en", null), p, gi);
+            Assert.Equal("added", Assert.Single(plan.Changes).Kind);
+        }
+
+        [Fact]
         public void The_proof_c_pak_holds_one_file_per_check_and_verifies() {
             byte[] pak = Cli.ProofC.Pak();
             var files = Cli.ProofC.Files();
