@@ -126,6 +126,14 @@ namespace ZoneModStudio.Tests {
         }
 
         [Fact]
+        public void An_rpm_past_its_stored_minimum_names_the_reachable_maximum() {
+            // weapon.rpm stores seconds per shot, min 0.01: the display maximum is 60 / 0.01 = 6000 rpm.
+            RelativeResult r = Relative.ApplyOp("mul", 100m, 0m, Relative.BaseOf("0.1", "rpm"), "float", "rpm", 0.01, 10, false);
+            Assert.Equal("max", r.Error);
+            Assert.Equal(6000, r.Limit);
+        }
+
+        [Fact]
         public void The_proof_c_pak_holds_one_file_per_check_and_verifies() {
             byte[] pak = Cli.ProofC.Pak();
             var files = Cli.ProofC.Files();
