@@ -44,6 +44,24 @@ namespace ZoneModStudio.Tests {
             }
         }
 
+        // The ammo sheet's "fits own weapons": an own 5.45 kind on an own rifle of the same caliber is no E54.
+        [Fact]
+        public void An_own_rifle_takes_own_ammo_of_its_caliber() {
+            using (var g = new FakeGameDir()) {
+                var gi = FakeGameDir.Index(g.Game, g.Data, out bool built);
+                var p = Project.Create("OwnAmmo", "", "", "");
+                OwnRecord rifle = OwnEdit.Create(p, gi, gi.Get("base", FakeGame.Items, "FakeRifle"), "Гвинтівка «Тест»", "Test rifle", null);
+                p.UpsertRecord(rifle.Raw);
+                OwnRecord ammo = OwnEdit.Create(p, gi, gi.Get("base", FakeGame.Items, "FakeAmmo545"), "Набої «Тест»", "Test rounds", null);
+                WeaponEdit.SetAmmoType(gi, ammo, "Supersonic");
+                p.UpsertRecord(ammo.Raw);
+                WeaponEdit.SetFitsOwn(gi, p, ammo, true);
+                rifle = new OwnRecord(p.FindRecord(rifle.Id));
+                Assert.Contains(WeaponSpec.OwnRef(ammo.Id), WeaponSpec.AmmoTypes(rifle));
+                Assert.Null(WeaponSpec.Problem(gi, p, rifle));
+            }
+        }
+
         // Names: empty, too long and broken names are refused; a description may stay empty.
         [Theory]
         [InlineData("", true, "own.text.empty")]
