@@ -61,14 +61,14 @@ namespace ZoneModStudio.Core.Edit {
 			var n = new Names();
 			foreach (Record r in gi.Records) {
 				bool named = Array.IndexOf(Kinds, r.Kind) >= 0 && !r.Hidden;
-				bool toled = labels != null && r.NameUk == null && r.NameEn == null
+				bool labelled = labels != null && r.NameUk == null && r.NameEn == null
 					&& r.Kind != Kinds[4] && (labels(r, "uk") != null || labels(r, "en") != null);
-				if (!named && !toled) {
+				if (!named && !labelled) {
 					continue;
 				}
 				foreach (string lang in new[] { "uk", "en" }) {
 					string name = NameOf(gi, r, lang, labels);
-					if (name != null && (r.NameUk != null || r.NameEn != null || r.Kind == Kinds[4] || toled)) {
+					if (name != null && (r.NameUk != null || r.NameEn != null || r.Kind == Kinds[4] || labelled)) {
 						Put(n.ByName, Norm(name), r);
 					}
 				}

@@ -78,28 +78,28 @@ namespace ZoneModStudio.App.Ui
             // second wait against 3 seconds for settings.
             await Wait(() => vm.Dialog is RelationsVm r && r.Ready, 10000,
                 "relations read from the fake game");
-            var vm73 = (RelationsVm)vm.Dialog;
-            Check(vm73.PlayerGroups.Count == 4
-                  && vm73.PlayerGroups[0].Chips.Any(c => c.Name.Contains("Bandits")),
+            var relations = (RelationsVm)vm.Dialog;
+            Check(relations.PlayerGroups.Count == 4
+                  && relations.PlayerGroups[0].Chips.Any(c => c.Name.Contains("Bandits")),
                   "towards you: bandits in hostility");
             // Apply stays disabled because nothing has been changed yet.
-            Check(!vm73.ApplyCmd.CanExecute(null), "apply is disabled");
+            Check(!relations.ApplyCmd.CanExecute(null), "apply is disabled");
             await FullSet("73-relations", true);
 
             // The factions table needs an honest width.
             await Choose("RelViewTable");
             // At least one pair must be missing, so the screenshot also shows how an empty cell
             // looks.
-            Check(vm73.Cells.Count > 4 && vm73.Cells.Any(c => c.Missing),
+            Check(relations.Cells.Count > 4 && relations.Cells.Any(c => c.Missing),
                 "the table has cells and a missing pair");
             await ShotLight("73b-relations-table", false);
             await EnShot("73b-relations-table");
 
             await Choose("RelViewPlayer");
-            vm73.PresetPicker.Select("humans-neutral");
+            relations.PresetPicker.Select("humans-neutral");
             await Idle();
-            Check(vm73.PresetLine != null && vm73.PlayerGroups.SelectMany(g => g.Chips).Any(c => c.Changed),
-                string.Concat("the preset previews changes: ", vm73.PresetLine));
+            Check(relations.PresetLine != null && relations.PlayerGroups.SelectMany(g => g.Chips).Any(c => c.Changed),
+                string.Concat("the preset previews changes: ", relations.PresetLine));
             await ShotLight("73c-relations-preset", false);
             await Fit("73c-relations-preset-uk-dark-960x560", 1, 960, 560);
             await SmallCheck("relations");

@@ -57,15 +57,15 @@ namespace ZoneModStudio.App.Ui
             // This path is not among the manifest's files, so its edits count as another mod's.
             const string cfgB = "Stalker2/Content/GameLite/GameData/ItemPrototypes/Other.cfg";
             // An r2mod mod with its file and edits.
-            var ragout = new JObject();
-            ragout["modName"] = "R2Mod";
+            var buildJson = new JObject();
+            buildJson["modName"] = "R2Mod";
             var files = new List<object>();
             var fileA = new JObject();
             fileA["path"] = "Stalker2/Content/GameLite/GameData/ItemPrototypes/ZMS_r2mod_items.cfg";
             fileA["pack"] = "BaseGame";
             fileA["bin"] = "ItemPrototypes.cfg.bin";
             files.Add(fileA);
-            ragout["files"] = files;
+            buildJson["files"] = files;
             var edits = new List<object>();
             foreach (var e in new[]
             {
@@ -86,8 +86,8 @@ namespace ZoneModStudio.App.Ui
                 row["fieldId"] = e[3];
                 edits.Add(row);
             }
-            ragout["edits"] = edits;
-            var manifest = BuildManifest.From(ragout, "Третій раунд",
+            buildJson["edits"] = edits;
+            var manifest = BuildManifest.From(buildJson, "Третій раунд",
                 System.DateTime.UtcNow.AddMinutes(-30));
             var log = PatchLog.Parse(new List<string>
             {

@@ -134,18 +134,18 @@ public partial class EditorView : System.Windows.Controls.UserControl
             // A short pane is compact by default. Where goals carry subtitles, measure them with every
             // subtitle expanded and go compact only if that overflows the height cap.
             bool compact = h < ShortCard;
-            if (GoalScroll.IsVisible && GoalScroll.Content is FrameworkElement claid && GoalScroll.ActualWidth > 0 && current.Goals.Any(g => g.HasSub)) {
+            if (GoalScroll.IsVisible && GoalScroll.Content is FrameworkElement content && GoalScroll.ActualWidth > 0 && current.Goals.Any(g => g.HasSub)) {
                 var wasCompact = current.GoalsCompact;
                 measuring = true;
                 try {
                     current.GoalsCompact = false;
                     var viewport = GoalScroll.ActualWidth - SystemParameters.VerticalScrollBarWidth;
-                    claid.Measure(new Size(Math.Max(1, viewport), double.PositiveInfinity));
+                    content.Measure(new Size(Math.Max(1, viewport), double.PositiveInfinity));
                     // The candidate is measured with GoalsCompact off so every subtitle counts;
                     // the previous value is put back before the real assignment below, and the
                     // measuring flag keeps OnVm from queuing another pass off these temporary
                     // changes.
-                    compact = claid.DesiredSize.Height > cap - 2;
+                    compact = content.DesiredSize.Height > cap - 2;
                     current.GoalsCompact = wasCompact;
                 } finally { measuring = false; }
             }

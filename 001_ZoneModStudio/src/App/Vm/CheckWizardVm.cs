@@ -42,8 +42,8 @@ public sealed class CheckRowVm : Bindable {
       var name = Row.Owner == null ? Row.Main.Root : Labels.Display(Row.Owner);
       if (Row.StockItem != null) name = Labels.Display(Row.StockItem) + " · " + name;
       if (Row.Owner != null && Gi != null) {
-        var gname = Gi.SameNameAncestor(Row.Owner, Loc.I.Lang);
-        if (gname != null) name += " (" + Labels.Role(Gi, Row.Owner, gname) + ")";
+        var ancestor = Gi.SameNameAncestor(Row.Owner, Loc.I.Lang);
+        if (ancestor != null) name += " (" + Labels.Role(Gi, Row.Owner, ancestor) + ")";
       }
       return name + " · " + Label;
     }
@@ -105,9 +105,9 @@ public sealed class CheckRowVm : Bindable {
   string Names(System.Collections.Generic.List<Record> list, int max) {
     var parts = new System.Collections.Generic.List<string>();
     foreach (var r in list.Take(max)) {
-      var gname = Gi == null ? null : Gi.SameNameAncestor(r, Loc.I.Lang);
+      var ancestor = Gi == null ? null : Gi.SameNameAncestor(r, Loc.I.Lang);
       var s = Labels.Display(r);
-      if (gname != null) s += " (" + Labels.Role(Gi, r, gname) + ")";
+      if (ancestor != null) s += " (" + Labels.Role(Gi, r, ancestor) + ")";
       parts.Add(s);
     }
     var more = string.Join(", ", parts.ToArray());

@@ -147,8 +147,8 @@ namespace ZoneModStudio.App.Vm
             // A sheet already holds the one dialog slot. The flag is cleared so the next call asks
             // again instead of losing the prompt.
             if (Dialog != null) { Log.Info("rebuild prompt waits: a sheet is open"); rebuildAsked = false; return; }
-            bool gameKnown = SchemaSet.ForExe(stampSha) == null;
-            Dialog = new RebuildPromptVm(this, rows, gameKnown);
+            bool exeUnknown = SchemaSet.ForExe(stampSha) == null;
+            Dialog = new RebuildPromptVm(this, rows, exeUnknown);
         }
 
         public async Task RebuildModels(List<RebuildRowVm> rows)
@@ -506,8 +506,8 @@ namespace ZoneModStudio.App.Vm
                 int n = ZoneModStudio.Core.Edit.Bisect.Unconfigure(S.Project, b);
                 Editor.Commit(before, "bisect", new JObject { ["round"] = b.Round, ["n"] = n });
             }
-            var culpOffed = new List<EditEntry>();
-            int culpret = 0;
+            var replaced = new List<EditEntry>();
+            int offCount = 0;
             // The culprits are switched off after the restore, or the reset would switch them back
             // on. This is its own commit.
             if (culprits != null)
@@ -515,8 +515,8 @@ namespace ZoneModStudio.App.Vm
                 var before = Snapshot.Of(S.Project);
                 // The note carries the local date, formatted dd.MM.yyyy with the invariant
                 // culture.
-                culpret = Switches.Off(S.Project, culprits, "user", Loc.F("bisect.offnote", DateTime.Now.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture)), culpOffed);
-                Editor.Commit(before, "off", new JObject { ["n"] = culpret });
+                offCount = Switches.Off(S.Project, culprits, "user", Loc.F("bisect.offnote", DateTime.Now.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture)), replaced);
+                Editor.Commit(before, "off", new JObject { ["n"] = offCount });
             }
             Log.Info("bisect finished: " + b.Phase
                 + (culprits != null ? ", the culprit stays off (" + culprits.Count + " change(s))" : ", everything as before")
@@ -527,14 +527,14 @@ namespace ZoneModStudio.App.Vm
             Bisect = null; BisectRemovedUtc = null; bisectHash = null;
             Dialog = null;
             HistoryChanged(); ProjectChanged();
-            if (culpOffed.Count > 0)
+            if (replaced.Count > 0)
             {
-                var names = culpOffed.Take(3).Select(e => Editor.VariantName(e)).ToList();
+                var names = replaced.Take(3).Select(e => Editor.VariantName(e)).ToList();
                 // Names at most three, e.g. five replaced gives three names plus "2 more".
-                string what = string.Join(", ", names.ToArray()) + (culpOffed.Count > 3 ? " " + Loc.F("ui.inherit.more", culpOffed.Count - 3) : "");
-                Log.Info("bisect: switching the culprit off replaced " + culpOffed.Count + " other switched-off variant(s)");
+                string what = string.Join(", ", names.ToArray()) + (replaced.Count > 3 ? " " + Loc.F("ui.inherit.more", replaced.Count - 3) : "");
+                Log.Info("bisect: switching the culprit off replaced " + replaced.Count + " other switched-off variant(s)");
                 // Undo rolls the off set and the other variants' states back together.
-                Toast("caution", "off.toast.replaced", new object[] { culpret, what }, "ui.act.undo", Editor.Undo, "bisect");
+                Toast("caution", "off.toast.replaced", new object[] { offCount, what }, "ui.act.undo", Editor.Undo, "bisect");
             }
             else Toast("done", culprits != null ? "bisect.toast.kept" : "bisect.toast.restored",
                 null, "ui.act.install", InstallCurrent, "bisect");

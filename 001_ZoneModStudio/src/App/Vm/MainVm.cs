@@ -309,15 +309,15 @@ namespace ZoneModStudio.App.Vm
         public void ShowCrashHelp() { ShowCrashHelp(null); }
         public void ShowCrashHelp(SessionMod m)
         {
-            var krashMsg = new MessageVm { TitleKey = "session.crash.title", TextKey = "session.crash.text", Kind = "info", Id = "crashhelp" };
+            var crashHelp = new MessageVm { TitleKey = "session.crash.title", TextKey = "session.crash.text", Kind = "info", Id = "crashhelp" };
             string p = m == null ? null : ProjectPathOf(m.ProjectId);
             if (p != null)
             {
                 string title = ModTitleOf(m.ModName, m.ProjectId);
-                krashMsg.Actions.Add(new ActionVm("session.act.findin", () => { Dialog = null; StartBisect(p); }, "CrashHelpFind", null, title));
+                crashHelp.Actions.Add(new ActionVm("session.act.findin", () => { Dialog = null; StartBisect(p); }, "CrashHelpFind", null, title));
             }
-            krashMsg.Actions.Add(new ActionVm("ui.act.ok", () => Dialog = null, "CrashHelpOk", "primary"));
-            ShowMessage(krashMsg);
+            crashHelp.Actions.Add(new ActionVm("ui.act.ok", () => Dialog = null, "CrashHelpOk", "primary"));
+            ShowMessage(crashHelp);
         }
 
         // the newest mod of the session whose project is known, otherwise the newest mod at all

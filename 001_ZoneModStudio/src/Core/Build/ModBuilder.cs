@@ -305,14 +305,14 @@ namespace ZoneModStudio.Core.Build
                         arr.Add(rt[1]);
                     }
                     o["written"] = ws;
-                    var wels = new List<object>();
+                    var worldElements = new List<object>();
                     // RecordIds and Elems are parallel lists. Index k ties each element to the
                     // record that produced it.
                     foreach (var blk in records.World.Blocks)
                         if (blk.RecordIds.Contains(rw.RecordId))
                             for (int k = 0; k < blk.Elems.Count; k++) if (blk.RecordIds[k] == rw.RecordId)
-                                wels.Add(new JObject { ["file"] = blk.File, ["root"] = blk.Root, ["list"] = blk.List, ["element"] = blk.Elems[k] });
-                    if (wels.Count > 0) o["worldElements"] = wels;
+                                worldElements.Add(new JObject { ["file"] = blk.File, ["root"] = blk.Root, ["list"] = blk.List, ["element"] = blk.Elems[k] });
+                    if (worldElements.Count > 0) o["worldElements"] = worldElements;
                     if (rw.Kind == "clone") o["textKeys"] = new List<object> { rw.NameKey, rw.DescKey };
                     if (rw.Elems.Count > 0)
                     {

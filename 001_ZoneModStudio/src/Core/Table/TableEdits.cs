@@ -47,7 +47,7 @@ namespace ZoneModStudio.Core.Table
             // decide the block's decimal separator: values with an unmistakable mark vote first;
             // without any, the other separator wins only if it alone reads every value.
             char other = dec == ',' ? '.' : ',';
-            int voted = 0, foted = 0;
+            int readWithDec = 0, readWithOther = 0;
             int commas = 0, dots = 0;
             int targeted = 0;
             foreach (var t in targets)
@@ -64,15 +64,15 @@ namespace ZoneModStudio.Core.Table
                         if (g == ',') commas++;
                         else if (g == '.') dots++;
                     }
-                    if (CellText.Read(t.Value, cell.Kind, dec).Ok && !Contradicts(t.Value, dec)) voted++;
-                    if (CellText.Read(t.Value, cell.Kind, other).Ok && !Contradicts(t.Value, other)) foted++;
+                    if (CellText.Read(t.Value, cell.Kind, dec).Ok && !Contradicts(t.Value, dec)) readWithDec++;
+                    if (CellText.Read(t.Value, cell.Kind, other).Ok && !Contradicts(t.Value, other)) readWithOther++;
                 }
             }
             char sep = dec;
             // Marked values vote by majority, and a tie keeps dec. Two commas against one dot
             // picks ','; one each stays dec.
             if (commas + dots > 0) sep = commas > dots ? ',' : dots > commas ? '.' : dec;
-            else if (targeted > 0 && voted == 0 && foted == targeted) sep = other;
+            else if (targeted > 0 && readWithDec == 0 && readWithOther == targeted) sep = other;
             if (sep != dec)
             {
                 if (other == '.') plan.DotFallback = true; else plan.CommaFallback = true;

@@ -234,10 +234,10 @@ public sealed class WorldData
                 var roll = pack == "BaseGame" ? SideTree.Find(sides, "BaseWeatherHistory") : null;
                 if (roll != null)
                 {
-                    var pver = SideTree.Resolve(sides, roll);
+                    var history = SideTree.Resolve(sides, roll);
                     foreach (var slot in Slots)
                     {
-                        var node = pver.Child(slot);
+                        var node = history.Child(slot);
                         if (node == null || node.Kids == null) continue;   // the game stubs some slots as bare scalars
                         var row = new Dictionary<string, string>(StringComparer.Ordinal);
                         // A field the slot lacks is left out of the row rather than stored as
