@@ -67,7 +67,7 @@ namespace ZoneModStudio.App.Ui
         {
             const string id = "ZMSStashSmkCostume";
             Sheet(2.0).Within = new Box(-4, -4, 0, 4, 4, 8);
-            var ok = vm.S.Project.TryFindStash("stableRustedBloodshotCostume", out var g)
+            var failure = vm.S.Project.TryFindStash("stableRustedBloodshotCostume", out var g)
                 ? OwnRecord.CreateAmmoCopy(g, id, "Z", m =>
                 {
                     var p = m.GroupByKey("kinds").SubOrCreate("stepAmmo");
@@ -76,7 +76,7 @@ namespace ZoneModStudio.App.Ui
                 }, out _)
                 : "source missing";
             // A non-null result is an error message and aborts the run.
-            if (ok != null) throw new Exception(ok);
+            if (failure != null) throw new Exception(failure);
             vm.RememberOwnRecord(id, "stash");
             vm.MarkAcceptedChanged();
             // The step below waits for the sheet of the record selected here.
@@ -95,14 +95,14 @@ namespace ZoneModStudio.App.Ui
             // The copy runs first and an error string from it stops the chain. The return
             // reference is added to the box only after the copy succeeds, and a false from that
             // merge gets its own message.
-            var ok = src == null || box == null ? "source missing"
+            var failure = src == null || box == null ? "source missing"
                 : OwnRecord.CreateAmmoCopy(src, id, "Z", m =>
                     m.GroupByKey("kinds").SubOrCreate("stepAmmo")
                      .SubOrCreate("step1").SubOrCreate("selectionChange")
                      .SetRecord("record", box)) is string error ? error
                 : OwnRecord.AddReturnRef(box, src.Ref, id, p.Location, out _) ? null
                 : "return merge failed";
-            if (ok != null) throw new Exception(ok);
+            if (failure != null) throw new Exception(failure);
 
             vm.RememberOwnRecord(id, "stash");
             vm.MarkAcceptedChanged();
@@ -125,20 +125,20 @@ namespace ZoneModStudio.App.Ui
         {
             const string id = "ZMSStashSmkWeaponCap";
             Sheet(2.1).Within = new Box(-5, -5, 0, 5, 5, 9);
-            var ok = vm.S.Project.TryFindStash("sniperWeapon", out var g)
+            var failure = vm.S.Project.TryFindStash("sniperWeapon", out var g)
                 ? OwnRecord.CreateWeaponCopy(g, id, "Z", m =>
                 {
-                    var went = m.GroupByKey("wentWrongCapacity");
+                    var kinds = m.GroupByKey("kinds");
                     // The weapon branch is extended only where the source already has it, while
                     // the gear branch is always created.
-                    if (went.Has("weapon"))
-                        went.SubOrCreate("weapon")
+                    if (kinds.Has("weapon"))
+                        kinds.SubOrCreate("weapon")
                             .SubOrCreate("weaponCapacity").SubOrCreate("bulletCount");
-                    went.SubOrCreate("gear").SubOrCreate("weaponcapacity")
+                    kinds.SubOrCreate("gear").SubOrCreate("weaponcapacity")
                         .SubOrCreate("LOOT");
                 }, out _)
                 : "source missing";
-            if (ok != null) throw new Exception(ok);
+            if (failure != null) throw new Exception(failure);
             vm.RememberOwnRecord(id, "stash");
             vm.MarkAcceptedChanged();
             vm.S.ActiveProjectRecord = "stash:" + id;
@@ -150,7 +150,7 @@ namespace ZoneModStudio.App.Ui
             OwnSheet.UseDefaultsCommand.Execute(null);
             if (!vm.S.Project.TryFindStash(id, out var own) || own.Group == null)
                 throw new Exception("own weapon missing");
-            if (!own.Group.SubGroup("wentWrongCapacity").SubGroup("gear")
+            if (!own.Group.SubGroup("kinds").SubGroup("gear")
                 .SubGroup("weaponcapacity").SubGroup("LOOT").Has("bulletCount"))
                 throw new Exception("gear slice was not rendered in the editor");
             Shot("stash-own-weapon");
