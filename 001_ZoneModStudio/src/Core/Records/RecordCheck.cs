@@ -105,13 +105,13 @@ namespace ZoneModStudio.Core.Records
                             string.CompareOrdinal(pf.Path.ToLowerInvariant(), nf.Path.ToLowerInvariant()) >= 0)
                             problems.Add("rule 7: " + pf.Path + " must sort before " + nf.Path);
 
-            // rule 7: within one open file new/ sorts first, add/ after
-            foreach (var nf in plan.Files.Values)
-                foreach (var af in plan.Files.Values)
-                    if (nf.Part == "add" && af.Part == "new" &&
-                        nf.Pack == af.Pack && nf.Bin == af.Bin &&
-                        string.CompareOrdinal(nf.Path.ToLowerInvariant(), af.Path.ToLowerInvariant()) >= 0)
-                        problems.Add("rule 7: " + nf.Path + " must sort before " + af.Path);
+            // rule 7: within one open file add/ sorts first, new/ after
+            foreach (var af in plan.Files.Values)
+                foreach (var nf in plan.Files.Values)
+                    if (af.Part == "add" && nf.Part == "new" &&
+                        af.Pack == nf.Pack && af.Bin == nf.Bin &&
+                        string.CompareOrdinal(af.Path.ToLowerInvariant(), nf.Path.ToLowerInvariant()) >= 0)
+                        problems.Add("rule 7: " + af.Path + " must sort before " + nf.Path);
 
             // Runs after seenRoot is filled, so an addition may name items from this mod's own
             // roots.
