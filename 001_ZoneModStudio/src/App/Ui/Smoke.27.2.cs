@@ -47,7 +47,7 @@ namespace ZoneModStudio.App.Ui {
             foreach (var sz in small) {
                 // The regular size is saved here and restored before the final check, so a failed
                 // clip check still leaves the window at the regular size for later steps.
-                double saveW = width, saveH = height;
+                int saveW = width, saveH = height;
                 width = sz[0]; height = sz[1];
                 await Resize(width, height);
                 var inst = Need<Button>("InstallButton");
@@ -59,7 +59,7 @@ namespace ZoneModStudio.App.Ui {
                 // after, so the screenshot is still taken when texts are clipped.
                 var clip = Shots.Clipped(shell);
                 if (ShotsDir != null) await Shot($"18-small-window-{width}x{height}-uk-dark", false);
-                width = (int)saveW; height = (int)saveH;
+                width = saveW; height = saveH;
                 await Resize(width, height);
                 Check(clip.Count == 0, $"clipped texts at {sz[0]}x{sz[1]}: {String.Join(" | ", clip.ToArray())}");
             }

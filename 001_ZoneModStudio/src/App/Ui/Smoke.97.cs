@@ -97,7 +97,7 @@ namespace ZoneModStudio.App.Ui
             Check(vm.S.Project.Edits.Count == editsBefore, "one undo returns every make-like value");
 
             // Narrow window: both value columns stay readable, no clipping.
-            int narrowW = (int)width, narrowH = (int)height;
+            int narrowW = width, narrowH = height;
             // The width and height fields are set as well as resized, so later code reading them
             // sees the size actually in use.
             width = 960; height = 560;
@@ -159,18 +159,18 @@ namespace ZoneModStudio.App.Ui
 
             // Compare and ⋯ stay on a fresh card on a short window; at 1280x720
             // the picker, the comparison and the make-like sheet are shot at 150 %.
-            int shortW = (int)width, shortH = (int)height;
+            int shortW = width, shortH = height;
             // The first size checks only that the buttons stay on a fresh card. The 150 % shots
             // are taken only on the 1280x720 pass.
             foreach (var (sw, sh) in new[] { (960, 560), (1280, 720) })
             {
                 width = sw; height = sh;
-                await Resize((int)width, (int)height);
+                await Resize(width, height);
                 await Search("фейкова гвинт");
                 await SelectResult(r => r.R.Ref == "base:ItemPrototypes:FakeRifle", "FakeRifle on a short window");
                 await Idle();
                 Check(Find<Button>("CardCompare") != null && Find<Button>("CardMore") != null,
-                    "Compare and ⋯ are on a fresh card at " + (int)width + "x" + (int)height
+                    "Compare and ⋯ are on a fresh card at " + width + "x" + height
                     + " (header folded: " + vm.Editor.Card.HeaderCollapsed + ")");
                 await Click("CardCompare");
                 await Wait(() => vm.Dialog is ComparePickerVm, 3000, "the compare picker on a short window");

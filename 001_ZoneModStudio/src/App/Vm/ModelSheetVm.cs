@@ -174,7 +174,7 @@ public sealed class ModelSheetVm : Bindable, IRelocalize, IFocusFirst, IEscape
 	/// </summary>
 	public bool CanNext => Ready && step switch
 	{
-		2 => Draft.HasFile && Draft.Scene.TriangleCount <= 250_000,
+		2 => Draft.HasFile && Draft.Scene.TriangleCount <= ModelDraft.TriMax,
 		3 => Draft.Fitted,
 		_ => step < Steps,
 	};
@@ -310,10 +310,10 @@ public sealed class ModelSheetVm : Bindable, IRelocalize, IFocusFirst, IEscape
 		{
 			// Above 250 000 triangles the file blocks the next step; above 60 000 it is a caution.
 			int tris = Draft.Scene.TriangleCount;
-			if (tris > 250000) TrisNotes.Add(new NoteVm { Kind = "bad", TextKey = "wmodel.file.trisMax",
-				Args = new object[] { Fmt.Count(tris), Fmt.Count(250000) } });
-			else if (tris > 60000) TrisNotes.Add(new NoteVm { Kind = "caution", TextKey = "wmodel.file.trisWarn",
-				Args = new object[] { Fmt.Count(tris), Fmt.Count(60000) } });
+			if (tris > ModelDraft.TriMax) TrisNotes.Add(new NoteVm { Kind = "bad", TextKey = "wmodel.file.trisMax",
+				Args = new object[] { Fmt.Count(tris), Fmt.Count(ModelDraft.TriMax) } });
+			else if (tris > ModelDraft.TriWarn) TrisNotes.Add(new NoteVm { Kind = "caution", TextKey = "wmodel.file.trisWarn",
+				Args = new object[] { Fmt.Count(tris), Fmt.Count(ModelDraft.TriWarn) } });
 			if (Draft.Raw.HadRig) FileNotes.Add(new NoteVm { Kind = "info", TextKey = "wmodel.file.rig" });
 			if (Draft.Received) FileNotes.Add(new NoteVm { Kind = "info", TextKey = "wmodel.received" });
 		}
@@ -1093,8 +1093,7 @@ public sealed class ModelSheetVm : Bindable, IRelocalize, IFocusFirst, IEscape
 		Task.Run(() =>
 		{
 			var notes = new List<string>();
-			var layers = d.PreviewIcons(notes);
-			return layers;
+			return d.PreviewIcons(notes);
 		}).ContinueWith(t =>
 		{
 			// Each call takes a new number, so a result that arrives after a newer request is

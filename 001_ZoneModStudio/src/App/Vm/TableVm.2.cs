@@ -2261,7 +2261,7 @@ namespace ZoneModStudio.App.Vm
             // There is no size limit here. Only errors or inheritors send the fill to the preview.
             if (plan.Errors.Count > 0 || plan.HasInheritors)
             {
-                Ed.Main.Dialog = new ImportPreviewVm(Ed, plan, (string)null);
+                Ed.Main.Dialog = new ImportPreviewVm(Ed, plan, null);
                 return;
             }
             Ed.ApplyTable(plan, null);

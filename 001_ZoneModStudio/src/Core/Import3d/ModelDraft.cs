@@ -919,7 +919,7 @@ namespace ZoneModStudio.Core.Import3d
             Recipe.AssetId = AssetId;
             Recipe.DonorWeaponSid = DonorItem == null ? Recipe.DonorWeaponSid : DonorItem.Key;
             JObject asset = Recipe.ToJson();
-            if (DonorItem != null) asset.Obj("donor")["family"] = Templates == null ? (string)null : Templates.Family;
+            if (DonorItem != null) asset.Obj("donor")["family"] = Templates == null ? null : Templates.Family;
             // Stamped once, on the first commit after the rights are answered.
             if (RightsRecord.Answered(Rights) && Rights.Str("answeredAt") == null) RightsRecord.Stamp(Rights);
             asset["rights"] = Rights;

@@ -150,7 +150,7 @@ namespace ZoneModStudio.Core.Loc {
       using (var gz = new GZipStream(fs, CompressionLevel.Optimal))
       using (var w = new BinaryWriter(gz, new UTF8Encoding(false))) {
         // Load checks both the magic and version 1. Key/value order must stay in step with Load.
-        w.Write((int)0x4C534D5A); w.Write((int)1); w.Write(Lang);
+        w.Write(0x4C534D5A); w.Write(1); w.Write(Lang);
         w.Write(keys.Count);
         foreach (var k in keys) { w.Write(k); w.Write(Map[k]); }
       }

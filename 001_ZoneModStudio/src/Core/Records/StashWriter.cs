@@ -36,8 +36,7 @@ namespace ZoneModStudio.Core.Records
         /// </summary>
         private static PatchNode S(string name, params PatchNode[] kids)
         {
-            var n = new PatchNode { Name = name, Kids = new List<PatchNode>(kids) };
-            return n;
+            return new PatchNode { Name = name, Kids = new List<PatchNode>(kids) };
         }
 
         /// <summary>The spawn actor: a container placed in the world that draws its contents from the generator.</summary>

@@ -180,7 +180,7 @@ namespace ZoneModStudio.Core.World {
             if (wp == null || !wp.Complete) return "stash.point.bad";
             // Stored values are half sizes, so they are checked against half the limits. For a
             // normal zone that is 150 to 15000, or up to 30000 in expert mode.
-            var minm = t == "psyspot" ? 300 : MinSizeCm;
+            var minm = t == "psyspot" ? MinPsyCm : MinSizeCm;
             var maxm = t == "psyspot" ? MaxPsyCm : (expert ? ExpertMaxCm : MaxSizeCm);
             var r = t == "psyspot" ? PsySize(rec) : Size(rec);
             // The 0.01 margin applies only at the top, so a half size written at exactly the
