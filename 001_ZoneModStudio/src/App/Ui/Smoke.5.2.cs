@@ -11,11 +11,11 @@ using ZoneModStudio.Core.Share;
 namespace ZoneModStudio.App.Ui {
     public sealed partial class Smoke {
         // The record the label check names, the pack dialog, and what the checks wait for.
-        sealed class lx {
+        sealed class LabelsProbe {
             public ZoneModStudio.Core.Model.Record target;
             public LabelsOpenVm lo;
-            public bool cuz(ResultVm r) { return r.Name == "Тестовий підпис"; }
-            public bool cva() { return lo.HasPack; }
+            public bool IsTestLabel(ResultVm r) { return r.Name == "Тестовий підпис"; }
+            public bool PackPreviewShown() { return lo.HasPack; }
         }
 
         async Task PlotScenario() {
@@ -46,7 +46,7 @@ namespace ZoneModStudio.App.Ui {
         }
 
         async Task LabelsScenario() {
-            var probe = new lx();
+            var probe = new LabelsProbe();
             // Picks the first record that can take a label and whose kind is in GameIndex.Kinds;
             // if none exists, the check below fails and the scenario cannot continue.
             probe.target = vm.S.Index.Records.FirstOrDefault(r => RecordLabels.Labelable(r) && Array.IndexOf<string>(GameIndex.Kinds, r.Kind) >= 0);
@@ -66,7 +66,7 @@ namespace ZoneModStudio.App.Ui {
             await GoEditor();
             vm.Editor.CloseCard();
             await Search("тестовий підпис", "KindAll");
-            Check(vm.Editor.Results.Any<ResultVm>(probe.cuz), "search finds the label");
+            Check(vm.Editor.Results.Any<ResultVm>(probe.IsTestLabel), "search finds the label");
             // Clears the query so the search does not stay filtered when later steps return to the
             // editor.
             vm.Editor.Query = "";
@@ -94,7 +94,7 @@ namespace ZoneModStudio.App.Ui {
             await Wait(() => vm.Dialog is LabelsOpenVm, 3000, "open pack dialog");
             await Type("LabelsCodeIn", code, null);
             probe.lo = (LabelsOpenVm)vm.Dialog;
-            await Wait(new Func<bool>(probe.cva), 3000, "pack preview");
+            await Wait(new Func<bool>(probe.PackPreviewShown), 3000, "pack preview");
             Check(probe.lo.HasConflicts && probe.lo.PreviewLine.Contains("1"), "preview counts a conflict and an unknown record: " + probe.lo.PreviewLine);
             await ShotLight("78d-labels-import", false);
             await Click("LabelsAdd", null);
