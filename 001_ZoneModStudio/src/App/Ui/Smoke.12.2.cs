@@ -33,20 +33,20 @@ namespace ZoneModStudio.App.Ui
     /// </summary>
     public sealed partial class Smoke
     {
-        private sealed partial class ly
+        private sealed partial class SwitchedOffSteps
         {
             // The runner and the values of the flow that this step class reads.
-            internal Smoke cvb;
+            internal Smoke smoke;
             internal string w2Path;
 
             // The magazine change and its row, and the controls that belong to them.
-            sealed class lz
+            sealed class MagazineChange
             {
                 public string magKey;
                 public FieldRowVm mag;
-                public bool cxs(CheckBox b) { return b.DataContext is EditLineVm l && l.E.Key == magKey; }
-                public bool cxt(EditLineVm l) { return l.E.Key == magKey; }
-                public bool cxu(Button b) { return b.DataContext == mag; }
+                public bool IsMagazineLine(CheckBox b) { return b.DataContext is EditLineVm l && l.E.Key == magKey; }
+                public bool IsMagazineEditLine(EditLineVm l) { return l.E.Key == magKey; }
+                public bool IsMagazineRowButton(Button b) { return b.DataContext == mag; }
             }
 
             /// <summary>
@@ -56,104 +56,104 @@ namespace ZoneModStudio.App.Ui
             {
                 // Holds the row key and the magazine row across steps, so later checks can find
                 // the same change after the view models are rebuilt.
-                var scope = new lz();
+                var scope = new MagazineChange();
 
-                await cvb.Search("фейкова гвинт", "KindAll");
-                await cvb.SelectResult(r => r.R.Ref == "base:ItemPrototypes:FakeRifle", "FakeRifle");
-                scope.magKey = cvb.Row("weapon.magazine", null, null).Edit.Key;
+                await smoke.Search("фейкова гвинт", "KindAll");
+                await smoke.SelectResult(r => r.R.Ref == "base:ItemPrototypes:FakeRifle", "FakeRifle");
+                scope.magKey = smoke.Row("weapon.magazine", null, null).Edit.Key;
 
-                await cvb.Click("WhatButton", null);
-                await cvb.Wait(() => cvb.vm.Dialog is ProjectPanelVm, 3000, "project panel");
-                await cvb.ToggleWhere("WhatLineOn", scope.cxs, false);
-                cvb.Check(cvb.vm.S.Project.FindEdit(scope.magKey) == null && cvb.vm.S.Project.FindDisabled(scope.magKey) != null,
+                await smoke.Click("WhatButton", null);
+                await smoke.Wait(() => smoke.vm.Dialog is ProjectPanelVm, 3000, "project panel");
+                await smoke.ToggleWhere("WhatLineOn", scope.IsMagazineLine, false);
+                smoke.Check(smoke.vm.S.Project.FindEdit(scope.magKey) == null && smoke.vm.S.Project.FindDisabled(scope.magKey) != null,
                     "the magazine change moved to the switched-off list");
 
                 // The saved file is read straight from disk, so this proves the switch-off was
                 // persisted and not only held in memory.
                 JObject file = Json.ReadFile(w2Path);
-                cvb.Check(file.Long("formatVersion", 1L) == 2L && file.Arr("disabledEdits").Count == 1,
+                smoke.Check(file.Long("formatVersion", 1L) == 2L && file.Arr("disabledEdits").Count == 1,
                     "the project file is v2 with one switched-off change");
 
                 // Taken after the toggle, because the dialog may be rebuilt when a change moves to
                 // the switched-off list.
-                var panel = (ProjectPanelVm)cvb.vm.Dialog;
-                EditLineVm line = panel.Lines.FirstOrDefault(scope.cxt);
-                cvb.Check(line != null && line.IsOff && line.OffReason == Loc.Get("off.reason.user"),
+                var panel = (ProjectPanelVm)smoke.vm.Dialog;
+                EditLineVm line = panel.Lines.FirstOrDefault(scope.IsMagazineEditLine);
+                smoke.Check(line != null && line.IsOff && line.OffReason == Loc.Get("off.reason.user"),
                     "the W7 row stays, muted, with the reason");
                 // Only the end of the summary is compared, because it can start with other counts;
                 // ordinal comparison keeps the check free of culture rules.
-                cvb.Check(panel.HasOff && panel.SummaryText.EndsWith(Loc.F("off.summary", new object[] { "1", Fmt.Plural(1L, "off.forms.summary") }), StringComparison.Ordinal),
+                smoke.Check(panel.HasOff && panel.SummaryText.EndsWith(Loc.F("off.summary", new object[] { "1", Fmt.Plural(1L, "off.forms.summary") }), StringComparison.Ordinal),
                     "W7 says in one line that one change is switched off: " + panel.SummaryText);
-                cvb.Check(cvb.Find<TextBlock>("WhatOffHint", null) != null && line.OffReason == Loc.Get("off.reason.user"),
+                smoke.Check(smoke.Find<TextBlock>("WhatOffHint", null) != null && line.OffReason == Loc.Get("off.reason.user"),
                     "a hint explains the check boxes");
-                cvb.Check(cvb.vm.Toasts.Any(t => t.TextKey == "off.toast.off" && t.HasAction), "a toast with Undo");
+                smoke.Check(smoke.vm.Toasts.Any(t => t.TextKey == "off.toast.off" && t.HasAction), "a toast with Undo");
 
-                await cvb.ShotLight("53-w7-switched-off", false);
-                await cvb.EnShot("53-w7-switched-off");
-                await cvb.Fit("53-w7-switched-off-uk-dark-960x560", 1d, 960, 560);
-                await cvb.Fit("53-w7-switched-off-uk-dark-150pct", 1.5, 1280, 720);
+                await smoke.ShotLight("53-w7-switched-off", false);
+                await smoke.EnShot("53-w7-switched-off");
+                await smoke.Fit("53-w7-switched-off-uk-dark-960x560", 1d, 960, 560);
+                await smoke.Fit("53-w7-switched-off-uk-dark-150pct", 1.5, 1280, 720);
 
-                await cvb.Click("WhatResetAll", null);
-                cvb.Check(panel.ConfirmReset && cvb.Find<CheckBox>("WhatResetParked", null) != null,
+                await smoke.Click("WhatResetAll", null);
+                smoke.Check(panel.ConfirmReset && smoke.Find<CheckBox>("WhatResetParked", null) != null,
                     "reset all asks first and offers the switched-off ones");
-                await cvb.Shot("53d-w7-reset-confirm-uk-dark", false);
-                await cvb.Fit("53d-w7-reset-confirm-uk-dark-960x560", 1d, 960, 560);
+                await smoke.Shot("53d-w7-reset-confirm-uk-dark", false);
+                await smoke.Fit("53d-w7-reset-confirm-uk-dark-960x560", 1d, 960, 560);
                 // Switching language and waiting for idle re-renders the open prompt, so the
                 // English shot shows the same reset dialog.
-                cvb.vm.SetLanguage("en");
-                await cvb.Idle();
-                await cvb.Fit("53d-w7-reset-confirm-en-dark-960x560", 1d, 960, 560);
+                smoke.vm.SetLanguage("en");
+                await smoke.Idle();
+                await smoke.Fit("53d-w7-reset-confirm-en-dark-960x560", 1d, 960, 560);
                 // Back to Ukrainian before answering, so later checks and shots compare against
                 // the Ukrainian texts.
-                cvb.vm.SetLanguage("uk");
-                await cvb.Idle();
-                await cvb.Click("WhatResetNo", null);
+                smoke.vm.SetLanguage("uk");
+                await smoke.Idle();
+                await smoke.Click("WhatResetNo", null);
                 // Answering no must leave the dialog closed and every change still in the project.
-                cvb.Check(!panel.ConfirmReset && cvb.vm.S.Project.EditCount > 0, "no keeps everything");
-                await cvb.Click("WhatClose", null);
+                smoke.Check(!panel.ConfirmReset && smoke.vm.S.Project.EditCount > 0, "no keeps everything");
+                await smoke.Click("WhatClose", null);
 
                 // The row is fetched again after each step because the editor replaces row objects
                 // when the project changes.
-                scope.mag = cvb.Row("weapon.magazine", null, null);
-                cvb.Check(scope.mag.HasParked && scope.mag.ParkedText == Loc.F("off.row.off", new object[] { "40" }) && scope.mag.ParkedAction == Loc.Get("off.act.on"),
+                scope.mag = smoke.Row("weapon.magazine", null, null);
+                smoke.Check(scope.mag.HasParked && scope.mag.ParkedText == Loc.F("off.row.off", new object[] { "40" }) && scope.mag.ParkedAction == Loc.Get("off.act.on"),
                     "the field row says off: 40 with Turn on: " + scope.mag.ParkedText);
-                cvb.vm.Editor.RequestScroll(scope.mag);
-                await cvb.Idle();
-                await cvb.ShotLight("53b-field-parked", false);
+                smoke.vm.Editor.RequestScroll(scope.mag);
+                await smoke.Idle();
+                await smoke.ShotLight("53b-field-parked", false);
 
                 // A new value on a field that has a parked one keeps the parked value as the other
                 // variant; it does not drop it.
-                await cvb.SetField("weapon.magazine", "60", null, "InheritOnly", null);
-                scope.mag = cvb.Row("weapon.magazine", null, null);
-                cvb.Check(scope.mag.Edit != null && scope.mag.Edit.Value == "60" && scope.mag.HasParked
+                await smoke.SetField("weapon.magazine", "60", null, "InheritOnly", null);
+                scope.mag = smoke.Row("weapon.magazine", null, null);
+                smoke.Check(scope.mag.Edit != null && scope.mag.Edit.Value == "60" && scope.mag.HasParked
                     && scope.mag.ParkedText == Loc.F("off.row.other", new object[] { "40" }) && scope.mag.ParkedAction == Loc.Get("off.act.swap"),
                     "a new value keeps the parked one as the other variant");
-                await cvb.Shot("53c-field-other-variant-uk-dark", false);
+                await smoke.Shot("53c-field-other-variant-uk-dark", false);
 
-                await cvb.Click("FieldParked", scope.cxu);
-                scope.mag = cvb.Row("weapon.magazine", null, null);
+                await smoke.Click("FieldParked", scope.IsMagazineRowButton);
+                scope.mag = smoke.Row("weapon.magazine", null, null);
                 // After the swap the enabled value is 40 and the switched-off copy under the same
                 // key holds 60.
-                cvb.Check(scope.mag.Edit.Value == "40" && cvb.vm.S.Project.FindDisabled(scope.magKey).Value == "60",
+                smoke.Check(scope.mag.Edit.Value == "40" && smoke.vm.S.Project.FindDisabled(scope.magKey).Value == "60",
                     "swap exchanges the two variants");
 
                 // The mark is taken before the build, so the wait ends on this build and not on an
                 // earlier one.
-                var mark = cvb.MarkBuild();
-                await cvb.Build();
-                await cvb.WaitBuilt(mark, 10000);
-                Dictionary<string, string> texts = cvb.PakTexts(cvb.vm.S.BuiltPak(cvb.vm.S.Project));
+                var mark = smoke.MarkBuild();
+                await smoke.Build();
+                await smoke.WaitBuilt(mark, 10000);
+                Dictionary<string, string> texts = smoke.PakTexts(smoke.vm.S.BuiltPak(smoke.vm.S.Project));
                 // Both checks are needed: the enabled value must be in the package and the
                 // switched-off value must be absent.
-                cvb.Check(texts.Values.Any(t => t.Contains("MaxAmmo = 40")) && !texts.Values.Any(t => t.Contains("MaxAmmo = 60")),
+                smoke.Check(texts.Values.Any(t => t.Contains("MaxAmmo = 40")) && !texts.Values.Any(t => t.Contains("MaxAmmo = 60")),
                     "the build writes the enabled variant and never the switched-off one");
 
-                cvb.vm.Editor.Undo();
-                await cvb.Idle();
-                cvb.Check(cvb.Row("weapon.magazine", null, null).Edit.Value == "60", "undo of the swap");
+                smoke.vm.Editor.Undo();
+                await smoke.Idle();
+                smoke.Check(smoke.Row("weapon.magazine", null, null).Edit.Value == "60", "undo of the swap");
                 // Redo puts the swap back, so the project ends with 40 enabled again.
-                cvb.vm.Editor.Redo();
-                await cvb.Idle();
+                smoke.vm.Editor.Redo();
+                await smoke.Idle();
             }
         }
     }
