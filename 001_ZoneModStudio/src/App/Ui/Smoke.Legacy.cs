@@ -8,7 +8,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        private sealed partial class ml
+        private sealed partial class EditorChecks
         {
             /// <summary>
             /// Opens the fake rifle card and checks its joined records, values and technical-name
@@ -17,53 +17,53 @@ namespace ZoneModStudio.App.Ui
             /// </summary>
             internal async Task CheckWeaponCard()
             {
-                await cyy.Search("фейкова гвинт", "KindAll");
-                cyy.Check(cyy.vm.Editor.Results.Count > 0, "results for 'фейкова гвинт'");
+                await smoke.Search("фейкова гвинт", "KindAll");
+                smoke.Check(smoke.vm.Editor.Results.Count > 0, "results for 'фейкова гвинт'");
                 // The result is picked by its full reference rather than by position, so extra or
                 // reordered search results do not change which card opens.
-                await cyy.SelectResult(r => r.R.Ref == "base:ItemPrototypes:FakeRifle", "FakeRifle");
-                CardVm card = cyy.vm.Editor.Card;
-                cyy.Check(card.Title == "Фейкова гвинтівка", "UA name on the card: " + card.Title);
-                cyy.Check(card.Card.Records.Count >= 4, "weapon card joins item, setup, attributes and damage records: " + card.Card.Records.Count);
+                await smoke.SelectResult(r => r.R.Ref == "base:ItemPrototypes:FakeRifle", "FakeRifle");
+                CardVm card = smoke.vm.Editor.Card;
+                smoke.Check(card.Title == "Фейкова гвинтівка", "UA name on the card: " + card.Title);
+                smoke.Check(card.Card.Records.Count >= 4, "weapon card joins item, setup, attributes and damage records: " + card.Card.Records.Count);
                 // Matched by the ": 30" suffix only, so any label before the game value is allowed
                 // to change.
-                cyy.Check(cyy.Row("weapon.magazine", null, null).InGame.EndsWith(": 30", StringComparison.Ordinal), "magazine shows the game value 30: " + cyy.Row("weapon.magazine", null, null).InGame);
-                cyy.Check(cyy.Row("weapon.rpm", null, null).Input == "600", "rate of fire shown as 600 rpm: " + cyy.Row("weapon.rpm", null, null).Input);
+                smoke.Check(smoke.Row("weapon.magazine", null, null).InGame.EndsWith(": 30", StringComparison.Ordinal), "magazine shows the game value 30: " + smoke.Row("weapon.magazine", null, null).InGame);
+                smoke.Check(smoke.Row("weapon.rpm", null, null).Input == "600", "rate of fire shown as 600 rpm: " + smoke.Row("weapon.rpm", null, null).Input);
                 // At least one section must flag a record shared with other items; a card made
                 // only of the item's own records fails here.
-                cyy.Check(card.Sections.Any(s => s.HasAlso), "a shared record lists the other items it changes");
-                cyy.Check(card.Stats.Count >= 3, "the weapon card has a stat strip: " + card.Stats.Count);
-                cyy.Check(cyy.Row("weapon.magazine", null, null).Original == "30", "the original value is shown: " + cyy.Row("weapon.magazine", null, null).Original);
-                cyy.NoJargon("the weapon card", null);
+                smoke.Check(card.Sections.Any(s => s.HasAlso), "a shared record lists the other items it changes");
+                smoke.Check(card.Stats.Count >= 3, "the weapon card has a stat strip: " + card.Stats.Count);
+                smoke.Check(smoke.Row("weapon.magazine", null, null).Original == "30", "the original value is shown: " + smoke.Row("weapon.magazine", null, null).Original);
+                smoke.NoJargon("the weapon card", null);
                 // Idle is awaited after each toggle so the view has rebuilt before Find looks for
                 // the CopySid button.
-                cyy.vm.Technical = true;
-                await cyy.Idle();
+                smoke.vm.Technical = true;
+                await smoke.Idle();
                 // Passes only when the button exists and the card's SID is exactly "FakeRifle".
-                cyy.Check(cyy.Find<Button>("CopySid", null) != null && card.Sid == "FakeRifle", "technical names show the SID");
-                cyy.vm.Technical = false;
-                await cyy.Idle();
+                smoke.Check(smoke.Find<Button>("CopySid", null) != null && card.Sid == "FakeRifle", "technical names show the SID");
+                smoke.vm.Technical = false;
+                await smoke.Idle();
             }
 
             internal bool SearchFoundNothingLogged()
             {
                 // The logged text must match this search term exactly, quotes included.
-                return cyy.LogHas(new[] { "search found nothing: 'зюзюквак'" });
+                return smoke.LogHas(new[] { "search found nothing: 'зюзюквак'" });
             }
 
             internal bool NewProjectDialogOpen()
             {
-                return cyy.vm.Dialog is NewProjectVm;
+                return smoke.vm.Dialog is NewProjectVm;
             }
 
             internal bool MagazineChanged()
             {
-                return cyy.Row("weapon.magazine", null, null).IsChanged;
+                return smoke.Row("weapon.magazine", null, null).IsChanged;
             }
 
             internal bool InheritorsMessageShown()
             {
-                MessageVm message = cyy.vm.Dialog as MessageVm;
+                MessageVm message = smoke.vm.Dialog as MessageVm;
                 // Only a message with the Id "inheritors" counts; any other message dialog returns
                 // false.
                 return message != null && message.Id == "inheritors";
@@ -71,63 +71,63 @@ namespace ZoneModStudio.App.Ui
 
             internal bool WeightChanged()
             {
-                return cyy.Row("item.weight", null, null).IsChanged;
+                return smoke.Row("item.weight", null, null).IsChanged;
             }
 
             internal bool InheritorsMessageShown2()
             {
-                MessageVm message = cyy.vm.Dialog as MessageVm;
+                MessageVm message = smoke.vm.Dialog as MessageVm;
                 return message != null && message.Id == "inheritors";
             }
 
             internal bool ProjectPanelOpen()
             {
-                return cyy.vm.Dialog is ProjectPanelVm;
+                return smoke.vm.Dialog is ProjectPanelVm;
             }
 
             internal bool ProjectPanelOpen2()
             {
-                return cyy.vm.Dialog is ProjectPanelVm;
+                return smoke.vm.Dialog is ProjectPanelVm;
             }
 
             internal bool HasQueued()
             {
-                return cyy.vm.HasQueued;
+                return smoke.vm.HasQueued;
             }
 
             internal bool HasQueued2()
             {
-                return cyy.vm.HasQueued;
+                return smoke.vm.HasQueued;
             }
 
             internal bool HasQueued3()
             {
-                return cyy.vm.HasQueued;
+                return smoke.vm.HasQueued;
             }
 
             internal bool HasQueued4()
             {
-                return cyy.vm.HasQueued;
+                return smoke.vm.HasQueued;
             }
 
             internal bool InstalledDialogOpen()
             {
-                return cyy.vm.Dialog is InstalledVm;
+                return smoke.vm.Dialog is InstalledVm;
             }
 
             internal bool ModsLoaded()
             {
-                return !cyy.vm.Mods.Loading;
+                return !smoke.vm.Mods.Loading;
             }
 
             internal bool LogCheckDialogOpen()
             {
-                return cyy.vm.Dialog is LogCheckVm;
+                return smoke.vm.Dialog is LogCheckVm;
             }
 
             internal bool CheckWizardOpen()
             {
-                return cyy.vm.Page is CheckWizardVm;
+                return smoke.vm.Page is CheckWizardVm;
             }
 
             /// <summary>
@@ -136,60 +136,60 @@ namespace ZoneModStudio.App.Ui
             /// </summary>
             internal bool ModsPageLoaded()
             {
-                ModsVm mods = cyy.vm.Page as ModsVm;
+                ModsVm mods = smoke.vm.Page as ModsVm;
                 return mods != null && !mods.Loading;
             }
 
             internal bool ModsLoaded2()
             {
-                return !cyy.vm.Mods.Loading;
+                return !smoke.vm.Mods.Loading;
             }
 
             internal bool TargetMatchesSha(ModRowVm row)
             {
                 // A null row always fails, whatever the hashes are.
-                return row != null && cyy.Sha(target) == sha1;
+                return row != null && smoke.Sha(target) == sha1;
             }
 
             internal bool ErrorE25Shown()
             {
-                ErrorVm error = cyy.vm.Dialog as ErrorVm;
+                ErrorVm error = smoke.vm.Dialog as ErrorVm;
                 return error != null && error.Code == "E25";
             }
 
             internal bool ErrorE12Shown()
             {
-                ErrorVm error = cyy.vm.Dialog as ErrorVm;
+                ErrorVm error = smoke.vm.Dialog as ErrorVm;
                 return error != null && error.Code == "E12";
             }
 
             internal bool AboutTabOpen()
             {
-                ProjectPanelVm panel = cyy.vm.Dialog as ProjectPanelVm;
+                ProjectPanelVm panel = smoke.vm.Dialog as ProjectPanelVm;
                 return panel != null && panel.IsAboutTab;
             }
 
             internal bool InstalledDialogOpen2()
             {
-                return cyy.vm.Dialog is InstalledVm;
+                return smoke.vm.Dialog is InstalledVm;
             }
 
             internal bool InheritorsMessageShown3()
             {
-                MessageVm message = cyy.vm.Dialog as MessageVm;
+                MessageVm message = smoke.vm.Dialog as MessageVm;
                 return message != null && message.Id == "inheritors";
             }
 
             internal bool SettingsPageOpen()
             {
-                return cyy.vm.Page is SettingsVm;
+                return smoke.vm.Page is SettingsVm;
             }
 
             internal bool IsMagazineBox(TextBox box)
             {
                 // Compared by reference, so the box must be bound to the same row object that Row
                 // returns, not an equal copy.
-                return ReferenceEquals(box.DataContext, cyy.Row("weapon.magazine", null, null));
+                return ReferenceEquals(box.DataContext, smoke.Row("weapon.magazine", null, null));
             }
 
             /// <summary>
@@ -199,41 +199,41 @@ namespace ZoneModStudio.App.Ui
             /// </summary>
             internal bool HeavySuitQueryDone()
             {
-                if (!cyy.vm.Editor.QueryPending && cyy.vm.Editor.Results.Count > 0 && cyy.vm.Editor.Results[0].R.Key == "FakeSuit")
+                if (!smoke.vm.Editor.QueryPending && smoke.vm.Editor.Results.Count > 0 && smoke.vm.Editor.Results[0].R.Key == "FakeSuit")
                 {
-                    return cyy.vm.Editor.Chips.Any(c => c.Text == "Вага > 3 кг");
+                    return smoke.vm.Editor.Chips.Any(c => c.Text == "Вага > 3 кг");
                 }
                 return false;
             }
 
             internal bool ComparePickerOpen()
             {
-                return cyy.vm.Dialog is ComparePickerVm;
+                return smoke.vm.Dialog is ComparePickerVm;
             }
 
             internal bool CompareShown()
             {
-                return cyy.vm.Editor.HasCompare;
+                return smoke.vm.Editor.HasCompare;
             }
 
             internal bool MakeLikeOpen()
             {
-                return cyy.vm.Dialog is MakeLikeVm;
+                return smoke.vm.Dialog is MakeLikeVm;
             }
 
             internal bool ComparePickerOpen2()
             {
-                return cyy.vm.Dialog is ComparePickerVm;
+                return smoke.vm.Dialog is ComparePickerVm;
             }
 
             internal bool CompareShown2()
             {
-                return cyy.vm.Editor.HasCompare;
+                return smoke.vm.Editor.HasCompare;
             }
 
             internal bool MakeLikeOpen2()
             {
-                return cyy.vm.Dialog is MakeLikeVm;
+                return smoke.vm.Dialog is MakeLikeVm;
             }
 
             /// <summary>
@@ -242,19 +242,19 @@ namespace ZoneModStudio.App.Ui
             /// </summary>
             internal bool StaleBannerShown()
             {
-                return cyy.vm.Banners.Any(b => b.Id == "stale");
+                return smoke.vm.Banners.Any(b => b.Id == "stale");
             }
 
             internal bool IndexDone()
             {
-                IndexVm index = cyy.vm.Page as IndexVm;
+                IndexVm index = smoke.vm.Page as IndexVm;
                 // False while another page is current, even if indexing finished earlier.
                 return index != null && index.IsDone;
             }
 
             internal bool EditorPageOpen()
             {
-                return cyy.vm.Page is EditorVm;
+                return smoke.vm.Page is EditorVm;
             }
         }
     }
