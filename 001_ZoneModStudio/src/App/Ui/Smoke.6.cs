@@ -726,7 +726,7 @@ public sealed partial class Smoke
         await Soft("r3: trial: remove after the session", R3RemoveAfterSession);
         await Soft("r3: what happens on remove", R3OnRemove);
 #else
-        var trial = new alh { jqf = this };
+        var trial = new TrialRemoveSteps { smoke = this };
         await Soft("r3: trial: remove after the session", trial.TrialRemoveAndUndo);
         await Soft("r3: what happens on remove", trial.RemoveSheetCancel);
 #endif
