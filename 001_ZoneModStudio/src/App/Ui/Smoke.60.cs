@@ -14,108 +14,108 @@ namespace ZoneModStudio.App.Ui {
 	/// Пошагово гонит сценарии по окну.
 	/// </summary>
 	public sealed partial class Smoke {
-		private sealed partial class ame {
+		private sealed partial class TableCellSteps {
 			// The runner and the values of the flow that this step class reads.
-			internal Smoke jyi;
+			internal Smoke smoke;
 
-			internal async Task ayy() {
-				var project = await jyi.OpenTableHome("weapon");
-				await jyi.FocusCell(project, "base:ItemPrototypes:FakeRifle", "f:item.weight");
-				var grid = jyi.TGrid();
+			internal async Task TypingAndInheritors() {
+				var project = await smoke.OpenTableHome("weapon");
+				await smoke.FocusCell(project, "base:ItemPrototypes:FakeRifle", "f:item.weight");
+				var grid = smoke.TGrid();
 				// Typing a character starts the editor; the same text is then set and committed.
 				// The comma decimal "3,1" must be stored as "3.1".
 				project.BeginEdit("3,1");
-				await jyi.Idle();
-				jyi.Check(project.Editing && grid.Editor.IsVisible, "typing starts the cell editor");
+				await smoke.Idle();
+				smoke.Check(project.Editing && grid.Editor.IsVisible, "typing starts the cell editor");
 				grid.Editor.Text = "3,1";
 				grid.CommitIfEditing();
-				await jyi.Idle();
-				var dialog = jyi.vm.Dialog as ZoneModStudio.App.Vm.MessageVm;
-				jyi.Check(dialog != null && dialog.Id == "inheritors",
+				await smoke.Idle();
+				var dialog = smoke.vm.Dialog as ZoneModStudio.App.Vm.MessageVm;
+				smoke.Check(dialog != null && dialog.Id == "inheritors",
 					"the first edit of a parent asks about its inheritors");
-				await jyi.Shot("111b-table-inherit-uk-dark", false);
-				await jyi.Click("InheritOnly", null);
-				await jyi.Wait(() => jyi.vm.Dialog == null, 3000, "the question closed");
-				jyi.Check(jyi.CellNow(project, "base:ItemPrototypes:FakeRifle", "f:item.weight") == "3.1",
-					"the cell holds the new number: " + jyi.CellNow(project, "base:ItemPrototypes:FakeRifle", "f:item.weight"));
-				jyi.Check(project.Look(project.FocusRow, project.FocusCol).Edited, "the cell is marked as changed");
-				await jyi.FocusCell(project, "base:ItemPrototypes:FakeRifle", "f:weapon.damage");
+				await smoke.Shot("111b-table-inherit-uk-dark", false);
+				await smoke.Click("InheritOnly", null);
+				await smoke.Wait(() => smoke.vm.Dialog == null, 3000, "the question closed");
+				smoke.Check(smoke.CellNow(project, "base:ItemPrototypes:FakeRifle", "f:item.weight") == "3.1",
+					"the cell holds the new number: " + smoke.CellNow(project, "base:ItemPrototypes:FakeRifle", "f:item.weight"));
+				smoke.Check(project.Look(project.FocusRow, project.FocusCol).Edited, "the cell is marked as changed");
+				await smoke.FocusCell(project, "base:ItemPrototypes:FakeRifle", "f:weapon.damage");
 				grid.TypeAndCommit("30");
-				await jyi.Idle();
+				await smoke.Idle();
 				// The inheritors question may not come back after the first answer, so it is
 				// answered only if it is shown.
-				if (jyi.vm.Dialog is ZoneModStudio.App.Vm.MessageVm q && q.Id == "inheritors")
-					await jyi.Click("InheritOnly", null);
-				jyi.Check(jyi.CellNow(project, "base:ItemPrototypes:FakeRifle", "f:weapon.damage") == "30.0",
+				if (smoke.vm.Dialog is ZoneModStudio.App.Vm.MessageVm q && q.Id == "inheritors")
+					await smoke.Click("InheritOnly", null);
+				smoke.Check(smoke.CellNow(project, "base:ItemPrototypes:FakeRifle", "f:weapon.damage") == "30.0",
 					"damage 30");
-				await jyi.Shot("111-table-edited-uk-dark", false);
+				await smoke.Shot("111-table-edited-uk-dark", false);
 				// The count is taken before undo so the check can expect exactly one edit fewer.
-				var changed = jyi.vm.S.Project.EditCount;
-				jyi.vm.UndoCmd.Execute(null);
-				await jyi.Idle();
+				var changed = smoke.vm.S.Project.EditCount;
+				smoke.vm.UndoCmd.Execute(null);
+				await smoke.Idle();
 				// Undo must bring damage back from 30.0 to its earlier 23.0.
-				jyi.Check(jyi.vm.S.Project.EditCount == changed - 1
-						&& jyi.CellNow(project, "base:ItemPrototypes:FakeRifle", "f:weapon.damage") == "23.0",
+				smoke.Check(smoke.vm.S.Project.EditCount == changed - 1
+						&& smoke.CellNow(project, "base:ItemPrototypes:FakeRifle", "f:weapon.damage") == "23.0",
 					"Ctrl+Z takes the cell back");
 				// Redo puts the damage edit back before the scenario moves on.
-				jyi.vm.RedoCmd.Execute(null);
-				await jyi.Idle();
-				await jyi.FocusCell(project, "base:ItemPrototypes:GunPM_HG", "f:item.cost");
+				smoke.vm.RedoCmd.Execute(null);
+				await smoke.Idle();
+				await smoke.FocusCell(project, "base:ItemPrototypes:GunPM_HG", "f:item.cost");
 				grid.TypeAndCommit("abc");
-				await jyi.Idle();
-				jyi.Check(project.StatusTone == "bad" && project.ErrorKey != null,
+				await smoke.Idle();
+				smoke.Check(project.StatusTone == "bad" && project.ErrorKey != null,
 					"a bad number shows the error in the status line: " + project.FocusText);
-				await jyi.Shot("111f-table-error-uk-dark", false);
+				await smoke.Shot("111f-table-error-uk-dark", false);
 				project.MoveTo(project.FocusRow, project.FocusCol, false, false);
 			}
 
-			internal async Task azb() {
-				var project = await jyi.OpenTableHome("weapon");
+			internal async Task UnusualAndSwitchedOff() {
+				var project = await smoke.OpenTableHome("weapon");
 				// Regular is switched off only for this scenario and set back to true at the end;
 				// the table is awaited after each switch.
 				project.Regular = false;
-				await jyi.TableReady();
-				await jyi.FocusCell(project, "base:ItemPrototypes:FakeRifle", "f:item.cost");
-				jyi.TGrid().TypeAndCommit("99999");
-				await jyi.Idle();
-				if (jyi.vm.Dialog is ZoneModStudio.App.Vm.MessageVm q && q.Id == "inheritors")
-					await jyi.Click("InheritOnly", null);
-				jyi.Check(project.Look(project.FocusRow, project.FocusCol).Unusual,
+				await smoke.TableReady();
+				await smoke.FocusCell(project, "base:ItemPrototypes:FakeRifle", "f:item.cost");
+				smoke.TGrid().TypeAndCommit("99999");
+				await smoke.Idle();
+				if (smoke.vm.Dialog is ZoneModStudio.App.Vm.MessageVm q && q.Id == "inheritors")
+					await smoke.Click("InheritOnly", null);
+				smoke.Check(project.Look(project.FocusRow, project.FocusCol).Unusual,
 					"a number outside the game range is unusual");
 				// Only the text before the first '{' is compared, because the part filled in from
 				// values changes.
-				jyi.Check(project.FocusText.Contains(Loc.Get("tbl.cell.unusual").Split('{')[0]),
+				smoke.Check(project.FocusText.Contains(Loc.Get("tbl.cell.unusual").Split('{')[0]),
 					"the status line says why: " + project.FocusText);
-				await jyi.FocusCell(project, "base:ItemPrototypes:GunPM_HG", "f:item.weight");
-				jyi.TGrid().TypeAndCommit("0,9");
-				await jyi.Idle();
-				if (jyi.vm.Dialog is ZoneModStudio.App.Vm.MessageVm q2 && q2.Id == "inheritors")
-					await jyi.Click("InheritOnly", null);
+				await smoke.FocusCell(project, "base:ItemPrototypes:GunPM_HG", "f:item.weight");
+				smoke.TGrid().TypeAndCommit("0,9");
+				await smoke.Idle();
+				if (smoke.vm.Dialog is ZoneModStudio.App.Vm.MessageVm q2 && q2.Id == "inheritors")
+					await smoke.Click("InheritOnly", null);
 				var key = project.FocusedCell.Key;
 				// The change is switched off on the project itself, then saved and announced so
 				// the table rereads its marks.
-				Switches.Off(jyi.vm.S.Project, new[] { key }, "user", null, null);
-				jyi.vm.S.Project.Save(null);
-				jyi.vm.ProjectChanged();
-				await jyi.Idle();
-				jyi.Check(project.Look(project.FocusRow, project.FocusCol).Off
+				Switches.Off(smoke.vm.S.Project, new[] { key }, "user", null, null);
+				smoke.vm.S.Project.Save(null);
+				smoke.vm.ProjectChanged();
+				await smoke.Idle();
+				smoke.Check(project.Look(project.FocusRow, project.FocusCol).Off
 						&& project.FocusText.Contains(Loc.Get("tbl.cell.off").Split('{')[0]),
 					"a switched-off change is marked: " + project.FocusText);
-				var rpm = jyi.ColPos(project, "f:weapon.rpm");
-				var glock = jyi.RowPos(project, "base:ItemPrototypes:GunPM_HG");
+				var rpm = smoke.ColPos(project, "f:weapon.rpm");
+				var glock = smoke.RowPos(project, "base:ItemPrototypes:GunPM_HG");
 				// The mark is checked by position first; focus moves there afterwards for the
 				// status line.
-				jyi.Check(project.Look(glock, rpm).Missing, "a weapon without a setup has no rate of fire");
+				smoke.Check(project.Look(glock, rpm).Missing, "a weapon without a setup has no rate of fire");
 				project.MoveTo(glock, rpm, false, false);
-				await jyi.Idle();
-				jyi.Check(project.FocusText.Contains(Loc.Get("tbl.cell.missing")), "missing in the status line");
-				await jyi.FocusCell(project, "base:ItemPrototypes:FakeRifleVariant", "f:weapon.damage");
-				jyi.Check(project.Look(project.FocusRow, project.FocusCol).Shared
+				await smoke.Idle();
+				smoke.Check(project.FocusText.Contains(Loc.Get("tbl.cell.missing")), "missing in the status line");
+				await smoke.FocusCell(project, "base:ItemPrototypes:FakeRifleVariant", "f:weapon.damage");
+				smoke.Check(project.Look(project.FocusRow, project.FocusCol).Shared
 						&& project.FocusText.Contains(Loc.Get("tbl.cell.shared").Split('{')[0]),
 					"a shared number is marked: " + project.FocusText);
-				await jyi.Shot("111c-table-states-uk-dark", false);
+				await smoke.Shot("111c-table-states-uk-dark", false);
 				project.Regular = true;
-				await jyi.TableReady();
+				await smoke.TableReady();
 			}
 		}
 	}

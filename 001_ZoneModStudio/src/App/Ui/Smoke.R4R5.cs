@@ -43,13 +43,13 @@ namespace ZoneModStudio.App.Ui
         // shots, then R5CFlow (126 to 141), which ends with R5DFlow.
         private async Task R5Flow()
         {
-            var cells = new ame { jyi = this };
+            var cells = new TableCellSteps { smoke = this };
             var checks = new TableChecks { host = this };
             var sums = new ami { kah = this };
             var keys = new KeysTableStep { kah = this };
             await Soft("r5 110: the table from the editor home and from a card", Phase1);
-            await Soft("r5 111: typing in a cell, the inheritors question", cells.ayy);
-            await Soft("r5 111: unusual numbers and switched-off changes in cells", cells.azb);
+            await Soft("r5 111: typing in a cell, the inheritors question", cells.TypingAndInheritors);
+            await Soft("r5 111: unusual numbers and switched-off changes in cells", cells.UnusualAndSwitchedOff);
             await Soft("r5 111: the game numbers beside the values", checks.TestTableGameCols);
             await Soft("r5 111: copy a block", checks.TestTableCopy);
             await Soft("r5 112: paste a block", checks.TestTablePaste);
