@@ -14,29 +14,29 @@ namespace ZoneModStudio.App.Ui
         private sealed partial class KeysTableStep
         {
             // The runner and the values of the flow that this step class reads.
-            internal Smoke kah;
+            internal Smoke smoke;
 
             internal async Task ShotKeysTable()
             {
-                await kah.GoEditor();
-                kah.vm.KeysCmd.Execute(null);
-                await kah.Wait(() => kah.vm.Dialog is KeysVm, 3000, "the keys sheet");
+                await smoke.GoEditor();
+                smoke.vm.KeysCmd.Execute(null);
+                await smoke.Wait(() => smoke.vm.Dialog is KeysVm, 3000, "the keys sheet");
                 // The cast relies on the wait above having seen a KeysVm.
-                var keys = (KeysVm)kah.vm.Dialog;
+                var keys = (KeysVm)smoke.vm.Dialog;
                 // The header row's key is "keys.table" with no trailing dot, so it is not among
                 // the nine or more keys counted by the ordinal prefix match.
-                kah.Check(keys.Rows.Any(r => r.IsHeader && r.ActionKey == "keys.table")
+                smoke.Check(keys.Rows.Any(r => r.IsHeader && r.ActionKey == "keys.table")
                           && keys.Rows.Count(r => r.ActionKey.StartsWith("keys.table.", StringComparison.Ordinal)) >= 9,
                           "a «Таблиця» group with its keys");
-                kah.Check(kah.Find<FrameworkElement>("KeysGroup", null) != null, "the group heading is drawn");
+                smoke.Check(smoke.Find<FrameworkElement>("KeysGroup", null) != null, "the group heading is drawn");
                 // Scroll to the end and wait for idle so the last rows are laid out before the
                 // shots.
-                kah.Need<ScrollViewer>("KeysScroll", null).ScrollToEnd();
-                await kah.Idle();
-                await kah.Shot("124-keys-table-uk-dark", false);
-                await kah.EnShotRaw("124-keys-table");
+                smoke.Need<ScrollViewer>("KeysScroll", null).ScrollToEnd();
+                await smoke.Idle();
+                await smoke.Shot("124-keys-table-uk-dark", false);
+                await smoke.EnShotRaw("124-keys-table");
                 // Close the sheet so later steps start without it.
-                await kah.Click("KeysClose", null);
+                await smoke.Click("KeysClose", null);
             }
         }
 
@@ -67,10 +67,10 @@ namespace ZoneModStudio.App.Ui
             /// p is a display position and goes through RowOrder to reach the model row. RowInDlc1
             /// and CostsOver9000 take a model row index directly.
             /// </summary>
-            internal bool RowChanged(int p) => ZoneModStudio.Core.Table.TableFilter.RowChanged(t.Model, step.kah.vm.S.Project,
+            internal bool RowChanged(int p) => ZoneModStudio.Core.Table.TableFilter.RowChanged(t.Model, step.smoke.vm.S.Project,
                                                                                                t.RowOrder[p], t.ColOrder);
 
-            internal bool CostsOver9000(int r) => t.Model.ValueOf(r, cost, step.kah.vm.S.Project) >= 9000;
+            internal bool CostsOver9000(int r) => t.Model.ValueOf(r, cost, step.smoke.vm.S.Project) >= 9000;
         }
 
         private sealed class PlotPairer<TPoint>

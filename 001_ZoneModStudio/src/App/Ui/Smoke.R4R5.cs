@@ -45,8 +45,8 @@ namespace ZoneModStudio.App.Ui
         {
             var cells = new TableCellSteps { smoke = this };
             var checks = new TableChecks { host = this };
-            var sums = new ami { kah = this };
-            var keys = new KeysTableStep { kah = this };
+            var sums = new TableColumnSteps { smoke = this };
+            var keys = new KeysTableStep { smoke = this };
             await Soft("r5 110: the table from the editor home and from a card", Phase1);
             await Soft("r5 111: typing in a cell, the inheritors question", cells.TypingAndInheritors);
             await Soft("r5 111: unusual numbers and switched-off changes in cells", cells.UnusualAndSwitchedOff);
@@ -64,8 +64,8 @@ namespace ZoneModStudio.App.Ui
             await Soft("r5 116: an import against a newer game number", R5_ImportGuard);
             await Soft("r5 116: a file dropped on the table", R5_ImportDrop);
             await Soft("r5 118: a table of 2 000 rows and 100 columns", R5_TableBig);
-            await Soft("r5 119: the estimate columns", sums.OldAll);
-            await Soft("r5 120: an anchored array leaf as a column", sums.Unit145);
+            await Soft("r5 119: the estimate columns", sums.EstimateColumns);
+            await Soft("r5 120: an anchored array leaf as a column", sums.AnchoredLeafColumn);
             await Soft("r5 121: another mod's column beside the values", R5);
             await Soft("r5 122: a column set as a file and a code", R6);
             await Soft("r5 123: conditions on the table", CTable);
