@@ -19,97 +19,97 @@ namespace ZoneModStudio.App.Ui
 
         async Task WeaponDlc1()
         {
-            var jkm = this;
-            await jkm.WpnOpen("АКМ-9Б", "GunAK9_ST", "dlc1");
-            jkm.Check(jkm.Find<FrameworkElement>("OwnDonorDlc") != null
-                && jkm.OwnSheet.NoteList.Any(n => n.TextKey == "own.needs.dlc1"),
+            var smoke = this;
+            await smoke.WpnOpen("АКМ-9Б", "GunAK9_ST", "dlc1");
+            smoke.Check(smoke.Find<FrameworkElement>("OwnDonorDlc") != null
+                && smoke.OwnSheet.NoteList.Any(n => n.TextKey == "own.needs.dlc1"),
                 "the DLC1 tag and note");
-            await jkm.OwnVariants("110c-wpn-dlc1");
-            await jkm.OwnNext();
-            await jkm.OwnNames("АКМ-9Б «Ніч»", "AKM-9B Night");
-            await jkm.OwnNext();
-            await jkm.OwnSet("playerDmg", "weapon.damage", "40");
-            await jkm.OwnNext();
-            await jkm.OwnNext();
-            await jkm.OwnFinish(6);
+            await smoke.OwnVariants("110c-wpn-dlc1");
+            await smoke.OwnNext();
+            await smoke.OwnNames("АКМ-9Б «Ніч»", "AKM-9B Night");
+            await smoke.OwnNext();
+            await smoke.OwnSet("playerDmg", "weapon.damage", "40");
+            await smoke.OwnNext();
+            await smoke.OwnNext();
+            await smoke.OwnFinish(6);
             // The mark is taken before Build so that the wait can tell this build's result apart
             // from an earlier one.
-            BuildResultMark mark = jkm.MarkBuild();
-            await jkm.Build();
-            await jkm.WaitBuilt(mark, 30000);
-            jkm.vm.Dialog = null;
+            BuildResultMark mark = smoke.MarkBuild();
+            await smoke.Build();
+            await smoke.WaitBuilt(mark, 30000);
+            smoke.vm.Dialog = null;
 
-            Dictionary<string, byte[]> m = jkm.PakMembers(jkm.vm.LastBuild.PakPath);
+            Dictionary<string, byte[]> m = smoke.PakMembers(smoke.vm.LastBuild.PakPath);
             // Ordinal prefix match: the fork must sit under the DLC1 folder and carry the ZMS_
             // prefix.
-            jkm.Check(m.Keys.Any(k => k.StartsWith(
+            smoke.Check(m.Keys.Any(k => k.StartsWith(
                 "Stalker2/Content/GameLite/DLCGameData/DLC1/WeaponData/CharacterWeaponSettingsPrototypes/ZMS_",
                 StringComparison.Ordinal)), "the DLC1 damage fork in its folder");
-            jkm.Check(jkm.vm.S.Project.NeedsPacks.Contains("DLC1"), "the mod needs DLC1");
+            smoke.Check(smoke.vm.S.Project.NeedsPacks.Contains("DLC1"), "the mod needs DLC1");
         }
 
         async Task AmmoOwnKind()
         {
-            var jkm = this;
-            await jkm.WpnOpen("5,45×39 мм ПС", "A545D", "base");
-            jkm.Check(jkm.OwnSheet.IsAmmo && jkm.OwnSheet.Title == Loc.Get("ammo.title")
-                && jkm.OwnSheet.Step3Label == Loc.Get("ammo.step.kind"), "the ammo sheet with four steps");
-            await jkm.OwnNext();
-            await jkm.OwnNames("5,45×39 «Мисливські»", "5.45x39 Hunter");
-            await jkm.OwnNext();
+            var smoke = this;
+            await smoke.WpnOpen("5,45×39 мм ПС", "A545D", "base");
+            smoke.Check(smoke.OwnSheet.IsAmmo && smoke.OwnSheet.Title == Loc.Get("ammo.title")
+                && smoke.OwnSheet.Step3Label == Loc.Get("ammo.step.kind"), "the ammo sheet with four steps");
+            await smoke.OwnNext();
+            await smoke.OwnNames("5,45×39 «Мисливські»", "5.45x39 Hunter");
+            await smoke.OwnNext();
             // SequenceEqual makes both the set and the order of the offered kinds part of the
             // check. An extra free kind or a swapped order fails it.
-            jkm.Check(jkm.OwnSheet.IsKindStep
-                && jkm.OwnSheet.KindList.Select(k => k.Key).SequenceEqual(new[] { "Supersonic", "Incendiary" }),
-                "the free kinds of 5.45: " + string.Join(",", jkm.OwnSheet.KindList.Select(k => k.Key).ToArray()));
-            jkm.Check(jkm.OwnSheet.KindTakenLine != null
-                && jkm.OwnSheet.KindTakenLine.Contains(Loc.Get("ammo.t.ap")),
-                "the taken kinds are named: " + jkm.OwnSheet.KindTakenLine);
-            await jkm.Choose("AmmoKind:Supersonic");
-            await jkm.OwnSet("item", "ammo.damage", "1,25");
-            jkm.Check(jkm.OwnSheet.HasOwnWeapons && jkm.OwnSheet.FitsOwn
-                && jkm.OwnSheet.FitsOwnLine.Contains("Мисливець"), "own weapons of the caliber: " + jkm.OwnSheet.FitsOwnLine);
-            await jkm.Toggle("AmmoFitsVanilla", true);
-            int game = WeaponCatalog.Of(jkm.vm.S.Index).WeaponsFor(jkm.vm.S.Index, "A545").Count;
+            smoke.Check(smoke.OwnSheet.IsKindStep
+                && smoke.OwnSheet.KindList.Select(k => k.Key).SequenceEqual(new[] { "Supersonic", "Incendiary" }),
+                "the free kinds of 5.45: " + string.Join(",", smoke.OwnSheet.KindList.Select(k => k.Key).ToArray()));
+            smoke.Check(smoke.OwnSheet.KindTakenLine != null
+                && smoke.OwnSheet.KindTakenLine.Contains(Loc.Get("ammo.t.ap")),
+                "the taken kinds are named: " + smoke.OwnSheet.KindTakenLine);
+            await smoke.Choose("AmmoKind:Supersonic");
+            await smoke.OwnSet("item", "ammo.damage", "1,25");
+            smoke.Check(smoke.OwnSheet.HasOwnWeapons && smoke.OwnSheet.FitsOwn
+                && smoke.OwnSheet.FitsOwnLine.Contains("Мисливець"), "own weapons of the caliber: " + smoke.OwnSheet.FitsOwnLine);
+            await smoke.Toggle("AmmoFitsVanilla", true);
+            int game = WeaponCatalog.Of(smoke.vm.S.Index).WeaponsFor(smoke.vm.S.Index, "A545").Count;
             // The game weapon count comes from the catalog, not from the sheet, so the sheet's
             // "(n)" must agree with it. At least two game weapons are required.
-            jkm.Check(jkm.OwnSheet.FitsVanilla && game >= 2
-                && jkm.OwnSheet.FitsVanillaLine.Contains("(" + game + ")"),
-                "every game 5.45 weapon, counted as weapons: " + jkm.OwnSheet.FitsVanillaLine);
-            jkm.Check(jkm.OwnSheet.AmmoCaliberLine.StartsWith(Loc.Get("wpn.cal"), StringComparison.Ordinal)
-                && jkm.Find<FrameworkElement>("AmmoWhy") != null,
+            smoke.Check(smoke.OwnSheet.FitsVanilla && game >= 2
+                && smoke.OwnSheet.FitsVanillaLine.Contains("(" + game + ")"),
+                "every game 5.45 weapon, counted as weapons: " + smoke.OwnSheet.FitsVanillaLine);
+            smoke.Check(smoke.OwnSheet.AmmoCaliberLine.StartsWith(Loc.Get("wpn.cal"), StringComparison.Ordinal)
+                && smoke.Find<FrameworkElement>("AmmoWhy") != null,
                 "the caliber line is labelled and the kind is explained under the kinds");
-            jkm.Check(jkm.OwnSheet.Groups.SelectMany(g => g.Rows).Any(r => r.Def.Id == "item.cost"
+            smoke.Check(smoke.OwnSheet.Groups.SelectMany(g => g.Rows).Any(r => r.Def.Id == "item.cost"
                 && r.Label == Loc.Get("own.f.ammo.cost")), "the price is per round");
-            await jkm.OwnVariants("112-ammo-step3");
-            await jkm.OwnNext();
-            jkm.Check(jkm.OwnSheet.IsWhereStep, "the ammo «Де взяти» step");
-            await jkm.OwnVariants("112d-ammo-step4");
-            await jkm.OwnFinish(7);
+            await smoke.OwnVariants("112-ammo-step3");
+            await smoke.OwnNext();
+            smoke.Check(smoke.OwnSheet.IsWhereStep, "the ammo «Де взяти» step");
+            await smoke.OwnVariants("112d-ammo-step4");
+            await smoke.OwnFinish(7);
             // ammo and ak are not locals, so they stay set on the instance after this test ends.
-            ammo = jkm.WpnRecord("5,45×39 «Мисливські»");
-            ak = jkm.WpnRecord("АК «Мисливець»");
-            jkm.Check(ammo != null && WeaponSpec.AmmoType(ammo) == "Supersonic" && WeaponSpec.AmmoElem(ammo) != null,
+            ammo = smoke.WpnRecord("5,45×39 «Мисливські»");
+            ak = smoke.WpnRecord("АК «Мисливець»");
+            smoke.Check(ammo != null && WeaponSpec.AmmoType(ammo) == "Supersonic" && WeaponSpec.AmmoElem(ammo) != null,
                 "the ammo record with its element");
             // The own kind is referenced as "own:" plus the ammo record id.
-            jkm.Check(WeaponSpec.AmmoTypes(ak) != null && WeaponSpec.AmmoTypes(ak).Contains("own:" + ammo.Id),
+            smoke.Check(WeaponSpec.AmmoTypes(ak) != null && WeaponSpec.AmmoTypes(ak).Contains("own:" + ammo.Id),
                 "the own AK takes the own kind");
-            BuildResultMark mark = jkm.MarkBuild();
-            await jkm.Build();
-            await jkm.WaitBuilt(mark, 30000);
-            jkm.vm.Dialog = null;
+            BuildResultMark mark = smoke.MarkBuild();
+            await smoke.Build();
+            await smoke.WaitBuilt(mark, 30000);
+            smoke.vm.Dialog = null;
 
-            Dictionary<string, byte[]> got = jkm.PakMembers(jkm.vm.LastBuild.PakPath);
+            Dictionary<string, byte[]> got = smoke.PakMembers(smoke.vm.LastBuild.PakPath);
             string add = WorldFile(got, "GameData/WeaponData/WeaponGeneralSetupPrototypes/ZMS_"
                 + modKey + "_add.cfg");
             // The expected text is matched verbatim. It depends on three-space indentation, "\n"
             // line ends and the element name read from the saved ammo record, so any change in how
             // the file is written fails this check.
-            jkm.Check(add != null && add.Contains("GunAK74_ST : struct.begin {bpatch}\n"
+            smoke.Check(add != null && add.Contains("GunAK74_ST : struct.begin {bpatch}\n"
                 + "   AmmoTypeProjectiles : struct.begin {bpatch}\n      " + WeaponSpec.AmmoElem(ammo)
                 + " : struct.begin\n         AmmoType = EAmmoType::Supersonic\n"), "the game AK setups get a named kind");
             string forked = WorldFile(got, "WeaponGeneralSetupPrototypes/ZMS_" + modKey + "_new.cfg");
-            jkm.Check(forked != null && forked.Contains("AmmoType = EAmmoType::Supersonic"), "the own AK's fork lists the own kind");
+            smoke.Check(forked != null && forked.Contains("AmmoType = EAmmoType::Supersonic"), "the own AK's fork lists the own kind");
         }
     }
 }
