@@ -32,7 +32,7 @@ public sealed partial class Smoke
     /// Drives one trader stock line through edit, min-over-max warning and reset. Every later check
     /// leans on the counts and the edit total taken here.
     /// </summary>
-    async Task LoseTimeMacro()
+    async Task TraderStockLine()
     {
         await Search("FakeVillage", "KindTrader");
         await SelectResult(r => r.R.Kind == "trader", "fake trader");

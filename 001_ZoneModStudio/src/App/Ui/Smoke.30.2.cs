@@ -104,7 +104,7 @@ namespace ZoneModStudio.App.Ui
             }
 
             // 06b: the NPC card and its shot.
-            async Task Check2And3()
+            async Task NpcCard()
             {
                 await Search("Сидорович", "KindNpc");
                 Check(vm.Editor.Results.Count > 0, "NPC results for Сидорович");
@@ -117,7 +117,7 @@ namespace ZoneModStudio.App.Ui
             // from.
             await CompareAndQuery();
             await SampleRun1B();
-            await Check2And3();
+            await NpcCard();
         }
     }
 }

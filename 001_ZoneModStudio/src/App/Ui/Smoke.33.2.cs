@@ -39,7 +39,7 @@ namespace ZoneModStudio.App.Ui
             await Wait(() => !card.HeaderCollapsed, 3000, "the header opens again in a tall window");
         }
 
-        private async Task Part46()
+        private async Task SearchGroupRoles()
         {
             await Search("АКМ-74С", "KindWeapon");
             var group = vm.Editor.Results.FirstOrDefault(r => r.R.Key == "GunAK74_ST");
@@ -82,7 +82,7 @@ namespace ZoneModStudio.App.Ui
                 "the DLC1 weapon-record value (the ZmsProofA S6 text) is stored on the setup record");
         }
 
-        private async Task Part55()
+        private async Task SevaRadiationEdit()
         {
             await Search("SEVA_Neutral_Armor", "KindArmor");
             await SelectResult(r => r.R.Ref == "base:ItemPrototypes:SEVA_Neutral_Armor", "SEVA");
@@ -91,7 +91,7 @@ namespace ZoneModStudio.App.Ui
             Check(Row("armor.protection.Radiation")!.Edit.Value == "75.0", "radiation 75.0");
         }
 
-        private async Task Part56()
+        private async Task AllFieldsMaxAmmoChanged()
         {
             await Choose("TabAll");
             // Tab switches are waited on for up to 5 s, until the raw tree has been built and has
@@ -106,7 +106,7 @@ namespace ZoneModStudio.App.Ui
             await Choose("TabMain");
         }
 
-        private async Task Part57()
+        private async Task TechnicalSidChip()
         {
             vm.Technical = true; await Idle();
             Check(vm.Editor.Card.Sid == "GunAK74_ST" && Find<Button>("CopySid") != null, "the SID chip shows in technical mode");
