@@ -18,7 +18,7 @@ public sealed partial class Smoke
     // The quest rewards proof. Money is edited on two options, the inheritors question is answered
     // for the first one, and Cancel is tried on «up to». Everything is read back from the program:
     // the dot, the box, the stored edits and what the question names.
-    private async Task RewardsAsync()
+    private async Task RewardMoneyTwoOptions()
     {
         var page = (RewardsPageVm)vm.Dialog!;
         var iron = page.Variants[1];
@@ -84,7 +84,7 @@ public sealed partial class Smoke
     }
 
     // The quest opened from the rewards page, the jump back, and the card read back.
-    private async Task CardAsync()
+    private async Task QuestCardFromRewards()
     {
         var page = (RewardsPageVm)vm.Dialog!;
         await Click("RewCard", b => ReferenceEquals(b.DataContext, page.Selected));

@@ -10,7 +10,7 @@ namespace ZoneModStudio.App.Ui;
 public sealed partial class Smoke
 {
     /// <summary>The rewards' page from the one with the EQ code: its name instead of the number.</summary>
-    async Task TestRewards()
+    async Task UnnamedReward()
     {
         // The rewards page must already be the open dialog; any other dialog makes this cast
         // throw.
@@ -46,7 +46,7 @@ public sealed partial class Smoke
     }
 
     /// <summary>The goal Rewards: the paragraph and the button, the page after it, the title search.</summary>
-    async Task TestGoal()
+    async Task RewardsGoal()
     {
         await GoEditor();
         vm.Editor.CloseCard();

@@ -16,7 +16,7 @@ namespace ZoneModStudio.App.Ui;
 public sealed partial class Smoke 
 { 
     /// <summary>The table editor: opened from the editor home and from a card, and its rows at 200 % text.</summary> 
-    private async Task Phase1() 
+    private async Task TableFromHomeAndCard() 
     { 
         await GoEditor(); 
         // The table and the card are closed first. 

@@ -16,7 +16,7 @@ namespace ZoneModStudio.App.Ui
         /// Shot 121: another mod's column beside the user's own values.
         /// A change made with another tool is visible but not editable; the
         /// user can take a value into its own mod, and one step undoes it.
-        async Task R5()
+        async Task OtherModColumn()
         {
             var tbl = await OpenTableHome("item");
             ResetFilters(tbl);
@@ -93,7 +93,7 @@ namespace ZoneModStudio.App.Ui
 
         /// Shot 122: a column set is a file that opens as one sheet, and a
         /// short code to send in a message.
-        async Task R6()
+        async Task ColumnSetFileAndCode()
         {
             var tbl = await OpenTableHome("weapon");
             ResetFilters(tbl);

@@ -18,7 +18,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        async Task CTable()
+        async Task TableConditions()
         {
             var t = await this.OpenTableHome("weapon");
             this.ResetFilters(t); t.Regular = false;

@@ -12,7 +12,7 @@ namespace ZoneModStudio.App.Ui;
 
 public sealed partial class Smoke
 {
-    private async Task StatsTwo()
+    private async Task StatsRefusedForget()
     {
         await Choose("StatsOn");
         StatsLater();

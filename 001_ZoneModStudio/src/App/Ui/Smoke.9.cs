@@ -265,7 +265,7 @@ namespace ZoneModStudio.App.Ui
             await Soft("statistics: switching off keeps what was sent and says so", suite.StatsAllOff);
             await Soft("statistics: Delete my data", StatsForgetStep);
             await Soft("statistics: a delete that cannot reach the server waits for the next start", StatsForgetRetryStep);
-            await Soft("statistics: a refused delete deletes nothing and says so", StatsTwo);
+            await Soft("statistics: a refused delete deletes nothing and says so", StatsRefusedForget);
             await Soft("statistics: the question again with Yes, switching off, the kill switch", StatsOpening);
             await Soft("statistics: older terms ask again from the switch, newer terms need a newer Studio", StatsUpdate);
             await Soft("statistics: the toast leads to the card", StatsToastOpensSettings);

@@ -31,10 +31,10 @@ namespace ZoneModStudio.App.Ui
             await Soft("r4: the diff page from Settings", FromSettings);
             await Soft("r4: a row restored and undone", Restore_and_undo);
             await Soft("r4: quest rewards", Rewards);
-            await Soft("r4: reward money on two options", RewardsAsync);
-            await Soft("r4: the quest card from the rewards page", CardAsync);
-            await Soft("r4: an unnamed reward", TestRewards);
-            await Soft("r4: the rewards goal", TestGoal);
+            await Soft("r4: reward money on two options", RewardMoneyTwoOptions);
+            await Soft("r4: the quest card from the rewards page", QuestCardFromRewards);
+            await Soft("r4: an unnamed reward", UnnamedReward);
+            await Soft("r4: the rewards goal", RewardsGoal);
             await Soft("r4: the share link", TestPublishLink);
             await Soft("r4: clean up", CleanupR4Mod);
         }
@@ -47,7 +47,7 @@ namespace ZoneModStudio.App.Ui
             var checks = new TableChecks { host = this };
             var sums = new TableColumnSteps { smoke = this };
             var keys = new KeysTableStep { smoke = this };
-            await Soft("r5 110: the table from the editor home and from a card", Phase1);
+            await Soft("r5 110: the table from the editor home and from a card", TableFromHomeAndCard);
             await Soft("r5 111: typing in a cell, the inheritors question", cells.TypingAndInheritors);
             await Soft("r5 111: unusual numbers and switched-off changes in cells", cells.UnusualAndSwitchedOff);
             await Soft("r5 111: the game numbers beside the values", checks.TestTableGameCols);
@@ -66,9 +66,9 @@ namespace ZoneModStudio.App.Ui
             await Soft("r5 118: a table of 2 000 rows and 100 columns", R5_TableBig);
             await Soft("r5 119: the estimate columns", sums.EstimateColumns);
             await Soft("r5 120: an anchored array leaf as a column", sums.AnchoredLeafColumn);
-            await Soft("r5 121: another mod's column beside the values", R5);
-            await Soft("r5 122: a column set as a file and a code", R6);
-            await Soft("r5 123: conditions on the table", CTable);
+            await Soft("r5 121: another mod's column beside the values", OtherModColumn);
+            await Soft("r5 122: a column set as a file and a code", ColumnSetFileAndCode);
+            await Soft("r5 123: conditions on the table", TableConditions);
             await Soft("r5 124: the table's keys", keys.ShotKeysTable);
             await R5CFlow();
         }
