@@ -86,12 +86,12 @@ namespace ZoneModStudio.App.Ui
             await Shot("93g-after-session-crash-again-uk-dark", true); await ToastFit("93g-after-session-crash-again-uk-dark-960x560"); vm.ClearToasts();
 
             // ===================== a Studio mod the game did not load =====================
-            var nl = await Session(DateTime.UtcNow.AddSeconds(70), true, new[] { "!R3Mod_P.pak" });
-            Check(nl.Toast == "notmounted", "not loaded: " + nl.Describe());
-            var tnl = vm.Toasts.FirstOrDefault(x => x.Id == "session");
+            var notLoaded = await Session(DateTime.UtcNow.AddSeconds(70), true, new[] { "!R3Mod_P.pak" });
+            Check(notLoaded.Toast == "notmounted", "not loaded: " + notLoaded.Describe());
+            var notLoadedToast = vm.Toasts.FirstOrDefault(x => x.Id == "session");
             // the toast names the mod and offers Why?
-            Check(tnl != null && tnl.Text.Contains("R3 test") && tnl.ActionLabel == Loc.Get("session.act.why"),
-                  "why: " + (tnl == null ? "-" : tnl.Text));
+            Check(notLoadedToast != null && notLoadedToast.Text.Contains("R3 test") && notLoadedToast.ActionLabel == Loc.Get("session.act.why"),
+                  "why: " + (notLoadedToast == null ? "-" : notLoadedToast.Text));
             await Shot("93c-after-session-notloaded-uk-dark", true);
             vm.SetLanguage("en"); await Idle(); await Shot("93c-after-session-notloaded-en-dark", true);
             vm.SetLanguage("uk"); await Idle();
@@ -103,14 +103,14 @@ namespace ZoneModStudio.App.Ui
             // the check window is not the place the next visit asks about — the rows are
             await GoMods();
             await Wait(() => vm.Dialog != null || !vm.Mods.Loading, 5000, "the row keeps the bad news after the toast is gone");
-            var nlRow = ModRow("R3Mod");
+            var notLoadedRow = ModRow("R3Mod");
             // not "in the game" — the game refused it, the red mark says that — and the marker with the
             // session and the Why? button, for the very next visit
-            Check(nlRow.State == Loc.Get("state.notloaded") && nlRow.State != Loc.Get("state.installed")
-                  && nlRow.IsWarn && !nlRow.IsOk,
-                  "a mod the game did not load is never shown as «in the game»: " + nlRow.State);
-            Check(nlRow.StateNote == Loc.F("ui.state.last.notmounted", MainVm.Span(nl.StartUtc, nl.EndUtc)) && nlRow.HasWhy,
-                  "the row says which session and offers Why?: " + nlRow.StateNote);
+            Check(notLoadedRow.State == Loc.Get("state.notloaded") && notLoadedRow.State != Loc.Get("state.installed")
+                  && notLoadedRow.IsWarn && !notLoadedRow.IsOk,
+                  "a mod the game did not load is never shown as «in the game»: " + notLoadedRow.State);
+            Check(notLoadedRow.StateNote == Loc.F("ui.state.last.notmounted", MainVm.Span(notLoaded.StartUtc, notLoaded.EndUtc)) && notLoadedRow.HasWhy,
+                  "the row says which session and offers Why?: " + notLoadedRow.StateNote);
             await ModsInView("ModStateNote");
             await ShotLight("93f-row-notloaded");
             await Click("ModWhy", x => x.Name == "ModWhy");

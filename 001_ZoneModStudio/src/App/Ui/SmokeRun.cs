@@ -49,9 +49,9 @@ namespace ZoneModStudio.App.Ui
             // than a failed check.
             Check(carry.Kicker == Loc.Get("ui.goal.kicker"),
                 "every goal has the same kicker, so the not-yet text is said once: " + carry.Kicker);
-            var nza = carry.Actions.FirstOrDefault(x => x.Id == "GoalInstead");
-            Check(nza != null && nza.Label == Loc.Get("goal.carry.instead"),
-                "the honest answer offers what Studio can do instead: " + (nza == null ? "-" : nza.Label));
+            var insteadAction = carry.Actions.FirstOrDefault(x => x.Id == "GoalInstead");
+            Check(insteadAction != null && insteadAction.Label == Loc.Get("goal.carry.instead"),
+                "the honest answer offers what Studio can do instead: " + (insteadAction == null ? "-" : insteadAction.Label));
             await Shot("05f-goal-notyet-uk-dark");
 
             // Each query below leads to its goal.
