@@ -173,8 +173,8 @@ namespace ZoneModStudio.Core.Check
                 JObject tag;
                 // Same key shape as the build entries: pack|group.cfg.bin|root|path, also used to
                 // look up staged edits and inheritors.
-                var bku = l.Pack + "|" + l.Group + ".cfg.bin|" + l.Root + "|" + string.Join("/", l.Path.ToArray());
-                if (vanilla.TryGetValue(bku, out tag))
+                var entryKey = l.Pack + "|" + l.Group + ".cfg.bin|" + l.Root + "|" + string.Join("/", l.Path.ToArray());
+                if (vanilla.TryGetValue(entryKey, out tag))
                 {
                     l.Vanilla = tag.Str("vanilla");
                     l.FieldId = tag.Str("fieldId");
@@ -183,7 +183,7 @@ namespace ZoneModStudio.Core.Check
                 string idFromLock;
                 // Field id precedence: the build's record, then the staged edit, then the catalog
                 // by path.
-                if (l.FieldId == null && fieldOf.TryGetValue(bku, out idFromLock)) l.FieldId = idFromLock;
+                if (l.FieldId == null && fieldOf.TryGetValue(entryKey, out idFromLock)) l.FieldId = idFromLock;
                 if (l.FieldId == null)
                 {
                     var field = FieldByPath(l.Group, l.Path);
@@ -195,7 +195,7 @@ namespace ZoneModStudio.Core.Check
                     var base0 = tree == null ? null : tree.Find(l.Path);
                     l.Vanilla = base0 == null ? null : base0.Value;
                 }
-                l.Inheritor = inheritors.Contains(bku);
+                l.Inheritor = inheritors.Contains(entryKey);
                 // Inheritor leaves wait until every ordinary row exists, so a host row is
                 // available to join.
                 if (l.Inheritor) { pending.Add(l); continue; }   // shown under the row it descends from, not on its own

@@ -260,11 +260,11 @@ namespace ZoneModStudio.Core.Present
             var byTitle = new Dictionary<string, List<RewardQuest>>(StringComparer.CurrentCultureIgnoreCase);
             foreach (var q in b.Quests)
             {
-                string kuk, ken;
-                q.TitleUk = TitleOf(uk, q.Prefix, out kuk);
-                q.TitleEn = TitleOf(en, q.Prefix, out ken);
+                string kindUk, kindEn;
+                q.TitleUk = TitleOf(uk, q.Prefix, out kindUk);
+                q.TitleEn = TitleOf(en, q.Prefix, out kindEn);
                 // The Ukrainian kind wins unless Ukrainian found none.
-                q.TitleKind = kuk != "none" ? kuk : ken;
+                q.TitleKind = kindUk != "none" ? kindUk : kindEn;
                 // Numbered variants before extras, then pack order of the layer, then number, with
                 // the ordinal key as last tie-break.
                 q.Variants.Sort((x, y) =>

@@ -179,9 +179,9 @@ namespace ZoneModStudio.Core.Records
             // With no index, or for a path that is not .cfg (checked ignoring case), nothing
             // counts as a sibling.
             if (gi == null || !path.EndsWith(".cfg", StringComparison.OrdinalIgnoreCase)) return false;
-            string bnr = path.Substring(0, path.Length - 4);
+            string stem = path.Substring(0, path.Length - 4);
             // an edition pack matches its layer under any name (doc/10-rules.md 5.1, 7.7)
-            if (!Packs.TrySplit(bnr, out lyr, out rel)) return false;
+            if (!Packs.TrySplit(stem, out lyr, out rel)) return false;
             // Only the presence of a hash for that layer and relative path matters; its value is
             // not compared.
             return gi.BinSha256(Packs.LayerOf(lyr), rel) != null;
