@@ -1287,10 +1287,10 @@ public sealed class ModelSheetVm : Bindable, IRelocalize, IFocusFirst, IEscape
 			OwnEdit.SyncForks(Gi, Weapon);
 			p.UpsertRecord(Weapon.Raw);
 			ModelDraft.Prune(p);
-			var prh = new JObject();
-			prh["name"] = Weapon.Display(Loc.I.Lang);
-			prh["sid"] = Weapon.Sid;
-			main.Editor.Commit(before, add ? "addasset" : "changeasset", prh, null);
+			var historyArgs = new JObject();
+			historyArgs["name"] = Weapon.Display(Loc.I.Lang);
+			historyArgs["sid"] = Weapon.Sid;
+			main.Editor.Commit(before, add ? "addasset" : "changeasset", historyArgs, null);
 			Close();
 			main.Dialog = null;
 			main.Toast("done", "wmodel.added", null, null, null, "model");

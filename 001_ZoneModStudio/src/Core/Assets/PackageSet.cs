@@ -184,7 +184,7 @@ namespace ZoneModStudio.Core.Assets
                 list.AddRange(packages);
             }
             IoStoreLayout lay = new IoStoreLayout { ContainerId = containerId, Header = new ContainerHeader() };
-            var iwl = new List<KeyValuePair<ulong, StoreEntry>>();
+            var idEntries = new List<KeyValuePair<ulong, StoreEntry>>();
             foreach (AssetOut o in list)
             {
                 ulong id = ZenHash.PackageId(o.Package);
@@ -193,12 +193,12 @@ namespace ZoneModStudio.Core.Assets
                 lay.Chunks.Add(new OutChunk { ChunkId = ZenHash.ChunkId(id, 0, 1), Path = DiskPath(o.Package, ".uasset"), Data = o.Export });
                 if (o.Bulk != null) { lay.Chunks.Add(new OutChunk { ChunkId = ZenHash.ChunkId(id, 0, 2), Path = DiskPath(o.Package, ".ubulk"), Data = o.Bulk }); }
                 // A package without an entry plan gets a default one.
-                iwl.Add(new KeyValuePair<ulong, StoreEntry>(id, (o.Entry ?? new StoreEntryPlan()).ToEntry()));
+                idEntries.Add(new KeyValuePair<ulong, StoreEntry>(id, (o.Entry ?? new StoreEntryPlan()).ToEntry()));
             }
             // Header entries are sorted by package id regardless of chunk order, and PackageIds
             // and Entries stay index-aligned.
-            iwl.Sort((a, b) => a.Key.CompareTo(b.Key));
-            foreach (KeyValuePair<ulong, StoreEntry> kv in iwl)
+            idEntries.Sort((a, b) => a.Key.CompareTo(b.Key));
+            foreach (KeyValuePair<ulong, StoreEntry> kv in idEntries)
             {
                 lay.Header.PackageIds.Add(kv.Key);
                 lay.Header.Entries.Add(kv.Value);

@@ -266,7 +266,7 @@ namespace ZoneModStudio.Core.Records
 
         // ---------------------------------------------------------- the weapon
 
-        static string Fk(OwnRecord rec, string key)
+        static string ForkSid(OwnRecord rec, string key)
         {
             // A SID stored on the record's fork wins; otherwise one is derived from the record SID
             // and the key.
@@ -358,7 +358,7 @@ namespace ZoneModStudio.Core.Records
                 // the model's magazine adds its own values before the fork
                 if (model != null)
                     WeaponModelPlan.Magazine(model, rec.Sid, info.MagTree, md, pm.ModelNotes);
-                magR = Fork(p, gi, rec, "mag", Fk(rec, "mag"), info.Mag, info.MagTree, md,
+                magR = Fork(p, gi, rec, "mag", ForkSid(rec, "mag"), info.Mag, info.MagTree, md,
                     new Dictionary<string, PatchNode>(StringComparer.Ordinal),
                     new Dictionary<string, string>(StringComparer.Ordinal),
                     false, label);
@@ -379,9 +379,9 @@ namespace ZoneModStudio.Core.Records
             {
                 // The damage fork's SID is fixed first, because the attribute fork points
                 // DefaultWeaponSettingsSID at it.
-                string dmgSid = Fk(rec, "playerDmg");
+                string dmgSid = ForkSid(rec, "playerDmg");
                 var av = new Dictionary<string, string>(StringComparer.Ordinal) { { "DefaultWeaponSettingsSID", dmgSid } };
-                attrR = Fork(p, gi, rec, "player", Fk(rec, "player"), info.Attr, info.AttrTree, av,
+                attrR = Fork(p, gi, rec, "player", ForkSid(rec, "player"), info.Attr, info.AttrTree, av,
                     new Dictionary<string, PatchNode>(StringComparer.Ordinal),
                     new Dictionary<string, string>(StringComparer.Ordinal), false, label);
                 dmgR = Fork(p, gi, rec, "playerDmg", dmgSid, info.Dmg, info.DmgTree,
@@ -404,9 +404,9 @@ namespace ZoneModStudio.Core.Records
                 WeaponModelPlan.Item(model, rec.Sid, donor, io, io_wholes);
             // The "[x]" names are placeholders that Arr replaces with indices.
             if (pm.PreUpgrades.Count > 0) { 
-            var plis = new List<PatchNode>();
-            foreach (string u in pm.PreUpgrades) plis.Add(L("[x]", u));
-            io_wholes["PreinstalledUpgrades"] = Arr("PreinstalledUpgrades", plis);
+            var preUpgrades = new List<PatchNode>();
+            foreach (string u in pm.PreUpgrades) preUpgrades.Add(L("[x]", u));
+            io_wholes["PreinstalledUpgrades"] = Arr("PreinstalledUpgrades", preUpgrades);
             io_grow["PreinstalledUpgrades"] = "any";
             }
             // The item keeps the record's own SID, and item=true adds a LocalizationSID equal to
@@ -595,7 +595,7 @@ namespace ZoneModStudio.Core.Records
                 plan.ForkUpgrades.UnionWith(ownUpg);
             }
 
-            return Fork(p, gi, rec, "setup", Fk(rec, "setup"), w.Setup, w.SetupTree, o, wholes, grow, false, label);
+            return Fork(p, gi, rec, "setup", ForkSid(rec, "setup"), w.Setup, w.SetupTree, o, wholes, grow, false, label);
         }
 
         // ---------------------------------------------------------- the ammo type

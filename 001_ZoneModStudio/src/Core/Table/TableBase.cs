@@ -12,7 +12,7 @@ namespace ZoneModStudio.Core.Table {
             int n = Math.Min(8, in16.Length);
             return in16.Substring(0, n).ToLowerInvariant();
         }
-        public static string Eh(Project p) {
+        public static string EditsHash(Project p) {
             if (p == null) return "-";
             return p.EditsHash().Substring(0, 12).ToLowerInvariant();
         }
@@ -41,7 +41,7 @@ namespace ZoneModStudio.Core.Table {
             // A missing proj tag counts as foreign.
             if (mp == null || mp != Proj(p)) { st.BaseCase = "foreign"; return st; }
             string me = Meta.Get(meta, "eh");
-            if (me != null && me == Eh(p)) { st.BaseCase = "same"; st.Edits = EditsOf(p.Data.Arr("edits")); return st; }
+            if (me != null && me == EditsHash(p)) { st.BaseCase = "same"; st.Edits = EditsOf(p.Data.Arr("edits")); return st; }
             string ms = Meta.Get(meta, "seq");
             long seq;
             // NumberStyles.None rejects signs and whitespace, so a negative or padded seq is

@@ -51,7 +51,7 @@ namespace ZoneModStudio.Core.Table
             sb.Append(" rows=").Append(set == null ? "-" : set.Kind + "/" + (set.Class ?? "all"));
             sb.Append(" proj=").Append(TableBase.Proj(p));
             sb.Append(" seq=").Append(p == null ? "-" : TableBase.Seq(h).ToString(CultureInfo.InvariantCulture));
-            sb.Append(" eh=").Append(TableBase.Eh(p));
+            sb.Append(" eh=").Append(TableBase.EditsHash(p));
             // Any language other than "uk" is recorded as "en".
             sb.Append(" lang=").Append(lang == "uk" ? "uk" : "en");
             sb.Append(" dec=").Append(dec);

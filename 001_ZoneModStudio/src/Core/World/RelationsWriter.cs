@@ -76,8 +76,8 @@ namespace ZoneModStudio.Core.World
                 // For a faction, "label" is left out of the revision, so the stored key is
                 // compared without it. A missing record code or faction name, or a key mismatch,
                 // stops the build.
-                string rvl = kind == "faction" ? WorldRev.Without(rec, "label") : WorldRev.Without(rec);
-                if (sids == null || sids.Str("record") == null || sids.Str("key") != rvl
+                string revision = kind == "faction" ? WorldRev.Without(rec, "label") : WorldRev.Without(rec);
+                if (sids == null || sids.Str("record") == null || sids.Str("key") != revision
                     || (kind == "faction" && rec.Str("name") == null))
                     throw new ZmsException("E21",
                         "self-check relations: " + rid + ": codes are out of date; save again", null);

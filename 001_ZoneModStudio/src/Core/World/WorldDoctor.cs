@@ -114,7 +114,7 @@ namespace ZoneModStudio.Core.World
             if (d != null) foreach (string n in d.LocationNames.Keys) locNames.Add(n);
             foreach (PatchFile f in env.Of("FastTravelLocationPrototypes"))
                 foreach (PatchNode r in f.Roots) locNames.Add(N.Leaf(r, "SID") ?? r.Name);
-            HashSet<string> atp = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> reportedPaks = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (PatchFile f in env.Of("FastTravelPrototypes"))
             {
                 foreach (PatchNode r in f.Roots)
@@ -126,11 +126,11 @@ namespace ZoneModStudio.Core.World
                         // Without game data the known set is incomplete, so only the studio's own
                         // paks are checked then.
                         bool whole = studio.Contains(f.Pak);
-                        // "None" means no destination. atp.Add runs last, so a pak is marked only
+                        // "None" means no destination. reportedPaks.Add runs last, so a pak is marked only
                         // when it is reported, and each pak gives one finding, for its first
                         // missing destination.
                         if (!string.IsNullOrEmpty(dest) && dest != "None" && !locNames.Contains(dest)
-                            && (d != null || whole) && atp.Add(f.Pak))
+                            && (d != null || whole) && reportedPaks.Add(f.Pak))
                             res.Add(F("guidedest", "caution", modsDir, f.Pak, Stem(f.Pak), dest));
                     }
                 }
