@@ -348,16 +348,16 @@ public sealed class FacPairVm : Bindable
         }
     }
 
-    public bool Enemy { get => Level == "enemy"; set => Set1(value, "enemy"); }
-    public bool Dislike { get => Level == "dislike"; set => Set1(value, "dislike"); }
-    public bool Neutral { get => Level == "neutral"; set => Set1(value, "neutral"); }
-    public bool Friend { get => Level == "friend"; set => Set1(value, "friend"); }
+    public bool Enemy { get => Level == "enemy"; set => SetLevel(value, "enemy"); }
+    public bool Dislike { get => Level == "dislike"; set => SetLevel(value, "dislike"); }
+    public bool Neutral { get => Level == "neutral"; set => SetLevel(value, "neutral"); }
+    public bool Friend { get => Level == "friend"; set => SetLevel(value, "friend"); }
     /// <summary>
     /// Choosing the parent's level passes null, which removes the own entry.
     /// </summary>
-    public bool AsParent { get => Level == null; set => Set1(value, null); }
+    public bool AsParent { get => Level == null; set => SetLevel(value, null); }
 
-    private void Set1(bool on, string level)
+    private void SetLevel(bool on, string level)
     {
         if (!on) return;
         RelOps.SetPair(Owner.Rec, null, B, level);
