@@ -14,9 +14,9 @@ using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.App.Vm
 {
-    /// <summary>The export sheet (Table editor §13): format → numeric decimal → columns → what to export →
-    /// name, saved to the install's <c>tables/</c> folder (OPT-7, cap-saving). The xlsx workbook itself is
-    /// assembled behind the seam in <see cref="TableExport"/> (OPT-13).</summary>
+    /// <summary>The export sheet: format → numeric decimal → columns → what to export →
+    /// name, saved to the install's <c>tables/</c> folder. The xlsx workbook itself is
+    /// assembled behind the seam in <see cref="TableExport"/>.</summary>
     public sealed class ExportSheetVm : Bindable, IRelocalize
     {
         private readonly TableVm t;
@@ -38,13 +38,13 @@ namespace ZoneModStudio.App.Vm
             var last = t.Ed.Main.S.Settings.Data.Obj("table.export");
             format = last != null ? (last.Str("format") ?? "xlsx") : "xlsx";
             // A future settings file may name a format this version no longer ships — fall back rather
-            // than restoring a value the Formats list cannot select (§12e).
+            // than restoring a value the Formats list cannot select.
             if (Array.IndexOf(TableExport.Formats, format) < 0) format = "xlsx";
             var d = last == null ? null : last.Str("decimal");
             // Only "," or "." are restored; anything else, or no saved value, takes the format's
             // default: csv-uk gives ',', csv-en gives '.', any other format the culture's mark.
             dec = d == "," || d == "." ? d[0] : DefaultDecimal(format);
-            // "Also write the game's column names" defaults ON (2026-07-24): a file made to be read by
+            // "Also write the game's column names" defaults ON: a file made to be read by
             // another tool is only half-readable without them, and the override the first cut talked
             // up is one click while the default saves every reader from finding it.
             game = last == null || !last.Has("game") || last.Bool("game");
@@ -59,7 +59,7 @@ namespace ZoneModStudio.App.Vm
                 () => dec == ',', () => { Decimal = ','; }));
             Decimals.Add(new ChoiceVm("ExpDecDot", () => Loc.Get("exp.dec.dot"),
                 () => dec == '.', () => { Decimal = '.'; }));
-            // What a copy puts numbers in (2026-08-26): "Auto" is the culture's own decimal, so a German
+            // What a copy puts numbers in: "Auto" is the culture's own decimal, so a German
             // user pastes 29,15 into Excel with no options box in between.
             var s = t.Ed.Main.S.Settings.Data.Str("table.copy.decimal");
             // A missing or unrecognised saved value means "auto".
@@ -167,7 +167,7 @@ namespace ZoneModStudio.App.Vm
                 }
             }
         }
-        /// <summary>What a copy (Ctrl+C, F2) puts numbers in — Auto / Comma / Dot (2026-08-26). Remembered;
+        /// <summary>What a copy (Ctrl+C, F2) puts numbers in — Auto / Comma / Dot. Remembered;
         /// every copy reads it, without asking again.</summary>
         public string CopyDecimal
         {
@@ -210,7 +210,7 @@ namespace ZoneModStudio.App.Vm
 
         /// <summary>Which rows the export writes, in the sheet's own order — the filtered, sorted view
         /// unless <i>Visible rows only</i> is off. <i>Changes only</i> keeps the rows that count as
-        /// changed (§13.7).</summary>
+        /// changed.</summary>
         private List<int> Rows()
         {
             // A copy of the view's order, so later filtering never touches the grid's list; with
@@ -239,13 +239,13 @@ namespace ZoneModStudio.App.Vm
             };
         }
 
-        /// <summary>The file name this export suggests (§13.7).</summary>
+        /// <summary>The file name this export suggests.</summary>
         public string DefaultName
         {
             get { return TableExport.FileName(t.Set, format, DateTime.Now, t.P == null ? null : t.P.ModName, Loc.I.Lang); }
         }
         /// <summary>Save the export into the install's own <c>tables/</c> folder, so a bad export never
-        /// lands where the game reads from (OPT-7, cap-saving).</summary>
+        /// lands where the game reads from.</summary>
         public ICommand SaveCmd
         {
             get
@@ -314,7 +314,7 @@ namespace ZoneModStudio.App.Vm
         }
 
         /// <summary>Write the export to an exact path — the Save command, and the toast that re-saves a
-        /// file that was locked (§13.9). Returns whether it wrote.</summary>
+        /// file that was locked. Returns whether it wrote.</summary>
         public bool SaveTo(string path)
         {
             // The refusal comes before any bytes are built, and the sheet stays open.
@@ -345,7 +345,7 @@ namespace ZoneModStudio.App.Vm
                 var name = Path.GetFileName(path);
                 t.Ed.TableExported(path);
                 t.Ed.Main.Toast("done", "tbl.toast.export", new object[] { name }, "tbl.toast.open", () => Native.OpenTableFile(path), "tableexport");
-                // The sheet no longer holds the keys — return them to the grid (F-013, §12.3h).
+                // The sheet no longer holds the keys — return them to the grid.
                 t.RequestGridFocus();
                 return true;
             }
@@ -376,8 +376,7 @@ namespace ZoneModStudio.App.Vm
                 return new Cmd(() =>
                 {
                     t.Ed.Main.Dialog = null;
-                    // The sheet's keys go back to the grid — the same rule as the Maths and Goto sheets
-                    // (F-013, §12.3h).
+                    // The sheet's keys go back to the grid — the same rule as the Maths and Goto sheets.
                     t.RequestGridFocus();
                 });
             }

@@ -23,7 +23,7 @@ namespace ZoneModStudio.App.Vm
         private readonly GameInstall game;
         private readonly bool force;
         private CancellationTokenSource cts;
-        private int current;         // [E3] current stage 1-8. 0 — not yet.
+        private int current;         // current stage 1-8. 0 — not yet.
         private double stepStart;
         private string detailKey;    // i18n key of the current stage
         private object[] detailArgs;
@@ -68,7 +68,7 @@ namespace ZoneModStudio.App.Vm
             Loc.F("ui.index.local", Fmt.Bytes(cacheBytes));
         public string RecordsText =>
             Loc.F("ui.index.done.records", Fmt.Count(records), Fmt.Count(named));
-        /// <summary>The heading above the progress bar: the current stage, or the done title. [E3]</summary>
+        /// <summary>The heading above the progress bar: the current stage, or the done title.</summary>
         public string CurrentStep => phase == "done" ? DoneTitle :
             current <= 0 ? Loc.Get("ui.index.reading") :
             string.IsNullOrEmpty(Detail) ? Loc.Get("ui.index.reading") : Detail;

@@ -12,7 +12,7 @@ using ZoneModStudio.Core.Text;
 namespace ZoneModStudio.App.Vm
 {
     /// <summary>
-    /// The "What's inside?" panel: rename, texts, and the list of changes already made (§3.2.6).
+    /// The "What's inside?" panel: rename, texts, and the list of changes already made.
     /// </summary>
     public sealed class ProjectPanelVm : Bindable, IRelocalize, IFocusFirst
     {
@@ -25,7 +25,7 @@ namespace ZoneModStudio.App.Vm
         public ObservableCollection<string> FileList { get { return Files; } }
         public readonly ObservableCollection<ChangeGroupVm> Groups = new ObservableCollection<ChangeGroupVm>();
         public ObservableCollection<ChangeGroupVm> GroupList { get { return Groups; } }
-        /// <summary>Bag entries without a name, in the chosen language — shown plainly, never as 📦 (r17).</summary>
+        /// <summary>Bag entries without a name, in the chosen language — shown plainly, never as 📦.</summary>
         public readonly ObservableCollection<string> Foreign = new ObservableCollection<string>();
         public ObservableCollection<string> ForeignList { get { return Foreign; } }
         public bool HasForeign { get { return Foreign.Count > 0; } }
@@ -50,7 +50,7 @@ namespace ZoneModStudio.App.Vm
             var view = new GameIndexVanilla(gi);
             Groups.Clear(); Foreign.Clear();
             var groups = new System.Collections.Generic.Dictionary<int, ChangeGroupVm>();
-            // Only when both exist: names the context line "what the disabled edit was" (r32).
+            // Only when both exist: names the context line "what the disabled edit was".
             var disabled = new System.Collections.Generic.Dictionary<string, EditEntry>(StringComparer.Ordinal);
             // If P.Disabled holds duplicate keys, the last one wins.
             foreach (var d in P.Disabled) disabled[d.Key] = d;
@@ -69,18 +69,18 @@ namespace ZoneModStudio.App.Vm
                 // Captured by GoCmd; key and owner are captured the same way, so each line's
                 // commands act on that line's own edit.
                 var raw = e;      // keep the entry alive for the closures below
-                var owner = OwnerOf(gi, e);    // local, never P.OwnerOf: its name suggests Project state (§review)
+                var owner = OwnerOf(gi, e);    // local, never P.OwnerOf: its name suggests Project state
                 // Where this edit lives relative to the others: same value, new value, parked by
-                // the user, or parked because the copy already wins later (r31).
+                // the user, or parked because the copy already wins later.
                 EditEntry other = null; disabled.TryGetValue(key, out other);
                 var line = new EditLineVm
                 {
                     E = e, StateKey = res.State, Current = res.CurrentVanilla, Owner = NamedOwner(gi, e),
                     Technical = main.Technical,
-                    ElementName = ElementOf(gi, e),     // the container row the edit is inside (r24)
+                    ElementName = ElementOf(gi, e),     // the container row the edit is inside
                     Panel = this, IsOff = pair.Value, Other = pair.Value ? null : other,
                     // Why Enable would not turn this back on. We know this before the user
-                    // presses it — existing tools either fail at Unpack or install a broken mod (r38).
+                    // presses it — existing tools either fail at Unpack or install a broken mod.
                     Blocked = gi == null ? null
                         : (pair.Value ? EditBatch.Refusal(gi, e) : (other != null ? EditBatch.Refusal(gi, other) : null)),
                     ResetCmd = new Cmd(() => { main.Editor.ResetKeys(new System.Collections.Generic.List<string> { key }, null, null); Reload(); }, () => !pair.Value),
@@ -89,7 +89,7 @@ namespace ZoneModStudio.App.Vm
                 };
                 Lines.Add(line);
                 // The record may be missing from the current game build (gi.Get returns null),
-                // so fall back to the game file — never to a plain "-1" that merges unrelated edits (r12).
+                // so fall back to the game file — never to a plain "-1" that merges unrelated edits.
                 int gid = owner != null ? owner.Id : -1 - Groups.Count;
                 ChangeGroupVm g; if (!groups.TryGetValue(gid, out g))
                 {
@@ -102,7 +102,7 @@ namespace ZoneModStudio.App.Vm
                 if (e.Pack != "BaseGame" || e.Bin.StartsWith("ItemGeneratorPrototypes", StringComparison.Ordinal))
                     g.Experimental = true;
             }
-            // Foreign content recorded at import — names nobody has to translate (§7.8 8.2).
+            // Foreign content recorded at import — names nobody has to translate.
             var imp = P.Imported;
             // A missing import record or a missing "foreign" array both produce an empty loop
             // rather than a null dereference.
@@ -112,7 +112,7 @@ namespace ZoneModStudio.App.Vm
                 var o = ForeignLine.From((JObject)x);
                 string what = o.Root != null ? ImportReportVm.RootName(main, o.Root) + (o.Path != null ? " / " + o.Path : "")
                                              : System.IO.Path.GetFileName(o.File ?? "");
-                // `count` is the number of extra copies; the instances themselves were renumbered away (§7.8 8.2).
+                // `count` is the number of extra copies; the instances themselves were renumbered away.
                 if (o.Kind == "asset") what = o.Note + " × " + o.Count;
                 Foreign.Add(Loc.Get("imp.kind." + o.Kind) + " · " + what
                     + (main.Technical && o.Line > 0 ? " (" + System.IO.Path.GetFileName(o.File ?? "") + ":" + o.Line + ")" : ""));
@@ -137,7 +137,7 @@ namespace ZoneModStudio.App.Vm
                         else if (r.Result == "copy-skipped")
                             // This edit is written and takes effect, but another pak at the same (or
                             // later) level already holds the same record and keeps winning. Saying
-                            // nothing here is how this looked completely fixed (r32).
+                            // nothing here is how this looked completely fixed.
                             Problems.Add(Loc.F("ui.what.copyskipped", r.Edit.Root + " / " + r.Edit.PathText,
                                 EditorVm.LayerLabel(Core.Model.Packs.LayerOf(r.Edit.Pack)) ?? Loc.Get("ui.layer.base")));
                     }
@@ -174,10 +174,10 @@ namespace ZoneModStudio.App.Vm
         public string FilesText { get { return filesText; } }
         public bool HasProblems { get { return Problems.Count > 0; } }
         public bool HasLines { get { return Lines.Count > 0; } }
-        /// <summary>Where the project file lives — shown so it is obvious where projects are kept (r34).</summary>
+        /// <summary>Where the project file lives — shown so it is obvious where projects are kept.</summary>
         public string ProjectPath { get { return Shown.Text(P.FilePath); } }
         public string Placement { get { return Loc.Get("ui.what.placement." + P.Placement); } }
-        // "Project details" is two tabs now (r34): the changes list already existed, hidden in
+        // "Project details" is two tabs now: the changes list already existed, hidden in
         // the details tab — it is the part people want when they open a project of their own.
         private string tab = "changes";
         /// <summary>
@@ -187,7 +187,7 @@ namespace ZoneModStudio.App.Vm
         public bool IsChangesTab { get { return tab == "changes"; } set { SetTab(value, "changes"); } }
         public bool IsAboutTab { get { return tab == "about"; } set { SetTab(value, "about"); } }
         public bool IsTextTab { get { return tab == "text"; } set { SetTab(value, "text"); } }
-        public bool ShowTextTab { get { return main.Technical; } }   // the copy mod carries (r54) — technical, hidden from end users
+        public bool ShowTextTab { get { return main.Technical; } }   // the copy mod carries — technical, hidden from end users
         public void SetTab(bool on, string t) { if (!on || tab == t) return; tab = t;
             RaiseMany("IsChangesTab", "IsAboutTab", "IsTextTab", "IsModTextTab"); }
         // The control focused first: the name field on the about tab, otherwise Close.
@@ -205,9 +205,9 @@ namespace ZoneModStudio.App.Vm
             }
         }
 
-        public string FileTip { get { return main.Technical ? PakName : null; } }   // .pak name — developer detail (r62)
+        public string FileTip { get { return main.Technical ? PakName : null; } }   // .pak name — developer detail
 
-        /// <summary>Tab header count as actual numerals (r57) — the pak-name suffix (_99) is the mod's and must stay hex.</summary>
+        /// <summary>Tab header count as actual numerals — the pak-name suffix (_99) is the mod's and must stay hex.</summary>
         public string ChangesTabCount { get { return Fmt.Count(P.Edits.Count); } }
 
 
@@ -217,7 +217,7 @@ namespace ZoneModStudio.App.Vm
             if (r == null) return;
             main.Dialog = null; main.GoEditor(); main.Editor.IsMainTab = true;
             main.Editor.Open(r, false);
-            // The user got here by pressing "Go to" on one specific edit — put that field on screen (r34).
+            // The user got here by pressing "Go to" on one specific edit — put that field on screen.
             var card = main.Editor.Card;
             if (card == null) return;
             var row = card.AllRows().FirstOrDefault(x => x.Key == e.Key);
@@ -236,7 +236,7 @@ namespace ZoneModStudio.App.Vm
         }
 
         /// <summary>
-        /// The weapon a magazine belongs to (r53).  On request only — it pulls every shipped weapon, so never on a render.
+        /// The weapon a magazine belongs to.  On request only — it pulls every shipped weapon, so never on a render.
         /// </summary>
         private static Record MagazineOwner(GameIndex gi, EditEntry e, Record r)
         {
@@ -250,7 +250,7 @@ namespace ZoneModStudio.App.Vm
             if (r == null) return null;
             // A visible record that has a name or is a trader owns itself, with no further search.
             if ((r.NameUk != null || r.NameEn != null || r.Kind == "trader") && !r.Hidden) return r;
-            // r53 carried to UI: for a magazine, the weapon - not the ammo caliber it also feeds.
+            // For a magazine, the weapon - not the ammo caliber it also feeds.
             if (r.Group == "ItemPrototypes" && Core.Edit.Magazines.IsMagazine(gi, r))
             {
                 var w = Core.Check.Owners.Of(gi, r, Loc.I.Lang);
@@ -258,7 +258,7 @@ namespace ZoneModStudio.App.Vm
             }
             var seen = new System.Collections.Generic.HashSet<int> { r.Id };
             var frontier = new System.Collections.Generic.List<Record> { r };
-            // Traders step through too [r52].
+            // Traders step through too.
             Record fallback = null;
             // Searches at most three link levels outward, breadth-first; seen stops cycles and
             // keeps any record from being visited twice.
@@ -270,7 +270,7 @@ namespace ZoneModStudio.App.Vm
                     if (!seen.Add(x.Id)) continue;
                     if ((x.NameUk != null || x.NameEn != null || x.Kind == "trader") && !x.Hidden)
                     {
-                        // Same name as one level up: keep climbing to what carries them (r73).
+                        // Same name as one level up: keep climbing to what carries them.
                         if (gi.SameNameAncestor(x, Loc.I.Lang) == null && x.Kind != "other") return x;
                         fallback = fallback ?? x;
                     }
@@ -285,7 +285,7 @@ namespace ZoneModStudio.App.Vm
         }
 
         /// <summary>
-        /// The element the edit sits inside (r24) — resolved from the anchor's own item-container reference.
+        /// The element the edit sits inside — resolved from the anchor's own item-container reference.
         /// </summary>
         private static string ElementOf(GameIndex gi, EditEntry e)
         {
@@ -303,7 +303,7 @@ namespace ZoneModStudio.App.Vm
             return null;
         }
 
-        /// <summary>The item this edit belongs to, one level up (r31).</summary>
+        /// <summary>The item this edit belongs to, one level up.</summary>
         public static Record NamedOwner(GameIndex gi, EditEntry e)
         {
             if (gi == null) return null;
@@ -313,7 +313,7 @@ namespace ZoneModStudio.App.Vm
             // A record that already has a name needs no separate owner, so null is returned; an
             // unresolved record also returns null.
             if (self == null || self.NameUk != null || self.NameEn != null) return null;
-            // r53: a magazine's single parent is usually an ammo caliber — that is not the weapon
+            // A magazine's single parent is usually an ammo caliber — that is not the weapon
             // this entry belongs to.
             if (self.Group == "ItemPrototypes" && Core.Edit.Magazines.IsMagazine(gi, self))
             {
@@ -345,10 +345,10 @@ namespace ZoneModStudio.App.Vm
             return null;
         }
 
-        public string PakName { get { return P.ModName + "_P.pak"; } }     // §3.2.13 always the _P suffix
+        public string PakName { get { return P.ModName + "_P.pak"; } }     // always the _P suffix
         public string ModKey { get { return P.ModKey; } }
 
-        // ---- rename (§3.2.6) ----
+        // ---- rename ----
         private string renameTo;
         public string RenameTo
         {
@@ -378,7 +378,7 @@ namespace ZoneModStudio.App.Vm
                     // Remember runs after Save, so the remembered entry already holds the new
                     // name.
                     main.S.Remember(P);
-                    // One gesture — title, file names, .pak names — the toast was the whole of the notice (r39).
+                    // One gesture — title, file names, .pak names — the toast was the whole of the notice.
                     main.ProjectChanged();
                     // Name and location are separate decisions; do not reset the location for a rename.
                     main.SetStatus("ui.status.renamed", old, renameTo);
@@ -388,7 +388,7 @@ namespace ZoneModStudio.App.Vm
             }, () => CanRename && !P.ReadOnly); }
         }
 
-        // ---- texts (§3.2.6) ----
+        // ---- texts ----
         private string Txt(string obj, string lang)
         {
             var o = P.Data.Obj(obj); return o == null ? "" : (o.Str(lang) ?? "");
@@ -463,10 +463,10 @@ namespace ZoneModStudio.App.Vm
         public string OffKicker { get { return Loc.F("off.kicker", OffCount); } }
         public string BarCounts { get { return Loc.F("off.bar", P.EditCount, OffCount); } }
 
-        // ---- reset everything (§3.2.6) ----
+        // ---- reset everything ----
         private bool confirmReset;
         public bool ConfirmReset { get { return confirmReset; } set { Set(ref confirmReset, value, "ConfirmReset"); } }
-        /// <summary>Also reset the edits already off (r34) — default off, because they are already telling the game nothing.</summary>
+        /// <summary>Also reset the edits already off — default off, because they are already telling the game nothing.</summary>
         private bool resetParked;
         public bool ResetParked { get { return resetParked; } set { Set(ref resetParked, value, "ResetParked"); } }
         public string ResetParkedText { get { return Loc.F("off.reset.parked", OffCount); } }
@@ -491,7 +491,7 @@ namespace ZoneModStudio.App.Vm
         public System.Windows.Input.ICommand ResetAllCmd { get { return new Cmd(() => ConfirmReset = true, () => Lines.Count > 0 && !P.ReadOnly); } }
         public System.Windows.Input.ICommand ResetAllYesCmd { get { return new Cmd(() =>
         {
-            // One reversible step (§3.7): the checkpoint goes in *before* the reset, and Ctrl+Z brings it back deterministically — not by replaying the ops.
+            // One reversible step: the checkpoint goes in *before* the reset, and Ctrl+Z brings it back deterministically — not by replaying the ops.
             try { main.Editor.History?.Make("reset", null, null, PointNameVm.GameOf(main)); } catch (Exception e) { Core.Diag.Log.Warn("reset checkpoint not made: " + e.Message); }
             // All of them — including the ones already off — need the overload that takes the parked keys too.
             var keys = new System.Collections.Generic.List<string>();
@@ -517,26 +517,26 @@ namespace ZoneModStudio.App.Vm
                 catch (Exception ex) { main.ShowError(ex); }
             }
         }); } }
-        /// <summary>Jumps to the project folder in Explorer (r34).</summary>
+        /// <summary>Jumps to the project folder in Explorer.</summary>
         public System.Windows.Input.ICommand OpenFolderCmd
         {
             get { return new Cmd(() => Native.ShowInExplorer(P.FilePath)); }
         }
 
-        /// <summary>"Done" for a page that is only being looked at (r34).</summary>
+        /// <summary>"Done" for a page that is only being looked at.</summary>
         public System.Windows.Input.ICommand CloseCmd { get { return new Cmd(() => main.Dialog = null); } }
 
-        /// <summary>Installing the mod you have open, from either of this page's own buttons (r41).</summary>
+        /// <summary>Installing the mod you have open, from either of this page's own buttons.</summary>
         public string InstallLabel { get { return main.InstallLabel; } }
         public System.Windows.Input.ICommand InstallCmd { get { return new Cmd(
             () => { main.Dialog = null; main.InstallCurrent(); }, () => P.Edits.Count > 0 && !P.ReadOnly); } }
-        /// <summary>Make the .pak now, without going to Build (r67).</summary>
+        /// <summary>Make the .pak now, without going to Build.</summary>
         public System.Windows.Input.ICommand BuildCmd { get { return new Cmd(
             () => { main.Dialog = null; main.BuildCurrent(); }, () => P.Edits.Count > 0); } }
 
         public void Relocalize() { Reload(); }
 
-        // ---- "The mod's texts" tab (r52) — the copy every in-game list shows under the mod, in both languages ----
+        // ---- "The mod's texts" tab — the copy every in-game list shows under the mod, in both languages ----
         private ModTextVm modText;
         /// <summary>
         /// Entering the tab drops the cached view so it is rebuilt against the current project.

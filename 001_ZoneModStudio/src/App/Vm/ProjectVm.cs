@@ -41,7 +41,7 @@ namespace ZoneModStudio.App.Vm
             }
             if (GameWriteGate.IsReservedModName(name)) return Loc.Get("name.reserved");
             // Ends in an underscore then digits: the game reads it as a chunk and
-            // drops the mod even at highest priority (§10.3).
+            // drops the mod even at highest priority.
             if (GameWriteGate.EndsWithDigitSegment(name)) return Loc.Get("name.digits");
             if (s.NameTaken(name, exceptPath)) return Loc.Get("ui.name.taken");
             return null;
@@ -87,7 +87,7 @@ namespace ZoneModStudio.App.Vm
         }
 
         // What the player is asked first is the title they will recognise the mod
-        // by; the technical PAK name stays a quieter line under the form (§2.5, §13.3).
+        // by; the technical PAK name stays a quieter line under the form.
         public string TitleText
         {
             get { return title; }
@@ -248,7 +248,7 @@ namespace ZoneModStudio.App.Vm
     }
 
     /// <summary>
-    /// One change line in the player's language (§5.4, §14.2): what it touches, the
+    /// One change line in the player's language: what it touches, the
     /// field in plain words, game value → studio value, and the difference where
     /// both are numbers. The technical address stays reachable under it.
     /// </summary>

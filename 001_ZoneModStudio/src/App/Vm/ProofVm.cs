@@ -40,7 +40,7 @@ namespace ZoneModStudio.App.Vm
             }
         }
 
-        // A line whose own property cannot surface any more asks less (§20.11).
+        // A line whose own property cannot surface any more asks less.
         public bool Shown
         {
             get { return Owner.Main.Technical || Array.IndexOf(Probes, Test.Id) < 0; }
@@ -105,7 +105,7 @@ namespace ZoneModStudio.App.Vm
             }
         }
 
-        // A reset is not asked about (§15).
+        // A reset is not asked about.
         public ICommand ResetCmd
         {
             get
@@ -143,7 +143,7 @@ namespace ZoneModStudio.App.Vm
     /// <summary>
     /// The hook-layer confirmation block on the own-content tab: one row
     /// per own-layer test, the confirmation actions per row, and the reset a
-    /// wrong confirmation allows (§16).
+    /// wrong confirmation allows.
     /// </summary>
     public sealed class OwnChecksVm : Bindable
     {

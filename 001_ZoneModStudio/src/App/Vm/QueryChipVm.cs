@@ -4,7 +4,7 @@ using ZoneModStudio.Core.Index;
 
 namespace ZoneModStudio.App.Vm
 {
-    /// <summary>A query chip beside the editor title (r37) — removable when it has a source.</summary>
+    /// <summary>A query chip beside the editor title — removable when it has a source.</summary>
     public sealed class QueryChipVm : Bindable
     {
         private readonly EditorVm ed;

@@ -14,7 +14,7 @@ using ZoneModStudio.Core.World;
 
 namespace ZoneModStudio.App.Vm
 {
-    /// Get mod (§320): the sheet a shared link opens. One list of what was
+    /// Get mod: the sheet a shared link opens. One list of what was
     /// found in the pack — fixes from the author's mod, and the author's own
     /// items, stashes and world changes, all on one list — under the
     /// project's name.
@@ -126,7 +126,7 @@ namespace ZoneModStudio.App.Vm
         {
             Rows.Clear();
             // a change from a switched-off mod that a ready change of the same
-            // key replaces is folded into that line as its variant (§320).
+            // key replaces is folded into that line as its variant.
             var supersede = new Dictionary<string, ReceivedChange>(System.StringComparer.Ordinal);
             // A change is folded when it is ready, comes from a switched-off mod, is not
             // structural, and a different ready change from an enabled mod has the same key. If
@@ -245,7 +245,7 @@ namespace ZoneModStudio.App.Vm
         public string DlcNote => Loc.F("share.dlc", Plan.DlcMissing);
 
         /// "«name», «name»" of the stash's parts, for the one-stash refusal
-        /// (§428) — what was NOT taken, so the author knows what to send.
+        /// — what was NOT taken, so the author knows what to send.
         string NotTaken(ReceivedRecord stash)
         {
             var names = new List<string>();

@@ -4,7 +4,7 @@ using ZoneModStudio.Stats;
 
 namespace ZoneModStudio.App.Vm
 {
-    /// Stats (§327): one line naming the state the tool is in, and the exact
+    /// Stats: one line naming the state the tool is in, and the exact
     /// beat on screen.
     public static class StatsText
     {
@@ -52,7 +52,7 @@ namespace ZoneModStudio.App.Vm
         };
 
         /// The status line of a refused community switch, by what the
-        /// answer named (§329).
+        /// answer named.
         public static string FailText(StatsAnswer a)
         {
             if (a == null) return Loc.Get("stats.forget.fail");
@@ -107,7 +107,7 @@ namespace ZoneModStudio.App.Vm
             return st.LastOkUtc != null ? Loc.F("stats.st.ok", Local(st.LastOkUtc)) : Loc.Get("stats.st.on");
         }
 
-        /// Tone for the status line — killed or switched off is none (§321).
+        /// Tone for the status line — killed or switched off is none.
         public static string Tone(StatsClient c)
         {
             switch (c.State)
@@ -121,7 +121,7 @@ namespace ZoneModStudio.App.Vm
             }
         }
 
-        /// The clipboard — a refusal is an outcome, not a crash (§096).
+        /// The clipboard — a refusal is an outcome, not a crash.
         public static bool Copy(string text)
         {
             // Clipboard.SetText throws on null, hence the "". It can also throw when another

@@ -22,7 +22,7 @@ namespace ZoneModStudio.App.Vm
     /// </summary>
     public sealed class WorldPlaceVm : Bindable
     {
-        /// <summary>The schematic's size and its fixed reach in world units (#636).</summary>
+        /// <summary>The schematic's size and its fixed reach in world units.</summary>
         public const double SchemaW = 640;
         public const double SchemaH = 120;
         public const double SchemaRadius = 30000;
@@ -77,7 +77,7 @@ namespace ZoneModStudio.App.Vm
         }
 
         /// <summary>Says a typed point is not a map position at all — never mistaken
-        /// for one of the named places (#636).</summary>
+        /// for one of the named places.</summary>
         public string PointProblem
         {
             // Blank text is no problem, only text that fails to parse.
@@ -85,7 +85,7 @@ namespace ZoneModStudio.App.Vm
         }
 
         /// <summary>The world coordinates the map point becomes — the schematic's
-        /// metres, exactly what X and Y are (#636).</summary>
+        /// metres, exactly what X and Y are.</summary>
         public string WorldLine
         {
             get { return !hasPoint ? null : Loc.F("stash.point.world", StashRecord.Canon(px), StashRecord.Canon(py)); }
@@ -94,7 +94,7 @@ namespace ZoneModStudio.App.Vm
         public bool HasPoint { get { return hasPoint; } }
 
         /// <summary>The honest notice when nothing is within the schematic's reach,
-        /// so the hitboxes on the map never read as the whole picture (#636).</summary>
+        /// so the hitboxes on the map never read as the whole picture.</summary>
         public string FarLine
         {
             get
@@ -110,11 +110,11 @@ namespace ZoneModStudio.App.Vm
         }
 
         /// <summary>The component ids in the hitboxes, shown only for an advanced
-        /// user — the ordinary map names the place itself (#636).</summary>
+        /// user — the ordinary map names the place itself.</summary>
         public bool Technical { get { return Owner.Technical; } }
 
         /// <summary>The nearest catalogued place and its way from the point, when one
-        /// lies close enough to be meant (#636).</summary>
+        /// lies close enough to be meant.</summary>
         public string NearLine
         {
             get
@@ -199,7 +199,7 @@ namespace ZoneModStudio.App.Vm
 
         /// <summary>What the height tool would give — said in the open whenever it cannot
         /// supply a height: the map is still loading, or no spawn anchor is near enough.
-        /// Saying nothing there read as an absent feature (#636 field report).</summary>
+        /// Saying nothing there read as an absent feature.</summary>
         public string ZLine
         {
             get
@@ -471,7 +471,7 @@ namespace ZoneModStudio.App.Vm
     }
 
     /// <summary>
-    /// The shared shell of the creation sheets (#578): the load on opening, the
+    /// The shared shell of the creation sheets: the load on opening, the
     /// steps, the refusal a following step watches, and the save through the
     /// shared world operations.
     /// </summary>
@@ -490,7 +490,7 @@ namespace ZoneModStudio.App.Vm
         public WorldPlaceVm Place { get; protected set; }
         protected int step = 1;
 
-        /// <summary>Refuses another record a stable sid the schema names (#579) —
+        /// <summary>Refuses another record a stable sid the schema names —
         /// null where the kind takes none, or where the schema says nothing.</summary>
         protected virtual Func<string, bool> FactionTaken()
         {
@@ -554,7 +554,7 @@ namespace ZoneModStudio.App.Vm
         public bool LoadFailed { get { return !loading && Data != null && Data.Error != null; } }
 
         /// <summary>The advanced-user setting: the technical field names and ids are
-        /// shown only when wanted (#636 field report).</summary>
+        /// shown only when wanted.</summary>
         public bool Technical { get { return main.Technical; } }
 
         public bool Tagged
@@ -602,7 +602,7 @@ namespace ZoneModStudio.App.Vm
         }
 
         /// <summary>The other AIO cells the realm check measures against — only the
-        /// one kind that places more than one has any (#579).</summary>
+        /// one kind that places more than one has any.</summary>
         protected virtual System.Collections.Generic.IList<string[]> OtherCells()
         {
             return null;
@@ -711,7 +711,7 @@ namespace ZoneModStudio.App.Vm
         }
 
         /// <summary>The save: reserve the id, check, commit the record through the
-        /// world operations, write, and prepare the project (#585).</summary>
+        /// world operations, write, and prepare the project.</summary>
         public void Finish()
         {
             if (main.S.Project == null)
@@ -827,8 +827,8 @@ namespace ZoneModStudio.App.Vm
             }
         }
 
-        /// <summary>Refills every identification string for a changed local language
-        /// (#580): the place schematic, each note, the refusal.</summary>
+        /// <summary>Refills every identification string for a changed local language:
+        /// the place schematic, each note, the refusal.</summary>
         public virtual void Relocalize()
         {
             if (Place != null) Place.Relocalize();
@@ -838,7 +838,7 @@ namespace ZoneModStudio.App.Vm
         }
 
         /// <summary>The title's problem as a localized line; an empty name is not
-        /// reported here (#581).</summary>
+        /// reported here.</summary>
         protected static string TitleProblem(JObject rec, string field, bool required)
         {
             string bad = WorldTitle.Problem(rec, field, required);
@@ -864,7 +864,7 @@ namespace ZoneModStudio.App.Vm
         }
 
         /// <summary>The controlled-check id: a checkbox without one reads to a tester
-        /// as three identical rows in the accessibility tree (#674). The sid is unique.</summary>
+        /// as three identical rows in the accessibility tree. The sid is unique.</summary>
         public string AutoId { get { return "GuidePick:" + G.Sid; } }
 
         public void Update()
