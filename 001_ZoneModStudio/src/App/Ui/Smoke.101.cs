@@ -91,7 +91,7 @@ namespace ZoneModStudio.App.Ui
       await ShotLight("26-build-card");
       await Click("BuildClose");
 
-      // The built pak's texts match, file for file, the in-game fixtures (IN_GAME_TESTS 3.1).
+      // The built pak's texts match, file for file, the in-game fixtures.
       sampleA = vm.S.BuiltPak(vm.S.Project!);
       var fx = Path.Combine(ResearchDir(), "probe", "ingame", "ingame_fixtures.json");
       Check(File.Exists(fx), "fixtures file " + fx);

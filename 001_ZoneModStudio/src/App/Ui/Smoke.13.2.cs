@@ -12,7 +12,7 @@ using ZoneModStudio.Core.Archive;
 namespace ZoneModStudio.App.Ui;
 
 /// <summary>
-/// W0/W1c verification: boots the real window without starting Stalker. It visits the
+/// Boots the real window without starting the game. It visits the
 /// root sections of Setup start screen, shows scans under way, confirms both monitors,
 /// checks the panel in both, and shots every page, the scans, the modal windows, the
 /// check's three outcomes, the stop pressed mid-scan, and both monitors. Each shot is

@@ -16,7 +16,7 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        /// <summary>M5 (BRIEF_0_3 §5 Ш5): saving a stash through the app CHANGES its Spawn SID, and the
+        /// <summary>Saving a stash through the app CHANGES its Spawn SID, and the
         /// toast says so. The sheet is driven on the view-model, the way the other smokes drive editors.</summary>
         private async Task StashChange(string spawnBefore)
         {
@@ -65,7 +65,7 @@ namespace ZoneModStudio.App.Ui
             await ShotLight("93-own-mymods-stash");
         }
 
-        /// <summary>M2 (BRIEF_0_3 §5 Ш2): a mod name that breaks the digit rule is refused in the new mod
+        /// <summary>A mod name that breaks the digit rule is refused in the new mod
         /// dialog with a suggestion; an older mod that already has such a name is refused by Build, which
         /// offers the rename, and the renamed mod builds.</summary>
         private async Task NameDigits()

@@ -15,7 +15,7 @@ namespace ZoneModStudio.App.Ui;
 
 public sealed partial class Smoke
 {
-    // §112b — the kind list of 5.56 holds only incendiary, and it is marked as untested.
+    // The kind list of 5.56 holds only incendiary, and it is marked as untested.
     internal async Task AmmoKindTaken()
     {
         await WpnOpen("5,56", "A556D", "base");
@@ -28,7 +28,7 @@ public sealed partial class Smoke
         await OwnVariants("112b-ammo-kind-taken");
         await Click("OwnCancel");
 
-        // §112b — a foreign mod adds a supersonic 5.45 round: the build stops at E52,
+        // A foreign mod adds a supersonic 5.45 round: the build stops at E52,
         // and the action list offers «Відкрити набої». The pak is written straight
         // into the mods folder and removed afterwards.
         const string foreign = "OtherAmmo_P.pak";
@@ -70,7 +70,7 @@ public sealed partial class Smoke
         }
     }
 
-    // §112b — built inside the weapon sheet: the nested ammo sheet knows the draft weapon
+    // Built inside the weapon sheet: the nested ammo sheet knows the draft weapon
     // takes it, a free kind, the ammo in the mod, back on the weapon at step 04, the new
     // «… (ваші)» row listed and ticked, a toast says the ammo stays, and the weapon is
     // not saved.

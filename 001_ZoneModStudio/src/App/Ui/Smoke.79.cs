@@ -64,14 +64,14 @@ public sealed partial class Smoke
     await k.Click("WhatResetNo");
     k.Check(!panel.ConfirmReset && k.vm.S.Project.EditCount > 0, "no keeps everything");
     await k.Click("WhatClose");
-    // §30 L7 r68 — the row remembers the switch-off.
+    // The row remembers the switch-off.
     var mag = k.Row("weapon.magazine");
     k.Check(mag.HasParked && mag.ParkedText == Loc.F("off.row.off", "40") && mag.ParkedAction == Loc.Get("off.act.on"),
       "the field row says off: 40 with Turn on: " + mag.ParkedText);
     k.vm.Editor.RequestScroll(mag);
     await k.Idle();
     await k.ShotLight("53b-field-parked");
-    // A new value for the field: the parked one stays as the other variant (§30 L7).
+    // A new value for the field: the parked one stays as the other variant.
     await k.SetField("weapon.magazine", "60", null, "InheritOnly");
     // The row is fetched again so the check reads it after the change.
     mag = k.Row("weapon.magazine");

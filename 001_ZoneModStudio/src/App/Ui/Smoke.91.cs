@@ -21,9 +21,9 @@ namespace ZoneModStudio.App.Ui
 
             public async Task CheckClosing()
             {
-                // N2/E2/N10: closing while a value is typed but not applied no longer drops
+                // Closing while a value is typed but not applied no longer drops
                 // it silently. A change that is not in the game yet does not carry the
-                // question on its own (that is N8).
+                // question on its own.
                 await smoke.GoEditor();
                 int closes = 0;
                 // Replacing CloseWindow with a counter keeps the run alive and lets each check
@@ -62,12 +62,12 @@ namespace ZoneModStudio.App.Ui
                 smoke.Check(!smoke.vm.ReadyToClose() && smoke.vm.Dialog is MessageVm, "asked once more");
                 await smoke.Click("CloseConfirm");
                 await smoke.Wait(() => closes == 1, 3000, "the window close after confirming");
-                // N10: confirming closes the window ONCE. The window does not close by itself
+                // Confirming closes the window ONCE. The window does not close by itself
                 // and the ViewModel does not ask about the changes a second time.
                 smoke.Check(smoke.vm.Dialog is null, "one confirmation closes: no second question about changes that are not in the game");
                 smoke.Check(smoke.LogHas("Studio closed without the typed value", "1888"), "the dropped value is logged");
 
-                // N8: a change that is not in the game yet. The window does not close by
+                // A change that is not in the game yet. The window does not close by
                 // itself, so unless somebody asks, the user does not learn about it.
                 dur.Revert();
                 // The one edit left in the project has not been installed, so closing now asks for

@@ -15,7 +15,7 @@ public sealed partial class Smoke
 {
     public async Task RunImport()
     {
-        // v3: a file that is a mod offers the graft read-only; nothing is created before the page asks
+        // A file that is a mod offers the graft read-only; nothing is created before the page asks
         var mixPak = Path.Combine(W2Tmp, "MixMod_P.pak");
         // ordinal sorting hands the entries to the writer in path order, whatever order they are
         // added in.
@@ -60,7 +60,7 @@ public sealed partial class Smoke
         // NewField, the broken Cost and the new records go to the foreign list instead.
         Check(rep.R.Edits.Count == 2 && rep.R.AsInGame.Count == 1,
             "two changes taken over and one already as in the game: " + rep.R.Edits.Count + " / " + rep.R.AsInGame.Count);
-        // not imported, divided and named (v4)
+        // not imported, divided and named
         Check(rep.R.Foreign.Any(f => f.Kind == "add-field")
             && rep.R.Foreign.Any(f => f.Kind == "bad-value")
             && rep.R.Foreign.Any(f => f.Kind == "new-record")
@@ -72,7 +72,7 @@ public sealed partial class Smoke
                 && rep.Source.StartsWith("MixMod_P.pak", StringComparison.Ordinal)
                 && !rep.Source.Contains("pak v8"),
             "name and source line, the pak version only in technical mode: " + rep.ModName + " · " + rep.Source);
-        // the notes about the read pak and about what is left outside (v4)
+        // the notes about the read pak and about what is left outside
         Check(rep.HasForeignNote && rep.HasAuthorNote && !rep.HasOriginalNote,
             "notes: foreign changes and the author's permission");
         Check(rep.Title == Loc.Get("imp.title") && rep.TabNote == Loc.Get("imp.tabnote.in") && !rep.ShowOff,
@@ -81,7 +81,7 @@ public sealed partial class Smoke
         await EnShot("56-import-report");
         await Fit("56-import-report-uk-dark-960x560", 1.0, 960, 560);
         await Fit("56-import-report-uk-dark-150pct", 1.5, 1280, 720);
-        // v4: the disposition tabs are navigation, never an agreement
+        // The disposition tabs are navigation, never an agreement
         await Choose("ImportTabOut");
         Check(rep.Foreign.Count >= 5, "not-imported groups: " + rep.Foreign.Count);
         await ShotLight("56b-import-foreign");
@@ -111,7 +111,7 @@ public sealed partial class Smoke
         await ShotLight("56c-w7-foreign");
         await Click("WhatClose");
 
-        // v4: from the mods folder with the same dialog, mod by mod; the mod there is never touched
+        // From the mods folder with the same dialog, mod by mod; the mod there is never touched
         const string otherPak = "SomeoneElse_P.pak";
         var otherPath = Path.Combine(ModsDir, otherPak);
         // the same for the mod in the mods folder, taken before its dialog opens.
