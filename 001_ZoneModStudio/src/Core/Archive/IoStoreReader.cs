@@ -115,7 +115,7 @@ namespace ZoneModStudio.Core.Archive
             // every size below is then multiplied into a byte count or copy. Validate the
             // header against the real file length before any of that arithmetic, and turn
             // the ArgumentException/IndexOutOfRangeException a bad index throws into one
-            // ZmsException so a corrupt container never escapes as a raw exception (FT-15).
+            // ZmsException so a corrupt container never escapes as a raw exception.
             string tag = UtocPath == null ? "utoc" : Path.GetFileName(UtocPath);
             try { ParseInner(b, tag); }
             catch (ArgumentException e) { throw new ZmsException("E02", tag + ": utoc cut short", e); }
@@ -219,13 +219,13 @@ namespace ZoneModStudio.Core.Archive
             {
                 // A negative count is a UTF-16 string of -n code units. Negating int.MinValue
                 // and doubling it then wraps negative, throwing an OverflowException from
-                // GetString; bound n first and reject it as a bad directory instead (FT-15).
+                // GetString; bound n first and reject it as a bad directory instead.
                 if (n < -((b.Length - p) / 2)) throw new ZmsException("E02", "utoc directory string");
                 string u = Encoding.Unicode.GetString(b, p, -n * 2).TrimEnd('\0');
                 p += -n * 2;
                 return u;
             }
-            // A step past the end must fail as a bad utoc (FT-15): half-preview content can
+            // A step past the end must fail as a bad utoc: half-preview content can
             // carry any count, and a raw ArgumentException would escape the planner.
             if (n > b.Length - p) throw new ZmsException("E02", "utoc directory string");
             string s = Encoding.ASCII.GetString(b, p, n).TrimEnd('\0');
@@ -237,7 +237,7 @@ namespace ZoneModStudio.Core.Archive
         {
             // FIoDirectoryIndexResource: the tree takes the mount point for granted, yet
             // .zenpak and .utoc/.ucas pairs from tools other than retoc do not carry one, and
-            // reading it there walks off the buffer (FT-15). Validate the stored counts against
+            // reading it there walks off the buffer. Validate the stored counts against
             // the bytes left before sizing any array, and turn every index the reader can now
             // overrun into a bad utoc instead of an exception the planner turns into a crash.
             if (dirRead) return;
@@ -268,7 +268,7 @@ namespace ZoneModStudio.Core.Archive
 
                 var stack = new Stack<KeyValuePair<uint, string>>();
                 var dirSeen = new bool[dirs];   // each directory and file reached once, so a cyclic
-                var filSeen = new bool[files];  // index terminates instead of looping forever (FT-15)
+                var filSeen = new bool[files];  // index terminates instead of looping forever
                 // Row 0 is the root. Its own name is never used, so paths start at its children:
                 // root, then "Game", then file "a.uasset" gives "Game/a.uasset", with no mount
                 // point prepended.
@@ -394,7 +394,7 @@ namespace ZoneModStudio.Core.Archive
             long count64 = count;
             // count is a chunk length that the toc supplies in 40 bits; the arrays are
             // CLR-sized, so refuse anything they could not hold rather than let the planner
-            // die with an OutOfMemoryException (FT-15). block_count past the lengths table is
+            // die with an OutOfMemoryException. block_count past the lengths table is
             // the same disease: a crafted offset could wrap the block walk negative and feed a
             // negative count to the decoder, which fails with an ArgumentException instead —
             // so it is checked before the walk, as an E04 the planner ships over.

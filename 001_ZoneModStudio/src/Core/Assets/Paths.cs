@@ -5,7 +5,7 @@ using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.Core.Assets
 {
-    /// <summary>mod build records (SPEC-MODELS §5.4/§9): closed file set gate,
+    /// <summary>mod build records: closed file set gate,
     /// fingerprints, rebuild-needed computation</summary>
     public sealed class BuildPins
     {

@@ -13,8 +13,7 @@ using ZoneModStudio.Core.Zen;
 
 namespace ZoneModStudio.Core.Assets
 {
-    // The templates one weapon donates (modal-verb/03-target-model.md
-    // sec. 9.2), per family with a weapon as the source.  The donor is a
+    // The templates one weapon donates, per family with a weapon as the source.  The donor is a
     // weapon that already ships in the game: its object-level content is
     // kept and only the mesh (and texture) bytes are replaced.
     public sealed class TemplateSet

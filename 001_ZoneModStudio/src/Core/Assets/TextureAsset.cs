@@ -12,8 +12,7 @@ using ZoneModStudio.Core.Zen;
 namespace ZoneModStudio.Core.Assets
 {
     // Parses and writes cooked textures: a single inline mip rewritten as a
-    // PF_B8G8R8A8 weapon icon, and virtual textures in PF_DXT1 and PF_BC5
-    // (modal-verb/03-target-model.md 11.2 and 11.3).
+    // PF_B8G8R8A8 weapon icon, and virtual textures in PF_DXT1 and PF_BC5.
     public static class TextureAsset
     {
         // ----- generic parse --------------------------------------------

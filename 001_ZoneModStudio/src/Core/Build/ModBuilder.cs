@@ -25,7 +25,7 @@ namespace ZoneModStudio.Core.Build
     /// </summary>
     public static class ModBuilder
     {
-        /// <summary>EditEntry list → engine plan in order, rebase-checking each (SPEC §11.5)</summary>
+        /// <summary>EditEntry list → engine plan in order, rebase-checking each</summary>
         public static List<PlanEdit> ToPlan(Project p, GameIndex gi, List<string> warnings)
         {
             // Rebase checks each edit against the current game data, not against the vanilla value
@@ -83,7 +83,7 @@ namespace ZoneModStudio.Core.Build
             return plan;
         }
 
-        /// <summary>SPEC §14 rule 7 in a tool: a trade never replaces a game pak's index</summary>
+        /// <summary>A trade never replaces a game pak's index</summary>
         public static void EnsureNewName(string modName)
         {
             // A valid name ending in a digit segment is refused, and the error carries a suggested
@@ -92,7 +92,7 @@ namespace ZoneModStudio.Core.Build
                 throw new ZmsException("E44", modName + " → " + GameWriteGate.SuggestNewModName(modName));
         }
 
-        /// <summary>the build (SPEC §11): self-check on memory, pak from memory,
+        /// <summary>the build: self-check on memory, pak from memory,
         /// write, read-back, manifest</summary>
         public static BuildResult Build(Project p, GameIndex gi, string outDir, SidUniverse universe)
         {
@@ -132,7 +132,7 @@ namespace ZoneModStudio.Core.Build
                 // the manifest is the last file written.
                 File.WriteAllBytes(r.ManifestPath, Json.WriteBytes(r.Manifest));
                 r.Models = models0; r.UtocPath = Path.Combine(outDir, models0.Stem + ".utoc"); r.UcasPath = Path.Combine(outDir, models0.Stem + ".ucas");
-                foreach (var wp in records.Weapons) foreach (var n in wp.ModelNotes) r.Warnings.Add(wp.Sid + ": " + n);   // E-ASSET-17 the weapon gap warnings, verbatim
+                foreach (var wp in records.Weapons) foreach (var n in wp.ModelNotes) r.Warnings.Add(wp.Sid + ": " + n);   // the weapon gap warnings, verbatim
             }
             // Building mutates the project. A read-only project is never changed, and Froze counts
             // each record moved out of 'planned'.
@@ -157,7 +157,7 @@ namespace ZoneModStudio.Core.Build
             return BuildFromEdits(modName, modKey, edits, v, gi, outDir, opt, extra, records, null);
         }
 
-        /// <summary>tenth trailing argument (Models=, SPEC-MODELS v2c): the on-disk pak
+        /// <summary>tenth trailing argument (Models=): the on-disk pak
         /// stem — "<Name>_P" (per-mod-unique: a mod's own paks enumerate as a group) for
         /// a mod that ships models, plain "<Name>" otherwise</summary>
         public static BuildResult BuildFromEdits(string modName, string modKey, IList<PlanEdit> edits, IVanilla v, GameIndex gi, string outDir, PlanOptions opt, JObject extra, RecordPlan records, string pakStem)
@@ -181,7 +181,7 @@ namespace ZoneModStudio.Core.Build
             var files = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);
             // false means no BOM, so the bytes are exactly the generated text.
             var enc = new UTF8Encoding(false);
-            foreach (var f in plan.Files.Values) files[f.Path] = enc.GetBytes(f.Text);       // BOM-free CRLF (PLAN §3)
+            foreach (var f in plan.Files.Values) files[f.Path] = enc.GetBytes(f.Text);       // BOM-free CRLF
             if (hasRecords)
             {
                 foreach (var f in records.Files.Values)
@@ -189,9 +189,9 @@ namespace ZoneModStudio.Core.Build
                     // Checked against patched files and earlier record files alike, so a record
                     // can never overwrite either.
                     if (files.ContainsKey(f.Path)) throw new ZmsException("E21", "self-check rule 7: two files at " + f.Path);   // two records never share one text file
-                    files[f.Path] = enc.GetBytes(f.Text);                                  // new .dat, BOM-free CRLF (REC §4.5)
+                    files[f.Path] = enc.GetBytes(f.Text);                                  // new .dat, BOM-free CRLF
                 }
-                if (records.Sidecar != null) files[records.SidecarPath] = records.Sidecar; // its own pak file (REC §5.3)
+                if (records.Sidecar != null) files[records.SidecarPath] = records.Sidecar; // its own pak file
                 var rc = RecordCheck.Verify(records, plan, gi, files.Keys);
                 if (rc.Count > 0) throw new ZmsException("E21", "self-check failed: " + string.Join("; ", rc.ToArray()));
             }

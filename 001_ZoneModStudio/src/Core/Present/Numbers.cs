@@ -7,11 +7,11 @@ namespace ZoneModStudio.Core.Present
 {
     public static class NumFmt
     {
-        // U+00A0 separators read as spaces (C3).
+        // U+00A0 separators read as spaces.
         public const char Nbsp = '\u00A0';
         public const char Minus = '\u2212';
 
-        // A number beside its word: "1 000 000 000 купонів" — never "купонi" (C2).
+        // A number beside its word: "1 000 000 000 купонів" — never "купонi".
         public static string Coupons(double v, string lang)
         {
             // Halves round away from zero (2.5 gives 3, −2.5 gives −3), so the plural rule always
@@ -21,7 +21,7 @@ namespace ZoneModStudio.Core.Present
             return Number(n, lang, 0) + Nbsp + Plural.Pick(lang, n, word);
         }
 
-        /// <summary>A number in the reader's grouping and decimal separator, no unit (E1, E4).</summary>
+        /// <summary>A number in the reader's grouping and decimal separator, no unit.</summary>
         public static string Number(double v, string lang, int maxDecimals = 6)
         {
             if (double.IsNaN(v) || double.IsInfinity(v))
@@ -50,21 +50,21 @@ namespace ZoneModStudio.Core.Present
             return s == "-0" ? "0" : s;
         }
 
-        /// <summary>Typographic minus before a negative figure (E4).</summary>
+        /// <summary>Typographic minus before a negative figure.</summary>
         public static string Signed(double v, string lang, int maxDecimals = 6)
         {
             var n = Number(Math.Abs(v), lang, maxDecimals);
             return v < 0 ? Minus + n : n;
         }
 
-        /// <summary>A percentage spoken in the reader's language (E5).</summary>
+        /// <summary>A percentage spoken in the reader's language.</summary>
         public static string Percent(double pct, string lang, int maxDecimals = 0)
             => Number(pct, lang, maxDecimals) + (lang == "uk" ? "\u00A0%" : "%");
     }
 
     public static class Diff
     {
-        /// <summary>▲ 25 % — change over the original value; ×8 rather than 700 % when large (C1).</summary>
+        /// <summary>▲ 25 % — change over the original value; ×8 rather than 700 % when large.</summary>
         public static string Text(double original, double value, string lang)
         {
             if (double.IsNaN(original) || double.IsNaN(value) || original == value) return null;
@@ -93,7 +93,7 @@ namespace ZoneModStudio.Core.Present
 
     public static class Stepper
     {
-        /// <summary>The step is a digit of the original (F3, F7, F8).</summary>
+        /// <summary>The step is a digit of the original.</summary>
         public static double Step(double original, double current, string kind)
         {
             if (kind == "int" || kind == "percent") return 1;
@@ -109,7 +109,7 @@ namespace ZoneModStudio.Core.Present
             return step < 0.01 ? 0.01 : step;
         }
 
-        /// <summary>value ± step × times, snapped to the step and to the class range (F3, F8).</summary>
+        /// <summary>value ± step × times, snapped to the step and to the class range.</summary>
         public static double Apply(double value, double step, int times, double? min, double? max)
         {
             var v = value + step * times;
@@ -134,7 +134,7 @@ namespace ZoneModStudio.Core.Present
 
     public static class WrittenAs
     {
-        /// <summary>"Text as the player will read it" (F4) — shown only when meaningfully different.</summary>
+        /// <summary>"Text as the player will read it" — shown only when meaningfully different.</summary>
         public static bool Differs(double typed, string written)
         {
             if (string.IsNullOrEmpty(written)) return false;
@@ -156,10 +156,10 @@ namespace ZoneModStudio.Core.Present
 
     public static class RangeMath
     {
-        /// <summary>True when the slider should work on a log scale — max is more than 50 times min (H1).</summary>
+        /// <summary>True when the slider should work on a log scale — max is more than 50 times min.</summary>
         public static bool UseLog(double min, double max) => min > 0 && max / min > 50;
 
-        /// <summary>0..1 position of v on the tab's slider; linear collapses 0.01 at the left edge of a sub-1 range (H1).</summary>
+        /// <summary>0..1 position of v on the tab's slider; linear collapses 0.01 at the left edge of a sub-1 range.</summary>
         public static double Position(double min, double max, double v)
         {
             // An empty or inverted range puts every value at the middle.
@@ -183,7 +183,7 @@ namespace ZoneModStudio.Core.Present
 
     public static class Contrast
     {
-        /// <summary>A #RRGGBB or #AARRGGBB colour as RGB channels in 0..1 (D4, H3).</summary>
+        /// <summary>A #RRGGBB or #AARRGGBB colour as RGB channels in 0..1.</summary>
         public static double[] Rgb(string hex)
         {
             var s = hex.TrimStart('#');
@@ -212,7 +212,7 @@ namespace ZoneModStudio.Core.Present
 
     public static class Fuzzy
     {
-        /// <summary>Restricted Damerau-Levenshtein distance with an early cut-off at `cap` (H7).</summary>
+        /// <summary>Restricted Damerau-Levenshtein distance with an early cut-off at `cap`.</summary>
         public static int Distance(string a, string b, int cap)
         {
             if (a == b) return 0;
@@ -254,7 +254,7 @@ namespace ZoneModStudio.Core.Present
         private static readonly char[] Splitters = {
             ' ', '\u00A0', '\t', '«', '»', '"', '“', '”', '(', ')', '/', ',', ';', ':', '[', ']' };
 
-        /// <summary>A sentence as search tokens, folded the same way a field is (G1).</summary>
+        /// <summary>A sentence as search tokens, folded the same way a field is.</summary>
         public static List<string> Tokens(string s, Func<string, string> normalize)
         {
             var result = new List<string>();
@@ -269,7 +269,7 @@ namespace ZoneModStudio.Core.Present
             return result;
         }
 
-        /// <summary>Where the query begins inside a displayed string; the first word when there is no whole match (A1/A7).</summary>
+        /// <summary>Where the query begins inside a displayed string; the first word when there is no whole match.</summary>
         /// <returns>{start, length} or null when nothing in the string is the query.</returns>
         public static int[] MatchSpan(string display, string query)
         {

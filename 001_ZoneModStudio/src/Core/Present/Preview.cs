@@ -6,7 +6,7 @@ using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.Core.Present
 {
-    /// <summary>B1: one field's settled story.</summary>
+    /// <summary>One field's settled story.</summary>
     public sealed class PreviewRow
     {
         public string Key;
@@ -30,7 +30,7 @@ namespace ZoneModStudio.Core.Present
 
     /// <summary>
     /// Every hop on a field's way to its final value. Mechanical data and pre-resolved
-    /// display strings only — presenters compose the sentence (I9).
+    /// display strings only — presenters compose the sentence.
     /// </summary>
     public sealed class ProvStep
     {
@@ -40,7 +40,7 @@ namespace ZoneModStudio.Core.Present
         public readonly List<Record> Records = new List<Record>();   // every foreign record holding the row
         public string RefKey;             // row key (what bytes are about) or recId·field (where)
         public string Mod;                // registry modName when the writer is ours
-        public string ModTitle;           // displayName → modinfo (H2)
+        public string ModTitle;           // displayName → modinfo
         public string Pak;                // pakFile name for a mount this registry does not own
         public string Value;               // the value it asserted, display form
         public bool Missing;              // the pak is not in mods\ any more
@@ -77,13 +77,13 @@ namespace ZoneModStudio.Core.Present
     public sealed class ProvResult
     {
         public ProvStep Verdict;                 // null when nothing says anything
-        public readonly List<ProvStep> Steps = new List<ProvStep>();       // ordered: context first, oldest first (A1)
-        public readonly List<ProvStep> Unchecked = new List<ProvStep>();   // rows the check could not verify (A6)
+        public readonly List<ProvStep> Steps = new List<ProvStep>();       // ordered: context first, oldest first
+        public readonly List<ProvStep> Unchecked = new List<ProvStep>();   // rows the check could not verify
         public bool NoModsFolder;                // the Unchecked rows are "we did not look", not "we looked and found nothing"
 
-        public string ScopeFolder;              // H1: which mods\ this answer covers
+        public string ScopeFolder;              // which mods\ this answer covers
 
-        /// <summary>The asserter-bearing steps of Steps, in their existing order (A1).</summary>
+        /// <summary>The asserter-bearing steps of Steps, in their existing order.</summary>
         public List<ProvStep> Setting
         {
             // FindAll keeps Steps' order and returns a new list on each call, so changing it
@@ -91,7 +91,7 @@ namespace ZoneModStudio.Core.Present
             get { return Steps.FindAll(delegate(ProvStep s) { return s.SetsValue; }); }
         }
 
-        /// <summary>A4 diagnostic key: the chain's kinds joined by "," in order.</summary>
+        /// <summary>Diagnostic key: the chain's kinds joined by "," in order.</summary>
         public string Kinds
         {
             // For example "context,foreignLeaf,mine"; with no steps it is "".

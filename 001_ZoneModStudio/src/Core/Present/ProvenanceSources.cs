@@ -10,23 +10,23 @@ using ZoneModStudio.Core.Text;
 namespace ZoneModStudio.Core.Present
 {
     /// <summary>
-    /// The evidence a Why? answer is checked against, scanned once per session (E3).
+    /// The evidence a Why? answer is checked against, scanned once per session.
     /// Signature holds a 256-entry mods\ crawl + one stat per entry per look; foreign holds
     /// one parse per foreign pak — so the Why? dialog's opens never re-parse.
     /// </summary>
     public sealed class ProvenanceSources
     {
         public readonly List<PakLeavesDetailed> Foreign = new List<PakLeavesDetailed>();
-        public readonly List<string> IoStoreOnly = new List<string>();   // names only: a utoc reader does not exist (D2)
+        public readonly List<string> IoStoreOnly = new List<string>();   // names only: a utoc reader does not exist
 
         public readonly Dictionary<string, string> Titles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public JObject Registry;
         public GameConflictReport Report;
         public DateTime? LatestSessionStartUtc;
         public string ModsFolder;
-        public bool ModsFolderFound;      // the folder was scanned — so "no pak writes this row" is an answer (A6)
+        public bool ModsFolderFound;      // the folder was scanned — so "no pak writes this row" is an answer
         public string Signature;   // registry mtime + mods\ crawl
-        public const int MaxPaks = 256;   // A7: bounds cost and the displayed count alike
+        public const int MaxPaks = 256;   // bounds cost and the displayed count alike
 
         public static List<string> ListPaks(string modsDir, out List<string> ioStoreOnly)
         {

@@ -5,7 +5,7 @@ using ZoneModStudio.Core.Cfg;
 namespace ZoneModStudio.Core.Records
 {
     // The drafting rules a loot table must hold to be more than a list of names
-    // (doc/10-rules.md section 10). A chance preempts every weight after it, so
+    // A chance preempts every weight after it, so
     // chances come first; AmmoMin/MaxCount replace Min/MaxCount outright; a
     // weight of 0 is refused; a sub-category names a generator, an item
     // category names an item.

@@ -16,7 +16,7 @@ namespace ZoneModStudio.Core.Records
 	/// the design; keep the weapon-fork UI bars consistent. Nothing is written to disk here (B does).</summary>
 	public static class OwnEdit
 	{
-		/// <summary>spec §1.3 + the shadow reservation: refuse a record another mod already clones or one
+		/// <summary>Refuse a record another mod already clones or one
 		/// already shadowed by a loose file (E41), then draw a fresh own_… and clone its donor.</summary>
 		public static OwnRecord Create(Project p, GameIndex gi, Record donor, string uk, string en,
 			SidUniverse u)
@@ -53,7 +53,7 @@ namespace ZoneModStudio.Core.Records
 			Record d = DonorRecord(gi, r);
 			return d == null ? null : (CfgNode)gi.Tree(d);
 		}
-		/// <summary>spec §2.1: the donor's own effects, exactly those.</summary>
+		/// <summary>The donor's own effects, exactly those.</summary>
 		public static List<OwnPart> Effects(GameIndex gi, OwnRecord r)
 		{
 			var list = new List<OwnPart>();
@@ -108,7 +108,7 @@ namespace ZoneModStudio.Core.Records
 			foreach (OwnPart p in Effects(gi, r)) if (p.Rec == rec) return p.Tree;
 			return null;
 		}
-		/// <summary>The value the donor has right now — read at open, not at pack (spec §1.5).</summary>
+		/// <summary>The value the donor has right now — read at open, not at pack.</summary>
 		public static string Vanilla(GameIndex gi, OwnRecord r, string rec, IList<string> path)
 		{
 			CfgNode t = PartTree(gi, r, rec);
@@ -125,7 +125,7 @@ namespace ZoneModStudio.Core.Records
 		}
 		/// <summary>Set one field (every occurrence of it). The integer check runs on every set — hand-edited
 		/// JSON can't sneak a 11.5; an amount outside the range refuses the one record, not the whole
-		/// application (spec §2.3). A lock partner moves by the same fraction.</summary>
+		/// application. A lock partner moves by the same fraction.</summary>
 		public static void Set(GameIndex gi, OwnRecord r, OwnFieldDef d, string rec, double stored)
 		{
 			foreach (string[] path in PathsOf(d))
@@ -150,7 +150,7 @@ namespace ZoneModStudio.Core.Records
 			if (WeaponSpec.IsWeapon(r)) UpdateBars(gi, r);
 			SyncForks(gi, r);
 		}
-		/// <summary>spec §2.3 locks: the partner is edited in the same proportion, or not at all. When the
+		/// <summary>Locks: the partner is edited in the same proportion, or not at all. When the
 		/// partner would end at its vanilla value, its override goes.</summary>
 		static void SetLinked(GameIndex gi, OwnRecord r, OwnFieldDef d, double stored)
 		{
@@ -172,7 +172,7 @@ namespace ZoneModStudio.Core.Records
 			if (pa == want) r.RemoveField(d.LinkRec, d.LinkPath);
 			else r.SetField(d.LinkRec, d.LinkPath, OwnFields.KindFor(dp, partner), want, partner, d.LinkId);
 		}
-		/// <summary>The two UI bars (§2.4, in the weapon's own «Damage UI» UX): they show other numbers than
+		/// <summary>The two UI bars (in the weapon's own «Damage UI» UX): they show other numbers than
 		/// the damage and rate values, so they follow them — proportionally when the donor shows the pair.
 		/// Derived after every change to a damage/rate value or a mode; only a real, non-vanilla value is
 		/// kept as an override (a kept vanilla override would over-pin the weapon to its current parts).</summary>
@@ -241,7 +241,7 @@ namespace ZoneModStudio.Core.Records
 			if (d.PairPath != null) paths.Add(d.PairPath);
 			return paths;
 		}
-		/// <summary>spec §1.4: the fork block always mirrors the parts the record edits, its identity rows
+		/// <summary>The fork block always mirrors the parts the record edits, its identity rows
 		/// are the ones the parts have at the moment of writing, and unused forks are marked off.</summary>
 		public static void SyncForks(GameIndex gi, OwnRecord r)
 		{
@@ -298,7 +298,7 @@ namespace ZoneModStudio.Core.Records
 			}
 			return list;
 		}
-		/// <summary>spec §1.6 — which packs the project's records will need at install: for now, DLC1.
+		/// <summary>Which packs the project's records will need at install: for now, DLC1.
 		/// An item whose whereabouts or whose own donor is dlc1-only, with some donor evidence for it.</summary>
 		public static List<string> NeedsPacks(Project p, GameIndex gi)
 		{
@@ -357,7 +357,7 @@ namespace ZoneModStudio.Core.Records
 			// The list is empty or holds only "DLC1", at most once.
 			return packs;
 		}
-		/// <summary>spec §1.6/§4.2 — would THIS weapon need DLC1 at install? A weapon whose parts, built-in
+		/// <summary>Would THIS weapon need DLC1 at install? A weapon whose parts, built-in
 		/// attachments or chosen magazine are dlc1-only; an ammo is DLC1 only when a vanilla chambering
 		/// it fits is dlc1-only.</summary>
 		public static bool WeaponNeedsDlc(GameIndex gi, Project p, OwnRecord r)

@@ -6,7 +6,7 @@ using ZoneModStudio.Core.World;
 namespace ZoneModStudio.Core.Records
 {
 	/// <summary>cross-cutting per-project hooks: the old-build detection and
-	/// do-the-records-differ-from-what-is-in-the-mod-yet (§1.10/§4.11)</summary>
+	/// do-the-records-differ-from-what-is-in-the-mod-yet</summary>
 	public static class OwnInstall
 	{
 		public static bool HasClones(Project p)

@@ -5,7 +5,7 @@ using ZoneModStudio.Core.Model;
 namespace ZoneModStudio.Core.Records
 {
     // one part of a record, already resolved to the file that carries it in the
-    // game (doc/10-rules.md 3.2): for a game record its own bin, for a record
+    // game: for a game record its own bin, for a record
     // this mod added before its file in the file this one would open into
     public sealed class OwnPart
     {

@@ -13,14 +13,14 @@ namespace ZoneModStudio.Core.Records
 	/// <summary>pure queries over the project's records — no I/O here</summary>
 	public static class RecordLayer
 	{
-		/// <summary>spec §1.10: one Studio layer file per project — package it as studio:&lt;modKey&gt;:&lt;sid&gt; so its
+		/// <summary>One Studio layer file per project — package it as studio:&lt;modKey&gt;:&lt;sid&gt; so its
 		/// sids clash with no other mod and hide under the mod's remaining loads</summary>
 		public static string StudioRef(Project p, OwnRecord r)
 		{
 			// Example: mod key "m" and sid "own_x" give "studio:m:own_x".
 			return "studio:" + p.ModKey + ":" + r.Sid;
 		}
-		/// <summary>spec §4.11 — what would this record's record set say RIGHT NOW: an item record set
+		/// <summary>What would this record's record set say RIGHT NOW: an item record set
 		/// with every cross-record link overlaid — the gun's lines in the magazine and in the holding
 		/// places' stock — else the donor's set; null when neither can be built</summary>
 		public static CfgNode Tree(Project p, GameIndex gi, OwnRecord r)
@@ -47,12 +47,12 @@ namespace ZoneModStudio.Core.Records
 					ar["where"] = new List<object>();
 					l.Add(ar);
 				}
-			// the cross-record overlay lives in the project-level planning (WEAPON-1), tree or no tree
+			// the cross-record overlay lives in the project-level planning, tree or no tree
 			OwnPlannedRoot p0 = NewRecords.Plan(sub, gi).Roots.Find(x => x.Role == "item" && x.RecordId == r.Id);
 			// Only this record's item root counts. No such root gives null.
 			return p0 == null ? null : RecordCheck.Apply(p0.Base, p0.Node);
 		}
-		/// <summary>spec §1.8: did what the record is built on change underneath it</summary>
+		/// <summary>Did what the record is built on change underneath it</summary>
 		public static string State(GameIndex gi, OwnRecord r, out string note)
 		{
 			note = null;
@@ -75,7 +75,7 @@ namespace ZoneModStudio.Core.Records
 			}
 			return "ok";
 		}
-		/// <summary>spec §1.2 — project search: name in any language typed (case/accent-folded), plus the
+		/// <summary>Project search: name in any language typed (case/accent-folded), plus the
 		/// technical sid when the technical mode is on</summary>
 		public static List<OwnRecord> Search(Project p, string query, bool technical)
 		{
@@ -100,12 +100,12 @@ namespace ZoneModStudio.Core.Records
 			return arr;
 		}
 		/// <summary>Where an own record stands, one short line — name and where it is sold/kept
-		/// (spec §4.2 Running.Item, §1.8)</summary>
+		/// </summary>
 		public static string Line(GameIndex gi, OwnRecord r, string lang)
 		{
 			return Line(gi, null, r, lang);
 		}
-		/// <summary>where a project record is sold — spec §1.2. Traders and the stashes that hold it; "nowhere" text when nowhere yet.</summary>
+		/// <summary>where a project record is sold. Traders and the stashes that hold it; "nowhere" text when nowhere yet.</summary>
 		public static string Where(Project p, JObject rec, string lang)
 		{
 			var parts = new List<string>();
@@ -131,7 +131,7 @@ namespace ZoneModStudio.Core.Records
 			}
 			return string.Format(Strings.Get(lang, "own.line.item"), Quotes.Inner(r.Display(lang), lang), Quotes.Inner(dn, lang), Where(p, r.Raw, lang));
 		}
-		/// <summary>spec §4.2 Running.Item (WEAPON-3) — the designed count cue: nothing sells it and nothing holds it</summary>
+		/// <summary>The designed count cue: nothing sells it and nothing holds it</summary>
 		public static bool Nowhere(Project p, JObject rec)
 		{
 			return WhereOps.Traders(rec).Count == 0 && (p == null || StashOps.Holding(p, rec.Str("id")).Count == 0);
@@ -140,7 +140,7 @@ namespace ZoneModStudio.Core.Records
 		{
 			return Nowhere(p, rec) ? Strings.Get(lang, "own.check.nowhere") : Where(p, rec, lang);
 		}
-		/// <summary>spec §4.6 — text markup guards typographic marks</summary>
+		/// <summary>Text markup guards typographic marks</summary>
 		public static string Inner(string s)
 		{
 			// Guillemets become „ and “, so a name never carries the marks the line templates put
@@ -156,7 +156,7 @@ namespace ZoneModStudio.Core.Records
 			string tr = n.ToString(CultureInfo.InvariantCulture) + " " + Plural.Pick(lang, n, Strings.Get(lang, "own.forms.trader"));
 			return string.Format(Strings.Get(lang, "own.line.addition"), dn, tr);
 		}
-		/// <summary>spec WEAPON-3: one line of any addition — a weapon also names its calibre, which is what
+		/// <summary>One line of any addition — a weapon also names its calibre, which is what
 		/// tells two addition spellings of one gun apart</summary>
 		public static string AdditionLine(GameIndex gi, Project p, JObject rec, string lang)
 		{
@@ -170,7 +170,7 @@ namespace ZoneModStudio.Core.Records
 			string tr = n.ToString(CultureInfo.InvariantCulture) + " " + Plural.Pick(lang, n, Strings.Get(lang, "own.forms.trader"));
 			return string.Format(Strings.Get(lang, "own.line.addition.for"), Quotes.Inner(dn, lang), tr, Quotes.Inner(cal, lang));
 		}
-		/// <summary>spec arch §4.2 Running.Item — the records in THIS project that sit on the donor at hand</summary>
+		/// <summary>The records in THIS project that sit on the donor at hand</summary>
 		public static List<string> ProvenanceFor(Project p, Record vanilla, string lang)
 		{
 			var list = new List<string>();
@@ -187,7 +187,7 @@ namespace ZoneModStudio.Core.Records
 		}
 	}
 
-	/// <summary>spec §1.10 — every sid has ONE owner: project records, the game, and other installed mods</summary>
+	/// <summary>Every sid has ONE owner: project records, the game, and other installed mods</summary>
 	public sealed class SidHolder
 	{
 		public string Kind;

@@ -11,7 +11,7 @@ using ZoneModStudio.Core.World;
 namespace ZoneModStudio.Core.Records
 {
     // Proves a record plan before anything is written, each rule in its words
-    // and over the whole plan (doc/10-rules.md 7.12). Nothing here writes: the
+    // and over the whole plan. Nothing here writes: the
     // game index only says which game bin holds a file this mod claims.
     public static class RecordCheck
     {
@@ -97,7 +97,7 @@ namespace ZoneModStudio.Core.Records
                     problems.Add("rule 1: " + f.Path + " holds a forbidden token");
             }
 
-            // rule 7: the new pack loads after every own record edit (doc/10-rules.md 5.4)
+            // rule 7: the new pack loads after every own record edit
             if (patches != null)
                 foreach (var pf in patches.Files.Values)
                     foreach (var nf in plan.Files.Values)
@@ -180,7 +180,7 @@ namespace ZoneModStudio.Core.Records
             // counts as a sibling.
             if (gi == null || !path.EndsWith(".cfg", StringComparison.OrdinalIgnoreCase)) return false;
             string bnr = path.Substring(0, path.Length - 4);
-            // an edition pack matches its layer under any name (doc/10-rules.md 5.1, 7.7)
+            // an edition pack matches its layer under any name
             if (!Packs.TrySplit(bnr, out lyr, out rel)) return false;
             // Only the presence of a hash for that layer and relative path matters; its value is
             // not compared.
@@ -190,7 +190,7 @@ namespace ZoneModStudio.Core.Records
         // one root over its reference: its whole text stands on its own (rule 3),
         // its reference resolves to a real game record (rule 4), and its node is
         // its reference's node rewritten over that reference, so it differs from
-        // its referent's node by exactly its own leaf ({base;replace}, doc/10-rules.md 3.8)
+        // its referent's node by exactly its own leaf ({base;replace})
         private static void CheckRoot(OwnPlannedRoot r, RecordPlan plan, GameIndex gi,
                                       Dictionary<string, HashSet<string>> own, List<string> problems)
         {
@@ -490,7 +490,7 @@ namespace ZoneModStudio.Core.Records
             }
         }
 
-        // a game item or container a root names (doc/10-rules.md 3.8)
+        // a game item or container a root names
         static void CheckSid(string sid, string group, GameIndex gi, Dictionary<string, HashSet<string>> own, bool dlcOk, string root, List<string> problems)
         {
             // A null group, an empty value, and the placeholders "empty", "None" and "Empty" are

@@ -18,17 +18,17 @@ namespace ZoneModStudio.Core.Records
         public readonly List<WrittenRecord> Records = new List<WrittenRecord>();
         public readonly SortedDictionary<string, string[]> Texts = new SortedDictionary<string, string[]>(System.StringComparer.Ordinal);   // key=value lines, the .locres
         public readonly List<string> NeedsPacks = new List<string>();
-        public readonly List<AddBlock> AddBlocks = new List<AddBlock>();      // trap.md, stash.md
-        public readonly List<StashRecord> Stashes = new List<StashRecord>();   // stash.md
-        public readonly WorldPlan World = new WorldPlan();                      // world.md
+        public readonly List<AddBlock> AddBlocks = new List<AddBlock>();
+        public readonly List<StashRecord> Stashes = new List<StashRecord>();
+        public readonly WorldPlan World = new WorldPlan();
         public string SidecarPath;            // the box's doors, when anything is registered
         public byte[] Sidecar;                // its bytes; null when the plan has no doors
         /// <summary>
         /// Matched ignoring case, unlike the ordinal collections around it.
         /// </summary>
-        public readonly HashSet<string> ForkUpgrades = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);   // modification.md
-        public readonly List<WeaponPlanned> Weapons = new List<WeaponPlanned>();   // weapon.md
-        public readonly List<string> AmmoPairs = new List<string>();               // ammo-projectile.md: every (magazine, ammo type) replication
+        public readonly HashSet<string> ForkUpgrades = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        public readonly List<WeaponPlanned> Weapons = new List<WeaponPlanned>();
+        public readonly List<string> AmmoPairs = new List<string>();               // every (magazine, ammo type) replication
         public readonly List<string> AmmoSetups = new List<string>();              // every SIDMod created one SetupAmmununitionData for
         public readonly List<string> WeaponBases = new List<string>();             // the pre-installed equipped states the model meshes are checked against
         public readonly Dictionary<string, ModelCfg> Models = new Dictionary<string, ModelCfg>(System.StringComparer.Ordinal); // model.cfg in plan order; values may be null when pending

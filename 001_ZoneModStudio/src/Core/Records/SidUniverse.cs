@@ -14,9 +14,9 @@ using ZoneModStudio.Core.World;
 
 namespace ZoneModStudio.Core.Records
 {
-    /// <summary>N17: SID-uniqueness "with group type" — two records clash only in the same
+    /// <summary>SID-uniqueness "with group type" — two records clash only in the same
     /// type, so cross-type reuse is fine. The universe is the BASE package + installed mods +
-    /// every project's own SIDs; the authority check stays with M04% (loader, enable.py).</summary>
+    /// every project's own SIDs; the authority check stays with the loader (enable.py).</summary>
     public sealed class SidUniverse
     {
         public GameIndex Index;
@@ -32,7 +32,7 @@ namespace ZoneModStudio.Core.Records
         public readonly Dictionary<string, SidHolder> Factions =
             new Dictionary<string, SidHolder>(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>Weapon pairs already taken by another project or an installed mod (N11).</summary>
+        /// <summary>Weapon pairs already taken by another project or an installed mod.</summary>
         public readonly Dictionary<string, SidHolder> AmmoPairs =
             new Dictionary<string, SidHolder>(StringComparer.Ordinal);
 
@@ -44,7 +44,7 @@ namespace ZoneModStudio.Core.Records
 
         /// <summary>Pairs a mod pak's own weapon definitions declare — ammo and child-ammo
         /// rows, so an import into a project that already built them is caught at import
-        /// time instead of at validate (sweep C: C46 was the only thing guarding this).</summary>
+        /// time instead of at validate.</summary>
         public static List<string> ForeignAmmoPairs(PakLeavesDetailed d, GameIndex gi) {
             var outp = new List<string>();
             foreach (var r in d.Roots) {
@@ -59,7 +59,7 @@ namespace ZoneModStudio.Core.Records
                 // candidate.
                 if (at == null && cal == null) continue;
                 if (at == null || cal == null) {
-                    // One leaf alone (sweep H H63): a child-ammo clone inherits the other —
+                    // One leaf alone: a child-ammo clone inherits the other —
                     // resolve the parent's value so a partial def still lands its clashable
                     // (caliber,type) pair instead of silently not clashing.
                     if (gi != null && d.RefKeys.TryGetValue(r, out string parent)) {
@@ -80,7 +80,7 @@ namespace ZoneModStudio.Core.Records
         }
 
         /// <summary>A faction name is taken only by another faction — SIDs may be reused
-        /// across types (the folder model; enable.py enforces the real FG1 authority).</summary>
+        /// across types (the folder model; enable.py enforces the real authority).</summary>
         public void AddFaction(string name, SidHolder who) {
             if (string.IsNullOrEmpty(name) || Factions.ContainsKey(name)) return;
             // Only a holder that is actually stored gets its Sid stamped. A name that is already
@@ -120,8 +120,8 @@ namespace ZoneModStudio.Core.Records
         public SidHolder Find(string group, string sid) =>
             byType.TryGetValue(TypeOf(group), out var m) && m.TryGetValue(sid ?? "", out var h) ? h : null;
 
-        /// <summary>group → every SID taken in it — hashed once for the M18 section
-        /// (build-perf properties-panel sweep H57: was a linear Find per section record).</summary>
+        /// <summary>group → every SID taken in it — hashed once for the section
+        /// (was a linear Find per section record).</summary>
         public Dictionary<string, HashSet<string>> Types() {
             // These are copies, so later Adds do not show up in a dictionary already returned.
             var o = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
@@ -182,7 +182,7 @@ namespace ZoneModStudio.Core.Records
             }
             foreach (var ap in ForeignAmmoPairs(d, Index))
                 AddAmmoPair(ap, new SidHolder { Kind = "mod", Name = modName });
-            // sweep M152: an installed mod's own faction names join the N17 universe — a
+            // An installed mod's own faction names join the universe — a
             // project naming its fork the same is caught here (did-you-mean), not just when
             // the colliding mod is REMOVED and the cascade dangles.
             int from = World.Files.Count;
@@ -201,7 +201,7 @@ namespace ZoneModStudio.Core.Records
         public void AddProject(Project other) {
             string title = ProjectTitle(other);
             foreach (var o in other.Records) {
-                // sweep M152: a WORLD project contributes its own fork SIDs (anchor + link
+                // A WORLD project contributes its own fork SIDs (anchor + link
                 // markers) AND faction names. plan.Errors is always empty from the gather —
                 // the parser never throws.
                 if (WorldKinds.Is(o.Str("kind"))) {
@@ -234,15 +234,15 @@ namespace ZoneModStudio.Core.Records
                     var fsid = fk == null ? null : fk.Str("sid");
                     Add(WeaponKinds.GroupOf(fr), fsid, new SidHolder { Kind = "project", Name = title, ProjectId = other.Id });
                 }
-                // N11: add-only ammo contributes its caliber→type pair.
+                // Add-only ammo contributes its caliber→type pair.
                 if (WeaponSpec.IsAmmo(def) && WeaponSpec.AmmoType(def) != null && Index != null) {
                     string c = WeaponSpec.EffectiveCaliber(Index, def);
                     if (c != null) AddAmmoPair(WeaponCatalog.PairKey(c, WeaponSpec.AmmoType(def)),
                         new SidHolder { Kind = "project", Name = title, ProjectId = other.Id });
                 }
                 // Every NAMED effect link is another project's SID when it is a fork
-                // (sweep jinx K20: the hardcoded Firing/State/Projectile trio missed a
-                // pick on a Shoot-only clone and C49 then counted it orphan).
+                // (the hardcoded Firing/State/Projectile trio missed a
+                // pick on a Shoot-only clone, which was then counted orphan).
                 foreach (var a in def.Fields) {
                     if (a.Rec != null && a.Rec.StartsWith("effect:", StringComparison.Ordinal)) {
                         // "effect:" is seven characters, so "effect:3" gives x = 3. A non-numeric
@@ -326,7 +326,7 @@ namespace ZoneModStudio.Core.Records
         }
 
         /// <summary>(sid, group, kind, name, projectId) for every planned root that clashes
-        /// with a DIFFERENT holder in the same type. Pure — Validation's B03 reports these
+        /// with a DIFFERENT holder in the same type. Pure — validation reports these
         /// and Ensure throws on the first.</summary>
         public static List<string[]> Clashes(RecordPlan plan, SidUniverse u) {
             var outp = new List<string[]>();

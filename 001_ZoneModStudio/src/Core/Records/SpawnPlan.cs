@@ -7,9 +7,9 @@ using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.Core.Records
 {
-    /// <summary>One stagingspawnpos row (T09: stride by count, no trailer). X/Y/Z/Yaw are
+    /// <summary>One stagingspawnpos row (stride by count, no trailer). X/Y/Z/Yaw are
     /// world-space meters; Sx/Sy/Sz is ProtectZone WORLD: X droped size, Y droped height,
-    /// Z height decrease. The Dry bit (bit 2) is ECO3p1 — absent, dry spawns fall to ground.</summary>
+    /// Z height decrease. The Dry bit (bit 2) — absent, dry spawns fall to ground.</summary>
     public sealed class SpawnRow
     {
         public byte Type;

@@ -10,12 +10,12 @@ using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.Core.World
 {
-    /// <summary>Problems, commits, lines and staging for the five world kinds (SPEC 19.5).</summary>
+    /// <summary>Problems, commits, lines and staging for the five world kinds.</summary>
     public static class WorldOps
     {
         public const int MaxShared = 50;
 
-        /// <summary>null when <paramref name="rec"/> can be built (SPEC 19.7 "If a sid is gone").</summary>
+        /// <summary>null when <paramref name="rec"/> can be built.</summary>
         public static string Problem(GameIndex gi, WorldData wd, Project p, JObject rec,
             Proof.GateView v, IList<string[]> otherCells)
         {
@@ -71,7 +71,7 @@ namespace ZoneModStudio.Core.World
             }
         }
 
-        /// <summary>Name first; record text for the open 3 and 4; the kind's name for the rest (SPEC 19.7).</summary>
+        /// <summary>Name first; record text for the open 3 and 4; the kind's name for the rest.</summary>
         public static string Title(GameIndex gi, Project p, JObject rec, string lang)
         {
             switch (rec.Str("kind"))
@@ -135,7 +135,7 @@ namespace ZoneModStudio.Core.World
             return Strings.Get(lang, "own.newer");
         }
 
-        /// <summary>Records that leave state behind: the file cannot be put back, only discarded (SPEC 19 bullet 4).</summary>
+        /// <summary>Records that leave state behind: the file cannot be put back, only discarded.</summary>
         public static bool LeavesState(JObject rec)
         {
             switch (rec.Str("kind"))
@@ -169,7 +169,7 @@ namespace ZoneModStudio.Core.World
             return n;
         }
 
-        /// <summary>The mechanism names a record's build uses; used by QA (SPEC 19.5) and rule 7 / R13.</summary>
+        /// <summary>The mechanism names a record's build uses; used by QA and rule 7.</summary>
         public static List<string> Mechanisms(JObject rec)
         {
             var m = new List<string>();
@@ -208,7 +208,7 @@ namespace ZoneModStudio.Core.World
             return m;
         }
 
-        /// <summary>The records Revive resets to Planned (R13): built answers reached one switch earlier.</summary>
+        /// <summary>The records Revive resets to Planned: built answers reached one switch earlier.</summary>
         public static bool QuestDriven(JObject rec)
         {
             switch (rec.Str("kind"))
@@ -258,7 +258,7 @@ namespace ZoneModStudio.Core.World
             return null;
         }
 
-        /// <summary>Build and receipt refuse while any world record uses a failed mechanism (SPEC 19.5, 19.11).</summary>
+        /// <summary>Build and receipt refuse while any world record uses a failed mechanism.</summary>
         public static void EnsureGates(Project p, Proof.GateView v)
         {
             // This check skips switched-off zones, and it throws E21 before any E36 below.
@@ -280,7 +280,7 @@ namespace ZoneModStudio.Core.World
         }
         public static string Id(JObject rec) { return rec == null ? null : rec.Str("id"); }
 
-        /// <summary>Centimeters shown as whole meters (SPEC 19.1: every world distance is rounded to whole meters).</summary>
+        /// <summary>Centimeters shown as whole meters (every world distance is rounded to whole meters).</summary>
         public static string Meters(double cm, string lang)
         {
             // lang is not used. Math.Round rounds halves to even: 250 cm shows "2", 350 cm shows

@@ -5,7 +5,7 @@ using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.Core.World
 {
-    /// <summary>The height rules a1, a4 and v use, as one answer for seats and arrivals (SPEC 19.6).</summary>
+    /// <summary>The height rules a1, a4 and v use, as one answer for seats and arrivals.</summary>
     public static class WorldPlaces
     {
         public const double NearCm = 800;              // Seat and Volume
@@ -15,7 +15,7 @@ namespace ZoneModStudio.Core.World
         /// <summary>
         /// 200 m.
         /// </summary>
-        public const double HostileCm = 20000;         // consequence 38
+        public const double HostileCm = 20000;
         public const double AnomalyRefuseCm = 2000;
         public const double AnomalyCautionCm = 6000;
         public const double HazardCm = 3000;
@@ -25,7 +25,7 @@ namespace ZoneModStudio.Core.World
         /// </summary>
         public static readonly string[] GroundCas = { "CA_stand", "CA_sit_ground", "CA_lie_ground" };
 
-        /// <summary>A ground pose: standing, sitting or lying on the ground, sitting variants included (SPEC 19.6).</summary>
+        /// <summary>A ground pose: standing, sitting or lying on the ground, sitting variants included.</summary>
         public static bool IsGroundCa(SpawnRow r)
         {
             if (r.TypeName != "ContextualAction") return false;
@@ -34,7 +34,7 @@ namespace ZoneModStudio.Core.World
             return false;
         }
 
-        /// <summary>A human pose, which ends with the owner leaving the seat; watching and aiming hold nobody (SPEC 19.6).</summary>
+        /// <summary>A human pose, which ends with the owner leaving the seat; watching and aiming hold nobody.</summary>
         public static bool IsHumanCa(SpawnRow r)
         {
             if (r.TypeName != "ContextualAction" || !r.Proto.StartsWith("CA_", StringComparison.Ordinal)) return false;
@@ -54,7 +54,7 @@ namespace ZoneModStudio.Core.World
             return new HeightResult { Rule = "near", Z = r.Z, Distance = d, Row = r };
         }
 
-        /// <summary>Rule a1 at 800; 6 is rule a1 at 3000 measured farther than 800 (SPEC 19.6).</summary>
+        /// <summary>Rule a1 at 800; 6 is rule a1 at 3000 measured farther than 800.</summary>
         public static HeightResult Arrival(SpawnPosIndex idx, double x, double y)
         {
             HeightResult h = Ground(idx, x, y, NearCm);
@@ -70,7 +70,7 @@ namespace ZoneModStudio.Core.World
             return new HeightResult { Rule = "a1far", Z = h.Z + LiftCm, Distance = h.Distance, Row = h.Row };
         }
 
-        /// <summary>The nearest ground action within 800 (SPEC 19.6).</summary>
+        /// <summary>The nearest ground action within 800.</summary>
         public static HeightResult Seat(SpawnPosIndex idx, double x, double y)
         {
             if (idx == null) return null;
@@ -87,7 +87,7 @@ namespace ZoneModStudio.Core.World
             return h == null ? null : new HeightResult { Rule = "v", Z = h.Z, Distance = h.Distance, Row = h.Row };
         }
 
-        /// <summary>Pairs within radius, nearest first (SPEC 19.6 consequences 3, 6, 38-41).</summary>
+        /// <summary>Pairs within radius, nearest first.</summary>
         public static List<KeyValuePair<double, SpawnRow>> Near(SpawnPosIndex idx, double x, double y,
             double radius, Func<SpawnRow, bool> filter)
         {
@@ -106,20 +106,20 @@ namespace ZoneModStudio.Core.World
             return out_;
         }
 
-        /// <summary>Consequence 40: anomalies and active respawning lairs.</summary>
+        /// <summary>Anomalies and active respawning lairs.</summary>
         public static List<KeyValuePair<double, SpawnRow>> Hazards(SpawnPosIndex idx, double x, double y, double radius)
         {
             return Near(idx, x, y, radius, r => r.TypeName == "Anomaly" || (r.TypeName == "LairSpawner" && r.Active));
         }
 
-        /// <summary>Sites with navigation support: human actions and items inside 4000 (SPEC 19.6).</summary>
+        /// <summary>Sites with navigation support: human actions and items inside 4000.</summary>
         public static int NavSupport(SpawnPosIndex idx, double x, double y)
         {
             return Near(idx, x, y, NavRadiusCm, r => IsHumanCa(r) || r.TypeName == "Item"
                 || r.TypeName == "PackOfItems" || r.TypeName == "ItemContainer").Count;
         }
 
-        /// <summary>Consequence 38: active lairs whose faction is at or below -800 toward the player.</summary>
+        /// <summary>Active lairs whose faction is at or below -800 toward the player.</summary>
         public static List<KeyValuePair<double, SpawnRow>> HostileLairs(SpawnPosIndex idx, WorldData wd,
             string faction, double x, double y)
         {

@@ -13,10 +13,10 @@ using ZoneModStudio.Core.Text;
 namespace ZoneModStudio.Core.World
 {
     /// <summary>
-    /// Component P's writer, handed to its Planner (SPEC 19: "Files this component adds are ZMS_World.txt
-    /// (DLC files instead when the build uses DLC records: every file of one build uses one game root folder)"
-    /// and "its Planner hooks; the new sids go into the same RecordPlan"). Owns the WorldSids step 8 calls
-    /// for and the world file content step 10 emits; every kind's Plan is delegated to its *Writer, the same
+    /// The world records' writer, handed to the record planner: the files it adds are ZMS_World.txt
+    /// (DLC files instead when the build uses DLC records: every file of one build uses one game root folder),
+    /// and its new sids go into the same RecordPlan. Owns the WorldSids SidUniverse calls for
+    /// and the world file content NewRecords.Plan emits; every kind's Plan is delegated to its *Writer, the same
     /// split the Save panel uses (rule 8).
     /// </summary>
     public static class WorldPlanner
@@ -44,9 +44,9 @@ namespace ZoneModStudio.Core.World
         }
 
         /// <summary>
-        /// A record's display text into both window languages, so either reads (SPEC 19.1: a build carries
+        /// A record's display text into both window languages, so either reads (a build carries
         /// each window language the user typed). Runs at build, so an over-budget string is an internal
-        /// defect caught here rather than a crash at open (B4 class; step 8 re-checks).
+        /// defect caught here rather than a crash at open.
         /// </summary>
         public static void Text(RecordPlan plan, string key, string uk, string en, bool name)
         {
@@ -62,7 +62,7 @@ namespace ZoneModStudio.Core.World
             plan.World.TextKeys.Add(key);
         }
 
-        /// <summary>Every kind's file part; returns true when DLC records are used (SPEC 19: game root f_1 only when DLC is installed).</summary>
+        /// <summary>Every kind's file part; returns true when DLC records are used (game root f_1 only when DLC is installed).</summary>
         public static bool Plan(RecordPlan plan, Project p, GameIndex gi, WorldEnv env)
         {
             // With no world records this returns before WorldData is required.
@@ -110,7 +110,7 @@ namespace ZoneModStudio.Core.World
             return false;
         }
 
-        /// <summary>Step 10's piece: Safe removal stubs and world additions into ZMS_World.txt (SPEC 19, 19.7).</summary>
+        /// <summary>Safe removal stubs and world additions into ZMS_World.txt.</summary>
         public static void Emit(RecordPlan plan)
         {
             foreach (ElemBlock b in plan.World.Blocks)
@@ -126,7 +126,7 @@ namespace ZoneModStudio.Core.World
             }
             foreach (NewRecordFile f in plan.Files.Values)
             {
-                if (f.Part != "add") continue;                                        // Traders' file belongs to Component Q
+                if (f.Part != "add") continue;                                        // Traders' file belongs elsewhere
                 var nodes = new List<PatchNode>();
                 var render = new Dictionary<string, PatchNode>(StringComparer.Ordinal);   // one root element at a time (NPCPrototypes)
                 var merged = new HashSet<string>(StringComparer.Ordinal);
@@ -157,7 +157,7 @@ namespace ZoneModStudio.Core.World
             }
         }
 
-        /// <summary>Step 8: sids WorldSids exposes read here (nothing is created): kind-specific; empty when the record is a new one (SPEC 19, step 8).</summary>
+        /// <summary>Sids WorldSids exposes read here (nothing is created): kind-specific; empty when the record is a new one.</summary>
         public static List<string[]> SidsOf(Project p, JObject rec)
         {
             var outList = new List<string[]>();

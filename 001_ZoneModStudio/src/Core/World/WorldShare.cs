@@ -6,7 +6,7 @@ using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.Core.World
 {
-    /// <summary>Component P's side of SPEC 19 R11 (export/receive), kept outside WorldOps.</summary>
+    /// <summary>The world records' side of export/receive, kept outside WorldOps.</summary>
     public static class WorldShare
     {
         /// <summary>A sent record never carries the sender's sids: the receiver's build decides them.</summary>
@@ -20,7 +20,7 @@ namespace ZoneModStudio.Core.World
             c.Remove("off");
         }
 
-        /// <summary>A Project with no path and no history, the receive preview's diagnostic (SPEC 19.1).</summary>
+        /// <summary>A Project with no path and no history, the receive preview's diagnostic.</summary>
         public static Project Scratch(IEnumerable<JObject> records)
         {
             Project p = Project.Create("WorldShareCheck", "", "", "");
@@ -30,7 +30,7 @@ namespace ZoneModStudio.Core.World
             return p;
         }
 
-        /// <summary>The export/receive refusal for a world record (SPEC 19 bullets 6-7, 37), both components.</summary>
+        /// <summary>The export/receive refusal for a world record, both components.</summary>
         public static string Refusal(JObject raw, GameIndex gi, Project scratch)
         {
             WorldData wd = WorldData.Of(gi);
@@ -45,7 +45,7 @@ namespace ZoneModStudio.Core.World
                 ?? WorldSpawns.Refusal(WorldSpawns.TryLoad(gi), own);
         }
 
-        /// <summary>"own.sid.taken" naming the holder when a received record's sid is taken locally (SPEC 19 bullet 37).</summary>
+        /// <summary>"own.sid.taken" naming the holder when a received record's sid is taken locally.</summary>
         public static string Clash(JObject raw, SidUniverse u, out SidHolder who)
         {
             who = null;
@@ -60,7 +60,7 @@ namespace ZoneModStudio.Core.World
             return null;
         }
 
-        /// <summary>A received world record is built from a clean Planned copy (SPEC 19 bullet 35).</summary>
+        /// <summary>A received world record is built from a clean Planned copy.</summary>
         public static void Receive(Project p, GameIndex gi, JObject raw)
         {
             // raw is changed in place; only sids and retired are removed here, while Strip also
