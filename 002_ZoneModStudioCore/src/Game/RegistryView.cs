@@ -8,7 +8,7 @@ using ZoneModStudio.Core.Text;
 namespace ZoneModStudio.Core.Game
 {
     /// <summary>Hive → registry view, as strings so the UI/JSON never names Microsoft.Win32.
-    /// READ-ONLY: no write methods exist (safety #1).</summary>
+    /// READ-ONLY: no write methods exist.</summary>
     public interface IRegistryView
     {
         string GetString(string hive, string key, string value);

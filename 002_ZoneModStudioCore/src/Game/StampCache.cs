@@ -46,7 +46,7 @@ namespace ZoneModStudio.Core.Game
         public void Save() { if (file == null) return; Directory.CreateDirectory(Path.GetDirectoryName(file)); File.WriteAllBytes(file, Json.WriteBytes(data)); }
     }
 
-    /// <summary>safety #8: a running game stops Edit/Test.</summary>
+    /// <summary>A running game stops Edit/Test.</summary>
     public sealed class ProcessGuard
     {
         /// <summary>The game's process names.</summary>
@@ -77,7 +77,7 @@ namespace ZoneModStudio.Core.Game
             return names.Count == 0 ? GameProcesses : names;
         }
 
-        /// <summary>The running processes, right now (safety #8). Scans <see cref="Names"/>
+        /// <summary>The running processes, right now. Scans <see cref="Names"/>
         /// (defaults to <see cref="GameProcesses"/>).</summary>
         public IList<string> Names = DefaultNames();
         public List<string> Running()

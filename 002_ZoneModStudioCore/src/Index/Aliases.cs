@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using Text;
 
 /// <summary>
-/// The М1 GAME_ALIASES table as data: short search words → records (by
+/// The GAME_ALIASES table as data: short search words → records (by
 /// sid, exact key, or wildcard key) and class synonyms → object classes.
 /// Mock/search.js GAME_ALIASES + OBJECT_CLASS_WORDS.
 /// </summary>

@@ -30,7 +30,7 @@ public sealed class ClassStats
     private readonly Dictionary<string, List<Record>> pops = new Dictionary<string, List<Record>>(StringComparer.Ordinal);
     private ClassStats(GameIndex index) { gi = index; }
 
-    /// <summary>The record's card root (the H0 inheritance terminus): an
+    /// <summary>The record's card root (the inheritance terminus): an
     /// item prototype's `r_ancestor == the record itself` is the ROOT, not
     /// a variant of it — only a DIFFERENT ancestor makes its own class.</summary>
     public Record RootOf(Record r)
@@ -43,11 +43,11 @@ public sealed class ClassStats
 
     /// <summary>The record's class within its kind (HLSelector / ItemsManager /
     /// armor slot; "trader" for traders); null when the card does not read
-    /// (Waf18b's genuinely slotless presets) or the kind carries no class.</summary>
+    /// (genuinely slotless presets) or the kind carries no class.</summary>
     public string ClassOf(Record r)
     {
         if (r == null) return null;
-        Record root = RootOf(r);                           // H0: variants inherit the class — read once, on the root
+        Record root = RootOf(r);                           // variants inherit the class — read once, on the root
         switch (r.Kind)
         {
             case "weapon": return gi.ClassOf(root);
@@ -66,7 +66,7 @@ public sealed class ClassStats
     /// and their zero stock/price rows dilute every class range toward "flag".
     /// "Regular" = present in HLTraders.xml or at least one level's
     /// dynamic_trader section (the shipped TradePrototypes.xml entries top
-    /// out far below genuinely stocked shops — Waf17 iter79/80).</summary>
+    /// out far below genuinely stocked shops).</summary>
     public bool IsRegular(Record r) { Record root = gi.SameNameAncestor(r, "en"); return Present.Roles.Of(r, root ?? r).Key == "regular"; }
 
     /// <summary>The record's same-class population (cards of the same kind and

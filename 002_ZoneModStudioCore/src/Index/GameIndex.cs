@@ -65,8 +65,8 @@ namespace ZoneModStudio.Core.Index {
             return v;
         }
 
-        /// <summary>Body or head armor, from the effective slot value
-        /// (spec §18.1). Everything else — cloaks, backpacks — is null.</summary>
+        /// <summary>Body or head armor, from the effective slot value.
+        /// Everything else — cloaks, backpacks — is null.</summary>
         public string SlotOf(Record r) {
             if (r == null || r.Kind != "armor") {
                 return null;
@@ -123,7 +123,7 @@ namespace ZoneModStudio.Core.Index {
                             return viaChain;
                         }
                     }
-                    // No prefix anywhere on the chain -> ranged, DataModel §3.
+                    // No prefix anywhere on the chain -> ranged.
                     return "rifle";
                 case "armor": return "armor";
                 case "npc": return "npc";
@@ -571,7 +571,7 @@ namespace ZoneModStudio.Core.Index {
         }
 
         /// <summary>Topmost same-named ancestor of an inheriting copy, for a
-        /// search hit to show under (spec §12.2). Null when the row is itself
+        /// search hit to show under. Null when the row is itself
         /// a root, or its display name differs from every ancestor's.</summary>
         public Record SameNameAncestor(Record r, string lang) {
             if (r == null || (r.NameUk == null && r.NameEn == null)) {
@@ -764,7 +764,7 @@ namespace ZoneModStudio.Core.Index {
         }
 
         /// <summary>Every query word, at least three letters long, occurs
-        /// INSIDE some name word (spec §3.5/§16.3).</summary>
+        /// INSIDE some name word.</summary>
         static bool AllInsideWords(string[] name, List<string> q) {
             if (q.Count == 0 || name.Length == 0) {
                 return false;
@@ -812,7 +812,7 @@ namespace ZoneModStudio.Core.Index {
             string qj = Normalize(query);
             bool emptyQuery = qj.Length == 0;
 
-            // alias expansion (spec §16.3): a term an alias names (a brand of a
+            // alias expansion: a term an alias names (a brand of a
             // class) finds the whole class, as a ranked tier below exact matches
             var aliasIds = new HashSet<int>();
             var classSet = new HashSet<string>(System.StringComparer.Ordinal);
@@ -874,7 +874,7 @@ namespace ZoneModStudio.Core.Index {
                     continue;
                 }
                 // tallies come from the SAME candidate set as the hits, so a chip
-                // can never promise a group the list does not contain (spec §12.6)
+                // can never promise a group the list does not contain
                 string kind2 = r.Kind ?? "other";
                 int t1;
                 result.Counts.TryGetValue(kind2, out t1);
@@ -905,7 +905,7 @@ namespace ZoneModStudio.Core.Index {
                 }
                 // the kind is a CATEGORY membership filter even for an empty
                 // query: clicking a kind chip names ARMOR, so WEAPON rows
-                // must not replace it. No string search on this path (§12.6)
+                // must not replace it. No string search on this path
                 if (!emptyQuery || typedKind) {
                     // the kind is a category membership filter even for an
                     // empty query, so the hit list and the picked chip can
@@ -929,7 +929,7 @@ namespace ZoneModStudio.Core.Index {
                 int score = (a.Score / 100).CompareTo(b.Score / 100);
                 if (score != 0) return score;
                 // a same-named copy lists BEHIND the root it copies, both
-                // equal in basis -- never ahead of it (spec §12.2)
+                // equal in basis -- never ahead of it
                 score = a.Variant.CompareTo(b.Variant);
                 if (score != 0) return score;
                 // rows of the "info" class go after the others
@@ -939,7 +939,7 @@ namespace ZoneModStudio.Core.Index {
                 if (score != 0) return score;
                 // For an empty query the "match" is no text match at all, so
                 // the sort must be alphabetical on the display name -- the
-                // first screen is a rubricator, not a parser log (spec §12.2).
+                // first screen is a rubricator, not a parser log.
                 if (emptyQuery) {
                     score = string.Compare(a.Record.Display(lang), b.Record.Display(lang),
                         System.StringComparison.CurrentCultureIgnoreCase);
@@ -956,14 +956,14 @@ namespace ZoneModStudio.Core.Index {
                 result.Hits.RemoveRange(max, result.Hits.Count - max);
             }
             // corrective suggestions only for the common, cheap edits --
-            // a dropped letter or a swapped pair (spec §12.2, §16.3)
+            // a dropped letter or a swapped pair
             if (!emptyQuery && result.Count("all") == 0 && qj.Length >= 3) {
                 Suggest(q, lang, technical, result.Suggestions);
             }
             return result;
         }
 
-        /// <summary>Match level; -1 rejects. Tiers (spec §16.3): 0 key or sid
+        /// <summary>Match level; -1 rejects. Tiers: 0 key or sid
         /// · 1 name in the chosen language · 2 name in the other language
         /// · 3 the query is a class the record belongs to · 4 start of the
         /// chosen-language name · 5 an alias names the record · 6 every word
@@ -998,7 +998,7 @@ namespace ZoneModStudio.Core.Index {
                 }
             }
             // A query that IS its class is "considered", a term lower than a
-            // phrase a name has (spec §16.3). Every query word must be
+            // phrase a name has. Every query word must be
             // explained by some class; otherwise the word is a phrase and
             // the name has to carry it.
             bool wholeClassQuery = classSet.Count > 0 && q.Count > 0 && classTokens.Count == q.Count;
@@ -1076,7 +1076,7 @@ namespace ZoneModStudio.Core.Index {
         }
 
         /// <summary>Smallest total distance, each word matched to its closest
-        /// name word; -1 when any word is nowhere near (spec §16.3): one edit
+        /// name word; -1 when any word is nowhere near: one edit
         /// for a word up to 4 letters, two after that.</summary>
         static int Close(string[] name, List<string> q) {
             if (name.Length == 0 || q.Count == 0) {
@@ -1107,7 +1107,7 @@ namespace ZoneModStudio.Core.Index {
         }
 
         /// <summary>One pass with an empty query, counting every category so
-        /// the filter labels show the real totals (spec §12.6).</summary>
+        /// the filter labels show the real totals.</summary>
         public SearchResult KindCounts(bool technical, string lang) {
             return Find("", "all", null, technical, lang, 0);
         }

@@ -6,7 +6,7 @@ namespace ZoneModStudio.Core.Index
 {
     /// <summary>
     /// The shareable, versioned shape of a parsed search. Apply, an AI pane, a CLI, and the gallery
-    /// all agree on it; what was searched is never decided by prose (spec §4.4).
+    /// all agree on it; what was searched is never decided by prose.
     /// </summary>
     public sealed class QueryAst
     {
@@ -23,7 +23,7 @@ namespace ZoneModStudio.Core.Index
         public readonly List<string> NotLayers = new List<string>();
         public readonly List<QueryHint> Hints = new List<QueryHint>();
 
-        /// <summary>Chip to source carried across "from Ctrl+F" (spec §7.2). Only ever listed.</summary>
+        /// <summary>Chip to source carried across "from Ctrl+F". Only ever listed.</summary>
         public readonly List<string> FlagSources = new List<string>();
         /// <summary>
         /// Keyed by kind id with ordinal comparison, so a kind listed in Kinds without an entry
@@ -37,7 +37,7 @@ namespace ZoneModStudio.Core.Index
         public bool Experimental;
         public bool Originals;
 
-        /// <summary>Where the text searches. <see cref="ScopeNames"/> is the everyday one (spec §4.7).</summary>
+        /// <summary>Where the text searches. <see cref="ScopeNames"/> is the everyday one.</summary>
         public const string ScopeNames = "names";
         public const string ScopeDescriptions = "descriptions";
         public string Scope = ScopeNames;
@@ -171,7 +171,7 @@ namespace ZoneModStudio.Core.Index
             return q;
         }
 
-        // ---- the sentence (spec §4.6) ----
+        // ---- the sentence ----
 
         static string OpSymbol(string op)
         {
@@ -220,8 +220,8 @@ namespace ZoneModStudio.Core.Index
                 subject = Strings.Get(lang, "query.key." + f.Key);
             }
 
-            // The unit is shown the way the field is read (spec §4.2, §4.6). Several upstream units per
-            // field collapse to the one the UI uses, not a menu (spec §10.26).
+            // The unit is shown the way the field is read. Several upstream units per
+            // field collapse to the one the UI uses, not a menu.
             var unitSuffix = "";
             if (f.Field != null)
             {
@@ -302,7 +302,7 @@ namespace ZoneModStudio.Core.Index
             foreach (var h in Hints)
                 chips.Add(new QueryChip { Text = QueryParser.HintText(h, lang), Caution = true, Source = h.Source });
 
-            // Searching the descriptions is named next to the name search it then also does (spec §4.7).
+            // Searching the descriptions is named next to the name search it then also does.
             if (InDescriptions && ScopeSource != null)
                 chips.Insert(0, new QueryChip
                 {

@@ -9,7 +9,7 @@ namespace ZoneModStudio.Core.Index
     {
         // Phrase to field id. A query word is matched when it equals the whole normalised phrase, not
         // a part of it: "time" is time on the last pickup, but not "timer" and not "reload time" on a
-        // turret (spec §4.2).
+        // turret.
         static Dictionary<string, string> fields;
         /// <summary>
         /// All tables are built together by Load under Gate; fields is assigned last and serves as
@@ -78,7 +78,7 @@ namespace ZoneModStudio.Core.Index
                     }
 
                 // The fields' own units count as units, and a percentage too, so "10%" is accepted and
-                // never reported as unknown (spec §4.2).
+                // never reported as unknown.
                 foreach (var fd in Edit.FieldCatalog.All())
                 {
                     HashSet<string> set;
@@ -137,7 +137,7 @@ namespace ZoneModStudio.Core.Index
             return unit != null && units.TryGetValue(fieldId, out set) && set.Contains(unit.ToLowerInvariant());
         }
 
-        /// <summary>Any unit at all, valid for some field (spec §4.1). Used only to judge an unknown term.</summary>
+        /// <summary>Any unit at all, valid for some field. Used only to judge an unknown term.</summary>
         public static bool IsAnyUnit(string word)
         {
             Load();
@@ -150,7 +150,7 @@ namespace ZoneModStudio.Core.Index
             return false;
         }
 
-        /// <summary>The nearest lexicon word within edit distance 2, or null (spec §4.1).</summary>
+        /// <summary>The nearest lexicon word within edit distance 2, or null.</summary>
         public static string Near(string word)
         {
             Load();
@@ -176,7 +176,7 @@ namespace ZoneModStudio.Core.Index
             return best;
         }
 
-        /// <summary>Two fields sharing a phrase reachable from a common card (spec §4.3, §10.20).</summary>
+        /// <summary>Two fields sharing a phrase reachable from a common card.</summary>
         public static List<string> Collisions()
         {
             var bad = new List<string>();

@@ -7,9 +7,9 @@ using Text;
 
 /// <summary>
 /// zms-settings.json: the game-root pointer the portable build reads and
-/// writes (v2 §17: one small file, an absent pointer is a state, an
+/// writes (one small file, an absent pointer is a state, an
 /// unreadable file means "ask the user"). Also remembers first-use warning
-/// acknowledgements (HARD-8) — those only suppress a screen, never a choice.
+/// acknowledgements — those only suppress a screen, never a choice.
 /// </summary>
 public sealed class Settings
 {
@@ -40,7 +40,7 @@ public sealed class Settings
 
     public string GameRoot { get { return Data.Str("gameRoot"); } set { Data["gameRoot"] = value; } }
 
-    /// <summary>Remembered oodle-loader.dll choices (v2 §1, 15 §D). `bad`:
+    /// <summary>Remembered oodle-loader.dll choices. `bad`:
     /// SHA256 + loader build the user switched away from — declined
     /// silently only when the pinned dll is present again.</summary>
     public JObject Oodle { get { return Data.Ensure("oodle"); } }

@@ -8,14 +8,14 @@ using Cfg;
 using Model;
 
 /// <summary>
-/// Aggregates over the corpus, in two tiers (Appendix A.2): the per-field-
+/// Aggregates over the corpus, in two tiers: the per-field-
 /// name census (no value kept) and per-kind catalogs (value → count).
 /// </summary>
 public sealed class CensusEntry
 {
     public int Int, Float, Pct, Bool, Text;
     public double Min = double.PositiveInfinity, Max = double.NegativeInfinity;
-    // Same-KIND ranges (appendix C: "Катеринка 25" means 25 mm, "Катеринка
+    // Same-KIND ranges ("Катеринка 25" means 25 mm, "Катеринка
     // 1000" 1000 mm — a bare name is one UNIT, not one 0.025-1e6 cloud):
     // numeric (degrees excluded) and percent are separate unit families.
     public double NumMin = double.PositiveInfinity, NumMax = double.NegativeInfinity;
@@ -60,7 +60,7 @@ public sealed class CensusEntry
             // Bool or percent values mixed with any other kind make the field text.
             if (Bool > 0) return (Int + Float + Pct) == 0 ? "bool" : "text";
             if (Pct > 0) return (Int + Float) == 0 ? "percent" : "text";
-            if (Float > 0) return "float";   // dominant OR any float evidence → float (C1-6: never read a float field as int)
+            if (Float > 0) return "float";   // dominant OR any float evidence → float (never read a float field as int)
             return "int";
         }
     }
@@ -83,7 +83,7 @@ public sealed class CensusEntry
         if (v > Max) Max = v;
         // Per-kind range: worldmap_zoom_scale's "-0.5" and "26" and "33%" are
         // THREE different units — innertext must convert "0.35" only to its
-        // own kind, never to the value's absolute min/max (Waf14 §14).
+        // own kind, never to the value's absolute min/max.
         if (kind == "percent") { PctMin = Math.Min(PctMin, v); PctMax = Math.Max(PctMax, v); }
         else { NumMin = Math.Min(NumMin, v); NumMax = Math.Max(NumMax, v); }
     }
@@ -96,9 +96,9 @@ public static class RecordStore
     /// bumping Version.
     /// </summary>
     private const int Magic = 1381191002;   // 'ZMSR'
-    private const int Version = 2;          // v2.14: LocalizationSID per record (reverse index for SimpleLocConverter 'see')
+    private const int Version = 2;          // LocalizationSID per record (reverse index for SimpleLocConverter 'see')
 
-    /// <summary>v2.2 record store on disk: gzip'd length-prefixed fields.
+    /// <summary>Record store on disk: gzip'd length-prefixed fields.
     /// Null strings are encoded via a flag byte so null and empty stay
     /// distinct (Resolve treats empty == null the same, but save order must
     /// not shift through a round trip).</summary>
@@ -118,8 +118,8 @@ public static class RecordStore
                 w.Write(r.Flags); w.Write(r.ParentId);
                 S(w, r.ResolveHow); S(w, r.Type); S(w, r.Kind); S(w, r.NameKey); S(w, r.NameVia);
                 S(w, r.NameUk); S(w, r.NameEn); S(w, r.Hash); w.Write(r.Hidden);
-                S(w, r.LocalizationSid);               // v2.14 — left-pane record name → "open localization"
-                S(w, r.NameTextKey);                   // v2.15 — NameUk:h<crc>, the duplicate warning's second reason
+                S(w, r.LocalizationSid);               // left-pane record name → "open localization"
+                S(w, r.NameTextKey);                   // NameUk:h<crc>, the duplicate warning's second reason
                 w.Write(r.Links.Count);
                 foreach (Link l in r.Links) { S(w, l.Field); w.Write(l.Target); }
             }
@@ -147,8 +147,8 @@ public static class RecordStore
                 rec.Flags = r.ReadByte(); rec.ParentId = r.ReadInt32();
                 rec.ResolveHow = S(r); rec.Type = S(r); rec.Kind = S(r); rec.NameKey = S(r); rec.NameVia = S(r);
                 rec.NameUk = S(r); rec.NameEn = S(r); rec.Hash = S(r); rec.Hidden = r.ReadBoolean();
-                rec.LocalizationSid = S(r);            // v2.14
-                rec.NameTextKey = S(r);                // v2.15
+                rec.LocalizationSid = S(r);
+                rec.NameTextKey = S(r);
                 int link_count = r.ReadInt32();
                 for (int j = 0; j < link_count; j++)
                 {

@@ -250,7 +250,7 @@ namespace ZoneModStudio.Core.Proof
         }
 
         /// <summary>One entry of the open project, judged: the entry's recorded facts resolved
-        /// against the open game's index (GATE_SPEC 9.1). Null when it cannot be resolved.</summary>
+        /// against the open game's index. Null when it cannot be resolved.</summary>
         public static EditGate GateOf(Index.GameIndex gi, Edit.Project p, Edit.EditEntry e)
         {
             // Without an index or a matching record the entry cannot be judged and yields null
@@ -293,7 +293,7 @@ namespace ZoneModStudio.Core.Proof
     }
 
     /// <summary>The view of the installed game: the shipped test results (and local evidence when
-    /// the licence is present) interpreted through the shipped relation (GATE_SPEC 5-8).</summary>
+    /// the licence is present) interpreted through the shipped relation.</summary>
     public sealed class GateView
     {
         public readonly string Version;
@@ -334,7 +334,7 @@ namespace ZoneModStudio.Core.Proof
             return t != null && t.Void;
         }
 
-        /// S1 failed while a test that proved a different source path passed (GATE_SPEC 8.2):
+        /// S1 failed while a test that proved a different source path passed:
         /// the edits likely belong in the opposite group placement (foldergroups.json) - a
         /// suggestion, never a wall; undecided readings do not suggest.
         public bool PlacementHint
@@ -609,7 +609,7 @@ namespace ZoneModStudio.Core.Proof
             return FamilyState(familyId) == GateState.Experimental && (fam == null || !fam.Strip || !CoreStrip);
         }
 
-        /// The judgement of one edit in this game's view (GATE_SPEC 9.1).
+        /// The judgement of one edit in this game's view.
         public EditGate Of(GateEditKey k, Edit.FieldDef def = null)
         {
             var g = new EditGate();

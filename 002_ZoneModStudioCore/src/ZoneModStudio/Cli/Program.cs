@@ -944,7 +944,7 @@ namespace ZoneModStudio.Cli
             return 0;
         }
 
-        // One pak holds the proposed page checks S8, S9, S10, S13, S14a and S14b (docs/IN_GAME_TESTS.md).
+        // One pak holds the proposed page checks S8, S9, S10, S13, S14a and S14b.
         private static void WriteProofC(string outDir)
         {
             string dir = Path.Combine(outDir, "ZmsProofC");
