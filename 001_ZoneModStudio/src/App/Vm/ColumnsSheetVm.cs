@@ -5,8 +5,8 @@ using ZoneModStudio.Core.Table;
 
 namespace ZoneModStudio.App.Vm
 {
-    // Cada fila del selector: o una cabecera de grupo (se dobla y se puede añadir
-    // entera), o una columna (se selecciona).
+    // Each row of the picker: either a group header (it folds and can be added
+    // whole) or a column (it is selected).
     public sealed class ColLineVm : Bindable
     {
         readonly ColumnsSheetVm owner;
@@ -39,7 +39,7 @@ namespace ZoneModStudio.App.Vm
             {
                 // Rows without a Key, such as headers and sources, ignore checks.
                 if (Key == null) return;
-                           // Mayús+clic extiende la última casilla marcada hasta esta fila.
+                           // Shift+click extends the last checked box to this row.
                            if ((Keyboard.Modifiers & ModifierKeys.Shift) != 0 && owner.ToggleRange(this, value)) return;
                            // Reached on a plain click or when ToggleRange declines, and only then
                            // does this row become the anchor for the next Shift+click.
@@ -50,11 +50,11 @@ namespace ZoneModStudio.App.Vm
 
         public ICommand AddGroupCmd => new Cmd(() => owner.AddGroup(Group),
                                                () => IsHeader && owner.GroupHasItems(Group));
-        // Nombra para quién es el botón: "Añadir todas las de Datos", no "Añadir todo".
+        // Names what the button is for: "Add all of Data", not "Add all".
         public string AddGroupName => Loc.F("cols.addgroup.name", Title);
 
-        // Lo que lee un lector de pantalla al llegar a una línea: el título, el
-        // subtítulo y, si la columna es experimental, también eso.
+        // What a screen reader reads on reaching a line: the title, the
+        // subtitle and, if the column is experimental, that too.
         public string Automation => IsHeader ? Title + " · " + Sub
                                              : Title + (Sub != null ? " · " + Sub : "") + (Flask ? " · " + Loc.Get("tbl.cell.experimental") : "");
 
@@ -68,7 +68,7 @@ namespace ZoneModStudio.App.Vm
         public void Refresh() { RaiseMany("IsChecked", "Expanded", "Glyph"); }
     }
 
-    // Una de las columnas ya elegidas, con las flechas y el botón de quitar.
+    // One of the columns already chosen, with the arrows and the remove button.
     public sealed class ChosenColVm : Bindable
     {
         readonly ColumnsSheetVm owner;
@@ -85,7 +85,7 @@ namespace ZoneModStudio.App.Vm
         /// Removing is unchecking, the same path as the checkbox.
         /// </summary>
         public ICommand RemoveCmd => new Cmd(() => owner.Toggle(Key, false));
-        // Para el lector de pantalla, qué columna se mueve o qué se quita.
+        // For the screen reader: which column moves or what is removed.
         public string UpName => Loc.F("cols.up", Label);
         public string DownName => Loc.F("cols.down", Label);
         public string RemoveName => Loc.F("cols.remove", Label);

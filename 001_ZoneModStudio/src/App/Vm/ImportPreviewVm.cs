@@ -13,8 +13,8 @@ using ZoneModStudio.Core.Table;
 
 namespace ZoneModStudio.App.Vm
 {
-    /// <summary>Náhľad pred použitím. Riadky sú dátové triedy, nie FrameworkElementy, a filter beží na
-    /// normovaných textoch.</summary>
+    /// <summary>Preview before applying. The lines are data classes, not FrameworkElements, and the filter runs on
+    /// normalized texts.</summary>
     public sealed class ImportPreviewVm : Bindable, IRelocalize
     {
         private readonly EditorVm ed;
@@ -77,16 +77,16 @@ namespace ZoneModStudio.App.Vm
 
         private string L => Loc.I.Lang;
 
-        // ---------- skupiny riadkov ----------
+        // ---------- line groups ----------
 
         private sealed class Entry
         {
-            public SheetLineVm Fixed, Made;     // Made sa zostaví až pri prvom zobrazení
+            public SheetLineVm Fixed, Made;     // Made is built only when first shown
             public PlanCell Cell;
             public PlanError Error;
             public string Group;
-            public int Row, Col;                // indexy do normovaných textov
-            public bool Sub;                    // potomok — filter sa riadi rodičovskou bunkou
+            public int Row, Col;                // indexes into the normalized texts
+            public bool Sub;                    // descendant — the filter follows the parent cell
             public PlanCell Parent;
             public Record Descendant;
         }
@@ -145,8 +145,8 @@ namespace ZoneModStudio.App.Vm
             };
         }
 
-        /// <summary>Naplní zoznam riadkov podľa plánu. Zobrazí sa najviac <see cref="MaxShown"/> položiek,
-        /// filter beží na normovaných textoch.</summary>
+        /// <summary>Fills the line list from the plan. At most <see cref="MaxShown"/> items are shown, and the
+        /// filter runs on normalized texts.</summary>
         private void Build()
         {
             var sw = Stopwatch.StartNew();
@@ -161,7 +161,7 @@ namespace ZoneModStudio.App.Vm
                 all.Add(ent);
             }
 
-            // Neobvyklé idú hneď po chybách, aby sa nestratili medzi bežnými zmenami; z ostatných skupín sa vynechajú.
+            // Unusual changes come right after the errors, so they are not lost among the ordinary changes; they are left out of the other groups.
             var unusual = new List<PlanCell>();
             var isUnusual = new HashSet<PlanCell>();
             // Duplicates are left out, and only plain and uncertain changes are checked. The set
@@ -199,7 +199,7 @@ namespace ZoneModStudio.App.Vm
 
         public ObservableCollection<SheetLineVm> Lines => lines;
 
-        /// <summary>Väčšie zmeny idú prvé ("najväčšie najprv"), inak ostane poradie riadkov z tabuľky.</summary>
+        /// <summary>Bigger changes come first ("biggest first"); otherwise the row order of the table stays.</summary>
         private IEnumerable<PlanCell> Ordered(IEnumerable<PlanCell> cells) => bigFirst ? cells.OrderByDescending(Size) : cells;
 
         private void AddInheritors(List<Entry> list, PlanCell c, string group)
@@ -207,7 +207,7 @@ namespace ZoneModStudio.App.Vm
             // Descendant lines exist only when inheritance is set to "also" and the plan takes
             // this cell. This is why changing either one requires a rebuild.
             if (plan.InheritChoice != "also" || !plan.Takes(c)) return;
-            // Potomkovia sa priradia podľa cieľa a cesty bunky.
+            // Descendants are matched by the cell's target and path.
             foreach (var i in plan.Inheritors)
             {
                 // Paths are compared as "/"-joined strings.
@@ -216,13 +216,13 @@ namespace ZoneModStudio.App.Vm
                 // Example: 27 descendants give 20 lines plus "7 more".
                 foreach (var r in i.Descendants.Take(20)) list.Add(new Entry { Group = group, Sub = true, Parent = c, Descendant = r, Row = -1, Col = -1 });
                 if (i.Descendants.Count > 20)
-                    // zvyšok potomkov zhrnie jeden riadok
+                    // one line sums up the remaining descendants
                     list.Add(new Entry { Group = group, Sub = true, Fixed = new SheetLineVm { Name = "↳ " + Loc.F("bulk.more", Fmt.Grouped(i.Descendants.Count - 20)), Group = group, IsSub = true } });
             }
         }
 
         //=============================================================================================
-        // položky
+        // items
         //=============================================================================================
 
         private SheetLineVm Make(Entry e)
@@ -273,12 +273,12 @@ namespace ZoneModStudio.App.Vm
             var r = e.Row >= 0 ? rowNorm[e.Row] : "";
             var k = e.Col >= 0 ? colNorm[e.Col] : "";
             if (r.IndexOf(q, StringComparison.Ordinal) >= 0 || k.IndexOf(q, StringComparison.Ordinal) >= 0) return true;
-            // rovnaký text by bol normalizovaný znova aj pri každom znaku — keď sa zhoduje s riadkom,
-            // netreba ho vôbec zostavovať
+            // the same text would be normalized again on every character typed — when it matches the row,
+            // it need not be built at all
             return e.Error != null && GameIndex.Normalize(TableReport.ErrorText(e.Error, L)).IndexOf(q, StringComparison.Ordinal) >= 0;
         }
 
-        // Potomok nenesie vlastné texty — filter preto porovnáva riadok a stĺpec rodičovskej bunky
+        // A descendant carries no texts of its own — so the filter compares the row and column of the parent cell
         private bool MatchesCell(PlanCell c, string q)
         {
             var row = rowIds.TryGetValue(c.Row ?? (object)c.Cell.Target, out var i) ? rowNorm[i] : "";
@@ -297,7 +297,7 @@ namespace ZoneModStudio.App.Vm
             return e.PasteRow > 0 ? Loc.F("timp.at.paste", e.PasteRow) : null;
         }
 
-        /// <summary>Súhrn podľa stĺpca naprieč celým plánom, čisto informačne: počet zmien a rozsah v percentách.</summary>
+        /// <summary>Summary by column across the whole plan, for information only: the number of changes and the range in percent.</summary>
         private void BuildSummary()
         {
             Summary.Clear();
@@ -354,7 +354,7 @@ namespace ZoneModStudio.App.Vm
                     choices = LineChoices(c, "apply", "timp.line.apply", "skip", "timp.line.skip");
             }
 
-            // Neobvyklý riadok sám vysvetľuje, prečo sa tu ocitol.
+            // An unusual line explains by itself why it ended up here.
             var notes = new List<string>();
             var why = group == "unusual" ? TablePlanner.Unusual(c) : null;
             // The range note needs both bounds. Any other reason falls back to the generic
@@ -367,7 +367,7 @@ namespace ZoneModStudio.App.Vm
             else if (why != null) { notes.Add(Loc.Get("timp.unusual." + why)); tone = "bad"; }
             if (c.WasOff) notes.Add(Loc.Get("timp.off"));
             if (c.SharedRows > 1)
-                // Bez zmienky by 19 riadkov s 'agressive_speed_scale: 23.7' znelo ako 19 rovnakých chýb
+                // Without this note, 19 rows with 'agressive_speed_scale: 23.7' would sound like 19 identical errors
                 notes.Add(Loc.F("timp.shared", Fmt.CountOf(c.SharedRows, "ui.forms.rowgen")));
             if (c.Experimental) notes.Add(Loc.Get("tbl.cell.experimental"));
             // A file position wins. A paste row is shown only when the paste had more than one
@@ -376,10 +376,10 @@ namespace ZoneModStudio.App.Vm
             return new SheetLineVm { Name = name, Body = body, Chip = chip, ChipTone = tone, Note = notes.Count == 0 ? null : string.Join(" · ", notes), Mine = c.HadMine, Group = group, Where = loc, Choices = choices, Size = Size(c) };
         }
 
-        /// <summary>Presný zápis hranice nezávislý od kultúry.</summary>
+        /// <summary>The exact, culture-independent notation of a bound.</summary>
         private static string Plain(double v) => v.ToString("R", CultureInfo.InvariantCulture);
 
-        /// <summary>Voľba pre jeden riadok priamo pri ňom; spoločná voľba zostáva v zhrnutí hore.</summary>
+        /// <summary>The choice for one line, right beside it; the shared choice stays in the summary at the top.</summary>
         private ObservableCollection<ChoiceVm> LineChoices(PlanCell c, string a, string aKey, string b, string bKey) =>
             new ObservableCollection<ChoiceVm>
             {
@@ -404,7 +404,7 @@ namespace ZoneModStudio.App.Vm
             set { if (Set(ref only, value)) Filter(); }
         }
 
-        /// <summary>Väčší zásah pred menším; vypnuté ponechá poradie podľa tabuľky.</summary>
+        /// <summary>A bigger change before a smaller one; when off, the table's order is kept.</summary>
         public bool BigFirst
         {
             get => bigFirst;
@@ -480,7 +480,7 @@ namespace ZoneModStudio.App.Vm
             }
         }
 
-        /// <summary>Dôvod neaktívnosti tlačidla priamo pri ňom.</summary>
+        /// <summary>Why the button is inactive, right beside it.</summary>
         public string ApplyTip
         {
             get
@@ -490,7 +490,7 @@ namespace ZoneModStudio.App.Vm
                 if (plan.ApplyCount == 0)
                 {
                     var t = Loc.Get(plan.Source == "file" ? "timp.apply.none" : "timp.apply.nothing");
-                    // rovnaký text sa pod tlačidlom nezopakuje
+                    // the same text is not repeated under the button
                     return ApplyText == t ? null : t;
                 }
                 return null;
@@ -533,7 +533,7 @@ namespace ZoneModStudio.App.Vm
 
         private bool IsPaste => plan.Format == "clip" || plan.Source == "paste";
 
-        /// <summary>Hlavička: zdroj, formát a čas zo štítka súboru.</summary>
+        /// <summary>Header: source, format and time from the file's stamp.</summary>
         public string Head
         {
             get
@@ -579,11 +579,11 @@ namespace ZoneModStudio.App.Vm
         public bool HasGuard => plan.Count("guard") > 0;
         public string GuardText => Loc.F("timp.guard", plan.GuardFrom ?? "?", plan.GuardTo ?? "?", Fmt.CountOf(plan.Count("guard"), "ui.forms.cellacc"));
 
-        /// <summary>Počet buniek, ktoré stráž nechala netknuté; vybrať sa nedajú.</summary>
+        /// <summary>The number of cells the guard left untouched; they cannot be selected.</summary>
         public string GuardUntouched => plan.GuardUntouched <= 0 ? null : Loc.F("timp.guard.untouched", Fmt.Grouped(plan.GuardUntouched));
         public bool HasGuardUntouched => GuardUntouched != null;
 
-        /// <summary>Upozornenie k stráži: ignorované zostavenie, súbor bez štítka alebo chýbajúci snímok.</summary>
+        /// <summary>A note on the guard: an ignored build, a file without a stamp, or a missing snapshot.</summary>
         public string GuardNote
         {
             get
@@ -622,7 +622,7 @@ namespace ZoneModStudio.App.Vm
         public string FirstSheet => plan.FirstSheet ? Loc.Get("timp.firstsheet") : null;
         public bool HasFirstSheet => plan.FirstSheet;
 
-        /// <summary>Poznámka o vymazaných riadkoch, len pri importe zo súboru.</summary>
+        /// <summary>A note about deleted rows, only for an import from a file.</summary>
         public string Deleted => plan.Source == "file" ? Loc.Get("timp.deleted") : null;
     }
 }

@@ -4,7 +4,7 @@ using ZoneModStudio.App.Ui;
 
 namespace ZoneModStudio.App.Vm
 {
-    // Diálogo para el nombre de una tabla nueva.
+    // Dialog for the name of a new table.
     public sealed class TableNameVm : Bindable, IRelocalize, IFocusFirst
     {
         readonly MainVm main;
