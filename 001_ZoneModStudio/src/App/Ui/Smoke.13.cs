@@ -14,9 +14,9 @@ namespace ZoneModStudio.App.Ui
 {
     public sealed partial class Smoke
     {
-        /// <summary>Діалог «Обмін» для мода з власною моделлю: код не підходить, лише файл;
-        /// модель невідомого походження блокує обмін, а «Поділитися без цих файлів»
-        /// зберігає мод без моделі.</summary>
+        /// <summary>The «Обмін» (exchange) dialog for a mod with its own model: a code will not do, only a file;
+        /// a model of unknown origin blocks the exchange, and «Поділитися без цих файлів» (share without these files)
+        /// saves the mod without the model.</summary>
         private async Task ModelShare(string exeSha, string exePath, byte[] exeBytes)
         {
             vm.S.Game.ExeSha256 = exeSha;
@@ -62,7 +62,7 @@ namespace ZoneModStudio.App.Ui
             Check(model.Arr("assets").Count == 1
                   && ShareAssets.FilesOf(model).Count >= 1, "the file reads back with its model");
 
-            // походження моделі невідоме — з нею мод поділитися не можна
+            // the model's origin is unknown — the mod cannot be shared with it
             var proj = vm.S.Project;
             var asset = proj.Assets[0];
             asset.Obj("rights")["origin"] = "unknown";
@@ -98,7 +98,7 @@ namespace ZoneModStudio.App.Ui
                       r => new OwnRecord(r).ModelAssetId == null),
                   "the weapon keeps the base's model in it");
 
-            // повернути моделі власне походження
+            // give the model back its own origin
             asset.Obj("rights")["origin"] = "own";
             // The upsert puts the own origin back on the project, so later steps see the model as
             // shareable again.

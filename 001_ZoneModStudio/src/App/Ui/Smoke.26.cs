@@ -13,8 +13,8 @@ using ZoneModStudio.Core.Records;
 namespace ZoneModStudio.App.Ui
 {
     /// <summary>
-    /// Автосмок Палатки: открывает палатку, делает предложение, создаёт свои
-    /// вещи (только в копии), потом удаляет свои записи.
+    /// Auto-smoke of the stash: opens the stash, makes the proposal, creates its own
+    /// items (only in the copy), then deletes its own records.
     /// </summary>
     public sealed partial class Smoke
     {

@@ -15,7 +15,7 @@ using ZoneModStudio.Core.Text;
 
 namespace ZoneModStudio.App.Ui {
     public sealed partial class Smoke {
-        // Складає маніфест збірки, читає лог гри і перевіряє, як діалог показує рядки.
+        // Puts together the build manifest, reads the game log and checks how the dialog shows the rows.
         async Task Result() {
             var rows = new JObject();
             rows["modName"] = "R2Mod";
@@ -47,7 +47,7 @@ namespace ZoneModStudio.App.Ui {
             rows["edits"] = edits;
             var manifest = BuildManifest.From(rows, "Третій раунд", DateTime.UtcNow.AddMinutes(-30));
 
-            // патч мода, потім чужий патч, що перезаписує один із вузлів
+            // the mod's patch, then a foreign patch that overwrites one of the nodes
             var lines = new List<string> {
                 "[2026.10.04-14.26.31:000][  0]LogParserNodePatching: Verbose: Applying cfg file '../../../Stalker2/Content/GameLite/GameData/ItemPrototypes/ZMS_r2mod_items.cfg' as patch to 'ItemPrototypes'",
                 "[2026.10.04-14.26.31:001][  0]LogParserNodePatching: Verbose: Replacing node 'FakeMedkit --> Weight': '0.1' to '0.75'",
@@ -79,21 +79,21 @@ namespace ZoneModStudio.App.Ui {
             await Idle();
             await FullSet("74b-patchlog-results");
 
-            // копія готового звіту — без старих значень
+            // a copy of the finished report — without old values
             var txt = m.ResultText();
             // The report is formatted with a decimal comma, so "0,1" and "10000" are the values
             // each node held before the mod's patch, and "0,75" is the value the mod wrote; only
             // the written value may appear.
             Check(!txt.Contains("0,1") && !txt.Contains("10000") && txt.Contains("0,75"), "the copied report has no old values: " + txt);
             // A log that was not found must show the no-data state, not an empty list of rows.
-            vm.Dialog = new PatchLogVm(vm, null, new PatchLogView { Log = new PatchLogResult { LogFound = false, State = "missing" } }); // порожній стан
+            vm.Dialog = new PatchLogVm(vm, null, new PatchLogView { Log = new PatchLogResult { LogFound = false, State = "missing" } }); // empty state
             await Idle();
             Check(((PatchLogVm)vm.Dialog).StateKind == StatusKind.NoData, "no log is no data");
             await ShotLight("74c-patchlog-nodata");
             vm.Dialog = null;
         }
 
-        // Текстовий вигляд мода: помилки рядків, застосування змін і зміни прив'язаного файлу зовні.
+        // The mod's text view: line errors, applying changes, and outside changes to the linked file.
         public async Task ModText() {
             Check(r2Path != null, "the R2 mod exists");
 
@@ -114,7 +114,7 @@ namespace ZoneModStudio.App.Ui {
 
             Check(mt.SummaryKind == StatusKind.Yes, "a text equal to the mod shows a positive mark");
 
-            // рядок з хибним іменем поля і рядок із пробілом у числі
+            // a line with a wrong field name and a line with a space in a number
             var saved = mt.Text;
             // The first added line has a misspelled field name and the second has a space inside
             // the number; errors are expected in that order.
@@ -139,12 +139,12 @@ namespace ZoneModStudio.App.Ui {
             await Click("ModTextApply");
             Check(vm.S.Project.Edits.Count == before + 1, "one change added from the text");
 
-            // прив'язка тексту до файлу
+            // linking the text to a file
             var tf = Path.Combine(R2Tmp, "R2Mod.zms.txt");
             mt.SaveTo(tf);
             Check(File.Exists(tf) && vm.TextLinkPath == Path.GetFullPath(tf), "the text is linked to a file");
 
-            // зміна файлу зовні з помилкою показує банер; чиста зміна застосовується і прибирає його
+            // an outside change to the file with an error shows the banner; a clean change is applied and removes it
             await Click("WhatCloseX");
             var mine = File.ReadAllText(tf);
             // The external edit misspells the field name as "ваг", so the file no longer parses;

@@ -73,7 +73,7 @@ public sealed partial class Smoke
     }
 
     /// <summary>
-    /// Ділитись: the link on the share sheet, its way into the copy, the code not staying
+    /// Sharing: the link on the share sheet, its way into the copy, the code not staying
     /// in the log and the note in the window saying what the link is.
     /// </summary>
     async Task TestPublishLink()

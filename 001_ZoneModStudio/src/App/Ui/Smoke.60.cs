@@ -11,7 +11,7 @@ using ZoneModStudio.Core.Edit;
 
 namespace ZoneModStudio.App.Ui {
 	/// <summary>
-	/// Пошагово гонит сценарии по окну.
+	/// Drives the scenarios through the window step by step.
 	/// </summary>
 	public sealed partial class Smoke {
 		private sealed partial class ame {

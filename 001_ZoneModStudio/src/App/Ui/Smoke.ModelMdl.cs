@@ -33,7 +33,7 @@ namespace ZoneModStudio.App.Ui
 			Check(jax.ModelSheet.IsStep4 && jax.Find<ModelPreview>("ModelPartsView") != null,
 				"step 4 shows the 3D view above the table");
 
-			// Наведення на рядок — деталь у 3D підсвічується (п.1a).
+			// Hovering over a row — the part lights up in 3D.
 			var hoverRow = jax.ModelSheet.PartList.First(r => r.P.Target.Code == "jnt_trigger");
 			// True starts hovering the row and false below ends it. The highlight must follow
 			// both.
@@ -43,7 +43,7 @@ namespace ZoneModStudio.App.Ui
 			hoverRow.HoverCmd.Execute(false);
 			Check(jax.ModelSheet.Scene.Highlight == null, "and the light goes off");
 
-			// ▶ на корпусі — повідомлення «не рухається» (п.3).
+			// ▶ on the body — the «не рухається» ("does not move") message.
 			var body = jax.ModelSheet.PartList.First(r => r.P.Target.Code == "jnt_offset");
 			_ = jax.vm.Toasts.Count;
 			// The sequence is read before the click, so an unchanged value proves no animation
@@ -60,7 +60,7 @@ namespace ZoneModStudio.App.Ui
 				&& !Core.Records.WeaponNames.LooksLikeSid(r.Selected.Label)),
 				"every row says how it moves in words");
 
-			// Зміна вибору — явна дія, інший пункт і назад (п.4).
+			// Changing the choice — an explicit action, another item and back.
 			var moving = jax.ModelSheet.PartList.First(r => r.P.Target.Code == "jnt_shutter");
 			var cc = jax.Need<System.Windows.Controls.Button>(
 				"ModelTarget", b => b.DataContext == moving);
@@ -68,7 +68,7 @@ namespace ZoneModStudio.App.Ui
 			Check(jax.ModelSheet.Draft.Recipe.Parts.ContainsKey(moving.P.Node)
 				&& jax.ModelSheet.Draft.Recipe.Parts[moving.P.Node].Code == "skip",
 				"a row changed to «Не показувати»");
-			// Рядки перебудовано — шукаємо той самий рядок заново.
+			// The rows were rebuilt — look up the same row again.
 			var again = jax.ModelSheet.PartList.First(r => r.P.Target.Code == moving.P.Target.Code);
 			await jax.ClickMenu(
 				jax.Need<System.Windows.Controls.Button>(
@@ -78,18 +78,18 @@ namespace ZoneModStudio.App.Ui
 			// after the rebuild.
 			Check(jax.ModelSheet.Draft.Recipe.Parts[moving.P.Node].Code == "jnt_shutter", "and back");
 
-			// Рух показано — навколо основи (п.5a).
+			// The motion is shown — around the base.
 			await jax.Click("ModelPlay", btn =>
 				btn.DataContext is PartRowVm m && m.P.Target.Code == "jnt_shutter");
 			Check(jax.ModelSheet.Scene.Wiggle != null
 				&& jax.ModelSheet.Scene.Pivots.Count > 0,
 				"▶ shows the movement around the base's joints");
 
-			// Одноелементна деталь не дає розколу (п.5b).
+			// A one-element part offers no split.
 			Check(jax.ModelSheet.PartList.Any(r => !r.CanSplit),
 				"a one-piece part offers no split");
 
-			// Примітка про магазин (п.2).
+			// The note about the magazine.
 			Check(jax.ModelSheet.PartNoteList.Any(n => n.TextKey == "wmodel.parts.magown"),
 				"the magazine note: " + string.Join(" | ",
 					jax.ModelSheet.PartNoteList.Select(n => n.Text).ToArray()));
@@ -97,20 +97,20 @@ namespace ZoneModStudio.App.Ui
 			await jax.OwnVariants("153-model-step4");
 		}
 
-		// Крок 5 — Матеріали.
+		// Step 5 — Materials.
 		async Task ModelMaterials()
 		{
 			var jax = this;
 			Check(jax.ModelSheet != null, "the model sheet");
 			await jax.ModelNext();
 
-			// Матеріал один, із файла.
+			// One material, from the file.
 			Check(jax.ModelSheet.MatList.Count == 1
 				&& jax.ModelSheet.MatList[0].BaseText.StartsWith(
 					Loc.F("wmodel.mat.fromfile", "").Trim(), StringComparison.Ordinal),
 				"one material from the file: " + (jax.ModelSheet.MatList.Count == 0
 					? "-" : jax.ModelSheet.MatList[0].BaseText));
-			// Вимкнення перевертання зеленого каналу зберігається.
+			// Switching off the green channel flip is saved.
 			await jax.Toggle("ModelMatFlip", false);
 			Check(jax.ModelSheet.Draft.Recipe.Materials.Count == 1
 				&& jax.ModelSheet.Draft.Recipe.Materials[0].FlipGreen == false,
@@ -120,7 +120,7 @@ namespace ZoneModStudio.App.Ui
 			Check(jax.ModelSheet.SizeLine != null && jax.ModelSheet.SizeLine.Contains("×"),
 				"the size line: " + jax.ModelSheet.SizeLine);
 
-			// Розгортка зберігається як PNG.
+			// The UV layout is saved as PNG.
 			var uv = jax.SmokeTmp("uv.png");
 			// The file and UvSaved are checked only after Idle, so anything the export leaves
 			// queued has run.
@@ -134,14 +134,14 @@ namespace ZoneModStudio.App.Ui
 			await jax.OwnVariants("154-model-step5");
 		}
 
-		// Крок 6 — Іконка в чотири шари.
+		// Step 6 — The icon in four layers.
 		async Task ModelIcon()
 		{
 			var jax = this;
 			Check(jax.ModelSheet != null, "the model sheet");
 			await jax.ModelNext();
 
-			// Іконку малює програма; серед шарів є магазин.
+			// The program draws the icon; the layers include the magazine.
 			await jax.Wait(() => jax.ModelSheet.IconImage != null
 				&& jax.ModelSheet.PdaImage != null,
 				15000, "the icon is drawn");
@@ -150,7 +150,7 @@ namespace ZoneModStudio.App.Ui
 				"inventory and PDA pictures with the magazine layer: "
 					+ jax.ModelSheet.LayersLine);
 
-			// Свій PNG для шару корпусу.
+			// An own PNG for the body layer.
 			Check(jax.ModelSheet.SetIconPng("body", System.IO.Path.Combine(
 				jax.ModelsDir(), "T_ZmsRifle_Icon.png")), "an own PNG for the icon");
 			await jax.Wait(() => jax.ModelSheet.Draft.Recipe.Icon.Override.Count == 1,
@@ -158,7 +158,7 @@ namespace ZoneModStudio.App.Ui
 			Check(jax.ModelSheet.Draft.Recipe.Icon.Override.ContainsKey("body"),
 				"the body layer is the own PNG");
 
-			// Поворот обертає на крок; скидання повертає кут, а свій PNG лишається.
+			// Rotating turns by one step; resetting restores the angle, while the own PNG stays.
 			await jax.Click("ModelAngleUp");
 			// One click from the drawn angle must give 5, and the reset below expects 0.
 			Check(jax.ModelSheet.Draft.Recipe.Icon.Angle == 5,
@@ -181,7 +181,7 @@ namespace ZoneModStudio.App.Ui
 			Check(jax.ModelSheet.Draft.Recipe.Icon.Override.Count == 0,
 				"the drawn icon is back");
 
-			// Справжні розміри в пікселях показано.
+			// The real sizes in pixels are shown.
 			Check(jax.ModelSheet.IconPx != null && jax.ModelSheet.PdaPx != null,
 				"the real pixel sizes are shown: " + jax.ModelSheet.IconPx);
 			await jax.OwnVariants("155-model-step6");

@@ -23,7 +23,7 @@ namespace ZoneModStudio.App.Ui
             // Without an old log the wizard sees no game start, so the check after round 1 can
             // always expect StartedAfter false.
             if (File.Exists(logPath)) File.Delete(logPath);
-            vm.S.Settings.Data.Remove("gameStartSeenUtc");                       // нема свідчення — кнопку показують
+            vm.S.Settings.Data.Remove("gameStartSeenUtc");                       // no evidence — the button is shown
             await GoEditor();
 
             await ClickMenu(Need<Button>("MoreButton"), "BisectButton");        // the wizard's own button, in the wizard's own menu

@@ -51,7 +51,7 @@ namespace ZoneModStudio.App.Ui
                 "the weapon line «Модель: ваша…»: " + OwnSheet.ModelLine);
             Check(OwnSheet.Draft.Rec.ModelAssetId != null && WeaponSpec.MagMode(OwnSheet.Draft.Rec) == "own",
                 "the weapon points at the model and got its own magazine");
-            await OwnNext();  // дальше имена
+            await OwnNext();  // next, the names
 
             await OwnNames("АК «Модель»", "AK Model");
             while (OwnSheet.Step < OwnSheet.Draft.Steps) await OwnNext();
@@ -90,7 +90,7 @@ namespace ZoneModStudio.App.Ui
                 && File.Exists(Path.Combine(Path.GetDirectoryName(vm.LastBuild.PakPath), "LICENSES.txt")),
                 "CREDITS.txt and LICENSES.txt next to the build");
 
-            // «Мои моды» - что собрали, то там и лежит, с видом свойства
+            // My mods: what was built lies there, with the kind of property shown
             await GoMods();
             var row = ModRow(trio);
             Check(row != null && row.OwnLines.Any(l => l.Kind == "model"

@@ -13,12 +13,12 @@ public sealed partial class Smoke
 {
 
 
-    // ══════════════════════════════════════════ своя модель оружия
+    // ══════════════════════════════════════════ own weapon model
 
     // The mod key the model's trio of files is named after; the build and install step reads it.
     string trio;
 
-    /// <summary>Шаг 1 листа своей модели: основа — АК из игры, два способа и семь шагов.</summary>
+    /// <summary>Step 1 of the own-model sheet: the base is the AK from the game, two ways and seven steps.</summary>
         private async Task ModelOpen(string rifle)
     {
         string schema = Path.Combine(a.GameRoot, "zms-forge-schema.json");
@@ -56,7 +56,7 @@ public sealed partial class Smoke
         await OwnVariants("150-model-step1");
     }
 
-    /// <summary>С неизвестным exe вход в свою модель закрыт и называет причину.</summary>
+    /// <summary>With an unknown exe, the way into the own model is closed and names the reason.</summary>
     private async Task ModelUnknownExe(string exePath, byte[] exeBytes, string exeSha)
     {
         // 64 hex characters have the shape of a SHA-256 digest, but this value matches no
