@@ -1,7 +1,7 @@
 using System;
 
 namespace ZoneModStudio.Core.Records {
-    // Внешние кавычки названия (Q) и внутренние (Inner), чтобы вложенные кавычки не совпадали с внешними.
+    // A title's outer quotes (Q) and inner ones (Inner), so nested quotes do not match the outer ones.
     public static class Quotes {
         /// <summary>
         /// Ukrainian: « » become „ “. Other languages: all double marks become ‘ ’.

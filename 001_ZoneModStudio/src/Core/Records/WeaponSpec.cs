@@ -75,7 +75,7 @@ namespace ZoneModStudio.Core.Records {
         /// overrides.
         /// </summary>
         public static WeaponInfo Info(GameIndex gi, OwnRecord r) { return IsWeapon(r) ? WeaponInfo.Of(gi, OwnEdit.DonorRecord(gi, r)) : null; }
-        // Калибр: у патрона — из дерева донора; у оружия — записанный владельцем, иначе калибр донора.
+        // Caliber: for ammo — from the donor's tree; for a weapon — the one the owner recorded, otherwise the donor's caliber.
         public static string EffectiveCaliber(GameIndex gi, OwnRecord r) {
             // Ammo has no caliber of its own here; it always comes from the donor tree.
             if (IsAmmo(r)) { var t = OwnEdit.DonorTree(gi, r); return t == null ? null : WeaponKinds.Short(t.Leaf("Caliber")); }
@@ -84,8 +84,8 @@ namespace ZoneModStudio.Core.Records {
             return c != null ? c : (w == null ? null : w.Caliber);
         }
 
-        // Эффективный набор типов патрона: явный ammoTypes владельца; иначе — типы хозяйского setup-блока,
-        // а при смене калибра — общие типы нового калибра.
+        // The effective set of ammo types: the owner's explicit ammoTypes; otherwise — the types of the host setup block,
+        // and on a caliber change — the shared types of the new caliber.
         public static List<WType> EffectiveTypes(GameIndex gi, Project p, OwnRecord r) {
             var list = new List<WType>();
             var w = Info(gi, r); if (w == null) return list;
@@ -105,7 +105,7 @@ namespace ZoneModStudio.Core.Records {
                 if (own != null) {
                     // An own ammo record missing from the project leaves Type and Projectile null,
                     // which Problem reports as E54.
-                    var src = p == null ? null : p.FindRecord(own);   // B.2: к проекту, не к постам
+                    var src = p == null ? null : p.FindRecord(own);   // to the project, not to the posts
                     var a = src == null ? null : new OwnRecord(src);
                     list.Add(new WType { Type = a == null ? null : AmmoType(a), Projectile = a == null ? null : AmmoProjectile(a), OwnId = own });
                 } else {
@@ -120,7 +120,7 @@ namespace ZoneModStudio.Core.Records {
             }
             return list;
         }
-        // Калибры для создания: только те, у которых есть ванильные типы патронов.
+        // Calibers for creation: only those that have vanilla ammo types.
         public static List<string> CalibersOffered(GameIndex gi) {
             var list = new List<string>(); var cat = WeaponCatalog.Of(gi);
             // Same rule as the "wpn.refuse.caliber" check in Problem: a caliber without vanilla
@@ -129,7 +129,7 @@ namespace ZoneModStudio.Core.Records {
             return list;
         }
 
-        // ---------- предложения: совместимость хозяйского setup + setup'ы той же модели ----------
+        // ---------- offers: compatibility of the host setup + setups of the same model ----------
         public static List<WElem> Offered(GameIndex gi, WeaponInfo w) {
             // Donor entries come first and dedup is by Key, so on a clash the donor entry (Donor =
             // true) wins.
@@ -137,7 +137,7 @@ namespace ZoneModStudio.Core.Records {
             var seen = new HashSet<string>(StringComparer.Ordinal);
             foreach (var n in w.Compat) { var e = Elem(gi, n, w.Setup, w.Item, true); if (e != null && seen.Add(e.Key)) outp.Add(e); }
             var cat = WeaponCatalog.Of(gi);
-            var setups = new List<Record>();                  // sameModel: только образцы той же техники
+            var setups = new List<Record>();                  // sameModel: only specimens of the same equipment
             var byRef = new Dictionary<string, Record>(StringComparer.Ordinal);
             foreach (var s in cat.SameModel(w.Item, w.Mesh)) {
                 var t = WeaponKinds.Tree(gi, s); var r = t == null ? null : WeaponKinds.Find(gi, s.Layer, "WeaponData/WeaponGeneralSetupPrototypes", t.Leaf("GeneralWeaponSetup"));
@@ -170,7 +170,7 @@ namespace ZoneModStudio.Core.Records {
             foreach (var u in WeaponKinds.Kids(n, "RequiredUpgradeIDs")) if (!string.IsNullOrEmpty(u.Value) && u.Value != "empty") e.Required.Add(u.Value);
             return e;
         }
-        // Для закрытого гейтом вида — рейка (PlankScope) того же setup, открываемая тем же апгрейдом.
+        // For a kind closed by a gate — the rail (PlankScope) of the same setup, opened by the same upgrade.
         public static WElem RailPartner(GameIndex gi, WElem chosen) {
             // Returns the first PlankScope element of the same setup that shares at least one
             // required upgrade with the chosen one.
@@ -186,7 +186,7 @@ namespace ZoneModStudio.Core.Records {
             var p = WeaponKinds.Find(gi, setup.Layer, "ItemPrototypes", entry.Leaf("AttachSID")); var t = WeaponKinds.Tree(gi, p);
             return t == null ? null : WeaponKinds.Short(t.Leaf("Slot"));
         }
-        // Вшитый аттач ванильного setup по слоту; null — слот пуст.
+        // The built-in attachment of the vanilla setup by slot; null — the slot is empty.
         public static string BaseBuiltin(GameIndex gi, WeaponInfo w, string slot) {
             // Returns the first matching entry. An entry whose slot can't be resolved matches a
             // null slot.
@@ -205,7 +205,7 @@ namespace ZoneModStudio.Core.Records {
             return l;
         }
 
-        // ---------- апгрейды, меняющие калибр или типы патронов ----------
+        // ---------- upgrades that change the caliber or the ammo types ----------
         public static List<string> CaliberUpgrades(GameIndex gi, WeaponInfo w) {
             var l = new List<string>(); if (w == null) return l;
             foreach (var sid in w.Tree) {
@@ -221,7 +221,7 @@ namespace ZoneModStudio.Core.Records {
             return l;
         }
 
-        // ---------- закрытие предварительных апгрейдов (Б.3) ----------
+        // ---------- closure of the preliminary upgrades ----------
         public static List<string> PreClosure(GameIndex gi, WeaponInfo w, IList<string> picked, out string blocked) {
             // Breadth-first walk over required upgrades. The closure holds the picked sids plus
             // every transitive requirement, and the Contains check stops cycles.
@@ -238,7 +238,7 @@ namespace ZoneModStudio.Core.Records {
             }
             return closure;
         }
-        // Свои апгрейды проекта на setup этой записи (только слой base): общие и принадлежащие именно этой записи.
+        // The project's own upgrades on this record's setup (base layer only): shared ones and those that belong to exactly this record.
         public static List<string> OwnUpgrades(Project p, WeaponInfo w, string recordId, out bool forced) {
             forced = false; var outSids = new List<string>();
             // Only setups in the "base" layer get own upgrades; otherwise the list is empty and
@@ -252,7 +252,7 @@ namespace ZoneModStudio.Core.Records {
                 var src = UpgradeOps.TargetOwn(raw);
                 // Upgrades bound to one own record apply only to that record and set forced;
                 // unbound ones are shared.
-                if (src != null && src != recordId) continue;     // апгрейд другой записи
+                if (src != null && src != recordId) continue;     // an upgrade of another record
                 if (src == recordId) forced = true;
                 if (!outSids.Contains(sid)) outSids.Add(sid);
             }
@@ -273,7 +273,7 @@ namespace ZoneModStudio.Core.Records {
             if (MagMode(r) == "own" && r.HasFieldsFor("mag")) l.Add("mag");
             return l;
         }
-        // Каждый форк оружия получает sid и донора; неактивные и чужие — off.
+        // Every weapon fork gets a sid and a donor; inactive and foreign ones are off.
         public static void SyncForks(GameIndex gi, OwnRecord r) {
             var fk = r.Raw.Ensure("forks");
             var w = gi == null ? null : Info(gi, r);
@@ -292,7 +292,7 @@ namespace ZoneModStudio.Core.Records {
             // Keys outside the weapon fork set are switched off for every record class.
             foreach (var k in new List<string>(fk.Keys)) if (!WeaponKinds.IsWeaponFork(k)) fk.Obj(k)["off"] = true;
         }
-        // ---------- списки и занятые типы ----------
+        // ---------- lists and taken types ----------
         public static List<string> NewAmmoPairs(Project p, GameIndex gi) {
             var l = new List<string>(); if (p == null) return l;
             // Only cloned ammo with a type counts. Each pair key is built from the ammo's
@@ -301,7 +301,7 @@ namespace ZoneModStudio.Core.Records {
                 var cal = EffectiveCaliber(gi, r); if (cal != null) l.Add(WeaponCatalog.PairKey(cal, AmmoType(r))); }
             return l;
         }
-        // Занятые типы калибра: ванильная пара ИЛИ пара из Universe ИЛИ ДРУГОЙ патрон проекта.
+        // A caliber's taken types: a vanilla pair OR a pair from Universe OR ANOTHER ammo of the project.
         public static List<string> TakenTypes(GameIndex gi, Project p, SidUniverse u, string cal, string exceptId) {
             var l = new List<string>(); var cat = WeaponCatalog.Of(gi);
             foreach (var t in WeaponKinds.Types) {
@@ -320,7 +320,7 @@ namespace ZoneModStudio.Core.Records {
             foreach (var t in new[] { "Supersonic", "Expanding", "Incendiary", "ArmorPiercing", "Default" }) if (!taken.Contains(t)) l.Add(t);
             return l;
         }
-        public static string AmmoRefusal(GameIndex gi, Record r, CfgNode t) {                       // имя-ключ лога / null
+        public static string AmmoRefusal(GameIndex gi, Record r, CfgNode t) {                       // log name key / null
             return !WeaponKinds.IsCaliber(t == null ? null : WeaponKinds.Short(t.Leaf("Caliber"))) || WeaponKinds.Short(t.Leaf("AmmoType")) == null ? "ammo.refuse.special" : null;
         }
         public static List<OwnRecord> OwnWeaponsOf(GameIndex gi, Project p, string cal) {
@@ -337,7 +337,7 @@ namespace ZoneModStudio.Core.Records {
             return l;
         }
 
-        // ---------- проверки ----------
+        // ---------- checks ----------
         public static string Problem(GameIndex gi, Project p, OwnRecord r) {
             if (IsAmmo(r)) {
                 var cal = EffectiveCaliber(gi, r); var ty = AmmoType(r);
@@ -368,7 +368,7 @@ namespace ZoneModStudio.Core.Records {
                 // A type may appear only once, e.g. a vanilla "Default" plus own ammo of type
                 // "Default" fails.
                 if (t.Type == null || !seen.Add(t.Type)) return "err.E54.title";
-                if (t.OwnId != null) { var pat = p.FindRecord(t.OwnId);    // B.2
+                if (t.OwnId != null) { var pat = p.FindRecord(t.OwnId);
                     if (pat != null && EffectiveCaliber(gi, new OwnRecord(pat)) == cal2) continue; return "err.E54.title"; }
                 if (t.Vanilla == null || string.IsNullOrEmpty(t.Projectile)) return "err.E54.title";
             }
@@ -397,12 +397,12 @@ namespace ZoneModStudio.Core.Records {
                 // is already picked. Example: picking A, where A requires B, gives a closure of 2
                 // against 1 picked, so the setup is rejected.
                 if (blocked != null || cl.Count != pre.Count) return "wpn.preupg.bad";
-                if (PreSlotClash(gi, w, r, pre) != null) return "wpn.preupg.slot";                                      // двух аттачей на один слот не бывает
+                if (PreSlotClash(gi, w, r, pre) != null) return "wpn.preupg.slot";                                      // there are never two attachments on one slot
             }
             return null;
         }
 
-        // ---------- аттачи апгрейда со своими слотами ----------
+        // ---------- upgrade attachments with their own slots ----------
         public static List<string[]> UpgradeAttachments(GameIndex gi, WeaponInfo w, string sid) {
             var outL = new List<string[]>();
             var up = gi.Get(w.Setup.Layer, "UpgradePrototypes", sid) ?? gi.Get("base", "UpgradePrototypes", sid);
@@ -416,7 +416,7 @@ namespace ZoneModStudio.Core.Records {
             }
             return outL;
         }
-        // Отказ сборки: аттач предустановленного апгрейда ложится на слот, уже занятый другим аттачем → { апгрейд, занятый, слот }.
+        // Build refusal: an attachment of a preinstalled upgrade lands on a slot already held by another attachment → { upgrade, held, slot }.
         public static string[] PreSlotClash(GameIndex gi, WeaponInfo w, OwnRecord r, IList<string> pre) {
             if (w == null || pre == null || pre.Count == 0) return null;
             var occ = new Dictionary<string, string>(StringComparer.Ordinal);

@@ -12,7 +12,7 @@ using ZoneModStudio.Core.Safety;
 namespace ZoneModStudio.Core.Table
 {
     /// <summary>
-    /// Імпорт уже розібраної таблиці (файл/буфер): зіставлення колонок і побудова плану змін без записів.
+    /// Import of an already parsed table (file/clipboard): matching the columns and building the plan of changes, without writes.
     /// </summary>
     public static class TableImport
     {
@@ -22,7 +22,7 @@ namespace ZoneModStudio.Core.Table
             + @"|(січ|лют|бер|кві|тра|чер|лип|сер|вер|жов|лис|гру|jan|feb|mar|apr|may|jun|jul|aug|sep|oct|nov|dec)\p{L}*[.\-/ ]?\d{1,4})$",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
-        /// <summary>Чи схожий текст клітинки на дату: місяць словом, або дд.мм[.рррр], коли десятковий роздільник — кома.</summary>
+        /// <summary>Whether a cell's text looks like a date: a month as a word, or dd.mm[.yyyy] when the decimal separator is a comma.</summary>
         public static bool LooksLikeDate(string text, char dec)
         {
             string s = (text ?? "").Trim();
@@ -33,7 +33,7 @@ namespace ZoneModStudio.Core.Table
             return dec == ',' && DateRx.IsMatch(s);
         }
 
-        /// <summary>р.11: яким десятковим роздільником підписана клітинка, або null, якщо двозначно.</summary>
+        /// <summary>Which decimal separator the cell is marked with, or null if ambiguous.</summary>
         public static char? Decisive(string text)
         {
             // A separator that appears last when both kinds are present is the decimal one, so
@@ -55,7 +55,7 @@ namespace ZoneModStudio.Core.Table
             return candidate;
         }
 
-        // ---- PLAN (без записів) ----
+        // ---- PLAN (no writes) ----
         public static TablePlan Plan(TableFile file, TableContext ctx)
         {
             var plan = new TablePlan { Source = file.Format == "clip" ? "paste" : "file", FileName = file.FileName, Format = file.Format, EncodingName = file.EncodingName, FirstSheet = file.FirstSheetOnly };
@@ -70,7 +70,7 @@ namespace ZoneModStudio.Core.Table
             if (meta != null) { if (Meta.Version(meta) != "1") { plan.HardError = "newer"; return plan; } }
             else
             {
-                // Без метаданих перша колонка мусить бути нашою («row»); чужий файл — стоп.
+                // Without metadata the first column must be ours («row»); a foreign file — stop.
                 string last = ColumnKey.LastBracket(header0);
                 if (last == null || last.Trim() != "row") { plan.HardError = "notable"; return plan; }
             }
@@ -95,7 +95,7 @@ namespace ZoneModStudio.Core.Table
                     if (key == null) { plan.SkippedNoKey.Add(h.Trim().Length > 40 ? h.Trim().Substring(0, 40) + "…" : h.Trim() + " (" + TableFile.Letter(i) + ")"); continue; }
                 }
                 if (!ColumnKey.TryParse(key, out ColumnKey ck)) { plan.SkippedUnknown.Add(key.Length > 60 ? key.Substring(0, 60) + "…" : key); plan.SkippedUnknownAt.Add(TableFile.Letter(i) + "|" + LabelPart(h, key)); continue; }
-                if (ck.Kind == "name" || ck.Kind == "row" || ck.Kind == "c") continue; // наші службові колонки
+                if (ck.Kind == "name" || ck.Kind == "row" || ck.Kind == "c") continue; // our service columns
                 // A comparison column is looked up through its own-side key.
                 TableColumn col = TableModel.FromKey(ck.IsMine ? ck : ck.Mine);
                 if (col == null) { plan.SkippedUnknown.Add(ck.Format()); plan.SkippedUnknownAt.Add(TableFile.Letter(i) + "|" + LabelPart(h, ck.Format())); continue; }
@@ -122,7 +122,7 @@ namespace ZoneModStudio.Core.Table
             plan.BaseCase = tb.BaseCase;
             plan.Foreign = tb.BaseCase == "foreign";
 
-            // Захист гри: файл зроблено на іншій збірці — беремо тодішні значення зі знімка.
+            // Game guard: the file was made on another build — take the values of that time from the snapshot.
             string build = Meta.Get(meta, "build");
             // A build value that is not a valid 16-character key is dropped, which turns the guard
             // off.
@@ -154,7 +154,7 @@ namespace ZoneModStudio.Core.Table
             // guard.
             Func<string, string> renamedTo = ctx.RenamedTo ?? (plan.GuardActive ? RenamedFrom(ctx.Roots, build, now16) : null);
 
-            // Рядки даних: A=Назва запису; усе інше — ряд.
+            // Data rows: A = the record's name; everything else is the row.
             var dataIndex = new Dictionary<string, List<int>>(StringComparer.Ordinal);
             var names = new List<string>();
             // r is 0-based with the header at 0, so the spreadsheet row number is r + 1.
@@ -236,7 +236,7 @@ namespace ZoneModStudio.Core.Table
                     // cell. Values that cannot be read are not counted.
                     if (!m.Key.IsMine)
                     {
-                        // Порівняльна колонка, не наша: рахуємо пропущені й ідемо далі.
+                        // A comparison column, not ours: count the skipped ones and go on.
                         if (cell != null && m.Key.Source == "game")
                         {
                             double? then = GameThen(cell, rec, build, now16, null, thenSet, dec, file, fileRow, -1);
@@ -334,10 +334,10 @@ namespace ZoneModStudio.Core.Table
             return plan;
         }
 
-        /// <summary>Ключ збірки гри: 16 символів, без «0» на кінці.</summary>
+        /// <summary>The game build's key: 16 characters, without «0» at the end.</summary>
         public static bool IsBuild16(string s) { return s != null && s.Length == 16 && NumberSnapshots.IsKey(s); }
 
-        /// <summary>Мапа «стара назва запису → нова» з порівняння знімків двох збірок; null, якщо знімків нема.</summary>
+        /// <summary>A map «old record name → new» from comparing the snapshots of two builds; null if there are no snapshots.</summary>
         public static Func<string, string> RenamedFrom(DataRoots roots, string old16, string new16)
         {
             if (roots == null || !IsBuild16(old16) || !IsBuild16(new16) || old16 == new16) return null;
@@ -382,7 +382,7 @@ namespace ZoneModStudio.Core.Table
         private static void Err(TablePlan plan, PlanError at, string code, string arg) { at.Code = code; at.Arg = arg; plan.Errors.Add(at); }
         private static string TextOf(FileCell c) { return c == null ? "" : CellText.Clean(c.Text ?? ""); }
 
-        /// <summary>Знайти запис гри за посиланням із колонки A; null, якщо посилання неповне або запису нема.</summary>
+        /// <summary>Finds the game record by the reference in column A; null if the reference is incomplete or there is no such record.</summary>
         public static Record ParseRef(GameIndex gi, string reference)
         {
             DiffRow.Split(reference, out string layer, out string section, out string path);
@@ -405,7 +405,7 @@ namespace ZoneModStudio.Core.Table
             return null;
         }
 
-        /// <summary>Число з клітинки файлу; клітинка у форматі відсотків множиться на 100.</summary>
+        /// <summary>A number from a file's cell; a cell in percent format is multiplied by 100.</summary>
         public static bool TryValue(FileCell fc, string kind, char dec, out double value, out string error)
         {
             value = 0;
@@ -416,7 +416,7 @@ namespace ZoneModStudio.Core.Table
                 case "formula": error = "formula"; return false;
                 // Any text other than "1" reads as false.
                 case "bool": value = fc.Text == "1" ? 1 : 0; return true;
-                case "number": if (fc.DateStyle) { error = "date-style"; return false; } break; // дата, не число
+                case "number": if (fc.DateStyle) { error = "date-style"; return false; } break; // a date, not a number
                 default:
                 {
                     CellRead c = CellText.Read(fc.Text, kind, dec);
@@ -441,7 +441,7 @@ namespace ZoneModStudio.Core.Table
             return true;
         }
 
-        /// <summary>Значення гри на час створення файлу: зі знімка тієї збірки, інакше з колонки-двійника «game», інакше null.</summary>
+        /// <summary>The game's value at the time the file was made: from that build's snapshot, otherwise from the twin column «game», otherwise null.</summary>
         private static double? GameThen(TableCell cell, Record rec, string build, string now16, Mapped m, NumberSet thenSet, char dec, TableFile file, int row, int twinCol)
         {
             // Without a build change the current game value is the value of that time.
@@ -463,7 +463,7 @@ namespace ZoneModStudio.Core.Table
             return null;
         }
 
-        /// <summary>Шлях у старому знімку: кожна анкор-частка шукається за значенням якоря серед індексних вузлів.</summary>
+        /// <summary>A path in the old snapshot: each anchor part is looked up by the anchor's value among the index nodes.</summary>
         public static string OldPath(Dictionary<string, string> anchors, IList<KeySegment> segs, IList<string> current)
         {
             // Segments and current path must line up one-to-one. Otherwise there is no old path.
@@ -501,7 +501,7 @@ namespace ZoneModStudio.Core.Table
             return path;
         }
 
-        /// <summary>Десятковий роздільник файлу: за однозначними клітинками, далі за метаданими, далі за роздільником полів.</summary>
+        /// <summary>The file's decimal separator: by the unambiguous cells, then by the metadata, then by the field separator.</summary>
         private static char InferDecimal(TableFile file, List<Mapped> mapped, Dictionary<string, string> meta, TablePlan plan)
         {
             int comma = 0, dot = 0;
