@@ -1,114 +1,131 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ZoneModStudio.Core.Assets;
-using ZoneModStudio.Core.Edit;
 using ZoneModStudio.Core.Zen;
+using static ZoneModStudio.Core.Zen.PyNum;
 
-namespace ZoneModStudio.Core.Import3d
+namespace ZoneModStudio.Core.Import3d;
+
+/// <summary>
+/// The fit itself. Donor axes are read off the real figure (up = muzzle-to-front-sight ⊥ the sight line,
+/// forward = sight direction toward the muzzle), the mesh is placed so the donor points
+/// meet the card, and every deviation is reported in centimetres with a traffic light.
+/// </summary>
+public static class Fit
 {
-    /// <summary>The donor's joints and socket points, collected from its
-    /// templates, together with which joints carry the trigger and the magazine.</summary>
-    public sealed class DonorFrame
-    {
-        public double WorldLengthCm;
-        public readonly List<string> Bones = new List<string>();
-        public readonly Dictionary<string, double[]> JointT = new Dictionary<string, double[]>(StringComparer.Ordinal);
-        public readonly Dictionary<string, double[]> JointQ = new Dictionary<string, double[]>(StringComparer.Ordinal);
-        public readonly Dictionary<string, double[]> SocketPoints = new Dictionary<string, double[]>(StringComparer.Ordinal);
-        public readonly List<string> PartJoints = new List<string>();
-        public string TriggerJoint = "jnt_trigger";
-        public string MagazineJoint = "jnt_magazine";
-        public bool HasMuzzleTemplate = true;
-        public bool HasMagTemplates = true;
+    /// <summary>
+    /// Limits in centimetres, inclusive on the upper side. Strict residuals are green up to 0.2 and
+    /// yellow up to 1.0, soft ones up to 0.5 and 2.0. A miss of -0.3 is yellow when strict and
+    /// green when soft.
+    /// </summary>
+    const double OkCm = .2;
+    const double WarnCm = 1.0;
+    const double SoftOkCm = .5;
+    const double SoftWarnCm = 2.0;
 
-        public static DonorFrame Of(TemplateSet t)
+    public static Light LightOf(double value, bool strict)
+    {
+        double a = Math.Abs(value);
+        if (strict) return a <= OkCm ? Light.Green : a <= WarnCm ? Light.Yellow : Light.Red;
+        return a <= SoftOkCm ? Light.Green : a <= SoftWarnCm ? Light.Yellow : Light.Red;
+    }
+
+    static double Len(double[] v) => Math.Sqrt(V.Dot(v, v));
+    static double[] R4(double[] v) => [Round(v[0], 4), Round(v[1], 4), Round(v[2], 4)];
+
+    static void Add(FitResult f, string id, double[]? vec, double value, bool strict) =>
+        f.Residuals.Add(new Residual { Id = id, Vector = vec, Value = value, Strict = strict, Light = LightOf(value, strict) });
+
+    public static FitResult Solve(Picks picksUe, DonorFrame donor, bool gripPriority, double scale)
+    {
+        // donor axes, read off the real geometry
+        var fwd = V.Norm(V.Sub(picksUe.FrontSight, picksUe.RearSight));
+        var up0 = V.Sub(picksUe.FrontSight, picksUe.Muzzle);
+        // Removes the forward part of muzzle-to-front-sight, so up is perpendicular to fwd, and r
+        // = up × fwd completes the frame.
+        var up = V.Norm(V.Sub(up0, V.Mul(fwd, V.Dot(up0, fwd))));
+        var r = V.Cross(up, fwd);
+
+        // Coordinates in the donor frame, ordered forward, right, up.
+        double[] Fwd(double[] p) => [V.Dot(p, fwd), V.Dot(p, r), V.Dot(p, up)];
+        var fr = new FitResult { R = [fwd, r, up], Scale = scale, GripPriority = gripPriority };
+
+        var grip = donor.JointT[donor.TriggerJoint];
+        var trOld = picksUe.Trigger;
+        var aim = donor.Socket("AimSocket");
+        var m = Fwd(picksUe.Muzzle);
+        var f = Fwd(picksUe.FrontSight);
+        var rr = Fwd(picksUe.RearSight);
+        var tg = Fwd(trOld);
+        // Forward always puts the trigger on the grip joint. Height comes from the trigger unless
+        // an aim socket exists and grip priority is off; then the front sight meets the aim
+        // height.
+        if (aim is null || gripPriority)
         {
-            DonorFrame f = new DonorFrame { WorldLengthCm = t.WorldLengthCm };
-            for (int i = 0; i < t.Skeleton.Bones.Count; i++)
-            {
-                string b = t.Skeleton.Bones[i];
-                f.Bones.Add(b);
-                // If a bone name repeats, its first transform wins. Bones still lists every entry.
-                if (!f.JointT.ContainsKey(b)) { f.JointT[b] = t.Skeleton.ComponentT[i]; f.JointQ[b] = t.Skeleton.ComponentQ[i]; }
-            }
-            // Socket frames are rounded to 4 decimals and win over world sockets with the same
-            // name.
-            foreach (var kv in t.SocketFrames) f.SocketPoints[kv.Key] = new double[] { PyNum.Round(kv.Value[0], 4), PyNum.Round(kv.Value[1], 4), PyNum.Round(kv.Value[2], 4) };
-            foreach (SocketInfo s in t.WorldSocketList)
-                if (!f.SocketPoints.ContainsKey(s.Name)) f.SocketPoints[s.Name] = new double[] { PyNum.Round(s.Location[0], 4), PyNum.Round(s.Location[1], 4), PyNum.Round(s.Location[2], 4) };
-            foreach (var kv in t.PartsByJoint) if (!f.PartJoints.Contains(kv.Key)) f.PartJoints.Add(kv.Key);
-            // Falls back from jnt_trigger to jnt_offset, then to the first bone, and is null when
-            // there are no bones.
-            if (!f.JointT.ContainsKey(f.TriggerJoint))
-                f.TriggerJoint = f.JointT.ContainsKey("jnt_offset") ? "jnt_offset" : (f.Bones.Count > 0 ? f.Bones[0] : null);
-            // The default magazine joint is kept when the template's socket is not a joint.
-            // CanCarryMagazine then decides.
-            if (!string.IsNullOrEmpty(t.MagazineSocket) && f.JointT.ContainsKey(t.MagazineSocket)) f.MagazineJoint = t.MagazineSocket;
-            f.HasMuzzleTemplate = t.Muzzle != null;
-            f.HasMagTemplates = t.MagFull != null && t.MagEmpty != null;
-            return f;
+            // The lateral shift cancels the mean side offset of muzzle and both sights.
+            fr.T = [grip[0] - tg[0], -(m[1] + f[1] + rr[1]) / 3, grip[2] - tg[2]];
+            if (aim is null) fr.Notes.Add("wmodel.fit.noaim");
         }
-        public bool HasJoint(string j) { return j != null && JointT.ContainsKey(j); }
-        public bool CanCarryMagazine { get { return HasJoint(MagazineJoint) && HasMagTemplates; } }
-        /// <summary>
-        /// Names are tried in argument order, and the first socket found wins. Returns null if none
-        /// is found.
-        /// </summary>
-        public double[] Socket(params string[] names) { foreach (string n in names) { double[] v; if (SocketPoints.TryGetValue(n, out v)) return v; } return null; }
-        public string MuzzleSocketName
+        else fr.T = [grip[0] - tg[0], -(m[1] + f[1] + rr[1]) / 3, aim[2] - f[2]];
+
+        var nm = V.Add(m, fr.T);
+        var nf = V.Add(f, fr.T);
+        var nrr = V.Add(rr, fr.T);
+        var ntg = V.Add(tg, fr.T);
+
+        var muzzleSocket = donor.Socket(donor.MuzzleSocketName ?? "SPSocket");
+        if (aim is not null)
         {
-            // The order of these names is their priority.
-            get { foreach (string n in new[] { "SPSocket", "ScrewSocket", "MuzzleFOV" }) if (SocketPoints.ContainsKey(n)) return n; return null; }
+            Add(fr, "sight", null, Round(nf[2] - aim[2], 4), true);
+            Add(fr, "sightRear", null, Round(nrr[2] - aim[2], 4), true);
+            Add(fr, "sightLine", null, Round(nf[1] - aim[1], 4), false);
+        }
+        var trR = R4(V.Sub(ntg, grip));
+        // With grip priority, forward and up match exactly, so the distance is the lateral miss.
+        // Otherwise lateral is ignored and the height miss left by the sight alignment counts.
+        Add(fr, "trigger", trR, Round(gripPriority ? Len(trR) : Math.Abs(trR[0]) + Math.Abs(trR[2]), 4), true);
+        if (muzzleSocket is not null)
+        {
+            var mR = R4(V.Sub(nm, muzzleSocket));
+            // The lateral muzzle offset is not scored.
+            Add(fr, "muzzle", mR, Round(Math.Abs(mR[0]) + Math.Abs(mR[2]), 4), false);
+        }
+        var fovMuzzle = donor.Socket("MuzzleFOV");
+        if (fovMuzzle is not null) Add(fr, "bore", null, Round(nm[2] - fovMuzzle[2], 4), false);
+        return fr;
+    }
+
+    /// <summary>
+    /// Extra group residuals from the part detection, when a magazine or a port was found and
+    /// its donor socket exists. Reported, never pushed through the one rigid fit — the magazine
+    /// is its own part and sits in its own pose.
+    /// </summary>
+    public static void AddPartResiduals(FitResult f, DonorFrame donor,
+                                        List<double[]>? magazinePoints, List<double[]>? portPoints)
+    {
+        if (magazinePoints is { Count: > 0 } && donor.HasJoint(donor.MagazineJoint))
+        {
+            var c = Centroid(magazinePoints);
+            var home = donor.JointT[donor.MagazineJoint];
+            var v = R4(V.Sub(c, home));
+            // The magazine is scored on forward and lateral only. The shell port below is scored
+            // on forward and up.
+            Add(f, "magazine", v, Round(Math.Sqrt(v[0] * v[0] + v[1] * v[1]), 4), false);
+        }
+        var port = donor.Socket("ShellShutterFOV");
+        if (portPoints is { Count: > 0 } && port is not null)
+        {
+            var c = R4(V.Sub(Centroid(portPoints), port));
+            Add(f, "shell", c, Round(Math.Sqrt(c[0] * c[0] + c[2] * c[2]), 4), false);
         }
     }
 
-    /// <summary>What the user picked on the model, for the interactive fit.</summary>
-    public sealed class Picks
+    static double[] Centroid(List<double[]> pts)
     {
-        public double[] Muzzle;
-        public double[] FrontSight;
-        public double[] RearSight;
-        public double[] Trigger;
-
-        public bool Complete { get { return Muzzle != null && FrontSight != null && RearSight != null && Trigger != null; } }
-        public Picks ToUe(double scale)
-        {
-            return new Picks { Muzzle = Units.ToUe(Muzzle, scale), FrontSight = Units.ToUe(FrontSight, scale),
-                RearSight = Units.ToUe(RearSight, scale), Trigger = Units.ToUe(Trigger, scale) };
-        }
-    }
-
-    public sealed class Residual
-    {
-        public string Id;
-        public double[] Vector;
-        public double Value;
-        public bool Strict;
-        public Light Light;
-    }
-
-    /// <summary>A rigid fit: rotation rows, translation and scale, with its
-    /// residuals and notes.</summary>
-    public sealed class FitResult
-    {
-        public double[][] R;
-        public double[] T;
-        public double Scale;
-        public readonly List<Residual> Residuals = new List<Residual>();
-        public readonly List<string> Notes = new List<string>();
-        public bool GripPriority;
-
-        /// <summary>
-        /// Rotation rows then translation: p' = R·p + T. Scale is not applied here.
-        /// </summary>
-        public double[] Point(double[] p) { return new double[] { V.Dot(p, R[0]) + T[0], V.Dot(p, R[1]) + T[1], V.Dot(p, R[2]) + T[2] }; }
-        /// <summary>
-        /// Rotation only, with no translation, for direction vectors.
-        /// </summary>
-        public double[] Dir(double[] n) { return new double[] { V.Dot(n, R[0]), V.Dot(n, R[1]), V.Dot(n, R[2]) }; }
-        /// <summary>
-        /// The first residual with that id, or null.
-        /// </summary>
-        public Residual Get(string id) { return Residuals.Find(r => r.Id == id); }
+        var s = new double[3];
+        foreach (var p in pts) { s[0] += p[0]; s[1] += p[1]; s[2] += p[2]; }
+        // Callers pass only non-empty lists; an empty one would yield NaN.
+        return [s[0] / pts.Count, s[1] / pts.Count, s[2] / pts.Count];
     }
 }
