@@ -333,7 +333,7 @@ public sealed partial class Smoke
             await Shot("81182", true);
         });
 #else
-        // The R2 steps of this Studio (Smoke.34 to 41); ApplyBarOffer makes the R2 mod at r2Path.
+        // The R2 steps of this Studio; ApplyBarOffer makes the R2 mod at r2Path.
         await Soft("r2: game description on the card", DescriptionOnCard);
         await Soft("r2: search in descriptions", DescriptionSearch);
         await Soft("r2: description in the other language", DescriptionFallback);
@@ -546,7 +546,7 @@ public sealed partial class Smoke
             });
         });
 #else
-        // The R3 steps of this Studio (Smoke.42 to 50); InstallCycleAsync sets r3Path and installed.
+        // The R3 steps of this Studio; InstallCycleAsync sets r3Path and installed.
         await Soft("r3: install on trial from the split install button", InstallCycleAsync);
 #endif
         string csv = Path.Combine(vm.S.GameLogDir, "Mod conflicts.csv");

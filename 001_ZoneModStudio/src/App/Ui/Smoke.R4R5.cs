@@ -15,7 +15,7 @@ namespace ZoneModStudio.App.Ui
     public sealed partial class Smoke
     {
         // R4: after the game update, the diff of the two builds, where a number comes from, the
-        // quest rewards and the share link (Smoke.51 to 56 and Smoke_Prov), in the order of their
+        // quest rewards and the share link, in the order of their
         // shots.
         private async Task R4Flow()
         {
@@ -39,7 +39,7 @@ namespace ZoneModStudio.App.Ui
             await Soft("r4: clean up", CleanupR4Mod);
         }
 
-        // R5: the table editor (Smoke.58 to 67, SmokeTable, SmokeTableFile), in the order of its
+        // R5: the table editor, in the order of its
         // shots, then R5CFlow (126 to 141), which ends with R5DFlow.
         private async Task R5Flow()
         {
