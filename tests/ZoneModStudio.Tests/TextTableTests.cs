@@ -29,13 +29,13 @@ namespace ZoneModStudio.Tests {
         // The build's sources: the two trees without the 0.2.3 copies the project files leave out, and without smoke runs.
         static IEnumerable<string> Sources(string root) {
             var left = new HashSet<string>();
-            foreach (var proj in new[] { "002_ZoneModStudioCore/ZoneModStudioCore.csproj", "001_ZoneModStudio/src/App/ZoneModStudio.csproj" }) {
+            foreach (var proj in new[] { "ZoneModStudioCore/ZoneModStudioCore.csproj", "ZoneModStudio/src/App/ZoneModStudio.csproj" }) {
                 string text = File.ReadAllText(Path.Combine(root, proj));
                 var m = Regex.Match(text, @"0\.2\.3 copies[^\n]*\n\s*<Compile Remove=""([^""]+)""");
                 foreach (var f in m.Groups[1].Value.Split(';'))
                     left.Add(Path.GetFullPath(Path.Combine(root, Path.GetDirectoryName(proj), f)));
             }
-            return new[] { "001_ZoneModStudio/src", "002_ZoneModStudioCore/src" }
+            return new[] { "ZoneModStudio/src", "ZoneModStudioCore/src" }
                 .SelectMany(d => Directory.GetFiles(Path.Combine(root, d), "*.cs", SearchOption.AllDirectories))
                 .Where(f => !Path.GetFileName(f).Contains("Smoke") && !left.Contains(Path.GetFullPath(f)));
         }
@@ -49,7 +49,7 @@ namespace ZoneModStudio.Tests {
                 foreach (Match m in KeyCall.Matches(code)) keys.Add(m.Groups[1].Value);
                 foreach (Match m in Thrown.Matches(code)) { keys.Add("err." + m.Groups[1].Value + ".title"); keys.Add("err." + m.Groups[1].Value + ".why"); }
             }
-            foreach (Match m in OwnFieldId.Matches(File.ReadAllText(Path.Combine(root, "001_ZoneModStudio/src/Core/Records/OwnFields.cs")))) keys.Add("own.f." + m.Groups[1].Value);
+            foreach (Match m in OwnFieldId.Matches(File.ReadAllText(Path.Combine(root, "ZoneModStudio/src/Core/Records/OwnFields.cs")))) keys.Add("own.f." + m.Groups[1].Value);
             foreach (var p in ZoneModStudio.Core.Records.OwnFields.Protections) keys.Add("own.f.armor.protection." + p);
             Assert.True(keys.Count > 1000, "the source scan found only " + keys.Count + " keys");
             var missing = keys.SelectMany(k => Langs.Where(l => Strings.Get(l, k) == k).Select(l => l + ":" + k)).ToList();

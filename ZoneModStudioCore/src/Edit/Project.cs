@@ -139,7 +139,7 @@ namespace ZoneModStudio.Core.Edit
         }
     }
 
-#if ZMS_023 // 0.2.3 copy of Project: the build uses 001 Core/Edit/Project.cs
+#if ZMS_023 // 0.2.3 copy of Project: the build uses ZoneModStudio src/Core/Edit/Project.cs
     /// <summary>The user's mod: id, name, anchors, and the list of edits. Serializes to a single JSON file.</summary>
     public sealed class Project
     {
