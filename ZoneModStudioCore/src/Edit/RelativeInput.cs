@@ -221,7 +221,7 @@ namespace ZoneModStudio.Core.Edit
                 // Stored rpm grows as the display shrinks, so going below the stored minimum hits
                 // the display maximum, and the reverse.
                 if (res.Stored <= 0 || (minStored.HasValue && minStored.Value > 0 && res.Stored < minStored.Value))
-                { res.Error = "max"; res.Limit = minStored.HasValue && minStored.Value > 0 ? Math.Floor(60.0 / minStored.Value) : MaxRpm; return res; }
+                { res.Error = "max"; res.Limit = MaxRpmFor(minStored); return res; }
                 if (maxStored.HasValue && res.Stored > maxStored.Value)
                 { res.Error = "min"; res.Limit = Math.Ceiling(60.0 / maxStored.Value); return res; }
                 return res;
@@ -262,5 +262,12 @@ namespace ZoneModStudio.Core.Edit
 
         // The limit shown for an RPM field that cannot be reached.
         public static readonly double MaxRpm = Math.Floor(60e6);
+
+        // The highest rate an RPM field can show when its stored seconds per shot may not go below
+        // minStored; MaxRpm when there is no such minimum.
+        public static double MaxRpmFor(double? minStored)
+        {
+            return minStored.HasValue && minStored.Value > 0 ? Math.Floor(60.0 / minStored.Value) : MaxRpm;
+        }
     }
 }

@@ -152,7 +152,7 @@ namespace ZoneModStudio.Core.Table
             if (f == null) return "";
             double? lo = f.Min, hi = f.Max;
             // Rpm fields show 1…the rate the stored minimum allows (MaxRpm when there is none).
-            if (f.Converter == "rpm") return "1…" + CellText.Plain(lo.HasValue && lo.Value > 0 ? Math.Floor(60.0 / lo.Value) : Relative.MaxRpm);
+            if (f.Converter == "rpm") return "1…" + CellText.Plain(Relative.MaxRpmFor(lo));
             // A missing bound stays empty: Min 0 with no Max gives "0…".
             return (lo.HasValue ? CellText.Plain(lo.Value) : "") + "…" + (hi.HasValue ? CellText.Plain(hi.Value) : "");
         }
