@@ -204,6 +204,31 @@ namespace ZoneModStudio.Tests {
             Assert.Contains("ZMS-E04", t);
         }
 
+        // A magazine past its limit and a record repeated with other values are refused, each in words.
+        [Fact]
+        public void Table_import_words_a_value_past_its_limit_and_a_repeated_row() {
+            string p = NewProject("RangeMod", "25000"), t, csv = Out("r") + ".csv";
+            Assert.Equal(0, Zms(out t, "table", "export", p, csv, "--rows", "weapon", "--format", "csv-en"));
+            var lines = File.ReadAllLines(csv).ToList();
+            int rifle = lines.FindIndex(l => l.StartsWith("base:ItemPrototypes:FakeRifle,", StringComparison.Ordinal));
+            lines[rifle] = lines[rifle].Substring(0, lines[rifle].LastIndexOf(",30,30", StringComparison.Ordinal)) + ",300,30";
+            lines.Add(lines.Find(l => l.StartsWith("dlc1:ItemPrototypes:FakeDlcRifle,", StringComparison.Ordinal)).Replace(",20000,", ",21000,"));
+            File.WriteAllLines(csv, lines);
+            Assert.Equal(2, Zms(out t, "table", "import", p, csv, "--dry-run"));
+            Assert.Contains("Fake rifle · Magazine size: Outside the allowed range: 1…255", t);
+            Assert.Contains("FakeDlcRifle: The record is in rows ", t);
+            Assert.DoesNotContain("Not a number", t);
+        }
+
+        [Fact]
+        public void Text_apply_names_the_record_a_misspelt_name_was_near() {
+            string p = NewProject("NearMod", "25000"), t, file = Out("near") + ".txt";
+            Assert.Equal(0, Zms(out t, "text", "export", p, file));
+            File.AppendAllText(file, "Fake rifel · Weight = 3\n");
+            Assert.Equal(2, Zms(out t, "text", "apply", p, file));
+            Assert.Contains("no record “Fake rifel” in this game; did you mean “", t);
+        }
+
         // Every output folder inside the game is refused before anything is written.
         [Fact]
         public void Outputs_inside_the_game_are_refused_with_exit_2() {

@@ -35,7 +35,10 @@ namespace ZoneModStudio.Tests
             own.SetText("uk", true, "Гвинтівка");
             own.SetText("en", true, "Rifle");
             OwnRecord weapon = own.Commit(null);
-            string obj = File("gun.obj", "o Receiver\n" + Box(0, -3, -2, 30, 5, 2, 0) + "o Barrel\n" + Box(30, 0, -1, 80, 2, 1, 8));
+            // Its material names an image whose bytes are no picture: the build bakes a flat colour and notes the file.
+            File("gun.mtl", "newmtl Steel\nmap_Kd steel.png\n");
+            File("steel.png", "not a picture");
+            string obj = File("gun.obj", "mtllib gun.mtl\nusemtl Steel\no Receiver\n" + Box(0, -3, -2, 30, 5, 2, 0) + "o Barrel\n" + Box(30, 0, -1, 80, 2, 1, 8));
             using (var env = ModelEnv.Open(GameInstall.Inspect(Game, "manual", null, null), gi))
             {
                 var md = new ModelDraft(p, weapon, donor, env.TemplatesFor(gi, donor), env.Schema);
@@ -216,6 +219,8 @@ namespace ZoneModStudio.Tests
                 Assert.True(System.IO.File.Exists(Path.Combine(dir, f)), f);
             // One part on the body joint, the world mesh, three textures and the material.
             Assert.Contains("(6 packages, id ", r.Item2);
+            // The project keeps the material's image under its own name.
+            Assert.Contains(": The image a1_t0.png cannot be read; a flat colour is used instead.", r.Item2);
         }
 
         static string Utoc(string buildOutput)

@@ -51,6 +51,10 @@ namespace ZoneModStudio.Tests {
             }
             foreach (Match m in OwnFieldId.Matches(File.ReadAllText(Path.Combine(root, "ZoneModStudio/src/Core/Records/OwnFields.cs")))) keys.Add("own.f." + m.Groups[1].Value);
             foreach (var p in ZoneModStudio.Core.Records.OwnFields.Protections) keys.Add("own.f.armor.protection." + p);
+            // Keys built from a class or a column role of the lists the code offers.
+            foreach (var c in ZoneModStudio.Core.Index.ItemClasses.WeaponClasses.Concat(new[] { "suit", "helmet" }).Concat(ZoneModStudio.Core.Index.ClassStats.ItemClasses))
+                foreach (var k in new[] { "tbl.cls." + c, "ui.class." + c, "class." + c + ".in", "class." + c + ".any", "class." + c + ".name" }) keys.Add(k);
+            foreach (var r in ZoneModStudio.Core.Table.ColumnKey.Roles) keys.Add("tbl.role." + r);
             Assert.True(keys.Count > 1000, "the source scan found only " + keys.Count + " keys");
             var missing = keys.SelectMany(k => Langs.Where(l => Strings.Get(l, k) == k).Select(l => l + ":" + k)).ToList();
             Assert.True(missing.Count == 0, "missing texts: " + string.Join(", ", missing));

@@ -169,17 +169,16 @@ namespace ZoneModStudio.App.Vm
             foreach (var r in Plan.Records)
             {
                 string bad = null;
-                // Stash and clash reasons get their own texts. Other "own." and "stash." reasons
-                // are keys in their own right. Anything else goes through the shared reason
-                // wording.
+                // Stash and clash reasons get their own texts. Other reasons that are keys of the
+                // table (own., stash., world., zone. ...) read as their text. The short codes go
+                // through the shared reason wording.
                 if (r.State != "ready")
                     bad = r.Why == "stash.item.notaken"
                         ? Loc.F("stash.item.notaken", NotTaken(r))
                         : r.Why == "own.sid.taken" && r.ClashWith != null
                         // same name, different numbers — named with what it clashes with
                         ? Loc.F("own.sid.taken", r.ClashWith.Describe(Loc.I.Lang))
-                        : r.Why != null && (r.Why.StartsWith("own.", System.StringComparison.Ordinal)
-                            || r.Why.StartsWith("stash.", System.StringComparison.Ordinal))
+                        : Loc.Has(r.Why)
                         ? Loc.Get(r.Why)
                         : HistoryText.Reason("share", r.Why, Loc.I.Lang);
                 string kind = r.Raw.Str("kind");
