@@ -32,7 +32,7 @@ namespace ZoneModStudio.Stubs
             new[] { "GunViper_PP", null, Gun + "Cost=8000.0|Weight=2.5|BaseDurability=1400.0|GeneralWeaponSetup=GunViper_PP|PlayerWeaponAttributes=GunViper_PP", "Viper", "Viper" },
             new[] { "TemplateWeapon", null, Gun + "Cost=1.0|Weight=1.0", null, null },
             new[] { "TemplateConsumable", null, "Type=EItemType::Consumable|Weight=0.1", null, null },
-            new[] { "A545D", null, "Type=EItemType::Ammo|Cost=14.0|Weight=0.01|Caliber=EAmmoCaliber::A545|AmmoType=EAmmoType::AP", "5.45x39 mm PS", "5,45×39 мм ПС" },
+            new[] { "A545D", null, "Type=EItemType::Ammo|Cost=14.0|Weight=0.01|Caliber=EAmmoCaliber::A545|AmmoType=EAmmoType::ArmorPiercing", "5.45x39 mm PS", "5,45×39 мм ПС" },
             new[] { "A556D", null, "Type=EItemType::Ammo|Cost=16.0|Weight=0.012|Caliber=EAmmoCaliber::A556|AmmoType=EAmmoType::Default", "5.56x45 mm", "5,56×45 мм" },
             new[] { "Medkit", null, "Type=EItemType::Consumable|ConsumableType=EConsumableType::Medicine|Cost=189.0|Weight=0.6", "Medkit", "Аптечка" },
             new[] { "QuestMedkit", null, "Type=EItemType::Consumable|ConsumableType=EConsumableType::Medicine|IsQuestItem=true|Cost=0.0|Weight=0.5", "Quest medkit", "Аптечка для завдання" },

@@ -78,13 +78,17 @@ namespace ZoneModStudio.Tests {
 
         [Fact]
         public void A_project_takes_edits_lists_them_and_round_trips_them_as_text() {
-            string p = NewProject("TextMod", "25000"), t, file = Out("mod") + ".txt";
-            Assert.Equal(0, Zms(out t, "set", p, "FakeSuit", "Protection/Burn", "30"));
-            Assert.Equal(0, Zms(out t, "edits", p));
-            Assert.Contains("2 edit(s)", t);
-            Assert.Contains("FakeSuit/Protection/Burn  20.0 -> 30.0", t);
-            Assert.Equal(0, Zms(out t, "unset", p, "e2"));
-            Assert.Equal(1, Zms(out t, "unset", p, "e2"));
+            string p = NewProject("TextMod", "25000"), t, file = Out("mod") + ".txt", cwd = Environment.CurrentDirectory;
+            // set and unset take the project's path relative to the current folder too
+            Environment.CurrentDirectory = fx.Dir;
+            try {
+                Assert.Equal(0, Zms(out t, "set", Path.GetFileName(p), "FakeSuit", "Protection/Burn", "30"));
+                Assert.Equal(0, Zms(out t, "edits", p));
+                Assert.Contains("2 edit(s)", t);
+                Assert.Contains("FakeSuit/Protection/Burn  20.0 -> 30.0", t);
+                Assert.Equal(0, Zms(out t, "unset", Path.GetFileName(p), "e2"));
+                Assert.Equal(1, Zms(out t, "unset", p, "e2"));
+            } finally { Environment.CurrentDirectory = cwd; }
             Assert.Equal(0, Zms(out t, "text", "export", p, file));
             File.WriteAllText(file, File.ReadAllText(file).Replace("25000", "27000") + "Fake pistol (FakePistol) · Weight = 1.5\n");
             Assert.Equal(0, Zms(out t, "text", "apply", p, file));

@@ -574,7 +574,7 @@ namespace ZoneModStudio.Cli
             var refText = Need(a, 1, "REF");
             var fieldArg = Need(a, 2, "FIELD");
             var valueArg = Need(a, 3, "VALUE");
-            var p = Project.Load(projectArg);
+            var p = Project.Load(System.IO.Path.GetFullPath(projectArg));
             var gi = LoadIndex();
             gi.Placement = p.Placement;
             var target = Pick(gi, refText);
@@ -658,7 +658,7 @@ namespace ZoneModStudio.Cli
 
         private static int Unset(Args a)
         {
-            var p = Project.Load(Need(a, 0, "PROJECT"));
+            var p = Project.Load(System.IO.Path.GetFullPath(Need(a, 0, "PROJECT")));
             var id = Need(a, 1, "EDIT_ID");
             if (!p.Remove(id)) throw new UsageException("no edit " + id);
             p.Save();

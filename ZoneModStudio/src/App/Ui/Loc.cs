@@ -30,7 +30,12 @@ namespace ZoneModStudio.App.Ui
         /// <summary>The key's text; a key the table lacks reads as itself.</summary>
         public static string Get(string key) { return Strings.Get(I.Lang, key); }
 
-        public static string F(string key, params object[] args) { return string.Format(Culture, Get(key), args); }
+        /// <summary>The key's text filled with args; an argument that is a Func&lt;string&gt; is read now.</summary>
+        public static string F(string key, params object[] args)
+        {
+            var now = args == null ? null : Array.ConvertAll(args, a => a is Func<string> f ? f() : a);
+            return string.Format(Culture, Get(key), now);
+        }
 
         public static bool Has(string key) { return key != null && Strings.Get(I.Lang, key) != key; }
     }
